@@ -1,0 +1,20 @@
+using Fenberio.Farming;
+using Fenberio.Runtime.FarmingHybridization;
+using Fenberio.Inventory;
+using Fenberio.Save;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+namespace Fenberio.UI
+{
+    /// <summary>
+    /// Extends the Escape contract, so every suspendable panel must also be closable by Escape.
+    /// </summary>
+    public interface IHybridizationShortcutSuspendable : IEscapeClosableSubInterface
+    {
+        bool IsSuspendedForHybridizationShortcut { get; }
+        void SuspendForHybridizationShortcut();
+        void ResumeAfterHybridizationShortcut();
+    }
+}
