@@ -7,7 +7,6 @@ using Fenberio.Farming;
 using Fenberio.Compendium;
 using Fenberio.Farming.Hybridization;
 using Fenberio.Farming.Grafting;
-using Fenberio.Areas;
 using Fenberio.Appearance;
 
 namespace Fenberio.Appearance

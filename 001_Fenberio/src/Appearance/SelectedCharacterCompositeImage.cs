@@ -62,7 +62,7 @@ namespace Fenberio.Appearance
                 skin.Sprite,
                 clothing,
                 hat,
-                includeOutfitBackLayers: false,
+                isBackSprite: false,
                 out Texture2D composedTexture);
             if (composed == null) return;
 

@@ -912,7 +912,7 @@ namespace Fenberio.Combat
             }
 
             combatVisual.SetCenterOffset(centerOffset);
-            combatVisual.ConfigureRange(Range);
+            combatVisual.ConfigureRange(Range, combatVisual.IsRangeVisible);
         }
 
         public void AppendGMDebugInfo(StringBuilder builder)

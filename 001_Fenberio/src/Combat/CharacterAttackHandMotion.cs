@@ -531,7 +531,7 @@ namespace Fenberio.Combat
         {
             if (planarAttackDirection.sqrMagnitude <= 1e-06f)
             {
-                return plane == ExplorationMovementPlane.CameraFacingXY
+                return plane == ExplorationMovementPlane.WorldXY
                     ? Vector3.up
                     : Vector3.right;
             }
@@ -587,7 +587,7 @@ namespace Fenberio.Combat
         /// </summary>
         private static Vector3 ResolvePlaneNormal(ExplorationMovementPlane plane)
         {
-            return plane == ExplorationMovementPlane.CameraFacingXY ? Vector3.forward : Vector3.up;
+            return plane == ExplorationMovementPlane.WorldXY ? Vector3.forward : Vector3.up;
         }
 
         public static Vector3 ResolveDominantWeaponAxis(Vector3 meshBoundsSize)

@@ -169,7 +169,7 @@ namespace Fenberio.Combat
 
         private void HandleAttackModeChanged(PlayerAttackMode mode)
         {
-            if (mode != PlayerAttackMode.ManualAttack)
+            if (mode != PlayerAttackMode.LeftClick)
             {
                 ClearManualAttackState();
             }
@@ -321,9 +321,9 @@ namespace Fenberio.Combat
             }
 
             var aimPlane = attack != null ? attack.MovementPlane : MovementPlaneUtility.Resolve(this);
-            // A Plane3D character aims on the horizontal plane through its position, any other
+            // A WorldXZ character aims on the horizontal plane through its position, any other
             // mode on the XY plane.
-            var planeNormal = aimPlane == Fenberio.Level.MovementPlaneMode.Plane3D
+            var planeNormal = aimPlane == ExplorationMovementPlane.WorldXZ
                 ? Vector3.up
                 : Vector3.forward;
             var plane = new Plane(planeNormal, transform.position);

@@ -49,7 +49,7 @@ namespace Fenberio.Combat
         private Vector2 builtFillCenterOffset;
         private float builtFillPlaneOffset = -1f;
         private int builtFillSegments = -1;
-        private ExplorationMovementPlane builtFillPlane = ExplorationMovementPlane.XZ;
+        private ExplorationMovementPlane builtFillPlane = ExplorationMovementPlane.WorldXZ;
         private Color pulseStartColor;
         private Color pulseEndColor;
         private bool colorsCaptured;
@@ -634,7 +634,7 @@ namespace Fenberio.Combat
         private static Vector3 ToFillPoint(Vector2 planar, float planeOffset, ExplorationMovementPlane plane)
         {
             // The offset lifts the fill off the plane: along +Y on XZ, along -Z on XY.
-            return plane == ExplorationMovementPlane.XZ
+            return plane == ExplorationMovementPlane.WorldXZ
                 ? new Vector3(planar.x, planeOffset, planar.y)
                 : new Vector3(planar.x, planar.y, -planeOffset);
         }
@@ -697,7 +697,7 @@ namespace Fenberio.Combat
             {
                 float angle = i / (float)segments * Mathf.PI * 2f;
                 Vector2 planar = centerOffset + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * radius;
-                Vector3 local = MovementPlane == ExplorationMovementPlane.XZ
+                Vector3 local = MovementPlane == ExplorationMovementPlane.WorldXZ
                     ? new Vector3(planar.x, 0f, planar.y)
                     : new Vector3(planar.x, planar.y, 0f);
                 // World-space points are baked with this transform, so they only follow movement

@@ -15,7 +15,6 @@ using Fenberio.Compendium;
 using Fenberio.Farming.Hybridization;
 using Fenberio.Farming.Grafting;
 using Fenberio.Combat;
-using Fenberio.Areas;
 using Fenberio.Appearance;
 
 namespace Fenberio.Combat {
@@ -64,14 +63,24 @@ namespace Fenberio.Combat {
     public enum CharacterStatusType
     {
         Buff,
-        Debuff
+        Debuff,
+        /// <summary>
+        /// Neither helps nor harms; shows no applied popup. Values are saved as ints, so new
+        /// types go at the end.
+        /// </summary>
+        Neutral
     }
 
     public enum CharacterStatusStackMode
     {
         RefreshDuration,
         AddStacksAndRefresh,
-        ReplaceStacksAndRefresh
+        ReplaceStacksAndRefresh,
+        /// <summary>
+        /// Reapplying keeps the stack count and refreshes source and duration. Values are saved as
+        /// ints, so new modes go at the end.
+        /// </summary>
+        IndependentInstances
     }
 
     /// <summary>

@@ -222,7 +222,7 @@ namespace Fenberio.Combat
                 billboard = rootCanvas.gameObject.AddComponent<BillboardSprite>();
             }
 
-            billboard.Configure(lockZRotation: false);
+            billboard.Configure(useYawOnly: false);
         }
 
         private void Subscribe()

@@ -715,7 +715,7 @@ namespace Fenberio.Combat
         {
             if (definition == null || sourceAttack == null) return;
 
-            if (definition.DamageMode == ProjectileDamageMode.Direct)
+            if (definition.DamageMode == ProjectileDamageMode.SingleTarget)
             {
                 // Direct damage skips a character already hit by piercing and counts the hit
                 // toward hitCount.
@@ -800,7 +800,7 @@ namespace Fenberio.Combat
             // it is the camera's screen-up axis. Reusing the existing camera
             // basis enables the same projectile to work in both plane modes
             // without introducing a third projection-space API.
-            if (movementPlane == ExplorationMovementPlane.XY) return Vector3.up;
+            if (movementPlane == ExplorationMovementPlane.WorldXY) return Vector3.up;
 
             Camera mainCamera = Camera.main;
             return mainCamera != null ? mainCamera.transform.up.normalized : Vector3.up;

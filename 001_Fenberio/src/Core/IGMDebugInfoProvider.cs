@@ -8,7 +8,6 @@ using Fenberio.Farming;
 using Fenberio.Compendium;
 using Fenberio.Farming.Grafting;
 using Fenberio.Farming.Hybridization;
-using Fenberio.Areas;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;

@@ -10,7 +10,6 @@ using Fenberio.Farming;
 using Fenberio.Compendium;
 using Fenberio.Farming.Grafting;
 using Fenberio.Farming.Hybridization;
-using Fenberio.Areas;
 
 namespace Fenberio.Economy
 {

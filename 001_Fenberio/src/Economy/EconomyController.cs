@@ -237,6 +237,10 @@ namespace Fenberio.Economy
             return total;
         }
 
+        /// <summary>Outstanding debt from today on, counted like TryGetNextUpcomingLoan.</summary>
+        public int GetOutstandingDebt()
+        { int currentDay = TimeController.Instance != null ? TimeController.Instance.DayIndex : 1; return GetOutstandingDebt(Mathf.Max(0,currentDay-1)); }
+
         /// <summary>Pay the next upcoming repayment immediately.</summary>
         public bool TryPrepayNextLoan(int afterDay,out int dueDay,out int amount)
         {
@@ -381,7 +385,7 @@ namespace Fenberio.Economy
                 lastCountdownSecond = displaySeconds;
                 Fenberio.UI.HudFeedback.SetPersistent(CountdownFeedbackKey,
                     $"还款倒计时：{displaySeconds}",
-                    displaySeconds <= 5 ? Fenberio.UI.HudFeedbackTone.Danger : Fenberio.UI.HudFeedbackTone.Warning,
+                    displaySeconds <= 5 ? Fenberio.UI.HudFeedbackTone.Error : Fenberio.UI.HudFeedbackTone.Warning,
                     100);
             }
             LoanCountdownChanged?.Invoke(pendingLoanDay,pendingLoanAmount,pendingLoanRemainingSeconds);

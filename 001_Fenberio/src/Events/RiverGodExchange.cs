@@ -195,10 +195,10 @@ namespace Fenberio.Events
             Vector2 center = selected.GetShapeCellCenter(selectedIndex);
             // Cell coordinates lie in the pond's local plane. On XZ the second component becomes
             // local z.
-            Vector3 localCenter = selected.OccupiedPlane == WaterCellPlane.XZ
+            Vector3 localCenter = selected.OccupiedPlane == Fenberio.Exploration.ExplorationMovementPlane.WorldXZ
                 ? new Vector3(center.x, 0f, center.y)
                 : new Vector3(center.x, center.y, 0f);
-            Vector3 localNormal = selected.OccupiedPlane == WaterCellPlane.XZ ? Vector3.up : Vector3.forward;
+            Vector3 localNormal = selected.OccupiedPlane == Fenberio.Exploration.ExplorationMovementPlane.WorldXZ ? Vector3.up : Vector3.forward;
             // The offset is added along world up or world forward. It is not rotated or scaled by
             // the pond transform.
             position = selected.transform.TransformPoint(localCenter) + localNormal * pondSurfaceOffset;

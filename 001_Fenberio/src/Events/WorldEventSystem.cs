@@ -575,7 +575,7 @@ namespace Fenberio.Events
                 return playerInventory;
             }
 
-            IReadOnlyList<CharacterHealth> players = CharacterHealth.ByFaction[CombatFaction.Player];
+            IReadOnlyList<CharacterHealth> players = CharacterHealth.ByFaction[(int)CombatFaction.Player];
             for (int i = 0; i < players.Count; i++)
             {
                 CharacterHealth player = players[i];

@@ -281,8 +281,8 @@ namespace Fenberio.Exploration
         {
             if (!IsValid) return 0;
             // TopDownXZ projects world x and z; every other plane uses x and y.
-            Vector2 worldMin = movementPlane == ExplorationMovementPlane.TopDownXZ ? new Vector2(worldBounds.min.x, worldBounds.min.z) : new Vector2(worldBounds.min.x, worldBounds.min.y);
-            Vector2 worldMax = movementPlane == ExplorationMovementPlane.TopDownXZ ? new Vector2(worldBounds.max.x, worldBounds.max.z) : new Vector2(worldBounds.max.x, worldBounds.max.y);
+            Vector2 worldMin = movementPlane == ExplorationMovementPlane.WorldXZ ? new Vector2(worldBounds.min.x, worldBounds.min.z) : new Vector2(worldBounds.min.x, worldBounds.min.y);
+            Vector2 worldMax = movementPlane == ExplorationMovementPlane.WorldXZ ? new Vector2(worldBounds.max.x, worldBounds.max.z) : new Vector2(worldBounds.max.x, worldBounds.max.y);
             Vector2 padding = Vector2.one * AgentPadding;
             worldMin -= padding; worldMax += padding;
             float cellSize = CellSize;
@@ -465,7 +465,7 @@ namespace Fenberio.Exploration
         {
             float size = CellSize;
             float planeCoordinate = PlaneCoordinate;
-            Vector3 displayOffset = movementPlane == ExplorationMovementPlane.TopDownXZ
+            Vector3 displayOffset = movementPlane == ExplorationMovementPlane.WorldXZ
                 ? Vector3.up * gizmoHeightOffset
                 : Vector3.back * gizmoHeightOffset;
             float minBoundary = (MinimumCellX - 0.5f) * size;
@@ -490,7 +490,7 @@ namespace Fenberio.Exploration
             Gizmos.color = blockedGizmoColor;
             int drawn = 0;
             // For a flat grid, the third cube dimension is only presentation depth.
-            Vector3 cubeSize = movementPlane == ExplorationMovementPlane.TopDownXZ
+            Vector3 cubeSize = movementPlane == ExplorationMovementPlane.WorldXZ
                 ? new Vector3(size * 0.88f, 0.012f, size * 0.88f)
                 : new Vector3(size * 0.88f, size * 0.88f, 0.012f);
             for (int cellY = MinimumCellY; cellY <= MaximumCellY; cellY++)

@@ -371,7 +371,7 @@ namespace Fenberio.Exploration {
             // Keep a short motion deadzone rather than stopping at an exactly held interaction radius.
             Vector2 approachPlane = idealPlane + fromTarget.normalized * standoff;
             // The axis outside the movement plane is taken from the ideal point.
-            return motor.MovementPlane == CharacterMotor2D.Projection.TopDown ? new Vector3(approachPlane.x, ideal.y, approachPlane.y) : new Vector3(approachPlane.x, approachPlane.y, ideal.z);
+            return motor.MovementPlane == ExplorationMovementPlane.WorldXZ ? new Vector3(approachPlane.x, ideal.y, approachPlane.y) : new Vector3(approachPlane.x, approachPlane.y, ideal.z);
         }
         private static bool IsPlacementAction(ActionKind kind) => kind == ActionKind.Till || kind == ActionKind.DigPond || kind == ActionKind.PlaceObstacle;
         /// <summary>
@@ -622,7 +622,7 @@ namespace Fenberio.Exploration {
         /// <summary>
         /// The ray meets a plane at the character's height (top-down) or depth.
         /// </summary>
-        private bool TryScreenToWorld(Vector2 screen, out Vector3 world) { world = default; Camera camera = CameraFollow3D.ActiveCamera != null ? CameraFollow3D.ActiveCamera : Camera.main; if (camera == null || motor == null) return false; Ray ray = camera.ScreenPointToRay(screen); Plane plane = motor.MovementPlane == CharacterMotor2D.Projection.TopDown ? new Plane(Vector3.up, new Vector3(0f, transform.position.y, 0f)) : new Plane(Vector3.forward, new Vector3(0f, 0f, transform.position.z)); if (!plane.Raycast(ray, out float distance)) return false; world = ray.GetPoint(distance); return true; }
+        private bool TryScreenToWorld(Vector2 screen, out Vector3 world) { world = default; Camera camera = CameraFollow3D.ActiveCamera != null ? CameraFollow3D.ActiveCamera : Camera.main; if (camera == null || motor == null) return false; Ray ray = camera.ScreenPointToRay(screen); Plane plane = motor.MovementPlane == ExplorationMovementPlane.WorldXZ ? new Plane(Vector3.up, new Vector3(0f, transform.position.y, 0f)) : new Plane(Vector3.forward, new Vector3(0f, 0f, transform.position.z)); if (!plane.Raycast(ray, out float distance)) return false; world = ray.GetPoint(distance); return true; }
         /// <summary>
         /// Parents are searched before children.
         /// </summary>

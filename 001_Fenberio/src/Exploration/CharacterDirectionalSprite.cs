@@ -197,9 +197,9 @@ namespace Fenberio.Exploration
                 : Camera.main;
             if (camera == null || motor == null) return false;
 
-            // The plane passes through the character. It is horizontal for Horizontal3D and the XY
+            // The plane passes through the character. It is horizontal for WorldXZ and the XY
             // plane otherwise.
-            Vector3 normal = motor.MovementPlane == MovementPlane.Horizontal3D
+            Vector3 normal = motor.MovementPlane == ExplorationMovementPlane.WorldXZ
                 ? Vector3.up
                 : Vector3.forward;
             Plane movementPlane = new(normal, transform.position);
@@ -233,7 +233,7 @@ namespace Fenberio.Exploration
         private bool TryResolveBackFacing(Vector3 worldDirection, out bool shouldShowBack)
         {
             shouldShowBack = showingBack;
-            if ((motor != null ? motor.MovementPlane : MovementPlaneUtility.Resolve(this)) == MovementPlane.Horizontal3D)
+            if ((motor != null ? motor.MovementPlane : MovementPlaneUtility.Resolve(this)) == ExplorationMovementPlane.WorldXZ)
             {
                 Vector3 flat = Vector3.ProjectOnPlane(worldDirection, Vector3.up);
                 if (flat.sqrMagnitude <= movementThreshold * movementThreshold)

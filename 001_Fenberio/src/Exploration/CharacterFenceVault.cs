@@ -173,7 +173,7 @@ namespace Fenberio.Exploration
             RestoreBodyScale();
             if (motor != null)
             {
-                motor.SetTransientPlaneOffset(0f, restoreVisualPlanePosition: true);
+                motor.SetTransientPlaneOffset(0f, moveImmediately: true);
             }
             RestoreHandHeights();
             RestoreFenceCollisions();
@@ -410,7 +410,7 @@ namespace Fenberio.Exploration
             // A half sine arc, zero at both ends and vaultHeight at progress 0.5. With 0.65,
             // progress 0.25 gives about 0.46.
             float height = Mathf.Sin(progress * Mathf.PI) * vaultHeight;
-            motor.SetTransientPlaneOffset(height, restoreVisualPlanePosition: true);
+            motor.SetTransientPlaneOffset(height, moveImmediately: true);
 
             // The motor is moved by the change in progress each tick, so the deltas add up to
             // activeVaultDistance. For example, 0.3 to 0.5 with 0.75 m moves 0.15 m. Negative
@@ -432,7 +432,7 @@ namespace Fenberio.Exploration
 
         private void BeginLandingRecovery()
         {
-            motor.SetTransientPlaneOffset(0f, restoreVisualPlanePosition: true);
+            motor.SetTransientPlaneOffset(0f, moveImmediately: true);
             // Collisions come back at touchdown rather than at the end of the sequence.
             RestoreFenceCollisions();
             // Captured at touchdown. The hand recovery closure reads this field when it runs, so
@@ -483,7 +483,7 @@ namespace Fenberio.Exploration
             // Cleared first so IsVaulting reads false during cleanup and after it.
             vaultTween = null;
             ReleaseMovementLock();
-            motor.SetTransientPlaneOffset(0f, restoreVisualPlanePosition: true);
+            motor.SetTransientPlaneOffset(0f, moveImmediately: true);
             RestoreFenceCollisions();
             RestoreBodyScale();
             RestoreHandHeights();

@@ -472,7 +472,7 @@ namespace Fenberio.Exploration
             Camera camera = sensor != null ? sensor.WorldCamera : worldCamera;
             if (camera == null) return;
             Ray ray = camera.ScreenPointToRay(screenPosition);
-            if (MovementPlane == ExplorationMovementPlane.Ground)
+            if (MovementPlane == ExplorationMovementPlane.WorldXZ)
             {
                 IWorldInteractable target = FindInteractableAlongRay(ray);
                 if (target != null) motor?.SetDestination(target.InteractionTransform.position);
@@ -510,7 +510,7 @@ namespace Fenberio.Exploration
             Camera camera = sensor != null ? sensor.WorldCamera : worldCamera;
             if (camera == null) return null;
             Ray ray = camera.ScreenPointToRay(screenPosition);
-            if (MovementPlane == ExplorationMovementPlane.Ground) return FindInteractableAlongRay(ray);
+            if (MovementPlane == ExplorationMovementPlane.WorldXZ) return FindInteractableAlongRay(ray);
 
             LayerMask mask = sensor != null ? sensor.TargetLayers : raycastMask;
             RaycastHit2D[] hits = Physics2D.GetRayIntersectionAll(ray, 500f, mask);

@@ -314,7 +314,7 @@ namespace Fenberio.Exploration
 
             // XZ measures against 3D colliders; every other plane uses 2D colliders. The buffers
             // are shared and cleared on each call.
-            if (plane == ExplorationMovementPlane.XZ)
+            if (plane == ExplorationMovementPlane.WorldXZ)
             {
                 collider3DBuffer.Clear();
                 component.GetComponentsInChildren(false, collider3DBuffer);

@@ -67,7 +67,7 @@ namespace Fenberio.Exploration
         public ExplorationMovementPlane MovementPlane => movementPlane;
         public CharacterController CollisionController3D => collisionController3D;
         public bool Uses3DCollision =>
-            movementPlane == ExplorationMovementPlane.XZ &&
+            movementPlane == ExplorationMovementPlane.WorldXZ &&
             use3DCollisionInXZ &&
             collisionController3D != null &&
             collisionController3D.enabled;
@@ -367,7 +367,7 @@ namespace Fenberio.Exploration
             }
 
             var position = transform.position;
-            if (movementPlane == ExplorationMovementPlane.XZ)
+            if (movementPlane == ExplorationMovementPlane.WorldXZ)
             {
                 position.y = EffectivePlaneCoordinate;
             }
@@ -388,7 +388,7 @@ namespace Fenberio.Exploration
             }
 
             var position = transform.position;
-            if (movementPlane == ExplorationMovementPlane.XZ)
+            if (movementPlane == ExplorationMovementPlane.WorldXZ)
             {
                 position.y = EffectivePlaneCoordinate;
             }
@@ -552,7 +552,7 @@ namespace Fenberio.Exploration
 
         private float GetPlaneCoordinate(Vector3 worldPosition)
         {
-            return movementPlane == ExplorationMovementPlane.XZ
+            return movementPlane == ExplorationMovementPlane.WorldXZ
                 ? worldPosition.y
                 : worldPosition.z;
         }
@@ -581,7 +581,7 @@ namespace Fenberio.Exploration
 
             if (collisionController3D != null)
             {
-                collisionController3D.enabled = movementPlane == ExplorationMovementPlane.XZ && use3DCollisionInXZ;
+                collisionController3D.enabled = movementPlane == ExplorationMovementPlane.WorldXZ && use3DCollisionInXZ;
             }
         }
 
@@ -605,7 +605,7 @@ namespace Fenberio.Exploration
                 return;
             }
 
-            if (movementPlane == ExplorationMovementPlane.XZ)
+            if (movementPlane == ExplorationMovementPlane.WorldXZ)
             {
                 position.y = target;
             }

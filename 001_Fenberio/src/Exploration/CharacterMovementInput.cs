@@ -84,7 +84,7 @@ namespace Fenberio.Exploration
         {
             if (!cameraRelativeMovement || movementCamera == null) return input;
 
-            if (motor != null && motor.MovementPlane == CharacterMovementPlane.Surface3D)
+            if (motor != null && motor.MovementPlane == ExplorationMovementPlane.WorldXZ)
             {
                 // Camera axes are flattened onto the ground so camera pitch does not shorten
                 // forward movement. A camera looking straight down projects forward to zero, so

@@ -7,7 +7,6 @@ using Fenberio.Economy;
 using System;
 using Fenberio.Exploration;
 using UnityEngine.Serialization;
-using Fenberio.Areas;
 
 namespace Fenberio.Exploration
 {

@@ -8,7 +8,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine;
 using Fenberio.Farming;
 using UnityEngine.Serialization;
-using Fenberio.Areas;
 
 namespace Fenberio.Exploration
 {

@@ -771,8 +771,7 @@ namespace Fenberio.Exploration
                             origin, target, grid, maximumExpandedNodes,
                             blocksCell, blocksSegment,
                             pathPoints, rawPathPoints, out expandedNodes, out result,
-                            allowNearestBlockedTarget: true,
-                            nearestBlockedTargetMaxRange: nearestBlockedTargetFallbackRange);
+                            nearestBlockedTargetFallbackRange: nearestBlockedTargetFallbackRange);
                     }
                     else
                     {
@@ -789,8 +788,7 @@ namespace Fenberio.Exploration
                             out expandedNodes,
                             out grid,
                             out result,
-                            allowNearestBlockedTarget: true,
-                            nearestBlockedTargetMaxRange: nearestBlockedTargetFallbackRange);
+                            nearestBlockedTargetFallbackRange: nearestBlockedTargetFallbackRange);
                     }
 
                     // Once set, later rebuilds skip phase one until a direct route, a rebuild
@@ -841,9 +839,8 @@ namespace Fenberio.Exploration
                         out int fallbackExpandedNodes,
                         out grid,
                         out result,
-                        barricadeCost: point => Mathf.RoundToInt(navigation.GetBarricadePenalty(point, gridCellSize * 0.5f) * barricadePathPenalty),
-                        allowNearestBlockedTarget: false,
-                        nearestBlockedTargetMaxRange: -1f);
+                        cellPenaltyMultiplier: point => Mathf.RoundToInt(navigation.GetBarricadePenalty(point, gridCellSize * 0.5f) * barricadePathPenalty),
+                        nearestBlockedTargetFallbackRange: -1f);
                     // Node counts from phase one and this fallback are added together.
                     expandedNodes += fallbackExpandedNodes;
 
@@ -1395,15 +1392,15 @@ namespace Fenberio.Exploration
 
             float planeCoordinate = MovementPlaneUtility.GetPlaneCoordinate(transform.position, debugPlane);
             // On the ground plane markers lift upward; otherwise they move toward negative Z.
-            Vector3 displayOffset = debugPlane == ExplorationMovementPlane.Ground
+            Vector3 displayOffset = debugPlane == ExplorationMovementPlane.WorldXZ
                 ? Vector3.up * debugHeightOffset
                 : Vector3.back * debugHeightOffset;
             float cellSize = grid.CellSize;
             float halfCell = cellSize * 0.5f;
-            Vector3 cellSize3 = debugPlane == ExplorationMovementPlane.Ground
+            Vector3 cellSize3 = debugPlane == ExplorationMovementPlane.WorldXZ
                 ? new Vector3(cellSize, 0.01f, cellSize)
                 : new Vector3(cellSize, cellSize, 0.01f);
-            Vector3 blockedCellSize = debugPlane == ExplorationMovementPlane.Ground
+            Vector3 blockedCellSize = debugPlane == ExplorationMovementPlane.WorldXZ
                 ? new Vector3(cellSize * 0.9f, 0.012f, cellSize * 0.9f)
                 : new Vector3(cellSize * 0.9f, cellSize * 0.9f, 0.012f);
 
@@ -1439,7 +1436,7 @@ namespace Fenberio.Exploration
             }
 
             float planeCoordinate = MovementPlaneUtility.GetPlaneCoordinate(transform.position, debugPlane);
-            Vector3 displayOffset = debugPlane == ExplorationMovementPlane.Ground
+            Vector3 displayOffset = debugPlane == ExplorationMovementPlane.WorldXZ
                 ? Vector3.up * debugHeightOffset
                 : Vector3.back * debugHeightOffset;
             Vector3 originWorld = PlanarToDebugWorld(debugOrigin, planeCoordinate, displayOffset);

@@ -12,7 +12,6 @@ using UnityEngine.Events;
 using Fenberio.Compendium;
 using Fenberio.Farming.Grafting;
 using Fenberio.Farming.Hybridization;
-using Fenberio.Areas;
 
 namespace Fenberio.Exploration
 {

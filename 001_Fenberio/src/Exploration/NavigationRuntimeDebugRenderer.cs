@@ -785,7 +785,7 @@ namespace Fenberio.Exploration
             out Vector3 c,
             out Vector3 d)
         {
-            if (plane == ExplorationMovementPlane.XZ)
+            if (plane == ExplorationMovementPlane.WorldXZ)
             {
                 a = center + new Vector3(-half, 0f, -half);
                 b = center + new Vector3(-half, 0f, half);
@@ -803,7 +803,7 @@ namespace Fenberio.Exploration
 
         private static Vector3 GetDisplayOffset(ExplorationMovementPlane plane, float distance)
         {
-            return plane == ExplorationMovementPlane.XZ
+            return plane == ExplorationMovementPlane.WorldXZ
                 ? Vector3.up * distance
                 : Vector3.back * distance;
         }

@@ -275,7 +275,7 @@ namespace Fenberio.Exploration
             float degrees,
             ExplorationMovementPlane plane)
         {
-            return plane == ExplorationMovementPlane.TwoDimensional
+            return plane == ExplorationMovementPlane.WorldXY
                 ? Quaternion.Euler(0f, 0f, degrees)
                 : Quaternion.Euler(0f, degrees, 0f);
         }

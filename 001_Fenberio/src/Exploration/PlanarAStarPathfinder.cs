@@ -632,7 +632,7 @@ namespace Fenberio.Exploration
 
                     bool ok = smoothResult ? smoothedPath.Count >= 2 : rawPath.Count >= 2;
                     result = ok
-                        ? PlanarAStarSearchResult.NearestTargetSuccess
+                        ? PlanarAStarSearchResult.NearestToBlockedTarget
                         : PlanarAStarSearchResult.SmoothingFailed;
                     return ok;
                 }

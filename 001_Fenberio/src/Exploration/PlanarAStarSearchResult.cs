@@ -15,6 +15,10 @@ namespace Fenberio.Exploration
         SameCellSegmentBlocked,
         NodeLimitReached,
         OpenSetExhausted,
-        NearestToBlockedTarget
+        NearestToBlockedTarget,
+        /// <summary>
+        /// A path was found, but the list the caller uses kept fewer than two points.
+        /// </summary>
+        SmoothingFailed
     }
 }

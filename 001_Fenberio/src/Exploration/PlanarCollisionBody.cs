@@ -589,7 +589,7 @@ namespace Fenberio.Exploration
         void GetPlanarAxesUncached(out Vector2 axisX, out Vector2 axisY)
         {
             ExplorationMovementPlane plane = _cachedMovementPlane;
-            Vector3 facingWorld = plane == ExplorationMovementPlane.Horizontal
+            Vector3 facingWorld = plane == ExplorationMovementPlane.WorldXZ
                 ? transform.forward
                 : transform.up;
             axisX = MovementPlaneUtility.WorldToPlanar(transform.right, plane);

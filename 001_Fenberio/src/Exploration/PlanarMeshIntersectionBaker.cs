@@ -435,7 +435,7 @@ namespace Fenberio.Exploration
         {
             Vector3 local = destination.InverseTransformPoint(worldPosition);
             // Any movement plane other than XZ maps to local x and y.
-            return movementPlane == ExplorationMovementPlane.XZ
+            return movementPlane == ExplorationMovementPlane.WorldXZ
                 ? new Vector2(local.x, local.z)
                 : new Vector2(local.x, local.y);
         }

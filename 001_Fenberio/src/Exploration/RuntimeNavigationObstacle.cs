@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Fenberio.CharacterBrain;
 using UnityEngine;
 
 namespace Fenberio.Exploration

@@ -601,7 +601,7 @@ namespace Fenberio.Farming
         {
             if (renderer == null) return;
             // On the XZ plane the sprite is rotated 90° about X so it lies flat on the ground.
-            renderer.transform.rotation = Quaternion.Euler(GridPlane == ExplorationMovementPlane.XZ ? new Vector3(90f, 0f, 0f) : Vector3.zero);
+            renderer.transform.rotation = Quaternion.Euler(GridPlane == ExplorationMovementPlane.WorldXZ ? new Vector3(90f, 0f, 0f) : Vector3.zero);
         }
 
         private static void SetVisible(SpriteRenderer renderer, bool visible)
@@ -652,7 +652,7 @@ namespace Fenberio.Farming
             Gizmos.color = targetIsValid ? new Color(0.25f, 1f, 0.45f, 0.9f) : new Color(1f, 0.3f, 0.2f, 0.9f);
             float cell = GridCellSize;
             // The gizmo box is one cell wide and flat on the active plane.
-            Vector3 size = GridPlane == ExplorationMovementPlane.XZ ? new Vector3(cell, 0f, cell) : new Vector3(cell, cell, 0f);
+            Vector3 size = GridPlane == ExplorationMovementPlane.WorldXZ ? new Vector3(cell, 0f, cell) : new Vector3(cell, cell, 0f);
             Gizmos.DrawWireCube(targetWorldPosition, size);
             Gizmos.DrawLine(origin, targetWorldPosition);
         }

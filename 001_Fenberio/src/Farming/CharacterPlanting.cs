@@ -112,7 +112,7 @@ namespace Fenberio.Farming
             ItemStack stack = this.inventory != null ? this.inventory.SelectedStack : null;
             // Only a non-empty Seed stack that is currently selected can be planted through this
             // overload.
-            if (stack == null || stack.IsEmpty || stack.Item.Kind != ItemCategory.Seed || !this.CanPlant(plot, stack.Item))
+            if (stack == null || stack.IsEmpty || stack.Item.Kind != ItemKind.Seed || !this.CanPlant(plot, stack.Item))
             {
                 return false;
             }

@@ -109,7 +109,7 @@ namespace Fenberio.Farming
             field.transform.position = fieldPosition;
             Exploration.MovementPlaneSurface movementPlaneSurface = field.GetComponent<Exploration.MovementPlaneSurface>();
             if (movementPlaneSurface != null)
-                movementPlaneSurface.ApplyPlane(GridPlane, applyRotation: false);
+                movementPlaneSurface.ApplyPlane(GridPlane, convertWorldPosition: false);
             field.PrepareTerrainSurface(
                 out int clearedVegetationLayerCount,
                 out bool paintedTerrainSurface);
@@ -255,7 +255,7 @@ namespace Fenberio.Farming
             field.transform.position = fieldPosition;
             Exploration.MovementPlaneSurface movementPlaneSurface = field.GetComponent<Exploration.MovementPlaneSurface>();
             if (movementPlaneSurface != null)
-                movementPlaneSurface.ApplyPlane(GridPlane, applyRotation: false);
+                movementPlaneSurface.ApplyPlane(GridPlane, convertWorldPosition: false);
             debug.Log(this, nameof(CharacterTilling),
                 $"Restored field at cell [{coordinate.x}, {coordinate.y}].");
             return field;

@@ -450,16 +450,16 @@ namespace Fenberio.Farming
             ExplorationMovementPlane plane = ResolveMovementPlane();
             // Side-scroller plots use the sprite bounds on the XZ plane, other plots use the
             // collider on XY, and a unit box is the last fallback.
-            Bounds bounds = plane == ExplorationMovementPlane.SideScrollerZY && plotVisual != null
+            Bounds bounds = plane == ExplorationMovementPlane.WorldXZ && plotVisual != null
                 ? plotVisual.bounds
                 : plantingArea != null ? plantingArea.bounds : new Bounds(transform.position, Vector3.one);
             float resolvedGridSize = Mathf.Max(0.05f, gridSize);
             // Snap to the grid, then clamp into bounds. With a grid of 0.25, x = 1.13 becomes 1.25
             // and is then clamped to bounds.max.x if that is smaller.
             float x = Mathf.Clamp(Mathf.Round(worldPoint.x / resolvedGridSize) * resolvedGridSize, bounds.min.x, bounds.max.x);
-            float depth = plane == ExplorationMovementPlane.SideScrollerZY ? worldPoint.z : worldPoint.y;
-            float minimumDepth = plane == ExplorationMovementPlane.SideScrollerZY ? bounds.min.z : bounds.min.y;
-            float maximumDepth = plane == ExplorationMovementPlane.SideScrollerZY ? bounds.max.z : bounds.max.y;
+            float depth = plane == ExplorationMovementPlane.WorldXZ ? worldPoint.z : worldPoint.y;
+            float minimumDepth = plane == ExplorationMovementPlane.WorldXZ ? bounds.min.z : bounds.min.y;
+            float maximumDepth = plane == ExplorationMovementPlane.WorldXZ ? bounds.max.z : bounds.max.y;
             depth = Mathf.Clamp(Mathf.Round(depth / resolvedGridSize) * resolvedGridSize, minimumDepth, maximumDepth);
             return MovementPlaneUtility.PlanarToWorld(new Vector2(x, depth), MovementPlaneUtility.GetPlaneCoordinate(PlantContainer.position, plane), plane);
         }
@@ -472,7 +472,7 @@ namespace Fenberio.Farming
         public bool ContainsWorldPoint(Vector3 worldPoint)
         {
             ResolveReferences();
-            if (ResolveMovementPlane() == ExplorationMovementPlane.SideScrollerZY && plotVisual != null)
+            if (ResolveMovementPlane() == ExplorationMovementPlane.WorldXZ && plotVisual != null)
             {
                 Bounds bounds = plotVisual.bounds;
                 return worldPoint.x >= bounds.min.x && worldPoint.x <= bounds.max.x
@@ -528,7 +528,7 @@ namespace Fenberio.Farming
             Vector3 position = ResolvePlantPosition(PlantContainer.position);
             plant = Instantiate(definition.PlantPrefab, position, Quaternion.identity, PlantContainer);
             plant.name = definition.DisplayName;
-            plant.Initialize(definition, variant: null, owner: null, farmPlot: this, initialStage);
+            plant.Initialize(definition, inventory: null, material: null, owningPlot: this, initialStage: initialStage);
             if (Register(plant))
             {
                 return true;
@@ -980,13 +980,13 @@ namespace Fenberio.Farming
         {
             Gizmos.color = new Color(0.4f, 0.85f, 0.25f, 0.75f);
             ExplorationMovementPlane plane = ResolveMovementPlane();
-            Bounds bounds = plane == ExplorationMovementPlane.SideScrollerZY && plotVisual != null
+            Bounds bounds = plane == ExplorationMovementPlane.WorldXZ && plotVisual != null
                 ? plotVisual.bounds
                 : plantingArea != null ? plantingArea.bounds : new Bounds(transform.position, Vector3.one);
             Vector3 size = bounds.size;
             // The box is flattened along the axis normal to the movement plane, so it draws as a
             // flat outline.
-            if (plane == ExplorationMovementPlane.SideScrollerZY)
+            if (plane == ExplorationMovementPlane.WorldXZ)
             {
                 size.y = 0.02f;
             }

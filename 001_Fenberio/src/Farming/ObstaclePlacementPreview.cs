@@ -70,7 +70,7 @@ namespace Fenberio.Farming
         public bool Show(CharacterObstacle obstacle, Vector3 worldPosition, bool isValid, Color validColor, Color invalidColor, float rotationDegrees = 0f)
         {
             // With no obstacle, the XZ plane is used and ShowFullObject hides the preview.
-            ExplorationMovementPlane plane = obstacle != null ? MovementPlaneUtility.Resolve(obstacle) : ExplorationMovementPlane.XZ;
+            ExplorationMovementPlane plane = obstacle != null ? MovementPlaneUtility.Resolve(obstacle) : ExplorationMovementPlane.WorldXZ;
             return ShowFullObject(
                 obstacle != null ? obstacle.gameObject : null,
                 obstacle,

@@ -5,8 +5,7 @@ using UnityEngine;
 namespace Fenberio.Farming
 {
     /// <summary>
-    /// Applies one plot's completed manual watering (and its resulting rainbow
-    /// fertilizer) to random dry farm plots.
+    /// Applies one plot's completed manual watering to random dry farm plots.
     /// </summary>
     public static class PassiveWateringEffect
     {
@@ -32,7 +31,7 @@ namespace Fenberio.Farming
         /// <summary>
         /// Hydrates random dry plots, consuming one Watering Can charge or one
         /// inventory water item per plot. Each hydrated plot is watered as
-        /// additional watering that may grant rainbow fertilizer.
+        /// a full watering of its own.
         /// </summary>
         public static int Apply(CharacterInventory inventory, FarmPlot sourcePlot, ItemDefinition waterItem, int requestedPlotCount, IReadOnlyList<FarmPlot> plots, CharacterToolEquipment equipment = null)
         {
@@ -61,7 +60,7 @@ namespace Fenberio.Farming
                 // Stops at the first failed consume. Water is spent before the drop is added, and
                 // watered counts only drops above DryThreshold.
                 if (!TryConsumeWater(inventory, waterItem, equipment)) break;
-                float applied = target.AddWaterDrop(allowRainbowFertilizer: true, additionalWatering: true);
+                float applied = target.AddWaterDrop();
                 if (applied > DryThreshold)
                 {
                     watered++;

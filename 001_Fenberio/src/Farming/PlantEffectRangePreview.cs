@@ -521,11 +521,11 @@ namespace Fenberio.Farming
                         range.Type == PlantAbilityRangeType.NearestEnemiesInAnnulus
                     )
                     {
-                        attackVisual.ConfigureAnnulus(range.InnerRadius, range.OuterRadius);
+                        attackVisual.ConfigureAnnulus(range.InnerRadius, range.OuterRadius, true);
                     }
                     else
                     {
-                        attackVisual.ConfigureRange(range.Radius);
+                        attackVisual.ConfigureRange(range.Radius, true);
                     }
 
                     attackVisual.ConfigureRangeStyle(

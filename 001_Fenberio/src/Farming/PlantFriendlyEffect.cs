@@ -288,7 +288,7 @@ namespace Fenberio.Farming
                 : 1f;
 
             var verticalPlane = MovementPlaneUtility.ActivePlane ==
-                                CharacterMovementPlane.XZ3D;
+                                ExplorationMovementPlane.WorldXZ;
 
             // Cells are drawn as flat boxes in the active movement plane, 0.02 thick and scaled by
             // 0.9 to leave gaps. A cell size of 1 draws a 0.9 by 0.9 box.

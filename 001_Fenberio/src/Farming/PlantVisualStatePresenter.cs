@@ -291,7 +291,7 @@ namespace Fenberio.Farming
         {
             return source != null
                 && source.Definition != null
-                && source.Origin == PlantOrigin.Farmed
+                && source.Origin == PlantOrigin.Planted
                 && source.Stage == PlantStage.Mature;
         }
 

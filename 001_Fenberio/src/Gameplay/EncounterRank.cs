@@ -3,7 +3,6 @@ using Fenberio.Combat;
 using Fenberio.Gameplay;
 using Fenberio.Managers;
 using UnityEngine;
-using PendingSpawn = Fenberio.Gameplay.EncounterBudgetUtility.PendingSpawn;
 using Random = UnityEngine.Random;
 namespace Fenberio.Gameplay
 {

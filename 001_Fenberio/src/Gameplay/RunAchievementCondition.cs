@@ -1,4 +1,3 @@
-using Fenberio.Runtime;
 using UnityEngine;
 namespace Fenberio.Gameplay
 {

@@ -161,11 +161,11 @@ namespace Fenberio.Gameplay
                 {
                     // The day and time are set first because the endless decision, the world
                     // events and the day configuration all read the restored day.
-                    time.SetDay(day, accumulateMidnightPasses: false);
+                    time.SetDay(day, notify: false);
                     time.SetTime(save.timeOfDay);
                 }
                 ApplyRestoredRunMode(ResolveRestoredEndlessMode(save.isEndless, day));
-                WorldEventSystem.Instance?.SynchronizeDay(day, forceReevaluation: true);
+                WorldEventSystem.Instance?.SynchronizeDay(day, notify: true);
                 ConfigureDay(day);
                 RunSaveService.RestoreWorld(save);
                 // An opened chest in the save blocks the initial chest reward from being
@@ -184,11 +184,11 @@ namespace Fenberio.Gameplay
             if (TimeController.Instance != null && TimeController.Instance.IsNight)
             {
                 BeginEncounter(CurrentDay);
-                RunSaveService.RestoreEncounter(save, resumePending: true);
+                RunSaveService.RestoreEncounter(save, restoreWaveProgress: true);
             }
             else if (HasSavedAliveEnemies(save))
             {
-                RunSaveService.RestoreEncounter(save, resumePending: false);
+                RunSaveService.RestoreEncounter(save, restoreWaveProgress: false);
             }
         }
 
@@ -296,7 +296,7 @@ namespace Fenberio.Gameplay
         private void ApplyRestoredRunMode(bool isEndless)
         {
             this.isEndless = isEndless;
-            Phase = IsEndless ? RunPhase.Endless : RunPhase.Daytime;
+            Phase = IsEndless ? RunPhase.Endless : RunPhase.Day;
             SynchronizeEconomyEndlessMode();
         }
 
@@ -324,7 +324,7 @@ namespace Fenberio.Gameplay
                 return;
 
             ApplyRestoredRunMode(true);
-            WorldEventSystem.Instance?.SynchronizeDay(CurrentDay, forceReevaluation: true);
+            WorldEventSystem.Instance?.SynchronizeDay(CurrentDay, notify: true);
             RefreshDayDependentUI();
             EndlessModeStarted?.Invoke();
             debug.Log(this, nameof(RunDirector), $"Recovered endless mode from progressed day {CurrentDay}.");
@@ -363,7 +363,7 @@ namespace Fenberio.Gameplay
 
         private void HandleDayStarted(int day)
         {
-            Phase = IsEndless ? RunPhase.Endless : RunPhase.Daytime;
+            Phase = IsEndless ? RunPhase.Endless : RunPhase.Day;
             ConfigureDay(day);
         }
 
@@ -426,7 +426,7 @@ namespace Fenberio.Gameplay
                 SettleRun(new RunSettlementContext(RunSettlementType.Victory, completedDay));
                 return;
             }
-            Phase = IsEndless ? RunPhase.Endless : RunPhase.Daytime;
+            Phase = IsEndless ? RunPhase.Endless : RunPhase.Day;
         }
 
         public void FailRun(RunSettlementType type = RunSettlementType.GenericFailure,
@@ -641,7 +641,7 @@ namespace Fenberio.Gameplay
             settled = true;
             ResolveReferences();
             LastSettlement = settlement;
-            Phase = settlement.IsVictory ? RunPhase.Victory : RunPhase.Failure;
+            Phase = settlement.IsVictory ? RunPhase.Victory : RunPhase.Failed;
             RunStatisticsSnapshot snapshot = statistics != null
                 ? statistics.Capture(settlement.Day)
                 : new RunStatisticsSnapshot(0f, 0f, 0f, 0, settlement.Day,

@@ -1,5 +1,4 @@
 using System;
-using Fenberio.Data;
 using Fenberio.Farming;
 using Fenberio.Inventory;
 using Fenberio.UI;

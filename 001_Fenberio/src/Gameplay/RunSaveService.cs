@@ -1014,7 +1014,7 @@ namespace Fenberio.Gameplay
                 if (state.waveFinished)
                 {
                     // 读档不复活已完成的刷怪流程。
-                    spawner.RestoreWaveState(0f, state.spawnedThisNight, null, finished: true);
+                    spawner.RestoreWaveState(0f, state.spawnedThisNight, null, waveFinished: true);
                 }
                 else if (restoreWaveProgress && state.groupSpawnedCounts != null && state.groupSpawnedCounts.Length > 0)
                 {

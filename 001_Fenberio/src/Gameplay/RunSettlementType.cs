@@ -1,7 +1,5 @@
-using Fenberio.Data;
 using Fenberio.Farming;
 using Fenberio.Managers;
-using Fenberio.Save;
 using Fenberio.UI;
 using UnityEngine;
 namespace Fenberio.Gameplay

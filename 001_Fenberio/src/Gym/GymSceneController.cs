@@ -859,7 +859,7 @@ namespace Fenberio.Gym
                 ? "横向压缩 → 纵向拉伸"
                 : DescribePlantAbilityAnimation(projectileToPreview != null
                     ? ProjectileLaunchAnimation.ResolveStyle(projectileToPreview.MovementMode)
-                    : ProjectileLaunchAnimationStyle.Default);
+                    : ProjectileLaunchAnimationStyle.DefaultBend);
             status = played
                 ? $"{selected.Value.Definition.DisplayName} 已播放能力动画（{style}）；未执行效果器、未生成子弹。"
                 : $"{selected.Value.Definition.DisplayName} 能力动画暂时无法播放：请检查 Visual/Bend 绑定，或等待当前动画结束。";

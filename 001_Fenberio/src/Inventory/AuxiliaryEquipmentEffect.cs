@@ -1,5 +1,4 @@
 using Fenberio.Gameplay;
-using Fenberio.Kenney;
 using UnityEngine;
 namespace Fenberio.Inventory
 {

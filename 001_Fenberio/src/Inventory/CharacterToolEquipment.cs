@@ -702,7 +702,7 @@ namespace Fenberio.Inventory
                 return false;
             }
 
-            Vector3 normal = plane == ExplorationMovementPlane.XZ ? Vector3.up : Vector3.forward;
+            Vector3 normal = plane == ExplorationMovementPlane.WorldXZ ? Vector3.up : Vector3.forward;
             var movementPlane = new Plane(normal, transform.position);
             Ray ray = aimCamera.ScreenPointToRay(Input.mousePosition);
             if (!movementPlane.Raycast(ray, out float distance))

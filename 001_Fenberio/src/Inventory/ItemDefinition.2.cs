@@ -1,7 +1,5 @@
 using Fenberio.Gameplay;
-using Fenberio.Kenney;
 using Fenberio.Rendering;
-using Fenberio.Scenes;
 using Fenberio.Tutorials;
 using Fenberio.UI;
 using Fenberio.World;
@@ -24,8 +22,8 @@ namespace Fenberio.Inventory
         PersistentPassiveBar
     }
     /// <summary>
-    /// Items store their kind as an integer, so new kinds go after AuxiliaryEquipment. Inserting
-    /// earlier shifts every later value; Weapon is 11, for example.
+    /// Items store their kind as an integer, so new kinds go at the end. Inserting earlier
+    /// shifts every later value; Weapon is 11, for example.
     /// </summary>
     public enum ItemKind
     {
@@ -54,6 +52,10 @@ namespace Fenberio.Inventory
         /// <summary>武器，需装备到当前主要快捷键 / 道具栏后才可使用其效果范围</summary>
         Weapon,
         /// <summary>不占武器栏位、为已携带武器和自身战斗参数提供加成的装备调和组件。</summary>
-        AuxiliaryEquipment
+        AuxiliaryEquipment,
+        /// <summary>未配置的物品；物品目录会将其剔除</summary>
+        None,
+        /// <summary>金币</summary>
+        Coins
     }
 }

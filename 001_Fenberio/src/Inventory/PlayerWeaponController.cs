@@ -1,7 +1,6 @@
 using Fenberio.Combat;
 using Fenberio.Gameplay;
 using Fenberio.Rendering;
-using Fenberio.Runtime;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.EventSystems;

@@ -62,7 +62,7 @@ namespace Fenberio.Inventory
             streamLine.useWorldSpace = true;
             streamLine.positionCount = count;
             streamLine.enabled = true;
-            Vector3 axis = plane == ExplorationMovementPlane.SideScroller3D ? Vector3.up : Vector3.up;
+            Vector3 axis = plane == ExplorationMovementPlane.WorldXZ ? Vector3.up : Vector3.up;
             for (int i = 0; i < count; i++)
             {
                 float t = count <= 1 ? 1f : i / (float)(count - 1);
@@ -141,7 +141,7 @@ namespace Fenberio.Inventory
             Vector3 targetDirection,
             ExplorationMovementPlane plane)
         {
-            Vector3 axis = plane == ExplorationMovementPlane.SideScroller3D
+            Vector3 axis = plane == ExplorationMovementPlane.WorldXZ
                 ? Vector3.up
                 : Vector3.forward;
             Vector3 authoredNozzle = Vector3.ProjectOnPlane(

@@ -39,7 +39,7 @@ namespace Fenberio.Inventory
 
             // The normal and the circle axes go together: the side-scroller ring lies in XZ and
             // lifts along +Y, the other plane lies in XY and moves along -Z.
-            Vector3 normal = plane == ExplorationMovementPlane.SideScroller3D ? Vector3.up : Vector3.back;
+            Vector3 normal = plane == ExplorationMovementPlane.WorldXZ ? Vector3.up : Vector3.back;
             Vector3 center = target + normal * surfaceOffset;
             float resolvedRadius = Mathf.Max(0.01f, radius);
             DrawCircle(rangeRing, center, plane, resolvedRadius, rangeColor);
@@ -70,7 +70,7 @@ namespace Fenberio.Inventory
 
             splashEffectInstance.transform.position = center;
             // The effect's rotation switches with the same plane choice as the rings.
-            splashEffectInstance.transform.rotation = plane == ExplorationMovementPlane.SideScroller3D
+            splashEffectInstance.transform.rotation = plane == ExplorationMovementPlane.WorldXZ
                 ? Quaternion.identity
                 : Quaternion.Euler(90f, 0f, 0f);
 
@@ -145,7 +145,7 @@ namespace Fenberio.Inventory
                 float angle = Mathf.PI * 2f * i / count;
                 float x = Mathf.Cos(angle) * radius;
                 float y = Mathf.Sin(angle) * radius;
-                Vector3 point = plane == ExplorationMovementPlane.SideScroller3D
+                Vector3 point = plane == ExplorationMovementPlane.WorldXZ
                     ? center + new Vector3(x, 0f, y)
                     : center + new Vector3(x, y, 0f);
                 line.SetPosition(i, point);

@@ -3,12 +3,6 @@ using UnityEngine.Rendering;
 
 namespace Fenberio.Rendering
 {
-    public enum DayNightPostProcessPreviewMode
-    {
-        Day,
-        Night
-    }
-
     /// <summary>
     /// Runs in edit mode so the manual preview shows in the Game view. Following the time
     /// controller happens only in Play Mode.

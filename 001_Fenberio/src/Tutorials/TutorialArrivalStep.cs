@@ -132,7 +132,7 @@ namespace Fenberio.Tutorials
             {
                 target = TutorialDialogueFocusConfiguration.FindLoadedSceneTarget(
                     page.TargetObjectName,
-                    includeInactive: false);
+                    requireRectTransform: false);
             }
 
             if (target != null)

@@ -289,7 +289,7 @@ namespace Fenberio.Tutorials
         /// </summary>
         internal static Transform FindLoadedSceneTarget(
             string goName,
-            bool requireRectTransform)
+            bool requireRectTransform = false)
         {
             if (string.IsNullOrWhiteSpace(goName))
             {

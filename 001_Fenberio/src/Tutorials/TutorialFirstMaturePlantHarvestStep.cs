@@ -214,7 +214,7 @@ namespace Fenberio.Tutorials
             return plant != null &&
                    plant.isActiveAndEnabled &&
                    plant.gameObject.activeInHierarchy &&
-                   plant.Origin == PlantOrigin.Player &&
+                   plant.Origin == PlantOrigin.Planted &&
                    plant.IsMature &&
                    plant.IsAlive;
         }
@@ -272,7 +272,7 @@ namespace Fenberio.Tutorials
             {
                 configuredTarget = TutorialDialogueFocusConfiguration.FindLoadedSceneTarget(
                     page.TargetObjectName,
-                    includeInactive: false);
+                    requireRectTransform: false);
             }
 
             // The lookup checks the object itself, then its parents, then its children, including

@@ -611,7 +611,7 @@ namespace Fenberio.Tutorials
                 if (plant == null ||
                     !plant.IsAlive ||
                     !plant.IsMature ||
-                    plant.Origin != PlantOrigin.Sown ||
+                    plant.Origin != PlantOrigin.Planted ||
                     plant.Health == null ||
                     protectedMaturePlantHealth.Contains(plant.Health))
                     continue;
@@ -774,7 +774,7 @@ namespace Fenberio.Tutorials
                     candidate.isActiveAndEnabled &&
                     candidate.gameObject.activeInHierarchy &&
                     candidate.IsAlive &&
-                    candidate.Origin == PlantOrigin.Sown &&
+                    candidate.Origin == PlantOrigin.Planted &&
                     candidate.IsMature)
                     return true;
             }
@@ -811,7 +811,7 @@ namespace Fenberio.Tutorials
                    plant.isActiveAndEnabled &&
                    plant.gameObject.activeInHierarchy &&
                    plant.IsAlive &&
-                   plant.Origin == PlantOrigin.Sown &&
+                   plant.Origin == PlantOrigin.Planted &&
                    plant.CanReceiveFertilizer;
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Fenberio.Data;
 using Fenberio.Exploration;
 using Fenberio.Gameplay;
 using Fenberio.Inventory;
@@ -119,7 +118,7 @@ namespace Fenberio.Tutorials
             if (Application.isPlaying)
                 TutorialSecondaryInteractionGate.SetState(
                     ActionGateOwner,
-                    paused: false,
+                    hasDialogueTarget: false,
                     freeActivity: false,
                     currentAllowedActions,
                     TutorialDialogueTargetType.None);

@@ -520,9 +520,9 @@ namespace Fenberio.Tutorials
                 definition,
                 targetPosition,
                 parent: null,
-                growthPerSecondOverride: 0f,
+                gameHoursPerGrowthPoint: 0f,
                 PlantStage.Mature,
-                emitSpawnFx: true);
+                playGrowthEffectOnSpawn: true);
             if (configuredWildPlant == null)
             {
                 Debug.LogError(
@@ -966,7 +966,7 @@ namespace Fenberio.Tutorials
         }
 
         /// <summary>
-        /// The icon is chosen in this order: the definition's mature, non-dying world sprite, then
+        /// The icon is chosen in this order: the definition's mature, daytime world sprite, then
         /// any child SpriteRenderer sprite (including inactive ones), then the seed icon. If none
         /// exists the result is null.
         /// </summary>
@@ -982,7 +982,7 @@ namespace Fenberio.Tutorials
             {
                 Sprite worldSprite = definition.GetWorldVisualSprite(
                     PlantStage.Mature,
-                    isDying: false);
+                    isNight: false);
                 if (worldSprite != null)
                 {
                     return worldSprite;

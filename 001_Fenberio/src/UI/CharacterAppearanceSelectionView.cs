@@ -519,8 +519,8 @@ namespace Fenberio.UI
             }
 
             selectedSkin = skin;
-            // persist: false keeps the choice in memory only. Only ConfirmSelection commits it.
-            CharacterAppearanceSelection.SetSkin(skin.Id, persist: false);
+            // unlock: false keeps the choice in memory only. Only ConfirmSelection commits it.
+            CharacterAppearanceSelection.SetSkin(skin.Id, unlock: false);
             RebuildOptionGrids();
             RefreshPreview();
         }
@@ -545,7 +545,7 @@ namespace Fenberio.UI
 
             // The none option is stored as an empty id, the same form Confirm receives.
             CharacterAppearanceSelection.SetOutfit(slot, outfit != null ? outfit.Id : string.Empty,
-                persist: false);
+                unlock: false);
             RebuildOptionGrids();
             RefreshPreview();
         }

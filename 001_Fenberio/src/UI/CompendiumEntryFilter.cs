@@ -1,4 +1,3 @@
-using Fenberio.Data;
 using Fenberio.Inventory;
 using Fenberio.Rendering;
 using TMPro;

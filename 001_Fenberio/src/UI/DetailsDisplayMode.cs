@@ -1,7 +1,5 @@
-using Fenberio.Data;
 using Fenberio.Farming;
 using Fenberio.Inventory;
-using Fenberio.Save;
 using Fenberio.Tutorials;
 using Fenberio.UI;
 using TMPro;

@@ -203,7 +203,7 @@ namespace Fenberio.UI
         {
             if (definition == null) return;
             GetOrCreateEventPrompt()?.Show(definition.CalendarIcon, definition.CalendarColor,
-                fallbackSymbol, definition: definition);
+                fallbackSymbol, worldEvent: definition);
         }
 
         public void SetLoan(System.Action prepay, int currentCoins, int targetAmount,

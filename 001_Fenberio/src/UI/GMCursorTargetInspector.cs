@@ -93,7 +93,7 @@ namespace Fenberio.UI
 
             // On the billboard plane, also hit-test the renderer bounds of every debug
             // info provider on a layer in the raycast mask.
-            if (MovementPlaneUtility.ActivePlane == MovementPlane.BillboardZ)
+            if (MovementPlaneUtility.ActivePlane == ExplorationMovementPlane.WorldXY)
             {
                 // Every active MonoBehaviour in the scene is scanned on each refresh. Providers
                 // here need no Collider2D, only a Renderer on themselves or a child.

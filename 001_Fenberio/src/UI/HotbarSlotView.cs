@@ -192,7 +192,7 @@ namespace Fenberio.UI
             int index,
             InventoryContainer value,
             Predicate<ItemDefinition> acceptedItem,
-            Action<InventoryDragCommit, int> onDropped,
+            Action<InventoryDragCommit, int> onDropped = null,
             Action<int> quickWithdraw = null)
         {
             slotIndex = Mathf.Max(0, index);

@@ -1,4 +1,3 @@
-using Fenberio.Cinematics;
 using Fenberio.Managers;
 using Fenberio.Tutorials;
 using TMPro;

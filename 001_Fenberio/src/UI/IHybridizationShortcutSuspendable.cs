@@ -1,7 +1,5 @@
 using Fenberio.Farming;
-using Fenberio.Runtime.FarmingHybridization;
 using Fenberio.Inventory;
-using Fenberio.Save;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

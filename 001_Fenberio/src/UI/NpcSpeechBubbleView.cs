@@ -137,7 +137,7 @@ namespace Fenberio.UI
             return view;
         }
 
-        public void SetContent(string content, TMP_FontAsset font)
+        public void SetContent(string content, TMP_FontAsset font = null)
         {
             // Does nothing when no label is assigned, as can happen with a prefab view.
             if (label == null) return;

@@ -129,11 +129,11 @@ namespace Fenberio.UI
             ResetInheritanceFeedback();
             HideFamilyName();
             HideTermIcon();
-            // Enemy and friendly lines are split only for Ability parts, and only when both
+            // Enemy and friendly lines are split only for Head (effect) parts, and only when both
             // relation labels are assigned. Otherwise the single description label carries the
             // full text.
             bool splitRelationDescriptions = part != null
-                                             && part.Kind == PlantHybridPartKind.Ability
+                                             && part.Kind == PlantHybridPartKind.Head
                                              && HasSplitRelationLabels;
             if (descriptionLabel != null)
             {

@@ -1,10 +1,7 @@
-using Fenberio.Data;
 using Fenberio.Farming;
-using Fenberio.Runtime.FarmingHybridization;
 using Fenberio.Combat;
 using Fenberio.Inventory;
 using Fenberio.UI;
-using Fenberio.Runtime;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

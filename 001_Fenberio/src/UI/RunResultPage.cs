@@ -1,7 +1,4 @@
-using Fenberio.Data;
 using Fenberio.Gameplay;
-using Fenberio.Runtime;
-using Fenberio.Save;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

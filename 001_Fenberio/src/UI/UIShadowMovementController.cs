@@ -235,7 +235,7 @@ namespace Fenberio.UI
             }
             else
             {
-                screenMovement = playerMotor.MovementPlane == CharacterMotorPlane.XZ
+                screenMovement = playerMotor.MovementPlane == ExplorationMovementPlane.WorldXZ
                     ? new Vector2(worldMovement.x, worldMovement.z)
                     : new Vector2(worldMovement.x, worldMovement.y);
             }

@@ -72,7 +72,7 @@ namespace Fenberio.UI
 
             // 侧视和俯视地图维度不同。俯视层只保留碰撞体判定，避免透明建筑的
             // 渲染器边界盒被当成可点击目标，进而抢走实体点击和可见高亮。
-            if (MovementPlaneUtility.ActivePlane == ExplorationMovementPlane.SideScroller)
+            if (MovementPlaneUtility.ActivePlane == ExplorationMovementPlane.WorldXY)
             {
                 ConsiderRendererBounds(ray, raycastMask, raycastDistance, ref target, ref bestPriority, ref bestDistance);
             }

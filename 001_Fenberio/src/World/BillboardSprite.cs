@@ -4,12 +4,6 @@ using UnityEngine.Rendering;
 
 namespace Fenberio.World
 {
-    public enum BillboardSurfaceMode
-    {
-        Upright,
-        Flat
-    }
-
     /// <summary>
     /// 广告牌渲染组件。朝向优先从 CameraFollow3D.ActiveCamera 读取，缺失时退回 Camera.main；
     /// 所有实例每帧共享同一次朝向计算，不由每个物体自行 LookAt。

@@ -2,7 +2,6 @@ using TMPro;
 using Fenberio.UI;
 using Fenberio.Rendering;
 using Fenberio.World;
-using Fenberio.Runtime.FarmingHybridization;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;

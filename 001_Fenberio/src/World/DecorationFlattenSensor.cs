@@ -236,7 +236,7 @@ namespace Fenberio.World
                 }
 
                 PlaceableWorldObject placeable = hit.GetComponentInParent<PlaceableWorldObject>();
-                if (placeable == null || placeable.Kind != PlaceableWorldObject.PlaceableCategory.Decoration)
+                if (placeable == null || placeable.Kind != PlaceableWorldObjectKind.Decoration)
                 {
                     continue;
                 }

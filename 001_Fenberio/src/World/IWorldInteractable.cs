@@ -33,4 +33,22 @@ namespace Fenberio.World
     {
         void SetInteractionSelected(bool selected);
     }
+    /// <summary>
+    /// 按住交互键可持续重复交互的对象（如取水）。
+    /// </summary>
+    public interface IContinuousWorldInteractable : IWorldInteractable
+    {
+    }
+    /// <summary>
+    /// Time.timeScale 为 0 或减速时交互进度仍按真实时间推进的对象。
+    /// </summary>
+    public interface IUnscaledWorldInteraction
+    {
+    }
+    /// <summary>
+    /// 交互指示点取对象轴心（而非最近交互点）的对象。
+    /// </summary>
+    public interface IWorldInteractionPivotIndicator
+    {
+    }
 }

@@ -28,7 +28,7 @@ namespace Fenberio.World
             get
             {
                 return pickup != null
-                    && pickup.Type == WorldPickupType.Item
+                    && pickup.Type == WorldPickup.PickupType.Item
                     && pickup.Item != null
                     && pickup.Item.Kind == ItemKind.WateringCan;
             }

@@ -12,7 +12,6 @@ using Fenberio.Compendium;
 using Fenberio.Farming.Hybridization;
 using Fenberio.Farming.Grafting;
 using Fenberio.Appearance;
-using Fenberio.Areas;
 
 namespace Fenberio.Farming.Grafting
 {

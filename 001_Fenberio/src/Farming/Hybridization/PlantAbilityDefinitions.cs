@@ -53,7 +53,12 @@ namespace Fenberio.Farming.Hybridization
         [InspectorName("半径内速度最快敌人")]
         FastestEnemy,
         [InspectorName("圆环内最近 N 个敌人")]
-        NearestEnemiesInAnnulus
+        NearestEnemiesInAnnulus,
+        /// <summary>
+        /// Serialized by position, so this stays after NearestEnemiesInAnnulus.
+        /// </summary>
+        [InspectorName("朝最近敌人方向的第一个友方植物")]
+        FirstAllyInLineToward
     }
 
     /// <summary>

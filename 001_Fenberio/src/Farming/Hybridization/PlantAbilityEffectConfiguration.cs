@@ -362,7 +362,7 @@ namespace Fenberio.Farming.Hybridization
                 CharacterHealth target = targets[i];
                 PlantAbilityTargetRelation relation = PlantAbilityTargetRelationResolver.Resolve(sourceHealth, target);
                 // Targets whose side is set to None are skipped before any shot is fired.
-                if (relation == PlantAbilityTargetRelation.None || target == null || !target.IsAlive || !HasConfiguredEffect(relation)) continue;
+                if (relation == PlantAbilityTargetRelation.Unsupported || target == null || !target.IsAlive || !HasConfiguredEffect(relation)) continue;
                 float power = relation == PlantAbilityTargetRelation.Friendly ? friendlyPower : enemyPower;
                 // A projectile is never fired at its own caster. A self-target gets the effect
                 // directly, using the same snapshot values, and that call plays no sound so the
@@ -436,8 +436,8 @@ namespace Fenberio.Farming.Hybridization
             float? friendlyDurationOverride,
             float hostileBuffDamageMultiplier)
         {
-            // Any relation other than Hostile or None goes to the friendly branch.
-            if (target == null || !target.IsAlive || relation == PlantAbilityTargetRelation.None) return false;
+            // Any relation other than Hostile or Unsupported goes to the friendly branch.
+            if (target == null || !target.IsAlive || relation == PlantAbilityTargetRelation.Unsupported) return false;
             float power = ResolveAbilityPower(context, relation, enemyPowerOverride, friendlyPowerOverride);
             float resolvedDuration = ResolveEffectDuration(context, relation, enemyDurationOverride, friendlyDurationOverride);
             if (relation != PlantAbilityTargetRelation.Hostile) return ApplyFriendlyEffect(context, target, power, resolvedDuration, multiplier);
@@ -762,7 +762,7 @@ namespace Fenberio.Farming.Hybridization
             {
                 CharacterHealth target = targets[i];
                 PlantAbilityTargetRelation relation = PlantAbilityTargetRelationResolver.Resolve(sourceHealth, target);
-                if (relation == PlantAbilityTargetRelation.None || target == null || !target.IsAlive) continue;
+                if (relation == PlantAbilityTargetRelation.Unsupported || target == null || !target.IsAlive) continue;
                 float power = ResolveAbilityPower(context, relation, enemyPowerOverride, friendlyPowerOverride);
                 bool changed = ApplyVitalityImpact(sourceHealth, sourceAttack, target, power, 1f, false);
                 if (changed && relation == PlantAbilityTargetRelation.Hostile && sourceAttack != null && context?.Source != null)
@@ -892,7 +892,7 @@ namespace Fenberio.Farming.Hybridization
                 CharacterHealth target = targets[i];
                 if (target == null || !target.IsAlive) continue;
                 PlantAbilityTargetRelation relation = PlantAbilityTargetRelationResolver.Resolve(sourceHealth, target);
-                if (relation == PlantAbilityTargetRelation.None) continue;
+                if (relation == PlantAbilityTargetRelation.Unsupported) continue;
                 bool friendly = relation == PlantAbilityTargetRelation.Friendly;
                 float power = ResolveAbilityPower(context, relation, enemyPowerOverride, friendlyPowerOverride);
                 float resolvedDuration = ResolveEffectDuration(context, relation, enemyDurationOverride, friendlyDurationOverride);

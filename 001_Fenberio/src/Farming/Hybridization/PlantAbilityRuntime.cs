@@ -10,7 +10,7 @@ namespace Fenberio.Farming.Hybridization
         /// <summary>
         /// A negative trigger amount is clamped to 0. Source is null when runtime is null.
         /// </summary>
-        internal PlantAbilityContext(PlantHybridRuntime runtime, CharacterHealth instigator, CharacterAttack instigatorAttack, float triggerAmount, CharacterHealth triggerTarget = null)
+        internal PlantAbilityContext(PlantHybridRuntime runtime, CharacterHealth instigator = null, CharacterAttack instigatorAttack = null, float triggerAmount = 0f, CharacterHealth triggerTarget = null)
         {
             Runtime = runtime;
             Source = runtime != null ? runtime.Source : null;

@@ -485,11 +485,19 @@ namespace Fenberio.Farming.Hybridization
 
     public readonly struct PlantHybridRoleInheritance
     {
+        public PlantHybridRoleInheritance(PlantDefinition visualSource, IReadOnlyList<PlantHybridPartAsset> parts, bool inheritedFromLeft, bool inheritedFromRight)
+        {
+            VisualSource = visualSource;
+            Parts = parts ?? Array.Empty<PlantHybridPartAsset>();
+            InheritedFromLeft = inheritedFromLeft;
+            InheritedFromRight = inheritedFromRight;
+        }
+
         public PlantDefinition VisualSource { get; }
         public IReadOnlyList<PlantHybridPartAsset> Parts { get; }
         public bool InheritedFromLeft { get; }
         public bool InheritedFromRight { get; }
-        public PlantHybridPartAsset PrimaryPart => Parts.Count > 0 ? Parts[0] : null;
+        public PlantHybridPartAsset PrimaryPart => Parts != null && Parts.Count > 0 ? Parts[0] : null;
         public bool IsValid => VisualSource != null && PrimaryPart != null;
     }
 

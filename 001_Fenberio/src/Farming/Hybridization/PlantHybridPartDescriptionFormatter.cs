@@ -72,6 +72,7 @@ namespace Fenberio.Farming.Hybridization
                 case PlantAbilityRangeType.Self:
                 case PlantAbilityRangeType.Player:
                 case PlantAbilityRangeType.NearbyAlliesIncludingSelf:
+                case PlantAbilityRangeType.FirstAllyInLineToward:
                     return PlantAbilitySupportedRelations.Friendly;
                 case PlantAbilityRangeType.TriggerSource:
                     return PlantAbilitySupportedRelations.Both;

@@ -1,5 +1,3 @@
-using Fenberio.Data;
-using Fenberio.Plants;
 
 using UnityEngine;
 

@@ -12,7 +12,6 @@ using TMPro;
 using Fenberio.Compendium;
 using Fenberio.Farming.Grafting;
 using Fenberio.Appearance;
-using Fenberio.Areas;
 
 namespace Fenberio.Farming.Hybridization
 {
@@ -33,6 +32,13 @@ namespace Fenberio.Farming.Hybridization
         Up = 1 << 0,
         Right = 1 << 1,
         Down = 1 << 2,
-        Left = 1 << 3
+        Left = 1 << 3,
+        /// <summary>
+        /// Default nodes of a one-cell part, stacked root, body, head from the bottom: the root
+        /// joins upward, the body both ways and the head downward. Combinations, not new bits.
+        /// </summary>
+        Root = Up,
+        Body = Up | Down,
+        Head = Down
     }
 }

@@ -11,7 +11,6 @@ using TMPro;
 using Fenberio.Compendium;
 using Fenberio.Farming.Grafting;
 using Fenberio.Appearance;
-using Fenberio.Areas;
 
 namespace Fenberio.Farming.Hybridization
 {

@@ -1,6 +1,5 @@
 using System;
 using Fenberio.Combat;
-using Fenberio.Data;
 using UnityEngine;
 using Random = UnityEngine.Random;
 namespace Fenberio.Farming.Hybridization
@@ -18,6 +17,11 @@ namespace Fenberio.Farming.Hybridization
         [InspectorName("防御")]
         Defense,
         [InspectorName("辅助")]
-        Support
+        Support,
+        /// <summary>
+        /// No role yet: an expression set left at None matches no plant.
+        /// </summary>
+        [InspectorName("未设置")]
+        None
     }
 }

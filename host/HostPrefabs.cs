@@ -1,0 +1,237 @@
+using System;
+using Fenberio.Appearance;
+using Fenberio.Combat;
+using Fenberio.Economy;
+using Fenberio.Events;
+using Fenberio.Exploration;
+using Fenberio.Farming;
+using Fenberio.Inventory;
+using Fenberio.World;
+using UnityEngine;
+using static Fenberio.Host.HostUi;
+
+namespace Fenberio.Host
+{
+    /// <summary>
+    /// The prefabs the data and the scenes name ("Prefabs/…"): GameObjects outside every scene
+    /// (PlayerLoop.MarkAsPrefab), built like a prefab file holds them and cloned by the game's
+    /// Instantiate. Components resolve their siblings themselves; only what a prefab file would
+    /// wire is set here.
+    /// </summary>
+    public static class HostPrefabs
+    {
+        public const string Player = "Prefabs/Player";
+        public const string Enemy = "Prefabs/Enemy";
+        public const string Plant = "Prefabs/Plant";
+        public const string FarmPlot = "Prefabs/FarmPlot";
+        public const string WaterPond = "Prefabs/WaterPond";
+        public const string ItemPickup = "Prefabs/ItemPickup";
+        public const string CoinPickup = "Prefabs/CoinPickup";
+        public const string Merchant = "Prefabs/Merchant";
+        public const string TreasureChest = "Prefabs/TreasureChest";
+        public const string QuestNpc = "Prefabs/QuestNpc";
+        public const string Fence = "Prefabs/Fence";
+        public const string Decoration = "Prefabs/Decoration";
+
+        public static void Register()
+        {
+            WorldPickup itemPickup = BuildPickup("ItemPickup", WorldPickup.PickupType.Item);
+            WorldPickup coinPickup = BuildPickup("CoinPickup", WorldPickup.PickupType.Coins);
+            Finish(ItemPickup, itemPickup.gameObject);
+            Finish(CoinPickup, coinPickup.gameObject);
+
+            PlantInstance plant = BuildPlant(itemPickup, coinPickup);
+            Finish(Plant, plant.gameObject);
+            FarmPlot plot = BuildFarmPlot();
+            Finish(FarmPlot, plot.gameObject);
+            WaterPond pond = BuildWaterPond();
+            Finish(WaterPond, pond.gameObject);
+            Finish(Player, BuildPlayer(plot, pond));
+            Finish(Enemy, BuildEnemy(itemPickup, coinPickup).gameObject);
+            Finish(TreasureChest, BuildTreasureChest("TreasureChest", itemPickup, coinPickup).gameObject);
+            Finish(Merchant, BuildMerchant());
+            Finish(QuestNpc, BuildQuestNpc());
+            Finish(Fence, BuildPlaceable("Fence", PlaceableWorldObjectKind.Obstacle));
+            Finish(Decoration, BuildPlaceable("Decoration", PlaceableWorldObjectKind.Decoration));
+        }
+
+        public static T Load<T>(string path) where T : UnityEngine.Object => Resources.Load<T>(path);
+
+        /// <summary>The root starts inactive so nothing wakes while it is assembled.</summary>
+        private static GameObject Root(string name)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            return go;
+        }
+
+        /// <summary>A child "Visual" with a SpriteRenderer, the name the game's components look up.</summary>
+        internal static SpriteRenderer Visual(Transform parent, string name = "Visual")
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            return go.AddComponent<SpriteRenderer>();
+        }
+
+        /// <summary>Takes the object out of the scene as a prefab asset, active so its clones are.</summary>
+        private static void Finish(string path, GameObject root)
+        {
+            PlayerLoop.MarkAsPrefab(root);
+            root.SetActive(true);
+            Resources.Register(path, root);
+        }
+
+        private static WorldPickup BuildPickup(string name, WorldPickup.PickupType type)
+        {
+            GameObject go = Root(name);
+            go.AddComponent<SphereCollider>().isTrigger = true;
+            var pickup = go.AddComponent<WorldPickup>();
+            Set(pickup, "type", type);
+            Set(pickup, "visualRenderer", Visual(go.transform));
+            return pickup;
+        }
+
+        private static PlantInstance BuildPlant(WorldPickup itemPickup, WorldPickup coinPickup)
+        {
+            GameObject go = Root("Plant");
+            go.AddComponent<BoxCollider>();
+            var health = go.AddComponent<CharacterHealth>();
+            Set(health, "faction", CombatFaction.Plant);
+            go.AddComponent<CharacterStatus>();
+            go.AddComponent<CharacterAttack>();
+            var plant = go.AddComponent<PlantInstance>();
+            Set(plant, "visual", Visual(go.transform));
+            Set(plant, "seedDropPrefab", itemPickup);
+            Set(plant, "coinDropPrefab", coinPickup);
+            Set(plant, "health", health);
+            return plant;
+        }
+
+        private static FarmPlot BuildFarmPlot()
+        {
+            GameObject go = Root("FarmPlot");
+            var area = go.AddComponent<BoxCollider2D>();
+            area.isTrigger = true;
+            var plot = go.AddComponent<FarmPlot>();
+            var container = new GameObject("Plants");
+            container.transform.SetParent(go.transform, false);
+            Set(plot, "plantContainer", container.transform);
+            Set(plot, "plantingArea", area);
+            Set(plot, "plotVisual", Visual(go.transform));
+            go.AddComponent<LandGridCell>();
+            return plot;
+        }
+
+        private static WaterPond BuildWaterPond()
+        {
+            GameObject go = Root("WaterPond");
+            go.AddComponent<BoxCollider2D>().isTrigger = true;
+            var pond = go.AddComponent<WaterPond>();
+            Visual(go.transform);
+            return pond;
+        }
+
+        private static GameObject BuildPlayer(FarmPlot plotPrefab, WaterPond pondPrefab)
+        {
+            GameObject go = Root("Player");
+            go.tag = "Player";
+            Visual(go.transform);
+            go.AddComponent<CharacterController>();
+            var motor = go.AddComponent<CharacterMotor2D>();
+            Set(motor, "movementPlane", ExplorationMovementPlane.WorldXZ);
+            go.AddComponent<CharacterFacing2D>();
+            go.AddComponent<CharacterMovementInput>();
+            go.AddComponent<CharacterInteractionSensor>();
+            go.AddComponent<CharacterInteraction>();
+            go.AddComponent<CharacterItemPlacement>();
+            go.AddComponent<CharacterPlacementPreview>();
+            go.AddComponent<CharacterInventory>();
+            go.AddComponent<CharacterInventoryInput>();
+            go.AddComponent<CharacterAttack>();
+            go.AddComponent<CharacterToolEquipment>();
+            var tilling = go.AddComponent<CharacterTilling>();
+            Set(tilling, "fieldPrefab", plotPrefab);
+            go.AddComponent<CharacterPlanting>();
+            var digging = go.AddComponent<CharacterPondDigging>();
+            Set(digging, "pondPrefab", pondPrefab);
+            go.AddComponent<CharacterObstaclePlacement>();
+            go.AddComponent<CharacterInteractionInput>();
+            go.AddComponent<CharacterAttackInput>();
+            go.AddComponent<CharacterAutoAttack>();
+            var health = go.AddComponent<CharacterHealth>();
+            Set(health, "faction", CombatFaction.Player);
+            Set(health, "maxHealth", 20f);
+            go.AddComponent<CharacterStatus>();
+            go.AddComponent<CharacterEffectPopup>();
+            go.AddComponent<CharacterRespawn>();
+            go.AddComponent<PlayerAppearance>();
+            go.AddComponent<CharacterDirectionalSprite>();
+            go.AddComponent<CharacterAutoActionQueue>();
+            go.AddComponent<CharacterAutoGatherController>();
+            go.AddComponent<CharacterSimplePathfinder>();
+            go.AddComponent<CharacterFenceVault>();
+            return go;
+        }
+
+        private static CharacterNightEnemyAI BuildEnemy(WorldPickup itemPickup, WorldPickup coinPickup)
+        {
+            GameObject go = Root("Enemy");
+            Visual(go.transform);
+            go.AddComponent<CharacterController>();
+            var health = go.AddComponent<CharacterHealth>();
+            Set(health, "faction", CombatFaction.Enemy);
+            var motor = go.AddComponent<CharacterMotor2D>();
+            Set(motor, "movementPlane", ExplorationMovementPlane.WorldXZ);
+            go.AddComponent<CharacterStatus>();
+            var attack = go.AddComponent<CharacterAttack>();
+            Set(attack, "targetFactions", CombatFactionMask.Player | CombatFactionMask.Plant | CombatFactionMask.Home | CombatFactionMask.Barricade);
+            go.AddComponent<CharacterStagger>();
+            go.AddComponent<CharacterEnemyMovementBehavior>();
+            go.AddComponent<CharacterSimplePathfinder>();
+            var loot = go.AddComponent<CharacterLootDrop>();
+            Set(loot, "itemPickupPrefab", itemPickup);
+            Set(loot, "coinPickupPrefab", coinPickup);
+            return go.AddComponent<CharacterNightEnemyAI>();
+        }
+
+        internal static TreasureChest BuildTreasureChest(string name, WorldPickup itemPickup, WorldPickup coinPickup)
+        {
+            GameObject go = Root(name);
+            go.AddComponent<BoxCollider>();
+            Visual(go.transform);
+            var chest = go.AddComponent<TreasureChest>();
+            Set(chest, "itemPickupPrefab", itemPickup);
+            Set(chest, "coinPickupPrefab", coinPickup);
+            return chest;
+        }
+
+        private static GameObject BuildMerchant()
+        {
+            GameObject go = Root("Merchant");
+            go.AddComponent<BoxCollider>();
+            Visual(go.transform);
+            var shop = go.AddComponent<MerchantShop>();
+            Set(shop, "catalog", Load<MerchantCatalog>("Merchants/MerchantCatalog"));
+            return go;
+        }
+
+        /// <summary>What an ObstacleTool / DecorationTool item places; an obstacle also blocks paths.</summary>
+        private static GameObject BuildPlaceable(string name, PlaceableWorldObjectKind kind)
+        {
+            GameObject go = Root(name);
+            go.AddComponent<BoxCollider>();
+            Visual(go.transform);
+            if (kind == PlaceableWorldObjectKind.Obstacle) go.AddComponent<CharacterObstacle>();
+            Set(go.AddComponent<PlaceableWorldObject>(), "kind", kind);
+            return go;
+        }
+
+        private static GameObject BuildQuestNpc()
+        {
+            GameObject go = Root("QuestNpc");
+            go.AddComponent<BoxCollider>();
+            Visual(go.transform);
+            return go;
+        }
+    }
+}

@@ -1,0 +1,509 @@
+using System.Collections.Generic;
+using Fenberio.Combat;
+using Fenberio.Core;
+using Fenberio.Economy;
+using Fenberio.Events;
+using Fenberio.Exploration;
+using Fenberio.Farming;
+using Fenberio.Farming.Hybridization;
+using Fenberio.Gameplay;
+using Fenberio.Gym;
+using Fenberio.Inventory;
+using Fenberio.Tutorials;
+using Fenberio.UI;
+using Fenberio.World;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using static Fenberio.Host.HostUi;
+
+namespace Fenberio.Host
+{
+    /// <summary>
+    /// "MainScene" (the farm: run, time, events, quests, the world, the HUD and the panels jobs
+    /// open) and "Gym" (the code-built test scene). Each scene root is built inactive and switched
+    /// on at the end, so every Awake sees its serialized fields, as after Unity's scene load.
+    /// </summary>
+    public static partial class HostScenes
+    {
+        private static void BuildMainScene()
+        {
+            // Systems: the run and its clocks.
+            var systems = new GameObject("Systems");
+            systems.SetActive(false);
+            var context = systems.AddComponent<ExplorationWorldContext>();
+            context.Configure(ExplorationViewMode.TwoPointFiveD, ExplorationMovementPlane.WorldXZ);
+            var grid = systems.AddComponent<LandGrid>();
+            grid.Configure(Vector2.zero, 1f, 0f, true, ExplorationMovementPlane.WorldXZ);
+
+            var sun = Object("Daylight", systems.transform);
+            sun.AddComponent<Light>();
+            sun.AddComponent<TimeController>();
+
+            var campaign = Resources.Load<CampaignDefinition>("Campaigns/Campaign");
+            var run = Object("RunDirector", systems.transform);
+            var economy = run.AddComponent<EconomyController>();
+            economy.Configure(campaign);
+            run.AddComponent<RunStatistics>();
+            run.AddComponent<RunAchievementService>().Configure(Resources.Load<RunAchievementCatalog>("Catalogs/RunAchievementCatalog"));
+            var director = run.AddComponent<RunDirector>();
+            director.Configure(campaign);
+
+            Object("WorldEventSystem", systems.transform).AddComponent<WorldEventSystem>();
+            var quests = Object("QuestSystem", systems.transform).AddComponent<QuestSystem>();
+
+            // The world.
+            var world = new GameObject("World");
+            world.SetActive(false);
+            var itemPickup = Resources.Load<WorldPickup>(HostPrefabs.ItemPickup);
+            var coinPickup = Resources.Load<WorldPickup>(HostPrefabs.CoinPickup);
+
+            var home = Object("Home", world.transform);
+            home.transform.position = Vector3.zero;
+            home.AddComponent<BoxCollider>();
+            HostPrefabs.Visual(home.transform);
+            home.AddComponent<CharacterHealth>().Configure(CombatFaction.Home, 100f);
+            home.AddComponent<EnemyObjective>().Configure(EnemyObjectiveKind.Home);
+            home.AddComponent<HomeStorage>();
+
+            var spawn = Object("PlayerSpawnPoint", world.transform);
+            spawn.transform.position = new Vector3(0f, 0f, -2f);
+            var spawnPoint = spawn.AddComponent<CharacterSpawnPoint>();
+            Set(spawnPoint, "characterPrefab", Resources.Load<GameObject>(HostPrefabs.Player));
+
+            var enemySpawn = Object("EnemySpawnPoint", world.transform);
+            enemySpawn.transform.position = new Vector3(0f, 0f, 14f);
+            var spawner = enemySpawn.AddComponent<CharacterNightEnemySpawner>();
+            Set(spawner, "enemyPrefab", Resources.Load<CharacterNightEnemyAI>(HostPrefabs.Enemy));
+            Set(spawner, "itemPickupPrefab", itemPickup);
+            Set(spawner, "coinPickupPrefab", coinPickup);
+
+            var chest = Object("TreasureChest", world.transform);
+            chest.transform.position = new Vector3(-3f, 0f, 0f);
+            chest.AddComponent<BoxCollider>();
+            HostPrefabs.Visual(chest.transform);
+            var chestComponent = chest.AddComponent<TreasureChest>();
+            Set(chestComponent, "itemPickupPrefab", itemPickup);
+            Set(chestComponent, "coinPickupPrefab", coinPickup);
+
+            var pond = Object("WaterPond", world.transform);
+            pond.transform.position = new Vector3(4f, 0f, 0f);
+            pond.AddComponent<BoxCollider2D>().isTrigger = true;
+            HostPrefabs.Visual(pond.transform);
+            pond.AddComponent<WaterPond>().Configure(6, 6, FindItem(ItemKind.Water));
+
+            var board = Object("QuestBoard", world.transform);
+            board.transform.position = new Vector3(-2f, 0f, 4f);
+            board.AddComponent<BoxCollider>();
+            HostPrefabs.Visual(board.transform);
+            board.AddComponent<QuestBoard>().Configure(quests, FindEvent(WorldEventCategory.Quest), itemPickup, coinPickup);
+
+            var merchantPoint = Object("MerchantSpawnPoint", world.transform);
+            merchantPoint.transform.position = new Vector3(3f, 0f, 4f);
+            var questPoint = Object("QuestNpcSpawnPoint", world.transform);
+            questPoint.transform.position = new Vector3(-4f, 0f, 4f);
+            var content = Object("WorldEventContent", world.transform);
+            content.AddComponent<WorldEventContentController>().Configure(EventEntries(merchantPoint.transform, questPoint.transform), content.transform);
+
+            // The camera looks at the farm from behind the spawn point.
+            var cameraObject = Object("Main Camera", world.transform);
+            cameraObject.tag = "MainCamera";
+            cameraObject.transform.position = new Vector3(0f, 9f, -17f);
+            cameraObject.transform.rotation = Quaternion.Euler(30f, 0f, 0f);
+            cameraObject.AddComponent<Camera>();
+            cameraObject.AddComponent<AudioListener>();
+            var follow = cameraObject.AddComponent<CameraFollow3D>();
+            Set(follow, "target", spawn.transform);
+            cameraObject.AddComponent<CameraHomeFocusInput>();
+            cameraObject.AddComponent<CharacterRespawnCameraFocus>().Configure(follow, spawnPoint, 0.35f);
+
+            // The screen: HUD, panels, flows and the tutorial.
+            EventSystem();
+            Canvas hud = Hud();
+            Canvas panels = Panels();
+            Canvas flows = Flows(spawnPoint);
+
+            systems.SetActive(true);
+            world.SetActive(true);
+            hud.gameObject.SetActive(true);
+            panels.gameObject.SetActive(true);
+            flows.gameObject.SetActive(true);
+        }
+
+        private static ItemDefinition FindItem(ItemKind kind)
+        {
+            ItemCatalog catalog = ItemCatalog.LoadDefault();
+            if (catalog == null) return null;
+            foreach (ItemDefinition item in catalog.Items)
+                if (item != null && item.Kind == kind) return item;
+            return null;
+        }
+
+        private static WorldEventDefinition FindEvent(WorldEventCategory category)
+        {
+            WorldEventCatalog catalog = WorldEventCatalog.LoadDefault();
+            if (catalog == null) return null;
+            foreach (WorldEventDefinition definition in catalog.Events)
+                if (definition != null && definition.Category == category) return definition;
+            return null;
+        }
+
+        /// <summary>The inspector rows tying the catalog's NPC and chest events to their prefabs.</summary>
+        private static List<WorldEventSpawnEntry> EventEntries(Transform merchantPoint, Transform questPoint)
+        {
+            var entries = new List<WorldEventSpawnEntry>();
+            WorldEventCatalog catalog = WorldEventCatalog.LoadDefault();
+            if (catalog == null) return entries;
+            foreach (WorldEventDefinition definition in catalog.Events)
+            {
+                if (definition == null) continue;
+                switch (definition.Category)
+                {
+                    case WorldEventCategory.Merchant:
+                        entries.Add(new WorldEventSpawnEntry(definition, Resources.Load<GameObject>(HostPrefabs.Merchant), merchantPoint));
+                        break;
+                    case WorldEventCategory.Quest:
+                        entries.Add(new WorldEventSpawnEntry(definition, Resources.Load<GameObject>(HostPrefabs.QuestNpc), questPoint));
+                        break;
+                    case WorldEventCategory.Treasure:
+                        entries.Add(new WorldEventSpawnEntry(definition, Resources.Load<GameObject>(HostPrefabs.TreasureChest)));
+                        break;
+                }
+            }
+
+            return entries;
+        }
+
+        private static Canvas Hud()
+        {
+            Canvas canvas = Canvas("ExplorationHUD");
+            canvas.gameObject.SetActive(false);
+            Transform root = canvas.transform;
+
+            RectTransform resources = Panel(root, "Resources");
+            Object("Coins", resources, typeof(RectTransform)).AddComponent<CurrentCoinsView>().Configure(Text(resources, "CoinsLabel"));
+            Set(resources.gameObject.AddComponent<DateStatusView>(), "dateLabel", Text(resources, "Date"));
+
+            RectTransform hotbar = Panel(root, "Hotbar");
+            ToggleGroup group = hotbar.gameObject.AddComponent<ToggleGroup>();
+            var slots = new HotbarSlotView[10];
+            for (int i = 0; i < slots.Length; i++) slots[i] = HotbarSlot(hotbar, "Slot" + (i + 1), (i + 1) % 10);
+
+            RectTransform health = Panel(root, "Health");
+            var hudView = canvas.gameObject.AddComponent<ExplorationGameplayHud>();
+            Set(hudView, "rootCanvas", canvas);
+            Set(hudView, "resourcesPanel", resources);
+            Set(hudView, "hotbarPanel", hotbar);
+            Set(hudView, "interactionLabel", Text(root, "Interaction"));
+            Set(hudView, "healthPanel", health);
+            Set(hudView, "playerHealthSlider", Slider(health, "PlayerHealth"));
+            Set(hudView, "playerHealthLabel", Text(health, "PlayerHealthLabel"));
+            Set(hudView, "homeHealthSlider", Slider(health, "HomeHealth"));
+            Set(hudView, "homeHealthLabel", Text(health, "HomeHealthLabel"));
+            Set(hudView, "hotbarSlots", slots);
+            Set(hudView, "hotbarToggleGroup", group);
+            Set(hudView, "worldItemDropPrefab", Resources.Load<WorldPickup>(HostPrefabs.ItemPickup));
+
+            RectTransform timeline = Panel(root, "Timeline");
+            var bar = timeline.gameObject.AddComponent<TimeTimelineBar>();
+            RectTransform track = Panel(timeline, "Track");
+            Set(bar, "handleTrack", track);
+            Set(bar, "handle", Panel(track, "Handle"));
+            Set(bar, "timeLabel", Text(timeline, "Time"));
+            Set(bar, "dateLabel", Text(timeline, "Date"));
+            Set(bar, "battleMarker", Panel(track, "BattleMarker"));
+            Set(bar, "loanMarker", Panel(track, "LoanMarker"));
+
+            RectTransform calendar = Panel(root, "Calendar");
+            var days = new FiveDayCalendarDayView[5];
+            for (int i = 0; i < days.Length; i++)
+            {
+                RectTransform day = Panel(calendar, "Day" + (i + 1));
+                days[i] = day.gameObject.AddComponent<FiveDayCalendarDayView>();
+                days[i].Configure(Text(day, "Day"), Image(day, "Background"), Panel(day, "Events"), null, null);
+            }
+            calendar.gameObject.AddComponent<FiveDayCalendarView>().Configure(Text(calendar, "Cycle"), days);
+
+            RectTransform quest = Panel(root, "QuestProgress");
+            GameObject check = Object("Check", quest, typeof(RectTransform));
+            quest.gameObject.AddComponent<QuestProgressHudView>().Configure(Panel(quest, "Panel"),
+                quest.gameObject.AddComponent<CanvasGroup>(), Image(quest, "Icon"), Text(quest, "Description"),
+                Text(quest, "Reward"), Text(quest, "Progress"), check, Image(quest, "Strike"));
+
+            RectTransform speed = Panel(root, "Speed");
+            var speedView = speed.gameObject.AddComponent<GameplaySpeedControlsView>();
+            Set(speedView, "pauseToggle", Toggle(speed, "Pause", "暂停"));
+            Set(speedView, "normalSpeedToggle", Toggle(speed, "Normal", "1x"));
+            Set(speedView, "fastSpeedToggle", Toggle(speed, "Fast", "2x"));
+
+            RectTransform feedback = Panel(root, "Feedback");
+            var toast = feedback.gameObject.AddComponent<HudFeedbackView>();
+            GameObject indicator = Object("Indicator", feedback, typeof(RectTransform));
+            Set(toast, "feedbackIndicator", indicator);
+            Set(toast, "feedbackLabel", Text(indicator.transform, "Message"));
+            Set(toast, "canvasGroup", feedback.gameObject.AddComponent<CanvasGroup>());
+
+            RectTransform announcement = Panel(root, "Announcement");
+            var announce = announcement.gameObject.AddComponent<EventAnnouncementView>();
+            RectTransform announceVisual = Panel(announcement, "Visual");
+            Set(announce, "visualRoot", announceVisual.gameObject);
+            Set(announce, "canvasGroup", announcement.gameObject.AddComponent<CanvasGroup>());
+            Set(announce, "messageLabel", Text(announceVisual, "Message"));
+            return canvas;
+        }
+
+        private static HotbarSlotView HotbarSlot(Transform parent, string name, int key)
+        {
+            Toggle toggle = Toggle(parent, name, string.Empty);
+            var slot = toggle.gameObject.AddComponent<HotbarSlotView>();
+            Set(slot, "toggle", toggle);
+            Set(slot, "icon", Image(toggle.transform, "Icon"));
+            Set(slot, "itemNameLabel", Text(toggle.transform, "Name"));
+            Set(slot, "amountLabel", Text(toggle.transform, "Amount"));
+            Set(slot, "keyHintLabel", Text(toggle.transform, "Key", key.ToString()));
+            Set(slot, "selectedHighlight", Image(toggle.transform, "Selected"));
+            return slot;
+        }
+
+        private static Canvas Panels()
+        {
+            Canvas canvas = Canvas("PanelsCanvas", 10);
+            canvas.gameObject.SetActive(false);
+            Transform root = canvas.transform;
+            var settings = Resources.Load<PlantHybridizationSettings>("Plants/PlantHybridizationSettings");
+
+            // Home: storage and hybridization.
+            RectTransform homeRoot = Panel(root, "HomeManagement");
+            var home = homeRoot.gameObject.AddComponent<HomeManagementPanel>();
+            RectTransform homePanel = Panel(homeRoot, "Panel");
+            RectTransform storageRoot = Panel(homePanel, "Storage");
+            var storage = storageRoot.gameObject.AddComponent<HomeStoragePanel>();
+            HotbarSlotView storageTemplate = HotbarSlot(storageRoot, "SlotTemplate", 0);
+            storageTemplate.gameObject.SetActive(false);
+            storage.ConfigureReferences(Panel(storageRoot, "Slots"), storageTemplate, Text(storageRoot, "Status"));
+            PlantHybridizationPanel hybridization = Hybridization(homePanel, settings);
+            home.ConfigureReferences(homePanel.gameObject, Button(homePanel, "Close", "关闭"), storage, hybridization);
+            home.ConfigureHybridizationModes(settings, hybridization, null);
+            homePanel.gameObject.SetActive(false);
+
+            // Grafting.
+            RectTransform graftRoot = Panel(root, "Grafting");
+            var graft = graftRoot.gameObject.AddComponent<PlantGraftingPanel>();
+            RectTransform graftPanel = Panel(graftRoot, "Panel");
+            RectTransform workspace = Panel(graftPanel, "Workspace");
+            Image fragment = Image(workspace, "Fragment");
+            var manipulator = fragment.gameObject.AddComponent<PlantGraftFragmentManipulator>();
+            manipulator.ConfigureReferences((RectTransform)fragment.transform, workspace);
+            Button donorButton = Button(graftPanel, "DonorTemplate", string.Empty);
+            var donorTemplate = donorButton.gameObject.AddComponent<PlantGraftDonorOptionView>();
+            donorTemplate.ConfigureReferences(donorButton, donorButton.GetComponent<Image>(), Image(donorButton.transform, "Icon"),
+                donorButton.transform.Find("Label").GetComponent<TMP_Text>());
+            donorButton.gameObject.SetActive(false);
+            Image cutImage = Image(graftPanel, "Cutter");
+            var cutter = cutImage.gameObject.AddComponent<PlantGraftCutCanvas>();
+            var line = Object("Line", cutImage.transform, typeof(RectTransform)).AddComponent<PlantGraftPolylineGraphic>();
+            cutter.ConfigureReferences(cutImage, line);
+            RectTransform probabilityTemplateRoot = Panel(graftPanel, "ProbabilityTemplate");
+            var probabilityTemplate = probabilityTemplateRoot.gameObject.AddComponent<PlantGraftProbabilityRowView>();
+            probabilityTemplate.ConfigureReferences(Image(probabilityTemplateRoot, "Marker"), Text(probabilityTemplateRoot, "Name"),
+                Text(probabilityTemplateRoot, "Probability"), Text(probabilityTemplateRoot, "Effect"));
+            probabilityTemplateRoot.gameObject.SetActive(false);
+            graft.ConfigureReferences(graftPanel.gameObject, Button(graftPanel, "Close", "关闭"), Button(graftPanel, "Confirm", "嫁接"),
+                Button(graftPanel, "Reset", "重置"), Text(graftPanel, "Status"), Text(graftPanel, "SubjectName"),
+                Image(graftPanel, "Subject"), workspace, fragment, manipulator, Slider(graftPanel, "Rotation", -180f, 180f),
+                Panel(graftPanel, "Donors"), donorTemplate, Text(graftPanel, "DonorName"), Image(graftPanel, "Donor"), cutter,
+                Panel(graftPanel, "Probabilities"), probabilityTemplate);
+            graftPanel.gameObject.SetActive(false);
+
+            // Merchant.
+            RectTransform shopRoot = Panel(root, "MerchantShop");
+            var shop = shopRoot.gameObject.AddComponent<MerchantShopView>();
+            RectTransform shopPanel = Panel(shopRoot, "Panel");
+            Set(shop, "panel", shopPanel.gameObject);
+            Set(shop, "titleLabel", Text(shopPanel, "Title"));
+            Set(shop, "coinsLabel", Text(shopPanel, "Coins"));
+            var offers = new MerchantOfferRowView[3];
+            for (int i = 0; i < offers.Length; i++) offers[i] = OfferRow(shopPanel, "Offer" + (i + 1));
+            Set(shop, "offerRows", offers);
+            RectTransform sellZone = Panel(shopPanel, "SellZone", true);
+            Set(shop, "sellDropZone", sellZone.gameObject.AddComponent<MerchantSellDropZone>());
+            Set(shop, "sellSelectedButton", Button(shopPanel, "SellSelected", "出售"));
+            Set(shop, "refreshButton", Button(shopPanel, "Refresh", "刷新"));
+            Set(shop, "refreshPriceLabel", Text(shopPanel, "RefreshPrice"));
+            Set(shop, "closeButton", Button(shopPanel, "Close", "关闭"));
+            shopPanel.gameObject.SetActive(false);
+
+            // Quest board.
+            RectTransform questRoot = Panel(root, "QuestBoardView");
+            var questView = questRoot.gameObject.AddComponent<QuestBoardView>();
+            RectTransform questPanel = Panel(questRoot, "Panel");
+            Set(questView, "panel", questPanel.gameObject);
+            var rows = new QuestRowView[3];
+            for (int i = 0; i < rows.Length; i++)
+            {
+                RectTransform rowRoot = Panel(questPanel, "Quest" + (i + 1));
+                rows[i] = rowRoot.gameObject.AddComponent<QuestRowView>();
+                Button action = Button(rowRoot, "Action", "接取");
+                Set(rows[i], "titleLabel", Text(rowRoot, "Title"));
+                Set(rows[i], "descriptionLabel", Text(rowRoot, "Description"));
+                Set(rows[i], "progressLabel", Text(rowRoot, "Progress"));
+                Set(rows[i], "actionButton", action);
+                Set(rows[i], "actionLabel", action.transform.Find("Label").GetComponent<TMP_Text>());
+            }
+
+            Set(questView, "rows", rows);
+            Set(questView, "closeButton", Button(questPanel, "Close", "关闭"));
+            questPanel.gameObject.SetActive(false);
+            return canvas;
+        }
+
+        private static PlantHybridizationPanel Hybridization(Transform parent, PlantHybridizationSettings settings)
+        {
+            RectTransform root = Panel(parent, "Hybridization");
+            var panel = root.gameObject.AddComponent<PlantHybridizationPanel>();
+            RectTransform resultRoot = Panel(root, "Result");
+            var result = resultRoot.gameObject.AddComponent<PlantHybridResultView>();
+            Set(result, "previewImage", Image(resultRoot, "Preview"));
+            Set(result, "seedSlot", HotbarSlot(resultRoot, "Seed", 0));
+            Set(result, "questionLabel", Text(resultRoot, "Question", "?"));
+            Set(result, "nameLabel", Text(resultRoot, "Name"));
+            Set(result, "probabilityLabel", Text(resultRoot, "Probability"));
+            panel.ConfigureReferences(settings, SeedInput(root, "Left"), SeedInput(root, "Right"), result,
+                Button(root, "Hybridize", "杂交"), Button(root, "Clear", "清空"), Text(root, "Status"));
+            panel.ConfigureReturnResultsButton(Button(root, "ReturnResults", "收回结果"));
+            return panel;
+        }
+
+        private static PlantHybridSeedInputView SeedInput(Transform parent, string name)
+        {
+            RectTransform root = Panel(parent, name);
+            var input = root.gameObject.AddComponent<PlantHybridSeedInputView>();
+            Set(input, "titleLabel", Text(root, "Title"));
+            Set(input, "maturePreview", Image(root, "Preview"));
+            Set(input, "matureNameLabel", Text(root, "Name"));
+            Set(input, "seedSlot", HotbarSlot(root, "Seed", 0));
+            Set(input, "headAllocationLabel", Text(root, "Allocation"));
+            Set(input, "decreaseButton", Button(root, "Decrease", "-"));
+            Set(input, "increaseButton", Button(root, "Increase", "+"));
+            Set(input, "clearButton", Button(root, "Clear", "清空"));
+            return input;
+        }
+
+        private static MerchantOfferRowView OfferRow(Transform parent, string name)
+        {
+            RectTransform root = Panel(parent, name);
+            var row = root.gameObject.AddComponent<MerchantOfferRowView>();
+            Set(row, "icon", Image(root, "Icon"));
+            Set(row, "itemLabel", Text(root, "Item"));
+            Set(row, "priceLabel", Text(root, "Price"));
+            Set(row, "stockLabel", Text(root, "Stock"));
+            Set(row, "buyButton", Button(root, "Buy", "购买"));
+            Set(row, "soldOutLabel", Text(root, "SoldOut"));
+            return row;
+        }
+
+        private static Canvas Flows(CharacterSpawnPoint spawnPoint)
+        {
+            Canvas canvas = Canvas("FlowsCanvas", 20);
+            canvas.gameObject.SetActive(false);
+            Transform root = canvas.transform;
+
+            // Pause menu (Esc) with the settings page.
+            RectTransform pauseRoot = Panel(root, "PauseMenu");
+            var pause = pauseRoot.gameObject.AddComponent<PauseMenuView>();
+            RectTransform modal = Panel(pauseRoot, "Modal");
+            RectTransform main = Panel(modal, "Main");
+            RectTransform settingsPage = Panel(modal, "SettingsPage");
+            SettingsView(settingsPage);
+            RectTransform helpPage = Panel(modal, "HelpPage");
+            Text(helpPage, "Text", "WASD 移动，F 交互，1-0 选择物品，Esc 暂停");
+            RectTransform restartPanel = Panel(modal, "RestartConfirmation");
+            Set(pause, "modalRoot", modal.gameObject);
+            Set(pause, "mainPage", main.gameObject);
+            Set(pause, "settingsPage", settingsPage.gameObject);
+            Set(pause, "helpPage", helpPage.gameObject);
+            Set(pause, "restartConfirmationPanel", restartPanel.gameObject);
+            Set(pause, "continueButton", Button(main, "Continue", "继续"));
+            Set(pause, "restartButton", Button(main, "Restart", "重新开始"));
+            Set(pause, "settingsButton", Button(main, "Settings", "设置"));
+            Set(pause, "helpButton", Button(main, "Help", "帮助"));
+            Set(pause, "returnToTitleButton", Button(main, "ReturnToTitle", "返回标题"));
+            Set(pause, "exitButton", Button(main, "Exit", "退出"));
+            Set(pause, "settingsBackButton", Button(settingsPage, "Back", "返回"));
+            Set(pause, "helpBackButton", Button(helpPage, "Back", "返回"));
+            Set(pause, "restartConfirmButton", Button(restartPanel, "Confirm", "确认"));
+            Set(pause, "restartCancelButton", Button(restartPanel, "Cancel", "取消"));
+            modal.gameObject.SetActive(false);
+
+            // Run result (victory, endless, leaderboards).
+            RectTransform resultRoot = Panel(root, "RunResult");
+            var result = resultRoot.gameObject.AddComponent<RunResultFlow>();
+            RectTransform resultPanel = Panel(resultRoot, "Panel");
+            RectTransform summaryRoot = Panel(resultPanel, "Summary");
+            var summary = summaryRoot.gameObject.AddComponent<RunDamageSummaryView>();
+            summary.ConfigureReferences(Text(summaryRoot, "TotalDamage"), Text(summaryRoot, "Breakdown"), new RunDamageRowView[0],
+                Text(summaryRoot, "AchievementTitle"), Text(summaryRoot, "Achievements"));
+            RectTransform localRoot = Panel(resultPanel, "Leaderboard");
+            var local = localRoot.gameObject.AddComponent<RunLeaderboardPageView>();
+            local.ConfigureReferences(Text(localRoot, "Title"), Text(localRoot, "CurrentRank"), Text(localRoot, "Empty"),
+                new RunLeaderboardRowView[0], null);
+            RectTransform globalRoot = Panel(resultPanel, "GlobalLeaderboard");
+            var global = globalRoot.gameObject.AddComponent<RunGlobalLeaderboardPageView>();
+            result.ConfigureReferences(resultPanel.gameObject, Text(resultPanel, "Title"), Text(resultPanel, "Message"), summary, local,
+                Button(resultPanel, "SummaryTab", "总结"), Button(resultPanel, "LeaderboardTab", "排行榜"),
+                Button(resultPanel, "ContinueEndless", "继续无尽"), Button(resultPanel, "Restart", "重新开始"),
+                Button(resultPanel, "ReturnToTitle", "返回标题"), global, Button(resultPanel, "GlobalTab", "全球"));
+            resultPanel.gameObject.SetActive(false);
+
+            // Failure (home destroyed, loan default).
+            RectTransform failureRoot = Panel(root, "GameFailure");
+            var failure = failureRoot.gameObject.AddComponent<GameFailureFlow>();
+            RectTransform failurePanel = Panel(failureRoot, "Panel");
+            failure.Configure(failurePanel.gameObject, Text(failurePanel, "Title"), Text(failurePanel, "Message"),
+                Button(failurePanel, "Restart", "重新开始"), Button(failurePanel, "ReturnToTitle", "返回标题"));
+            failurePanel.gameObject.SetActive(false);
+
+            // Tutorial: the director with its entry prompt and HUD.
+            RectTransform tutorialRoot = Panel(root, "Tutorial");
+            RectTransform promptRoot = Panel(tutorialRoot, "EntryPrompt");
+            var prompt = promptRoot.gameObject.AddComponent<TutorialEntryPromptView>();
+            RectTransform promptVisual = Panel(promptRoot, "Visual");
+            Set(prompt, "visualRoot", promptVisual.gameObject);
+            Set(prompt, "canvasGroup", promptRoot.gameObject.AddComponent<CanvasGroup>());
+            Set(prompt, "messageLabel", Text(promptVisual, "Message"));
+            Set(prompt, "startButton", Button(promptVisual, "StartTutorial", "开始教学"));
+            Set(prompt, "skipButton", Button(promptVisual, "SkipTutorial", "跳过"));
+            RectTransform tutorialHudRoot = Panel(tutorialRoot, "TutorialHud");
+            var tutorialHud = tutorialHudRoot.gameObject.AddComponent<TutorialHudView>();
+            RectTransform tutorialVisual = Panel(tutorialHudRoot, "Visual");
+            Set(tutorialHud, "visualRoot", tutorialVisual.gameObject);
+            Set(tutorialHud, "canvasGroup", tutorialHudRoot.gameObject.AddComponent<CanvasGroup>());
+            Set(tutorialHud, "titleLabel", Text(tutorialVisual, "Title"));
+            Set(tutorialHud, "bodyLabel", Text(tutorialVisual, "Body"));
+            Set(tutorialHud, "objectiveLabel", Text(tutorialVisual, "Objective"));
+            Set(tutorialHud, "skipButton", Button(tutorialVisual, "Skip", "跳过"));
+            var director = tutorialRoot.gameObject.AddComponent<TutorialDirector>();
+            Set(director, "spawnPoint", spawnPoint);
+            Set(director, "hud", tutorialHud);
+            Set(director, "entryPrompt", prompt);
+            Set(director, "steps", new TutorialStepBehaviour[0]);
+            return canvas;
+        }
+
+        private static void BuildGym()
+        {
+            var root = new GameObject("Gym");
+            root.SetActive(false);
+            Object("Daylight", root.transform, typeof(Light)).AddComponent<TimeController>();
+            PlantCatalog plants = PlantCatalog.LoadDefault();
+            EnemyCatalog enemies = EnemyCatalog.LoadDefault();
+            var gym = root.AddComponent<GymSceneController>();
+            gym.Configure(Resources.Load<FarmPlot>(HostPrefabs.FarmPlot),
+                plants != null ? new List<PlantDefinition>(plants.Plants).ToArray() : null,
+                enemies != null ? new List<EnemyDefinition>(enemies.Enemies).ToArray() : null,
+                Resources.Load<GameObject>(HostPrefabs.Player), gym.AuthoringVersion);
+            EventSystem();
+            root.SetActive(true);
+        }
+    }
+}

@@ -1,0 +1,187 @@
+using Fenberio.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using static Fenberio.Host.HostUi;
+
+namespace Fenberio.Host
+{
+    /// <summary>
+    /// The scenes the game loads by name, each the shortest composition of the game's own classes
+    /// that its code expects. Roots are built inactive and switched on at the end, so Awake sees
+    /// its serialized fields set, as after Unity's scene load.
+    /// </summary>
+    public static partial class HostScenes
+    {
+        public static void Register()
+        {
+            HostPrefabs.Register();
+            SceneManager.RegisterScene("Title", _ => BuildTitle());
+            SceneManager.RegisterScene("BackgroundIntroduction", _ => BuildBackgroundIntroduction());
+            SceneManager.RegisterScene("CharacterSelection", _ => BuildCharacterSelection());
+            SceneManager.RegisterScene("Loading", _ => BuildLoading());
+            SceneManager.RegisterScene("MainScene", _ => BuildMainScene());
+            SceneManager.RegisterScene("Gym", _ => BuildGym());
+        }
+
+        private static Canvas SceneCanvas(string name)
+        {
+            Canvas canvas = Canvas(name);
+            canvas.gameObject.SetActive(false);
+            EventSystem();
+            return canvas;
+        }
+
+        private static void BuildTitle()
+        {
+            Canvas canvas = SceneCanvas("TitleCanvas");
+            Transform root = canvas.transform;
+            RectTransform main = Panel(root, "MainPage");
+            Button continueButton = Button(main, "Continue", "继续");
+            TMP_Text continueLabel = Text(main, "ContinueStatus");
+            Button start = Button(main, "Start", "开始");
+            Button compendium = Button(main, "Compendium", "图鉴");
+            Button leaderboard = Button(main, "Leaderboard", "排行榜");
+            Button settings = Button(main, "Settings", "设置");
+            Button credits = Button(main, "Credits", "制作人员");
+            Button exit = Button(main, "Exit", "退出");
+
+            RectTransform settingsPage = Panel(root, "SettingsPage");
+            GameSettingsView settingsView = SettingsView(settingsPage);
+            Button settingsBack = Button(settingsPage, "Back", "返回");
+            RectTransform creditsPage = Panel(root, "CreditsPage");
+            Text(creditsPage, "Text", "Fenberio");
+            Button creditsBack = Button(creditsPage, "Back", "返回");
+
+            CompendiumView compendiumView = Compendium(root);
+            TitleLeaderboardView leaderboardView = Leaderboard(root);
+            var view = canvas.gameObject.AddComponent<TitleScreenView>();
+            view.ConfigureReferences(main.gameObject, continueButton, start, compendium, settings, credits, exit,
+                continueLabel, settingsPage.gameObject, settingsView, settingsBack, creditsPage.gameObject,
+                creditsBack, compendiumView);
+            view.ConfigureLeaderboardReferences(leaderboard, leaderboardView);
+            canvas.gameObject.SetActive(true);
+        }
+
+        internal static GameSettingsView SettingsView(Transform parent)
+        {
+            var view = Add<GameSettingsView>(parent.gameObject);
+            Set(view, "masterVolume", Slider(parent, "MasterVolume"));
+            Set(view, "musicVolume", Slider(parent, "MusicVolume"));
+            Set(view, "sfxVolume", Slider(parent, "SfxVolume"));
+            Set(view, "muteToggle", Toggle(parent, "Mute", "静音"));
+            Set(view, "fullscreenToggle", Toggle(parent, "Fullscreen", "全屏"));
+            Set(view, "detailsDisplayModeToggle", Toggle(parent, "DetailsDisplayMode", "悬停详情"));
+            Set(view, "pauseOnWorldDetailsToggle", Toggle(parent, "PauseOnWorldDetails", "详情暂停"));
+            Set(view, "worldDetailsTimeScaleSlider", Slider(parent, "WorldDetailsTimeScale"));
+            Set(view, "automaticAttackToggle", Toggle(parent, "AutomaticAttack", "自动攻击"));
+            Set(view, "performanceModeToggle", Toggle(parent, "PerformanceMode", "性能模式"));
+            return view;
+        }
+
+        internal static CompendiumView Compendium(Transform parent)
+        {
+            RectTransform panel = Panel(parent, "Compendium");
+            var view = panel.gameObject.AddComponent<CompendiumView>();
+            RectTransform content = Panel(panel, "Content");
+            Set(view, "panel", content.gameObject);
+            Set(view, "closeButton", Button(content, "Close", "关闭"));
+            Set(view, "gridRoot", Panel(content, "Grid"));
+            Set(view, "previousPageButton", Button(content, "Previous", "上一页"));
+            Set(view, "nextPageButton", Button(content, "Next", "下一页"));
+            return view;
+        }
+
+        internal static TitleLeaderboardView Leaderboard(Transform parent)
+        {
+            RectTransform shell = Panel(parent, "LeaderboardShell");
+            var view = shell.gameObject.AddComponent<TitleLeaderboardView>();
+            RectTransform localRoot = Panel(shell, "Local");
+            var local = localRoot.gameObject.AddComponent<RunLeaderboardPageView>();
+            local.ConfigureReferences(Text(localRoot, "Title"), Text(localRoot, "CurrentRank"), Text(localRoot, "Empty"),
+                new RunLeaderboardRowView[0], null);
+            RectTransform globalRoot = Panel(shell, "Global");
+            var global = globalRoot.gameObject.AddComponent<RunGlobalLeaderboardPageView>();
+            view.ConfigureReferences(Button(shell, "LocalTab", "本地"), Button(shell, "GlobalTab", "全球"),
+                Button(shell, "Close", "关闭"), local, global);
+            shell.gameObject.SetActive(false);
+            return view;
+        }
+
+        private static void BuildBackgroundIntroduction()
+        {
+            Canvas canvas = SceneCanvas("IntroductionCanvas");
+            RectTransform host = Panel(canvas.transform, "Slides");
+            TMP_Text caption = Text(canvas.transform, "CaptionTemplate");
+            caption.gameObject.SetActive(false);
+            var view = canvas.gameObject.AddComponent<BackgroundIntroductionView>();
+            view.Configure(Resources.Load<BackgroundIntroductionDefinition>("Intro/BackgroundIntroduction"), host, caption,
+                Text(canvas.transform, "Page"), Button(canvas.transform, "Advance", "继续"));
+            canvas.gameObject.SetActive(true);
+        }
+
+        private static void BuildCharacterSelection()
+        {
+            Canvas canvas = SceneCanvas("SelectionCanvas");
+            Transform root = canvas.transform;
+            RectTransform panel = Panel(root, "Panel");
+            var view = canvas.gameObject.AddComponent<CharacterAppearanceSelectionView>();
+            Set(view, "panel", panel.gameObject);
+            Set(view, "previewImage", Image(panel, "Preview"));
+            Set(view, "skinGridRoot", Panel(panel, "Skins"));
+            Set(view, "hatGridRoot", Panel(panel, "Hats"));
+            Set(view, "clothingGridRoot", Panel(panel, "Clothing"));
+            Set(view, "optionTemplate", OptionTemplate(panel));
+            Set(view, "playerNameInput", InputField(panel, "PlayerName"));
+            Set(view, "randomNameButton", Button(panel, "RandomName", "随机名字"));
+            Set(view, "confirmButton", Button(panel, "Confirm", "确认"));
+
+            RectTransform dialogRoot = Panel(root, "ConfirmDialog");
+            var dialog = dialogRoot.gameObject.AddComponent<CharacterStartConfirmationDialogView>();
+            RectTransform visual = Panel(dialogRoot, "Visual");
+            Set(dialog, "visualRoot", visual.gameObject);
+            Set(dialog, "messageLabel", Text(visual, "Message"));
+            Set(dialog, "confirmButton", Button(visual, "Yes", "确认"));
+            Set(dialog, "cancelButton", Button(visual, "No", "取消"));
+            Set(view, "confirmationDialog", dialog);
+
+            RectTransform carouselRoot = Panel(panel, "SkinCarousel");
+            var carousel = carouselRoot.gameObject.AddComponent<CharacterSkinCarousel>();
+            carousel.Configure(view, Panel(carouselRoot, "Content"));
+            view.ConfigureSelectionPresentation(carousel, OptionTemplate(panel), Image(panel, "LeftHand"), Image(panel, "RightHand"));
+            view.ConfigureSceneFlow(Button(panel, "ReturnToTitle", "返回标题"));
+            canvas.gameObject.SetActive(true);
+        }
+
+        private static CharacterAppearanceOptionView OptionTemplate(Transform parent)
+        {
+            Button button = Button(parent, "OptionTemplate", string.Empty);
+            var option = button.gameObject.AddComponent<CharacterAppearanceOptionView>();
+            option.ConfigureReferences(button, button.GetComponent<Image>(), Image(button.transform, "Icon"),
+                Text(button.transform, "Name"), Text(button.transform, "State"));
+            button.gameObject.SetActive(false);
+            return option;
+        }
+
+        private static void BuildLoading()
+        {
+            Canvas canvas = SceneCanvas("LoadingCanvas");
+            LoadingView(canvas.transform);
+            canvas.gameObject.SetActive(true);
+        }
+
+        private static SceneTransitionLoadingView LoadingView(Transform parent)
+        {
+            RectTransform viewport = Panel(parent, "Viewport");
+            RectTransform grid = Panel(viewport, "Grid");
+            var view = viewport.gameObject.AddComponent<SceneTransitionLoadingView>();
+            Image cell = Image(grid, "Cell");
+            cell.gameObject.SetActive(false);
+            view.Configure(viewport, grid, grid.gameObject.AddComponent<GridLayoutGroup>(), cell, new Sprite[0],
+                viewport.gameObject.AddComponent<CanvasGroup>(), Text(viewport, "Progress"));
+            view.ConfigureTips(Resources.Load<LoadingTipsDefinition>("UI/LoadingTips"), Text(viewport, "Tip"));
+            return view;
+        }
+    }
+}

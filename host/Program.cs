@@ -1,0 +1,34 @@
+using System;
+using System.IO;
+
+namespace Fenberio.Host
+{
+    /// <summary>
+    /// dotnet run --project host [--data DIR] [--scene NAME] [COMMAND-FILE]
+    /// Reads typed commands from the file, or from standard input, one a line.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string dataDir = null, scene = "Title", commandFile = null;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--data" && i + 1 < args.Length) dataDir = args[++i];
+                else if (args[i] == "--scene" && i + 1 < args.Length) scene = args[++i];
+                else commandFile = args[i];
+            }
+
+            dataDir ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".fenberio");
+            var host = GameHost.Start(dataDir, scene, Console.Out);
+            TextReader input = commandFile != null ? new StreamReader(commandFile) : Console.In;
+            string line;
+            while ((line = input.ReadLine()) != null)
+            {
+                if (!host.Apply(line)) break;
+            }
+
+            return 0;
+        }
+    }
+}

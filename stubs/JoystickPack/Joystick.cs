@@ -1,0 +1,129 @@
+// Stand-in for the Joystick Pack's Joystick: an on-screen stick whose Direction follows the pointer dragged over its background.
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+public class Joystick : MonoBehaviour, IPointerDownHandler, IDragHandler, IPointerUpHandler
+{
+    [SerializeField] private float handleRange = 1f;
+    [SerializeField] private float deadZone;
+    // Holds an AxisOptions value of the game (0 Both, 1 Horizontal, 2 Vertical); the enum lives in the game's code.
+    [SerializeField] private int axisOptions;
+    [SerializeField] private bool snapX;
+    [SerializeField] private bool snapY;
+    [SerializeField] protected RectTransform background;
+    [SerializeField] private RectTransform handle;
+
+    private Vector2 input = Vector2.zero;
+
+    public float Horizontal => snapX ? SnapFloat(input.x, 1) : input.x;
+
+    public float Vertical => snapY ? SnapFloat(input.y, 2) : input.y;
+
+    public Vector2 Direction => new Vector2(Horizontal, Vertical);
+
+    public float HandleRange
+    {
+        get => handleRange;
+        set => handleRange = Mathf.Abs(value);
+    }
+
+    public float DeadZone
+    {
+        get => deadZone;
+        set => deadZone = Mathf.Abs(value);
+    }
+
+    public bool SnapX { get => snapX; set => snapX = value; }
+
+    public bool SnapY { get => snapY; set => snapY = value; }
+
+    protected virtual void Start()
+    {
+        HandleRange = handleRange;
+        DeadZone = deadZone;
+        if (background == null)
+            background = transform as RectTransform;
+        if (handle != null)
+        {
+            Vector2 center = new Vector2(0.5f, 0.5f);
+            handle.anchorMin = center;
+            handle.anchorMax = center;
+            handle.pivot = center;
+            handle.anchoredPosition = Vector2.zero;
+        }
+    }
+
+    public virtual void OnPointerDown(PointerEventData eventData) => OnDrag(eventData);
+
+    /// <summary>Direction is the pointer's offset from the background's centre over its radius, clipped to length 1.</summary>
+    public void OnDrag(PointerEventData eventData)
+    {
+        RectTransform area = background != null ? background : transform as RectTransform;
+        if (area == null || eventData == null)
+            return;
+        Canvas canvas = GetComponentInParent<Canvas>();
+        Vector2[] corners = UnityEngine.UI.GraphicRaycaster.ScreenCorners(area, null);
+        Vector2 min = corners[0];
+        Vector2 max = corners[2];
+        Vector2 position = (min + max) * 0.5f;
+        Vector2 radius = (max - min) * 0.5f;
+        if (radius.x <= 0f || radius.y <= 0f)
+            return;
+        Vector2 offset = eventData.position - position;
+        input = new Vector2(offset.x / radius.x, offset.y / radius.y);
+        FormatInput();
+        HandleInput(input.magnitude, input.normalized);
+        if (handle != null)
+            handle.anchoredPosition = new Vector2(input.x * radius.x * handleRange, input.y * radius.y * handleRange) / (canvas != null && canvas.scaleFactor > 0f ? canvas.scaleFactor : 1f);
+    }
+
+    protected virtual void HandleInput(float magnitude, Vector2 normalised)
+    {
+        if (magnitude > deadZone)
+        {
+            if (magnitude > 1)
+                input = normalised;
+        }
+        else
+        {
+            input = Vector2.zero;
+        }
+    }
+
+    private void FormatInput()
+    {
+        if (axisOptions == 1)
+            input = new Vector2(input.x, 0f);
+        else if (axisOptions == 2)
+            input = new Vector2(0f, input.y);
+    }
+
+    private float SnapFloat(float value, int snapAxis)
+    {
+        if (value == 0)
+            return value;
+        if (axisOptions == 0)
+        {
+            float angle = Vector2.Angle(input, Vector2.up);
+            if (snapAxis == 1)
+            {
+                if (angle < 22.5f || angle > 157.5f)
+                    return 0;
+                return value > 0 ? 1 : -1;
+            }
+            if (angle > 67.5f && angle < 112.5f)
+                return 0;
+            return value > 0 ? 1 : -1;
+        }
+        if (value > 0)
+            return 1;
+        return value < 0 ? -1 : 0;
+    }
+
+    public virtual void OnPointerUp(PointerEventData eventData)
+    {
+        input = Vector2.zero;
+        if (handle != null)
+            handle.anchoredPosition = Vector2.zero;
+    }
+}

@@ -1,0 +1,272 @@
+// Stand-in for LootLocker's SDK (an online guest sign-in and leaderboard service; not rebuilt): answers in process.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using UnityEngine;
+
+namespace LootLocker.Requests
+{
+    /// <summary>In-process stand-in for LootLocker's guest sessions and leaderboards: no network and no
+    /// address. A guest session answers with a local player id (kept in PlayerPrefs, so the same guest
+    /// returns after a restart); submitted scores are kept in memory per leaderboard key, the best score
+    /// per member, ranked by score descending (ties: the earlier submission first). Every call completes
+    /// through its callback before it returns.</summary>
+    public static class LootLockerSDKManager
+    {
+        private const string GuestIdKey = "LootLockerGuestPlayerID";
+
+        private sealed class Entry
+        {
+            public string memberId;
+            public int score;
+            public string metadata;
+            public long order;
+            public LootLockerPlayer player;
+        }
+
+        private static readonly Dictionary<string, List<Entry>> boards = new Dictionary<string, List<Entry>>(StringComparer.Ordinal);
+        private static long submissionCounter;
+        private static int nextPlayerId = 1;
+        private static LootLockerGuestSessionResponse session;
+
+        public static bool CheckInitialized(bool skipSessionCheck = false, string forPlayerWithUlid = null)
+            => skipSessionCheck || session != null;
+
+        public static bool Init() => true;
+
+        public static bool Init(string apiKey, string gameVersion, string domainKey) => true;
+
+        /// <summary>The id of the signed-in guest, or null before StartGuestSession.</summary>
+        public static string CurrentPlayerUlid => session?.player_ulid;
+
+        public static void StartGuestSession(Action<LootLockerGuestSessionResponse> onComplete, string forPlayerWithUlid = null)
+            => StartGuestSessionFor(null, onComplete);
+
+        public static void StartGuestSession(string identifier, Action<LootLockerGuestSessionResponse> onComplete)
+            => StartGuestSessionFor(identifier, onComplete);
+
+        private static void StartGuestSessionFor(string identifier, Action<LootLockerGuestSessionResponse> onComplete)
+        {
+            bool seenBefore;
+            if (string.IsNullOrEmpty(identifier))
+            {
+                identifier = PlayerPrefs.GetString(GuestIdKey, string.Empty);
+                seenBefore = !string.IsNullOrEmpty(identifier);
+                if (!seenBefore)
+                {
+                    identifier = Guid.NewGuid().ToString("N");
+                    PlayerPrefs.SetString(GuestIdKey, identifier);
+                    PlayerPrefs.Save();
+                }
+            }
+            else
+            {
+                seenBefore = session != null && session.player_identifier == identifier;
+            }
+
+            int id = session != null && session.player_identifier == identifier ? session.player_id : nextPlayerId++;
+            session = new LootLockerGuestSessionResponse
+            {
+                success = true,
+                statusCode = 200,
+                session_token = Guid.NewGuid().ToString("N"),
+                player_identifier = identifier,
+                player_id = id,
+                player_ulid = "guest-" + identifier,
+                public_uid = identifier.Length > 8 ? identifier.Substring(0, 8).ToUpperInvariant() : identifier.ToUpperInvariant(),
+                player_name = session?.player_name ?? string.Empty,
+                player_created_at = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
+                seen_before = seenBefore,
+            };
+            onComplete?.Invoke(session);
+        }
+
+        public static void EndSession(Action<LootLockerSessionResponse> onComplete)
+        {
+            session = null;
+            onComplete?.Invoke(new LootLockerSessionResponse { success = true, statusCode = 200 });
+        }
+
+        public static void SetPlayerName(string name, Action<PlayerNameResponse> onComplete)
+        {
+            if (session == null)
+            {
+                onComplete?.Invoke(Fail<PlayerNameResponse>(401, "No active session"));
+                return;
+            }
+
+            session.player_name = name ?? string.Empty;
+            onComplete?.Invoke(new PlayerNameResponse { success = true, statusCode = 200, name = session.player_name });
+        }
+
+        public static void GetPlayerName(Action<PlayerNameResponse> onComplete)
+        {
+            if (session == null)
+            {
+                onComplete?.Invoke(Fail<PlayerNameResponse>(401, "No active session"));
+                return;
+            }
+
+            onComplete?.Invoke(new PlayerNameResponse { success = true, statusCode = 200, name = session.player_name });
+        }
+
+        /// <summary>Submits score for memberId ("" = the signed-in guest); keeps the member's best score.</summary>
+        public static void SubmitScore(string memberId, int score, string leaderboardKey, Action<LootLockerSubmitScoreResponse> onComplete)
+            => SubmitScore(memberId, score, leaderboardKey, string.Empty, onComplete);
+
+        public static void SubmitScore(string memberId, int score, string leaderboardKey, string metadata, Action<LootLockerSubmitScoreResponse> onComplete)
+        {
+            if (session == null)
+            {
+                onComplete?.Invoke(Fail<LootLockerSubmitScoreResponse>(401, "No active session"));
+                return;
+            }
+
+            if (string.IsNullOrEmpty(leaderboardKey))
+            {
+                onComplete?.Invoke(Fail<LootLockerSubmitScoreResponse>(404, "Leaderboard not found"));
+                return;
+            }
+
+            string member = ResolveMember(memberId);
+            List<Entry> board = Board(leaderboardKey);
+            Entry entry = board.Find(e => e.memberId == member);
+            if (entry == null)
+            {
+                entry = new Entry { memberId = member, score = score, metadata = metadata ?? string.Empty, order = ++submissionCounter };
+                board.Add(entry);
+            }
+            else if (score > entry.score)
+            {
+                entry.score = score;
+                entry.metadata = metadata ?? string.Empty;
+                entry.order = ++submissionCounter;
+            }
+
+            entry.player = member == session.player_ulid ? CurrentPlayer() : entry.player;
+            Sort(board);
+            onComplete?.Invoke(new LootLockerSubmitScoreResponse
+            {
+                success = true,
+                statusCode = 200,
+                member_id = entry.memberId,
+                rank = board.IndexOf(entry) + 1,
+                score = entry.score,
+                metadata = entry.metadata,
+            });
+        }
+
+        public static void GetScoreList(string leaderboardKey, int count, Action<LootLockerGetScoreListResponse> onComplete)
+            => GetScoreList(leaderboardKey, count, 0, onComplete);
+
+        /// <summary>Up to count entries ranked after rank `after` (0 = from the top).</summary>
+        public static void GetScoreList(string leaderboardKey, int count, int after, Action<LootLockerGetScoreListResponse> onComplete)
+        {
+            if (session == null)
+            {
+                onComplete?.Invoke(Fail<LootLockerGetScoreListResponse>(401, "No active session"));
+                return;
+            }
+
+            List<Entry> board = Board(leaderboardKey);
+            int start = Math.Max(0, after);
+            int take = Math.Max(0, Math.Min(count, board.Count - start));
+            var items = new LootLockerLeaderboardMember[take];
+            for (int i = 0; i < take; i++) items[i] = ToMember(board[start + i], start + i + 1);
+            int end = start + take;
+            onComplete?.Invoke(new LootLockerGetScoreListResponse
+            {
+                success = true,
+                statusCode = 200,
+                items = items,
+                pagination = new LootLockerPaginationResponse<int>
+                {
+                    total = board.Count,
+                    next_cursor = end < board.Count ? end : 0,
+                    previous_cursor = start > 0 ? Math.Max(0, start - count) : 0,
+                },
+            });
+        }
+
+        public static void GetNextScoreList(string leaderboardKey, int count, Action<LootLockerGetScoreListResponse> onComplete)
+            => GetScoreList(leaderboardKey, count, 0, onComplete);
+
+        /// <summary>The member's rank and score ("" = the signed-in guest); rank 0 when not on the board.</summary>
+        public static void GetMemberRank(string leaderboardKey, string memberId, Action<LootLockerGetMemberRankResponse> onComplete)
+        {
+            if (session == null)
+            {
+                onComplete?.Invoke(Fail<LootLockerGetMemberRankResponse>(401, "No active session"));
+                return;
+            }
+
+            string member = ResolveMember(memberId);
+            List<Entry> board = Board(leaderboardKey);
+            int index = board.FindIndex(e => e.memberId == member);
+            var response = new LootLockerGetMemberRankResponse { success = true, statusCode = 200, member_id = member };
+            if (index >= 0)
+            {
+                Entry entry = board[index];
+                response.rank = index + 1;
+                response.score = entry.score;
+                response.metadata = entry.metadata;
+                response.player = entry.player;
+            }
+
+            onComplete?.Invoke(response);
+        }
+
+        public static void GetMemberRank(string leaderboardKey, int memberId, Action<LootLockerGetMemberRankResponse> onComplete)
+            => GetMemberRank(leaderboardKey, memberId.ToString(CultureInfo.InvariantCulture), onComplete);
+
+        /// <summary>Forgets the session and every submitted score (a fresh start for tools and tests).</summary>
+        public static void ResetStandIn()
+        {
+            boards.Clear();
+            session = null;
+            submissionCounter = 0;
+        }
+
+        private static string ResolveMember(string memberId)
+            => string.IsNullOrEmpty(memberId) ? session.player_ulid : memberId;
+
+        private static LootLockerPlayer CurrentPlayer() => new LootLockerPlayer
+        {
+            id = session.player_id,
+            public_uid = session.public_uid,
+            ulid = session.player_ulid,
+            name = session.player_name,
+        };
+
+        private static List<Entry> Board(string key)
+        {
+            key ??= string.Empty;
+            if (!boards.TryGetValue(key, out List<Entry> board))
+            {
+                board = new List<Entry>();
+                boards[key] = board;
+            }
+
+            return board;
+        }
+
+        private static void Sort(List<Entry> board)
+            => board.Sort((a, b) => a.score != b.score ? b.score.CompareTo(a.score) : a.order.CompareTo(b.order));
+
+        private static LootLockerLeaderboardMember ToMember(Entry entry, int rank) => new LootLockerLeaderboardMember
+        {
+            member_id = entry.memberId,
+            rank = rank,
+            score = entry.score,
+            metadata = entry.metadata,
+            player = entry.player,
+        };
+
+        private static T Fail<T>(int status, string message) where T : LootLockerResponse, new() => new T
+        {
+            success = false,
+            statusCode = status,
+            errorData = new LootLockerErrorData { code = status.ToString(CultureInfo.InvariantCulture), message = message },
+        };
+    }
+}

@@ -1,0 +1,56 @@
+// Stand-in for the Low Poly Fence Pack's DoorController: swings a door between its closed and open rotation.
+using UnityEngine;
+
+namespace BrokenVector.LowPolyFencePack
+{
+    public class DoorController : MonoBehaviour
+    {
+        public enum DoorState { Open, Closed }
+
+        [SerializeField] private DoorState initialState = DoorState.Closed;
+        [SerializeField] private float openAngle = 90f;
+
+        private DoorState currentState;
+        private Quaternion closedRotation;
+        private bool initialized;
+
+        public DoorState CurrentState
+        {
+            get
+            {
+                Initialize();
+                return currentState;
+            }
+        }
+
+        public bool IsOpen => CurrentState == DoorState.Open;
+
+        public bool IsClosed => CurrentState == DoorState.Closed;
+
+        private void Awake() => Initialize();
+
+        private void Initialize()
+        {
+            if (initialized)
+                return;
+            initialized = true;
+            closedRotation = transform.localRotation;
+            if (initialState == DoorState.Open)
+                closedRotation = closedRotation * Quaternion.Euler(0f, -openAngle, 0f);
+            currentState = initialState;
+        }
+
+        public void OpenDoor() => SetState(DoorState.Open);
+
+        public void CloseDoor() => SetState(DoorState.Closed);
+
+        public void ToggleDoor() => SetState(CurrentState == DoorState.Open ? DoorState.Closed : DoorState.Open);
+
+        private void SetState(DoorState state)
+        {
+            Initialize();
+            currentState = state;
+            transform.localRotation = state == DoorState.Open ? closedRotation * Quaternion.Euler(0f, openAngle, 0f) : closedRotation;
+        }
+    }
+}

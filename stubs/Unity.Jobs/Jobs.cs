@@ -1,0 +1,27 @@
+// Stand-in for the Unity.Jobs package: IJob runs its Execute at once when scheduled.
+namespace Unity.Jobs
+{
+    public interface IJob
+    {
+        void Execute();
+    }
+
+    public struct JobHandle
+    {
+        public bool IsCompleted => true;
+        public void Complete() { }
+        public static void ScheduleBatchedJobs() { }
+    }
+
+    public static class IJobExtensions
+    {
+        /// <summary>Runs the job's Execute on the calling thread; the returned handle is already complete.</summary>
+        public static JobHandle Schedule<T>(this T jobData, JobHandle dependsOn = default) where T : struct, IJob
+        {
+            jobData.Execute();
+            return default;
+        }
+
+        public static void Run<T>(this T jobData) where T : struct, IJob => jobData.Execute();
+    }
+}

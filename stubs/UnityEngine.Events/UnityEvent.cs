@@ -1,0 +1,115 @@
+// Stand-in for UnityEngine.Events: UnityAction delegates and UnityEvent / UnityEvent<T…> with real listener dispatch.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
+
+    public enum PersistentListenerMode { EventDefined, Void, Object, Int, Float, String, Bool }
+    public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }
+
+    /// <summary>Listener list shared by all UnityEvent shapes; Invoke runs a snapshot, so listeners
+    /// added while invoking wait for the next Invoke.</summary>
+    [Serializable]
+    public abstract class UnityEventBase
+    {
+        [NonSerialized] private readonly List<Delegate> listeners = new List<Delegate>();
+
+        protected void AddDelegate(Delegate call)
+        {
+            if (call != null)
+                listeners.Add(call);
+        }
+
+        protected void RemoveDelegate(Delegate call)
+        {
+            if (call == null)
+                return;
+            int index = listeners.FindIndex(d => d.Equals(call));
+            if (index >= 0)
+                listeners.RemoveAt(index);
+        }
+
+        protected Delegate[] Snapshot() => listeners.ToArray();
+
+        public void RemoveAllListeners() => listeners.Clear();
+
+        public int GetPersistentEventCount() => 0;
+
+        public string GetPersistentMethodName(int index) => string.Empty;
+
+        public Object GetPersistentTarget(int index) => null;
+
+        public void SetPersistentListenerState(int index, UnityEventCallState state) { }
+
+        internal int ListenerCount => listeners.Count;
+    }
+
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        public UnityEvent() { }
+
+        public void AddListener(UnityAction call) => AddDelegate(call);
+
+        public void RemoveListener(UnityAction call) => RemoveDelegate(call);
+
+        public void Invoke()
+        {
+            foreach (Delegate d in Snapshot())
+                ((UnityAction)d)();
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        public UnityEvent() { }
+
+        public void AddListener(UnityAction<T0> call) => AddDelegate(call);
+
+        public void RemoveListener(UnityAction<T0> call) => RemoveDelegate(call);
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (Delegate d in Snapshot())
+                ((UnityAction<T0>)d)(arg0);
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0, T1> : UnityEventBase
+    {
+        public UnityEvent() { }
+
+        public void AddListener(UnityAction<T0, T1> call) => AddDelegate(call);
+
+        public void RemoveListener(UnityAction<T0, T1> call) => RemoveDelegate(call);
+
+        public void Invoke(T0 arg0, T1 arg1)
+        {
+            foreach (Delegate d in Snapshot())
+                ((UnityAction<T0, T1>)d)(arg0, arg1);
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0, T1, T2> : UnityEventBase
+    {
+        public UnityEvent() { }
+
+        public void AddListener(UnityAction<T0, T1, T2> call) => AddDelegate(call);
+
+        public void RemoveListener(UnityAction<T0, T1, T2> call) => RemoveDelegate(call);
+
+        public void Invoke(T0 arg0, T1 arg1, T2 arg2)
+        {
+            foreach (Delegate d in Snapshot())
+                ((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2);
+        }
+    }
+}

@@ -1,0 +1,123 @@
+// Stand-in for UnityEngine.UI.Image (with ILayoutElement and ICanvasRaycastFilter): sprite and fill settings over Graphic.
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public interface ILayoutElement
+    {
+        void CalculateLayoutInputHorizontal();
+        void CalculateLayoutInputVertical();
+        float minWidth { get; }
+        float preferredWidth { get; }
+        float flexibleWidth { get; }
+        float minHeight { get; }
+        float preferredHeight { get; }
+        float flexibleHeight { get; }
+        int layoutPriority { get; }
+    }
+
+    public class Image : MaskableGraphic, ILayoutElement, ICanvasRaycastFilter
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum OriginHorizontal { Left, Right }
+        public enum OriginVertical { Bottom, Top }
+        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
+        public enum Origin180 { Bottom, Left, Top, Right }
+        public enum Origin360 { Bottom, Right, Top, Left }
+
+        [SerializeField] private Sprite m_Sprite;
+        [System.NonSerialized] private Sprite m_OverrideSprite;
+        [SerializeField] private Type m_Type = Type.Simple;
+        [SerializeField] private bool m_PreserveAspect;
+        [SerializeField] private bool m_FillCenter = true;
+        [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
+        [SerializeField] private float m_FillAmount = 1f;
+        [SerializeField] private bool m_FillClockwise = true;
+        [SerializeField] private int m_FillOrigin;
+        [SerializeField] private float m_AlphaHitTestMinimumThreshold;
+        [SerializeField] private bool m_UseSpriteMesh;
+        [SerializeField] private float m_PixelsPerUnitMultiplier = 1f;
+
+        public Sprite sprite
+        {
+            get => m_Sprite;
+            set
+            {
+                if (m_Sprite == value)
+                    return;
+                m_Sprite = value;
+                SetAllDirty();
+            }
+        }
+
+        public Sprite overrideSprite
+        {
+            get => activeSprite;
+            set
+            {
+                m_OverrideSprite = value;
+                SetAllDirty();
+            }
+        }
+
+        private Sprite activeSprite => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite;
+
+        public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
+        public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }
+        public bool fillCenter { get => m_FillCenter; set { m_FillCenter = value; SetVerticesDirty(); } }
+        public FillMethod fillMethod { get => m_FillMethod; set { m_FillMethod = value; m_FillOrigin = 0; SetVerticesDirty(); } }
+        public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
+        public bool fillClockwise { get => m_FillClockwise; set { m_FillClockwise = value; SetVerticesDirty(); } }
+        public int fillOrigin { get => m_FillOrigin; set { m_FillOrigin = value; SetVerticesDirty(); } }
+        public float alphaHitTestMinimumThreshold { get => m_AlphaHitTestMinimumThreshold; set => m_AlphaHitTestMinimumThreshold = value; }
+        public bool useSpriteMesh { get => m_UseSpriteMesh; set { m_UseSpriteMesh = value; SetVerticesDirty(); } }
+        public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); }
+        public bool hasBorder => activeSprite != null && activeSprite.border.sqrMagnitude > 0f;
+
+        public float pixelsPerUnit
+        {
+            get
+            {
+                float spritePixelsPerUnit = activeSprite != null ? activeSprite.pixelsPerUnit : 100f;
+                Canvas c = canvas;
+                float referencePixelsPerUnit = c != null ? c.referencePixelsPerUnit : 100f;
+                return spritePixelsPerUnit / referencePixelsPerUnit;
+            }
+        }
+
+        public override Texture mainTexture => activeSprite != null ? activeSprite.texture : base.mainTexture;
+
+        public override void SetNativeSize()
+        {
+            Sprite s = activeSprite;
+            if (s == null || rectTransform == null)
+                return;
+            float ppu = pixelsPerUnit * m_PixelsPerUnitMultiplier;
+            if (ppu <= 0f)
+                ppu = 1f;
+            rectTransform.anchorMax = rectTransform.anchorMin;
+            rectTransform.sizeDelta = new Vector2(s.rect.width / ppu, s.rect.height / ppu);
+            SetAllDirty();
+        }
+
+        public virtual void CalculateLayoutInputHorizontal() { }
+        public virtual void CalculateLayoutInputVertical() { }
+        public virtual float minWidth => 0f;
+        public virtual float preferredWidth => activeSprite == null ? 0f : activeSprite.rect.width / pixelsPerUnit;
+        public virtual float flexibleWidth => -1f;
+        public virtual float minHeight => 0f;
+        public virtual float preferredHeight => activeSprite == null ? 0f : activeSprite.rect.height / pixelsPerUnit;
+        public virtual float flexibleHeight => -1f;
+        public virtual int layoutPriority => 0;
+
+        public virtual bool IsRaycastLocationValid(Vector2 screenPoint, Camera eventCamera) => true;
+
+        public void DisableSpriteOptimizations() { }
+    }
+
+    public interface ICanvasRaycastFilter
+    {
+        bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera);
+    }
+}

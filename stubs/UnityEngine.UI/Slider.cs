@@ -1,0 +1,208 @@
+// Stand-in for UnityEngine.UI.Slider: a clamped value with its change event, set by pointer or code.
+using System;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler, ICanvasElement
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+
+        [Serializable]
+        public class SliderEvent : UnityEvent<float> { }
+
+        [SerializeField] private RectTransform m_FillRect;
+        [SerializeField] private RectTransform m_HandleRect;
+        [SerializeField] private Direction m_Direction = Direction.LeftToRight;
+        [SerializeField] private float m_MinValue;
+        [SerializeField] private float m_MaxValue = 1f;
+        [SerializeField] private bool m_WholeNumbers;
+        [SerializeField] protected float m_Value;
+        [SerializeField] private SliderEvent m_OnValueChanged = new SliderEvent();
+
+        public RectTransform fillRect { get => m_FillRect; set { m_FillRect = value; UpdateVisuals(); } }
+        public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
+        public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
+
+        public float minValue
+        {
+            get => m_MinValue;
+            set
+            {
+                m_MinValue = value;
+                Set(m_Value);
+            }
+        }
+
+        public float maxValue
+        {
+            get => m_MaxValue;
+            set
+            {
+                m_MaxValue = value;
+                Set(m_Value);
+            }
+        }
+
+        public bool wholeNumbers
+        {
+            get => m_WholeNumbers;
+            set
+            {
+                m_WholeNumbers = value;
+                Set(m_Value);
+            }
+        }
+
+        public virtual float value
+        {
+            get => wholeNumbers ? Mathf.Round(m_Value) : m_Value;
+            set => Set(value);
+        }
+
+        public float normalizedValue
+        {
+            get => Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, value);
+            set => this.value = Mathf.Lerp(minValue, maxValue, value);
+        }
+
+        public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+
+        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+
+        private float ClampValue(float input)
+        {
+            float low = Mathf.Min(minValue, maxValue);
+            float high = Mathf.Max(minValue, maxValue);
+            float clamped = Mathf.Clamp(input, low, high);
+            if (wholeNumbers)
+                clamped = Mathf.Round(clamped);
+            return clamped;
+        }
+
+        protected virtual void Set(float input, bool sendCallback = true)
+        {
+            float newValue = ClampValue(input);
+            if (m_Value == newValue)
+                return;
+            m_Value = newValue;
+            UpdateVisuals();
+            if (sendCallback)
+                m_OnValueChanged.Invoke(newValue);
+        }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            Set(m_Value, false);
+            UpdateVisuals();
+        }
+
+        private bool reverseValue => m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom;
+
+        private int axis => m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft ? 0 : 1;
+
+        private Vector2 WithAxis(Vector2 v, float value) => axis == 0 ? new Vector2(value, v.y) : new Vector2(v.x, value);
+
+        private void UpdateVisuals()
+        {
+            if (m_FillRect != null)
+            {
+                Vector2 anchorMin = Vector2.zero;
+                Vector2 anchorMax = Vector2.one;
+                if (reverseValue)
+                    anchorMin = WithAxis(anchorMin, 1f - normalizedValue);
+                else
+                    anchorMax = WithAxis(anchorMax, normalizedValue);
+                m_FillRect.anchorMin = anchorMin;
+                m_FillRect.anchorMax = anchorMax;
+            }
+            if (m_HandleRect != null)
+            {
+                Vector2 anchorMin = Vector2.zero;
+                Vector2 anchorMax = Vector2.one;
+                float position = reverseValue ? 1f - normalizedValue : normalizedValue;
+                anchorMin = WithAxis(anchorMin, position);
+                anchorMax = WithAxis(anchorMax, position);
+                m_HandleRect.anchorMin = anchorMin;
+                m_HandleRect.anchorMax = anchorMax;
+            }
+        }
+
+        private void UpdateDrag(PointerEventData eventData)
+        {
+            RectTransform clickRect = m_HandleRect != null && m_HandleRect.parent is RectTransform handleParent ? handleParent : (m_FillRect != null && m_FillRect.parent is RectTransform fillParent ? fillParent : transform as RectTransform);
+            if (clickRect == null)
+                return;
+            Vector2[] corners = GraphicRaycaster.ScreenCorners(clickRect, eventData.pressEventCamera);
+            float from = axis == 0 ? corners[0].x : corners[0].y;
+            float to = axis == 0 ? corners[2].x : corners[2].y;
+            float position = axis == 0 ? eventData.position.x : eventData.position.y;
+            if (Mathf.Approximately(from, to))
+                return;
+            float normalized = Mathf.Clamp01((position - from) / (to - from));
+            normalizedValue = reverseValue ? 1f - normalized : normalized;
+        }
+
+        private bool MayDrag(PointerEventData eventData) =>
+            IsActive() && IsInteractable() && (eventData == null || eventData.button == PointerEventData.InputButton.Left);
+
+        public override void OnPointerDown(PointerEventData eventData)
+        {
+            if (!MayDrag(eventData))
+                return;
+            base.OnPointerDown(eventData);
+            if (eventData != null)
+                UpdateDrag(eventData);
+        }
+
+        public virtual void OnDrag(PointerEventData eventData)
+        {
+            if (!MayDrag(eventData))
+                return;
+            UpdateDrag(eventData);
+        }
+
+        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => eventData.useDragThreshold = false;
+
+        public override void OnMove(AxisEventData eventData)
+        {
+            if (!IsActive() || !IsInteractable())
+            {
+                base.OnMove(eventData);
+                return;
+            }
+            float step = wholeNumbers ? 1f : (maxValue - minValue) * 0.1f;
+            bool horizontal = axis == 0;
+            switch (eventData.moveDir)
+            {
+                case MoveDirection.Left when horizontal:
+                    Set(reverseValue ? value + step : value - step);
+                    break;
+                case MoveDirection.Right when horizontal:
+                    Set(reverseValue ? value - step : value + step);
+                    break;
+                case MoveDirection.Down when !horizontal:
+                    Set(reverseValue ? value + step : value - step);
+                    break;
+                case MoveDirection.Up when !horizontal:
+                    Set(reverseValue ? value - step : value + step);
+                    break;
+                default:
+                    base.OnMove(eventData);
+                    break;
+            }
+        }
+
+        public void SetDirection(Direction direction, bool includeRectLayouts) => this.direction = direction;
+
+        public virtual void Rebuild(CanvasUpdate executing) { }
+
+        public virtual void LayoutComplete() { }
+
+        public virtual void GraphicUpdateComplete() { }
+
+        Transform ICanvasElement.transform => transform;
+    }
+}

@@ -1,0 +1,336 @@
+// Stand-in for UnityEngine's 3D and 2D colliders, rigidbodies and CharacterController: they keep their shapes and values; no simulation runs.
+using System;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+
+    public class PhysicsMaterial : Object { public float dynamicFriction { get; set; } = 0.6f; public float staticFriction { get; set; } = 0.6f; public float bounciness { get; set; } }
+    public class PhysicsMaterial2D : Object { public float friction { get; set; } = 0.4f; public float bounciness { get; set; } }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public float contactOffset { get; set; } = 0.01f;
+        public PhysicsMaterial sharedMaterial { get; set; }
+        public PhysicsMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
+        public bool providesContacts { get; set; }
+
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+
+        /// <summary>The collider's box in its own space; shapes override it.</summary>
+        internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
+
+        /// <summary>The world-space box around the shape, through the transform.</summary>
+        public Bounds bounds => transform != null ? BoundsUtility.ToWorld(transform, LocalBounds) : LocalBounds;
+
+        /// <summary>The point of the shape's box nearest to position (position itself when inside).</summary>
+        public virtual Vector3 ClosestPoint(Vector3 position)
+        {
+            if (transform == null) return position;
+            var local = transform.InverseTransformPoint(position);
+            var b = LocalBounds;
+            var clamped = new Vector3(
+                Mathf.Clamp(local.x, b.min.x, b.max.x),
+                Mathf.Clamp(local.y, b.min.y, b.max.y),
+                Mathf.Clamp(local.z, b.min.z, b.max.z));
+            return transform.TransformPoint(clamped);
+        }
+
+        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
+
+        /// <summary>Physics casts report no hits in the stand-in.</summary>
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            return false;
+        }
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        internal override Bounds LocalBounds => new Bounds(center, size);
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        internal override Bounds LocalBounds => new Bounds(center, Vector3.one * (radius * 2f));
+
+        public override Vector3 ClosestPoint(Vector3 position)
+        {
+            if (transform == null) return position;
+            var worldCenter = transform.TransformPoint(center);
+            var s = transform.lossyScale;
+            float worldRadius = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+            var offset = position - worldCenter;
+            return offset.magnitude <= worldRadius ? position : worldCenter + offset.normalized * worldRadius;
+        }
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        /// <summary>The axis the capsule runs along: 0 = X, 1 = Y, 2 = Z.</summary>
+        public int direction { get; set; } = 1;
+
+        internal override Bounds LocalBounds
+        {
+            get
+            {
+                float d = radius * 2f, h = Mathf.Max(height, d);
+                return new Bounds(center, new Vector3(direction == 0 ? h : d, direction == 1 ? h : d, direction == 2 ? h : d));
+            }
+        }
+    }
+
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+        internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
+    }
+
+    public sealed class TerrainCollider : Collider
+    {
+        public TerrainData terrainData { get; set; }
+        internal override Bounds LocalBounds => terrainData != null ? terrainData.bounds : new Bounds(Vector3.zero, Vector3.zero);
+    }
+
+    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+
+    /// <summary>Moves its transform by what it is told to (nothing blocks it).</summary>
+    public class CharacterController : Collider
+    {
+        private Vector3 lastVelocity;
+
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public float slopeLimit { get; set; } = 45f;
+        public float stepOffset { get; set; } = 0.3f;
+        public float skinWidth { get; set; } = 0.08f;
+        public float minMoveDistance { get; set; } = 0.001f;
+        public bool detectCollisions { get; set; } = true;
+        public bool enableOverlapRecovery { get; set; } = true;
+        public Vector3 velocity => lastVelocity;
+        public bool isGrounded { get; private set; }
+        public CollisionFlags collisionFlags { get; private set; }
+
+        internal override Bounds LocalBounds
+        {
+            get
+            {
+                float d = radius * 2f;
+                return new Bounds(center, new Vector3(d, Mathf.Max(height, d), d));
+            }
+        }
+
+        public CollisionFlags Move(Vector3 motion)
+        {
+            if (!enabled || transform == null) return CollisionFlags.None;
+            if (motion.sqrMagnitude >= minMoveDistance * minMoveDistance) transform.position += motion;
+            float dt = Time.deltaTime;
+            lastVelocity = dt > 0f ? motion / dt : Vector3.zero;
+            collisionFlags = CollisionFlags.None;
+            return collisionFlags;
+        }
+
+        public bool SimpleMove(Vector3 speed)
+        {
+            Move(new Vector3(speed.x, 0f, speed.z) * Time.deltaTime);
+            return isGrounded;
+        }
+    }
+
+    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
+    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+
+    [Flags]
+    public enum RigidbodyConstraints
+    {
+        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
+        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+    }
+
+    /// <summary>Keeps its values; MovePosition / MoveRotation set the transform at once.</summary>
+    public class Rigidbody : Component
+    {
+        public Vector3 linearVelocity { get; set; }
+        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
+        public Vector3 angularVelocity { get; set; }
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public float mass { get; set; } = 1f;
+        public float linearDamping { get; set; }
+        public float drag { get => linearDamping; set => linearDamping = value; }
+        public float angularDamping { get; set; } = 0.05f;
+        public float angularDrag { get => angularDamping; set => angularDamping = value; }
+        public RigidbodyConstraints constraints { get; set; }
+        public bool freezeRotation
+        {
+            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
+            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
+        }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public bool detectCollisions { get; set; } = true;
+
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+
+        public void MovePosition(Vector3 position) => transform.position = position;
+        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { }
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
+        public void Sleep() { }
+        public void WakeUp() { }
+        public bool IsSleeping() => false;
+    }
+
+    // ---- 2D ----
+
+    public class Collider2D : Behaviour
+    {
+        public bool isTrigger { get; set; }
+        public Vector2 offset { get; set; }
+        public bool usedByEffector { get; set; }
+        public PhysicsMaterial2D sharedMaterial { get; set; }
+
+        public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
+
+        internal virtual Bounds LocalBounds => new Bounds(new Vector3(offset.x, offset.y, 0f), Vector3.zero);
+
+        /// <summary>The world-space box around the shape (flat in Z), through the transform.</summary>
+        public Bounds bounds => transform != null ? BoundsUtility.ToWorld(transform, LocalBounds) : LocalBounds;
+
+        public bool OverlapPoint(Vector2 point)
+        {
+            if (transform == null) return false;
+            var local = transform.InverseTransformPoint(new Vector3(point.x, point.y, transform.position.z));
+            var b = LocalBounds;
+            return local.x >= b.min.x && local.x <= b.max.x && local.y >= b.min.y && local.y <= b.max.y;
+        }
+
+        public Vector2 ClosestPoint(Vector2 position)
+        {
+            if (transform == null) return position;
+            var local = transform.InverseTransformPoint(new Vector3(position.x, position.y, transform.position.z));
+            var b = LocalBounds;
+            var clamped = new Vector3(Mathf.Clamp(local.x, b.min.x, b.max.x), Mathf.Clamp(local.y, b.min.y, b.max.y), 0f);
+            var world = transform.TransformPoint(clamped);
+            return new Vector2(world.x, world.y);
+        }
+    }
+
+    public class BoxCollider2D : Collider2D
+    {
+        public Vector2 size { get; set; } = Vector2.one;
+        public float edgeRadius { get; set; }
+        public bool autoTiling { get; set; }
+        internal override Bounds LocalBounds => new Bounds(new Vector3(offset.x, offset.y, 0f), new Vector3(size.x + edgeRadius * 2f, size.y + edgeRadius * 2f, 0f));
+    }
+
+    public class CircleCollider2D : Collider2D
+    {
+        public float radius { get; set; } = 0.5f;
+        internal override Bounds LocalBounds => new Bounds(new Vector3(offset.x, offset.y, 0f), new Vector3(radius * 2f, radius * 2f, 0f));
+    }
+
+    public enum CapsuleDirection2D { Vertical = 0, Horizontal = 1 }
+
+    public class CapsuleCollider2D : Collider2D
+    {
+        public Vector2 size { get; set; } = new Vector2(0.5f, 1f);
+        public CapsuleDirection2D direction { get; set; }
+        internal override Bounds LocalBounds => new Bounds(new Vector3(offset.x, offset.y, 0f), new Vector3(size.x, size.y, 0f));
+    }
+
+    public class PolygonCollider2D : Collider2D
+    {
+        private Vector2[][] paths = { new Vector2[0] };
+        public int pathCount { get => paths.Length; set { Array.Resize(ref paths, Math.Max(0, value)); for (int i = 0; i < paths.Length; i++) paths[i] ??= new Vector2[0]; } }
+        public Vector2[] points { get => pathCount > 0 ? (Vector2[])paths[0].Clone() : new Vector2[0]; set { if (pathCount == 0) pathCount = 1; paths[0] = (Vector2[])(value ?? new Vector2[0]).Clone(); } }
+        public Vector2[] GetPath(int index) => (Vector2[])paths[index].Clone();
+        public void SetPath(int index, Vector2[] points) => paths[index] = (Vector2[])(points ?? new Vector2[0]).Clone();
+
+        internal override Bounds LocalBounds
+        {
+            get
+            {
+                var all = new System.Collections.Generic.List<Vector3>();
+                foreach (var path in paths) foreach (var p in path) all.Add(new Vector3(p.x + offset.x, p.y + offset.y, 0f));
+                return BoundsUtility.FromPoints(all, all.Count);
+            }
+        }
+    }
+
+    public class EdgeCollider2D : Collider2D
+    {
+        public Vector2[] points { get; set; } = { new Vector2(-0.5f, 0f), new Vector2(0.5f, 0f) };
+        public float edgeRadius { get; set; }
+    }
+
+    public enum RigidbodyType2D { Dynamic = 0, Kinematic = 1, Static = 2 }
+    public enum CollisionDetectionMode2D { None = 0, Discrete = 0, Continuous = 1 }
+    public enum RigidbodyInterpolation2D { None = 0, Interpolate = 1, Extrapolate = 2 }
+    public enum RigidbodySleepMode2D { NeverSleep = 0, StartAwake = 1, StartAsleep = 2 }
+    public enum ForceMode2D { Force = 0, Impulse = 1 }
+
+    [Flags]
+    public enum RigidbodyConstraints2D { None = 0, FreezePositionX = 1, FreezePositionY = 2, FreezeRotation = 4, FreezePosition = 3, FreezeAll = 7 }
+
+    /// <summary>Keeps its values; MovePosition / MoveRotation set the transform at once.</summary>
+    public class Rigidbody2D : Component
+    {
+        public Vector2 linearVelocity { get; set; }
+        public Vector2 velocity { get => linearVelocity; set => linearVelocity = value; }
+        public float angularVelocity { get; set; }
+        public RigidbodyType2D bodyType { get; set; }
+        public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
+        public float gravityScale { get; set; } = 1f;
+        public float mass { get; set; } = 1f;
+        public float linearDamping { get; set; }
+        public float drag { get => linearDamping; set => linearDamping = value; }
+        public float angularDamping { get; set; } = 0.05f;
+        public float angularDrag { get => angularDamping; set => angularDamping = value; }
+        public bool simulated { get; set; } = true;
+        public RigidbodyConstraints2D constraints { get; set; }
+        public bool freezeRotation
+        {
+            get => (constraints & RigidbodyConstraints2D.FreezeRotation) != 0;
+            set => constraints = value ? constraints | RigidbodyConstraints2D.FreezeRotation : constraints & ~RigidbodyConstraints2D.FreezeRotation;
+        }
+        public CollisionDetectionMode2D collisionDetectionMode { get; set; }
+        public RigidbodyInterpolation2D interpolation { get; set; }
+        public RigidbodySleepMode2D sleepMode { get; set; } = RigidbodySleepMode2D.StartAwake;
+        public bool useFullKinematicContacts { get; set; }
+
+        public Vector2 position
+        {
+            get { var p = transform.position; return new Vector2(p.x, p.y); }
+            set => transform.position = new Vector3(value.x, value.y, transform.position.z);
+        }
+
+        public float rotation
+        {
+            get => transform.eulerAngles.z;
+            set => transform.rotation = Quaternion.Euler(0f, 0f, value);
+        }
+
+        public void MovePosition(Vector2 position) => this.position = position;
+        public void MoveRotation(float angle) => rotation = angle;
+        public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) { }
+        public void AddTorque(float torque, ForceMode2D mode = ForceMode2D.Force) { }
+        public void Sleep() { }
+        public void WakeUp() { }
+        public bool IsSleeping() => false;
+    }
+}
