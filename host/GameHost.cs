@@ -28,12 +28,18 @@ namespace Fenberio.Host
             Directory.CreateDirectory(dataDir);
             PlayerLoop.Reset();
             Application.SetPersistentDataPath(Path.GetFullPath(dataDir));
+            Debug.SetConsole(null);
             Application.logMessageReceived -= host.PrintLog;
             Application.logMessageReceived += host.PrintLog;
+            // A fresh start of the player: no asset, tween or online session is left from an earlier one.
+            Resources.Clear();
+            DG.Tweening.DOTween.KillAll();
+            LootLocker.Requests.LootLockerSDKManager.ResetStandIn();
+            // Prefabs are registered before any asset loads, so the assets' prefab fields resolve.
+            HostScenes.Register();
             var game = typeof(GMLogBuffer).Assembly;
             PlayerLoop.RunInitializeMethods(RuntimeInitializeLoadType.SubsystemRegistration, game);
             PlayerLoop.RunInitializeMethods(RuntimeInitializeLoadType.AfterAssembliesLoaded, game);
-            HostScenes.Register();
             PlayerLoop.RunInitializeMethods(RuntimeInitializeLoadType.BeforeSceneLoad, game);
             SceneManager.LoadScene(scene);
             PlayerLoop.RunInitializeMethods(RuntimeInitializeLoadType.AfterSceneLoad, game);
@@ -162,8 +168,9 @@ namespace Fenberio.Host
             if (!t.gameObject.activeInHierarchy) return;
             var notes = new List<string>();
             var label = t.GetComponent<TMP_Text>();
-            if (label != null && label.enabled && !string.IsNullOrWhiteSpace(label.text)) notes.Add($"\"{label.text.Trim()}\"");
-            if (t.GetComponent<Button>() != null) notes.Add("[button]");
+            bool buttonLabel = t.parent != null && t.parent.GetComponent<Button>() != null;
+            if (label != null && label.enabled && !buttonLabel && !string.IsNullOrWhiteSpace(label.text)) notes.Add($"\"{label.text.Trim()}\"");
+            if (t.GetComponent<Button>() != null) notes.Add($"[button \"{t.GetComponentInChildren<TMP_Text>()?.text}\"]");
             var toggle = t.GetComponent<Toggle>();
             if (toggle != null) notes.Add(toggle.isOn ? "[on]" : "[off]");
             var slider = t.GetComponent<Slider>();
@@ -172,7 +179,7 @@ namespace Fenberio.Host
             if (field != null) notes.Add($"[input \"{field.text}\"]");
             bool world = !(t is RectTransform);
             if (world && depth <= 1) notes.Add($"at ({t.position.x:0.##}, {t.position.y:0.##}, {t.position.z:0.##})");
-            if (notes.Count > 0 || depth == 0) sb.AppendLine($"{new string(' ', depth * 2)}{t.name} {string.Join(" ", notes)}".TrimEnd());
+            if (notes.Count > 0 || depth == 0) sb.AppendLine($"{(depth == 0 ? string.Empty : "  ")}{PathOf(t)} {string.Join(" ", notes)}".TrimEnd());
             if (world && depth >= 1) return;
             for (int i = 0; i < t.childCount; i++) Describe(t.GetChild(i), depth + 1, sb);
         }

@@ -64,19 +64,17 @@ namespace Fenberio.Host
             HostPrefabs.Visual(home.transform);
             home.AddComponent<CharacterHealth>().Configure(CombatFaction.Home, 100f);
             home.AddComponent<EnemyObjective>().Configure(EnemyObjectiveKind.Home);
-            home.AddComponent<HomeStorage>();
+            Set(home.AddComponent<HomeStorage>(), "enableManualInteraction", true);
 
             var spawn = Object("PlayerSpawnPoint", world.transform);
             spawn.transform.position = new Vector3(0f, 0f, -2f);
             var spawnPoint = spawn.AddComponent<CharacterSpawnPoint>();
             Set(spawnPoint, "characterPrefab", Resources.Load<GameObject>(HostPrefabs.Player));
 
-            var enemySpawn = Object("EnemySpawnPoint", world.transform);
-            enemySpawn.transform.position = new Vector3(0f, 0f, 14f);
-            var spawner = enemySpawn.AddComponent<CharacterNightEnemySpawner>();
-            Set(spawner, "enemyPrefab", Resources.Load<CharacterNightEnemyAI>(HostPrefabs.Enemy));
-            Set(spawner, "itemPickupPrefab", itemPickup);
-            Set(spawner, "coinPickupPrefab", coinPickup);
+            // The night spawners by the ids the waves and the first-night tutorial name.
+            EnemySpawner(world.transform, "east", new Vector3(14f, 0f, 0f), itemPickup, coinPickup);
+            EnemySpawner(world.transform, "north", new Vector3(0f, 0f, 14f), itemPickup, coinPickup);
+            EnemySpawner(world.transform, "south", new Vector3(0f, 0f, -14f), itemPickup, coinPickup);
 
             var chest = Object("TreasureChest", world.transform);
             chest.transform.position = new Vector3(-3f, 0f, 0f);
@@ -128,6 +126,17 @@ namespace Fenberio.Host
             hud.gameObject.SetActive(true);
             panels.gameObject.SetActive(true);
             flows.gameObject.SetActive(true);
+        }
+
+        private static void EnemySpawner(Transform parent, string id, Vector3 position, WorldPickup itemPickup, WorldPickup coinPickup)
+        {
+            var point = Object("EnemySpawnPoint_" + id, parent);
+            point.transform.position = position;
+            var spawner = point.AddComponent<CharacterNightEnemySpawner>();
+            Set(spawner, "spawnPointId", id);
+            Set(spawner, "enemyPrefab", Resources.Load<CharacterNightEnemyAI>(HostPrefabs.Enemy));
+            Set(spawner, "itemPickupPrefab", itemPickup);
+            Set(spawner, "coinPickupPrefab", coinPickup);
         }
 
         private static ItemDefinition FindItem(ItemKind kind)
@@ -236,6 +245,12 @@ namespace Fenberio.Host
             Set(speedView, "normalSpeedToggle", Toggle(speed, "Normal", "1x"));
             Set(speedView, "fastSpeedToggle", Toggle(speed, "Fast", "2x"));
 
+            // The HUD's entry buttons (their shortcuts: P compendium, Space hybridization).
+            RectTransform entries = Panel(root, "Entries");
+            EntryButton(entries, "CompendiumButton", "图鉴", HudPanelEntryButton.PanelTarget.Compendium);
+            EntryButton(entries, "HybridizationButton", "杂交", HudPanelEntryButton.PanelTarget.Hybridization);
+            EntryButton(entries, "PauseButton", "菜单", HudPanelEntryButton.PanelTarget.PauseMenu);
+
             RectTransform feedback = Panel(root, "Feedback");
             var toast = feedback.gameObject.AddComponent<HudFeedbackView>();
             GameObject indicator = Object("Indicator", feedback, typeof(RectTransform));
@@ -250,6 +265,11 @@ namespace Fenberio.Host
             Set(announce, "canvasGroup", announcement.gameObject.AddComponent<CanvasGroup>());
             Set(announce, "messageLabel", Text(announceVisual, "Message"));
             return canvas;
+        }
+
+        private static void EntryButton(Transform parent, string name, string label, HudPanelEntryButton.PanelTarget target)
+        {
+            Button(parent, name, label).gameObject.AddComponent<HudPanelEntryButton>().Configure(target, true);
         }
 
         private static HotbarSlotView HotbarSlot(Transform parent, string name, int key)
@@ -354,6 +374,8 @@ namespace Fenberio.Host
             Set(questView, "rows", rows);
             Set(questView, "closeButton", Button(questPanel, "Close", "关闭"));
             questPanel.gameObject.SetActive(false);
+
+            Compendium(root);
             return canvas;
         }
 
@@ -484,9 +506,18 @@ namespace Fenberio.Host
             Set(tutorialHud, "skipButton", Button(tutorialVisual, "Skip", "跳过"));
             var director = tutorialRoot.gameObject.AddComponent<TutorialDirector>();
             Set(director, "spawnPoint", spawnPoint);
+            Set(director, "tutorialInitialTreasureChestContent", Resources.Load<TreasureChestContentDefinition>("Treasure/StarterChest"));
             Set(director, "hud", tutorialHud);
             Set(director, "entryPrompt", prompt);
-            Set(director, "steps", new TutorialStepBehaviour[0]);
+            Set(director, "steps", new TutorialStepBehaviour[]
+            {
+                Object("HomeIntroduction", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialHomeIntroductionStep>(),
+                Object("TreasureChest", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialTreasureChestInteractionStep>(),
+                Object("PlantSeed", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialPlantSeedStep>(),
+                Object("CollectWater", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialCollectWaterStep>(),
+                Object("WaterPlantedPlot", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialWaterPlantedPlotStep>(),
+                Object("FirstNightDefense", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialFirstNightDefenseStep>(),
+            });
             return canvas;
         }
 

@@ -14,18 +14,14 @@ namespace BrokenVector.LowPolyFencePack
         private Quaternion closedRotation;
         private bool initialized;
 
-        public DoorState CurrentState
+        public bool IsOpen
         {
             get
             {
                 Initialize();
-                return currentState;
+                return currentState == DoorState.Open;
             }
         }
-
-        public bool IsOpen => CurrentState == DoorState.Open;
-
-        public bool IsClosed => CurrentState == DoorState.Closed;
 
         private void Awake() => Initialize();
 
@@ -40,11 +36,7 @@ namespace BrokenVector.LowPolyFencePack
             currentState = initialState;
         }
 
-        public void OpenDoor() => SetState(DoorState.Open);
-
-        public void CloseDoor() => SetState(DoorState.Closed);
-
-        public void ToggleDoor() => SetState(CurrentState == DoorState.Open ? DoorState.Closed : DoorState.Open);
+        public void ToggleDoor() => SetState(IsOpen ? DoorState.Closed : DoorState.Open);
 
         private void SetState(DoorState state)
         {

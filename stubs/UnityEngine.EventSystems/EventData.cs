@@ -47,8 +47,6 @@ namespace UnityEngine.EventSystems
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
 
-        public enum FramePressState { Pressed, Released, PressedAndReleased, NotChanged }
-
         public PointerEventData(EventSystem eventSystem) : base(eventSystem)
         {
             eligibleForClick = false;
@@ -104,8 +102,6 @@ namespace UnityEngine.EventSystems
 
         public InputButton button { get; set; }
 
-        public float pressure { get; set; } = 1f;
-
         public Camera enterEventCamera => pointerCurrentRaycast.module == null ? null : pointerCurrentRaycast.module.eventCamera;
 
         public Camera pressEventCamera => pointerPressRaycast.module == null ? null : pointerPressRaycast.module.eventCamera;
@@ -143,14 +139,10 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingGroupID;
-        public int sortingGroupOrder;
         public int sortingLayer;
         public int sortingOrder;
         public Vector3 worldPosition;
-        public Vector3 worldNormal;
         public Vector2 screenPosition;
-        public int displayIndex;
 
         public bool isValid => module != null && gameObject != null;
 
@@ -163,7 +155,6 @@ namespace UnityEngine.EventSystems
             depth = 0;
             sortingLayer = 0;
             sortingOrder = 0;
-            worldNormal = Vector3.up;
             worldPosition = Vector3.zero;
             screenPosition = Vector2.zero;
         }

@@ -9,9 +9,6 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
     public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
-    public enum PersistentListenerMode { EventDefined, Void, Object, Int, Float, String, Bool }
-    public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }
-
     /// <summary>Listener list shared by all UnityEvent shapes; Invoke runs a snapshot, so listeners
     /// added while invoking wait for the next Invoke.</summary>
     [Serializable]
@@ -37,16 +34,6 @@ namespace UnityEngine.Events
         protected Delegate[] Snapshot() => listeners.ToArray();
 
         public void RemoveAllListeners() => listeners.Clear();
-
-        public int GetPersistentEventCount() => 0;
-
-        public string GetPersistentMethodName(int index) => string.Empty;
-
-        public Object GetPersistentTarget(int index) => null;
-
-        public void SetPersistentListenerState(int index, UnityEventCallState state) { }
-
-        internal int ListenerCount => listeners.Count;
     }
 
     [Serializable]

@@ -24,8 +24,6 @@ namespace UnityEngine.UI
             base.OnDisable();
         }
 
-        public virtual void ModifyMesh(Mesh mesh) { }
-
         public abstract void ModifyMesh(VertexHelper vh);
     }
 
@@ -105,7 +103,7 @@ namespace UnityEngine.UI
 
     [DisallowMultipleComponent]
     [RequireComponent(typeof(RectTransform))]
-    public class Mask : UIBehaviour, ICanvasRaycastFilter, IMaterialModifier
+    public class Mask : UIBehaviour, ICanvasRaycastFilter
     {
         [SerializeField] private bool m_ShowMaskGraphic = true;
 
@@ -119,8 +117,6 @@ namespace UnityEngine.UI
 
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) =>
             !isActiveAndEnabled || GraphicRaycaster.ScreenPointInRect(rectTransform, sp, eventCamera);
-
-        public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
     }
 
     [DisallowMultipleComponent]
@@ -128,24 +124,13 @@ namespace UnityEngine.UI
     public class RectMask2D : UIBehaviour, ICanvasRaycastFilter
     {
         [SerializeField] private Vector4 m_Padding;
-        [SerializeField] private Vector2Int m_Softness;
 
         public RectTransform rectTransform => transform as RectTransform;
 
         public Vector4 padding { get => m_Padding; set => m_Padding = value; }
 
-        public Vector2Int softness { get => m_Softness; set => m_Softness = value; }
-
-        public Rect canvasRect => rectTransform != null ? rectTransform.rect : new Rect();
-
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) =>
             !isActiveAndEnabled || GraphicRaycaster.ScreenPointInRect(rectTransform, sp, eventCamera);
-
-        public void AddClippable(IClippable clippable) { }
-
-        public void RemoveClippable(IClippable clippable) { }
-
-        public virtual void PerformClipping() { }
     }
 
     [RequireComponent(typeof(Canvas))]

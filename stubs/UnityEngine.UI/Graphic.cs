@@ -15,33 +15,13 @@ namespace UnityEngine.UI
 
     public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
 
-    public interface IClippable
-    {
-        GameObject gameObject { get; }
-        void RecalculateClipping();
-        RectTransform rectTransform { get; }
-        void Cull(Rect clipRect, bool validRect);
-        void SetClipRect(Rect value, bool validRect);
-        void SetClipSoftness(Vector2 clipSoftness);
-    }
-
-    public interface IMaskable
-    {
-        void RecalculateMasking();
-    }
-
-    public interface IMaterialModifier
-    {
-        Material GetModifiedMaterial(Material baseMaterial);
-    }
-
     public interface IMeshModifier
     {
         void ModifyMesh(VertexHelper verts);
     }
 
     /// <summary>Keeps the graphics that are enabled, for raycasts and for the mesh rebuild after LateUpdate.</summary>
-    public static class GraphicRegistry
+    internal static class GraphicRegistry
     {
         private static readonly List<Graphic> s_Graphics = new List<Graphic>();
         private static readonly List<Graphic> s_Dirty = new List<Graphic>();
@@ -139,8 +119,6 @@ namespace UnityEngine.UI
             set => m_RaycastPadding = value;
         }
 
-        public int depth => -1;
-
         public RectTransform rectTransform
         {
             get
@@ -178,20 +156,6 @@ namespace UnityEngine.UI
                     return;
                 m_Material = value;
                 SetMaterialDirty();
-            }
-        }
-
-        public virtual Material materialForRendering
-        {
-            get
-            {
-                Material current = material;
-                foreach (Component component in GetComponents<Component>())
-                {
-                    if (component is IMaterialModifier modifier && (!(component is Behaviour b) || b.enabled))
-                        current = modifier.GetModifiedMaterial(current);
-                }
-                return current;
             }
         }
 
@@ -272,8 +236,6 @@ namespace UnityEngine.UI
 
         public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : new Rect();
 
-        public Vector2 PixelAdjustPoint(Vector2 point) => point;
-
         public virtual void SetNativeSize() { }
 
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
@@ -313,15 +275,6 @@ namespace UnityEngine.UI
 
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
 
-        public void RegisterDirtyLayoutCallback(Events.UnityAction action) { }
-        public void UnregisterDirtyLayoutCallback(Events.UnityAction action) { }
-        public void RegisterDirtyVerticesCallback(Events.UnityAction action) { }
-        public void UnregisterDirtyVerticesCallback(Events.UnityAction action) { }
-        public void RegisterDirtyMaterialCallback(Events.UnityAction action) { }
-        public void UnregisterDirtyMaterialCallback(Events.UnityAction action) { }
-
-        public virtual void OnCullingChanged() { }
-
         protected override void OnEnable()
         {
             base.OnEnable();
@@ -354,19 +307,9 @@ namespace UnityEngine.UI
         bool ICanvasElement.IsDestroyed() => IsDestroyed();
     }
 
-    public abstract class MaskableGraphic : Graphic, IClippable, IMaskable, IMaterialModifier
+    public abstract class MaskableGraphic : Graphic
     {
         [SerializeField] private bool m_Maskable = true;
-        [SerializeField] private CullStateChangedEvent m_OnCullStateChanged = new CullStateChangedEvent();
-
-        [System.Serializable]
-        public class CullStateChangedEvent : Events.UnityEvent<bool> { }
-
-        public CullStateChangedEvent onCullStateChanged
-        {
-            get => m_OnCullStateChanged;
-            set => m_OnCullStateChanged = value;
-        }
 
         public bool maskable
         {
@@ -379,23 +322,5 @@ namespace UnityEngine.UI
                 SetMaterialDirty();
             }
         }
-
-        public bool isMaskingGraphic { get; set; }
-
-        public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
-
-        public virtual void Cull(Rect clipRect, bool validRect) { }
-
-        public virtual void SetClipRect(Rect clipRect, bool validRect) { }
-
-        public virtual void SetClipSoftness(Vector2 clipSoftness) { }
-
-        public virtual void RecalculateClipping() { }
-
-        public virtual void RecalculateMasking() { }
-
-        GameObject IClippable.gameObject => gameObject;
-
-        RectTransform IClippable.rectTransform => rectTransform;
     }
 }

@@ -75,7 +75,7 @@ namespace UnityEngine.UI
 
         /// <summary>Graphics on canvases without any GraphicRaycaster still take pointer events, so scenes built
         /// in code need not add one to every canvas.</summary>
-        public static void RaycastUnownedGraphics(PointerEventData eventData, List<RaycastResult> resultAppendList)
+        internal static void RaycastUnownedGraphics(PointerEventData eventData, List<RaycastResult> resultAppendList)
         {
             Collect(eventData, resultAppendList, graphic => !HasRaycasterAbove(graphic), null);
         }
@@ -132,7 +132,6 @@ namespace UnityEngine.UI
                     sortingOrder = canvas.overrideSorting || canvas == root ? canvas.sortingOrder : root.sortingOrder,
                     screenPosition = position,
                     worldPosition = graphic.transform.position,
-                    worldNormal = -graphic.transform.forward,
                 });
             }
         }

@@ -69,16 +69,6 @@ namespace UnityEngine.UI
     }
 
     [Serializable]
-    public class AnimationTriggers
-    {
-        public string normalTrigger { get; set; } = "Normal";
-        public string highlightedTrigger { get; set; } = "Highlighted";
-        public string pressedTrigger { get; set; } = "Pressed";
-        public string selectedTrigger { get; set; } = "Selected";
-        public string disabledTrigger { get; set; } = "Disabled";
-    }
-
-    [Serializable]
     public struct Navigation : IEquatable<Navigation>
     {
         [Flags]
@@ -113,37 +103,14 @@ namespace UnityEngine.UI
 
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
 
-        protected static Selectable[] s_Selectables = new Selectable[10];
-        protected static int s_SelectableCount;
-        private static readonly List<Selectable> s_Live = new List<Selectable>();
-
         [SerializeField] private Navigation m_Navigation = Navigation.defaultNavigation;
         [SerializeField] private Transition m_Transition = Transition.ColorTint;
         [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
         [SerializeField] private SpriteState m_SpriteState;
-        [SerializeField] private AnimationTriggers m_AnimationTriggers = new AnimationTriggers();
         [SerializeField] private bool m_Interactable = true;
         [SerializeField] private Graphic m_TargetGraphic;
 
         private bool m_GroupsAllowInteraction = true;
-
-        public static Selectable[] allSelectablesArray
-        {
-            get
-            {
-                s_Live.RemoveAll(s => s == null);
-                return s_Live.ToArray();
-            }
-        }
-
-        public static int allSelectableCount
-        {
-            get
-            {
-                s_Live.RemoveAll(s => s == null);
-                return s_Live.Count;
-            }
-        }
 
         public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
 
@@ -177,8 +144,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public AnimationTriggers animationTriggers { get => m_AnimationTriggers; set => m_AnimationTriggers = value; }
-
         public Graphic targetGraphic
         {
             get => m_TargetGraphic;
@@ -208,8 +173,6 @@ namespace UnityEngine.UI
             get => m_TargetGraphic as Image;
             set => m_TargetGraphic = value;
         }
-
-        public Animator animator => GetComponent<Animator>();
 
         [field: NonSerialized] protected bool isPointerInside { get; set; }
 
@@ -266,9 +229,6 @@ namespace UnityEngine.UI
         protected override void OnEnable()
         {
             base.OnEnable();
-            if (!s_Live.Contains(this))
-                s_Live.Add(this);
-            s_SelectableCount = s_Live.Count;
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject)
                 hasSelection = true;
             isPointerDown = false;
@@ -277,8 +237,6 @@ namespace UnityEngine.UI
 
         protected override void OnDisable()
         {
-            s_Live.Remove(this);
-            s_SelectableCount = s_Live.Count;
             InstantClearState();
             base.OnDisable();
         }
