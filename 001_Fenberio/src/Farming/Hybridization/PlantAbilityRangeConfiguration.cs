@@ -19,10 +19,6 @@ namespace Fenberio.Farming.Hybridization
         /// with a lower number has its friendly grid radius rewritten once on load.
         /// </summary>
         private const int RadiusSemanticsVersion = 2;
-        /// <summary>
-        /// How far to either side of the line FirstAllyInLineToward still counts an ally as on it.
-        /// </summary>
-        private const float LineHalfWidth = 0.5f;
 
         [SerializeField]
         [Tooltip("根部／底座决定效果器最终作用于哪些目标。")]
@@ -173,8 +169,6 @@ namespace Fenberio.Farming.Hybridization
                         return "圆环内最近 N 个敌人范围器";
                     case PlantAbilityRangeType.FastestEnemy:
                         return "半径内速度最快敌人范围器";
-                    case PlantAbilityRangeType.FirstAllyInLineToward:
-                        return "朝敌方向首个友方植物范围器";
                     default:
                         return "未配置范围器";
                 }
@@ -209,8 +203,6 @@ namespace Fenberio.Farming.Hybridization
                         return "按世界距离筛选内半径（含）到外半径（含）之间的存活敌人，再由近到远选择配置数量。";
                     case PlantAbilityRangeType.FastestEnemy:
                         return "在作用半径内选择实际移动速度最快的存活敌人；速度相同时选择距离植物更近的敌人。";
-                    case PlantAbilityRangeType.FirstAllyInLineToward:
-                        return "朝作用半径内最近的存活敌人画一条线，选择线上离施法植物最近的友方植物（不含自身）；半径内没有敌人时没有目标。";
                     default:
                         return "请先选择范围器类型。";
                 }
@@ -267,8 +259,6 @@ namespace Fenberio.Farming.Hybridization
                     );
                 case PlantAbilityRangeType.FastestEnemy:
                     return string.Format("半径 {0:0.##} 米内速度最快敌人", Radius);
-                case PlantAbilityRangeType.FirstAllyInLineToward:
-                    return string.Format("朝半径 {0:0.##} 米内最近敌人方向的第一个友方植物", Radius);
                 default:
                     return "未配置范围器";
             }
@@ -315,8 +305,6 @@ namespace Fenberio.Farming.Hybridization
                     return CollectEnemiesInAnnulus(context, targets, TargetCount);
                 case PlantAbilityRangeType.FastestEnemy:
                     return CollectFastestEnemy(context, targets);
-                case PlantAbilityRangeType.FirstAllyInLineToward:
-                    return CollectFirstAllyInLineToward(context, targets);
                 default:
                     return 0;
             }
@@ -692,66 +680,6 @@ namespace Fenberio.Farming.Hybridization
         /// False when there is no source, or when the target is null or dead. Uses the same epsilon
         /// as the radius collectors.
         /// </summary>
-        /// <summary>
-        /// Draws the line from the plant to the nearest living enemy within Radius and takes the
-        /// friendly plant on it nearest the plant: ahead of the plant, no farther than the enemy,
-        /// and at most LineHalfWidth to either side. No enemy in range gives no target.
-        /// </summary>
-        private int CollectFirstAllyInLineToward(
-            PlantAbilityContext context,
-            List<CharacterHealth> targets
-        )
-        {
-            var source = context?.Source;
-            if (source == null)
-                return 0;
-            var plane = MovementPlaneUtility.Resolve(source);
-            var origin = MovementPlaneUtility.WorldToPlanar(source.transform.position, plane);
-            var bestDistance = Radius * Radius + 0.0001f;
-            CharacterHealth nearestEnemy = null;
-            var enemies = CharacterHealth.ByFaction[(int)CombatFaction.Enemy];
-            for (var i = 0; i < enemies.Count; i++)
-            {
-                var enemy = enemies[i];
-                if (enemy == null || !enemy.IsAlive)
-                    continue;
-                var distance = PlanarSqrDistance(enemy, origin, plane);
-                if (distance > bestDistance)
-                    continue;
-                bestDistance = distance;
-                nearestEnemy = enemy;
-            }
-
-            if (nearestEnemy == null)
-                return 0;
-            var toEnemy = MovementPlaneUtility.WorldToPlanar(nearestEnemy.TargetTransform.position, plane) - origin;
-            var enemyDistance = toEnemy.magnitude;
-            if (enemyDistance <= 0.0001f)
-                return 0;
-            var direction = toEnemy / enemyDistance;
-            CharacterHealth first = null;
-            var firstAlong = float.PositiveInfinity;
-            var allies = CharacterHealth.ByFaction[(int)CombatFaction.Plant];
-            for (var i = 0; i < allies.Count; i++)
-            {
-                var ally = allies[i];
-                if (ally == null || !ally.IsAlive || ally == source.Health)
-                    continue;
-                var offset = MovementPlaneUtility.WorldToPlanar(ally.TargetTransform.position, plane) - origin;
-                var along = Vector2.Dot(offset, direction);
-                if (along <= 0f || along > enemyDistance || along >= firstAlong)
-                    continue;
-                // Distance from the line: the 2D cross product with the unit direction.
-                if (Mathf.Abs(offset.x * direction.y - offset.y * direction.x) > LineHalfWidth)
-                    continue;
-                firstAlong = along;
-                first = ally;
-            }
-
-            AddTarget(targets, first);
-            return targets.Count;
-        }
-
         private bool IsContextTargetWithinRadius(PlantAbilityContext context, CharacterHealth target)
         {
             var source = context?.Source;
@@ -843,8 +771,7 @@ namespace Fenberio.Farming.Hybridization
                 return;
             }
 
-            if (type == PlantAbilityRangeType.FastestEnemy
-                || type == PlantAbilityRangeType.FirstAllyInLineToward)
+            if (type == PlantAbilityRangeType.FastestEnemy)
             {
                 radius = 3f;
                 radiusSemanticsVersion = RadiusSemanticsVersion;

@@ -188,7 +188,6 @@ namespace Fenberio.Farming.Hybridization
                 case PlantAbilityRangeType.NearestEnemy:
                     return range.TargetCount;
                 case PlantAbilityRangeType.FastestEnemy:
-                case PlantAbilityRangeType.FirstAllyInLineToward:
                     return 1;
                 case PlantAbilityRangeType.AdjacentAllies:
                     return 4;
@@ -293,7 +292,6 @@ namespace Fenberio.Farming.Hybridization
                 case PlantAbilityRangeType.Self:
                 case PlantAbilityRangeType.Player:
                 case PlantAbilityRangeType.NearbyAlliesIncludingSelf:
-                case PlantAbilityRangeType.FirstAllyInLineToward:
                     friendlyTargetCap = targetCap;
                     break;
                 // A trigger source can be either an enemy or an ally, so it scores one target on
