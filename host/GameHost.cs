@@ -170,7 +170,7 @@ namespace Fenberio.Host
             var label = t.GetComponent<TMP_Text>();
             bool buttonLabel = t.parent != null && t.parent.GetComponent<Button>() != null;
             if (label != null && label.enabled && !buttonLabel && !string.IsNullOrWhiteSpace(label.text)) notes.Add($"\"{label.text.Trim()}\"");
-            if (t.GetComponent<Button>() != null) notes.Add($"[button \"{t.GetComponentInChildren<TMP_Text>()?.text}\"]");
+            if (t.GetComponent<Button>() != null) notes.Add($"[button \"{t.GetComponentsInChildren<TMP_Text>().Select(x => x.text).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x))}\"]");
             var toggle = t.GetComponent<Toggle>();
             if (toggle != null) notes.Add(toggle.isOn ? "[on]" : "[off]");
             var slider = t.GetComponent<Slider>();

@@ -87,9 +87,16 @@ namespace Fenberio.Host
             RectTransform content = Panel(panel, "Content");
             Set(view, "panel", content.gameObject);
             Set(view, "closeButton", Button(content, "Close", "关闭"));
-            Set(view, "gridRoot", Panel(content, "Grid"));
-            Set(view, "previousPageButton", Button(content, "Previous", "上一页"));
-            Set(view, "nextPageButton", Button(content, "Next", "下一页"));
+            RectTransform grid = Panel(content, "Grid");
+            Set(view, "gridRoot", grid);
+            Button entry = Button(grid, "EntryTemplate", string.Empty);
+            var entryView = entry.gameObject.AddComponent<CompendiumEntryView>();
+            entryView.ConfigureReferences(entry, Image(entry.transform, "Icon"), Text(entry.transform, "Name"),
+                Text(entry.transform, "Locked"), Text(entry.transform, "New"));
+            Set(view, "entryTemplate", entryView);
+            RectTransform pagination = Panel(content, "Pagination");
+            Set(view, "previousPageButton", Button(pagination, "Previous", "上一页"));
+            Set(view, "nextPageButton", Button(pagination, "Next", "下一页"));
             return view;
         }
 

@@ -18,6 +18,8 @@ namespace Fenberio.Tests
         public TestGame(string scene = "Title")
         {
             DataDir = Path.Combine(Path.GetTempPath(), "fenberio-test-" + Guid.NewGuid().ToString("N"));
+            // The same rolls each run, so a test's outcome doesn't hang on chance.
+            UnityEngine.Random.InitState(1);
             Host = GameHost.Start(DataDir, scene, Log);
         }
 
