@@ -1,4 +1,12 @@
 using System.IO;
+using Fenberio.Appearance;
+using Fenberio.Gameplay;
+using Fenberio.Host;
+using Fenberio.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Fenberio.Tests
@@ -11,6 +19,151 @@ namespace Fenberio.Tests
             using var game = new TestGame();
             game.Do("press Start", "wait 4");
             Assert.Equal("BackgroundIntroduction", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void ContinueIsOfferedOnlyForAReadableSaveAndResumesIt()
+        {
+            using var game = new TestGame();
+            Assert.Null(GameHost.Find("MainPage/Continue"));
+
+            WriteSave(new RunSaveData { version = 99, dayIndex = 3 });
+            ReloadTitle(game);
+            Assert.Null(GameHost.Find("MainPage/Continue"));
+
+            WriteSave(new RunSaveData { dayIndex = 3, playerName = "  阿花  ", skinId = "gardener" });
+            ReloadTitle(game);
+            Assert.Equal("阿花 · 第 3 天", GameHost.Find("MainPage/ContinueStatus").GetComponent<TMP_Text>().text);
+
+            game.Do("press Continue");
+            Assert.Equal(3, RunSaveService.PendingRestore.dayIndex);
+            Assert.Equal("gardener", CharacterAppearanceSelection.SkinId);
+            game.Do("wait 4");
+            Assert.Equal("MainScene", SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void StartDeletesTheSavedRun()
+        {
+            using var game = new TestGame();
+            WriteSave(new RunSaveData { dayIndex = 2 });
+            game.Do("press Start");
+            Assert.False(File.Exists(RunSaveService.StoragePath));
+        }
+
+        [Fact]
+        public void EscapeClosesTheTopPageOrLeaderboardAndExitQuits()
+        {
+            using var game = new TestGame();
+            var title = Object.FindObjectOfType<TitleScreenView>();
+
+            game.Do("press Settings");
+            Assert.True(title.SettingsPage.activeSelf);
+            game.Do("key Escape");
+            Assert.True(title.MainPage.activeSelf);
+
+            game.Do("press Credits");
+            Assert.True(title.CreditsPage.activeSelf);
+            game.Do("key Escape");
+            Assert.True(title.MainPage.activeSelf);
+
+            game.Do("press Leaderboard");
+            Assert.True(title.LeaderboardView.IsOpen);
+            Assert.False(title.MainPage.activeSelf);
+            game.Do("key Escape");
+            Assert.False(title.LeaderboardView.IsOpen);
+            Assert.True(title.MainPage.activeSelf);
+
+            Assert.False(game.Host.Apply("press Exit"));
+        }
+
+        [Fact]
+        public void LoadingScreenShowsATipAndProgressThenTheTarget()
+        {
+            using var game = new TestGame();
+            game.Do("press Start", "wait 0.5");
+            Assert.Equal("Loading", SceneManager.GetActiveScene().name);
+            Assert.False(string.IsNullOrWhiteSpace(GameHost.Find("Viewport/Tip").GetComponent<TMP_Text>().text));
+            Assert.True(SceneTransitionLoader.IsLoading);
+
+            game.Do("wait 3.5");
+            Assert.Equal("BackgroundIntroduction", SceneManager.GetActiveScene().name);
+            Assert.False(SceneTransitionLoader.IsLoading);
+
+            SceneTransitionLoader.LoadScene("NoSuchScene");
+            Assert.False(SceneTransitionLoader.IsLoading);
+            Assert.Contains("'NoSuchScene' is not available", game.Log.ToString());
+        }
+
+        [Fact]
+        public void IntroductionAdvancesClickByClickToCharacterSelection()
+        {
+            using var game = new TestGame("BackgroundIntroduction");
+            TMP_Text page = GameHost.Find("IntroductionCanvas/Page").GetComponent<TMP_Text>();
+            Assert.Equal("1 / 2", page.text);
+            game.Do("press Advance");
+            Assert.Equal("1 / 2", page.text);
+            game.Do("press Advance", "wait 1");
+            Assert.Equal("2 / 2", page.text);
+            game.Do("press Advance", "wait 4");
+            Assert.Equal("CharacterSelection", SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void ChosenSkinAndSanitizedNameStartTheRun()
+        {
+            using var game = new TestGame("CharacterSelection");
+            Assert.Equal(0f, Time.timeScale);
+            Assert.False(GameplayInputGate.IsGameplayReady);
+            Swipe(game, GameHost.Find("Panel/SkinCarousel"), -300f);
+            game.Do("press PlayerName");
+            Type(game, "\b\b  阿花  ");
+            game.Do("press Confirm");
+            Assert.Equal("是否以阿花开始游戏？", GameHost.Find("Visual/Message").GetComponent<TMP_Text>().text);
+
+            game.Do("press Yes", "wait 8");
+            Assert.Equal("MainScene", SceneManager.GetActiveScene().name);
+            Assert.Equal("阿花", LocalLeaderboardService.GetPlayerName());
+            Assert.Equal("gardener", CharacterAppearanceSelection.SkinId);
+            Assert.True(CharacterAppearanceSelection.IsConfirmed);
+            Assert.True(GameplayInputGate.IsGameplayReady);
+        }
+
+        [Fact]
+        public void CharacterSelectionReturnsToTitleUnpaused()
+        {
+            using var game = new TestGame("CharacterSelection");
+            game.Do("press ReturnToTitle", "wait 4");
+            Assert.Equal("Title", SceneManager.GetActiveScene().name);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.False(CharacterAppearanceSelection.IsConfirmed);
+        }
+
+        private static void WriteSave(RunSaveData save) =>
+            File.WriteAllText(RunSaveService.StoragePath, JsonUtility.ToJson(save, true));
+
+        private static void ReloadTitle(TestGame game)
+        {
+            SceneManager.LoadScene("Title");
+            game.Do("frames 1");
+        }
+
+        private static void Type(TestGame game, string text)
+        {
+            Input.SetInputString(text);
+            game.Do("frames 1");
+            Input.SetInputString(string.Empty);
+        }
+
+        private static void Swipe(TestGame game, GameObject target, float dx)
+        {
+            var start = new Vector2(960f, 540f);
+            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = start, pressPosition = start };
+            ExecuteEvents.Execute(target, data, ExecuteEvents.beginDragHandler);
+            data.position = start + new Vector2(dx, 0f);
+            ExecuteEvents.Execute(target, data, ExecuteEvents.dragHandler);
+            ExecuteEvents.Execute(target, data, ExecuteEvents.endDragHandler);
+            game.Do("wait 1");
         }
     }
 }

@@ -1,0 +1,161 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Fenberio.Appearance;
+using Fenberio.Compendium;
+using Fenberio.Gameplay;
+using Fenberio.Gameplay.Online;
+using Fenberio.Host;
+using Fenberio.UI;
+using LootLocker.Requests;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace Fenberio.Tests
+{
+    /// <summary>Leaderboards, achievements and the compendium.</summary>
+    public class ProgressTests
+    {
+        [Fact]
+        public void SettledRunIsRecordedOnTheLocalLeaderboardAndShownOnTheTitle()
+        {
+            using var game = new TestGame("MainScene");
+            LocalLeaderboardService.SetPlayerName("阿花");
+            Gm(game, "day 3", "run settle victory");
+
+            LocalLeaderboardEntry entry = Assert.Single(LocalLeaderboardService.LoadRankedEntries());
+            Assert.Equal(("阿花", 3, true), (entry.PlayerName, entry.DayReached, entry.IsVictory));
+            Assert.Contains("\"playerName\": \"阿花\"", File.ReadAllText(LocalLeaderboardService.StoragePath));
+            game.Do("press LeaderboardTab");
+            Assert.StartsWith("本局排名 #1", GameHost.Find("RunResult/Panel/Leaderboard/CurrentRank").GetComponent<TMP_Text>().text);
+
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
+            game.Do("frames 1", "press Leaderboard");
+            Assert.Equal("本地排行榜  (1)", GameHost.Find("LeaderboardShell/Local/Title").GetComponent<TMP_Text>().text);
+        }
+
+        [Fact]
+        public void LocalLeaderboardRanksSanitizesUpdatesAndSurvivesACorruptFile()
+        {
+            using var game = new TestGame();
+            File.WriteAllText(LocalLeaderboardService.StoragePath, "{ not json");
+            Assert.Empty(LocalLeaderboardService.LoadRankedEntries());
+
+            Record("failed-day5", "  长名字长名字长名字长名字长名字长名字长名字  ", RunSettlementType.HomeDestroyed, 5, 10f, 1);
+            Record("won-day4", "甲", RunSettlementType.Victory, 4, 0f, 0);
+            Record("lost-day4-strong", "乙", RunSettlementType.LoanDefault, 4, 50f, 3);
+            Record("lost-day4-weak", "丙", RunSettlementType.LoanDefault, 4, 50f, 2);
+            Record("won-day4", "甲", RunSettlementType.Victory, 4, 0f, 0);
+
+            IReadOnlyList<LocalLeaderboardEntry> ranked = LocalLeaderboardService.LoadRankedEntries();
+            Assert.Equal(new[] { "failed-day5", "won-day4", "lost-day4-strong", "lost-day4-weak" }, ranked.Select(e => e.EntryId));
+            Assert.Equal("长名字长名字长名字长名字长名字长名字长名", ranked[0].PlayerName);
+            Assert.Equal("小黑", LocalLeaderboardService.SanitizePlayerName("   "));
+        }
+
+        [Fact]
+        public void SettledRunIsSubmittedToTheOnlineLeaderboard()
+        {
+            using var game = new TestGame("MainScene");
+            Assert.True(OnlineLeaderboardProvider.IsSessionActive);
+            LocalLeaderboardService.SetPlayerName("阿花");
+            Gm(game, "day 4", "run settle victory");
+            Assert.Contains("[RunResult] Global score submitted.", game.Log.ToString());
+
+            GlobalLeaderboardEntry mine = TopEntries().Single(e => e.PlayerId == OnlineLeaderboardProvider.CurrentPlayerId);
+            Assert.Equal(("阿花", 4, true), (mine.PlayerName, mine.DayReached, mine.IsVictory));
+            Assert.True(GlobalLeaderboardEntry.EncodeScore(5, false, 0f) > GlobalLeaderboardEntry.EncodeScore(4, true, 99999f));
+        }
+
+        [Fact]
+        public void OnlineOutageLeavesTheLocalLeaderboardIntact()
+        {
+            using var game = new TestGame("MainScene");
+            LootLockerSDKManager.ResetStandIn();
+            Gm(game, "run settle victory");
+            Assert.Contains("Global score submission failed", game.Log.ToString());
+            Assert.Single(LocalLeaderboardService.LoadRankedEntries());
+        }
+
+        [Fact]
+        public void VictoryUnlocksItsAchievementOnce()
+        {
+            using var game = new TestGame("MainScene");
+            Gm(game, "run settle victory");
+            Assert.Equal(1, PlayerPrefs.GetInt("Fenberio.RunAchievement.first_victory"));
+            Assert.Equal("本局新解锁成就（1）", GameHost.Find("RunResult/Panel/Summary/AchievementTitle").GetComponent<TMP_Text>().text);
+
+            RunAchievementService achievements = RunAchievementService.Instance;
+            var victory = new RunSettlementContext(RunSettlementType.Victory, 5);
+            Assert.Empty(achievements.EvaluateSettlement(Statistics(5, 9), victory));
+            Assert.False(achievements.IsUnlocked("monster_hunter"));
+            RunAchievementDefinition hunter = Assert.Single(achievements.EvaluateSettlement(Statistics(5, 10), victory));
+            Assert.Equal("monster_hunter", hunter.AchievementId);
+            Assert.True(achievements.IsUnlocked(" Monster_Hunter"));
+        }
+
+        [Fact]
+        public void CodexUnlockMarksTheEntryNewAndTheTitleOpensAndClosesTheBook()
+        {
+            using var game = new TestGame();
+            Gm(game, "Codex unlock Plant thorn_pea");
+            Assert.Equal(1, PlayerPrefs.GetInt("Fenberio.Compendium.Plant.thorn_pea"));
+            Assert.True(CompendiumUnlockService.IsNew(CompendiumCategory.Plant, "thorn_pea"));
+
+            var title = Object.FindObjectOfType<TitleScreenView>();
+            game.Do("press Compendium");
+            Assert.True(title.CompendiumView.IsOpen);
+            Assert.Equal(0f, Time.timeScale);
+            game.Do("key Escape");
+            Assert.False(title.CompendiumView.IsOpen);
+            Assert.True(title.MainPage.activeSelf);
+            Assert.Equal(1f, Time.timeScale);
+        }
+
+        [Fact]
+        public void CompendiumUnlockSeenFavouriteAndLockRules()
+        {
+            using var game = new TestGame();
+            Assert.True(CompendiumUnlockService.Unlock(CompendiumCategory.Enemy, "slime"));
+            Assert.False(CompendiumUnlockService.Unlock(CompendiumCategory.Enemy, "slime"));
+            Assert.True(CompendiumUnlockService.MarkSeen(CompendiumCategory.Enemy, "slime"));
+            Assert.False(CompendiumUnlockService.IsNew(CompendiumCategory.Enemy, "slime"));
+            Assert.True(CompendiumUnlockService.IsUnlocked(CompendiumCategory.Enemy, "slime"));
+
+            Assert.False(CompendiumUnlockService.Unlock(CompendiumCategory.Skin, "farmer"));
+            Assert.False(CompendiumUnlockService.IsNew(CompendiumCategory.Skin, "farmer"));
+
+            Assert.True(CompendiumUnlockService.ToggleFavorite(CompendiumCategory.Enemy, "slime"));
+            Assert.True(CompendiumUnlockService.IsFavorite(CompendiumCategory.Enemy, "slime"));
+            CompendiumUnlockService.Lock(CompendiumCategory.Enemy, "slime");
+            Assert.False(CompendiumUnlockService.IsUnlocked(CompendiumCategory.Enemy, "slime"));
+            Assert.False(CompendiumUnlockService.IsFavorite(CompendiumCategory.Enemy, "slime"));
+
+            Gm(game, "Codex lock Plant all");
+            Assert.Equal("Locking an entire category is intentionally not supported.", GMLogBuffer.Entries.Last().Message);
+        }
+
+        private static void Gm(TestGame game, params string[] commands)
+        {
+            game.Do("key BackQuote");
+            foreach (string command in commands) game.Do("type " + command, "key Return");
+            game.Do("key BackQuote");
+        }
+
+        private static void Record(string id, string name, RunSettlementType type, int day, float damage, int kills) =>
+            LocalLeaderboardService.RecordOrUpdate(id, name, new RunSettlementContext(type, day),
+                new RunStatisticsSnapshot(damage, damage, 0f, kills, day, null));
+
+        private static RunStatisticsSnapshot Statistics(int day, int kills) =>
+            new RunStatisticsSnapshot(0f, 0f, 0f, kills, day, null);
+
+        private static IReadOnlyList<GlobalLeaderboardEntry> TopEntries()
+        {
+            IReadOnlyList<GlobalLeaderboardEntry> result = null;
+            OnlineLeaderboardProvider.GetTopEntries((success, entries) => result = success ? entries : null);
+            Assert.NotNull(result);
+            return result;
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System.IO;
+using Fenberio.Appearance;
+using Fenberio.Core;
+using Fenberio.Gameplay;
+using Fenberio.Inventory;
+using Fenberio.Tutorials;
+using Fenberio.UI;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Fenberio.Tests
+{
+    public class SaveTests
+    {
+        [Fact]
+        public void MidnightCheckpointIsRestoredOnContinue()
+        {
+            using var game = StartRun();
+            Gm(game, "day 3", "time 23.9");
+            game.Do("wait 1");
+            RunSaveData save = RunSaveService.LoadFromFile();
+            Assert.Equal(3, save.dayIndex);
+            Assert.Equal("gardener", save.skinId);
+            int coins = Object.FindObjectOfType<CharacterInventory>().Coins;
+            Assert.Equal(coins, save.coins);
+
+            SceneTransitionLoader.LoadTitleScene();
+            game.Do("wait 4", "press Continue", "wait 4");
+            Assert.Equal("MainScene", SceneManager.GetActiveScene().name);
+            Assert.True(RunSaveService.RestoredThisSession);
+            Assert.Equal(3, TimeController.Instance.DayIndex);
+            Assert.True(TimeController.Instance.timeOfDay < 1f);
+            Assert.Equal(coins, Object.FindObjectOfType<CharacterInventory>().Coins);
+            Assert.Equal("gardener", CharacterAppearanceSelection.SkinId);
+            Assert.False(Object.FindObjectOfType<TutorialDirector>().IsRunning);
+        }
+
+        private static TestGame StartRun()
+        {
+            var game = new TestGame("MainScene");
+            CharacterAppearanceSelection.Confirm("gardener", string.Empty, string.Empty);
+            GameplayInputGate.EnterGameplay();
+            game.Do("wait 0.5", "press SkipTutorial", "wait 0.5");
+            return game;
+        }
+
+        private static void Gm(TestGame game, params string[] commands)
+        {
+            game.Do("key BackQuote");
+            foreach (string command in commands) game.Do("type " + command, "key Return");
+            game.Do("key BackQuote");
+        }
+    }
+}

@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using Fenberio.Appearance;
+using Fenberio.Combat;
+using Fenberio.Core;
+using Fenberio.Gameplay;
+using Fenberio.Host;
+using Fenberio.Platform;
+using Fenberio.UI;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Fenberio.Tests
+{
+    /// <summary>The pause menu, the settings it and the title share, and the platform's mobile controls.</summary>
+    public class SettingsTests
+    {
+        [Fact]
+        public void EscapePausesTheRunAndSettingsChangedThereAreSaved()
+        {
+            using var game = StartRun();
+            var pause = UnityEngine.Object.FindObjectOfType<PauseMenuView>();
+            game.Do("key Escape");
+            Assert.True(pause.IsOpen);
+            Assert.True(TimeController.Instance.IsPaused);
+
+            game.Do("press Main/Settings", "press SettingsPage/AutomaticAttack");
+            Assert.Equal(PlayerAttackMode.LeftClick, PlayerAttackPreferences.Mode);
+            Assert.Contains("\"Fenberio.Combat.PlayerAttackMode\"", File.ReadAllText(Path.Combine(game.DataDir, "playerprefs.json")));
+
+            game.Do("key Escape");
+            Assert.True(pause.IsMainPageVisible);
+            game.Do("key Escape");
+            Assert.False(pause.IsOpen);
+            Assert.False(TimeController.Instance.IsPaused);
+        }
+
+        [Fact]
+        public void PauseMenuRestartAsksFirstAndReturnToTitleUnpauses()
+        {
+            using var game = StartRun();
+            var pause = UnityEngine.Object.FindObjectOfType<PauseMenuView>();
+            game.Do("key Escape", "press Main/Restart");
+            Assert.True(pause.IsRestartConfirmationVisible);
+            game.Do("key Escape");
+            Assert.False(pause.IsRestartConfirmationVisible);
+            Assert.True(pause.IsOpen);
+
+            game.Do("press Main/ReturnToTitle", "wait 4");
+            Assert.Equal("Title", SceneManager.GetActiveScene().name);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.False(CharacterAppearanceSelection.IsConfirmed);
+        }
+
+        [Fact]
+        public void SettingsSurviveARestart()
+        {
+            using var game = new TestGame();
+            game.Do("press Settings", "press SettingsPage/AutomaticAttack");
+
+            string copy = Path.Combine(Path.GetTempPath(), "fenberio-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(copy);
+            File.Copy(Path.Combine(game.DataDir, "playerprefs.json"), Path.Combine(copy, "playerprefs.json"));
+            GameHost restarted = GameHost.Start(copy, "Title", game.Log);
+            try
+            {
+                restarted.Apply("press Settings");
+                Assert.False(GameHost.Find("SettingsPage/AutomaticAttack").GetComponent<Toggle>().isOn);
+            }
+            finally
+            {
+                restarted.Stop();
+                Directory.Delete(copy, true);
+            }
+        }
+
+        [Fact]
+        public void JoystickCommandShowsTheMobileControlsAndAPauseBlocksThem()
+        {
+            using var game = StartRun();
+            GameObject controls = PlatformBootstrap.MobileControlsRoot;
+            Assert.NotNull(controls);
+            Assert.False(controls.activeSelf);
+
+            game.Do("key BackQuote", "type joystick on", "key Return", "key BackQuote");
+            Assert.True(controls.activeSelf);
+            var group = controls.GetComponentInChildren<MobileControlsController>(true).GetComponent<CanvasGroup>();
+            Assert.True(group.blocksRaycasts);
+            game.Do("key Escape");
+            Assert.False(group.blocksRaycasts);
+        }
+
+        private static TestGame StartRun()
+        {
+            var game = new TestGame("MainScene");
+            CharacterAppearanceSelection.Confirm("gardener", string.Empty, string.Empty);
+            GameplayInputGate.EnterGameplay();
+            game.Do("wait 0.5", "press SkipTutorial", "wait 0.5");
+            return game;
+        }
+    }
+}
