@@ -1,4 +1,3 @@
-using System;
 using Fenberio.Appearance;
 using Fenberio.Combat;
 using Fenberio.Economy;
@@ -6,6 +5,7 @@ using Fenberio.Events;
 using Fenberio.Exploration;
 using Fenberio.Farming;
 using Fenberio.Inventory;
+using Fenberio.UI;
 using Fenberio.World;
 using UnityEngine;
 using static Fenberio.Host.HostUi;
@@ -30,8 +30,13 @@ namespace Fenberio.Host
         public const string Merchant = "Prefabs/Merchant";
         public const string TreasureChest = "Prefabs/TreasureChest";
         public const string QuestNpc = "Prefabs/QuestNpc";
+        public const string RiverGod = "Prefabs/RiverGod";
+        public const string WildPlant = "Prefabs/WildPlant";
         public const string Fence = "Prefabs/Fence";
         public const string Decoration = "Prefabs/Decoration";
+
+        /// <summary>The part rows of the hybridization, compendium and hover details (PlantPartTermView).</summary>
+        public static readonly string[] PartTerms = { "UI/PlantPartTerm", "UI/CompendiumPlantPartTerm", "UI/WorldHoverPlantPartTerm" };
 
         public static void Register()
         {
@@ -49,13 +54,16 @@ namespace Fenberio.Host
             Finish(Player, BuildPlayer(plot, pond));
             Finish(Enemy, BuildEnemy(itemPickup, coinPickup).gameObject);
             Finish(TreasureChest, BuildTreasureChest("TreasureChest", itemPickup, coinPickup).gameObject);
-            Finish(Merchant, BuildMerchant());
+            Finish(WildPlant, BuildWildPlant(itemPickup));
             Finish(QuestNpc, BuildQuestNpc());
+            Finish(RiverGod, BuildRiverGod());
             Finish(Fence, BuildPlaceable("Fence", PlaceableWorldObjectKind.Obstacle));
             Finish(Decoration, BuildPlaceable("Decoration", PlaceableWorldObjectKind.Decoration));
+            foreach (string path in PartTerms) Finish(path, BuildPartTerm());
+            // Last: its catalog is the first data loaded, and the items it names reference the
+            // prefabs above, which must be registered by then.
+            Finish(Merchant, BuildMerchant());
         }
-
-        public static T Load<T>(string path) where T : UnityEngine.Object => Resources.Load<T>(path);
 
         /// <summary>The root starts inactive so nothing wakes while it is assembled.</summary>
         private static GameObject Root(string name)
@@ -66,9 +74,9 @@ namespace Fenberio.Host
         }
 
         /// <summary>A child "Visual" with a SpriteRenderer, the name the game's components look up.</summary>
-        internal static SpriteRenderer Visual(Transform parent, string name = "Visual")
+        internal static SpriteRenderer Visual(Transform parent)
         {
-            var go = new GameObject(name);
+            var go = new GameObject("Visual");
             go.transform.SetParent(parent, false);
             return go.AddComponent<SpriteRenderer>();
         }
@@ -211,8 +219,48 @@ namespace Fenberio.Host
             go.AddComponent<BoxCollider>();
             Visual(go.transform);
             var shop = go.AddComponent<MerchantShop>();
-            Set(shop, "catalog", Load<MerchantCatalog>("Merchants/MerchantCatalog"));
+            Set(shop, "catalog", Resources.Load<MerchantCatalog>("Merchants/MerchantCatalog"));
             return go;
+        }
+
+        /// <summary>A wild plant (PlantDefinition.wildGatherablePrefab): gathered for its seeds, which it drops.</summary>
+        private static GameObject BuildWildPlant(WorldPickup itemPickup)
+        {
+            GameObject go = Root("WildPlant");
+            go.AddComponent<LandGridCell>();
+            go.AddComponent<BoxCollider2D>().isTrigger = true;
+            SpriteRenderer visual = Visual(go.transform);
+            visual.gameObject.AddComponent<BillboardSprite>().Configure(BillboardSurfaceMode.Upright, true);
+            var gatherable = go.AddComponent<GatherableObject>();
+            gatherable.Configure(1f, null);
+            gatherable.ConfigureReward(null, 1, 3, 0f, true);
+            gatherable.ConfigureDropPrefab(itemPickup);
+            var wild = go.AddComponent<WildPlantGatherable>();
+            Set(wild, "visual", visual);
+            Set(wild, "seedDropPrefab", itemPickup);
+            return go;
+        }
+
+        /// <summary>One part row: family icon and name, effect texts, stats and inheritance chance.</summary>
+        private static GameObject BuildPartTerm()
+        {
+            GameObject go = Root("PlantPartTerm");
+            go.AddComponent<RectTransform>();
+            var term = go.AddComponent<PlantPartTermView>();
+            Transform t = go.transform;
+            term.ConfigureReferences(Image(t, "Icon"), Text(t, "Family"), Text(t, "Description"), Text(t, "Probability"));
+            term.ConfigureRelationDescriptionLabels(Text(t, "EnemyDescription"), Text(t, "FriendlyDescription"));
+            term.ConfigureStatsLabel(Text(t, "Stats"));
+            term.ConfigureAnimationGroup(go.GetComponent<CanvasGroup>());
+            return go;
+        }
+
+        /// <summary>How a well or the river god throws its reward: the shared item drop.</summary>
+        internal static WorldItemRewardDropSettings RewardDrop(WorldPickup itemPickup)
+        {
+            var drop = new WorldItemRewardDropSettings();
+            drop.Configure(itemPickup);
+            return drop;
         }
 
         /// <summary>What an ObstacleTool / DecorationTool item places; an obstacle also blocks paths.</summary>
@@ -223,6 +271,15 @@ namespace Fenberio.Host
             Visual(go.transform);
             if (kind == PlaceableWorldObjectKind.Obstacle) go.AddComponent<CharacterObstacle>();
             Set(go.AddComponent<PlaceableWorldObject>(), "kind", kind);
+            return go;
+        }
+
+        private static GameObject BuildRiverGod()
+        {
+            GameObject go = Root("RiverGod");
+            go.AddComponent<BoxCollider>();
+            Visual(go.transform);
+            Set(go.AddComponent<RiverGodExchange>(), "rewardDrop", RewardDrop(Resources.Load<WorldPickup>(ItemPickup)));
             return go;
         }
 

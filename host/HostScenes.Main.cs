@@ -9,9 +9,11 @@ using Fenberio.Farming.Hybridization;
 using Fenberio.Gameplay;
 using Fenberio.Gym;
 using Fenberio.Inventory;
+using Fenberio.Platform;
 using Fenberio.Tutorials;
 using Fenberio.UI;
 using Fenberio.World;
+using Fenberio.World.ResourcePlacement;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -31,6 +33,7 @@ namespace Fenberio.Host
             // Systems: the run and its clocks.
             var systems = new GameObject("Systems");
             systems.SetActive(false);
+            systems.AddComponent<PlatformBootstrap>();
             var context = systems.AddComponent<ExplorationWorldContext>();
             context.Configure(ExplorationViewMode.TwoPointFiveD, ExplorationMovementPlane.WorldXZ);
             var grid = systems.AddComponent<LandGrid>();
@@ -50,6 +53,9 @@ namespace Fenberio.Host
             director.Configure(campaign);
 
             Object("WorldEventSystem", systems.transform).AddComponent<WorldEventSystem>();
+            var weather = Object("Weather", systems.transform);
+            weather.AddComponent<RainWeatherController>().Configure(EventById("rain"));
+            weather.AddComponent<DroughtWeatherController>().Configure(EventById("drought"));
             var quests = Object("QuestSystem", systems.transform).AddComponent<QuestSystem>();
 
             // The world.
@@ -58,9 +64,21 @@ namespace Fenberio.Host
             var itemPickup = Resources.Load<WorldPickup>(HostPrefabs.ItemPickup);
             var coinPickup = Resources.Load<WorldPickup>(HostPrefabs.CoinPickup);
 
+            // The farm's ground: a 64 m terrain whose surface is y = 0, that ponds are dug into
+            // and fields painted on.
+            var ground = Object("Terrain", world.transform);
+            ground.transform.position = new Vector3(-32f, -1f, -32f);
+            var groundData = new TerrainData { heightmapResolution = 129, size = new Vector3(64f, 2f, 64f) };
+            var heights = new float[129, 129];
+            for (int y = 0; y < 129; y++)
+                for (int x = 0; x < 129; x++) heights[y, x] = 0.5f;
+            groundData.SetHeights(0, 0, heights);
+            ground.AddComponent<Terrain>().terrainData = groundData;
+
             var home = Object("Home", world.transform);
             home.transform.position = Vector3.zero;
-            home.AddComponent<BoxCollider>();
+            // Attackers reach the home from the edge of its capsule (CharacterAttack).
+            home.AddComponent<CapsuleCollider>().radius = 1f;
             HostPrefabs.Visual(home.transform);
             home.AddComponent<CharacterHealth>().Configure(CombatFaction.Home, 100f);
             home.AddComponent<EnemyObjective>().Configure(EnemyObjectiveKind.Home);
@@ -76,13 +94,11 @@ namespace Fenberio.Host
             EnemySpawner(world.transform, "north", new Vector3(0f, 0f, 14f), itemPickup, coinPickup);
             EnemySpawner(world.transform, "south", new Vector3(0f, 0f, -14f), itemPickup, coinPickup);
 
-            var chest = Object("TreasureChest", world.transform);
+            // The scene chest the campaign's opening kit goes into, found by its name.
+            GameObject chest = HostPrefabs.BuildTreasureChest("TreasureChest", itemPickup, coinPickup).gameObject;
+            chest.transform.SetParent(world.transform, false);
             chest.transform.position = new Vector3(-3f, 0f, 0f);
-            chest.AddComponent<BoxCollider>();
-            HostPrefabs.Visual(chest.transform);
-            var chestComponent = chest.AddComponent<TreasureChest>();
-            Set(chestComponent, "itemPickupPrefab", itemPickup);
-            Set(chestComponent, "coinPickupPrefab", coinPickup);
+            chest.SetActive(true);
 
             var pond = Object("WaterPond", world.transform);
             pond.transform.position = new Vector3(4f, 0f, 0f);
@@ -95,6 +111,20 @@ namespace Fenberio.Host
             board.AddComponent<BoxCollider>();
             HostPrefabs.Visual(board.transform);
             board.AddComponent<QuestBoard>().Configure(quests, FindEvent(WorldEventCategory.Quest), itemPickup, coinPickup);
+
+            var well = Object("WishingWell", world.transform);
+            well.transform.position = new Vector3(-5f, 0f, -3f);
+            well.AddComponent<BoxCollider>();
+            HostPrefabs.Visual(well.transform);
+            var offering = well.AddComponent<WishingWellOffering>();
+            offering.ConfigureEvent(EventById("wishing_well"));
+            Set(offering, "rewardDrop", HostPrefabs.RewardDrop(itemPickup));
+
+            // Wild plants and event chests are placed inside the global area, not in the blank one
+            // around the home and the fields beside it.
+            PlacementArea(world.transform, "WildArea", ResourcePlacementPolygonType.Global, 10f);
+            PlacementArea(world.transform, "HomeArea", ResourcePlacementPolygonType.Blank, 5f);
+            Object("WildPlants", world.transform).AddComponent<WildPlantResourceDirector>();
 
             var merchantPoint = Object("MerchantSpawnPoint", world.transform);
             merchantPoint.transform.position = new Vector3(3f, 0f, 4f);
@@ -111,13 +141,16 @@ namespace Fenberio.Host
             cameraObject.AddComponent<Camera>();
             cameraObject.AddComponent<AudioListener>();
             var follow = cameraObject.AddComponent<CameraFollow3D>();
+            // The follow target a scene can hold; CharacterRespawnCameraFocus hands over the spawned player.
             Set(follow, "target", spawn.transform);
+            cameraObject.AddComponent<WorldSpriteDepthSorting>();
             cameraObject.AddComponent<CameraHomeFocusInput>();
+            cameraObject.AddComponent<CameraPhotoModeController>();
             cameraObject.AddComponent<CharacterRespawnCameraFocus>().Configure(follow, spawnPoint, 0.35f);
 
             // The screen: HUD, panels, flows and the tutorial.
             EventSystem();
-            Canvas hud = Hud();
+            Canvas hud = Hud(spawnPoint);
             Canvas panels = Panels();
             Canvas flows = Flows(spawnPoint);
 
@@ -126,6 +159,18 @@ namespace Fenberio.Host
             hud.gameObject.SetActive(true);
             panels.gameObject.SetActive(true);
             flows.gameObject.SetActive(true);
+        }
+
+        /// <summary>A square resource placement polygon around the origin.</summary>
+        private static void PlacementArea(Transform parent, string name, ResourcePlacementPolygonType type, float halfSize)
+        {
+            var area = Object(name, parent).AddComponent<ResourcePlacementPolygon>();
+            area.SetPolygonType(type);
+            Set(area, "vertices", new List<Vector2>
+            {
+                new Vector2(-halfSize, -halfSize), new Vector2(-halfSize, halfSize),
+                new Vector2(halfSize, halfSize), new Vector2(halfSize, -halfSize)
+            });
         }
 
         private static void EnemySpawner(Transform parent, string id, Vector3 position, WorldPickup itemPickup, WorldPickup coinPickup)
@@ -146,6 +191,13 @@ namespace Fenberio.Host
             foreach (ItemDefinition item in catalog.Items)
                 if (item != null && item.Kind == kind) return item;
             return null;
+        }
+
+        /// <summary>An event by the id the game's own code names it with.</summary>
+        private static WorldEventDefinition EventById(string id)
+        {
+            WorldEventCatalog catalog = WorldEventCatalog.LoadDefault();
+            return catalog != null && catalog.TryFind(id, out WorldEventDefinition definition) ? definition : null;
         }
 
         private static WorldEventDefinition FindEvent(WorldEventCategory category)
@@ -174,6 +226,9 @@ namespace Fenberio.Host
                     case WorldEventCategory.Quest:
                         entries.Add(new WorldEventSpawnEntry(definition, Resources.Load<GameObject>(HostPrefabs.QuestNpc), questPoint));
                         break;
+                    case WorldEventCategory.Visitor:
+                        entries.Add(new WorldEventSpawnEntry(definition, Resources.Load<GameObject>(HostPrefabs.RiverGod)));
+                        break;
                     case WorldEventCategory.Treasure:
                         entries.Add(new WorldEventSpawnEntry(definition, Resources.Load<GameObject>(HostPrefabs.TreasureChest)));
                         break;
@@ -183,27 +238,29 @@ namespace Fenberio.Host
             return entries;
         }
 
-        private static Canvas Hud()
+        private static Canvas Hud(CharacterSpawnPoint spawnPoint)
         {
             Canvas canvas = Canvas("ExplorationHUD");
             canvas.gameObject.SetActive(false);
             Transform root = canvas.transform;
 
-            RectTransform resources = Panel(root, "Resources");
+            RectTransform resources = Region(root, "Resources", 0.0f, 0.92f, 0.25f, 1.0f);
             Object("Coins", resources, typeof(RectTransform)).AddComponent<CurrentCoinsView>().Configure(Text(resources, "CoinsLabel"));
             Set(resources.gameObject.AddComponent<DateStatusView>(), "dateLabel", Text(resources, "Date"));
 
-            RectTransform hotbar = Panel(root, "Hotbar");
+            RectTransform hotbar = Region(root, "Hotbar", 0.25f, 0.0f, 0.75f, 0.1f);
             ToggleGroup group = hotbar.gameObject.AddComponent<ToggleGroup>();
             var slots = new HotbarSlotView[10];
             for (int i = 0; i < slots.Length; i++) slots[i] = HotbarSlot(hotbar, "Slot" + (i + 1), (i + 1) % 10);
 
-            RectTransform health = Panel(root, "Health");
+            RectTransform health = Region(root, "Health", 0.0f, 0.84f, 0.25f, 0.92f);
             var hudView = canvas.gameObject.AddComponent<ExplorationGameplayHud>();
             Set(hudView, "rootCanvas", canvas);
             Set(hudView, "resourcesPanel", resources);
             Set(hudView, "hotbarPanel", hotbar);
-            Set(hudView, "interactionLabel", Text(root, "Interaction"));
+            TMP_Text interactionLabel = Text(root, "Interaction");
+            Place((RectTransform)interactionLabel.transform, 0.35f, 0.12f, 0.65f, 0.16f);
+            Set(hudView, "interactionLabel", interactionLabel);
             Set(hudView, "healthPanel", health);
             Set(hudView, "playerHealthSlider", Slider(health, "PlayerHealth"));
             Set(hudView, "playerHealthLabel", Text(health, "PlayerHealthLabel"));
@@ -213,7 +270,7 @@ namespace Fenberio.Host
             Set(hudView, "hotbarToggleGroup", group);
             Set(hudView, "worldItemDropPrefab", Resources.Load<WorldPickup>(HostPrefabs.ItemPickup));
 
-            RectTransform timeline = Panel(root, "Timeline");
+            RectTransform timeline = Region(root, "Timeline", 0.35f, 0.94f, 0.65f, 1.0f);
             var bar = timeline.gameObject.AddComponent<TimeTimelineBar>();
             RectTransform track = Panel(timeline, "Track");
             Set(bar, "handleTrack", track);
@@ -223,7 +280,7 @@ namespace Fenberio.Host
             Set(bar, "battleMarker", Panel(track, "BattleMarker"));
             Set(bar, "loanMarker", Panel(track, "LoanMarker"));
 
-            RectTransform calendar = Panel(root, "Calendar");
+            RectTransform calendar = Region(root, "Calendar", 0.88f, 0.4f, 1.0f, 0.78f);
             var days = new FiveDayCalendarDayView[5];
             for (int i = 0; i < days.Length; i++)
             {
@@ -233,38 +290,123 @@ namespace Fenberio.Host
             }
             calendar.gameObject.AddComponent<FiveDayCalendarView>().Configure(Text(calendar, "Cycle"), days);
 
-            RectTransform quest = Panel(root, "QuestProgress");
+            RectTransform quest = Region(root, "QuestProgress", 0.0f, 0.6f, 0.2f, 0.8f);
             GameObject check = Object("Check", quest, typeof(RectTransform));
             quest.gameObject.AddComponent<QuestProgressHudView>().Configure(Panel(quest, "Panel"),
                 quest.gameObject.AddComponent<CanvasGroup>(), Image(quest, "Icon"), Text(quest, "Description"),
                 Text(quest, "Reward"), Text(quest, "Progress"), check, Image(quest, "Strike"));
 
-            RectTransform speed = Panel(root, "Speed");
+            RectTransform speed = Region(root, "Speed", 0.8f, 0.94f, 1.0f, 1.0f);
             var speedView = speed.gameObject.AddComponent<GameplaySpeedControlsView>();
             Set(speedView, "pauseToggle", Toggle(speed, "Pause", "暂停"));
             Set(speedView, "normalSpeedToggle", Toggle(speed, "Normal", "1x"));
             Set(speedView, "fastSpeedToggle", Toggle(speed, "Fast", "2x"));
 
-            // The HUD's entry buttons (their shortcuts: P compendium, Space hybridization).
-            RectTransform entries = Panel(root, "Entries");
+            RectTransform debt = Region(root, "Debt", 0.8f, 0.78f, 1.0f, 0.94f);
+            var debtView = debt.gameObject.AddComponent<EconomyDebtView>();
+            Set(debtView, "nextDueDayLabel", Text(debt, "NextDueDay"));
+            Set(debtView, "nextDueAmountLabel", Text(debt, "NextDueAmount"));
+            Set(debtView, "totalDebtLabel", Text(debt, "TotalDebt"));
+            Set(debtView, "countdownLabel", Text(debt, "Countdown"));
+            Button prepay = Button(debt, "Prepay", "提前还款");
+            Set(debtView, "prepayButton", prepay);
+            Set(debtView, "prepayButtonLabel", prepay.transform.Find("Label").GetComponent<TMP_Text>());
+
+            RectTransform rain = Region(root, "Rain", 0.35f, 0.9f, 0.65f, 0.94f);
+            var rainView = rain.gameObject.AddComponent<RainStatusView>();
+            RectTransform rainRoot = Panel(rain, "Status");
+            Set(rainView, "statusRoot", rainRoot.gameObject);
+            Set(rainView, "statusLabel", Text(rainRoot, "Label"));
+
+            RectTransform respawn = Region(root, "Respawn", 0.4f, 0.66f, 0.6f, 0.72f);
+            respawn.gameObject.AddComponent<CharacterRespawnCountdownView>().Configure(Text(respawn, "Countdown"), spawnPoint, false);
+
+            // The HUD's toggles and entry buttons (their shortcuts: P compendium, Space hybridization).
+            RectTransform toggles = Region(root, "Toggles", 0.0f, 0.3f, 0.08f, 0.5f);
+            Button grid = Button(toggles, "WorldGrid", "网格");
+            grid.gameObject.AddComponent<WorldGridToggleView>().Configure(grid, grid.GetComponent<Image>(), grid.transform.Find("Label").GetComponent<TMP_Text>());
+            Button watering = Button(toggles, "AutomaticWatering", "自动浇水");
+            watering.gameObject.AddComponent<AutomaticWateringModeToggleView>().Configure(watering, watering.GetComponent<Image>(), watering.transform.Find("Label").GetComponent<TMP_Text>());
+            Button cameraMode = Button(toggles, "CameraFollowMode", "镜头");
+            cameraMode.gameObject.AddComponent<CameraFollowModeToggleView>().Configure(cameraMode, cameraMode.GetComponent<Image>(), cameraMode.transform.Find("Label").GetComponent<TMP_Text>());
+
+            RectTransform entries = Region(root, "Entries", 0.92f, 0.2f, 1.0f, 0.4f);
             EntryButton(entries, "CompendiumButton", "图鉴", HudPanelEntryButton.PanelTarget.Compendium);
             EntryButton(entries, "HybridizationButton", "杂交", HudPanelEntryButton.PanelTarget.Hybridization);
             EntryButton(entries, "PauseButton", "菜单", HudPanelEntryButton.PanelTarget.PauseMenu);
 
-            RectTransform feedback = Panel(root, "Feedback");
+            // The on-screen controls of touch platforms (tagged for PlatformBootstrap, hidden on
+            // desktop until the joystick is switched on).
+            RectTransform mobile = Region(root, "MobileWidget", 0.0f, 0.0f, 0.25f, 0.3f);
+            mobile.gameObject.tag = "MobileWidget";
+            RectTransform controls = Panel(mobile, "Controls");
+            controls.gameObject.AddComponent<MobileControlsController>();
+            RectTransform stick = Panel(controls, "Joystick", true);
+            var joystick = stick.gameObject.AddComponent<Joystick>();
+            Set(joystick, "background", stick);
+            Set(joystick, "handle", (RectTransform)Image(stick, "Handle").transform);
+            MobileButton(controls, "Attack", "攻击", MobileButtonInput.ButtonType.Attack);
+            MobileButton(controls, "Interact", "交互", MobileButtonInput.ButtonType.Interact);
+            MobileButton(controls, "RotateLeft", "左转", MobileButtonInput.ButtonType.RotateLeft);
+            MobileButton(controls, "RotateRight", "右转", MobileButtonInput.ButtonType.RotateRight);
+            MobileButton(controls, "FocusHome", "回家", MobileButtonInput.ButtonType.FocusHome);
+            mobile.gameObject.SetActive(false);
+
+            RectTransform feedback = Region(root, "Feedback", 0.3f, 0.74f, 0.7f, 0.8f);
             var toast = feedback.gameObject.AddComponent<HudFeedbackView>();
             GameObject indicator = Object("Indicator", feedback, typeof(RectTransform));
             Set(toast, "feedbackIndicator", indicator);
             Set(toast, "feedbackLabel", Text(indicator.transform, "Message"));
             Set(toast, "canvasGroup", feedback.gameObject.AddComponent<CanvasGroup>());
 
-            RectTransform announcement = Panel(root, "Announcement");
+            RectTransform announcement = Region(root, "Announcement", 0.3f, 0.82f, 0.7f, 0.9f);
             var announce = announcement.gameObject.AddComponent<EventAnnouncementView>();
             RectTransform announceVisual = Panel(announcement, "Visual");
             Set(announce, "visualRoot", announceVisual.gameObject);
             Set(announce, "canvasGroup", announcement.gameObject.AddComponent<CanvasGroup>());
             Set(announce, "messageLabel", Text(announceVisual, "Message"));
+
+            // Lays the HUD's rows and columns out in their regions, away from the screen's middle
+            // where the world is clicked.
+            foreach (string row in new[] { "Resources", "Hotbar", "Health", "Timeline", "Speed" })
+                Spread((RectTransform)root.Find(row), true);
+            foreach (string column in new[] { "Calendar", "Debt", "Toggles", "Entries" })
+                Spread((RectTransform)root.Find(column), false);
             return canvas;
+        }
+
+        /// <summary>A HUD area anchored to a part of the screen (fractions of its width and height).</summary>
+        private static RectTransform Region(Transform parent, string name, float xMin, float yMin, float xMax, float yMax)
+        {
+            RectTransform rect = Panel(parent, name);
+            Place(rect, xMin, yMin, xMax, yMax);
+            return rect;
+        }
+
+        private static void Place(RectTransform rect, float xMin, float yMin, float xMax, float yMax)
+        {
+            rect.anchorMin = new Vector2(xMin, yMin);
+            rect.anchorMax = new Vector2(xMax, yMax);
+            rect.offsetMin = Vector2.zero;
+            rect.offsetMax = Vector2.zero;
+        }
+
+        /// <summary>Gives each child of the area an equal slice of it, left to right or top to bottom.</summary>
+        private static void Spread(RectTransform area, bool horizontal)
+        {
+            int count = area.childCount;
+            for (int i = 0; i < count; i++)
+            {
+                var child = (RectTransform)area.GetChild(i);
+                float from = (float)i / count, to = (float)(i + 1) / count;
+                if (horizontal) Place(child, from, 0f, to, 1f);
+                else Place(child, 0f, 1f - to, 1f, 1f - from);
+            }
+        }
+
+        private static void MobileButton(Transform parent, string name, string label, MobileButtonInput.ButtonType type)
+        {
+            Set(Button(parent, name, label).gameObject.AddComponent<MobileButtonInput>(), "buttonType", type);
         }
 
         private static void EntryButton(Transform parent, string name, string label, HudPanelEntryButton.PanelTarget target)
@@ -301,9 +443,12 @@ namespace Fenberio.Host
             HotbarSlotView storageTemplate = HotbarSlot(storageRoot, "SlotTemplate", 0);
             storageTemplate.gameObject.SetActive(false);
             storage.ConfigureReferences(Panel(storageRoot, "Slots"), storageTemplate, Text(storageRoot, "Status"));
-            PlantHybridizationPanel hybridization = Hybridization(homePanel, settings);
+            // The settings pick the layout: the slot machine (the default) or the classic panel.
+            PlantHybridizationPanel hybridization = Hybridization(homePanel, "ClassicHybridization", settings);
+            PlantHybridizationPanel slotMachine = Hybridization(homePanel, "Hybridization", settings);
+            slotMachine.ConfigureSlotMachineView(SlotMachine(slotMachine.transform));
             home.ConfigureReferences(homePanel.gameObject, Button(homePanel, "Close", "关闭"), storage, hybridization);
-            home.ConfigureHybridizationModes(settings, hybridization, null);
+            home.ConfigureHybridizationModes(settings, hybridization, slotMachine);
             homePanel.gameObject.SetActive(false);
 
             // Grafting.
@@ -379,9 +524,9 @@ namespace Fenberio.Host
             return canvas;
         }
 
-        private static PlantHybridizationPanel Hybridization(Transform parent, PlantHybridizationSettings settings)
+        private static PlantHybridizationPanel Hybridization(Transform parent, string name, PlantHybridizationSettings settings)
         {
-            RectTransform root = Panel(parent, "Hybridization");
+            RectTransform root = Panel(parent, name);
             var panel = root.gameObject.AddComponent<PlantHybridizationPanel>();
             RectTransform resultRoot = Panel(root, "Result");
             var result = resultRoot.gameObject.AddComponent<PlantHybridResultView>();
@@ -394,6 +539,30 @@ namespace Fenberio.Host
                 Button(root, "Hybridize", "杂交"), Button(root, "Clear", "清空"), Text(root, "Status"));
             panel.ConfigureReturnResultsButton(Button(root, "ReturnResults", "收回结果"));
             return panel;
+        }
+
+        /// <summary>The slot-machine layout: a reel per part (root, body, head) and the lever.</summary>
+        private static PlantHybridSlotMachineView SlotMachine(Transform parent)
+        {
+            RectTransform root = Panel(parent, "SlotMachine");
+            var view = root.gameObject.AddComponent<PlantHybridSlotMachineView>();
+            RectTransform leverRoot = Panel(root, "Lever");
+            var lever = leverRoot.gameObject.AddComponent<PlantHybridLeverView>();
+            Image handle = Image(leverRoot, "Handle");
+            lever.ConfigureReferences((RectTransform)handle.transform, handle);
+            view.ConfigureReferences(lever, Reel(root, "RootReel"), Reel(root, "BodyReel"), Reel(root, "HeadReel"),
+                null, null, null, Text(root, "Instruction"));
+            return view;
+        }
+
+        private static PlantHybridSlotReelView Reel(Transform parent, string name)
+        {
+            RectTransform root = Panel(parent, name);
+            var reel = root.gameObject.AddComponent<PlantHybridSlotReelView>();
+            RectTransform content = Panel(root, "Content");
+            reel.ConfigureReferences(Text(root, "Title"), Text(root, "LeftProbability"), Text(root, "RightProbability"),
+                Text(content, "Text"), content.gameObject.AddComponent<CanvasGroup>(), HotbarSlot(root, "Result", 0));
+            return reel;
         }
 
         private static PlantHybridSeedInputView SeedInput(Transform parent, string name)

@@ -180,13 +180,14 @@ namespace Fenberio.Host
 
         private static SceneTransitionLoadingView LoadingView(Transform parent)
         {
+            // On the root: the view keeps itself (DontDestroyOnLoad) through the load it starts.
             RectTransform viewport = Panel(parent, "Viewport");
             RectTransform grid = Panel(viewport, "Grid");
-            var view = viewport.gameObject.AddComponent<SceneTransitionLoadingView>();
+            var view = parent.gameObject.AddComponent<SceneTransitionLoadingView>();
             Image cell = Image(grid, "Cell");
             cell.gameObject.SetActive(false);
             view.Configure(viewport, grid, grid.gameObject.AddComponent<GridLayoutGroup>(), cell, new Sprite[0],
-                viewport.gameObject.AddComponent<CanvasGroup>(), Text(viewport, "Progress"));
+                parent.gameObject.AddComponent<CanvasGroup>(), Text(viewport, "Progress"));
             view.ConfigureTips(Resources.Load<LoadingTipsDefinition>("UI/LoadingTips"), Text(viewport, "Tip"));
             return view;
         }

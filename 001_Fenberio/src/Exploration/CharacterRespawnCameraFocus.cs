@@ -135,6 +135,8 @@ namespace Fenberio.Exploration
         /// </summary>
         public void BindCharacter(GameObject character)
         {
+            // The spawned character is what the camera follows; nothing else hands it over.
+            if (cameraFollow != null && character != null) cameraFollow.SetTarget(character.transform);
             BindRespawn(character != null ? character.GetComponent<CharacterRespawn>() : null);
         }
 
