@@ -40,6 +40,9 @@ namespace Fenberio.Host
 
         public static void Register()
         {
+            // Missing art: one blank sprite where the plant parts name theirs (grafting builds on it).
+            var blank = new Texture2D(32, 48);
+            Resources.Register("Sprites/PlantPartPlaceholder", Sprite.Create(blank, new Rect(0f, 0f, 32f, 48f), new Vector2(0.5f, 0f)));
             WorldPickup itemPickup = BuildPickup("ItemPickup", WorldPickup.PickupType.Item);
             WorldPickup coinPickup = BuildPickup("CoinPickup", WorldPickup.PickupType.Coins);
             Finish(ItemPickup, itemPickup.gameObject);

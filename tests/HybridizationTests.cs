@@ -1,0 +1,104 @@
+using System.Linq;
+using Fenberio.Farming;
+using Fenberio.Farming.Grafting;
+using Fenberio.Inventory;
+using Fenberio.UI;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+namespace Fenberio.Tests
+{
+    public class HybridizationTests
+    {
+        [Fact]
+        public void HybridizingTwoParentsTurnsSixSeedsIntoAHybridResult()
+        {
+            using var game = OpenHybridization(out HomeStorage storage, out PlantHybridizationPanel panel);
+            ItemDefinition left = DragSeed(storage, 0, panel.LeftInput), right = DragSeed(storage, 1, panel.RightInput);
+            Allocate(game, "Left", 3);
+            Allocate(game, "Right", 3);
+            game.Do("press Hybridization/Hybridize", "wait 3");
+
+            Assert.True(panel.HasPendingResult);
+            ItemStack result = panel.ResultOutput.GetSlot(0);
+            Assert.False(result.IsEmpty);
+            Assert.Equal(ItemKind.Seed, result.Item.Kind);
+            Assert.Equal(0, storage.Seeds.Count(left) + storage.Seeds.Count(right));
+            Assert.Null(panel.LeftParentSeed);
+        }
+
+        [Fact]
+        public void TooFewSeedsAreRefusedAndNothingIsConsumed()
+        {
+            using var game = OpenHybridization(out HomeStorage storage, out PlantHybridizationPanel panel);
+            DragSeed(storage, 0, panel.LeftInput);
+            DragSeed(storage, 1, panel.RightInput);
+            Allocate(game, "Left", 3);
+            Allocate(game, "Right", 2);
+            game.Do("press Hybridization/Hybridize", "wait 1");
+
+            Assert.False(panel.HasPendingResult);
+            Assert.True(panel.ResultOutput.GetSlot(0) == null || panel.ResultOutput.GetSlot(0).IsEmpty);
+            Assert.Equal(3, panel.LeftInput.AllocationLimit);
+            Assert.Equal(3, panel.RightInput.AllocationLimit);
+            Assert.Contains("还差 1 粒", game.Screen());
+        }
+
+        [Fact]
+        public void GraftingKnifeOnAMaturePlantGraftsADonorPart()
+        {
+            using var game = NewRun.Start();
+            NewRun.Gm(game, "GetItem hoe 1");
+            Select(game, "hoe");
+            game.Do("hold F 1", "hold D 0.4", "hold S 0.1");
+            Select(game, "hoe");
+            game.Do("hold F 1");
+            NewRun.Gm(game, "PlantAll Turnip");
+            Assert.Equal(2, PlantInstance.All.Count(p => p.IsMature));
+
+            game.Do("hold A 0.4", "hold S 0.1");
+            Select(game, "grafting_knife");
+            game.Do("hold F 1", "press Grafting/Panel/Confirm", "frames 2");
+            Assert.Single(PlantInstance.All, p => p.GetComponent<PlantGraftRuntime>()?.Grafts.Count > 0);
+            Assert.Equal(0, NewRun.Player.CountByKind(ItemKind.GraftingTool));
+            Assert.Single(PlantInstance.All);
+        }
+
+        private static void Select(TestGame game, string itemId)
+        {
+            InventoryContainer hotbar = NewRun.Player.Hotbar;
+            int slot = Enumerable.Range(0, 10).First(i => !hotbar.GetSlot(i).IsEmpty && hotbar.GetSlot(i).Item.ItemId == itemId);
+            game.Do("key Alpha" + (slot + 1) % 10);
+        }
+
+        /// <summary>A new run with the home panel opened from the HUD.</summary>
+        private static TestGame OpenHybridization(out HomeStorage storage, out PlantHybridizationPanel panel)
+        {
+            TestGame game = NewRun.Start();
+            storage = Object.FindObjectOfType<HomeStorage>();
+            game.Do("press HybridizationButton", "frames 2");
+            Assert.True(HomeManagementPanel.IsOpen);
+            panel = Object.FindObjectOfType<PlantHybridizationPanel>();
+            return game;
+        }
+
+        private static ItemDefinition DragSeed(HomeStorage storage, int slot, PlantHybridSeedInputView input)
+        {
+            ItemDefinition seed = storage.Seeds.GetSlot(slot).Item;
+            HotbarSlotView source = Object.FindObjectsOfType<HotbarSlotView>()
+                .First(view => view.BoundContainer == storage.Seeds && view.SlotIndex == slot);
+            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            ExecuteEvents.Execute(source.gameObject, data, ExecuteEvents.beginDragHandler);
+            ExecuteEvents.Execute(input.SeedSlot.gameObject, data, ExecuteEvents.dropHandler);
+            ExecuteEvents.Execute(source.gameObject, data, ExecuteEvents.endDragHandler);
+            PlayerLoop.Frame();
+            return seed;
+        }
+
+        private static void Allocate(TestGame game, string side, int seeds)
+        {
+            for (int i = 0; i < seeds; i++) game.Do($"press Hybridization/{side}/Increase");
+        }
+    }
+}
