@@ -52,7 +52,7 @@ namespace Fenberio.Host
             Finish(Plant, plant.gameObject);
             FarmPlot plot = BuildFarmPlot();
             Finish(FarmPlot, plot.gameObject);
-            WaterPond pond = BuildWaterPond();
+            WaterPond pond = BuildWaterPond(itemPickup);
             Finish(WaterPond, pond.gameObject);
             Finish(Player, BuildPlayer(plot, pond));
             Finish(Enemy, BuildEnemy(itemPickup, coinPickup).gameObject);
@@ -133,11 +133,12 @@ namespace Fenberio.Host
             return plot;
         }
 
-        private static WaterPond BuildWaterPond()
+        private static WaterPond BuildWaterPond(WorldPickup itemPickup)
         {
             GameObject go = Root("WaterPond");
             go.AddComponent<BoxCollider2D>().isTrigger = true;
             var pond = go.AddComponent<WaterPond>();
+            go.GetComponent<GatherableObject>().ConfigureDropPrefab(itemPickup);
             Visual(go.transform);
             return pond;
         }
@@ -166,7 +167,9 @@ namespace Fenberio.Host
             var digging = go.AddComponent<CharacterPondDigging>();
             Set(digging, "pondPrefab", pondPrefab);
             go.AddComponent<CharacterObstaclePlacement>();
-            go.AddComponent<CharacterInteractionInput>();
+            var interactionInput = go.AddComponent<CharacterInteractionInput>();
+            interactionInput.Configure(go.GetComponent<CharacterInteraction>(), true);
+            Set(interactionInput, "enableDoubleClickAutoAction", true);
             go.AddComponent<CharacterAttackInput>();
             go.AddComponent<CharacterAutoAttack>();
             var health = go.AddComponent<CharacterHealth>();

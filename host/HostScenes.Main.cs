@@ -105,6 +105,7 @@ namespace Fenberio.Host
             pond.AddComponent<BoxCollider2D>().isTrigger = true;
             HostPrefabs.Visual(pond.transform);
             pond.AddComponent<WaterPond>().Configure(6, 6, FindItem(ItemKind.Water));
+            pond.GetComponent<GatherableObject>().ConfigureDropPrefab(itemPickup);
 
             var board = Object("QuestBoard", world.transform);
             board.transform.position = new Vector3(-2f, 0f, 4f);
@@ -124,7 +125,8 @@ namespace Fenberio.Host
             // around the home and the fields beside it.
             PlacementArea(world.transform, "WildArea", ResourcePlacementPolygonType.Global, 10f);
             PlacementArea(world.transform, "HomeArea", ResourcePlacementPolygonType.Blank, 5f);
-            Object("WildPlants", world.transform).AddComponent<WildPlantResourceDirector>();
+            // A fixed layout, so a run's wild plants stand where they stood the last time.
+            Set(Object("WildPlants", world.transform).AddComponent<WildPlantResourceDirector>(), "randomSeed", 1);
 
             var merchantPoint = Object("MerchantSpawnPoint", world.transform);
             merchantPoint.transform.position = new Vector3(3f, 0f, 4f);

@@ -11,7 +11,7 @@ namespace Fenberio.Tests
         [Fact]
         public void CameraRotatesZoomsAndFocusesTheHome()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             game.Do("mouse 960 540");
             var follow = UnityEngine.Object.FindObjectOfType<CameraFollow3D>();
             float yaw = follow.transform.eulerAngles.y;
@@ -40,7 +40,7 @@ namespace Fenberio.Tests
         [Fact]
         public void PhotoModeFliesAndSavesAShot()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             game.Do("key C");
             Assert.True(CameraPhotoModeController.IsActive);
             Transform camera = CameraFollow3D.ActiveCamera.transform;

@@ -48,13 +48,13 @@ namespace Fenberio.Tests
         [Fact]
         public void GraftingKnifeOnAMaturePlantGraftsADonorPart()
         {
-            using var game = NewRun.Start();
-            NewRun.Gm(game, "GetItem hoe 1");
+            using var game = TestGame.InFarm();
+            game.Gm("GetItem hoe 1");
             Select(game, "hoe");
             game.Do("hold F 1", "hold D 0.4", "hold S 0.1");
             Select(game, "hoe");
             game.Do("hold F 1");
-            NewRun.Gm(game, "PlantAll Turnip");
+            game.Gm("PlantAll Turnip");
             Assert.Equal(2, PlantInstance.All.Count(p => p.IsMature));
 
             game.Do("hold A 0.4", "hold S 0.1");
@@ -75,7 +75,7 @@ namespace Fenberio.Tests
         /// <summary>A new run with the home panel opened from the HUD.</summary>
         private static TestGame OpenHybridization(out HomeStorage storage, out PlantHybridizationPanel panel)
         {
-            TestGame game = NewRun.Start();
+            TestGame game = TestGame.InFarm();
             storage = Object.FindObjectOfType<HomeStorage>();
             game.Do("press HybridizationButton", "frames 2");
             Assert.True(HomeManagementPanel.IsOpen);

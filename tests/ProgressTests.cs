@@ -22,7 +22,7 @@ namespace Fenberio.Tests
         {
             using var game = new TestGame("MainScene");
             LocalLeaderboardService.SetPlayerName("阿花");
-            Gm(game, "day 3", "run settle victory");
+            game.Gm("day 3", "run settle victory");
 
             LocalLeaderboardEntry entry = Assert.Single(LocalLeaderboardService.LoadRankedEntries());
             Assert.Equal(("阿花", 3, true), (entry.PlayerName, entry.DayReached, entry.IsVictory));
@@ -60,7 +60,7 @@ namespace Fenberio.Tests
             using var game = new TestGame("MainScene");
             Assert.True(OnlineLeaderboardProvider.IsSessionActive);
             LocalLeaderboardService.SetPlayerName("阿花");
-            Gm(game, "day 4", "run settle victory");
+            game.Gm("day 4", "run settle victory");
             Assert.Contains("[RunResult] Global score submitted.", game.Log.ToString());
 
             GlobalLeaderboardEntry mine = TopEntries().Single(e => e.PlayerId == OnlineLeaderboardProvider.CurrentPlayerId);
@@ -73,7 +73,7 @@ namespace Fenberio.Tests
         {
             using var game = new TestGame("MainScene");
             LootLockerSDKManager.ResetStandIn();
-            Gm(game, "run settle victory");
+            game.Gm("run settle victory");
             Assert.Contains("Global score submission failed", game.Log.ToString());
             Assert.Single(LocalLeaderboardService.LoadRankedEntries());
         }
@@ -82,7 +82,7 @@ namespace Fenberio.Tests
         public void VictoryUnlocksItsAchievementOnce()
         {
             using var game = new TestGame("MainScene");
-            Gm(game, "run settle victory");
+            game.Gm("run settle victory");
             Assert.Equal(1, PlayerPrefs.GetInt("Fenberio.RunAchievement.first_victory"));
             Assert.Equal("本局新解锁成就（1）", GameHost.Find("RunResult/Panel/Summary/AchievementTitle").GetComponent<TMP_Text>().text);
 
@@ -99,7 +99,7 @@ namespace Fenberio.Tests
         public void CodexUnlockMarksTheEntryNewAndTheTitleOpensAndClosesTheBook()
         {
             using var game = new TestGame();
-            Gm(game, "Codex unlock Plant thorn_pea");
+            game.Gm("Codex unlock Plant thorn_pea");
             Assert.Equal(1, PlayerPrefs.GetInt("Fenberio.Compendium.Plant.thorn_pea"));
             Assert.True(CompendiumUnlockService.IsNew(CompendiumCategory.Plant, "thorn_pea"));
 
@@ -132,15 +132,8 @@ namespace Fenberio.Tests
             Assert.False(CompendiumUnlockService.IsUnlocked(CompendiumCategory.Enemy, "slime"));
             Assert.False(CompendiumUnlockService.IsFavorite(CompendiumCategory.Enemy, "slime"));
 
-            Gm(game, "Codex lock Plant all");
+            game.Gm("Codex lock Plant all");
             Assert.Equal("Locking an entire category is intentionally not supported.", GMLogBuffer.Entries.Last().Message);
-        }
-
-        private static void Gm(TestGame game, params string[] commands)
-        {
-            game.Do("key BackQuote");
-            foreach (string command in commands) game.Do("type " + command, "key Return");
-            game.Do("key BackQuote");
         }
 
         private static void Record(string id, string name, RunSettlementType type, int day, float damage, int kills) =>

@@ -19,7 +19,7 @@ namespace Fenberio.Tests
         [Fact]
         public void SpeedTogglesScaleAndStopTheClock()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             TimeController time = TimeController.Instance;
             game.Do("press Speed/Fast");
             Assert.Equal(2f, time.timeSpeedMultiplier);
@@ -37,43 +37,43 @@ namespace Fenberio.Tests
         [Fact]
         public void TheCalendarsEventsStartWithTheirDay()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             var planned = new List<WorldEventDefinition>();
             WorldEventSystem.Instance.GetEventsForDay(5, planned);
             Assert.NotEmpty(planned);
-            NewRun.Gm(game, "day 5");
+            game.Gm("day 5");
             Assert.All(planned, e => Assert.Contains(e, WorldEventSystem.Instance.ActiveEvents));
 
-            NewRun.Gm(game, "event Treasure on");
+            game.Gm("event Treasure on");
             Assert.Contains(WorldEventSystem.Instance.ActiveEvents, e => e.EventId == "treasure");
             Assert.Contains(Object.FindObjectsOfType<TreasureChest>(), c => c.name.Contains("Clone"));
-            NewRun.Gm(game, "event Treasure off");
+            game.Gm("event Treasure off");
             Assert.DoesNotContain(WorldEventSystem.Instance.ActiveEvents, e => e.EventId == "treasure");
         }
 
         [Fact]
         public void DroughtAndRainFollowTheirEvents()
         {
-            using var game = NewRun.Start();
-            NewRun.Gm(game, "event Drought on");
+            using var game = TestGame.InFarm();
+            game.Gm("event Drought on");
             Assert.True(DroughtWeatherController.IsDroughtActive);
-            NewRun.Gm(game, "event Drought off");
+            game.Gm("event Drought off");
             Assert.False(DroughtWeatherController.IsDroughtActive);
 
             var pond = Object.FindObjectOfType<WaterPond>();
             pond.GetComponent<WaterContainer>().SetWater(0);
-            NewRun.Gm(game, "event Rain on");
+            game.Gm("event Rain on");
             Assert.True(RainWeatherController.IsRaining);
             Assert.True(pond.IsFull);
-            NewRun.Gm(game, "event Rain off");
+            game.Gm("event Rain off");
             Assert.False(RainWeatherController.IsRaining);
         }
 
         [Fact]
         public void NightfallStartsTheDaysWave()
         {
-            using var game = NewRun.Start();
-            NewRun.Gm(game, "time 17.95");
+            using var game = TestGame.InFarm();
+            game.Gm("time 17.95");
             game.Do("wait 1");
             Assert.True(TimeController.Instance.IsNight);
             Assert.Equal(RunPhase.Night, RunDirector.Instance.Phase);
@@ -84,9 +84,9 @@ namespace Fenberio.Tests
         [Fact]
         public void PlayerAttacksKillAnEnemyThatDropsLoot()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             CharacterInventory player = NewRun.Player;
-            NewRun.Gm(game, "SpawnEnemy slime 1");
+            game.Gm("SpawnEnemy slime 1");
             CharacterNightEnemyAI enemy = CharacterNightEnemyAI.AllAlive.Single();
             enemy.transform.position = player.transform.position + Vector3.back;
             int coins = player.Coins;
@@ -99,7 +99,7 @@ namespace Fenberio.Tests
         [Fact]
         public void DawnPaysTheNightRewardAndCollectsTheLoan()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             PassNight(game, day: 3, coins: 10);
             Assert.Equal(4, TimeController.Instance.DayIndex);
             Assert.Equal(3, EconomyController.Instance.LastNightReward);
@@ -111,15 +111,15 @@ namespace Fenberio.Tests
         [Fact]
         public void PrepayingFromTheHudNeedsTheCoins()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             EconomyController economy = EconomyController.Instance;
             int debt = economy.GetOutstandingDebt();
-            NewRun.Gm(game, "coins 3");
+            game.Gm("coins 3");
             game.Do("press Debt/Prepay");
             Assert.Equal(3, NewRun.Player.Coins);
             Assert.Equal(debt, economy.GetOutstandingDebt());
 
-            NewRun.Gm(game, "coins 12");
+            game.Gm("coins 12");
             game.Do("press Debt/Prepay");
             Assert.Equal(7, NewRun.Player.Coins);
             Assert.Equal(debt - 5, economy.GetOutstandingDebt());
@@ -128,7 +128,7 @@ namespace Fenberio.Tests
         [Fact]
         public void LoanDefaultEndsTheRunInFailure()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             PassNight(game, day: 3, coins: 0);
             Assert.False(EconomyController.Instance.LastLoanPaid);
             Assert.Equal(RunSettlementType.LoanDefault, RunDirector.Instance.LastSettlement.Type);
@@ -139,7 +139,7 @@ namespace Fenberio.Tests
         [Fact]
         public void SurvivingTheLastNightSettlesAVictory()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             PassNight(game, day: 5, coins: 20);
             Assert.Equal(RunSettlementType.Victory, RunDirector.Instance.LastSettlement.Type);
             game.Do("wait 2");
@@ -154,7 +154,7 @@ namespace Fenberio.Tests
         [Fact]
         public void ADestroyedHomeFailsTheRunAndReturnsToTitle()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             var home = GameHostFind("World/Home").GetComponent<CharacterHealth>();
             home.TakeDamage(home.MaxHealth + 1f, null);
             game.Do("wait 1");
@@ -168,40 +168,26 @@ namespace Fenberio.Tests
         /// <summary>Sets the calendar day and runs its night from dusk to dawn through the clock.</summary>
         private static void PassNight(TestGame game, int day, int coins)
         {
-            NewRun.Gm(game, "day " + day);
-            NewRun.Gm(game, "time 17.95");
+            game.Gm("day " + day);
+            game.Gm("time 17.95");
             game.Do("wait 0.5");
-            NewRun.Gm(game, "coins " + coins);
-            NewRun.Gm(game, "time 5.95");
+            game.Gm("coins " + coins);
+            game.Gm("time 5.95");
             game.Do("wait 0.5");
         }
     }
 
-    /// <summary>The farm as a new run reaches it: MainScene with the appearance confirmed and the player spawned.</summary>
     internal static class NewRun
     {
-        public static TestGame Start()
-        {
-            var game = new TestGame("MainScene");
-            CharacterAppearanceSelection.ConfirmDefaultAppearance();
-            GameplayInputGate.EnterGameplay();
-            game.Do("wait 0.5", "press SkipTutorial", "wait 2");
-            return game;
-        }
-
         public static CharacterInventory Player => Object.FindObjectOfType<CharacterInventory>();
 
         /// <summary>Runs a night from dusk to dawn through the clock.</summary>
         public static void PassNight(TestGame game)
         {
-            Gm(game, "time 17.95");
+            game.Gm("time 17.95");
             game.Do("wait 0.5");
-            Gm(game, "time 5.95");
+            game.Gm("time 5.95");
             game.Do("wait 0.5");
         }
-
-        /// <summary>A command typed into the GM console.</summary>
-        public static void Gm(TestGame game, string command) =>
-            game.Do("key BackQuote", "type " + command, "key Return", "key BackQuote");
     }
 }

@@ -16,8 +16,8 @@ namespace Fenberio.Tests
         [Fact]
         public void MidnightCheckpointIsRestoredOnContinue()
         {
-            using var game = StartRun();
-            Gm(game, "day 3", "time 23.9");
+            using var game = TestGame.InFarm("gardener");
+            game.Gm("day 3", "time 23.9");
             game.Do("wait 1");
             RunSaveData save = RunSaveService.LoadFromFile();
             Assert.Equal(3, save.dayIndex);
@@ -36,20 +36,5 @@ namespace Fenberio.Tests
             Assert.False(Object.FindObjectOfType<TutorialDirector>().IsRunning);
         }
 
-        private static TestGame StartRun()
-        {
-            var game = new TestGame("MainScene");
-            CharacterAppearanceSelection.Confirm("gardener", string.Empty, string.Empty);
-            GameplayInputGate.EnterGameplay();
-            game.Do("wait 0.5", "press SkipTutorial", "wait 0.5");
-            return game;
-        }
-
-        private static void Gm(TestGame game, params string[] commands)
-        {
-            game.Do("key BackQuote");
-            foreach (string command in commands) game.Do("type " + command, "key Return");
-            game.Do("key BackQuote");
-        }
     }
 }

@@ -20,7 +20,7 @@ namespace Fenberio.Tests
         [Fact]
         public void EscapePausesTheRunAndSettingsChangedThereAreSaved()
         {
-            using var game = StartRun();
+            using var game = TestGame.InFarm("gardener");
             var pause = UnityEngine.Object.FindObjectOfType<PauseMenuView>();
             game.Do("key Escape");
             Assert.True(pause.IsOpen);
@@ -40,7 +40,7 @@ namespace Fenberio.Tests
         [Fact]
         public void PauseMenuRestartAsksFirstAndReturnToTitleUnpauses()
         {
-            using var game = StartRun();
+            using var game = TestGame.InFarm("gardener");
             var pause = UnityEngine.Object.FindObjectOfType<PauseMenuView>();
             game.Do("key Escape", "press Main/Restart");
             Assert.True(pause.IsRestartConfirmationVisible);
@@ -79,7 +79,7 @@ namespace Fenberio.Tests
         [Fact]
         public void JoystickCommandShowsTheMobileControlsAndAPauseBlocksThem()
         {
-            using var game = StartRun();
+            using var game = TestGame.InFarm("gardener");
             GameObject controls = PlatformBootstrap.MobileControlsRoot;
             Assert.NotNull(controls);
             Assert.False(controls.activeSelf);
@@ -92,13 +92,5 @@ namespace Fenberio.Tests
             Assert.False(group.blocksRaycasts);
         }
 
-        private static TestGame StartRun()
-        {
-            var game = new TestGame("MainScene");
-            CharacterAppearanceSelection.Confirm("gardener", string.Empty, string.Empty);
-            GameplayInputGate.EnterGameplay();
-            game.Do("wait 0.5", "press SkipTutorial", "wait 0.5");
-            return game;
-        }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using Fenberio.Appearance;
+using Fenberio.Gameplay;
 using Fenberio.Host;
 using Xunit;
 
@@ -31,6 +33,29 @@ namespace Fenberio.Tests
         }
 
         public string Screen() => GameHost.DescribeScreen();
+
+        /// <summary>
+        /// MainScene as character selection leaves it (the appearance confirmed, gameplay input on),
+        /// with the tutorial skipped at its prompt unless asked for.
+        /// </summary>
+        public static TestGame InFarm(string skinId = null, bool skipTutorial = true)
+        {
+            var game = new TestGame("MainScene");
+            if (skinId == null) CharacterAppearanceSelection.ConfirmDefaultAppearance();
+            else CharacterAppearanceSelection.Confirm(skinId, string.Empty, string.Empty);
+            GameplayInputGate.EnterGameplay();
+            game.Do("wait 0.5");
+            if (skipTutorial) game.Do("press SkipTutorial", "wait 2");
+            return game;
+        }
+
+        /// <summary>Commands typed into the GM console, opened and closed around them.</summary>
+        public TestGame Gm(params string[] commands)
+        {
+            Do("key BackQuote");
+            foreach (string command in commands) Do("type " + command, "key Return");
+            return Do("key BackQuote");
+        }
 
         public void Dispose()
         {

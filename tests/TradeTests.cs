@@ -13,9 +13,9 @@ namespace Fenberio.Tests
         [Fact]
         public void MerchantBuysRefreshesSellsAndRefusesWithoutCoins()
         {
-            using var game = NewRun.Start();
-            NewRun.Gm(game, "coins 20");
-            NewRun.Gm(game, "event Merchant on");
+            using var game = TestGame.InFarm();
+            game.Gm("coins 20");
+            game.Gm("event Merchant on");
             game.Do("wait 1.5");
             CharacterInventory player = NewRun.Player;
             var shop = Object.FindObjectOfType<MerchantShop>();
@@ -39,7 +39,7 @@ namespace Fenberio.Tests
             Assert.Equal(held - 1, player.Count(sold));
             Assert.True(player.Coins > coins);
 
-            NewRun.Gm(game, "coins 0");
+            game.Gm("coins 0");
             MerchantOffer second = shop.GetOffer(1);
             int before = Owned(second.Item);
             game.Do("press Offer2/PriceButton");
@@ -50,8 +50,8 @@ namespace Fenberio.Tests
         [Fact]
         public void QuestAcceptedAtTheBoardExpiresAfterItsDeadline()
         {
-            using var game = NewRun.Start();
-            NewRun.Gm(game, "event Quest on");
+            using var game = TestGame.InFarm();
+            game.Gm("event Quest on");
             var board = Object.FindObjectOfType<QuestBoard>();
             QuestDefinition quest = board.OfferedQuest;
             Assert.True(board.Interact(NewRun.Player.gameObject));
@@ -59,16 +59,16 @@ namespace Fenberio.Tests
             Assert.Equal(QuestState.Active, progress.State);
             Assert.False(board.HasPendingOffer);
 
-            NewRun.Gm(game, "day " + progress.DeadlineDay);
+            game.Gm("day " + progress.DeadlineDay);
             Assert.Equal(QuestState.Active, progress.State);
-            NewRun.Gm(game, "day " + (progress.DeadlineDay + 1));
+            game.Gm("day " + (progress.DeadlineDay + 1));
             Assert.Equal(QuestState.Expired, progress.State);
         }
 
         [Fact]
         public void AQuestKeptToItsGoalPaysItsReward()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             QuestSystem quests = QuestSystem.Instance;
             QuestDefinition quest = quests.Catalog.Quests.First(q => q.ObjectiveType == QuestObjectiveType.SurviveNight);
             Assert.True(quests.Accept(quest));
@@ -83,9 +83,9 @@ namespace Fenberio.Tests
         [Fact]
         public void ChestOpensOnceAndScattersItsRewards()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             CharacterInventory player = NewRun.Player;
-            NewRun.Gm(game, "event Treasure on");
+            game.Gm("event Treasure on");
             game.Do("wait 4");
             var chest = Object.FindObjectsOfType<TreasureChest>().First(c => c.CanInteract(player.gameObject));
             int coins = player.Coins, items = Total(player), pickups = Object.FindObjectsOfType<WorldPickup>().Length;
@@ -98,7 +98,7 @@ namespace Fenberio.Tests
         [Fact]
         public void WellTakesTheSelectedItemAndNothingWithoutOne()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             CharacterInventory player = NewRun.Player;
             var well = Object.FindObjectOfType<WishingWellOffering>();
             game.Do("key Alpha0");
@@ -115,9 +115,9 @@ namespace Fenberio.Tests
         [Fact]
         public void RiverGodExchangesTheSelectedItemOnce()
         {
-            using var game = NewRun.Start();
+            using var game = TestGame.InFarm();
             CharacterInventory player = NewRun.Player;
-            NewRun.Gm(game, "event river_god on");
+            game.Gm("event river_god on");
             game.Do("wait 3", "key Alpha4");
             var god = Object.FindObjectOfType<RiverGodExchange>();
             ItemDefinition offered = player.SelectedStack.Item;

@@ -13,21 +13,21 @@ namespace Fenberio.Tests
         [Fact]
         public void StartedTutorialStepsCanBeSkippedAndRestarted()
         {
-            using var game = StartRun();
+            using var game = TestGame.InFarm("gardener", skipTutorial: false);
             var director = Object.FindObjectOfType<TutorialDirector>();
             game.Do("press StartTutorial", "wait 1");
             Assert.Equal("HomeIntroduction", director.ActiveStepName);
             Assert.True(TutorialSecondaryInteractionGate.IsTutorialActive);
             Assert.False(GameplayActionGate.Allows(GameplayAction.Combat));
 
-            Gm(game, "tutorial skipstep");
+            game.Gm("tutorial skipstep").Do("wait 1");
             Assert.Equal("TreasureChest", director.ActiveStepName);
-            Gm(game, "tutorial skipall");
+            game.Gm("tutorial skipall").Do("wait 1");
             Assert.False(director.IsRunning);
             Assert.True(TutorialProgressService.IsCompleted(director.TutorialId));
             Assert.True(GameplayActionGate.Allows(GameplayAction.Combat));
 
-            Gm(game, "tutorial restart");
+            game.Gm("tutorial restart").Do("wait 1");
             Assert.False(TutorialProgressService.IsCompleted(director.TutorialId));
             Assert.NotNull(GameHost.Find("StartTutorial"));
         }
@@ -35,7 +35,7 @@ namespace Fenberio.Tests
         [Fact]
         public void TutorialSkippedAtThePromptIsCompletedWithItsChestRewards()
         {
-            using var game = StartRun();
+            using var game = TestGame.InFarm("gardener", skipTutorial: false);
             Assert.Equal(0, Object.FindObjectOfType<CharacterInventory>().Coins);
             game.Do("press SkipTutorial", "wait 1");
             Assert.False(Object.FindObjectOfType<TutorialDirector>().IsRunning);
@@ -44,16 +44,5 @@ namespace Fenberio.Tests
             Assert.True(GameplayActionGate.Allows(GameplayAction.All));
         }
 
-        private static TestGame StartRun()
-        {
-            var game = new TestGame("MainScene");
-            CharacterAppearanceSelection.Confirm("gardener", string.Empty, string.Empty);
-            GameplayInputGate.EnterGameplay();
-            game.Do("wait 0.5");
-            return game;
-        }
-
-        private static void Gm(TestGame game, string command) =>
-            game.Do("key BackQuote", "type " + command, "key Return", "key BackQuote", "wait 1");
     }
 }

@@ -1,0 +1,229 @@
+
+using System.Linq;
+using Fenberio.Appearance;
+using Fenberio.Exploration;
+using Fenberio.Farming;
+using Fenberio.Inventory;
+using Fenberio.World;
+using UnityEngine;
+using Xunit;
+
+namespace Fenberio.Tests
+{
+    /// <summary>Jobs 8-17 on the farm, worked on the cell ahead of the player.</summary>
+    public class FarmingTests
+    {
+        internal static CharacterInventory PlayerInventory => Object.FindObjectOfType<CharacterInventory>();
+
+        internal static int Count(string itemId) =>
+            Enumerable.Range(0, 10).Select(i => PlayerInventory.Hotbar.GetSlot(i))
+                .Where(s => !s.IsEmpty && s.Item.ItemId == itemId).Sum(s => s.Amount);
+
+        internal static void Select(TestGame game, string itemId)
+        {
+            int slot = Enumerable.Range(0, 10).First(i =>
+                !PlayerInventory.Hotbar.GetSlot(i).IsEmpty && PlayerInventory.Hotbar.GetSlot(i).Item.ItemId == itemId);
+            game.Do("key Alpha" + (slot + 1) % 10);
+        }
+
+        /// <summary>Walks with the WASD keys, a short press at a time, until within reach of target.</summary>
+        internal static void WalkTo(TestGame game, Vector3 target, float within)
+        {
+            for (int i = 0; i < 80; i++)
+            {
+                Vector3 d = target - PlayerInventory.transform.position;
+                if (new Vector2(d.x, d.z).magnitude <= within) return;
+                bool sideways = Mathf.Abs(d.x) > Mathf.Abs(d.z);
+                string key = sideways ? (d.x > 0f ? "D" : "A") : (d.z > 0f ? "W" : "S");
+                float seconds = Mathf.Clamp(Mathf.Abs(sideways ? d.x : d.z) / 3.25f, 0.05f, 0.3f);
+                game.Do(System.FormattableString.Invariant($"hold {key} {seconds:0.00}"));
+            }
+        }
+
+        private static FarmPlot[] Plots => Object.FindObjectsOfType<FarmPlot>();
+
+        /// <summary>A step towards the home, turning back to face down: the cell ahead, [0,-2], lies inside
+        /// the blank area around the home, where no wild plant grows.</summary>
+        internal static void StepIn(TestGame game) => game.Do("hold W 0.3", "hold S 0.05");
+
+        internal static PlantInstance TillAndPlant(TestGame game)
+        {
+            StepIn(game);
+            Select(game, "hoe");
+            game.Do("hold F 1");
+            Select(game, "seed.turnip");
+            game.Do("hold F 1.5");
+            return Object.FindObjectOfType<PlantInstance>();
+        }
+
+        [Fact]
+        public void HoeTillsTheCellAheadOnceAndAnOccupiedCellIsRefused()
+        {
+            using var game = TestGame.InFarm();
+            StepIn(game);
+            Select(game, "hoe");
+            game.Do("hold F 1");
+            FarmPlot plot = Assert.Single(Plots);
+            Assert.Equal(new Vector3(0f, 0.001f, -2f), plot.transform.position);
+            Assert.Equal(0, Count("hoe"));
+
+            game.Gm("GetItem hoe");
+            Select(game, "hoe");
+            game.Do("hold F 1");
+            Assert.Single(Plots);
+            Assert.Equal(1, Count("hoe"));
+        }
+
+        [Fact]
+        public void SeedIsPlantedOnTheFieldAndAFullFieldTakesNoSecond()
+        {
+            using var game = TestGame.InFarm();
+            int seeds = Count("seed.turnip");
+            PlantInstance plant = TillAndPlant(game);
+            Assert.NotNull(plant);
+            Assert.Equal("turnip", plant.Definition.PlantId);
+            Assert.Equal(1, Plots[0].PlantCount);
+            Assert.Equal(seeds - 1, Count("seed.turnip"));
+
+            game.Do("hold F 1.5");
+            Assert.Equal(1, Plots[0].PlantCount);
+            Assert.Equal(seeds - 1, Count("seed.turnip"));
+        }
+
+        [Fact]
+        public void WaterFromTheHotbarFillsTheFieldAndAFullFieldTakesNoMore()
+        {
+            using var game = TestGame.InFarm();
+            TillAndPlant(game);
+            game.Gm("GetItem water 2");
+            Select(game, "water");
+            game.Do("hold F 1");
+            FarmPlot plot = Plots[0];
+            Assert.Equal(plot.MaxStoredWater, plot.CurrentWater);
+            Assert.Equal(1, Count("water"));
+
+            game.Do("hold F 1");
+            Assert.Equal(1, Count("water"));
+        }
+
+        [Fact]
+        public void FertilizerGrowsThePlant()
+        {
+            using var game = TestGame.InFarm();
+            PlantInstance plant = TillAndPlant(game);
+            int fertilizer = Count("fertilizer");
+            Select(game, "fertilizer");
+            game.Do("key F", "wait 1.2");
+            Assert.NotEqual(PlantStage.Seed, plant.Stage);
+            Assert.Equal(fertilizer - 1, Count("fertilizer"));
+        }
+
+        [Fact]
+        public void HarvestingAMaturePlantPaysCoinsAndSeedsThroughItsDrops()
+        {
+            using var game = TestGame.InFarm();
+            TillAndPlant(game);
+            Select(game, "fertilizer");
+            game.Do("key F", "wait 1.2");
+            PlantInstance plant = Object.FindObjectOfType<PlantInstance>();
+            Assert.True(plant.IsMature);
+            int reward = plant.CurrentHarvestCoinReward;
+            int coins = PlayerInventory.Coins;
+            int seeds = Count("seed.turnip");
+
+            game.Do("key Alpha0", "hold F 1", "wait 2");
+            Assert.True(plant == null);
+            Assert.Equal(0, Plots[0].PlantCount);
+            Assert.Equal(coins + reward, PlayerInventory.Coins);
+            Assert.True(Count("seed.turnip") > seeds);
+            Assert.Empty(Object.FindObjectsOfType<WorldPickup>());
+        }
+
+        [Fact]
+        public void APlantOnADryFieldLosesVitalityAndDies()
+        {
+            using var game = TestGame.InFarm();
+            PlantInstance plant = TillAndPlant(game);
+            int vitality = plant.Vitality;
+            game.Gm("day 3");
+            game.Do("frames 2");
+            Assert.True(plant.IsAlive);
+            Assert.True(plant.Vitality < vitality);
+
+            game.Gm("day 12");
+            game.Do("wait 1");
+            Assert.True(plant == null || !plant.IsAlive);
+            Assert.Equal(0, Assert.Single(Plots).PlantCount);
+        }
+
+        [Fact]
+        public void AMatureWildPlantIsGatheredForItsSeeds()
+        {
+            using var game = TestGame.InFarm();
+            Vector3 start = PlayerInventory.transform.position;
+            WildPlantGatherable wild = Object.FindObjectsOfType<WildPlantGatherable>().Where(w => w.IsMature)
+                .OrderBy(w => Vector3.Distance(w.transform.position, start)).First();
+            string seed = wild.Definition.SeedItem.ItemId;
+            int seeds = Count(seed);
+            WalkTo(game, wild.transform.position, 0.6f);
+            game.Do("key Alpha0", "hold F 1.5", "wait 1.5");
+            Assert.True(Count(seed) > seeds);
+            Assert.False(wild != null && wild.GetComponent<GatherableObject>().IsGatherAvailable);
+        }
+
+        [Fact]
+        public void TheEmptyWateringCanIsFilledByRainAndAtThePond()
+        {
+            using var game = TestGame.InFarm();
+            var can = PlayerInventory.GetComponent<CharacterToolEquipment>();
+            can.SetWater(0f);
+            game.Gm("event rain on");
+            game.Do("frames 2");
+            Assert.Equal(can.WaterCapacity, can.CurrentWater);
+
+            game.Gm("event rain off");
+            can.SetWater(0f);
+            WalkTo(game, Object.FindObjectOfType<WaterPond>().InteractionTransform.position, 1f);
+            Select(game, "watering_can");
+            game.Do("hold F 1.5", "wait 1");
+            Assert.True(can.CurrentWater > 0f);
+        }
+
+        [Fact]
+        public void ShovelDigsAPondAndADigBesideItWidensIt()
+        {
+            using var game = TestGame.InFarm();
+            StepIn(game);
+            Select(game, "shovel");
+            game.Do("hold F 1.5");
+            WaterPond[] ponds = Object.FindObjectsOfType<WaterPond>();
+            Assert.Equal(2, ponds.Length);
+            Assert.Equal(0, Count("shovel"));
+            WaterPond dug = ponds.First(p => p.transform.position.x < 3f);
+            Assert.Equal(1, dug.CellCount);
+
+            game.Gm("GetItem shovel");
+            WalkTo(game, PlayerInventory.transform.position + Vector3.left, 0.1f);
+            game.Do("hold S 0.05");
+            Select(game, "shovel");
+            game.Do("hold F 1.5");
+            Assert.Equal(2, Object.FindObjectsOfType<WaterPond>().Length);
+            Assert.Equal(2, dug.CellCount);
+        }
+
+        [Fact]
+        public void FenceIsPlacedOnTheCellAheadAndNotTwice()
+        {
+            using var game = TestGame.InFarm();
+            int fences = Count("fence");
+            StepIn(game);
+            Select(game, "fence");
+            game.Do("hold F 1.5");
+            Assert.Single(Object.FindObjectsOfType<PlaceableWorldObject>());
+            Assert.Equal(fences - 1, Count("fence"));
+
+            game.Do("hold F 1.5");
+            Assert.Single(Object.FindObjectsOfType<PlaceableWorldObject>());
+        }
+    }
+}

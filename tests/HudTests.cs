@@ -1,0 +1,60 @@
+using Fenberio.Host;
+using Fenberio.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+using static Fenberio.Tests.FarmingTests;
+
+namespace Fenberio.Tests
+{
+    /// <summary>Job 45: what the HUD tells the player.</summary>
+    public class HudTests
+    {
+        private static string Label(string path) => GameHost.Find(path).GetComponent<TMP_Text>().text;
+
+        [Fact]
+        public void PromptClockDateCalendarToastAndAnnouncementFollowTheGame()
+        {
+            using var game = TestGame.InFarm();
+            Assert.Equal("按 F  管理仓库与杂交", Label("ExplorationHUD/Interaction"));
+
+            game.Gm("day 2");
+            game.Gm("time 13");
+            Assert.StartsWith("13:", Label("Timeline/Time"));
+            Assert.EndsWith("第 2 天", Label("Resources/Date"));
+            Assert.Contains(Object.FindObjectsOfType<FiveDayCalendarDayView>(), d => d.GetComponentInChildren<TMP_Text>().text == "第6天");
+
+            game.Do("press CameraFollowMode", "frames 2");
+            Assert.Equal("相机跟随模式：自由模式", Label("Feedback/Indicator/Message"));
+
+            game.Gm("event rain on");
+            game.Do("frames 2");
+            Assert.Equal("下雨", Label("Announcement/Visual/Message"));
+        }
+
+        [Fact]
+        public void RightClickOnAHotbarSlotTogglesTheItemDetails()
+        {
+            using var game = TestGame.InFarm();
+            GameObject slot = GameHost.Find("Hotbar/Slot1");
+            var details = Object.FindObjectOfType<WorldHoverDetailsView>();
+
+            RightClick(game, slot);
+            Assert.True(details.PanelRoot.gameObject.activeInHierarchy);
+            Assert.Equal("锄头", Label("DetailsPanel/Title"));
+
+            RightClick(game, slot);
+            Assert.False(details.PanelRoot.gameObject.activeInHierarchy);
+        }
+
+        private static void RightClick(TestGame game, GameObject target)
+        {
+            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right };
+            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerUpHandler);
+            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
+            game.Do("frames 3");
+        }
+    }
+}

@@ -1,0 +1,103 @@
+using Fenberio.Exploration;
+using Fenberio.Farming;
+using UnityEngine;
+using Xunit;
+using static Fenberio.Tests.FarmingTests;
+
+namespace Fenberio.Tests
+{
+    /// <summary>Jobs 5-7 and 41: walking, pathfinding, interacting and the hotbar, by the keys the player uses.</summary>
+    public class MovementTests
+    {
+        private static Transform Player => PlayerInventory.transform;
+
+        [Fact]
+        public void WasdKeysWalkThePlayer()
+        {
+            using var game = TestGame.InFarm();
+            game.Do("hold D 1");
+            Assert.InRange(Player.position.x, 2f, 3.5f);
+            Assert.Equal(-2f, Player.position.z, 2);
+
+            game.Do("hold W 0.5");
+            Assert.InRange(Player.position.z, -1.4f, -0.4f);
+        }
+
+        [Fact]
+        public void AutomaticWateringWalksAroundAFenceToTheDryField()
+        {
+            using var game = TestGame.InFarm();
+            // The field at [2,-2], the fence at [-1,-2] and the player west of it, inside the blank area around the home.
+            WalkTo(game, new Vector3(1.1f, 0f, -2f), 0.2f);
+            game.Do("hold D 0.05");
+            Select(game, "hoe");
+            game.Do("hold F 1");
+            Select(game, "seed.turnip");
+            game.Do("hold F 1.5");
+            game.Gm("GetItem water 1");
+            WalkTo(game, new Vector3(-1.9f, 0f, -2f), 0.2f);
+            game.Do("hold D 0.05");
+            Select(game, "fence");
+            game.Do("hold F 1.5");
+            FarmPlot plot = Object.FindObjectOfType<FarmPlot>();
+            Vector3 fence = Object.FindObjectOfType<Fenberio.World.PlaceableWorldObject>().transform.position;
+            Assert.Equal(new Vector3(-1f, 0f, -2f), new Vector3(fence.x, 0f, fence.z));
+
+            game.Do("key Tab");
+            Assert.True(AutomaticWateringMode.IsAutomatic);
+            float closest = float.MaxValue;
+            for (int i = 0; i < 90; i++)
+            {
+                game.Do("frames 1");
+                if (Mathf.Abs(Player.position.x - fence.x) < 0.5f) closest = Mathf.Min(closest, Mathf.Abs(Player.position.z - fence.z));
+            }
+
+            Assert.Equal(plot.MaxStoredWater, plot.CurrentWater);
+            Assert.Equal(0, Count("water"));
+            Assert.True(closest > 0.4f, "walked through the fence");
+        }
+
+        [Fact]
+        public void FStartsTheTimedInteractionAheadAndWalkingAwayCancelsIt()
+        {
+            using var game = TestGame.InFarm();
+            StepIn(game);
+            Select(game, "hoe");
+            game.Do("hold F 1");
+            Select(game, "seed.turnip");
+            FarmPlot plot = Object.FindObjectOfType<FarmPlot>();
+            var interaction = Player.GetComponent<CharacterInteraction>();
+
+            game.Do("key F");
+            Assert.True(interaction.IsInteracting);
+            Assert.Same(plot, interaction.ActiveInteractable);
+            game.Do("wait 0.3", "hold D 1");
+            Assert.False(interaction.IsInteracting);
+            Assert.Equal(0, plot.PlantCount);
+
+            game.Do("hold A 1", "key F", "wait 1.5");
+            Assert.Equal(1, plot.PlantCount);
+        }
+
+        [Fact]
+        public void NumberKeysSelectHotbarSlotsAndThePlacementModeFollows()
+        {
+            using var game = TestGame.InFarm();
+            game.Gm("GetItem tennis_racket");
+            var preview = Player.GetComponent<CharacterPlacementPreview>();
+
+            game.Do("key Alpha3");
+            Assert.Equal(2, PlayerInventory.SelectedSlot);
+            Assert.Equal("shovel", PlayerInventory.SelectedStack.Item.ItemId);
+            Assert.True(GameObject.Find("Slot3").GetComponent<UnityEngine.UI.Toggle>().isOn);
+            Assert.Equal(CharacterPlacementPreview.PlacementMode.Pond, preview.Mode);
+
+            game.Do("key Alpha1");
+            Assert.Equal(CharacterPlacementPreview.PlacementMode.Tilling, preview.Mode);
+
+            game.Do("key Alpha0");
+            Assert.Equal("tennis_racket", PlayerInventory.SelectedStack.Item.ItemId);
+            Assert.Equal(CharacterPlacementPreview.PlacementMode.None, preview.Mode);
+        }
+    }
+}
