@@ -26,6 +26,11 @@ namespace Fenberio.Tests
             Assert.Equal(ItemKind.Seed, result.Item.Kind);
             Assert.Equal(0, storage.Seeds.Count(left) + storage.Seeds.Count(right));
             Assert.Null(panel.LeftParentSeed);
+
+            ItemDefinition hybrid = result.Item;
+            int amount = result.Amount;
+            panel.QuickTransferResult(0);
+            Assert.Equal(amount, NewRun.Player.Hotbar.Count(hybrid));
         }
 
         [Fact]
