@@ -28,9 +28,9 @@ namespace Fenberio.Tests
             Assert.Null(panel.LeftParentSeed);
 
             ItemDefinition hybrid = result.Item;
-            int amount = result.Amount;
+            int expected = NewRun.Player.Hotbar.Count(hybrid) + result.Amount;
             panel.QuickTransferResult(0);
-            Assert.Equal(amount, NewRun.Player.Hotbar.Count(hybrid));
+            Assert.Equal(expected, NewRun.Player.Hotbar.Count(hybrid));
         }
 
         [Fact]
