@@ -12,12 +12,6 @@ namespace Unity.Collections
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
     public sealed class ReadOnlyAttribute : Attribute { }
 
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
-    public sealed class WriteOnlyAttribute : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class DeallocateOnJobCompletionAttribute : Attribute { }
-
     /// <summary>A fixed-length array; here backed by a managed array.</summary>
     public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
     {
@@ -59,12 +53,6 @@ namespace Unity.Collections
         internal int index;
     }
 
-    public struct NativeParallelMultiHashMapIterator<TKey> where TKey : struct, IEquatable<TKey>
-    {
-        internal TKey key;
-        internal int index;
-    }
-
     /// <summary>A key to many values map; here backed by a dictionary of lists.</summary>
     public struct NativeMultiHashMap<TKey, TValue> : IDisposable
         where TKey : struct, IEquatable<TKey> where TValue : struct
@@ -85,10 +73,6 @@ namespace Unity.Collections
             list.Add(value);
         }
 
-        public void Clear() => map?.Clear();
-        public bool ContainsKey(TKey key) => map != null && map.ContainsKey(key);
-        public int CountValuesForKey(TKey key) => map != null && map.TryGetValue(key, out var list) ? list.Count : 0;
-
         public bool TryGetFirstValue(TKey key, out TValue item, out NativeMultiHashMapIterator<TKey> it)
         {
             it = new NativeMultiHashMapIterator<TKey> { key = key, index = 0 };
@@ -96,47 +80,6 @@ namespace Unity.Collections
         }
 
         public bool TryGetNextValue(out TValue item, ref NativeMultiHashMapIterator<TKey> it)
-        {
-            if (map != null && map.TryGetValue(it.key, out var list) && it.index < list.Count)
-            {
-                item = list[it.index++];
-                return true;
-            }
-            item = default;
-            return false;
-        }
-
-        public void Dispose() { map = null; }
-    }
-
-    /// <summary>The newer name of the key to many values map.</summary>
-    public struct NativeParallelMultiHashMap<TKey, TValue> : IDisposable
-        where TKey : struct, IEquatable<TKey> where TValue : struct
-    {
-        private Dictionary<TKey, List<TValue>> map;
-
-        public NativeParallelMultiHashMap(int capacity, Allocator allocator)
-        {
-            map = new Dictionary<TKey, List<TValue>>(Math.Max(0, capacity));
-        }
-
-        public bool IsCreated => map != null;
-
-        public void Add(TKey key, TValue value)
-        {
-            if (!map.TryGetValue(key, out var list)) map[key] = list = new List<TValue>();
-            list.Add(value);
-        }
-
-        public void Clear() => map?.Clear();
-
-        public bool TryGetFirstValue(TKey key, out TValue item, out NativeParallelMultiHashMapIterator<TKey> it)
-        {
-            it = new NativeParallelMultiHashMapIterator<TKey> { key = key, index = 0 };
-            return TryGetNextValue(out item, ref it);
-        }
-
-        public bool TryGetNextValue(out TValue item, ref NativeParallelMultiHashMapIterator<TKey> it)
         {
             if (map != null && map.TryGetValue(it.key, out var list) && it.index < list.Count)
             {

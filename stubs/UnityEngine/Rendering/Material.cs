@@ -56,30 +56,8 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(string name, float value) => Globals.SetFloat(PropertyToID(name), value);
         public static void SetGlobalFloat(int nameID, float value) => Globals.SetFloat(nameID, value);
-        public static float GetGlobalFloat(string name) => Globals.GetFloat(PropertyToID(name));
-        public static float GetGlobalFloat(int nameID) => Globals.GetFloat(nameID);
-        public static void SetGlobalInt(string name, int value) => Globals.SetFloat(PropertyToID(name), value);
-        public static void SetGlobalInt(int nameID, int value) => Globals.SetFloat(nameID, value);
-        public static int GetGlobalInt(string name) => (int)Globals.GetFloat(PropertyToID(name));
-        public static int GetGlobalInt(int nameID) => (int)Globals.GetFloat(nameID);
-        public static void SetGlobalColor(string name, Color value) => Globals.SetColor(PropertyToID(name), value);
-        public static void SetGlobalColor(int nameID, Color value) => Globals.SetColor(nameID, value);
-        public static Color GetGlobalColor(string name) => Globals.GetColor(PropertyToID(name));
-        public static Color GetGlobalColor(int nameID) => Globals.GetColor(nameID);
         public static void SetGlobalVector(string name, Vector4 value) => Globals.SetVector(PropertyToID(name), value);
         public static void SetGlobalVector(int nameID, Vector4 value) => Globals.SetVector(nameID, value);
-        public static Vector4 GetGlobalVector(string name) => Globals.GetVector(PropertyToID(name));
-        public static Vector4 GetGlobalVector(int nameID) => Globals.GetVector(nameID);
-        public static void SetGlobalTexture(string name, Texture value) => Globals.SetTexture(PropertyToID(name), value);
-        public static void SetGlobalTexture(int nameID, Texture value) => Globals.SetTexture(nameID, value);
-        public static Texture GetGlobalTexture(string name) => Globals.GetTexture(PropertyToID(name));
-        public static Texture GetGlobalTexture(int nameID) => Globals.GetTexture(nameID);
-        public static void SetGlobalMatrix(string name, Matrix4x4 value) => Globals.SetMatrix(PropertyToID(name), value);
-        public static void SetGlobalMatrix(int nameID, Matrix4x4 value) => Globals.SetMatrix(nameID, value);
-        public static void EnableKeyword(string keyword) => Globals.Keywords.Add(keyword);
-        public static void DisableKeyword(string keyword) => Globals.Keywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => Globals.Keywords.Contains(keyword);
-        public static void WarmupAllShaders() { }
     }
 
     /// <summary>The values kept by a Material, a MaterialPropertyBlock or the shader globals.</summary>
@@ -90,8 +68,6 @@ namespace UnityEngine
         public readonly Dictionary<int, Vector4> Vectors = new Dictionary<int, Vector4>();
         public readonly Dictionary<int, Texture> Textures = new Dictionary<int, Texture>();
         public readonly Dictionary<int, Vector2> TextureOffsets = new Dictionary<int, Vector2>();
-        public readonly Dictionary<int, Vector2> TextureScales = new Dictionary<int, Vector2>();
-        public readonly Dictionary<int, Matrix4x4> Matrices = new Dictionary<int, Matrix4x4>();
         public readonly HashSet<string> Keywords = new HashSet<string>();
 
         public void SetFloat(int id, float v) => Floats[id] = v;
@@ -102,17 +78,14 @@ namespace UnityEngine
         public Vector4 GetVector(int id) => Vectors.TryGetValue(id, out var v) ? v : Colors.TryGetValue(id, out var c) ? new Vector4(c.r, c.g, c.b, c.a) : new Vector4(0f, 0f, 0f, 0f);
         public void SetTexture(int id, Texture v) => Textures[id] = v;
         public Texture GetTexture(int id) => Textures.TryGetValue(id, out var v) ? v : null;
-        public void SetMatrix(int id, Matrix4x4 v) => Matrices[id] = v;
-        public Matrix4x4 GetMatrix(int id) => Matrices.TryGetValue(id, out var v) ? v : default;
 
-        public bool Has(int id) => Floats.ContainsKey(id) || Colors.ContainsKey(id) || Vectors.ContainsKey(id) || Textures.ContainsKey(id) || Matrices.ContainsKey(id);
+        public bool Has(int id) => Floats.ContainsKey(id) || Colors.ContainsKey(id) || Vectors.ContainsKey(id) || Textures.ContainsKey(id);
 
-        public bool IsEmpty => Floats.Count == 0 && Colors.Count == 0 && Vectors.Count == 0 && Textures.Count == 0 && Matrices.Count == 0;
 
         public void Clear()
         {
             Floats.Clear(); Colors.Clear(); Vectors.Clear(); Textures.Clear();
-            TextureOffsets.Clear(); TextureScales.Clear(); Matrices.Clear();
+            TextureOffsets.Clear();
         }
 
         public void CopyFrom(ShaderProperties other)
@@ -123,8 +96,6 @@ namespace UnityEngine
             foreach (var p in other.Vectors) Vectors[p.Key] = p.Value;
             foreach (var p in other.Textures) Textures[p.Key] = p.Value;
             foreach (var p in other.TextureOffsets) TextureOffsets[p.Key] = p.Value;
-            foreach (var p in other.TextureScales) TextureScales[p.Key] = p.Value;
-            foreach (var p in other.Matrices) Matrices[p.Key] = p.Value;
             Keywords.Clear();
             foreach (var k in other.Keywords) Keywords.Add(k);
         }
@@ -186,12 +157,6 @@ namespace UnityEngine
             set => SetTextureOffset(MainTexId, value);
         }
 
-        public Vector2 mainTextureScale
-        {
-            get => GetTextureScale(MainTexId);
-            set => SetTextureScale(MainTexId, value);
-        }
-
         public int renderQueue
         {
             get => renderQueueOverride >= 0 ? renderQueueOverride : (shader != null ? shader.renderQueue : 2000);
@@ -233,33 +198,17 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => Properties.SetTexture(nameID, value);
         public Texture GetTexture(string name) => Properties.GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => Properties.GetTexture(nameID);
-        public void SetMatrix(string name, Matrix4x4 value) => Properties.SetMatrix(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => Properties.SetMatrix(nameID, value);
-        public Matrix4x4 GetMatrix(string name) => Properties.GetMatrix(Shader.PropertyToID(name));
-        public Matrix4x4 GetMatrix(int nameID) => Properties.GetMatrix(nameID);
 
         public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
         public void SetTextureOffset(int nameID, Vector2 value) => Properties.TextureOffsets[nameID] = value;
         public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
         public Vector2 GetTextureOffset(int nameID) => Properties.TextureOffsets.TryGetValue(nameID, out var v) ? v : new Vector2(0f, 0f);
-        public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
-        public void SetTextureScale(int nameID, Vector2 value) => Properties.TextureScales[nameID] = value;
-        public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
-        public Vector2 GetTextureScale(int nameID) => Properties.TextureScales.TryGetValue(nameID, out var v) ? v : new Vector2(1f, 1f);
 
         /// <summary>True for a property this material has been given (the stand-in's shaders declare none).</summary>
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => Properties.Has(nameID);
         public bool HasFloat(string name) => Properties.Floats.ContainsKey(Shader.PropertyToID(name));
         public bool HasFloat(int nameID) => Properties.Floats.ContainsKey(nameID);
-        public bool HasInt(string name) => HasFloat(name);
-        public bool HasInteger(string name) => HasFloat(name);
-        public bool HasColor(string name) => Properties.Colors.ContainsKey(Shader.PropertyToID(name));
-        public bool HasColor(int nameID) => Properties.Colors.ContainsKey(nameID);
-        public bool HasVector(string name) => Properties.Vectors.ContainsKey(Shader.PropertyToID(name));
-        public bool HasVector(int nameID) => Properties.Vectors.ContainsKey(nameID);
-        public bool HasTexture(string name) => Properties.Textures.ContainsKey(Shader.PropertyToID(name));
-        public bool HasTexture(int nameID) => Properties.Textures.ContainsKey(nameID);
 
         public void EnableKeyword(string keyword) => Properties.Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => Properties.Keywords.Remove(keyword);
@@ -270,16 +219,12 @@ namespace UnityEngine
             if (mat != null) Properties.CopyFrom(mat.Properties);
         }
 
-        public void SetOverrideTag(string tag, string val) { }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => defaultValue;
-        public bool SetPass(int pass) => true;
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly ShaderProperties Properties = new ShaderProperties();
 
-        public bool isEmpty => Properties.IsEmpty;
         public void Clear() => Properties.Clear();
 
         public void SetFloat(string name, float value) => Properties.SetFloat(Shader.PropertyToID(name), value);
@@ -302,20 +247,10 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => Properties.SetTexture(nameID, value);
         public Texture GetTexture(string name) => Properties.GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => Properties.GetTexture(nameID);
-        public void SetMatrix(string name, Matrix4x4 value) => Properties.SetMatrix(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => Properties.SetMatrix(nameID, value);
         public bool HasProperty(string name) => Properties.Has(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => Properties.Has(nameID);
         public bool HasFloat(string name) => Properties.Floats.ContainsKey(Shader.PropertyToID(name));
         public bool HasFloat(int nameID) => Properties.Floats.ContainsKey(nameID);
-        public bool HasInt(string name) => HasFloat(name);
-        public bool HasInt(int nameID) => HasFloat(nameID);
-        public bool HasColor(string name) => Properties.Colors.ContainsKey(Shader.PropertyToID(name));
-        public bool HasColor(int nameID) => Properties.Colors.ContainsKey(nameID);
-        public bool HasVector(string name) => Properties.Vectors.ContainsKey(Shader.PropertyToID(name));
-        public bool HasVector(int nameID) => Properties.Vectors.ContainsKey(nameID);
-        public bool HasTexture(string name) => Properties.Textures.ContainsKey(Shader.PropertyToID(name));
-        public bool HasTexture(int nameID) => Properties.Textures.ContainsKey(nameID);
 
         internal void CopyFrom(MaterialPropertyBlock other) => Properties.CopyFrom(other.Properties);
     }

@@ -126,7 +126,6 @@ namespace UnityEngine
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
-        public bool HasPropertyBlock() => propertyBlock != null && !propertyBlock.isEmpty;
 
         /// <summary>The local-space box this renderer covers; kinds of renderer override it.</summary>
         internal virtual Bounds LocalBoundsCore() => new Bounds(Vector3.zero, Vector3.zero);

@@ -305,15 +305,8 @@ namespace UnityEngine
 
         public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
         {
-            CheckReadable();
             if (colors == null) throw new ArgumentNullException(nameof(colors));
-            CheckBlock(x, y, blockWidth, blockHeight);
-            if (colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least width*height.", nameof(colors));
-            for (int row = 0; row < blockHeight; row++)
-            {
-                int dst = (y + row) * m_Width + x, src = row * blockWidth;
-                for (int col = 0; col < blockWidth; col++) m_Pixels[dst + col] = Store(colors[src + col]);
-            }
+            SetPixels(x, y, blockWidth, blockHeight, Array.ConvertAll(colors, c => (Color)c));
         }
 
         private void CheckBlock(int x, int y, int blockWidth, int blockHeight)
