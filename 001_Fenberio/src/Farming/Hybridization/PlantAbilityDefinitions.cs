@@ -57,7 +57,7 @@ namespace Fenberio.Farming.Hybridization
         /// <summary>
         /// Serialized by position, so this stays after NearestEnemiesInAnnulus.
         /// </summary>
-        [InspectorName("朝最近敌人方向的第一个友方植物")]
+        [InspectorName("直线方向上的第一个友方")]
         FirstAllyInLineToward
     }
 
