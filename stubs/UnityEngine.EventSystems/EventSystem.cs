@@ -128,10 +128,19 @@ namespace UnityEngine.EventSystems
             return m_CurrentInputModule != null && m_CurrentInputModule.IsPointerOverGameObject(pointerId);
         }
 
+        /// <summary>Host side: the object the pointer is over, whatever the rects say (the stand-in's layout groups
+        /// place no children, so siblings share one rect); null raycasts the graphics under the pointer.</summary>
+        public static GameObject pointerTarget { get; set; }
+
         /// <summary>Every raycast target under the pointer, the top-most first.</summary>
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
+            if (pointerTarget != null)
+            {
+                raycastResults.Add(new RaycastResult { gameObject = pointerTarget, module = pointerTarget.GetComponentInParent<BaseRaycaster>(), screenPosition = eventData.position });
+                return;
+            }
             BaseRaycaster.All.RemoveAll(r => r == null);
             foreach (BaseRaycaster module in BaseRaycaster.All.ToArray())
             {

@@ -258,14 +258,15 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// IMGUI without drawing. Host side: <see cref="ClickLabel"/> makes the next OnGUI pass's first button
-    /// (or toggle) with that label report a click; <see cref="DrawnTexts"/> and <see cref="DrawnButtons"/> hold
+    /// IMGUI without drawing. Host side: <see cref="ClickLabel"/> makes the next OnGUI pass's first (or n-th)
+    /// button or toggle with that label report a click; <see cref="DrawnTexts"/> and <see cref="DrawnButtons"/> hold
     /// what the current pass showed. Each pass starts when the player loop raises PlayerLoop.OnGuiPass.
     /// </summary>
     public static class GUI
     {
         private static string pendingClick;
         private static string activeClick;
+        private static int pendingSkip, activeSkip;
         private static string nextControlName;
         private static string focusedControl;
         private static GUISkin defaultSkin;
@@ -285,10 +286,11 @@ namespace UnityEngine
         internal static void HookPlayerLoop() => PlayerLoop.OnGuiPass += BeginPass;
 #pragma warning restore CA2255
 
-        /// <summary>For the host: the next OnGUI pass reports a click on the first button or toggle with this label.</summary>
-        public static void ClickLabel(string label)
+        /// <summary>For the host: the next OnGUI pass reports a click on the n-th button or toggle with this label.</summary>
+        public static void ClickLabel(string label, int nth = 1)
         {
             pendingClick = label ?? string.Empty;
+            pendingSkip = nth - 1;
             LastClickTaken = false;
         }
 
@@ -298,6 +300,7 @@ namespace UnityEngine
             DrawnTexts.Clear();
             DrawnButtons.Clear();
             activeClick = pendingClick;
+            activeSkip = pendingSkip;
             pendingClick = null;
             nextControlName = null;
             changed = false;
@@ -307,6 +310,7 @@ namespace UnityEngine
         internal static bool TakeClick(string label)
         {
             if (activeClick == null || !string.Equals(activeClick, label ?? string.Empty, StringComparison.Ordinal)) return false;
+            if (activeSkip-- > 0) return false;
             activeClick = null;
             LastClickTaken = true;
             changed = true;
