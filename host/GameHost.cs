@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Fenberio.World;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -75,6 +76,14 @@ namespace Fenberio.Host
                     Input.SetKey(ParseKey(args[0]), false);
                     PlayerLoop.Frame();
                     break;
+                case "down":
+                    Input.SetKey(ParseKey(arg), true);
+                    PlayerLoop.Frame();
+                    break;
+                case "up":
+                    Input.SetKey(ParseKey(arg), false);
+                    PlayerLoop.Frame();
+                    break;
                 case "type":
                     Input.SetInputString(arg);
                     PlayerLoop.Frame();
@@ -94,6 +103,13 @@ namespace Fenberio.Host
                 case "press":
                     Press(arg);
                     break;
+                case "drag":
+                    Drag(args);
+                    break;
+                case "scroll":
+                    Input.SetMouseScroll(new Vector2(0f, ParseFloat(arg)));
+                    PlayerLoop.Frame();
+                    break;
                 case "wait":
                     PlayerLoop.Seconds(ParseFloat(arg));
                     break;
@@ -106,21 +122,25 @@ namespace Fenberio.Host
                 case "quit":
                     return false;
                 default:
-                    output.WriteLine($"unknown command: {parts[0]} (key, hold, type, mouse, click, press, wait, frames, screen, quit)");
+                    output.WriteLine($"unknown command: {parts[0]} (key, hold, down, up, type, mouse, click, press, drag, scroll, wait, frames, screen, quit)");
                     break;
             }
 
             return !Application.QuitRequested;
         }
 
-        /// <summary>A pointer click on the UI object at that hierarchy path; else an IMGUI button with that label.</summary>
+        /// <summary>A pointer click on the UI object at that hierarchy path; else (or given "[gui] LABEL") an IMGUI
+        /// button with that label. "PATH#N" or "LABEL#N" takes the N-th of those with that path or label.</summary>
         public void Press(string path)
         {
-            GameObject target = Find(path);
+            bool gui = path.StartsWith("[gui] ");
+            GameObject target = gui ? null : Find(path);
             if (target == null)
             {
-                GUI.ClickLabel(path);
+                (string label, int nth) = Nth(gui ? path.Substring(6) : path);
+                GUI.ClickLabel(label, nth);
                 PlayerLoop.Frame();
+                if (!GUI.LastClickTaken) output.WriteLine($"press: nothing named {path}");
                 return;
             }
 
@@ -131,21 +151,72 @@ namespace Fenberio.Host
             PlayerLoop.Frame();
         }
 
-        /// <summary>The active object at "Root/Child/…", or the first active one whose path ends with it.</summary>
-        public static GameObject Find(string path)
+        /// <summary>
+        /// A left-button drag through the input module: pressed over FROM, carried to TO over ten frames, released
+        /// there. FROM and TO are each a path (the pointer is over that object, wherever its rect lies) or "X Y".
+        /// </summary>
+        private void Drag(string[] args)
         {
-            GameObject suffixMatch = null;
-            foreach (Transform root in Roots())
+            int split = IsNumber(args[0]) ? 2 : 1;
+            if (!TryPoint(args.Take(split).ToArray(), out Vector2 from, out GameObject fromTarget)
+                || !TryPoint(args.Skip(split).ToArray(), out Vector2 to, out GameObject toTarget)) return;
+            EventSystem.pointerTarget = fromTarget;
+            Input.SetMousePosition(from);
+            Input.SetMouseButton(0, true);
+            PlayerLoop.Frame();
+            EventSystem.pointerTarget = toTarget;
+            for (int i = 1; i <= 10; i++)
             {
-                foreach (Transform t in root.GetComponentsInChildren<Transform>(false))
-                {
-                    string full = PathOf(t);
-                    if (full == path) return t.gameObject;
-                    if (suffixMatch == null && (full.EndsWith("/" + path) || t.name == path)) suffixMatch = t.gameObject;
-                }
+                // An arc through a point 50 px aside, so the pointer passes the drag threshold even where FROM and TO share a rect.
+                Input.SetMousePosition(Vector2.Lerp(from, to, i / 10f) + new Vector2(50f * Mathf.Sin(Mathf.PI * i / 10f), 0f));
+                PlayerLoop.Frame();
             }
 
-            return suffixMatch;
+            Input.SetMouseButton(0, false);
+            PlayerLoop.Frame();
+            EventSystem.pointerTarget = null;
+        }
+
+        /// <summary>"X Y" as it is, or the screen point of the object at a path (the centre of a UI object's rect on
+        /// its overlay canvas, where world XY is screen XY), with the UI object the pointer is then over.</summary>
+        private bool TryPoint(string[] parts, out Vector2 point, out GameObject ui)
+        {
+            ui = null;
+            point = default;
+            if (parts.Length == 2 && IsNumber(parts[0]) && IsNumber(parts[1]))
+            {
+                point = new Vector2(ParseFloat(parts[0]), ParseFloat(parts[1]));
+                return true;
+            }
+
+            GameObject target = Find(string.Join(" ", parts));
+            if (target == null)
+            {
+                output.WriteLine($"drag: nothing named {string.Join(" ", parts)}");
+                return false;
+            }
+
+            var rect = target.transform as RectTransform;
+            ui = rect != null ? target : null;
+            point = rect != null ? rect.TransformPoint(rect.rect.center) : Camera.main.WorldToScreenPoint(target.transform.position);
+            return true;
+        }
+
+        /// <summary>The active objects at "Root/Child/…", else those whose path ends with it: the first, or the N-th of "PATH#N".</summary>
+        public static GameObject Find(string path)
+        {
+            (path, int nth) = Nth(path);
+            Transform[] all = Roots().SelectMany(root => root.GetComponentsInChildren<Transform>(false)).ToArray();
+            Transform[] matches = all.Where(t => PathOf(t) == path).ToArray();
+            if (matches.Length == 0) matches = all.Where(t => PathOf(t).EndsWith("/" + path)).ToArray();
+            return matches.Length >= nth ? matches[nth - 1].gameObject : null;
+        }
+
+        /// <summary>"NAME#N" as NAME and N; a name without a number suffix as itself and 1.</summary>
+        private static (string name, int nth) Nth(string path)
+        {
+            int hash = path.LastIndexOf('#');
+            return hash > 0 && int.TryParse(path.Substring(hash + 1), out int nth) && nth > 0 ? (path.Substring(0, hash), nth) : (path, 1);
         }
 
         public static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
@@ -159,7 +230,7 @@ namespace Fenberio.Host
             var sb = new StringBuilder();
             sb.AppendLine($"== scene {SceneManager.GetActiveScene().name}, time {Time.time:0.0}s, timeScale {Time.timeScale:0.##}");
             foreach (Transform root in Roots()) Describe(root, 0, sb);
-            foreach (string text in GUI.DrawnTexts) sb.AppendLine($"[gui] {text}");
+            foreach (string text in GUI.DrawnTexts) sb.AppendLine($"[gui] {text.TrimEnd().Replace("\n", "\n      ")}");
             return sb.ToString();
         }
 
@@ -178,14 +249,15 @@ namespace Fenberio.Host
             var field = t.GetComponent<TMP_InputField>();
             if (field != null) notes.Add($"[input \"{field.text}\"]");
             bool world = !(t is RectTransform);
-            if (world && depth <= 1) notes.Add($"at ({t.position.x:0.##}, {t.position.y:0.##}, {t.position.z:0.##})");
+            if (world && (depth <= 1 || t.GetComponent<Renderer>() != null || t.GetComponent<IWorldInteractable>() != null)) notes.Add($"at ({t.position.x:0.##}, {t.position.y:0.##}, {t.position.z:0.##})");
             if (notes.Count > 0 || depth == 0) sb.AppendLine($"{(depth == 0 ? string.Empty : "  ")}{PathOf(t)} {string.Join(" ", notes)}".TrimEnd());
-            if (world && depth >= 1) return;
             for (int i = 0; i < t.childCount; i++) Describe(t.GetChild(i), depth + 1, sb);
         }
 
         private static KeyCode ParseKey(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name.Trim(), true);
 
         private static float ParseFloat(string value) => float.Parse(value, CultureInfo.InvariantCulture);
+
+        private static bool IsNumber(string value) => float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
     }
 }
