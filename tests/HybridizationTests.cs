@@ -4,7 +4,6 @@ using Fenberio.Farming.Grafting;
 using Fenberio.Inventory;
 using Fenberio.UI;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 namespace Fenberio.Tests
@@ -12,13 +11,14 @@ namespace Fenberio.Tests
     public class HybridizationTests
     {
         [Fact]
-        public void HybridizingTwoParentsTurnsSixSeedsIntoAHybridResult()
+        public void PullingTheLeverOnTwoDraggedInParentsTurnsSixSeedsIntoAHybridResult()
         {
             using var game = OpenHybridization(out HomeStorage storage, out PlantHybridizationPanel panel);
-            ItemDefinition left = DragSeed(storage, 0, panel.LeftInput), right = DragSeed(storage, 1, panel.RightInput);
+            ItemDefinition left = DragSeed(game, storage, 0, "Left"), right = DragSeed(game, storage, 1, "Right");
             Allocate(game, "Left", 3);
             Allocate(game, "Right", 3);
-            game.Do("press Hybridization/Hybridize", "wait 3");
+            // The lever lies at the screen's centre; it pulls after 123 px down.
+            game.Do("drag SlotMachine/Lever 960 300", "wait 3");
 
             Assert.True(panel.HasPendingResult);
             ItemStack result = panel.ResultOutput.GetSlot(0);
@@ -37,8 +37,8 @@ namespace Fenberio.Tests
         public void TooFewSeedsAreRefusedAndNothingIsConsumed()
         {
             using var game = OpenHybridization(out HomeStorage storage, out PlantHybridizationPanel panel);
-            DragSeed(storage, 0, panel.LeftInput);
-            DragSeed(storage, 1, panel.RightInput);
+            DragSeed(game, storage, 0, "Left");
+            DragSeed(game, storage, 1, "Right");
             Allocate(game, "Left", 3);
             Allocate(game, "Right", 2);
             game.Do("press Hybridization/Hybridize", "wait 1");
@@ -88,16 +88,10 @@ namespace Fenberio.Tests
             return game;
         }
 
-        private static ItemDefinition DragSeed(HomeStorage storage, int slot, PlantHybridSeedInputView input)
+        private static ItemDefinition DragSeed(TestGame game, HomeStorage storage, int slot, string side)
         {
             ItemDefinition seed = storage.Seeds.GetSlot(slot).Item;
-            HotbarSlotView source = Object.FindObjectsOfType<HotbarSlotView>()
-                .First(view => view.BoundContainer == storage.Seeds && view.SlotIndex == slot);
-            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
-            ExecuteEvents.Execute(source.gameObject, data, ExecuteEvents.beginDragHandler);
-            ExecuteEvents.Execute(input.SeedSlot.gameObject, data, ExecuteEvents.dropHandler);
-            ExecuteEvents.Execute(source.gameObject, data, ExecuteEvents.endDragHandler);
-            PlayerLoop.Frame();
+            game.Do($"drag Storage/Slots/SlotTemplate(Clone)#{slot + 1} Hybridization/{side}/Seed");
             return seed;
         }
 

@@ -1,7 +1,6 @@
 using System.Linq;
 using Fenberio.Inventory;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 using static Fenberio.Tests.FarmingTests;
 
@@ -16,37 +15,30 @@ namespace Fenberio.Tests
             Enumerable.Range(0, Storage.Seeds.SlotCount).Select(Storage.Seeds.GetSlot)
                 .Where(s => !s.IsEmpty && s.Item.ItemId == itemId).Sum(s => s.Amount);
 
-        /// <summary>A shift-click on a slot view (the quick transfer), as the host's press does it.</summary>
-        private static void ShiftPress(TestGame game, GameObject slot)
-        {
-            Input.SetKey(KeyCode.LeftShift, true);
-            game.Do("frames 1");
-            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
-            ExecuteEvents.Execute(slot, data, ExecuteEvents.pointerDownHandler);
-            ExecuteEvents.Execute(slot, data, ExecuteEvents.pointerUpHandler);
-            ExecuteEvents.Execute(slot, data, ExecuteEvents.pointerClickHandler);
-            Input.SetKey(KeyCode.LeftShift, false);
-            game.Do("frames 1");
-        }
-
-        private static void ShiftPress(TestGame game, string path) => ShiftPress(game, Fenberio.Host.GameHost.Find(path));
+        /// <summary>The storage panel's slot view that holds the item, as a path for the host's commands.</summary>
+        private static string StorageSlot(string itemId) => "Storage/Slots/SlotTemplate(Clone)#" + (1 + Enumerable.Range(0, Storage.Seeds.SlotCount)
+            .First(i => !Storage.Seeds.GetSlot(i).IsEmpty && Storage.Seeds.GetSlot(i).Item.ItemId == itemId));
 
         [Fact]
-        public void ShiftClickDepositsAHotbarStackHomeAndTheStoragePanelHandsItBack()
+        public void StacksGoHomeAndBackByDragAndByShiftClick()
         {
             using var game = TestGame.InFarm();
-            int carried = Count("seed.sunflower");
-            int stored = Stored("seed.sunflower");
-            ShiftPress(game, "Hotbar/Slot9");
+            int all = Count("seed.sunflower") + Stored("seed.sunflower");
+            game.Do("down LeftShift", "press Hotbar/Slot9", "up LeftShift");
             Assert.Equal(0, Count("seed.sunflower"));
-            Assert.Equal(stored + carried, Stored("seed.sunflower"));
+            Assert.Equal(all, Stored("seed.sunflower"));
 
-            game.Do("press HybridizationButton", "wait 0.5");
-            int slot = Enumerable.Range(0, Storage.Seeds.SlotCount)
-                .First(i => !Storage.Seeds.GetSlot(i).IsEmpty && Storage.Seeds.GetSlot(i).Item.ItemId == "seed.sunflower");
-            ShiftPress(game, Fenberio.Host.GameHost.Find("Storage/Slots").transform.GetChild(slot).gameObject);
+            game.Do("press HybridizationButton", "wait 0.5", $"drag {StorageSlot("seed.sunflower")} Hotbar/Slot10");
             Assert.Equal(0, Stored("seed.sunflower"));
-            Assert.Equal(stored + carried, Count("seed.sunflower"));
+            Assert.Equal(all, Count("seed.sunflower"));
+
+            game.Do("drag Hotbar/Slot10 Storage/Slots/SlotTemplate(Clone)#36");
+            Assert.Equal(0, Count("seed.sunflower"));
+            Assert.Equal(all, Stored("seed.sunflower"));
+
+            game.Do("down LeftShift", $"press {StorageSlot("seed.sunflower")}", "up LeftShift");
+            Assert.Equal(0, Stored("seed.sunflower"));
+            Assert.Equal(all, Count("seed.sunflower"));
         }
 
         [Fact]
@@ -56,7 +48,7 @@ namespace Fenberio.Tests
             ItemCatalog.LoadDefault().TryFind("wood", out ItemDefinition wood);
             Storage.Seeds.Add(wood, 99999);
             int fertilizer = Count("fertilizer");
-            ShiftPress(game, "Hotbar/Slot4");
+            game.Do("down LeftShift", "press Hotbar/Slot4", "up LeftShift");
             Assert.Equal(fertilizer, Count("fertilizer"));
             Assert.Equal(0, Stored("fertilizer"));
         }
