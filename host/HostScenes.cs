@@ -87,15 +87,42 @@ namespace Fenberio.Host
             RectTransform content = Panel(panel, "Content");
             Set(view, "panel", content.gameObject);
             Set(view, "closeButton", Button(content, "Close", "关闭"));
+            // The tabs in CompendiumCategory's order; the view adds the event tab after them itself.
+            RectTransform categories = Panel(content, "Categories");
+            Set(view, "categoryButtons", new[]
+            {
+                Button(categories, "Plant", "植物"), Button(categories, "Enemy", "怪物"), Button(categories, "Item", "道具"),
+                Button(categories, "Skin", "皮肤"), Button(categories, "Outfit", "装扮"), Button(categories, "PlantPart", "词条"),
+            });
+            Set(view, "categoryTitle", Text(content, "CategoryTitle"));
+            // The filters in CompendiumEntryFilter's order.
+            RectTransform filters = Panel(content, "Filters");
+            Set(view, "filterToggles", new[]
+            {
+                Toggle(filters, "All", "全部"), Toggle(filters, "Unlocked", "已解锁"), Toggle(filters, "Locked", "未解锁"),
+                Toggle(filters, "Favorite", "收藏"), Toggle(filters, "NewlyUnlocked", "新解锁"),
+            });
             RectTransform grid = Panel(content, "Grid");
             Set(view, "gridRoot", grid);
             Button entry = Button(grid, "EntryTemplate", string.Empty);
             var entryView = entry.gameObject.AddComponent<CompendiumEntryView>();
             entryView.ConfigureReferences(entry, Image(entry.transform, "Icon"), Text(entry.transform, "Name"),
-                Text(entry.transform, "Locked"), Text(entry.transform, "New"));
+                Text(entry.transform, "Locked"), Text(entry.transform, "New", "新"), Toggle(entry.transform, "Favorite", "收藏"));
             Set(view, "entryTemplate", entryView);
+
+            RectTransform detail = Panel(content, "Detail");
+            Set(view, "detailIcon", Image(detail, "Icon"));
+            Set(view, "detailName", Text(detail, "Name"));
+            Set(view, "detailDescription", Text(detail, "Description"));
+            var plantDetails = Panel(detail, "PlantDetails").gameObject.AddComponent<PlantCompendiumDetailView>();
+            Set(view, "plantDetails", Set(plantDetails, "plantIdLabel", Text(plantDetails.transform, "PlantId")));
+            var categoryDetails = Panel(detail, "CategoryDetails").gameObject.AddComponent<CategoryCompendiumDetailView>();
+            Set(view, "categoryDetails", Set(categoryDetails, "description", Text(categoryDetails.transform, "Description")));
+            Set(view, "detailFavoriteToggle", Toggle(detail, "Favorite", "收藏"));
+
             RectTransform pagination = Panel(content, "Pagination");
             Set(view, "previousPageButton", Button(pagination, "Previous", "上一页"));
+            Set(view, "pageLabel", Text(pagination, "Page"));
             Set(view, "nextPageButton", Button(pagination, "Next", "下一页"));
             return view;
         }

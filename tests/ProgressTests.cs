@@ -114,6 +114,22 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void CompendiumCategoryShowsAnUnlockedItemWhoseFavouriteIsKept()
+        {
+            using var game = new TestGame();
+            game.Gm("Codex unlock Item wood");
+            game.Do("press Compendium", "press Categories/Item");
+            Assert.Equal("道具图鉴", Label("Compendium/Content/CategoryTitle"));
+            game.Do("press Grid/EntryTemplate(Clone)");
+            Assert.Equal("木材", Label("Compendium/Content/Detail/Name"));
+
+            game.Do("press Detail/Favorite", "press Filters/Favorite");
+            Assert.Equal(1, PlayerPrefs.GetInt("Fenberio.Compendium.Favorite.Item.wood"));
+            Assert.Equal("木材", Label("Grid/EntryTemplate(Clone)/Name"));
+            Assert.True(GameHost.Find("Grid/EntryTemplate(Clone)/Favorite").GetComponent<UnityEngine.UI.Toggle>().isOn);
+        }
+
+        [Fact]
         public void CompendiumUnlockSeenFavouriteAndLockRules()
         {
             using var game = new TestGame();
@@ -135,6 +151,8 @@ namespace Fenberio.Tests
             game.Gm("Codex lock Plant all");
             Assert.Equal("Locking an entire category is intentionally not supported.", GMLogBuffer.Entries.Last().Message);
         }
+
+        private static string Label(string path) => GameHost.Find(path).GetComponent<TMP_Text>().text;
 
         private static void Record(string id, string name, RunSettlementType type, int day, float damage, int kills) =>
             LocalLeaderboardService.RecordOrUpdate(id, name, new RunSettlementContext(type, day),
