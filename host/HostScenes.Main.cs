@@ -636,12 +636,8 @@ namespace Fenberio.Host
             var summary = summaryRoot.gameObject.AddComponent<RunDamageSummaryView>();
             summary.ConfigureReferences(Text(summaryRoot, "TotalDamage"), Text(summaryRoot, "Breakdown"), new RunDamageRowView[0],
                 Text(summaryRoot, "AchievementTitle"), Text(summaryRoot, "Achievements"));
-            RectTransform localRoot = Panel(resultPanel, "Leaderboard");
-            var local = localRoot.gameObject.AddComponent<RunLeaderboardPageView>();
-            local.ConfigureReferences(Text(localRoot, "Title"), Text(localRoot, "CurrentRank"), Text(localRoot, "Empty"),
-                new RunLeaderboardRowView[0], null);
-            RectTransform globalRoot = Panel(resultPanel, "GlobalLeaderboard");
-            var global = globalRoot.gameObject.AddComponent<RunGlobalLeaderboardPageView>();
+            RunLeaderboardPageView local = LocalLeaderboard(resultPanel, "Leaderboard");
+            RunGlobalLeaderboardPageView global = GlobalLeaderboard(resultPanel, "GlobalLeaderboard");
             result.ConfigureReferences(resultPanel.gameObject, Text(resultPanel, "Title"), Text(resultPanel, "Message"), summary, local,
                 Button(resultPanel, "SummaryTab", "总结"), Button(resultPanel, "LeaderboardTab", "排行榜"),
                 Button(resultPanel, "ContinueEndless", "继续无尽"), Button(resultPanel, "Restart", "重新开始"),

@@ -131,16 +131,38 @@ namespace Fenberio.Host
         {
             RectTransform shell = Panel(parent, "LeaderboardShell");
             var view = shell.gameObject.AddComponent<TitleLeaderboardView>();
-            RectTransform localRoot = Panel(shell, "Local");
-            var local = localRoot.gameObject.AddComponent<RunLeaderboardPageView>();
-            local.ConfigureReferences(Text(localRoot, "Title"), Text(localRoot, "CurrentRank"), Text(localRoot, "Empty"),
-                new RunLeaderboardRowView[0], null);
-            RectTransform globalRoot = Panel(shell, "Global");
-            var global = globalRoot.gameObject.AddComponent<RunGlobalLeaderboardPageView>();
             view.ConfigureReferences(Button(shell, "LocalTab", "本地"), Button(shell, "GlobalTab", "全球"),
-                Button(shell, "Close", "关闭"), local, global);
+                Button(shell, "Close", "关闭"), LocalLeaderboard(shell, "Local"), GlobalLeaderboard(shell, "Global"));
             shell.gameObject.SetActive(false);
             return view;
+        }
+
+        /// <summary>The local ranking page with its first row, which the page clones for further runs.</summary>
+        internal static RunLeaderboardPageView LocalLeaderboard(Transform parent, string name)
+        {
+            RectTransform root = Panel(parent, name);
+            var page = root.gameObject.AddComponent<RunLeaderboardPageView>();
+            RectTransform rowRoot = Panel(root, "LeaderboardRow1", true);
+            var row = rowRoot.gameObject.AddComponent<RunLeaderboardRowView>();
+            row.ConfigureReferences(rowRoot.GetComponent<Image>(), Text(rowRoot, "Rank"), Text(rowRoot, "Name"), Text(rowRoot, "Day"), null);
+            page.ConfigureReferences(Text(root, "Title"), Text(root, "CurrentRank"), Text(root, "Empty"), new[] { row }, null);
+            return page;
+        }
+
+        /// <summary>The online ranking page with its first row, which the page clones for further players.</summary>
+        internal static RunGlobalLeaderboardPageView GlobalLeaderboard(Transform parent, string name)
+        {
+            RectTransform root = Panel(parent, name);
+            var page = root.gameObject.AddComponent<RunGlobalLeaderboardPageView>();
+            Set(page, "titleLabel", Text(root, "Title"));
+            Set(page, "currentRankLabel", Text(root, "CurrentRank"));
+            Set(page, "emptyLabel", Text(root, "Empty"));
+            RectTransform rowRoot = Panel(root, "GlobalLeaderboardRow1", true);
+            var row = rowRoot.gameObject.AddComponent<RunGlobalLeaderboardRowView>();
+            row.ConfigureReferences(rowRoot.GetComponent<Image>(), Text(rowRoot, "Rank"), Text(rowRoot, "Name"), Text(rowRoot, "Day"),
+                Text(rowRoot, "Result"), Text(rowRoot, "Damage"));
+            Set(page, "rows", new[] { row });
+            return page;
         }
 
         private static void BuildBackgroundIntroduction()

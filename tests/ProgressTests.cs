@@ -18,7 +18,7 @@ namespace Fenberio.Tests
     public class ProgressTests
     {
         [Fact]
-        public void SettledRunIsRecordedOnTheLocalLeaderboardAndShownOnTheTitle()
+        public void SettledRunIsListedOnBothLeaderboardsOfTheResultAndTheTitle()
         {
             using var game = new TestGame("MainScene");
             LocalLeaderboardService.SetPlayerName("阿花");
@@ -28,11 +28,17 @@ namespace Fenberio.Tests
             Assert.Equal(("阿花", 3, true), (entry.PlayerName, entry.DayReached, entry.IsVictory));
             Assert.Contains("\"playerName\": \"阿花\"", File.ReadAllText(LocalLeaderboardService.StoragePath));
             game.Do("press LeaderboardTab");
-            Assert.StartsWith("本局排名 #1", GameHost.Find("RunResult/Panel/Leaderboard/CurrentRank").GetComponent<TMP_Text>().text);
+            Assert.StartsWith("本局排名 #1", Label("RunResult/Panel/Leaderboard/CurrentRank"));
+            Assert.Equal(("阿花", "3 天"), Row("RunResult/Panel/Leaderboard/LeaderboardRow1"));
+            game.Do("press RunResult/Panel/GlobalTab");
+            Assert.Equal(("阿花", "3 天"), Row("RunResult/Panel/GlobalLeaderboard/GlobalLeaderboardRow1"));
 
             UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
             game.Do("frames 1", "press Leaderboard");
-            Assert.Equal("本地排行榜  (1)", GameHost.Find("LeaderboardShell/Local/Title").GetComponent<TMP_Text>().text);
+            Assert.Equal("本地排行榜  (1)", Label("LeaderboardShell/Local/Title"));
+            Assert.Equal(("阿花", "3 天"), Row("LeaderboardShell/Local/LeaderboardRow1"));
+            game.Do("press LeaderboardShell/GlobalTab");
+            Assert.Equal(("阿花", "3 天"), Row("LeaderboardShell/Global/GlobalLeaderboardRow1"));
         }
 
         [Fact]
@@ -153,6 +159,8 @@ namespace Fenberio.Tests
         }
 
         private static string Label(string path) => GameHost.Find(path).GetComponent<TMP_Text>().text;
+
+        private static (string, string) Row(string path) => (Label(path + "/Name"), Label(path + "/Day"));
 
         private static void Record(string id, string name, RunSettlementType type, int day, float damage, int kills) =>
             LocalLeaderboardService.RecordOrUpdate(id, name, new RunSettlementContext(type, day),
