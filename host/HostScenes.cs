@@ -185,7 +185,10 @@ namespace Fenberio.Host
             var view = canvas.gameObject.AddComponent<CharacterAppearanceSelectionView>();
             Set(view, "panel", panel.gameObject);
             Set(view, "previewImage", Image(panel, "Preview"));
-            Set(view, "skinGridRoot", Panel(panel, "Skins"));
+            // The skin cards sit in the carousel's content, which a swipe slides.
+            RectTransform carouselRoot = Panel(panel, "SkinCarousel");
+            RectTransform skins = Panel(carouselRoot, "Content");
+            Set(view, "skinGridRoot", skins);
             Set(view, "hatGridRoot", Panel(panel, "Hats"));
             Set(view, "clothingGridRoot", Panel(panel, "Clothing"));
             Set(view, "optionTemplate", OptionTemplate(panel));
@@ -202,9 +205,8 @@ namespace Fenberio.Host
             Set(dialog, "cancelButton", Button(visual, "No", "取消"));
             Set(view, "confirmationDialog", dialog);
 
-            RectTransform carouselRoot = Panel(panel, "SkinCarousel");
             var carousel = carouselRoot.gameObject.AddComponent<CharacterSkinCarousel>();
-            carousel.Configure(view, Panel(carouselRoot, "Content"));
+            carousel.Configure(view, skins, Panel(carouselRoot, "SelectionIndicator", true));
             view.ConfigureSelectionPresentation(carousel, OptionTemplate(panel), Image(panel, "LeftHand"), Image(panel, "RightHand"));
             view.ConfigureSceneFlow(Button(panel, "ReturnToTitle", "返回标题"));
             canvas.gameObject.SetActive(true);
