@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using Fenberio.Combat;
 using Fenberio.Core;
 using Fenberio.Economy;
@@ -676,7 +677,7 @@ namespace Fenberio.Host
             Set(director, "tutorialInitialTreasureChestContent", Resources.Load<TreasureChestContentDefinition>("Treasure/StarterChest"));
             Set(director, "hud", tutorialHud);
             Set(director, "entryPrompt", prompt);
-            Set(director, "steps", new TutorialStepBehaviour[]
+            var steps = new TutorialStepBehaviour[]
             {
                 Object("HomeIntroduction", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialHomeIntroductionStep>(),
                 Object("TreasureChest", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialTreasureChestInteractionStep>(),
@@ -684,7 +685,11 @@ namespace Fenberio.Host
                 Object("CollectWater", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialCollectWaterStep>(),
                 Object("WaterPlantedPlot", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialWaterPlantedPlotStep>(),
                 Object("FirstNightDefense", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialFirstNightDefenseStep>(),
-            });
+            };
+            // Each step's dialogue pages, the serialized fields the scene holds on the step's object.
+            foreach (TutorialStepBehaviour step in steps)
+                JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(Resources.DataRoot, "Tutorials", step.name + ".json")), step);
+            Set(director, "steps", steps);
             return canvas;
         }
 

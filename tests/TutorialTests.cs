@@ -3,6 +3,7 @@ using Fenberio.Gameplay;
 using Fenberio.Host;
 using Fenberio.Inventory;
 using Fenberio.Tutorials;
+using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -30,6 +31,22 @@ namespace Fenberio.Tests
             game.Gm("tutorial restart").Do("wait 1");
             Assert.False(TutorialProgressService.IsCompleted(director.TutorialId));
             Assert.NotNull(GameHost.Find("StartTutorial"));
+        }
+
+        [Fact]
+        public void ChestStepWaitsUntilThePlayerOpensTheStarterChest()
+        {
+            using var game = TestGame.InFarm("gardener", skipTutorial: false);
+            var director = Object.FindObjectOfType<TutorialDirector>();
+            game.Do("press StartTutorial", "wait 2", "click 200 300", "wait 5");
+            Assert.Equal("TreasureChest", director.ActiveStepName);
+            Assert.Equal("打开宝箱", GameHost.Find("TutorialHud/Visual/Objective").GetComponent<TMP_Text>().text);
+            Assert.Equal(0, NewRun.Player.Coins);
+
+            // Beside the chest with an empty hand, F opens it.
+            game.Do("hold A 1.2", "hold W 0.3", "key Alpha0", "key F", "wait 5");
+            Assert.Equal(5, NewRun.Player.Coins);
+            Assert.Equal("PlantSeed", director.ActiveStepName);
         }
 
         [Fact]
