@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using Fenberio.Combat;
 using Fenberio.Core;
 using Fenberio.Economy;
@@ -636,12 +637,8 @@ namespace Fenberio.Host
             var summary = summaryRoot.gameObject.AddComponent<RunDamageSummaryView>();
             summary.ConfigureReferences(Text(summaryRoot, "TotalDamage"), Text(summaryRoot, "Breakdown"), new RunDamageRowView[0],
                 Text(summaryRoot, "AchievementTitle"), Text(summaryRoot, "Achievements"));
-            RectTransform localRoot = Panel(resultPanel, "Leaderboard");
-            var local = localRoot.gameObject.AddComponent<RunLeaderboardPageView>();
-            local.ConfigureReferences(Text(localRoot, "Title"), Text(localRoot, "CurrentRank"), Text(localRoot, "Empty"),
-                new RunLeaderboardRowView[0], null);
-            RectTransform globalRoot = Panel(resultPanel, "GlobalLeaderboard");
-            var global = globalRoot.gameObject.AddComponent<RunGlobalLeaderboardPageView>();
+            RunLeaderboardPageView local = LocalLeaderboard(resultPanel, "Leaderboard");
+            RunGlobalLeaderboardPageView global = GlobalLeaderboard(resultPanel, "GlobalLeaderboard");
             result.ConfigureReferences(resultPanel.gameObject, Text(resultPanel, "Title"), Text(resultPanel, "Message"), summary, local,
                 Button(resultPanel, "SummaryTab", "总结"), Button(resultPanel, "LeaderboardTab", "排行榜"),
                 Button(resultPanel, "ContinueEndless", "继续无尽"), Button(resultPanel, "Restart", "重新开始"),
@@ -680,7 +677,7 @@ namespace Fenberio.Host
             Set(director, "tutorialInitialTreasureChestContent", Resources.Load<TreasureChestContentDefinition>("Treasure/StarterChest"));
             Set(director, "hud", tutorialHud);
             Set(director, "entryPrompt", prompt);
-            Set(director, "steps", new TutorialStepBehaviour[]
+            var steps = new TutorialStepBehaviour[]
             {
                 Object("HomeIntroduction", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialHomeIntroductionStep>(),
                 Object("TreasureChest", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialTreasureChestInteractionStep>(),
@@ -688,7 +685,11 @@ namespace Fenberio.Host
                 Object("CollectWater", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialCollectWaterStep>(),
                 Object("WaterPlantedPlot", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialWaterPlantedPlotStep>(),
                 Object("FirstNightDefense", tutorialRoot, typeof(RectTransform)).AddComponent<TutorialFirstNightDefenseStep>(),
-            });
+            };
+            // Each step's dialogue pages, the serialized fields the scene holds on the step's object.
+            foreach (TutorialStepBehaviour step in steps)
+                JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(Resources.DataRoot, "Tutorials", step.name + ".json")), step);
+            Set(director, "steps", steps);
             return canvas;
         }
 

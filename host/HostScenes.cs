@@ -87,15 +87,42 @@ namespace Fenberio.Host
             RectTransform content = Panel(panel, "Content");
             Set(view, "panel", content.gameObject);
             Set(view, "closeButton", Button(content, "Close", "关闭"));
+            // The tabs in CompendiumCategory's order; the view adds the event tab after them itself.
+            RectTransform categories = Panel(content, "Categories");
+            Set(view, "categoryButtons", new[]
+            {
+                Button(categories, "Plant", "植物"), Button(categories, "Enemy", "怪物"), Button(categories, "Item", "道具"),
+                Button(categories, "Skin", "皮肤"), Button(categories, "Outfit", "装扮"), Button(categories, "PlantPart", "词条"),
+            });
+            Set(view, "categoryTitle", Text(content, "CategoryTitle"));
+            // The filters in CompendiumEntryFilter's order.
+            RectTransform filters = Panel(content, "Filters");
+            Set(view, "filterToggles", new[]
+            {
+                Toggle(filters, "All", "全部"), Toggle(filters, "Unlocked", "已解锁"), Toggle(filters, "Locked", "未解锁"),
+                Toggle(filters, "Favorite", "收藏"), Toggle(filters, "NewlyUnlocked", "新解锁"),
+            });
             RectTransform grid = Panel(content, "Grid");
             Set(view, "gridRoot", grid);
             Button entry = Button(grid, "EntryTemplate", string.Empty);
             var entryView = entry.gameObject.AddComponent<CompendiumEntryView>();
             entryView.ConfigureReferences(entry, Image(entry.transform, "Icon"), Text(entry.transform, "Name"),
-                Text(entry.transform, "Locked"), Text(entry.transform, "New"));
+                Text(entry.transform, "Locked"), Text(entry.transform, "New", "新"), Toggle(entry.transform, "Favorite", "收藏"));
             Set(view, "entryTemplate", entryView);
+
+            RectTransform detail = Panel(content, "Detail");
+            Set(view, "detailIcon", Image(detail, "Icon"));
+            Set(view, "detailName", Text(detail, "Name"));
+            Set(view, "detailDescription", Text(detail, "Description"));
+            var plantDetails = Panel(detail, "PlantDetails").gameObject.AddComponent<PlantCompendiumDetailView>();
+            Set(view, "plantDetails", Set(plantDetails, "plantIdLabel", Text(plantDetails.transform, "PlantId")));
+            var categoryDetails = Panel(detail, "CategoryDetails").gameObject.AddComponent<CategoryCompendiumDetailView>();
+            Set(view, "categoryDetails", Set(categoryDetails, "description", Text(categoryDetails.transform, "Description")));
+            Set(view, "detailFavoriteToggle", Toggle(detail, "Favorite", "收藏"));
+
             RectTransform pagination = Panel(content, "Pagination");
             Set(view, "previousPageButton", Button(pagination, "Previous", "上一页"));
+            Set(view, "pageLabel", Text(pagination, "Page"));
             Set(view, "nextPageButton", Button(pagination, "Next", "下一页"));
             return view;
         }
@@ -104,16 +131,38 @@ namespace Fenberio.Host
         {
             RectTransform shell = Panel(parent, "LeaderboardShell");
             var view = shell.gameObject.AddComponent<TitleLeaderboardView>();
-            RectTransform localRoot = Panel(shell, "Local");
-            var local = localRoot.gameObject.AddComponent<RunLeaderboardPageView>();
-            local.ConfigureReferences(Text(localRoot, "Title"), Text(localRoot, "CurrentRank"), Text(localRoot, "Empty"),
-                new RunLeaderboardRowView[0], null);
-            RectTransform globalRoot = Panel(shell, "Global");
-            var global = globalRoot.gameObject.AddComponent<RunGlobalLeaderboardPageView>();
             view.ConfigureReferences(Button(shell, "LocalTab", "本地"), Button(shell, "GlobalTab", "全球"),
-                Button(shell, "Close", "关闭"), local, global);
+                Button(shell, "Close", "关闭"), LocalLeaderboard(shell, "Local"), GlobalLeaderboard(shell, "Global"));
             shell.gameObject.SetActive(false);
             return view;
+        }
+
+        /// <summary>The local ranking page with its first row, which the page clones for further runs.</summary>
+        internal static RunLeaderboardPageView LocalLeaderboard(Transform parent, string name)
+        {
+            RectTransform root = Panel(parent, name);
+            var page = root.gameObject.AddComponent<RunLeaderboardPageView>();
+            RectTransform rowRoot = Panel(root, "LeaderboardRow1", true);
+            var row = rowRoot.gameObject.AddComponent<RunLeaderboardRowView>();
+            row.ConfigureReferences(rowRoot.GetComponent<Image>(), Text(rowRoot, "Rank"), Text(rowRoot, "Name"), Text(rowRoot, "Day"), null);
+            page.ConfigureReferences(Text(root, "Title"), Text(root, "CurrentRank"), Text(root, "Empty"), new[] { row }, null);
+            return page;
+        }
+
+        /// <summary>The online ranking page with its first row, which the page clones for further players.</summary>
+        internal static RunGlobalLeaderboardPageView GlobalLeaderboard(Transform parent, string name)
+        {
+            RectTransform root = Panel(parent, name);
+            var page = root.gameObject.AddComponent<RunGlobalLeaderboardPageView>();
+            Set(page, "titleLabel", Text(root, "Title"));
+            Set(page, "currentRankLabel", Text(root, "CurrentRank"));
+            Set(page, "emptyLabel", Text(root, "Empty"));
+            RectTransform rowRoot = Panel(root, "GlobalLeaderboardRow1", true);
+            var row = rowRoot.gameObject.AddComponent<RunGlobalLeaderboardRowView>();
+            row.ConfigureReferences(rowRoot.GetComponent<Image>(), Text(rowRoot, "Rank"), Text(rowRoot, "Name"), Text(rowRoot, "Day"),
+                Text(rowRoot, "Result"), Text(rowRoot, "Damage"));
+            Set(page, "rows", new[] { row });
+            return page;
         }
 
         private static void BuildBackgroundIntroduction()
@@ -136,7 +185,10 @@ namespace Fenberio.Host
             var view = canvas.gameObject.AddComponent<CharacterAppearanceSelectionView>();
             Set(view, "panel", panel.gameObject);
             Set(view, "previewImage", Image(panel, "Preview"));
-            Set(view, "skinGridRoot", Panel(panel, "Skins"));
+            // The skin cards sit in the carousel's content, which a swipe slides.
+            RectTransform carouselRoot = Panel(panel, "SkinCarousel");
+            RectTransform skins = Panel(carouselRoot, "Content");
+            Set(view, "skinGridRoot", skins);
             Set(view, "hatGridRoot", Panel(panel, "Hats"));
             Set(view, "clothingGridRoot", Panel(panel, "Clothing"));
             Set(view, "optionTemplate", OptionTemplate(panel));
@@ -153,9 +205,8 @@ namespace Fenberio.Host
             Set(dialog, "cancelButton", Button(visual, "No", "取消"));
             Set(view, "confirmationDialog", dialog);
 
-            RectTransform carouselRoot = Panel(panel, "SkinCarousel");
             var carousel = carouselRoot.gameObject.AddComponent<CharacterSkinCarousel>();
-            carousel.Configure(view, Panel(carouselRoot, "Content"));
+            carousel.Configure(view, skins, Panel(carouselRoot, "SelectionIndicator", true));
             view.ConfigureSelectionPresentation(carousel, OptionTemplate(panel), Image(panel, "LeftHand"), Image(panel, "RightHand"));
             view.ConfigureSceneFlow(Button(panel, "ReturnToTitle", "返回标题"));
             canvas.gameObject.SetActive(true);
