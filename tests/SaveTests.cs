@@ -5,6 +5,7 @@ using Fenberio.Gameplay;
 using Fenberio.Inventory;
 using Fenberio.Tutorials;
 using Fenberio.UI;
+using Fenberio.World;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -34,6 +35,23 @@ namespace Fenberio.Tests
             Assert.Equal(coins, Object.FindObjectOfType<CharacterInventory>().Coins);
             Assert.Equal("gardener", CharacterAppearanceSelection.SkinId);
             Assert.False(Object.FindObjectOfType<TutorialDirector>().IsRunning);
+        }
+
+        [Fact]
+        public void ContinueRestoresTheScenePondInPlaceWithItsWater()
+        {
+            using var game = TestGame.InFarm();
+            var pond = Object.FindObjectOfType<WaterPond>();
+            FarmingTests.WalkTo(game, pond.InteractionTransform.position, 1f);
+            game.Do("key Alpha0", "hold F 1.5", "wait 1");
+            game.Gm("time 23.9");
+            game.Do("wait 1");
+            int water = Assert.Single(RunSaveService.LoadFromFile().ponds).water;
+
+            SceneTransitionLoader.LoadTitleScene();
+            game.Do("wait 4", "press Continue", "wait 4");
+            WaterPond restored = Assert.Single(Object.FindObjectsOfType<WaterPond>());
+            Assert.Equal(water, restored.CurrentWater);
         }
 
     }

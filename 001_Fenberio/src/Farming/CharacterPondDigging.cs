@@ -297,6 +297,7 @@ public sealed class CharacterPondDigging : MonoBehaviour, ICharacterControl
 
     /// <summary>
     /// Recreates a destroyed pond's complete footprint and water amount without inventory or audio requirements.
+    /// A pond that still holds a saved cell (the scene's own) is restored into instead of beside.
     /// </summary>
     public bool RestorePond(System.Collections.Generic.IReadOnlyList<Vector2Int> cells, int water)
     {
@@ -314,12 +315,24 @@ public sealed class CharacterPondDigging : MonoBehaviour, ICharacterControl
         Vector2 excavationSize = ExcavationSize;
 
         WaterPond pond = null;
-        // Cells are rebuilt in list order. The first creates the pond and later ones expand it.
+        var activePonds = WaterPond.AllActive;
+        for (int p = 0; p < activePonds.Count && pond == null; p++)
+        {
+            for (int i = 0; i < cells.Count && pond == null; i++)
+            {
+                if (activePonds[p] != null && activePonds[p].ContainsCell(cells[i], gridOrigin, gridCellSize, gridPlane))
+                    pond = activePonds[p];
+            }
+        }
+
+        // Cells are rebuilt in list order. The first creates the pond, unless one already holds a
+        // saved cell, and later ones expand it; cells the pond holds are left as they are.
         // Each cut is prepared against the cells already restored, just as TryDig uses the
         // adjacent pond.
         for (int i = 0; i < cells.Count; i++)
         {
             Vector2Int coordinate = cells[i];
+            if (pond != null && pond.ContainsCell(coordinate, gridOrigin, gridCellSize, gridPlane)) continue;
             Vector3 centerWorld = LandGridCell.GridToWorld(
                 coordinate, gridOrigin, gridCellSize, planeCoordinate, gridPlane);
 
