@@ -97,6 +97,19 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void TheBrutesHeavyStrikeLandsWithItsDamageMultiplier()
+        {
+            using var game = TestGame.InFarm();
+            var health = NewRun.Player.GetComponent<CharacterHealth>();
+            game.Gm("SpawnEnemy brute 1");
+            CharacterNightEnemyAI brute = CharacterNightEnemyAI.AllAlive.Single();
+            brute.transform.position = NewRun.Player.transform.position + Vector3.back;
+            var pattern = brute.GetComponent<CharacterEnemyAttackPattern>();
+            game.Do("wait 4");
+            Assert.Equal(health.MaxHealth - pattern.Attack.Damage * pattern.DamageMultiplier, health.Health);
+        }
+
+        [Fact]
         public void DawnPaysTheNightRewardAndCollectsTheLoan()
         {
             using var game = TestGame.InFarm();

@@ -6,8 +6,8 @@ using UnityEngine;
 namespace Fenberio.Combat
 {
     /// <summary>
-    /// Decides how an enemy's attack on a locked target resolves. Melee and HeavyStrike are handed
-    /// entirely to CharacterAttack. The other modes start a prepared attack on CharacterAttack, then resolve
+    /// Decides how an enemy's attack on a locked target resolves. Melee is handed entirely to
+    /// CharacterAttack. The other modes start a prepared attack on CharacterAttack, then resolve
     /// here once their own delay runs out.
     /// </summary>
     [DisallowMultipleComponent]
@@ -177,7 +177,7 @@ namespace Fenberio.Combat
             if (!IsReady || !attack.CanTarget(target))
                 return false;
 
-            if (mode == EnemyAttackMode.Melee || mode == EnemyAttackMode.HeavyStrike)
+            if (mode == EnemyAttackMode.Melee)
             {
                 return attack.TryAttackLockedTarget(target, impactDelay, impactRangePadding);
             }
