@@ -172,6 +172,22 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void DoubleClickedWildPlantStartsAnAutoGatherThatPassesYoungPlantsAndFinishes()
+        {
+            using var game = TestGame.InFarm();
+            Vector3 start = PlayerInventory.transform.position;
+            WildPlantGatherable wild = Object.FindObjectsOfType<WildPlantGatherable>().Where(w => w.IsMature)
+                .OrderBy(w => Vector3.Distance(w.transform.position, start)).First();
+            string seed = wild.Definition.SeedItem.ItemId;
+            int seeds = Count(seed);
+            Vector3 at = Camera.main.WorldToScreenPoint(wild.transform.position);
+            string click = $"click {(int)at.x} {(int)at.y}";
+            game.Do("key Alpha0", click, click, "wait 20");
+            Assert.True(Count(seed) > seeds);
+            Assert.False(PlayerInventory.GetComponent<CharacterAutoGatherController>().IsActive);
+        }
+
+        [Fact]
         public void TheEmptyWateringCanIsFilledByRainAndAtThePond()
         {
             using var game = TestGame.InFarm();

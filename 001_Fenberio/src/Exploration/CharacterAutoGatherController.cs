@@ -892,9 +892,12 @@ namespace Fenberio.Exploration
         {
             // The pattern match uses C# null, so a destroyed component still passes it. The
             // following `!= null` uses Unity's overloaded equality and rejects destroyed objects.
+            // A young wild plant answers CanInteract only to show its not-ready message, so it must
+            // be mature, as on the drag path.
             return target is Behaviour behaviour
                    && behaviour != null
                    && behaviour.isActiveAndEnabled
+                   && (target is not WildPlantGatherable wildPlant || wildPlant.IsMature)
                    && target.CanInteract(gameObject);
         }
 
