@@ -40,9 +40,10 @@ namespace Fenberio.Host
 
         public static void Register()
         {
-            // Missing art: one blank sprite where the plant parts name theirs (grafting builds on it).
+            // Missing art: one blank sprite where the plant parts name theirs (grafting builds on it),
+            // at a pixels per unit that keeps a composed plant (a 1024-pixel canvas) in its 1 m cell.
             var blank = new Texture2D(32, 48);
-            Resources.Register("Sprites/PlantPartPlaceholder", Sprite.Create(blank, new Rect(0f, 0f, 32f, 48f), new Vector2(0.5f, 0f)));
+            Resources.Register("Sprites/PlantPartPlaceholder", Sprite.Create(blank, new Rect(0f, 0f, 32f, 48f), new Vector2(0.5f, 0f), 1024f));
             WorldPickup itemPickup = BuildPickup("ItemPickup", WorldPickup.PickupType.Item);
             WorldPickup coinPickup = BuildPickup("CoinPickup", WorldPickup.PickupType.Coins);
             Finish(ItemPickup, itemPickup.gameObject);
@@ -82,6 +83,18 @@ namespace Fenberio.Host
             var go = new GameObject("Visual");
             go.transform.SetParent(parent, false);
             return go.AddComponent<SpriteRenderer>();
+        }
+
+        /// <summary>
+        /// A "Visual" with a blank placeholder sprite of width × height metres (a pixel a metre),
+        /// standing on its bottom edge, or lying flat on the ground around its centre.
+        /// </summary>
+        internal static SpriteRenderer Visual(Transform parent, int width, int height, bool flat = false)
+        {
+            SpriteRenderer visual = Visual(parent);
+            visual.sprite = Sprite.Create(new Texture2D(width, height), new Rect(0f, 0f, width, height), new Vector2(0.5f, flat ? 0.5f : 0f), 1f);
+            if (flat) visual.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
+            return visual;
         }
 
         /// <summary>Takes the object out of the scene as a prefab asset, active so its clones are.</summary>
@@ -139,7 +152,7 @@ namespace Fenberio.Host
             go.AddComponent<BoxCollider2D>().isTrigger = true;
             var pond = go.AddComponent<WaterPond>();
             go.GetComponent<GatherableObject>().ConfigureDropPrefab(itemPickup);
-            Visual(go.transform);
+            Visual(go.transform, 1, 1, true);
             return pond;
         }
 

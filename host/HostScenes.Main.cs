@@ -79,7 +79,7 @@ namespace Fenberio.Host
             home.transform.position = Vector3.zero;
             // Attackers reach the home from the edge of its capsule (CharacterAttack).
             home.AddComponent<CapsuleCollider>().radius = 1f;
-            HostPrefabs.Visual(home.transform);
+            HostPrefabs.Visual(home.transform, 2, 2);
             home.AddComponent<CharacterHealth>().Configure(CombatFaction.Home, 100f);
             home.AddComponent<EnemyObjective>().Configure(EnemyObjectiveKind.Home);
             Set(home.AddComponent<HomeStorage>(), "enableManualInteraction", true);
@@ -103,20 +103,20 @@ namespace Fenberio.Host
             var pond = Object("WaterPond", world.transform);
             pond.transform.position = new Vector3(4f, 0f, 0f);
             pond.AddComponent<BoxCollider2D>().isTrigger = true;
-            HostPrefabs.Visual(pond.transform);
+            HostPrefabs.Visual(pond.transform, 1, 1, true);
             pond.AddComponent<WaterPond>().Configure(6, 6, FindItem(ItemKind.Water));
             pond.GetComponent<GatherableObject>().ConfigureDropPrefab(itemPickup);
 
             var board = Object("QuestBoard", world.transform);
             board.transform.position = new Vector3(-2f, 0f, 4f);
             board.AddComponent<BoxCollider>();
-            HostPrefabs.Visual(board.transform);
+            HostPrefabs.Visual(board.transform, 1, 1);
             board.AddComponent<QuestBoard>().Configure(quests, FindEvent(WorldEventCategory.Quest), itemPickup, coinPickup);
 
             var well = Object("WishingWell", world.transform);
             well.transform.position = new Vector3(-5f, 0f, -3f);
             well.AddComponent<BoxCollider>();
-            HostPrefabs.Visual(well.transform);
+            HostPrefabs.Visual(well.transform, 1, 1);
             var offering = well.AddComponent<WishingWellOffering>();
             offering.ConfigureEvent(EventById("wishing_well"));
             Set(offering, "rewardDrop", HostPrefabs.RewardDrop(itemPickup));
