@@ -151,6 +151,8 @@ namespace Fenberio.Host
             GameObject go = Root("WaterPond");
             go.AddComponent<BoxCollider2D>().isTrigger = true;
             var pond = go.AddComponent<WaterPond>();
+            // The water it gives; a dug pond starts empty.
+            pond.Configure(World.WaterPond.MaxWaterPerCell, 0, Resources.Load<ItemDefinition>("Items/Water"));
             go.GetComponent<GatherableObject>().ConfigureDropPrefab(itemPickup);
             Visual(go.transform, 1, 1, true);
             return pond;

@@ -212,6 +212,18 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void ADugPondFilledByRainGivesWater()
+        {
+            using var game = TestGame.InFarm();
+            StepIn(game);
+            Select(game, "shovel");
+            game.Do("hold F 1.5");
+            game.Gm("event rain on");
+            game.Do("frames 2", "key Alpha0", "hold F 1.5", "wait 2");
+            Assert.True(Count("water") > 0);
+        }
+
+        [Fact]
         public void FenceIsPlacedOnTheCellAheadAndNotTwice()
         {
             using var game = TestGame.InFarm();
