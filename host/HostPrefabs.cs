@@ -291,7 +291,10 @@ namespace Fenberio.Host
             go.AddComponent<BoxCollider>();
             Visual(go.transform);
             if (kind == PlaceableWorldObjectKind.Obstacle) go.AddComponent<CharacterObstacle>();
-            Set(go.AddComponent<PlaceableWorldObject>(), "kind", kind);
+            var placeable = go.AddComponent<PlaceableWorldObject>();
+            Set(placeable, "kind", kind);
+            // The name a save stores and Continue finds the prefab by.
+            Set(placeable, "displayName", name);
             return go;
         }
 

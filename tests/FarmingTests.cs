@@ -42,6 +42,8 @@ namespace Fenberio.Tests
 
         private static FarmPlot[] Plots => Object.FindObjectsOfType<FarmPlot>();
 
+        internal static PlaceableWorldObject[] Placed => Object.FindObjectsOfType<PlaceableWorldObject>();
+
         /// <summary>A step towards the home, turning back to face down: the cell ahead, [0,-2], lies inside
         /// the blank area around the home, where no wild plant grows.</summary>
         internal static void StepIn(TestGame game) => game.Do("hold W 0.3", "hold S 0.05");

@@ -36,5 +36,17 @@ namespace Fenberio.Tests
             Assert.False(Object.FindObjectOfType<TutorialDirector>().IsRunning);
         }
 
+        [Fact]
+        public void APlacedFenceStandsAgainAfterContinue()
+        {
+            using var game = TestGame.InFarm();
+            FarmingTests.StepIn(game);
+            FarmingTests.Select(game, "fence");
+            game.Do("hold F 1.5");
+            game.Gm("day 3", "time 23.9");
+            game.Do("wait 1", "key Escape", "press ReturnToTitle", "wait 4", "press Continue", "wait 4");
+            Assert.True(RunSaveService.RestoredThisSession);
+            Assert.Equal(new Vector3(0f, 0f, -2f), Assert.Single(FarmingTests.Placed).transform.position);
+        }
     }
 }
