@@ -80,6 +80,8 @@ namespace Fenberio.Host
             // Attackers reach the home from the edge of its capsule (CharacterAttack).
             home.AddComponent<CapsuleCollider>().radius = 1f;
             HostPrefabs.Visual(home.transform, 2, 2);
+            // Its cell is taken: nothing is tilled, dug or placed inside the home.
+            home.AddComponent<LandGridCell>();
             home.AddComponent<CharacterHealth>().Configure(CombatFaction.Home, 100f);
             home.AddComponent<EnemyObjective>().Configure(EnemyObjectiveKind.Home);
             Set(home.AddComponent<HomeStorage>(), "enableManualInteraction", true);
@@ -117,6 +119,7 @@ namespace Fenberio.Host
             well.transform.position = new Vector3(-5f, 0f, -3f);
             well.AddComponent<BoxCollider>();
             HostPrefabs.Visual(well.transform, 1, 1);
+            well.AddComponent<LandGridCell>();
             var offering = well.AddComponent<WishingWellOffering>();
             offering.ConfigureEvent(EventById("wishing_well"));
             Set(offering, "rewardDrop", HostPrefabs.RewardDrop(itemPickup));
