@@ -128,6 +128,9 @@ namespace Fenberio.Host
             // around the home and the fields beside it.
             PlacementArea(world.transform, "WildArea", ResourcePlacementPolygonType.Global, 10f);
             PlacementArea(world.transform, "HomeArea", ResourcePlacementPolygonType.Blank, 5f);
+            // Two trees in the wild area to gather wood from.
+            Tree(world.transform, new Vector3(-7f, 0f, 1f), itemPickup);
+            Tree(world.transform, new Vector3(-8f, 0f, -2f), itemPickup);
             // A fixed layout, so a run's wild plants stand where they stood the last time.
             Set(Object("WildPlants", world.transform).AddComponent<WildPlantResourceDirector>(), "randomSeed", 1);
 
@@ -176,6 +179,20 @@ namespace Fenberio.Host
                 new Vector2(-halfSize, -halfSize), new Vector2(-halfSize, halfSize),
                 new Vector2(halfSize, halfSize), new Vector2(halfSize, -halfSize)
             });
+        }
+
+        /// <summary>A resource gathered three times for wood, each time a pickup.</summary>
+        private static void Tree(Transform parent, Vector3 position, WorldPickup itemPickup)
+        {
+            var tree = Object("Tree", parent);
+            tree.transform.position = position;
+            tree.AddComponent<BoxCollider2D>().isTrigger = true;
+            HostPrefabs.Visual(tree.transform, 1, 2);
+            tree.AddComponent<LandGridCell>();
+            tree.AddComponent<GatherableObject>();
+            var resource = tree.AddComponent<HarvestableResource>();
+            resource.Initialize(WorldPickup.PickupType.Item, 3, Resources.Load<ItemDefinition>("Items/Wood"));
+            Set(resource, "dropPrefab", itemPickup);
         }
 
         private static void EnemySpawner(Transform parent, string id, Vector3 position, WorldPickup itemPickup, WorldPickup coinPickup)

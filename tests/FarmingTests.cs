@@ -174,6 +174,18 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void WoodIsGatheredFromATree()
+        {
+            using var game = TestGame.InFarm();
+            HarvestableResource tree = Object.FindObjectsOfType<HarvestableResource>()
+                .OrderBy(t => Vector3.Distance(t.transform.position, PlayerInventory.transform.position)).First();
+            WalkTo(game, tree.transform.position, 1f);
+            game.Do("key Alpha0", "hold F 1", "wait 2");
+            Assert.Equal(1, Count("wood"));
+            Assert.Equal(2, tree.RemainingHarvests);
+        }
+
+        [Fact]
         public void TheEmptyWateringCanIsFilledByRainAndAtThePond()
         {
             using var game = TestGame.InFarm();
