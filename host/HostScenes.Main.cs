@@ -724,6 +724,9 @@ namespace Fenberio.Host
                 plants != null ? new List<PlantDefinition>(plants.Plants).ToArray() : null,
                 enemies != null ? new List<EnemyDefinition>(enemies.Enemies).ToArray() : null,
                 Resources.Load<GameObject>(HostPrefabs.Player), gym.AuthoringVersion);
+            // The test plant and monster stand within reach of each other (the thorn pea's is 3 m).
+            Set(gym, "selectedPlantSpawnPosition", new Vector3(-1f, 0f, 5.15f));
+            Set(gym, "selectedEnemySpawnPosition", new Vector3(1f, 0f, 5.15f));
             EventSystem();
             root.SetActive(true);
         }
