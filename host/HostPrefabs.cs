@@ -171,7 +171,19 @@ namespace Fenberio.Host
             go.AddComponent<CharacterInteractionSensor>();
             go.AddComponent<CharacterInteraction>();
             go.AddComponent<CharacterItemPlacement>();
-            go.AddComponent<CharacterPlacementPreview>();
+            // The placement previews: a cell for the field and the pond, the plant's sprite, and a
+            // copy of the obstacle's prefab.
+            var preview = go.AddComponent<CharacterPlacementPreview>();
+            Set(preview, "fieldPreview", Preview(go.transform, "FieldPreview", true));
+            Set(preview, "plantPreview", Preview(go.transform, "PlantPreview", false));
+            Set(preview, "pondPreview", Preview(go.transform, "PondPreview", true));
+            SpriteRenderer obstaclePreview = Preview(go.transform, "ObstaclePreview", false);
+            Set(preview, "obstaclePreview", obstaclePreview);
+            Set(preview, "obstacleVisualPreview", obstaclePreview.gameObject.AddComponent<ObstaclePlacementPreview>());
+            // Over the head: the speech bubble and the progress of a hold-F action.
+            NpcSpeechBubbleView.Create(go.transform, new Vector3(0f, 1.5f, 0f), null).name = "PlayerSpeechBubble";
+            go.AddComponent<PlayerInteractionSpeechBubble>();
+            ProgressView(go.transform);
             go.AddComponent<CharacterInventory>();
             go.AddComponent<CharacterInventoryInput>();
             go.AddComponent<CharacterAttack>();
@@ -200,6 +212,30 @@ namespace Fenberio.Host
             go.AddComponent<CharacterSimplePathfinder>();
             go.AddComponent<CharacterFenceVault>();
             return go;
+        }
+
+        /// <summary>A one-cell placement preview, standing or lying flat.</summary>
+        private static SpriteRenderer Preview(Transform parent, string name, bool flat)
+        {
+            SpriteRenderer preview = Visual(parent, 1, 1, flat);
+            preview.name = name;
+            return preview;
+        }
+
+        /// <summary>The world-space bar over the head that hold-F actions fill.</summary>
+        private static void ProgressView(Transform parent)
+        {
+            GameObject go = Object("InteractionProgress", parent, typeof(RectTransform));
+            go.transform.localPosition = new Vector3(0f, 1.2f, 0f);
+            go.transform.localScale = Vector3.one * 0.006f;
+            var canvas = go.AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.WorldSpace;
+            UnityEngine.UI.Image fill = Image(go.transform, "Fill");
+            fill.type = UnityEngine.UI.Image.Type.Filled;
+            var view = go.AddComponent<WorldInteractionProgressView>();
+            Set(view, "rootCanvas", canvas);
+            Set(view, "actionLabel", Text(go.transform, "Action"));
+            Set(view, "progressFill", fill);
         }
 
         private static CharacterNightEnemyAI BuildEnemy(WorldPickup itemPickup, WorldPickup coinPickup)

@@ -42,7 +42,8 @@ namespace Fenberio.Tests
 
         private static FarmPlot[] Plots => Object.FindObjectsOfType<FarmPlot>();
 
-        internal static PlaceableWorldObject[] Placed => Object.FindObjectsOfType<PlaceableWorldObject>();
+        /// <summary>The placed objects, not the placement preview's copy (switched off).</summary>
+        internal static PlaceableWorldObject[] Placed => Object.FindObjectsOfType<PlaceableWorldObject>().Where(p => p.enabled).ToArray();
 
         /// <summary>A step towards the home, turning back to face down: the cell ahead, [0,-2], lies inside
         /// the blank area around the home, where no wild plant grows.</summary>
@@ -245,11 +246,11 @@ namespace Fenberio.Tests
             StepIn(game);
             Select(game, "fence");
             game.Do("hold F 1.5");
-            Assert.Single(Object.FindObjectsOfType<PlaceableWorldObject>());
+            Assert.Single(Placed);
             Assert.Equal(fences - 1, Count("fence"));
 
             game.Do("hold F 1.5");
-            Assert.Single(Object.FindObjectsOfType<PlaceableWorldObject>());
+            Assert.Single(Placed);
         }
     }
 }
