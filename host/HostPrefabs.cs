@@ -34,6 +34,8 @@ namespace Fenberio.Host
         public const string WildPlant = "Prefabs/WildPlant";
         public const string Fence = "Prefabs/Fence";
         public const string Decoration = "Prefabs/Decoration";
+        public const string WateringCanHeld = "Tools/WateringCanHeld";
+        public const string WateringRipple = "Tools/WateringRipple";
 
         /// <summary>The part rows of the hybridization, compendium and hover details (PlantPartTermView).</summary>
         public static readonly string[] PartTerms = { "UI/PlantPartTerm", "UI/CompendiumPlantPartTerm", "UI/WorldHoverPlantPartTerm" };
@@ -63,6 +65,8 @@ namespace Fenberio.Host
             Finish(RiverGod, BuildRiverGod());
             Finish(Fence, BuildPlaceable("Fence", PlaceableWorldObjectKind.Obstacle));
             Finish(Decoration, BuildPlaceable("Decoration", PlaceableWorldObjectKind.Decoration));
+            Finish(WateringCanHeld, BuildWateringCan());
+            Finish(WateringRipple, BuildWateringRipple());
             foreach (string path in PartTerms) Finish(path, BuildPartTerm());
             // Last: its catalog is the first data loaded, and the items it names reference the
             // prefabs above, which must be registered by then.
@@ -331,6 +335,26 @@ namespace Fenberio.Host
             Set(placeable, "kind", kind);
             // The name a save stores and Continue finds the prefab by.
             Set(placeable, "displayName", name);
+            return go;
+        }
+
+        /// <summary>The can in the left hand while the watering can is selected: a nozzle and its stream.</summary>
+        private static GameObject BuildWateringCan()
+        {
+            GameObject go = Root("WateringCanHeld");
+            Object("Nozzle", go.transform).transform.localPosition = new Vector3(0.3f, 0.1f, 0f);
+            Object("Stream", go.transform).AddComponent<LineRenderer>();
+            go.AddComponent<WateringCanHeldVisual>();
+            return go;
+        }
+
+        /// <summary>The rings on the ground where the can pours.</summary>
+        private static GameObject BuildWateringRipple()
+        {
+            GameObject go = Root("WateringRipple");
+            Object("RangeRing", go.transform).AddComponent<LineRenderer>();
+            Object("PulseRing", go.transform).AddComponent<LineRenderer>();
+            go.AddComponent<WateringRippleVisual>();
             return go;
         }
 
