@@ -34,15 +34,18 @@ namespace Fenberio.Host
         public const string WildPlant = "Prefabs/WildPlant";
         public const string Fence = "Prefabs/Fence";
         public const string Decoration = "Prefabs/Decoration";
+        public const string WateringCanHeld = "Tools/WateringCanHeld";
+        public const string WateringRipple = "Tools/WateringRipple";
 
         /// <summary>The part rows of the hybridization, compendium and hover details (PlantPartTermView).</summary>
         public static readonly string[] PartTerms = { "UI/PlantPartTerm", "UI/CompendiumPlantPartTerm", "UI/WorldHoverPlantPartTerm" };
 
         public static void Register()
         {
-            // Missing art: one blank sprite where the plant parts name theirs (grafting builds on it).
+            // Missing art: one blank sprite where the plant parts name theirs (grafting builds on it),
+            // at a pixels per unit that keeps a composed plant (a 1024-pixel canvas) in its 1 m cell.
             var blank = new Texture2D(32, 48);
-            Resources.Register("Sprites/PlantPartPlaceholder", Sprite.Create(blank, new Rect(0f, 0f, 32f, 48f), new Vector2(0.5f, 0f)));
+            Resources.Register("Sprites/PlantPartPlaceholder", Sprite.Create(blank, new Rect(0f, 0f, 32f, 48f), new Vector2(0.5f, 0f), 1024f));
             WorldPickup itemPickup = BuildPickup("ItemPickup", WorldPickup.PickupType.Item);
             WorldPickup coinPickup = BuildPickup("CoinPickup", WorldPickup.PickupType.Coins);
             Finish(ItemPickup, itemPickup.gameObject);
@@ -62,6 +65,8 @@ namespace Fenberio.Host
             Finish(RiverGod, BuildRiverGod());
             Finish(Fence, BuildPlaceable("Fence", PlaceableWorldObjectKind.Obstacle));
             Finish(Decoration, BuildPlaceable("Decoration", PlaceableWorldObjectKind.Decoration));
+            Finish(WateringCanHeld, BuildWateringCan());
+            Finish(WateringRipple, BuildWateringRipple());
             foreach (string path in PartTerms) Finish(path, BuildPartTerm());
             // Last: its catalog is the first data loaded, and the items it names reference the
             // prefabs above, which must be registered by then.
@@ -82,6 +87,18 @@ namespace Fenberio.Host
             var go = new GameObject("Visual");
             go.transform.SetParent(parent, false);
             return go.AddComponent<SpriteRenderer>();
+        }
+
+        /// <summary>
+        /// A "Visual" with a blank placeholder sprite of width × height metres (a pixel a metre),
+        /// standing on its bottom edge, or lying flat on the ground around its centre.
+        /// </summary>
+        internal static SpriteRenderer Visual(Transform parent, int width, int height, bool flat = false)
+        {
+            SpriteRenderer visual = Visual(parent);
+            visual.sprite = Sprite.Create(new Texture2D(width, height), new Rect(0f, 0f, width, height), new Vector2(0.5f, flat ? 0.5f : 0f), 1f);
+            if (flat) visual.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
+            return visual;
         }
 
         /// <summary>Takes the object out of the scene as a prefab asset, active so its clones are.</summary>
@@ -138,8 +155,10 @@ namespace Fenberio.Host
             GameObject go = Root("WaterPond");
             go.AddComponent<BoxCollider2D>().isTrigger = true;
             var pond = go.AddComponent<WaterPond>();
+            // The water it gives; a dug pond starts empty.
+            pond.Configure(World.WaterPond.MaxWaterPerCell, 0, Resources.Load<ItemDefinition>("Items/Water"));
             go.GetComponent<GatherableObject>().ConfigureDropPrefab(itemPickup);
-            Visual(go.transform);
+            Visual(go.transform, 1, 1, true);
             return pond;
         }
 
@@ -156,7 +175,19 @@ namespace Fenberio.Host
             go.AddComponent<CharacterInteractionSensor>();
             go.AddComponent<CharacterInteraction>();
             go.AddComponent<CharacterItemPlacement>();
-            go.AddComponent<CharacterPlacementPreview>();
+            // The placement previews: a cell for the field and the pond, the plant's sprite, and a
+            // copy of the obstacle's prefab.
+            var preview = go.AddComponent<CharacterPlacementPreview>();
+            Set(preview, "fieldPreview", Preview(go.transform, "FieldPreview", true));
+            Set(preview, "plantPreview", Preview(go.transform, "PlantPreview", false));
+            Set(preview, "pondPreview", Preview(go.transform, "PondPreview", true));
+            SpriteRenderer obstaclePreview = Preview(go.transform, "ObstaclePreview", false);
+            Set(preview, "obstaclePreview", obstaclePreview);
+            Set(preview, "obstacleVisualPreview", obstaclePreview.gameObject.AddComponent<ObstaclePlacementPreview>());
+            // Over the head: the speech bubble and the progress of a hold-F action.
+            NpcSpeechBubbleView.Create(go.transform, new Vector3(0f, 1.5f, 0f), null).name = "PlayerSpeechBubble";
+            go.AddComponent<PlayerInteractionSpeechBubble>();
+            ProgressView(go.transform);
             go.AddComponent<CharacterInventory>();
             go.AddComponent<CharacterInventoryInput>();
             go.AddComponent<CharacterAttack>();
@@ -185,6 +216,30 @@ namespace Fenberio.Host
             go.AddComponent<CharacterSimplePathfinder>();
             go.AddComponent<CharacterFenceVault>();
             return go;
+        }
+
+        /// <summary>A one-cell placement preview, standing or lying flat.</summary>
+        private static SpriteRenderer Preview(Transform parent, string name, bool flat)
+        {
+            SpriteRenderer preview = Visual(parent, 1, 1, flat);
+            preview.name = name;
+            return preview;
+        }
+
+        /// <summary>The world-space bar over the head that hold-F actions fill.</summary>
+        private static void ProgressView(Transform parent)
+        {
+            GameObject go = Object("InteractionProgress", parent, typeof(RectTransform));
+            go.transform.localPosition = new Vector3(0f, 1.2f, 0f);
+            go.transform.localScale = Vector3.one * 0.006f;
+            var canvas = go.AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.WorldSpace;
+            UnityEngine.UI.Image fill = Image(go.transform, "Fill");
+            fill.type = UnityEngine.UI.Image.Type.Filled;
+            var view = go.AddComponent<WorldInteractionProgressView>();
+            Set(view, "rootCanvas", canvas);
+            Set(view, "actionLabel", Text(go.transform, "Action"));
+            Set(view, "progressFill", fill);
         }
 
         private static CharacterNightEnemyAI BuildEnemy(WorldPickup itemPickup, WorldPickup coinPickup)
@@ -276,7 +331,30 @@ namespace Fenberio.Host
             go.AddComponent<BoxCollider>();
             Visual(go.transform);
             if (kind == PlaceableWorldObjectKind.Obstacle) go.AddComponent<CharacterObstacle>();
-            Set(go.AddComponent<PlaceableWorldObject>(), "kind", kind);
+            var placeable = go.AddComponent<PlaceableWorldObject>();
+            Set(placeable, "kind", kind);
+            // The name a save stores and Continue finds the prefab by.
+            Set(placeable, "displayName", name);
+            return go;
+        }
+
+        /// <summary>The can in the left hand while the watering can is selected: a nozzle and its stream.</summary>
+        private static GameObject BuildWateringCan()
+        {
+            GameObject go = Root("WateringCanHeld");
+            Object("Nozzle", go.transform).transform.localPosition = new Vector3(0.3f, 0.1f, 0f);
+            Object("Stream", go.transform).AddComponent<LineRenderer>();
+            go.AddComponent<WateringCanHeldVisual>();
+            return go;
+        }
+
+        /// <summary>The rings on the ground where the can pours.</summary>
+        private static GameObject BuildWateringRipple()
+        {
+            GameObject go = Root("WateringRipple");
+            Object("RangeRing", go.transform).AddComponent<LineRenderer>();
+            Object("PulseRing", go.transform).AddComponent<LineRenderer>();
+            go.AddComponent<WateringRippleVisual>();
             return go;
         }
 

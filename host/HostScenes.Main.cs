@@ -80,7 +80,9 @@ namespace Fenberio.Host
             home.transform.position = Vector3.zero;
             // Attackers reach the home from the edge of its capsule (CharacterAttack).
             home.AddComponent<CapsuleCollider>().radius = 1f;
-            HostPrefabs.Visual(home.transform);
+            HostPrefabs.Visual(home.transform, 2, 2);
+            // Its cell is taken: nothing is tilled, dug or placed inside the home.
+            home.AddComponent<LandGridCell>();
             home.AddComponent<CharacterHealth>().Configure(CombatFaction.Home, 100f);
             home.AddComponent<EnemyObjective>().Configure(EnemyObjectiveKind.Home);
             Set(home.AddComponent<HomeStorage>(), "enableManualInteraction", true);
@@ -104,20 +106,21 @@ namespace Fenberio.Host
             var pond = Object("WaterPond", world.transform);
             pond.transform.position = new Vector3(4f, 0f, 0f);
             pond.AddComponent<BoxCollider2D>().isTrigger = true;
-            HostPrefabs.Visual(pond.transform);
+            HostPrefabs.Visual(pond.transform, 1, 1, true);
             pond.AddComponent<WaterPond>().Configure(6, 6, FindItem(ItemKind.Water));
             pond.GetComponent<GatherableObject>().ConfigureDropPrefab(itemPickup);
 
             var board = Object("QuestBoard", world.transform);
             board.transform.position = new Vector3(-2f, 0f, 4f);
             board.AddComponent<BoxCollider>();
-            HostPrefabs.Visual(board.transform);
+            HostPrefabs.Visual(board.transform, 1, 1);
             board.AddComponent<QuestBoard>().Configure(quests, FindEvent(WorldEventCategory.Quest), itemPickup, coinPickup);
 
             var well = Object("WishingWell", world.transform);
             well.transform.position = new Vector3(-5f, 0f, -3f);
             well.AddComponent<BoxCollider>();
-            HostPrefabs.Visual(well.transform);
+            HostPrefabs.Visual(well.transform, 1, 1);
+            well.AddComponent<LandGridCell>();
             var offering = well.AddComponent<WishingWellOffering>();
             offering.ConfigureEvent(EventById("wishing_well"));
             Set(offering, "rewardDrop", HostPrefabs.RewardDrop(itemPickup));
@@ -126,6 +129,9 @@ namespace Fenberio.Host
             // around the home and the fields beside it.
             PlacementArea(world.transform, "WildArea", ResourcePlacementPolygonType.Global, 10f);
             PlacementArea(world.transform, "HomeArea", ResourcePlacementPolygonType.Blank, 5f);
+            // Two trees in the wild area to gather wood from.
+            Tree(world.transform, new Vector3(-7f, 0f, 1f), itemPickup);
+            Tree(world.transform, new Vector3(-8f, 0f, -2f), itemPickup);
             // A fixed layout, so a run's wild plants stand where they stood the last time.
             Set(Object("WildPlants", world.transform).AddComponent<WildPlantResourceDirector>(), "randomSeed", 1);
 
@@ -174,6 +180,20 @@ namespace Fenberio.Host
                 new Vector2(-halfSize, -halfSize), new Vector2(-halfSize, halfSize),
                 new Vector2(halfSize, halfSize), new Vector2(halfSize, -halfSize)
             });
+        }
+
+        /// <summary>A resource gathered three times for wood, each time a pickup.</summary>
+        private static void Tree(Transform parent, Vector3 position, WorldPickup itemPickup)
+        {
+            var tree = Object("Tree", parent);
+            tree.transform.position = position;
+            tree.AddComponent<BoxCollider2D>().isTrigger = true;
+            HostPrefabs.Visual(tree.transform, 1, 2);
+            tree.AddComponent<LandGridCell>();
+            tree.AddComponent<GatherableObject>();
+            var resource = tree.AddComponent<HarvestableResource>();
+            resource.Initialize(WorldPickup.PickupType.Item, 3, Resources.Load<ItemDefinition>("Items/Wood"));
+            Set(resource, "dropPrefab", itemPickup);
         }
 
         private static void EnemySpawner(Transform parent, string id, Vector3 position, WorldPickup itemPickup, WorldPickup coinPickup)
@@ -705,6 +725,9 @@ namespace Fenberio.Host
                 plants != null ? new List<PlantDefinition>(plants.Plants).ToArray() : null,
                 enemies != null ? new List<EnemyDefinition>(enemies.Enemies).ToArray() : null,
                 Resources.Load<GameObject>(HostPrefabs.Player), gym.AuthoringVersion);
+            // The test plant and monster stand within reach of each other (the thorn pea's is 3 m).
+            Set(gym, "selectedPlantSpawnPosition", new Vector3(-1f, 0f, 5.15f));
+            Set(gym, "selectedEnemySpawnPosition", new Vector3(1f, 0f, 5.15f));
             EventSystem();
             root.SetActive(true);
         }

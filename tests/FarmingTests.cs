@@ -42,6 +42,9 @@ namespace Fenberio.Tests
 
         private static FarmPlot[] Plots => Object.FindObjectsOfType<FarmPlot>();
 
+        /// <summary>The placed objects, not the placement preview's copy (switched off).</summary>
+        internal static PlaceableWorldObject[] Placed => Object.FindObjectsOfType<PlaceableWorldObject>().Where(p => p.enabled).ToArray();
+
         /// <summary>A step towards the home, turning back to face down: the cell ahead, [0,-2], lies inside
         /// the blank area around the home, where no wild plant grows.</summary>
         internal static void StepIn(TestGame game) => game.Do("hold W 0.3", "hold S 0.05");
@@ -188,6 +191,18 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void WoodIsGatheredFromATree()
+        {
+            using var game = TestGame.InFarm();
+            HarvestableResource tree = Object.FindObjectsOfType<HarvestableResource>()
+                .OrderBy(t => Vector3.Distance(t.transform.position, PlayerInventory.transform.position)).First();
+            WalkTo(game, tree.transform.position, 1f);
+            game.Do("key Alpha0", "hold F 1", "wait 2");
+            Assert.Equal(1, Count("wood"));
+            Assert.Equal(2, tree.RemainingHarvests);
+        }
+
+        [Fact]
         public void TheEmptyWateringCanIsFilledByRainAndAtThePond()
         {
             using var game = TestGame.InFarm();
@@ -228,6 +243,18 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void ADugPondFilledByRainGivesWater()
+        {
+            using var game = TestGame.InFarm();
+            StepIn(game);
+            Select(game, "shovel");
+            game.Do("hold F 1.5");
+            game.Gm("event rain on");
+            game.Do("frames 2", "key Alpha0", "hold F 1.5", "wait 2");
+            Assert.True(Count("water") > 0);
+        }
+
+        [Fact]
         public void FenceIsPlacedOnTheCellAheadAndNotTwice()
         {
             using var game = TestGame.InFarm();
@@ -235,11 +262,11 @@ namespace Fenberio.Tests
             StepIn(game);
             Select(game, "fence");
             game.Do("hold F 1.5");
-            Assert.Single(Object.FindObjectsOfType<PlaceableWorldObject>());
+            Assert.Single(Placed);
             Assert.Equal(fences - 1, Count("fence"));
 
             game.Do("hold F 1.5");
-            Assert.Single(Object.FindObjectsOfType<PlaceableWorldObject>());
+            Assert.Single(Placed);
         }
     }
 }
