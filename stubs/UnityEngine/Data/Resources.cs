@@ -18,6 +18,7 @@ namespace UnityEngine
     ///    type; it is created, named after the last path segment, cached (so each Load of a path returns
     ///    the same object and references between assets resolve, cycles too), filled by
     ///    JsonUtility.FromJsonOverwrite, and then gets Awake/OnEnable, as a loaded Unity asset does.
+    ///    Asked for as a TextAsset, the same file is served as its text.
     /// 3. Anything else is null: there is no art, so a Sprite, Texture2D, Font, Shader, AudioClip or prefab
     ///    that nobody registered loads as null (the code's null paths run, as with a missing asset).
     /// A loaded object whose type doesn't fit the requested type gives null, as in Unity.
@@ -217,6 +218,7 @@ namespace UnityEngine
             try
             {
                 string json = File.ReadAllText(file);
+                if (type == typeof(TextAsset)) return new TextAsset(json) { name = Path.GetFileName(path) };
                 Type assetType = ResolveAssetType(json, type, file);
                 if (assetType == null) return null;
                 ScriptableObject asset = ScriptableObject.CreateInstanceWithoutCallbacks(assetType);
