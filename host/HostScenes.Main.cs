@@ -52,7 +52,9 @@ namespace Fenberio.Host
             var director = run.AddComponent<RunDirector>();
             director.Configure(campaign);
 
-            Object("WorldEventSystem", systems.transform).AddComponent<WorldEventSystem>();
+            // The schedule the scene holds on the system (its serialized fields, as the scene file keeps them).
+            var events = Object("WorldEventSystem", systems.transform).AddComponent<WorldEventSystem>();
+            JsonUtility.FromJsonOverwrite(Resources.Load<TextAsset>("Events/WorldEventSchedule").text, events);
             var weather = Object("Weather", systems.transform);
             weather.AddComponent<RainWeatherController>().Configure(EventById("rain"));
             weather.AddComponent<DroughtWeatherController>().Configure(EventById("drought"));

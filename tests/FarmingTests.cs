@@ -150,7 +150,7 @@ namespace Fenberio.Tests
             Assert.True(plant.IsAlive);
             Assert.True(plant.Vitality < vitality);
 
-            game.Gm("day 12");
+            game.Gm("day 11");
             game.Do("wait 1");
             Assert.True(plant == null || !plant.IsAlive);
             Assert.Equal(0, Assert.Single(Plots).PlantCount);

@@ -28,6 +28,8 @@ namespace Fenberio.Tests
             game.Do("press CameraFollowMode", "frames 2");
             Assert.Equal("相机跟随模式：自由模式", Label("Feedback/Indicator/Message"));
 
+            // The events the schedule brought are announced first, one after another.
+            game.Do("wait 5");
             game.Gm("event rain on");
             game.Do("frames 2");
             Assert.Equal("下雨", Label("Announcement/Visual/Message"));

@@ -52,6 +52,17 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void TheScheduleBringsTheMerchantWithTheSecondDay()
+        {
+            using var game = TestGame.InFarm();
+            Assert.DoesNotContain(WorldEventSystem.Instance.ActiveEvents, e => e.EventId == "merchant");
+            NewRun.PassNight(game);
+            Assert.Equal(2, TimeController.Instance.DayIndex);
+            Assert.Contains(WorldEventSystem.Instance.ActiveEvents, e => e.EventId == "merchant");
+            Assert.NotNull(Object.FindObjectOfType<Economy.MerchantShop>());
+        }
+
+        [Fact]
         public void DroughtAndRainFollowTheirEvents()
         {
             using var game = TestGame.InFarm();
