@@ -285,26 +285,45 @@ namespace Fenberio.Host
             Set(bar, "loanMarker", Panel(track, "LoanMarker"));
 
             RectTransform calendar = Region(root, "Calendar", 0.88f, 0.4f, 1.0f, 0.78f);
+            FiveDayCalendarEventBadgeView badge = CalendarBadge();
             var days = new FiveDayCalendarDayView[5];
             for (int i = 0; i < days.Length; i++)
             {
                 RectTransform day = Panel(calendar, "Day" + (i + 1));
                 days[i] = day.gameObject.AddComponent<FiveDayCalendarDayView>();
-                days[i].Configure(Text(day, "Day"), Image(day, "Background"), Panel(day, "Events"), null, null);
+                days[i].Configure(Text(day, "Day"), Image(day, "Background"), Panel(day, "Events"), badge, null);
             }
             calendar.gameObject.AddComponent<FiveDayCalendarView>().Configure(Text(calendar, "Cycle"), days);
 
-            RectTransform quest = Region(root, "QuestProgress", 0.0f, 0.6f, 0.2f, 0.8f);
-            GameObject check = Object("Check", quest, typeof(RectTransform));
-            quest.gameObject.AddComponent<QuestProgressHudView>().Configure(Panel(quest, "Panel"),
-                quest.gameObject.AddComponent<CanvasGroup>(), Image(quest, "Icon"), Text(quest, "Description"),
-                Text(quest, "Reward"), Text(quest, "Progress"), check, Image(quest, "Strike"));
+            QuestProgress(Region(root, "QuestProgress", 0.0f, 0.6f, 0.2f, 0.8f));
 
+            // The passive items held (lucky coin, …), in the column under the health.
+            RectTransform passive = Region(root, "PassiveItems", 0.0f, 0.8f, 0.25f, 0.84f);
+            Image passiveIcon = Image(passive, "IconTemplate");
+            Text(passiveIcon.transform, "Amount");
+            passive.gameObject.AddComponent<PersistentPassiveItemBarView>().Configure(passive, passiveIcon);
+
+            // The wishing well's drop target beside the hotbar.
+            RectTransform wellDrop = Region(root, "WishingWellDrop", 0.75f, 0.0f, 0.85f, 0.1f);
+            var wellZone = wellDrop.gameObject.AddComponent<WishingWellQuickDropZone>();
+            Set(wellZone, "background", wellDrop.gameObject.AddComponent<Image>());
+            Set(wellZone, "itemIcon", Image(wellDrop, "Icon"));
+            Set(wellZone, "label", Text(wellDrop, "Label"));
+
+            // One speed is always chosen (1x at the start): the toggles share a group that can't be
+            // switched off.
             RectTransform speed = Region(root, "Speed", 0.8f, 0.94f, 1.0f, 1.0f);
             var speedView = speed.gameObject.AddComponent<GameplaySpeedControlsView>();
-            Set(speedView, "pauseToggle", Toggle(speed, "Pause", "暂停"));
-            Set(speedView, "normalSpeedToggle", Toggle(speed, "Normal", "1x"));
-            Set(speedView, "fastSpeedToggle", Toggle(speed, "Fast", "2x"));
+            ToggleGroup speedGroup = speed.gameObject.AddComponent<ToggleGroup>();
+            Set(speedView, "pauseToggle", SpeedToggle(speed, "Pause", "暂停", speedGroup));
+            Toggle normal = SpeedToggle(speed, "Normal", "1x", speedGroup);
+            normal.isOn = true;
+            Set(speedView, "normalSpeedToggle", normal);
+            Set(speedView, "fastSpeedToggle", SpeedToggle(speed, "Fast", "2x", speedGroup));
+
+            RectTransform frameRate = Region(root, "Frame Rate Display", 0.65f, 0.94f, 0.8f, 1.0f);
+            RectTransform frameRateValue = Panel(frameRate, "Value");
+            frameRate.gameObject.AddComponent<FrameRateDisplay>().Configure(frameRateValue.gameObject, Text(frameRateValue, "Label"));
 
             RectTransform debt = Region(root, "Debt", 0.8f, 0.78f, 1.0f, 0.94f);
             var debtView = debt.gameObject.AddComponent<EconomyDebtView>();
@@ -349,11 +368,13 @@ namespace Fenberio.Host
             var joystick = stick.gameObject.AddComponent<Joystick>();
             Set(joystick, "background", stick);
             Set(joystick, "handle", (RectTransform)Image(stick, "Handle").transform);
-            MobileButton(controls, "Attack", "攻击", MobileButtonInput.ButtonType.Attack);
-            MobileButton(controls, "Interact", "交互", MobileButtonInput.ButtonType.Interact);
-            MobileButton(controls, "RotateLeft", "左转", MobileButtonInput.ButtonType.RotateLeft);
-            MobileButton(controls, "RotateRight", "右转", MobileButtonInput.ButtonType.RotateRight);
-            MobileButton(controls, "FocusHome", "回家", MobileButtonInput.ButtonType.FocusHome);
+            // The stick on the left half, the buttons one above another on the right.
+            Place(stick, 0f, 0f, 0.5f, 1f);
+            MobileButton(controls, "Attack", "攻击", MobileButtonInput.ButtonType.Attack, 0);
+            MobileButton(controls, "Interact", "交互", MobileButtonInput.ButtonType.Interact, 1);
+            MobileButton(controls, "RotateLeft", "左转", MobileButtonInput.ButtonType.RotateLeft, 2);
+            MobileButton(controls, "RotateRight", "右转", MobileButtonInput.ButtonType.RotateRight, 3);
+            MobileButton(controls, "FocusHome", "回家", MobileButtonInput.ButtonType.FocusHome, 4);
             mobile.gameObject.SetActive(false);
 
             RectTransform feedback = Region(root, "Feedback", 0.3f, 0.74f, 0.7f, 0.8f);
@@ -362,6 +383,8 @@ namespace Fenberio.Host
             Set(toast, "feedbackIndicator", indicator);
             Set(toast, "feedbackLabel", Text(indicator.transform, "Message"));
             Set(toast, "canvasGroup", feedback.gameObject.AddComponent<CanvasGroup>());
+            // The drought's standing message goes to these toasts.
+            feedback.gameObject.AddComponent<DroughtFeedbackSource>();
 
             RectTransform announcement = Region(root, "Announcement", 0.3f, 0.82f, 0.7f, 0.9f);
             var announce = announcement.gameObject.AddComponent<EventAnnouncementView>();
@@ -408,9 +431,47 @@ namespace Fenberio.Host
             }
         }
 
-        private static void MobileButton(Transform parent, string name, string label, MobileButtonInput.ButtonType type)
+        /// <summary>A touch button in its own row (0 the top one of five) of the right half.</summary>
+        private static void MobileButton(Transform parent, string name, string label, MobileButtonInput.ButtonType type, int row)
         {
-            Set(Button(parent, name, label).gameObject.AddComponent<MobileButtonInput>(), "buttonType", type);
+            Button button = Button(parent, name, label);
+            Place((RectTransform)button.transform, 0.5f, 1f - (row + 1) / 5f, 1f, 1f - row / 5f);
+            Set(button.gameObject.AddComponent<MobileButtonInput>(), "buttonType", type);
+        }
+
+        private static Toggle SpeedToggle(Transform parent, string name, string label, ToggleGroup group)
+        {
+            Toggle toggle = Toggle(parent, name, label);
+            toggle.group = group;
+            return toggle;
+        }
+
+        /// <summary>A quest's progress: the HUD's live quest, and the quest deadline in a calendar badge.</summary>
+        private static QuestProgressHudView QuestProgress(RectTransform root)
+        {
+            var view = root.gameObject.AddComponent<QuestProgressHudView>();
+            GameObject check = Object("Check", root, typeof(RectTransform));
+            view.Configure(Panel(root, "Panel"), root.gameObject.AddComponent<CanvasGroup>(), Image(root, "Icon"),
+                Text(root, "Description"), Text(root, "Reward"), Text(root, "Progress"), check, Image(root, "Strike"));
+            return view;
+        }
+
+        /// <summary>
+        /// The calendar's badge prefab, cloned into a day for each of its events, its loan (with the
+        /// prepay button) and a quest deadline.
+        /// </summary>
+        private static FiveDayCalendarEventBadgeView CalendarBadge()
+        {
+            var go = new GameObject("EventPrompt", typeof(RectTransform));
+            go.SetActive(false);
+            var badge = go.AddComponent<FiveDayCalendarEventBadgeView>();
+            Button prepay = Button(go.transform, "Prepay", "提前还款");
+            badge.Configure(Image(go.transform, "Icon"), Text(go.transform, "Symbol"), Text(go.transform, "Amount"),
+                go.AddComponent<LayoutElement>(), prepay, prepay.transform.Find("Label").GetComponent<TMP_Text>());
+            badge.ConfigureQuestProgress(QuestProgress(Panel(go.transform, "QuestProgress")));
+            PlayerLoop.MarkAsPrefab(go);
+            go.SetActive(true);
+            return badge;
         }
 
         private static void EntryButton(Transform parent, string name, string label, HudPanelEntryButton.PanelTarget target)
