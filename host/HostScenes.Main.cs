@@ -562,6 +562,16 @@ namespace Fenberio.Host
             Set(shop, "refreshPriceLabel", Text(shopPanel, "RefreshPrice"));
             Set(shop, "closeButton", Button(shopPanel, "Close", "关闭"));
             shopPanel.gameObject.SetActive(false);
+            // The home storage shown beside the shop (its items dragged to the sell zone) and beside
+            // the hybridization, which takes it before its own.
+            RectTransform sharedRoot = Region(root, "SharedStorage", 0.0f, 0.2f, 0.3f, 0.8f);
+            var shared = sharedRoot.gameObject.AddComponent<HomeStoragePanel>();
+            HotbarSlotView sharedTemplate = HotbarSlot(sharedRoot, "SlotTemplate", 0);
+            sharedTemplate.gameObject.SetActive(false);
+            shared.ConfigureReferences(Panel(sharedRoot, "Slots"), sharedTemplate, Text(sharedRoot, "Status"));
+            shared.ConfigureStandaloneSharedPanel(true);
+            Set(shop, "standaloneStoragePanel", shared);
+            sharedRoot.gameObject.SetActive(false);
 
             // Quest board.
             RectTransform questRoot = Panel(root, "QuestBoardView");

@@ -44,7 +44,7 @@ namespace Fenberio.Tests
             game.Do("press HybridizationButton", "wait 0.5");
             int slot = Enumerable.Range(0, Storage.Seeds.SlotCount)
                 .First(i => !Storage.Seeds.GetSlot(i).IsEmpty && Storage.Seeds.GetSlot(i).Item.ItemId == "seed.sunflower");
-            ShiftPress(game, Fenberio.Host.GameHost.Find("Storage/Slots").transform.GetChild(slot).gameObject);
+            ShiftPress(game, Fenberio.Host.GameHost.Find("SharedStorage/Slots").transform.GetChild(slot).gameObject);
             Assert.Equal(0, Stored("seed.sunflower"));
             Assert.Equal(stored + carried, Count("seed.sunflower"));
         }
