@@ -59,6 +59,7 @@ namespace Fenberio.Host
             weather.AddComponent<RainWeatherController>().Configure(EventById("rain"));
             weather.AddComponent<DroughtWeatherController>().Configure(EventById("drought"));
             var quests = Object("QuestSystem", systems.transform).AddComponent<QuestSystem>();
+            Sound();
 
             // The world.
             var world = new GameObject("World");

@@ -1,3 +1,4 @@
+using Fenberio.Managers;
 using Fenberio.UI;
 using TMPro;
 using UnityEngine;
@@ -37,6 +38,7 @@ namespace Fenberio.Host
         {
             Canvas canvas = SceneCanvas("TitleCanvas");
             Transform root = canvas.transform;
+            Sound();
             RectTransform main = Panel(root, "MainPage");
             Button continueButton = Button(main, "Continue", "继续");
             TMP_Text continueLabel = Text(main, "ContinueStatus");
@@ -62,6 +64,15 @@ namespace Fenberio.Host
                 creditsBack, compendiumView);
             view.ConfigureLeaderboardReferences(leaderboard, leaderboardView);
             canvas.gameObject.SetActive(true);
+        }
+
+        /// <summary>
+        /// The sound manager with its music, effects and overlay channels. It keeps itself across
+        /// scene loads; the one of a later scene then disables itself.
+        /// </summary>
+        internal static void Sound()
+        {
+            Object("SoundManager", null, typeof(AudioSource), typeof(AudioSource), typeof(AudioSource)).AddComponent<SoundManager>();
         }
 
         internal static GameSettingsView SettingsView(Transform parent)

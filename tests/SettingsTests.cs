@@ -58,7 +58,8 @@ namespace Fenberio.Tests
         public void SettingsSurviveARestart()
         {
             using var game = new TestGame();
-            game.Do("press Settings", "press SettingsPage/AutomaticAttack");
+            game.Do("press Settings", "press SettingsPage/AutomaticAttack", "press SettingsPage/Mute", "press SettingsPage/MasterVolume");
+            Assert.Contains("\"Fenberio.Audio.Muted\": 1", File.ReadAllText(Path.Combine(game.DataDir, "playerprefs.json")));
 
             string copy = Path.Combine(Path.GetTempPath(), "fenberio-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(copy);
@@ -68,6 +69,9 @@ namespace Fenberio.Tests
             {
                 restarted.Apply("press Settings");
                 Assert.False(GameHost.Find("SettingsPage/AutomaticAttack").GetComponent<Toggle>().isOn);
+                Assert.True(GameHost.Find("SettingsPage/Mute").GetComponent<Toggle>().isOn);
+                Assert.Equal(0f, GameHost.Find("SettingsPage/MasterVolume").GetComponent<Slider>().value);
+                Assert.Equal(1f, GameHost.Find("SettingsPage/MusicVolume").GetComponent<Slider>().value);
             }
             finally
             {
