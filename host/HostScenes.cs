@@ -83,11 +83,22 @@ namespace Fenberio.Host
             Set(view, "sfxVolume", Slider(parent, "SfxVolume"));
             Set(view, "muteToggle", Toggle(parent, "Mute", "静音"));
             Set(view, "fullscreenToggle", Toggle(parent, "Fullscreen", "全屏"));
+            var resolution = Object("Resolution", parent, typeof(RectTransform)).AddComponent<TMP_Dropdown>();
+            resolution.captionText = Text(resolution.transform, "Label");
+            Set(view, "resolutionDropdown", resolution);
+            Set(view, "freeLookSensitivitySlider", Slider(parent, "FreeLookSensitivity", 0f, 100f));
+            Set(view, "freeLookInvertXToggle", Toggle(parent, "FreeLookInvertX", "水平反转"));
+            Set(view, "freeLookInvertYToggle", Toggle(parent, "FreeLookInvertY", "垂直反转"));
             Set(view, "detailsDisplayModeToggle", Toggle(parent, "DetailsDisplayMode", "悬停详情"));
             Set(view, "pauseOnWorldDetailsToggle", Toggle(parent, "PauseOnWorldDetails", "详情暂停"));
             Set(view, "worldDetailsTimeScaleSlider", Slider(parent, "WorldDetailsTimeScale"));
-            Set(view, "automaticAttackToggle", Toggle(parent, "AutomaticAttack", "自动攻击"));
-            Set(view, "performanceModeToggle", Toggle(parent, "PerformanceMode", "性能模式"));
+            // The attack and performance toggles' own labels name the mode chosen.
+            Toggle attack = Toggle(parent, "AutomaticAttack", "自动攻击");
+            Set(view, "automaticAttackToggle", attack);
+            Set(view, "attackModeLabel", attack.transform.Find("Label").GetComponent<TMP_Text>());
+            Toggle performance = Toggle(parent, "PerformanceMode", "性能模式");
+            Set(view, "performanceModeToggle", performance);
+            Set(view, "performanceModeLabel", performance.transform.Find("Label").GetComponent<TMP_Text>());
             return view;
         }
 
