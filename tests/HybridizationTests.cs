@@ -91,7 +91,7 @@ namespace Fenberio.Tests
         private static ItemDefinition DragSeed(TestGame game, HomeStorage storage, int slot, string side)
         {
             ItemDefinition seed = storage.Seeds.GetSlot(slot).Item;
-            game.Do($"drag Storage/Slots/SlotTemplate(Clone)#{slot + 1} Hybridization/{side}/Seed");
+            game.Do($"drag SharedStorage/Slots/SlotTemplate(Clone)#{slot + 1} Hybridization/{side}/Seed");
             return seed;
         }
 

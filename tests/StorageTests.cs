@@ -16,7 +16,7 @@ namespace Fenberio.Tests
                 .Where(s => !s.IsEmpty && s.Item.ItemId == itemId).Sum(s => s.Amount);
 
         /// <summary>The storage panel's slot view that holds the item, as a path for the host's commands.</summary>
-        private static string StorageSlot(string itemId) => "Storage/Slots/SlotTemplate(Clone)#" + (1 + Enumerable.Range(0, Storage.Seeds.SlotCount)
+        private static string StorageSlot(string itemId) => "SharedStorage/Slots/SlotTemplate(Clone)#" + (1 + Enumerable.Range(0, Storage.Seeds.SlotCount)
             .First(i => !Storage.Seeds.GetSlot(i).IsEmpty && Storage.Seeds.GetSlot(i).Item.ItemId == itemId));
 
         [Fact]
@@ -32,7 +32,7 @@ namespace Fenberio.Tests
             Assert.Equal(0, Stored("seed.sunflower"));
             Assert.Equal(all, Count("seed.sunflower"));
 
-            game.Do("drag Hotbar/Slot10 Storage/Slots/SlotTemplate(Clone)#36");
+            game.Do("drag Hotbar/Slot10 SharedStorage/Slots/SlotTemplate(Clone)#36");
             Assert.Equal(0, Count("seed.sunflower"));
             Assert.Equal(all, Stored("seed.sunflower"));
 
