@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.RaycastHit and RaycastHit2D: the data a physics query reports (the stand-in's physics reports no hits).
+// Stand-in for UnityEngine.RaycastHit and RaycastHit2D: the data a physics query reports.
 using System;
 
 namespace UnityEngine

@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine's 3D and 2D colliders, rigidbodies and CharacterController: they keep their shapes and values; no simulation runs.
+// Stand-in for UnityEngine's 3D and 2D colliders, rigidbodies and CharacterController: they keep their shapes and values, answer the physics queries from them, and a CharacterController stops at what is in its way; no simulation runs.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -40,10 +41,69 @@ namespace UnityEngine
 
         public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
-        /// <summary>Physics casts report no hits in the stand-in.</summary>
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        /// <summary>The colliders Physics.IgnoreCollision paired with this one.</summary>
+        internal readonly HashSet<Collider> ignored = new HashSet<Collider>();
+
+        /// <summary>
+        /// How far the segment a–b lies from the shape (0 when it touches or enters it), taking the
+        /// shape's ClosestPoint and the segment's nearest point by turns; onSegment / onShape are the
+        /// nearest pair found.
+        /// </summary>
+        internal float Gap(Vector3 a, Vector3 b, out Vector3 onSegment, out Vector3 onShape)
         {
-            hitInfo = default;
+            Vector3 ab = b - a;
+            float lengthSquared = ab.sqrMagnitude;
+            onSegment = (a + b) * 0.5f;
+            onShape = ClosestPoint(onSegment);
+            for (int i = 0; i < 8 && lengthSquared > 1e-8f; i++)
+            {
+                onSegment = a + ab * Mathf.Clamp01(Vector3.Dot(onShape - a, ab) / lengthSquared);
+                onShape = ClosestPoint(onSegment);
+            }
+            return (onSegment - onShape).magnitude;
+        }
+
+        /// <summary>Whether the capsule a–b of that radius (a sphere when a = b) touches the shape.</summary>
+        internal bool Overlaps(Vector3 a, Vector3 b, float radius) =>
+            bounds.Intersects(new Bounds((a + b) * 0.5f, Vector3.Max(a, b) - Vector3.Min(a, b) + Vector3.one * (radius * 2f))) &&
+            Gap(a, b, out _, out _) <= radius;
+
+        /// <summary>
+        /// Sweeps the capsule a–b of that radius (a sphere when a = b, a ray at radius 0) along the unit
+        /// direction: the first touch within maxDistance, found by stepping forward by the gap left to
+        /// the shape. A shape it already overlaps where it starts, or moves along or away from, is no hit.
+        /// </summary>
+        internal bool Sweep(Vector3 a, Vector3 b, float radius, Vector3 direction, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            // The boxes around both meet no later than the shapes do.
+            Bounds box = bounds;
+            box.Expand(Vector3.Max(a, b) - Vector3.Min(a, b) + Vector3.one * (radius * 2f));
+            if (!box.IntersectRay(new Ray((a + b) * 0.5f, direction), out float distance) || distance > maxDistance) return false;
+            for (int i = 0; i < 64 && distance <= maxDistance; i++)
+            {
+                Vector3 step = direction * distance;
+                float gap = Gap(a + step, b + step, out Vector3 onSegment, out Vector3 onShape) - radius;
+                if (gap > 0.001f)
+                {
+                    distance += gap;
+                    continue;
+                }
+                if (i == 0 && distance == 0f && (gap < -0.001f || onSegment == onShape)) return false;
+                Vector3 normal = onSegment - onShape;
+                if (normal.sqrMagnitude < 1e-10f)
+                {
+                    Vector3 back = onSegment - direction * 0.01f;
+                    normal = back - ClosestPoint(back);
+                }
+                normal = normal.normalized;
+                if (Vector3.Dot(normal, direction) > -1e-4f) return false;
+                hit.collider = this;
+                hit.point = onShape;
+                hit.normal = normal;
+                hit.distance = distance;
+                return true;
+            }
             return false;
         }
     }
@@ -105,7 +165,7 @@ namespace UnityEngine
 
     public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
-    /// <summary>Moves its transform by what it is told to (nothing blocks it).</summary>
+    /// <summary>Moves its transform by what it is told to, sliding along the non-trigger colliders in the way.</summary>
     public class CharacterController : Collider
     {
         private Vector3 lastVelocity;
@@ -135,10 +195,28 @@ namespace UnityEngine
         public CollisionFlags Move(Vector3 motion)
         {
             if (!enabled || transform == null) return CollisionFlags.None;
-            if (motion.sqrMagnitude >= minMoveDistance * minMoveDistance) transform.position += motion;
-            float dt = Time.deltaTime;
-            lastVelocity = dt > 0f ? motion / dt : Vector3.zero;
             collisionFlags = CollisionFlags.None;
+            Vector3 start = transform.position;
+            // What a collider in the way leaves of the motion slides along it, twice at most.
+            for (int pass = 0; pass < 3 && motion.sqrMagnitude >= minMoveDistance * minMoveDistance; pass++)
+            {
+                float distance = motion.magnitude;
+                Vector3 direction = motion / distance, normal = Vector3.zero;
+                Vector3 middle = transform.TransformPoint(center), half = Vector3.up * Mathf.Max(0f, height * 0.5f - radius);
+                foreach (Collider other in Physics.Colliders(Physics.AllLayers, QueryTriggerInteraction.Ignore))
+                    if (other != this && !ignored.Contains(other) &&
+                        other.Sweep(middle - half, middle + half, radius, direction, distance, out RaycastHit hit))
+                    {
+                        distance = hit.distance;
+                        normal = hit.normal;
+                    }
+                transform.position += direction * distance;
+                if (normal == Vector3.zero) break;
+                collisionFlags = CollisionFlags.Sides;
+                motion = Vector3.ProjectOnPlane(motion - direction * distance, normal);
+            }
+            float dt = Time.deltaTime;
+            lastVelocity = dt > 0f ? (transform.position - start) / dt : Vector3.zero;
             return collisionFlags;
         }
 
