@@ -105,7 +105,8 @@ namespace Fenberio.Host
         private static PlantInstance BuildPlant(WorldPickup itemPickup, WorldPickup coinPickup)
         {
             GameObject go = Root("Plant");
-            go.AddComponent<BoxCollider>();
+            // Walked through, as the wild plants the game builds (navigation does not route round plants).
+            go.AddComponent<BoxCollider>().isTrigger = true;
             var health = go.AddComponent<CharacterHealth>();
             Set(health, "faction", CombatFaction.Plant);
             go.AddComponent<CharacterStatus>();
@@ -148,7 +149,8 @@ namespace Fenberio.Host
             GameObject go = Root("Player");
             go.tag = "Player";
             Visual(go.transform);
-            go.AddComponent<CharacterController>();
+            // Narrow enough that the fence vault's fixed 0.75 m carries it clear of a fence.
+            go.AddComponent<CharacterController>().radius = 0.25f;
             var motor = go.AddComponent<CharacterMotor2D>();
             Set(motor, "movementPlane", ExplorationMovementPlane.WorldXZ);
             go.AddComponent<CharacterFacing2D>();
@@ -273,7 +275,15 @@ namespace Fenberio.Host
         private static GameObject BuildPlaceable(string name, PlaceableWorldObjectKind kind)
         {
             GameObject go = Root(name);
-            go.AddComponent<BoxCollider>();
+            var box = go.AddComponent<BoxCollider>();
+            // A fence is a thin run on the layer CharacterFenceVault looks for; a decoration is walked
+            // through, its box a trigger (DecorationFlattenSensor).
+            if (kind == PlaceableWorldObjectKind.Obstacle)
+            {
+                go.layer = 11;
+                box.size = new Vector3(1f, 1f, 0.2f);
+            }
+            else box.isTrigger = true;
             Visual(go.transform);
             if (kind == PlaceableWorldObjectKind.Obstacle) go.AddComponent<CharacterObstacle>();
             Set(go.AddComponent<PlaceableWorldObject>(), "kind", kind);
