@@ -48,6 +48,26 @@ namespace Fenberio.Tests
             Assert.False(details.PanelRoot.gameObject.activeInHierarchy);
         }
 
+        [Fact]
+        public void RightClickOnTheQuestBoardAndOnAPlantShowsTheirDetails()
+        {
+            using var game = TestGame.InFarm();
+            Fenberio.Farming.PlantInstance plant = TillAndPlant(game);
+
+            RightClickInWorld(game, GameObject.Find("QuestBoard").transform.position);
+            Assert.Equal("告示板任务", Label("DetailsPanel/Title"));
+
+            RightClickInWorld(game, plant.transform.position);
+            Assert.Equal("萝卜", Label("DetailsPanel/Title"));
+        }
+
+        /// <summary>The mouse moved over the world point and the right button (KeyCode Mouse1) pressed there.</summary>
+        private static void RightClickInWorld(TestGame game, Vector3 point)
+        {
+            Vector3 screen = Camera.main.WorldToScreenPoint(point);
+            game.Do(System.FormattableString.Invariant($"mouse {screen.x:0} {screen.y:0}"), "key Mouse1");
+        }
+
         private static void RightClick(TestGame game, GameObject target)
         {
             var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right };

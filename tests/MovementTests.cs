@@ -58,6 +58,25 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void WalkingIntoAFenceVaultsOverItButAlongItTheFenceBlocks()
+        {
+            using var game = TestGame.InFarm();
+            game.Do("hold S 0.05");
+            Select(game, "fence");
+            game.Do("hold F 1.5", "key Alpha0");
+            Vector3 fence = Object.FindObjectOfType<Fenberio.World.PlaceableWorldObject>().transform.position;
+
+            // Along its length the fixed-distance landing would still be on it: no vault.
+            WalkTo(game, fence + new Vector3(-1.5f, 0f, 0f), 0.1f);
+            game.Do("hold D 1");
+            Assert.InRange(Player.position.x, fence.x - 1f, fence.x - 0.5f);
+
+            WalkTo(game, fence + new Vector3(0f, 0f, 0.9f), 0.1f);
+            game.Do("hold S 1");
+            Assert.True(Player.position.z < fence.z - 0.5f, "did not get over the fence");
+        }
+
+        [Fact]
         public void FStartsTheTimedInteractionAheadAndWalkingAwayCancelsIt()
         {
             using var game = TestGame.InFarm();
