@@ -248,7 +248,8 @@ namespace Fenberio.Host
         {
             GameObject go = Root("Enemy");
             Visual(go.transform);
-            go.AddComponent<CharacterController>();
+            // As narrow as the player's, so an enemy stopped against it is still within its 0.55 m reach.
+            go.AddComponent<CharacterController>().radius = 0.25f;
             var health = go.AddComponent<CharacterHealth>();
             Set(health, "faction", CombatFaction.Enemy);
             var motor = go.AddComponent<CharacterMotor2D>();
