@@ -181,12 +181,13 @@ namespace Fenberio.Tests
             Vector3 start = PlayerInventory.transform.position;
             WildPlantGatherable wild = Object.FindObjectsOfType<WildPlantGatherable>().Where(w => w.IsMature)
                 .OrderBy(w => Vector3.Distance(w.transform.position, start)).First();
-            string seed = wild.Definition.SeedItem.ItemId;
-            int seeds = Count(seed);
+            ItemDefinition seed = wild.Definition.SeedItem;
+            int seeds = TradeTests.Owned(seed);
             Vector3 at = Camera.main.WorldToScreenPoint(wild.transform.position);
             string click = $"click {(int)at.x} {(int)at.y}";
-            game.Do("key Alpha0", click, click, "wait 20");
-            Assert.True(Count(seed) > seeds);
+            // The run goes on to the pond and the trees; with the bag full it stores what it gathered at home.
+            game.Do("key Alpha0", click, click, "wait 40");
+            Assert.True(TradeTests.Owned(seed) > seeds);
             Assert.False(PlayerInventory.GetComponent<CharacterAutoGatherController>().IsActive);
         }
 

@@ -131,7 +131,7 @@ namespace Fenberio.Tests
 
         private static int Total(CharacterInventory p) => Enumerable.Range(0, p.Hotbar.SlotCount).Sum(i => p.Hotbar.GetSlot(i)?.Amount ?? 0);
 
-        private static int Owned(ItemDefinition item) =>
+        internal static int Owned(ItemDefinition item) =>
             NewRun.Player.Count(item) + Object.FindObjectOfType<HomeStorage>().Seeds.Count(item);
     }
 }
