@@ -167,7 +167,10 @@ namespace Fenberio.Host
         {
             GameObject go = Root("Player");
             go.tag = "Player";
-            Visual(go.transform);
+            // The body and hands the player's components find by name; items are held in the left hand.
+            Visual(go.transform).name = "Visual_Body";
+            Visual(go.transform).name = "Visual_LeftHand";
+            Visual(go.transform).name = "Visual_RightHand";
             // Narrow enough that the fence vault's fixed 0.75 m carries it clear of a fence.
             go.AddComponent<CharacterController>().radius = 0.25f;
             var motor = go.AddComponent<CharacterMotor2D>();
