@@ -236,7 +236,8 @@ namespace Fenberio.Host
 
         private static void Describe(Transform t, int depth, StringBuilder sb)
         {
-            if (!t.gameObject.activeInHierarchy) return;
+            // A disabled Canvas hides what is under it (the speech bubble and hold-F progress hide so).
+            if (!t.gameObject.activeInHierarchy || t.GetComponent<Canvas>() is Canvas canvas && !canvas.enabled) return;
             var notes = new List<string>();
             var label = t.GetComponent<TMP_Text>();
             bool buttonLabel = t.parent != null && t.parent.GetComponent<Button>() != null;
