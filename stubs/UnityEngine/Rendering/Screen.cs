@@ -261,6 +261,8 @@ namespace UnityEngine
             LayerNames[2] = "Ignore Raycast";
             LayerNames[4] = "Water";
             LayerNames[5] = "UI";
+            // The project's own layer the game asks for by name (CharacterFenceVault.fenceLayers is 1 << 11).
+            LayerNames[11] = "Fence";
         }
 
         [SerializeField] private int m_Mask;
