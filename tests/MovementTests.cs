@@ -71,8 +71,9 @@ namespace Fenberio.Tests
             game.Do("hold D 1");
             Assert.InRange(Player.position.x, fence.x - 1f, fence.x - 0.5f);
 
+            // With a body to squash, the vault pauses at takeoff and landing.
             WalkTo(game, fence + new Vector3(0f, 0f, 0.9f), 0.1f);
-            game.Do("hold S 1");
+            game.Do("hold S 1.5");
             Assert.True(Player.position.z < fence.z - 0.5f, "did not get over the fence");
         }
 
