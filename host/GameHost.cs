@@ -23,7 +23,7 @@ namespace Fenberio.Host
 
         private GameHost(TextWriter output) { this.output = output; }
 
-        public static GameHost Start(string dataDir, string scene = "Title", TextWriter output = null)
+        public static GameHost Start(string dataDir, string scene = "Title", TextWriter output = null, int? seed = null)
         {
             var host = new GameHost(output ?? TextWriter.Null);
             Directory.CreateDirectory(dataDir);
@@ -36,6 +36,7 @@ namespace Fenberio.Host
             Resources.Clear();
             DG.Tweening.DOTween.KillAll();
             LootLocker.Requests.LootLockerSDKManager.ResetStandIn();
+            if (seed.HasValue) UnityEngine.Random.InitState(seed.Value);
             // Prefabs are registered before any asset loads, so the assets' prefab fields resolve.
             HostScenes.Register();
             var game = typeof(GMLogBuffer).Assembly;

@@ -4,7 +4,7 @@ using System.IO;
 namespace Fenberio.Host
 {
     /// <summary>
-    /// dotnet run --project host [--data DIR] [--scene NAME] [COMMAND-FILE]
+    /// dotnet run --project host [--data DIR] [--scene NAME] [--seed N] [COMMAND-FILE]
     /// Reads typed commands from the file, or from standard input, one a line.
     /// </summary>
     public static class Program
@@ -12,15 +12,17 @@ namespace Fenberio.Host
         public static int Main(string[] args)
         {
             string dataDir = null, scene = "Title", commandFile = null;
+            int? seed = null;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--data" && i + 1 < args.Length) dataDir = args[++i];
                 else if (args[i] == "--scene" && i + 1 < args.Length) scene = args[++i];
+                else if (args[i] == "--seed" && i + 1 < args.Length) seed = int.Parse(args[++i]);
                 else commandFile = args[i];
             }
 
             dataDir ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".fenberio");
-            var host = GameHost.Start(dataDir, scene, Console.Out);
+            var host = GameHost.Start(dataDir, scene, Console.Out, seed);
             TextReader input = commandFile != null ? new StreamReader(commandFile) : Console.In;
             string line;
             while ((line = input.ReadLine()) != null)

@@ -14,15 +14,12 @@ namespace Fenberio.Tests
             using var game = TestGame.InFarm();
             game.Do("mouse 960 540");
             var follow = UnityEngine.Object.FindObjectOfType<CameraFollow3D>();
-            float yaw = follow.transform.eulerAngles.y;
+            float yaw = follow.transform.rotation.eulerAngles.y;
             game.Do("key E", "wait 1");
-            Assert.Equal(45f, Mathf.DeltaAngle(yaw, follow.transform.eulerAngles.y), 1);
+            Assert.Equal(45f, Mathf.DeltaAngle(yaw, follow.transform.rotation.eulerAngles.y), 1);
 
             float zoom = follow.GetZoomNormalized();
-            Input.SetMouseScroll(new Vector2(0f, 1f));
-            PlayerLoop.Frame();
-            Input.SetMouseScroll(Vector2.zero);
-            game.Do("wait 0.5");
+            game.Do("scroll 1", "wait 0.5");
             Assert.True(follow.GetZoomNormalized() > zoom);
 
             Input.SetKey(KeyCode.H, true);

@@ -234,7 +234,7 @@ namespace Fenberio.Tests
             Assert.Equal(1, dug.CellCount);
 
             game.Gm("GetItem shovel");
-            WalkTo(game, PlayerInventory.transform.position + Vector3.left, 0.1f);
+            WalkTo(game, PlayerInventory.transform.position - Vector3.right, 0.1f);
             game.Do("hold S 0.05");
             Select(game, "shovel");
             game.Do("hold F 1.5");

@@ -21,8 +21,7 @@ namespace Fenberio.Tests
         {
             DataDir = Path.Combine(Path.GetTempPath(), "fenberio-test-" + Guid.NewGuid().ToString("N"));
             // The same rolls each run, so a test's outcome doesn't hang on chance.
-            UnityEngine.Random.InitState(1);
-            Host = GameHost.Start(DataDir, scene, Log);
+            Host = GameHost.Start(DataDir, scene, Log, seed: 1);
         }
 
         /// <summary>Applies typed commands, as a player at the host's prompt.</summary>

@@ -5,7 +5,6 @@ using Fenberio.Host;
 using Fenberio.UI;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -115,7 +114,7 @@ namespace Fenberio.Tests
             using var game = new TestGame("CharacterSelection");
             Assert.Equal(0f, Time.timeScale);
             Assert.False(GameplayInputGate.IsGameplayReady);
-            Swipe(game, GameHost.Find("Panel/SkinCarousel"), -300f);
+            game.Do("drag Panel/SkinCarousel 660 540", "wait 1");
             game.Do("press PlayerName");
             Type(game, "\b\b  阿花  ");
             game.Do("press Confirm");
@@ -153,17 +152,6 @@ namespace Fenberio.Tests
             Input.SetInputString(text);
             game.Do("frames 1");
             Input.SetInputString(string.Empty);
-        }
-
-        private static void Swipe(TestGame game, GameObject target, float dx)
-        {
-            var start = new Vector2(960f, 540f);
-            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = start, pressPosition = start };
-            ExecuteEvents.Execute(target, data, ExecuteEvents.beginDragHandler);
-            data.position = start + new Vector2(dx, 0f);
-            ExecuteEvents.Execute(target, data, ExecuteEvents.dragHandler);
-            ExecuteEvents.Execute(target, data, ExecuteEvents.endDragHandler);
-            game.Do("wait 1");
         }
     }
 }
