@@ -30,9 +30,6 @@ namespace Fenberio.Rendering
         private bool appliedFlipX;
         private bool appliedFlipY;
 
-        public SpriteRenderer Source => source;
-        public BoxCollider Collider => box;
-
         /// <summary>
         /// Adds an occluder to every loaded sprite whose material exposes the reveal property.
         /// Occluders that already exist keep their configuration.

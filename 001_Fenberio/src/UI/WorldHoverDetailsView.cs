@@ -57,7 +57,7 @@ namespace Fenberio.UI
         private const int PartRowCount = 3;
         private const int PlantRowCount = 7;
 
-        public static WorldHoverDetailsView Instance { get; private set; }
+        private static WorldHoverDetailsView Instance { get; set; }
 
         /// <summary>
         /// Raised with the resolved root when a world target's details are opened by the details

@@ -26,7 +26,6 @@ namespace Fenberio.Farming.Hybridization
         private const int HybridSeedMaxStack = 9;
         private const string HybridIdPrefix = "hybrid.";
         private const string SeedItemSuffix = ".seed";
-        private const string NativeSeedPrefix = "seed.";
         private const char RoleSeparator = '|';
         private const char PartSeparator = '+';
 
@@ -385,33 +384,11 @@ namespace Fenberio.Farming.Hybridization
         }
 
         /// <summary>
-        /// Recreates a seed from an id alone, as older saves stored it: a native "seed.PLANT" or
-        /// "seed.APPEARANCE" id, a six-digit appearance id, or a hybrid id ("hybrid.HEAD|BODY|ROOT",
-        /// with or without ".seed") whose part ids are looked up among registered plants.
+        /// Recreates a seed from an id alone, as older saves stored it: the seed's appearance id.
         /// </summary>
         public static ItemDefinition TryRecreateLegacyRuntimeSeed(string itemId)
         {
-            if (string.IsNullOrWhiteSpace(itemId))
-            {
-                return null;
-            }
-
-            string id = itemId.Trim();
-            if (id.StartsWith(HybridIdPrefix, StringComparison.OrdinalIgnoreCase))
-            {
-                return TryRecreateFromHybridId(id);
-            }
-
-            string bare = id.StartsWith(NativeSeedPrefix, StringComparison.OrdinalIgnoreCase)
-                ? id.Substring(NativeSeedPrefix.Length)
-                : id;
-            PlantCatalog catalog = PlantCatalog.LoadDefault();
-            if (catalog != null && catalog.TryFind(bare, out PlantDefinition plant))
-            {
-                return plant.SeedItem;
-            }
-
-            PlantHybridizationResult byAppearance = CreateSeedByAppearanceId(bare);
+            PlantHybridizationResult byAppearance = CreateSeedByAppearanceId(itemId);
             return byAppearance.Succeeded ? byAppearance.ResultSeed : null;
         }
 
@@ -819,35 +796,6 @@ namespace Fenberio.Farming.Hybridization
             }
 
             return null;
-        }
-
-        private static ItemDefinition TryRecreateFromHybridId(string id)
-        {
-            string body = id.Substring(HybridIdPrefix.Length);
-            if (body.EndsWith(SeedItemSuffix, StringComparison.OrdinalIgnoreCase))
-            {
-                body = body.Substring(0, body.Length - SeedItemSuffix.Length);
-            }
-
-            string[] roles = body.Split(RoleSeparator);
-            if (roles.Length != 3)
-            {
-                return null;
-            }
-
-            List<PlantHybridPartAsset> headParts = ResolveParts(PlantHybridPartKind.Head, roles[0].Split(PartSeparator));
-            List<PlantHybridPartAsset> bodyParts = ResolveParts(PlantHybridPartKind.Body, roles[1].Split(PartSeparator));
-            List<PlantHybridPartAsset> rootParts = ResolveParts(PlantHybridPartKind.Root, roles[2].Split(PartSeparator));
-            if (headParts.Count == 0 || bodyParts.Count == 0)
-            {
-                return null;
-            }
-
-            PlantDefinition headSource = FindBasePlantWithPart(PlantHybridPartKind.Head, headParts[0]);
-            PlantDefinition bodySource = FindBasePlantWithPart(PlantHybridPartKind.Body, bodyParts[0]);
-            PlantDefinition rootSource = rootParts.Count > 0 ? FindBasePlantWithPart(PlantHybridPartKind.Root, rootParts[0]) : null;
-            PlantHybridProbability ownProbability = new PlantHybridProbability(1f, 0f, 1f, 0f, 1f, 0f, 0f);
-            return GetOrCreateSeed(null, headSource, bodySource, rootSource, headParts, bodyParts, rootParts, ownProbability, null);
         }
 
         /// <summary>
