@@ -8,34 +8,17 @@ namespace DG.Tweening
 {
     public static class DOTween
     {
-        public static Ease defaultEaseType = Ease.OutQuad;
-        public static float defaultEaseOvershootOrAmplitude = 1.70158f;
-        public static float defaultEasePeriod;
-        public static bool defaultAutoKill = true;
-        public static LoopType defaultLoopType = LoopType.Restart;
-        public static bool defaultTimeScaleIndependent;
-        public static bool useSafeMode = true;
-        public static float timeScale = 1f;
-        public static float unscaledTimeScale = 1f;
+        internal static Ease defaultEaseType = Ease.OutQuad;
+        internal static float defaultEaseOvershootOrAmplitude = 1.70158f;
+        internal static float defaultEasePeriod;
+        internal static bool defaultAutoKill = true;
+        internal static bool defaultTimeScaleIndependent;
+        internal static bool useSafeMode = true;
+        internal static float timeScale = 1f;
+        internal static float unscaledTimeScale = 1f;
 
         private static readonly List<Tween> tweens = new List<Tween>();
         private static readonly List<Tween> updateBuffer = new List<Tween>();
-
-        /// <summary>Number of live top-level tweens and sequences.</summary>
-        public static int TotalActiveTweens()
-        {
-            int count = 0;
-            for (int i = 0; i < tweens.Count; i++)
-            {
-                if (tweens[i].active) count++;
-            }
-
-            return count;
-        }
-
-        public static void Init() => DOTweenClock.EnsureHooked();
-
-        public static void SetTweensCapacity(int tweenersCapacity, int sequencesCapacity) { }
 
         public static Sequence Sequence()
         {
@@ -47,16 +30,16 @@ namespace DG.Tweening
         public static Tweener To(DOGetter<float> getter, DOSetter<float> setter, float endValue, float duration)
             => Create(getter, setter, (start, p) => start + (endValue - start) * p, duration);
 
-        public static Tweener To(DOGetter<Vector2> getter, DOSetter<Vector2> setter, Vector2 endValue, float duration)
+        internal static Tweener To(DOGetter<Vector2> getter, DOSetter<Vector2> setter, Vector2 endValue, float duration)
             => Create(getter, setter, (start, p) => TweenLerp.Vector2(start, endValue, p), duration);
 
-        public static Tweener To(DOGetter<Vector3> getter, DOSetter<Vector3> setter, Vector3 endValue, float duration)
+        internal static Tweener To(DOGetter<Vector3> getter, DOSetter<Vector3> setter, Vector3 endValue, float duration)
             => Create(getter, setter, (start, p) => TweenLerp.Vector3(start, endValue, p), duration);
 
-        public static Tweener To(DOGetter<Color> getter, DOSetter<Color> setter, Color endValue, float duration)
+        internal static Tweener To(DOGetter<Color> getter, DOSetter<Color> setter, Color endValue, float duration)
             => Create(getter, setter, (start, p) => TweenLerp.Color(start, endValue, p), duration);
 
-        public static Tweener To(DOGetter<Quaternion> getter, DOSetter<Quaternion> setter, Quaternion endValue, float duration)
+        internal static Tweener To(DOGetter<Quaternion> getter, DOSetter<Quaternion> setter, Quaternion endValue, float duration)
             => Create(getter, setter, (start, p) => TweenLerp.Quaternion(start, endValue, p), duration);
 
         /// <summary>Shakes the value around its start by punch, swinging back with a decreasing amplitude,
@@ -99,7 +82,7 @@ namespace DG.Tweening
         }
 
         /// <summary>Kills the live tweens whose target or id is targetOrId; returns how many.</summary>
-        public static int Kill(object targetOrId, bool complete = false)
+        internal static int Kill(object targetOrId, bool complete = false)
         {
             int count = 0;
             foreach (Tween tween in Matching(targetOrId))
@@ -124,29 +107,6 @@ namespace DG.Tweening
             return count;
         }
 
-        public static int Complete(object targetOrId, bool withCallbacks = false)
-        {
-            int count = 0;
-            foreach (Tween tween in Matching(targetOrId))
-            {
-                if (tween.isComplete) continue;
-                tween.Complete(withCallbacks);
-                count++;
-            }
-
-            return count;
-        }
-
-        public static bool IsTweening(object targetOrId, bool alsoCheckIfIsPlaying = false)
-        {
-            foreach (Tween tween in Matching(targetOrId))
-            {
-                if (!tween.isComplete && (!alsoCheckIfIsPlaying || tween.isPlaying)) return true;
-            }
-
-            return false;
-        }
-
         private static List<Tween> Matching(object targetOrId)
         {
             var found = new List<Tween>();
@@ -168,7 +128,7 @@ namespace DG.Tweening
         /// <summary>Advances every playing tween by one frame: deltaTime for the scaled clock,
         /// unscaledDeltaTime for tweens set to SetUpdate(true). The stand-in's player loop calls it
         /// after LateUpdate; tests and tools may call it by hand.</summary>
-        public static void ManualUpdate(float deltaTime, float unscaledDeltaTime)
+        internal static void ManualUpdate(float deltaTime, float unscaledDeltaTime)
         {
             updateBuffer.Clear();
             updateBuffer.AddRange(tweens);
@@ -336,16 +296,6 @@ namespace DG.Tweening
             }, to, duration);
         }
 
-        public static Tweener Vector3(Vector3 from, Vector3 to, float duration, TweenCallback<Vector3> onVirtualUpdate)
-        {
-            Vector3 value = from;
-            return DOTween.To(() => value, x =>
-            {
-                value = x;
-                onVirtualUpdate?.Invoke(x);
-            }, to, duration);
-        }
-
         /// <summary>Calls callback after delay seconds (on the unscaled clock unless ignoreTimeScale is false).</summary>
         public static Tween DelayedCall(float delay, TweenCallback callback, bool ignoreTimeScale = true)
         {
@@ -361,16 +311,16 @@ namespace DG.Tweening
     /// <summary>Unclamped interpolation on the struct fields (eases such as OutBack go past 1).</summary>
     internal static class TweenLerp
     {
-        public static Vector2 Vector2(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
+        internal static Vector2 Vector2(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
 
-        public static Vector3 Vector3(Vector3 a, Vector3 b, float t)
+        internal static Vector3 Vector3(Vector3 a, Vector3 b, float t)
             => new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
 
-        public static Color Color(Color a, Color b, float t)
+        internal static Color Color(Color a, Color b, float t)
             => new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
 
         /// <summary>Spherical interpolation along the shorter arc.</summary>
-        public static Quaternion Quaternion(Quaternion a, Quaternion b, float t)
+        internal static Quaternion Quaternion(Quaternion a, Quaternion b, float t)
         {
             float dot = a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
             float sign = 1f;

@@ -10,7 +10,7 @@ namespace DG.Tweening
 
         /// <summary>Subscribes once to PlayerLoop.AfterLateUpdate: each frame advances the tweens by
         /// Time.deltaTime (scaled) and Time.unscaledDeltaTime (SetUpdate(true)).</summary>
-        public static void EnsureHooked()
+        internal static void EnsureHooked()
         {
             if (hooked) return;
             hooked = true;
@@ -22,8 +22,8 @@ namespace DG.Tweening
 
     internal static class DOTweenLog
     {
-        public static void Warning(string message) => Debug.LogWarning(message);
+        internal static void Warning(string message) => Debug.LogWarning(message);
 
-        public static void Exception(Exception exception) => Debug.LogException(exception);
+        internal static void Exception(Exception exception) => Debug.LogException(exception);
     }
 }

@@ -6,9 +6,6 @@ namespace DG.Tweening
 {
     public static class DOTweenModuleUIGraphic
     {
-        /// <summary>Tweens only the alpha channel; the colour's r, g, b stay as they are at each step.</summary>
-        public static Tweener DOFade(this Graphic target, float endValue, float duration)
-            => DOTween.To(() => target.color.a, a => { Color c = target.color; c.a = a; target.color = c; }, endValue, duration).SetTarget(target);
 
         public static Tweener DOColor(this Graphic target, Color endValue, float duration)
             => DOTween.To(() => target.color, x => target.color = x, endValue, duration).SetTarget(target);

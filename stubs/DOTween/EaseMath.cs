@@ -9,7 +9,7 @@ namespace DG.Tweening
 
         /// <summary>Eased progress for time t in [0, 1]. overshoot is the Back overshoot or the Elastic
         /// amplitude; period is the Elastic period (0 = default).</summary>
-        public static float Evaluate(Ease ease, float t, float overshoot, float period)
+        internal static float Evaluate(Ease ease, float t, float overshoot, float period)
         {
             if (t <= 0f) return ease == Ease.INTERNAL_Zero ? 1f : 0f;
             if (t >= 1f) return 1f;

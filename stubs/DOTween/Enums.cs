@@ -32,10 +32,5 @@ namespace DG.Tweening.Core
 
 namespace DG.Tweening.Plugins.Options
 {
-    /// <summary>Option holders of the typed tweeners (the game only imports the namespace).</summary>
-    public struct FloatOptions { public bool snapping; }
-    public struct VectorOptions { public bool snapping; }
-    public struct ColorOptions { public bool alphaOnly; }
-    public struct QuaternionOptions { }
-    public struct NoOptions { }
+    internal struct QuaternionOptions { }
 }

@@ -11,29 +11,11 @@ namespace DG.Tweening
         public static Tweener DOScale(this Transform target, float endValue, float duration)
             => DOScale(target, new Vector3(endValue, endValue, endValue), duration);
 
-        public static Tweener DOScaleX(this Transform target, float endValue, float duration)
-            => DOTween.To(() => target.localScale.x, x => { Vector3 s = target.localScale; s.x = x; target.localScale = s; }, endValue, duration).SetTarget(target);
-
-        public static Tweener DOScaleY(this Transform target, float endValue, float duration)
-            => DOTween.To(() => target.localScale.y, y => { Vector3 s = target.localScale; s.y = y; target.localScale = s; }, endValue, duration).SetTarget(target);
-
         public static Tweener DOMove(this Transform target, Vector3 endValue, float duration, bool snapping = false)
             => DOTween.To(() => target.position, x => target.position = x, endValue, duration).SetTarget(target);
 
-        public static Tweener DOMoveX(this Transform target, float endValue, float duration, bool snapping = false)
-            => DOTween.To(() => target.position.x, x => { Vector3 p = target.position; p.x = x; target.position = p; }, endValue, duration).SetTarget(target);
-
-        public static Tweener DOMoveY(this Transform target, float endValue, float duration, bool snapping = false)
-            => DOTween.To(() => target.position.y, y => { Vector3 p = target.position; p.y = y; target.position = p; }, endValue, duration).SetTarget(target);
-
         public static Tweener DOLocalMove(this Transform target, Vector3 endValue, float duration, bool snapping = false)
             => DOTween.To(() => target.localPosition, x => target.localPosition = x, endValue, duration).SetTarget(target);
-
-        public static Tweener DOLocalMoveX(this Transform target, float endValue, float duration, bool snapping = false)
-            => DOTween.To(() => target.localPosition.x, x => { Vector3 p = target.localPosition; p.x = x; target.localPosition = p; }, endValue, duration).SetTarget(target);
-
-        public static Tweener DOLocalMoveY(this Transform target, float endValue, float duration, bool snapping = false)
-            => DOTween.To(() => target.localPosition.y, y => { Vector3 p = target.localPosition; p.y = y; target.localPosition = p; }, endValue, duration).SetTarget(target);
 
         public static Tweener DORotateQuaternion(this Transform target, Quaternion endValue, float duration)
             => DOTween.To(() => target.rotation, x => target.rotation = x, endValue, duration).SetTarget(target);
@@ -45,26 +27,12 @@ namespace DG.Tweening
         public static Tweener DOPunchScale(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f)
             => DOTween.Punch(() => target.localScale, x => target.localScale = x, punch, duration, vibrato, elasticity).SetTarget(target);
 
-        public static Tweener DOPunchPosition(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f, bool snapping = false)
-            => DOTween.Punch(() => target.localPosition, x => target.localPosition = x, punch, duration, vibrato, elasticity).SetTarget(target);
-
         /// <summary>Punches the local rotation (Euler degrees) and returns to the start.</summary>
         public static Tweener DOPunchRotation(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f)
             => DOTween.Punch(() => target.localEulerAngles, x => target.localEulerAngles = x, punch, duration, vibrato, elasticity).SetTarget(target);
 
         /// <summary>Kills the tweens whose target is this component (DOTween shortcuts set it).</summary>
         public static int DOKill(this Component target, bool complete = false) => DOTween.Kill(target, complete);
-
-        public static int DOKill(this Material target, bool complete = false) => DOTween.Kill(target, complete);
-
-        public static Tweener DOColor(this Material target, Color endValue, float duration)
-            => DOTween.To(() => target.color, x => target.color = x, endValue, duration).SetTarget(target);
-
-        public static Tweener DOColor(this Material target, Color endValue, string property, float duration)
-            => DOTween.To(() => target.GetColor(property), x => target.SetColor(property, x), endValue, duration).SetTarget(target);
-
-        public static Tweener DOFade(this Material target, float endValue, float duration)
-            => DOTween.To(() => target.color.a, a => { Color c = target.color; c.a = a; target.color = c; }, endValue, duration).SetTarget(target);
 
     }
 }

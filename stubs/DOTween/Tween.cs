@@ -9,16 +9,15 @@ namespace DG.Tweening
     /// is counted apart). Tweens play on their own; the clock advances them once per frame.</summary>
     public abstract class Tween
     {
-        public float timeScale = 1f;
-        public object id;
-        public string stringId;
-        public int intId = -999;
-        public object target;
-        public TweenCallback onPlay, onPause, onRewind, onUpdate, onStepComplete, onComplete, onKill;
+        internal float timeScale = 1f;
+        internal object id;
+        internal string stringId;
+        internal int intId = -999;
+        internal object target;
+        internal TweenCallback onPlay, onPause, onRewind, onUpdate, onStepComplete, onComplete, onKill;
         internal TweenCallback onStart;
 
         public bool active { get; internal set; } = true;
-        public bool isRelative;
 
         internal float delay;
         internal float duration;
@@ -45,8 +44,6 @@ namespace DG.Tweening
         internal GameObject linkTarget;
         internal LinkBehaviour linkBehaviour;
         internal bool linkWasActive = true;
-
-        public bool isSequenced => parent != null;
 
         internal float FullDuration => loops < 0 ? float.PositiveInfinity : duration * Math.Max(1, loops);
 
@@ -230,10 +227,10 @@ namespace DG.Tweening
     {
         private sealed class Item
         {
-            public float start;
-            public Tween tween;
-            public TweenCallback callback;
-            public bool fired;
+            internal float start;
+            internal Tween tween;
+            internal TweenCallback callback;
+            internal bool fired;
         }
 
         private readonly List<Item> items = new List<Item>();
@@ -287,26 +284,11 @@ namespace DG.Tweening
 
         internal void JoinTween(Tween tween) => InsertTween(lastTweenInsertTime, tween);
 
-        internal void PrependTween(Tween tween)
-        {
-            if (tween == null || !CanEdit("Prepend")) return;
-            float shift = tween.delay + tween.FullDuration;
-            Shift(shift);
-            InsertTween(0f, tween);
-            lastTweenInsertTime = 0f;
-        }
-
         internal void AppendGap(float interval)
         {
             if (!CanEdit("AppendInterval")) return;
             lastTweenInsertTime = duration;
             duration += Math.Max(0f, interval);
-        }
-
-        internal void PrependGap(float interval)
-        {
-            if (!CanEdit("PrependInterval")) return;
-            Shift(Math.Max(0f, interval));
         }
 
         private void Shift(float by)
@@ -322,12 +304,6 @@ namespace DG.Tweening
             AddItem(new Item { start = Math.Max(0f, atPosition), callback = callback });
             lastTweenInsertTime = Math.Max(0f, atPosition);
             if (atPosition > duration) duration = atPosition;
-        }
-
-        internal void PrependCallbackAt(TweenCallback callback)
-        {
-            if (callback == null || !CanEdit("PrependCallback")) return;
-            items.Insert(0, new Item { start = 0f, callback = callback });
         }
 
         internal override void Startup() { }
@@ -393,16 +369,6 @@ namespace DG.Tweening
             {
                 if (items[i].tween != null) items[i].tween.DoKill();
             }
-        }
-
-        internal bool Contains(Tween tween)
-        {
-            for (int i = 0; i < items.Count; i++)
-            {
-                if (items[i].tween == tween) return true;
-            }
-
-            return false;
         }
     }
 }

@@ -8,21 +8,6 @@ namespace DG.Tweening
     {
         private static bool Editable(Tween t) => t != null && t.active;
 
-        public static T SetAutoKill<T>(this T t, bool autoKillOnCompletion = true) where T : Tween
-        {
-            if (Editable(t) && t.parent == null) t.autoKill = autoKillOnCompletion;
-            return t;
-        }
-
-        public static T SetId<T>(this T t, object objectId) where T : Tween
-        {
-            if (!Editable(t)) return t;
-            t.id = objectId;
-            if (objectId is string text) t.stringId = text;
-            else if (objectId is int number) t.intId = number;
-            return t;
-        }
-
         public static T SetTarget<T>(this T t, object target) where T : Tween
         {
             if (Editable(t)) t.target = target;
@@ -37,13 +22,6 @@ namespace DG.Tweening
             t.linkTarget = gameObject;
             t.linkBehaviour = behaviour;
             t.linkWasActive = gameObject == null || gameObject.activeInHierarchy;
-            return t;
-        }
-
-        public static T SetLoops<T>(this T t, int loops) where T : Tween
-        {
-            if (!Editable(t) || t.parent != null || t.startupDone) return t;
-            t.loops = loops < 0 ? -1 : (loops == 0 ? 1 : loops);
             return t;
         }
 
@@ -82,17 +60,6 @@ namespace DG.Tweening
             return t;
         }
 
-        /// <summary>Eases by the curve's value over time 0..1.</summary>
-        public static T SetEase<T>(this T t, AnimationCurve animCurve) where T : Tween
-        {
-            if (!Editable(t)) return t;
-            t.easeType = animCurve != null ? Ease.INTERNAL_Custom : DOTween.defaultEaseType;
-            t.easeCurve = animCurve;
-            return t;
-        }
-
-        public static T SetRecyclable<T>(this T t, bool recyclable = true) where T : Tween => t;
-
         /// <summary>true: the tween runs on the unscaled clock (ignores Time.timeScale).</summary>
         public static T SetUpdate<T>(this T t, bool isIndependentUpdate) where T : Tween
         {
@@ -114,24 +81,15 @@ namespace DG.Tweening
             t.delay = Math.Max(0f, delay);
             return t;
         }
-
-        public static T OnStart<T>(this T t, TweenCallback action) where T : Tween { if (Editable(t)) t.onStart = action; return t; }
-        public static T OnPlay<T>(this T t, TweenCallback action) where T : Tween { if (Editable(t)) t.onPlay = action; return t; }
-        public static T OnPause<T>(this T t, TweenCallback action) where T : Tween { if (Editable(t)) t.onPause = action; return t; }
-        public static T OnRewind<T>(this T t, TweenCallback action) where T : Tween { if (Editable(t)) t.onRewind = action; return t; }
-        public static T OnUpdate<T>(this T t, TweenCallback action) where T : Tween { if (Editable(t)) t.onUpdate = action; return t; }
-        public static T OnStepComplete<T>(this T t, TweenCallback action) where T : Tween { if (Editable(t)) t.onStepComplete = action; return t; }
+        internal static T OnStepComplete<T>(this T t, TweenCallback action) where T : Tween { if (Editable(t)) t.onStepComplete = action; return t; }
         public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween { if (Editable(t)) t.onComplete = action; return t; }
         public static T OnKill<T>(this T t, TweenCallback action) where T : Tween { if (Editable(t)) t.onKill = action; return t; }
 
         public static Sequence Append(this Sequence s, Tween t) { s?.AppendTween(t); return s; }
-        public static Sequence Prepend(this Sequence s, Tween t) { s?.PrependTween(t); return s; }
         public static Sequence Join(this Sequence s, Tween t) { s?.JoinTween(t); return s; }
         public static Sequence Insert(this Sequence s, float atPosition, Tween t) { s?.InsertTween(atPosition, t); return s; }
         public static Sequence AppendInterval(this Sequence s, float interval) { s?.AppendGap(interval); return s; }
-        public static Sequence PrependInterval(this Sequence s, float interval) { s?.PrependGap(interval); return s; }
         public static Sequence AppendCallback(this Sequence s, TweenCallback callback) { s?.InsertCallbackAt(s.duration, callback); return s; }
-        public static Sequence PrependCallback(this Sequence s, TweenCallback callback) { s?.PrependCallbackAt(callback); return s; }
         public static Sequence InsertCallback(this Sequence s, float atPosition, TweenCallback callback) { s?.InsertCallbackAt(atPosition, callback); return s; }
     }
 
@@ -176,13 +134,6 @@ namespace DG.Tweening
             return t;
         }
 
-        public static void TogglePause(this Tween t)
-        {
-            if (t == null || !t.active || t.parent != null) return;
-            if (t.isPlaying) t.Pause();
-            else t.Play();
-        }
-
         public static void Restart(this Tween t, bool includeDelay = true, float changeDelayTo = -1f)
         {
             if (t == null || !t.active || t.parent != null) return;
@@ -192,7 +143,7 @@ namespace DG.Tweening
             t.pendingOnPlay = true;
         }
 
-        public static void Rewind(this Tween t, bool includeDelay = true)
+        internal static void Rewind(this Tween t, bool includeDelay = true)
         {
             if (t == null || !t.active || t.parent != null) return;
             if (includeDelay) t.elapsedDelay = 0f;
@@ -202,55 +153,8 @@ namespace DG.Tweening
             if (wasMoved) DOTween.Invoke(t.onRewind, t);
         }
 
-        public static void Goto(this Tween t, float to, bool andPlay = false)
-        {
-            if (t == null || !t.active || t.parent != null) return;
-            t.elapsedDelay = t.delay;
-            t.Render(to, false);
-            if (!t.active) return;
-            if (t.isComplete)
-            {
-                t.isPlaying = false;
-                if (t.autoKill) t.DoKill();
-                return;
-            }
-
-            t.isPlaying = andPlay;
-        }
-
         public static bool IsActive(this Tween t) => t != null && t.active;
 
         public static bool IsPlaying(this Tween t) => t != null && t.active && t.isPlaying;
-
-        public static bool IsComplete(this Tween t) => t != null && t.active && t.isComplete;
-
-        public static bool IsInitialized(this Tween t) => t != null && t.active && t.startupDone;
-
-        public static float Duration(this Tween t, bool includeLoops = true)
-        {
-            if (t == null || !t.active) return 0f;
-            return includeLoops ? (t.loops < 0 ? float.PositiveInfinity : t.FullDuration) : t.duration;
-        }
-
-        public static float Elapsed(this Tween t, bool includeLoops = true)
-        {
-            if (t == null || !t.active) return 0f;
-            if (includeLoops) return t.position;
-            return t.duration > 0f ? t.position - Math.Min(t.completedLoops, Math.Max(1, t.loops) - 1) * t.duration : 0f;
-        }
-
-        public static float ElapsedPercentage(this Tween t, bool includeLoops = true)
-        {
-            if (t == null || !t.active) return 0f;
-            float length = includeLoops ? t.FullDuration : t.duration;
-            if (float.IsInfinity(length)) length = t.duration;
-            return length > 0f ? Math.Clamp(Elapsed(t, includeLoops) / length, 0f, 1f) : (t.isComplete ? 1f : 0f);
-        }
-
-        public static int CompletedLoops(this Tween t) => t != null && t.active ? t.completedLoops : 0;
-
-        public static int Loops(this Tween t) => t != null && t.active ? t.loops : 0;
-
-        public static float Delay(this Tween t) => t != null && t.active ? t.delay : 0f;
     }
 }

@@ -31,7 +31,7 @@ namespace Febucci.UI.Core
         public bool useTypeWriter = true;
         public StartTypewriterMode startTypewriterMode = StartTypewriterMode.AutomaticallyFromAllEvents;
 
-        public UnityEvent onTextShowed = new UnityEvent();
+        [SerializeField] internal UnityEvent onTextShowed = new UnityEvent();
 
         [NonSerialized] private TMP_Text m_Text;
         [NonSerialized] private TAnimCore m_Animator;
@@ -40,12 +40,12 @@ namespace Febucci.UI.Core
 
         [field: NonSerialized] public bool isShowingText { get; private set; }
 
-        protected TMP_Text TextComponent => m_Text != null ? m_Text : (m_Text = GetComponent<TMP_Text>());
+        private protected TMP_Text TextComponent => m_Text != null ? m_Text : (m_Text = GetComponent<TMP_Text>());
 
         private TAnimCore TextAnimator => m_Animator != null ? m_Animator : (m_Animator = GetComponent<TAnimCore>());
 
         /// <summary>Seconds to wait after the given character is shown.</summary>
-        protected abstract float GetWaitAppearanceTimeOf(int charIndex);
+        private protected abstract float GetWaitAppearanceTimeOf(int charIndex);
 
         private int TotalCharacters => TextComponent != null ? TextComponent.textInfo.characterCount : 0;
 
@@ -66,7 +66,7 @@ namespace Febucci.UI.Core
                 StartShowingText(true);
         }
 
-        public void StartShowingText(bool restart = false)
+        internal void StartShowingText(bool restart = false)
         {
             if (TextComponent == null || !useTypeWriter)
                 return;
@@ -96,7 +96,7 @@ namespace Febucci.UI.Core
             onTextShowed.Invoke();
         }
 
-        protected virtual void OnEnable()
+        private protected virtual void OnEnable()
         {
             if (startTypewriterMode == StartTypewriterMode.OnEnable || startTypewriterMode == StartTypewriterMode.AutomaticallyFromAllEvents)
             {
@@ -105,7 +105,7 @@ namespace Febucci.UI.Core
             }
         }
 
-        protected virtual void Update()
+        private protected virtual void Update()
         {
             if (!isShowingText || TextComponent == null)
                 return;
@@ -140,7 +140,7 @@ namespace Febucci.UI
         public bool waitForNewLines = true;
         public bool waitForLastCharacter = true;
 
-        protected override float GetWaitAppearanceTimeOf(int charIndex)
+        private protected override float GetWaitAppearanceTimeOf(int charIndex)
         {
             string parsed = TextComponent != null ? TextComponent.GetParsedText() : string.Empty;
             if (charIndex < 0 || charIndex >= parsed.Length)

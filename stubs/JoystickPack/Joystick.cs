@@ -10,34 +10,30 @@ public class Joystick : MonoBehaviour, IPointerDownHandler, IDragHandler, IPoint
     [SerializeField] private int axisOptions;
     [SerializeField] private bool snapX;
     [SerializeField] private bool snapY;
-    [SerializeField] protected RectTransform background;
+    [SerializeField] private protected RectTransform background;
     [SerializeField] private RectTransform handle;
 
     private Vector2 input = Vector2.zero;
 
-    public float Horizontal => snapX ? SnapFloat(input.x, 1) : input.x;
+    internal float Horizontal => snapX ? SnapFloat(input.x, 1) : input.x;
 
-    public float Vertical => snapY ? SnapFloat(input.y, 2) : input.y;
+    internal float Vertical => snapY ? SnapFloat(input.y, 2) : input.y;
 
     public Vector2 Direction => new Vector2(Horizontal, Vertical);
 
-    public float HandleRange
+    internal float HandleRange
     {
         get => handleRange;
         set => handleRange = Mathf.Abs(value);
     }
 
-    public float DeadZone
+    internal float DeadZone
     {
         get => deadZone;
         set => deadZone = Mathf.Abs(value);
     }
 
-    public bool SnapX { get => snapX; set => snapX = value; }
-
-    public bool SnapY { get => snapY; set => snapY = value; }
-
-    protected virtual void Start()
+    private protected virtual void Start()
     {
         HandleRange = handleRange;
         DeadZone = deadZone;
@@ -77,7 +73,7 @@ public class Joystick : MonoBehaviour, IPointerDownHandler, IDragHandler, IPoint
             handle.anchoredPosition = new Vector2(input.x * radius.x * handleRange, input.y * radius.y * handleRange) / (canvas != null && canvas.scaleFactor > 0f ? canvas.scaleFactor : 1f);
     }
 
-    protected virtual void HandleInput(float magnitude, Vector2 normalised)
+    private protected virtual void HandleInput(float magnitude, Vector2 normalised)
     {
         if (magnitude > deadZone)
         {

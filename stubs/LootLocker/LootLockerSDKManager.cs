@@ -17,11 +17,11 @@ namespace LootLocker.Requests
 
         private sealed class Entry
         {
-            public string memberId;
-            public int score;
-            public string metadata;
-            public long order;
-            public LootLockerPlayer player;
+            internal string memberId;
+            internal int score;
+            internal string metadata;
+            internal long order;
+            internal LootLockerPlayer player;
         }
 
         private static readonly Dictionary<string, List<Entry>> boards = new Dictionary<string, List<Entry>>(StringComparer.Ordinal);
@@ -29,21 +29,8 @@ namespace LootLocker.Requests
         private static int nextPlayerId = 1;
         private static LootLockerGuestSessionResponse session;
 
-        public static bool CheckInitialized(bool skipSessionCheck = false, string forPlayerWithUlid = null)
-            => skipSessionCheck || session != null;
-
-        public static bool Init() => true;
-
-        public static bool Init(string apiKey, string gameVersion, string domainKey) => true;
-
-        /// <summary>The id of the signed-in guest, or null before StartGuestSession.</summary>
-        public static string CurrentPlayerUlid => session?.player_ulid;
-
         public static void StartGuestSession(Action<LootLockerGuestSessionResponse> onComplete, string forPlayerWithUlid = null)
             => StartGuestSessionFor(null, onComplete);
-
-        public static void StartGuestSession(string identifier, Action<LootLockerGuestSessionResponse> onComplete)
-            => StartGuestSessionFor(identifier, onComplete);
 
         private static void StartGuestSessionFor(string identifier, Action<LootLockerGuestSessionResponse> onComplete)
         {
@@ -80,39 +67,6 @@ namespace LootLocker.Requests
             };
             onComplete?.Invoke(session);
         }
-
-        public static void EndSession(Action<LootLockerSessionResponse> onComplete)
-        {
-            session = null;
-            onComplete?.Invoke(new LootLockerSessionResponse { success = true, statusCode = 200 });
-        }
-
-        public static void SetPlayerName(string name, Action<PlayerNameResponse> onComplete)
-        {
-            if (session == null)
-            {
-                onComplete?.Invoke(Fail<PlayerNameResponse>(401, "No active session"));
-                return;
-            }
-
-            session.player_name = name ?? string.Empty;
-            onComplete?.Invoke(new PlayerNameResponse { success = true, statusCode = 200, name = session.player_name });
-        }
-
-        public static void GetPlayerName(Action<PlayerNameResponse> onComplete)
-        {
-            if (session == null)
-            {
-                onComplete?.Invoke(Fail<PlayerNameResponse>(401, "No active session"));
-                return;
-            }
-
-            onComplete?.Invoke(new PlayerNameResponse { success = true, statusCode = 200, name = session.player_name });
-        }
-
-        /// <summary>Submits score for memberId ("" = the signed-in guest); keeps the member's best score.</summary>
-        public static void SubmitScore(string memberId, int score, string leaderboardKey, Action<LootLockerSubmitScoreResponse> onComplete)
-            => SubmitScore(memberId, score, leaderboardKey, string.Empty, onComplete);
 
         public static void SubmitScore(string memberId, int score, string leaderboardKey, string metadata, Action<LootLockerSubmitScoreResponse> onComplete)
         {
@@ -156,9 +110,6 @@ namespace LootLocker.Requests
             });
         }
 
-        public static void GetScoreList(string leaderboardKey, int count, Action<LootLockerGetScoreListResponse> onComplete)
-            => GetScoreList(leaderboardKey, count, 0, onComplete);
-
         /// <summary>Up to count entries ranked after rank `after` (0 = from the top).</summary>
         public static void GetScoreList(string leaderboardKey, int count, int after, Action<LootLockerGetScoreListResponse> onComplete)
         {
@@ -188,9 +139,6 @@ namespace LootLocker.Requests
             });
         }
 
-        public static void GetNextScoreList(string leaderboardKey, int count, Action<LootLockerGetScoreListResponse> onComplete)
-            => GetScoreList(leaderboardKey, count, 0, onComplete);
-
         /// <summary>The member's rank and score ("" = the signed-in guest); rank 0 when not on the board.</summary>
         public static void GetMemberRank(string leaderboardKey, string memberId, Action<LootLockerGetMemberRankResponse> onComplete)
         {
@@ -215,9 +163,6 @@ namespace LootLocker.Requests
 
             onComplete?.Invoke(response);
         }
-
-        public static void GetMemberRank(string leaderboardKey, int memberId, Action<LootLockerGetMemberRankResponse> onComplete)
-            => GetMemberRank(leaderboardKey, memberId.ToString(CultureInfo.InvariantCulture), onComplete);
 
         /// <summary>Forgets the session and every submitted score (a fresh start for tools and tests).</summary>
         public static void ResetStandIn()

@@ -6,11 +6,8 @@ namespace LootLocker.Requests
     [Serializable]
     public class LootLockerErrorData
     {
-        public string code;
-        public string doc_url;
-        public string request_id;
-        public string trace_id;
-        public string message;
+        internal string code;
+        internal string message;
 
         public override string ToString() => $"[{code}] {message}";
     }
@@ -18,36 +15,30 @@ namespace LootLocker.Requests
     public class LootLockerResponse
     {
         public bool success;
-        public int statusCode;
-        public string text;
+        internal int statusCode;
         public LootLockerErrorData errorData;
     }
 
     public class LootLockerSessionResponse : LootLockerResponse
     {
-        public string session_token;
-        public int player_id;
+        internal string session_token;
+        internal int player_id;
         public string public_uid;
         public string player_ulid;
-        public string player_identifier;
-        public string player_name;
-        public string player_created_at;
+        internal string player_identifier;
+        internal string player_name;
+        internal string player_created_at;
         public bool seen_before;
     }
 
     public class LootLockerGuestSessionResponse : LootLockerSessionResponse { }
 
-    public class PlayerNameResponse : LootLockerResponse
-    {
-        public string name;
-    }
-
     [Serializable]
     public class LootLockerPlayer
     {
-        public int id;
+        internal int id;
         public string public_uid;
-        public string name;
+        internal string name;
         public string ulid;
     }
 
@@ -61,33 +52,33 @@ namespace LootLocker.Requests
         public string metadata;
     }
 
-    public class LootLockerPaginationResponse<TKey>
+    internal class LootLockerPaginationResponse<TKey>
     {
-        public int total;
-        public TKey next_cursor;
-        public TKey previous_cursor;
+        internal int total;
+        internal TKey next_cursor;
+        internal TKey previous_cursor;
     }
 
     public class LootLockerGetScoreListResponse : LootLockerResponse
     {
-        public LootLockerPaginationResponse<int> pagination;
+        internal LootLockerPaginationResponse<int> pagination;
         public LootLockerLeaderboardMember[] items;
     }
 
     public class LootLockerSubmitScoreResponse : LootLockerResponse
     {
-        public string member_id;
-        public int rank;
-        public int score;
-        public string metadata;
+        internal string member_id;
+        internal int rank;
+        internal int score;
+        internal string metadata;
     }
 
     public class LootLockerGetMemberRankResponse : LootLockerResponse
     {
-        public string member_id;
+        internal string member_id;
         public int rank;
-        public int score;
-        public LootLockerPlayer player;
-        public string metadata;
+        internal int score;
+        internal LootLockerPlayer player;
+        internal string metadata;
     }
 }

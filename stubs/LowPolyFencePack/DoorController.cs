@@ -5,7 +5,7 @@ namespace BrokenVector.LowPolyFencePack
 {
     public class DoorController : MonoBehaviour
     {
-        public enum DoorState { Open, Closed }
+        internal enum DoorState { Open, Closed }
 
         [SerializeField] private DoorState initialState = DoorState.Closed;
         [SerializeField] private float openAngle = 90f;
@@ -14,7 +14,7 @@ namespace BrokenVector.LowPolyFencePack
         private Quaternion closedRotation;
         private bool initialized;
 
-        public bool IsOpen
+        internal bool IsOpen
         {
             get
             {

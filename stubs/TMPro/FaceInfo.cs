@@ -3,14 +3,14 @@ namespace UnityEngine.TextCore
 {
     public struct FaceInfo
     {
-        public string familyName { get; set; }
-        public string styleName { get; set; }
-        public int pointSize { get; set; }
-        public float scale { get; set; }
-        public float lineHeight { get; set; }
-        public float ascentLine { get; set; }
-        public float baseline { get; set; }
-        public float descentLine { get; set; }
+        internal string familyName { get; set; }
+        internal string styleName { get; set; }
+        internal int pointSize { get; set; }
+        internal float scale { get; set; }
+        internal float lineHeight { get; set; }
+        internal float ascentLine { get; set; }
+        internal float baseline { get; set; }
+        internal float descentLine { get; set; }
         public float strikethroughOffset { get; set; }
     }
 }

@@ -11,15 +11,14 @@ namespace TMPro
     public class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler
     {
         [Serializable]
-        public class OptionData
+        internal class OptionData
         {
             [SerializeField] private string m_Text;
             [SerializeField] private Sprite m_Image;
             [SerializeField] private Color m_Color = Color.white;
 
-            public string text { get => m_Text; set => m_Text = value; }
-            public Sprite image { get => m_Image; set => m_Image = value; }
-            public Color color { get => m_Color; set => m_Color = value; }
+            internal string text { get => m_Text; set => m_Text = value; }
+            internal Sprite image { get => m_Image; set => m_Image = value; }
 
             public OptionData() { }
 
@@ -27,32 +26,14 @@ namespace TMPro
             {
                 this.text = text;
             }
-
-            public OptionData(Sprite image)
-            {
-                this.image = image;
-            }
-
-            public OptionData(string text, Sprite image)
-            {
-                this.text = text;
-                this.image = image;
-            }
-
-            public OptionData(string text, Sprite image, Color color)
-            {
-                this.text = text;
-                this.image = image;
-                this.color = color;
-            }
         }
 
         [Serializable]
-        public class OptionDataList
+        internal class OptionDataList
         {
             [SerializeField] private List<OptionData> m_Options = new List<OptionData>();
 
-            public List<OptionData> options { get => m_Options; set => m_Options = value; }
+            internal List<OptionData> options { get => m_Options; set => m_Options = value; }
         }
 
         [Serializable]
@@ -71,18 +52,9 @@ namespace TMPro
         [SerializeField] private bool m_MultiSelect;
 
         private bool m_Expanded;
-
-        public RectTransform template { get => m_Template; set => m_Template = value; }
         public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
-        public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
-        public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; RefreshShownValue(); } }
-        public TMP_Text itemText { get => m_ItemText; set { m_ItemText = value; RefreshShownValue(); } }
-        public Image itemImage { get => m_ItemImage; set { m_ItemImage = value; RefreshShownValue(); } }
-        public float alphaFadeSpeed { get => m_AlphaFadeSpeed; set => m_AlphaFadeSpeed = value; }
-        public bool MultiSelect { get => m_MultiSelect; set => m_MultiSelect = value; }
-        public bool IsExpanded => m_Expanded;
 
-        public List<OptionData> options
+        internal List<OptionData> options
         {
             get => m_Options.options;
             set
@@ -93,12 +65,6 @@ namespace TMPro
         }
 
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-
-        public int value
-        {
-            get => m_Value;
-            set => SetValue(value);
-        }
 
         public void SetValueWithoutNotify(int input) => SetValue(input, false);
 
@@ -127,22 +93,9 @@ namespace TMPro
                 m_Placeholder.enabled = options.Count == 0 || m_Value == -1;
         }
 
-        public void AddOptions(List<OptionData> options)
-        {
-            this.options.AddRange(options);
-            RefreshShownValue();
-        }
-
         public void AddOptions(List<string> options)
         {
             foreach (string option in options)
-                this.options.Add(new OptionData(option));
-            RefreshShownValue();
-        }
-
-        public void AddOptions(List<Sprite> options)
-        {
-            foreach (Sprite option in options)
                 this.options.Add(new OptionData(option));
             RefreshShownValue();
         }
@@ -154,11 +107,11 @@ namespace TMPro
             RefreshShownValue();
         }
 
-        public void Show() => m_Expanded = true;
+        internal void Show() => m_Expanded = true;
 
-        public void Hide() => m_Expanded = false;
+        internal void Hide() => m_Expanded = false;
 
-        protected override void Start()
+        private protected override void Start()
         {
             base.Start();
             RefreshShownValue();

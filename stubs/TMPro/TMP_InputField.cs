@@ -9,16 +9,16 @@ namespace TMPro
 {
     public class TMP_InputField : Selectable, IUpdateSelectedHandler, IPointerClickHandler, ISubmitHandler, ICancelHandler
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        internal enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
 
-        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
+        internal delegate char OnValidateInput(string text, int charIndex, char addedChar);
 
-        [Serializable] public class SubmitEvent : UnityEvent<string> { }
-        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
+        [Serializable] internal class SubmitEvent : UnityEvent<string> { }
+        [Serializable] internal class OnChangeEvent : UnityEvent<string> { }
 
-        [SerializeField] protected TMP_Text m_TextComponent;
-        [SerializeField] protected Graphic m_Placeholder;
+        [SerializeField] private protected TMP_Text m_TextComponent;
+        [SerializeField] private protected Graphic m_Placeholder;
         [SerializeField] private ContentType m_ContentType = ContentType.Standard;
         private const char AsteriskChar = '*';
         [SerializeField] private LineType m_LineType = LineType.SingleLine;
@@ -26,7 +26,7 @@ namespace TMPro
         [SerializeField] private SubmitEvent m_OnEndEdit = new SubmitEvent();
         [SerializeField] private SubmitEvent m_OnSubmit = new SubmitEvent();
         [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        [SerializeField] protected string m_Text = string.Empty;
+        [SerializeField] private protected string m_Text = string.Empty;
         [SerializeField] private bool m_ReadOnly;
         [SerializeField] private bool m_RestoreOriginalTextOnEscape = true;
 
@@ -35,7 +35,7 @@ namespace TMPro
         [NonSerialized] private string m_OriginalText = string.Empty;
         [NonSerialized] private int m_CaretPosition;
 
-        public OnValidateInput onValidateInput { get; set; }
+        internal OnValidateInput onValidateInput { get; set; }
 
         public TMP_Text textComponent
         {
@@ -46,14 +46,9 @@ namespace TMPro
                 UpdateLabel();
             }
         }
-
-        public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
-        public ContentType contentType { get => m_ContentType; set => m_ContentType = value; }
         public LineType lineType { get => m_LineType; set => m_LineType = value; }
-        public bool readOnly { get => m_ReadOnly; set => m_ReadOnly = value; }
-        public bool restoreOriginalTextOnEscape { get => m_RestoreOriginalTextOnEscape; set => m_RestoreOriginalTextOnEscape = value; }
-        public bool isFocused => m_AllowInput;
-        [field: NonSerialized] public bool wasCanceled { get; private set; }
+        internal bool isFocused => m_AllowInput;
+        [field: NonSerialized] internal bool wasCanceled { get; private set; }
 
         public int characterLimit
         {
@@ -66,16 +61,6 @@ namespace TMPro
             }
         }
 
-        public int caretPosition
-        {
-            get => m_CaretPosition;
-            set => m_CaretPosition = Mathf.Clamp(value, 0, m_Text.Length);
-        }
-
-        public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
-        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-
         public string text
         {
             get => m_Text;
@@ -84,7 +69,7 @@ namespace TMPro
 
         public void SetTextWithoutNotify(string input) => SetText(input, false);
 
-        protected virtual void SetText(string value, bool sendCallback = true)
+        private protected virtual void SetText(string value, bool sendCallback = true)
         {
             string next = value ?? string.Empty;
             if (m_CharacterLimit > 0 && next.Length > m_CharacterLimit)
@@ -99,7 +84,7 @@ namespace TMPro
         }
 
         /// <summary>Shows the text (or the masked text) on the label, and the placeholder when empty.</summary>
-        protected void UpdateLabel()
+        private protected void UpdateLabel()
         {
             if (m_TextComponent != null)
             {
@@ -112,7 +97,7 @@ namespace TMPro
                 m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
         }
 
-        public void ActivateInputField()
+        internal void ActivateInputField()
         {
             if (m_TextComponent == null || !isActiveAndEnabled)
                 return;
@@ -133,7 +118,7 @@ namespace TMPro
             m_CaretPosition = m_Text.Length;
         }
 
-        public void DeactivateInputField(bool clearSelection = false)
+        internal void DeactivateInputField(bool clearSelection = false)
         {
             if (!m_AllowInput)
                 return;
@@ -257,13 +242,13 @@ namespace TMPro
             }
         }
 
-        protected virtual void LateUpdate()
+        private protected virtual void LateUpdate()
         {
             if (m_ShouldActivateNextUpdate)
                 ActivateInputFieldInternal();
         }
 
-        protected override void OnEnable()
+        private protected override void OnEnable()
         {
             base.OnEnable();
             UpdateLabel();

@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro's TMP_Text, TextMeshProUGUI and TextMeshPro: the text and its settings stored, with approximate layout data.
+// Stand-in for TextMeshPro's TMP_Text and TextMeshProUGUI: the text and its settings stored, with approximate layout data.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -10,30 +10,27 @@ namespace TMPro
 {
     public abstract class TMP_Text : MaskableGraphic, ILayoutElement
     {
-        [SerializeField] protected string m_text = string.Empty;
-        [SerializeField] protected TMP_FontAsset m_fontAsset;
-        [SerializeField] protected Material m_sharedMaterial;
-        [SerializeField] protected float m_fontSize = 36f;
-        [SerializeField] protected float m_fontSizeMin = 18f;
-        [SerializeField] protected float m_fontSizeMax = 72f;
-        [SerializeField] protected bool m_enableAutoSizing;
-        [SerializeField] protected FontStyles m_fontStyle = FontStyles.Normal;
-        [SerializeField] protected TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
-        [SerializeField] protected TextWrappingModes m_TextWrappingMode = TextWrappingModes.Normal;
-        [SerializeField] protected TextOverflowModes m_overflowMode = TextOverflowModes.Overflow;
-        [SerializeField] protected int m_maxVisibleCharacters = 99999;
-        [SerializeField] protected float m_characterSpacing;
-        [SerializeField] protected float m_lineSpacing;
-        [SerializeField] protected Vector4 m_margin;
-        [SerializeField] protected bool m_isRichText = true;
-        [SerializeField] protected Color32 m_outlineColor = new Color32(0, 0, 0, 255);
-        [SerializeField] protected float m_outlineWidth;
+        [SerializeField] private protected string m_text = string.Empty;
+        [SerializeField] private protected TMP_FontAsset m_fontAsset;
+        [SerializeField] private protected Material m_sharedMaterial;
+        [SerializeField] private protected float m_fontSize = 36f;
+        [SerializeField] private protected float m_fontSizeMin = 18f;
+        [SerializeField] private protected float m_fontSizeMax = 72f;
+        [SerializeField] private protected bool m_enableAutoSizing;
+        [SerializeField] private protected FontStyles m_fontStyle = FontStyles.Normal;
+        [SerializeField] private protected TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
+        [SerializeField] private protected TextWrappingModes m_TextWrappingMode = TextWrappingModes.Normal;
+        [SerializeField] private protected TextOverflowModes m_overflowMode = TextOverflowModes.Overflow;
+        [SerializeField] private protected int m_maxVisibleCharacters = 99999;
+        [SerializeField] private protected float m_lineSpacing;
+        [SerializeField] private protected Vector4 m_margin;
+        [SerializeField] private protected bool m_isRichText = true;
 
-        [NonSerialized] protected TMP_TextInfo m_textInfo;
+        [NonSerialized] private protected TMP_TextInfo m_textInfo;
         private bool m_layoutDirty = true;
         private Material m_fontMaterial;
 
-        public bool havePropertiesChanged { get; set; }
+        internal bool havePropertiesChanged { get; set; }
 
         public virtual string text
         {
@@ -48,7 +45,7 @@ namespace TMPro
             }
         }
 
-        protected void MarkChanged()
+        private protected void MarkChanged()
         {
             havePropertiesChanged = true;
             m_layoutDirty = true;
@@ -66,17 +63,6 @@ namespace TMPro
         public TMP_FontAsset font { get => m_fontAsset; set => Changed(ref m_fontAsset, value); }
         public virtual Material fontSharedMaterial { get => m_sharedMaterial != null ? m_sharedMaterial : (m_fontAsset != null ? m_fontAsset.material : null); set => m_sharedMaterial = value; }
 
-        public Material fontMaterial
-        {
-            get
-            {
-                if (m_fontMaterial == null && fontSharedMaterial != null)
-                    m_fontMaterial = new Material(fontSharedMaterial);
-                return m_fontMaterial;
-            }
-            set => m_fontMaterial = value;
-        }
-
         public override Material material { get => fontSharedMaterial != null ? fontSharedMaterial : base.material; set => fontSharedMaterial = value; }
 
         public float fontSize { get => m_fontSize; set => Changed(ref m_fontSize, value); }
@@ -86,19 +72,19 @@ namespace TMPro
         public FontStyles fontStyle { get => m_fontStyle; set => Changed(ref m_fontStyle, value); }
         public TextAlignmentOptions alignment { get => m_textAlignment; set => Changed(ref m_textAlignment, value); }
 
-        public HorizontalAlignmentOptions horizontalAlignment
+        internal HorizontalAlignmentOptions horizontalAlignment
         {
             get => (HorizontalAlignmentOptions)((int)m_textAlignment & 0xFF);
             set => alignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xFF00) | (int)value);
         }
 
-        public VerticalAlignmentOptions verticalAlignment
+        internal VerticalAlignmentOptions verticalAlignment
         {
             get => (VerticalAlignmentOptions)((int)m_textAlignment & 0xFF00);
             set => alignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xFF) | (int)value);
         }
 
-        public TextWrappingModes textWrappingMode { get => m_TextWrappingMode; set => Changed(ref m_TextWrappingMode, value); }
+        internal TextWrappingModes textWrappingMode { get => m_TextWrappingMode; set => Changed(ref m_TextWrappingMode, value); }
 
         public bool enableWordWrapping
         {
@@ -108,24 +94,7 @@ namespace TMPro
 
         public TextOverflowModes overflowMode { get => m_overflowMode; set => Changed(ref m_overflowMode, value); }
         public int maxVisibleCharacters { get => m_maxVisibleCharacters; set => Changed(ref m_maxVisibleCharacters, value); }
-        public float characterSpacing { get => m_characterSpacing; set => Changed(ref m_characterSpacing, value); }
-        public float lineSpacing { get => m_lineSpacing; set => Changed(ref m_lineSpacing, value); }
-        public virtual Vector4 margin { get => m_margin; set => Changed(ref m_margin, value); }
         public bool richText { get => m_isRichText; set => Changed(ref m_isRichText, value); }
-
-        public Color32 outlineColor { get => m_outlineColor; set => m_outlineColor = value; }
-        public float outlineWidth { get => m_outlineWidth; set => m_outlineWidth = value; }
-
-        public float alpha
-        {
-            get => color.a;
-            set
-            {
-                Color c = color;
-                c.a = value;
-                color = c;
-            }
-        }
 
         public TMP_TextInfo textInfo
         {
@@ -136,27 +105,7 @@ namespace TMPro
             }
         }
 
-        public Bounds bounds
-        {
-            get
-            {
-                Vector2 size = GetRenderedValues();
-                return new Bounds(Vector3.zero, new Vector3(size.x, size.y, 0f));
-            }
-        }
-
-        // ---- text setters ----
-
-        public void SetText(string sourceText) => text = sourceText;
-
         public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0);
-        public void SetText(string sourceText, float arg0, float arg1) => text = Format(sourceText, arg0, arg1);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2) => text = Format(sourceText, arg0, arg1, arg2);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2, float arg3) => text = Format(sourceText, arg0, arg1, arg2, arg3);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2, float arg3, float arg4) => text = Format(sourceText, arg0, arg1, arg2, arg3, arg4);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2, float arg3, float arg4, float arg5) => text = Format(sourceText, arg0, arg1, arg2, arg3, arg4, arg5);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2, float arg3, float arg4, float arg5, float arg6) => text = Format(sourceText, arg0, arg1, arg2, arg3, arg4, arg5, arg6);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2, float arg3, float arg4, float arg5, float arg6, float arg7) => text = Format(sourceText, arg0, arg1, arg2, arg3, arg4, arg5, arg6, arg7);
 
         /// <summary>TMP's SetText format: {n} is argument n; {n:d} shows d decimals; {n:00.0} is a custom number format.</summary>
         private static string Format(string source, params float[] args)
@@ -203,7 +152,7 @@ namespace TMPro
             return value.ToString(spec, CultureInfo.InvariantCulture);
         }
 
-        public string GetParsedText() => m_isRichText ? TextMetrics.StripTags(m_text) : m_text;
+        internal string GetParsedText() => m_isRichText ? TextMetrics.StripTags(m_text) : m_text;
 
         // ---- layout ----
 
@@ -379,14 +328,6 @@ namespace TMPro
             havePropertiesChanged = false;
         }
 
-        public virtual void UpdateMeshPadding() { }
-
-        public void CalculateLayoutInputHorizontal() { }
-
-        public void CalculateLayoutInputVertical() { }
-
-        public virtual void ClearMesh() { }
-
         public override void SetVerticesDirty()
         {
             m_layoutDirty = true;
@@ -410,45 +351,7 @@ namespace TMPro
 
         public virtual float minWidth => 0f;
         public virtual float minHeight => 0f;
-        public virtual float flexibleWidth => -1f;
-        public virtual float flexibleHeight => -1f;
         public virtual int layoutPriority => 0;
-
-        public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
-
-        public Vector2 GetPreferredValues(float width, float height) => new Vector2(MeasureWidth(m_text), MeasureHeight(m_text, width));
-
-        public Vector2 GetPreferredValues(string text) => new Vector2(MeasureWidth(text), MeasureHeight(text, 0f));
-
-        public Vector2 GetPreferredValues(string text, float width, float height) => new Vector2(MeasureWidth(text), MeasureHeight(text, width));
-
-        public Vector2 GetRenderedValues() => GetRenderedValues(true);
-
-        public Vector2 GetRenderedValues(bool onlyVisibleCharacters)
-        {
-            Rect rect = rectTransform != null ? rectTransform.rect : new Rect();
-            float width = preferredWidth;
-            if (enableWordWrapping && rect.width > 0f)
-                width = Mathf.Min(width, rect.width);
-            return new Vector2(width, preferredHeight);
-        }
-
-        public float renderedWidth => GetRenderedValues().x;
-
-        public float renderedHeight => GetRenderedValues().y;
-
-        public bool isTextOverflowing
-        {
-            get
-            {
-                if (textInfo.characterCount > m_maxVisibleCharacters)
-                    return true;
-                if (m_overflowMode == TextOverflowModes.Overflow || rectTransform == null)
-                    return false;
-                Rect rect = rectTransform.rect;
-                return preferredHeight > rect.height + 0.01f || (!enableWordWrapping && preferredWidth > rect.width + 0.01f);
-            }
-        }
 
         public override void SetAllDirty()
         {
@@ -461,32 +364,4 @@ namespace TMPro
     [RequireComponent(typeof(RectTransform))]
     [RequireComponent(typeof(CanvasRenderer))]
     public class TextMeshProUGUI : TMP_Text, ILayoutElement { }
-
-    [DisallowMultipleComponent]
-    [RequireComponent(typeof(MeshRenderer))]
-    public class TextMeshPro : TMP_Text, ILayoutElement
-    {
-        public int sortingLayerID
-        {
-            get => renderer != null ? renderer.sortingLayerID : 0;
-            set
-            {
-                if (renderer != null)
-                    renderer.sortingLayerID = value;
-            }
-        }
-
-        public int sortingOrder
-        {
-            get => renderer != null ? renderer.sortingOrder : 0;
-            set
-            {
-                if (renderer != null)
-                    renderer.sortingOrder = value;
-            }
-        }
-
-        public Renderer renderer => GetComponent<Renderer>();
-
-    }
 }

@@ -8,62 +8,54 @@ namespace TMPro
     public struct TMP_CharacterInfo
     {
         public char character;
-        public int index;
-        public int stringLength;
+        [SerializeField] internal int index;
+        [SerializeField] internal int stringLength;
         public TMP_FontAsset fontAsset;
-        public int materialReferenceIndex;
-        public bool isUsingAlternateTypeface;
-        public float pointSize;
+        [SerializeField] internal float pointSize;
         public int lineNumber;
-        public int pageNumber;
-        public int vertexIndex;
-        public Vector3 topLeft;
+        [SerializeField] internal int pageNumber;
+        [SerializeField] internal int vertexIndex;
+        [SerializeField] internal Vector3 topLeft;
         public Vector3 bottomLeft;
         public Vector3 topRight;
-        public Vector3 bottomRight;
+        [SerializeField] internal Vector3 bottomRight;
         public float origin;
         public float xAdvance;
         public float ascender;
         public float baseLine;
         public float descender;
-        public float aspectRatio;
+        [SerializeField] internal float aspectRatio;
         public float scale;
-        public Color32 color;
-        public Color32 underlineColor;
-        public Color32 strikethroughColor;
-        public Color32 highlightColor;
-        public FontStyles style;
+        [SerializeField] internal Color32 color;
+        [SerializeField] internal FontStyles style;
         public bool isVisible;
     }
 
     public struct TMP_LineInfo
     {
-        public int controlCharacterCount;
-        public int characterCount;
-        public int visibleCharacterCount;
-        public int spaceCount;
-        public int wordCount;
+        [SerializeField] internal int characterCount;
+        [SerializeField] internal int visibleCharacterCount;
         public int firstCharacterIndex;
         public int firstVisibleCharacterIndex;
-        public int lastCharacterIndex;
+        [SerializeField] internal int lastCharacterIndex;
         public int lastVisibleCharacterIndex;
-        public float length;
-        public float lineHeight;
-        public float ascender;
-        public float baseline;
-        public float descender;
-        public float maxAdvance;
-        public float width;
-        public float marginLeft;
-        public float marginRight;
-        public HorizontalAlignmentOptions alignment;
-        public Extents lineExtents;
+        [SerializeField] internal float length;
+        [SerializeField] internal float lineHeight;
+        [SerializeField] internal float ascender;
+        [SerializeField] internal float baseline;
+        [SerializeField] internal float descender;
+        [SerializeField] internal float maxAdvance;
+        [SerializeField] internal float width;
+        [SerializeField] internal float marginLeft;
+        [SerializeField] internal float marginRight;
+        [SerializeField] internal HorizontalAlignmentOptions alignment;
+        [SerializeField] internal Extents lineExtents;
     }
 
-    public struct Extents
+    internal struct Extents
     {
-        public Vector2 min;
-        public Vector2 max;
+        [SerializeField] internal Vector2 min;
+        [SerializeField] internal Vector2 max;
 
         public Extents(Vector2 min, Vector2 max)
         {
@@ -74,15 +66,15 @@ namespace TMPro
 
     public class TMP_TextInfo
     {
-        public TMP_Text textComponent;
+        internal TMP_Text textComponent;
         public int characterCount;
-        public int spriteCount;
-        public int spaceCount;
-        public int wordCount;
-        public int linkCount;
+        internal int spriteCount;
+        internal int spaceCount;
+        internal int wordCount;
+        internal int linkCount;
         public int lineCount;
-        public int pageCount;
-        public int materialCount;
+        internal int pageCount;
+        internal int materialCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
         public TMP_LineInfo[] lineInfo = new TMP_LineInfo[2];
 
@@ -93,7 +85,7 @@ namespace TMPro
             this.textComponent = textComponent;
         }
 
-        public void Clear()
+        internal void Clear()
         {
             characterCount = 0;
             spaceCount = 0;
@@ -108,10 +100,10 @@ namespace TMPro
     /// <summary>The stand-in's text measure: each character is half the font size wide, each line 1.2 times it high.</summary>
     internal static class TextMetrics
     {
-        public const float CharacterWidthFactor = 0.5f;
-        public const float LineHeightFactor = 1.2f;
+        internal const float CharacterWidthFactor = 0.5f;
+        internal const float LineHeightFactor = 1.2f;
 
-        public static string StripTags(string text)
+        internal static string StripTags(string text)
         {
             if (string.IsNullOrEmpty(text) || text.IndexOf('<') < 0)
                 return text ?? string.Empty;
@@ -143,7 +135,7 @@ namespace TMPro
 
         /// <summary>Breaks the text into lines as index ranges [start, end] that together hold every character:
         /// a line ends with its linefeed, and a wrapped line keeps the space it broke at.</summary>
-        public static List<(int start, int end)> Break(string text, float fontSize, float wrapWidth)
+        internal static List<(int start, int end)> Break(string text, float fontSize, float wrapWidth)
         {
             var lines = new List<(int start, int end)>();
             text ??= string.Empty;
@@ -191,7 +183,7 @@ namespace TMPro
         }
 
         /// <summary>The text of each line (without its linefeed).</summary>
-        public static List<string> Lines(string text, float fontSize, float wrapWidth)
+        internal static List<string> Lines(string text, float fontSize, float wrapWidth)
         {
             var result = new List<string>();
             text ??= string.Empty;
@@ -206,19 +198,12 @@ namespace TMPro
             return result;
         }
 
-        public static float Width(string text, float fontSize)
+        internal static float Width(string text, float fontSize)
         {
             float widest = 0f;
             foreach (string line in Lines(text, fontSize, 0f))
                 widest = Mathf.Max(widest, line.Length * fontSize * CharacterWidthFactor);
             return widest;
-        }
-
-        public static float Height(string text, float fontSize, float lineSpacing)
-        {
-            if (string.IsNullOrEmpty(text))
-                return 0f;
-            return Lines(text, fontSize, 0f).Count * fontSize * LineHeightFactor * Mathf.Max(0.01f, lineSpacing);
         }
     }
 }

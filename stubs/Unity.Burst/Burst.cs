@@ -7,6 +7,5 @@ namespace Unity.Burst
     public sealed class BurstCompileAttribute : Attribute
     {
         public BurstCompileAttribute() { }
-        public bool CompileSynchronously { get; set; }
     }
 }

@@ -22,13 +22,7 @@ namespace Unity.Collections
             items = new T[length];
         }
 
-        public NativeArray(T[] array, Allocator allocator)
-        {
-            items = (T[])array.Clone();
-        }
-
         public int Length => items?.Length ?? 0;
-        public bool IsCreated => items != null;
 
         public T this[int index]
         {
@@ -37,11 +31,7 @@ namespace Unity.Collections
         }
 
         public T[] ToArray() => items == null ? Array.Empty<T>() : (T[])items.Clone();
-        public void CopyFrom(T[] array) => Array.Copy(array, items, items.Length);
-        public void CopyTo(T[] array) => Array.Copy(items, array, items.Length);
         public void Dispose() { items = null; }
-
-        internal T[] Buffer => items;
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(items ?? Array.Empty<T>())).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -63,9 +53,6 @@ namespace Unity.Collections
         {
             map = new Dictionary<TKey, List<TValue>>(Math.Max(0, capacity));
         }
-
-        public bool IsCreated => map != null;
-        public int Count() { int n = 0; if (map != null) foreach (var list in map.Values) n += list.Count; return n; }
 
         public void Add(TKey key, TValue value)
         {

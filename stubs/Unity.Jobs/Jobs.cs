@@ -8,9 +8,7 @@ namespace Unity.Jobs
 
     public struct JobHandle
     {
-        public bool IsCompleted => true;
         public void Complete() { }
-        public static void ScheduleBatchedJobs() { }
     }
 
     public static class IJobExtensions
@@ -21,7 +19,5 @@ namespace Unity.Jobs
             jobData.Execute();
             return default;
         }
-
-        public static void Run<T>(this T jobData) where T : struct, IJob => jobData.Execute();
     }
 }

@@ -6,10 +6,7 @@ namespace Unity.Profiling
     public readonly struct ProfilerMarker
     {
         public ProfilerMarker(string name) { Name = name; }
-        public string Name { get; }
-
-        public void Begin() { }
-        public void End() { }
+        internal string Name { get; }
         public AutoScope Auto() => default;
 
         public readonly struct AutoScope : IDisposable

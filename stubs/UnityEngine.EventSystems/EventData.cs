@@ -1,13 +1,13 @@
-// Stand-in for UnityEngine.EventSystems event data: BaseEventData, PointerEventData, AxisEventData, RaycastResult, MoveDirection.
+// Stand-in for UnityEngine.EventSystems event data: BaseEventData, PointerEventData, AxisEventData, RaycastResult.
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
 {
     public abstract class AbstractEventData
     {
-        protected bool m_Used;
+        private protected bool m_Used;
 
-        public virtual bool used => m_Used;
+        internal virtual bool used => m_Used;
 
         public virtual void Reset() => m_Used = false;
 
@@ -22,25 +22,11 @@ namespace UnityEngine.EventSystems
         {
             m_EventSystem = eventSystem;
         }
-
-        public BaseInputModule currentInputModule => m_EventSystem != null ? m_EventSystem.currentInputModule : null;
-
-        public GameObject selectedObject
-        {
-            get => m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null;
-            set => m_EventSystem?.SetSelectedGameObject(value, this);
-        }
     }
 
-    public enum MoveDirection { Left, Up, Right, Down, None }
-
-    public class AxisEventData : BaseEventData
+    internal class AxisEventData : BaseEventData
     {
         public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
-
-        public Vector2 moveVector { get; set; }
-
-        public MoveDirection moveDir { get; set; }
     }
 
     public class PointerEventData : BaseEventData
@@ -62,35 +48,35 @@ namespace UnityEngine.EventSystems
             button = InputButton.Left;
         }
 
-        public List<GameObject> hovered = new List<GameObject>();
+        internal List<GameObject> hovered = new List<GameObject>();
 
         public GameObject pointerEnter { get; set; }
 
         private GameObject m_PointerPress;
 
-        public GameObject lastPress { get; private set; }
+        internal GameObject lastPress { get; private set; }
 
-        public GameObject rawPointerPress { get; set; }
+        internal GameObject rawPointerPress { get; set; }
 
         public GameObject pointerDrag { get; set; }
 
-        public GameObject pointerClick { get; set; }
+        internal GameObject pointerClick { get; set; }
 
         public RaycastResult pointerCurrentRaycast { get; set; }
 
         public RaycastResult pointerPressRaycast { get; set; }
 
-        public bool eligibleForClick { get; set; }
+        internal bool eligibleForClick { get; set; }
 
         public int pointerId { get; set; }
 
         public Vector2 position { get; set; }
 
-        public Vector2 delta { get; set; }
+        internal Vector2 delta { get; set; }
 
-        public Vector2 pressPosition { get; set; }
+        internal Vector2 pressPosition { get; set; }
 
-        public float clickTime { get; set; }
+        internal float clickTime { get; set; }
 
         public int clickCount { get; set; }
 
@@ -98,7 +84,7 @@ namespace UnityEngine.EventSystems
 
         public bool useDragThreshold { get; set; }
 
-        public bool dragging { get; set; }
+        internal bool dragging { get; set; }
 
         public InputButton button { get; set; }
 
@@ -118,9 +104,7 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-
-        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
+        internal bool IsPointerMoving() => delta.sqrMagnitude > 0f;
 
         public override string ToString() => $"<b>Position</b>: {position}\n<b>delta</b>: {delta}\n<b>pointerEnter</b>: {pointerEnter}\n<b>pointerPress</b>: {pointerPress}\n<b>pointerDrag</b>: {pointerDrag}";
     }
@@ -136,28 +120,13 @@ namespace UnityEngine.EventSystems
         }
 
         public BaseRaycaster module;
-        public float distance;
-        public float index;
-        public int depth;
-        public int sortingLayer;
-        public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector2 screenPosition;
-
-        public bool isValid => module != null && gameObject != null;
-
-        public void Clear()
-        {
-            m_GameObject = null;
-            module = null;
-            distance = 0f;
-            index = 0f;
-            depth = 0;
-            sortingLayer = 0;
-            sortingOrder = 0;
-            worldPosition = Vector3.zero;
-            screenPosition = Vector2.zero;
-        }
+        [SerializeField] internal float distance;
+        [SerializeField] internal float index;
+        [SerializeField] internal int depth;
+        [SerializeField] internal int sortingLayer;
+        [SerializeField] internal int sortingOrder;
+        [SerializeField] internal Vector3 worldPosition;
+        [SerializeField] internal Vector2 screenPosition;
 
         public override string ToString() => gameObject == null ? "" : $"Name: {gameObject.name}\nmodule: {module}\ndistance: {distance}\ndepth: {depth}";
     }

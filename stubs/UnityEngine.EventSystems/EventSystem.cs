@@ -9,17 +9,11 @@ namespace UnityEngine.EventSystems
 
         internal static List<BaseRaycaster> All => s_Raycasters;
 
-        public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
+        internal abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
 
-        public abstract Camera eventCamera { get; }
+        internal abstract Camera eventCamera { get; }
 
-        public virtual int sortOrderPriority => int.MinValue;
-
-        public virtual int renderOrderPriority => int.MinValue;
-
-        public BaseRaycaster rootRaycaster => this;
-
-        protected override void OnEnable()
+        private protected override void OnEnable()
         {
             base.OnEnable();
             if (!s_Raycasters.Contains(this))
@@ -64,39 +58,27 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public bool sendNavigationEvents
+        internal bool sendNavigationEvents
         {
             get => m_sendNavigationEvents;
             set => m_sendNavigationEvents = value;
         }
 
-        public int pixelDragThreshold
+        internal int pixelDragThreshold
         {
             get => m_DragThreshold;
             set => m_DragThreshold = value;
         }
 
-        public BaseInputModule currentInputModule => m_CurrentInputModule;
-
-        public GameObject firstSelectedGameObject
-        {
-            get => m_FirstSelected;
-            set => m_FirstSelected = value;
-        }
-
         public GameObject currentSelectedGameObject => m_CurrentSelected;
 
-        public GameObject lastSelectedGameObject => null;
-
-        public bool isFocused => true;
-
-        public bool alreadySelecting => m_SelectionGuard;
+        internal bool alreadySelecting => m_SelectionGuard;
 
         private BaseEventData baseEventDataCache => m_DummyData ??= new BaseEventData(this);
 
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, baseEventDataCache);
 
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
+        internal void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
         {
             if (m_SelectionGuard)
             {
@@ -165,7 +147,7 @@ namespace UnityEngine.EventSystems
             return lhs.index.CompareTo(rhs.index);
         }
 
-        public void UpdateModules()
+        internal void UpdateModules()
         {
             if (m_CurrentInputModule != null && m_CurrentInputModule.IsActive())
                 return;
@@ -181,7 +163,7 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        protected override void OnEnable()
+        private protected override void OnEnable()
         {
             base.OnEnable();
             if (!s_Systems.Contains(this))
@@ -199,14 +181,14 @@ namespace UnityEngine.EventSystems
             base.OnDisable();
         }
 
-        protected override void Start()
+        private protected override void Start()
         {
             base.Start();
             if (m_FirstSelected != null && m_CurrentSelected == null)
                 SetSelectedGameObject(m_FirstSelected);
         }
 
-        protected virtual void Update()
+        private protected virtual void Update()
         {
             if (current != this)
                 return;

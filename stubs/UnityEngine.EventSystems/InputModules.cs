@@ -6,28 +6,26 @@ namespace UnityEngine.EventSystems
     [RequireComponent(typeof(EventSystem))]
     public abstract class BaseInputModule : UIBehaviour
     {
-        [System.NonSerialized] protected List<RaycastResult> m_RaycastResultCache = new List<RaycastResult>();
+        [System.NonSerialized] private protected List<RaycastResult> m_RaycastResultCache = new List<RaycastResult>();
         [System.NonSerialized] private AxisEventData m_AxisEventData;
         [System.NonSerialized] private BaseEventData m_BaseEventData;
         [System.NonSerialized] private EventSystem m_EventSystem;
 
-        protected EventSystem eventSystem => m_EventSystem != null ? m_EventSystem : (m_EventSystem = GetComponent<EventSystem>());
+        private protected EventSystem eventSystem => m_EventSystem != null ? m_EventSystem : (m_EventSystem = GetComponent<EventSystem>());
 
-        public abstract void Process();
+        internal abstract void Process();
 
-        public virtual void UpdateModule() { }
+        internal virtual void UpdateModule() { }
 
-        public virtual void ActivateModule() { }
+        internal virtual void ActivateModule() { }
 
-        public virtual void DeactivateModule() { }
+        internal virtual void DeactivateModule() { }
 
-        public virtual bool IsModuleSupported() => true;
+        internal virtual bool IsModuleSupported() => true;
 
-        public virtual bool ShouldActivateModule() => enabled && gameObject.activeInHierarchy;
+        internal virtual bool IsPointerOverGameObject(int pointerId) => false;
 
-        public virtual bool IsPointerOverGameObject(int pointerId) => false;
-
-        protected static RaycastResult FindFirstRaycast(List<RaycastResult> candidates)
+        private protected static RaycastResult FindFirstRaycast(List<RaycastResult> candidates)
         {
             foreach (RaycastResult candidate in candidates)
             {
@@ -37,32 +35,14 @@ namespace UnityEngine.EventSystems
             return new RaycastResult();
         }
 
-        protected virtual AxisEventData GetAxisEventData(float x, float y, float moveDeadZone)
-        {
-            m_AxisEventData ??= new AxisEventData(eventSystem);
-            m_AxisEventData.Reset();
-            m_AxisEventData.moveVector = new Vector2(x, y);
-            m_AxisEventData.moveDir = DetermineMoveDirection(x, y, moveDeadZone);
-            return m_AxisEventData;
-        }
-
-        protected virtual BaseEventData GetBaseEventData()
+        private protected virtual BaseEventData GetBaseEventData()
         {
             m_BaseEventData ??= new BaseEventData(eventSystem);
             m_BaseEventData.Reset();
             return m_BaseEventData;
         }
 
-        protected static MoveDirection DetermineMoveDirection(float x, float y, float deadZone)
-        {
-            if (new Vector2(x, y).sqrMagnitude < deadZone * deadZone)
-                return MoveDirection.None;
-            if (Mathf.Abs(x) > Mathf.Abs(y))
-                return x > 0 ? MoveDirection.Right : MoveDirection.Left;
-            return y > 0 ? MoveDirection.Up : MoveDirection.Down;
-        }
-
-        protected static GameObject FindCommonRoot(GameObject g1, GameObject g2)
+        private protected static GameObject FindCommonRoot(GameObject g1, GameObject g2)
         {
             if (g1 == null || g2 == null)
                 return null;
@@ -78,7 +58,7 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>Sends exit to the objects the pointer left and enter to those it entered (each hovered parent once).</summary>
-        protected void HandlePointerExitAndEnter(PointerEventData currentPointerData, GameObject newEnterTarget)
+        private protected void HandlePointerExitAndEnter(PointerEventData currentPointerData, GameObject newEnterTarget)
         {
             if (newEnterTarget == null || currentPointerData.pointerEnter == null)
             {
@@ -121,13 +101,13 @@ namespace UnityEngine.EventSystems
 
     public abstract class PointerInputModule : BaseInputModule
     {
-        public const int kMouseLeftId = -1;
-        public const int kMouseRightId = -2;
-        public const int kMouseMiddleId = -3;
+        internal const int kMouseLeftId = -1;
+        internal const int kMouseRightId = -2;
+        internal const int kMouseMiddleId = -3;
 
-        [System.NonSerialized] protected Dictionary<int, PointerEventData> m_PointerData = new Dictionary<int, PointerEventData>();
+        [System.NonSerialized] private protected Dictionary<int, PointerEventData> m_PointerData = new Dictionary<int, PointerEventData>();
 
-        protected bool GetPointerData(int id, out PointerEventData data, bool create)
+        private protected bool GetPointerData(int id, out PointerEventData data, bool create)
         {
             if (!m_PointerData.TryGetValue(id, out data) && create)
             {
@@ -138,19 +118,19 @@ namespace UnityEngine.EventSystems
             return false;
         }
 
-        protected PointerEventData GetLastPointerEventData(int id)
+        private protected PointerEventData GetLastPointerEventData(int id)
         {
             GetPointerData(id, out PointerEventData data, false);
             return data;
         }
 
-        public override bool IsPointerOverGameObject(int pointerId)
+        internal override bool IsPointerOverGameObject(int pointerId)
         {
             PointerEventData last = GetLastPointerEventData(pointerId);
             return last != null && last.pointerEnter != null;
         }
 
-        protected void ClearSelection()
+        private protected void ClearSelection()
         {
             BaseEventData baseEventData = GetBaseEventData();
             foreach (PointerEventData pointer in m_PointerData.Values)
@@ -159,7 +139,7 @@ namespace UnityEngine.EventSystems
             eventSystem.SetSelectedGameObject(null, baseEventData);
         }
 
-        protected void DeselectIfSelectionChanged(GameObject currentOverGo, BaseEventData pointerEvent)
+        private protected void DeselectIfSelectionChanged(GameObject currentOverGo, BaseEventData pointerEvent)
         {
             GameObject selectHandlerGO = ExecuteEvents.GetEventHandler<ISelectHandler>(currentOverGo);
             if (selectHandlerGO != eventSystem.currentSelectedGameObject)
@@ -173,13 +153,13 @@ namespace UnityEngine.EventSystems
             return (pressPos - currentPos).sqrMagnitude >= threshold * threshold;
         }
 
-        protected virtual void ProcessMove(PointerEventData pointerEvent)
+        private protected virtual void ProcessMove(PointerEventData pointerEvent)
         {
             GameObject target = pointerEvent.pointerCurrentRaycast.gameObject;
             HandlePointerExitAndEnter(pointerEvent, target);
         }
 
-        protected virtual void ProcessDrag(PointerEventData pointerEvent)
+        private protected virtual void ProcessDrag(PointerEventData pointerEvent)
         {
             if (!pointerEvent.IsPointerMoving() || pointerEvent.pointerDrag == null)
                 return;
@@ -218,31 +198,23 @@ namespace UnityEngine.EventSystems
         [SerializeField] private float m_RepeatDelay = 0.5f;
         [SerializeField] private bool m_ForceModuleActive;
 
-        public string horizontalAxis { get => m_HorizontalAxis; set => m_HorizontalAxis = value; }
-        public string verticalAxis { get => m_VerticalAxis; set => m_VerticalAxis = value; }
-        public string submitButton { get => m_SubmitButton; set => m_SubmitButton = value; }
-        public string cancelButton { get => m_CancelButton; set => m_CancelButton = value; }
-        public float inputActionsPerSecond { get => m_InputActionsPerSecond; set => m_InputActionsPerSecond = value; }
-        public float repeatDelay { get => m_RepeatDelay; set => m_RepeatDelay = value; }
-        public bool forceModuleActive { get => m_ForceModuleActive; set => m_ForceModuleActive = value; }
-
-        public override void UpdateModule()
+        internal override void UpdateModule()
         {
             m_LastMousePosition = m_HasMousePosition ? m_MousePosition : (Vector2)Input.mousePosition;
             m_MousePosition = Input.mousePosition;
             m_HasMousePosition = true;
         }
 
-        public override void ActivateModule()
+        internal override void ActivateModule()
         {
             m_MousePosition = Input.mousePosition;
             m_LastMousePosition = m_MousePosition;
             m_HasMousePosition = true;
         }
 
-        public override void DeactivateModule() => ClearSelection();
+        internal override void DeactivateModule() => ClearSelection();
 
-        public override void Process()
+        internal override void Process()
         {
             bool usedEvent = SendUpdateEventToSelectedObject();
             if (eventSystem.sendNavigationEvents && !usedEvent)
@@ -250,7 +222,7 @@ namespace UnityEngine.EventSystems
             ProcessMouseEvent();
         }
 
-        protected bool SendUpdateEventToSelectedObject()
+        private protected bool SendUpdateEventToSelectedObject()
         {
             if (eventSystem.currentSelectedGameObject == null)
                 return false;
@@ -259,7 +231,7 @@ namespace UnityEngine.EventSystems
             return data.used;
         }
 
-        protected bool SendSubmitEventToSelectedObject()
+        private protected bool SendSubmitEventToSelectedObject()
         {
             if (eventSystem.currentSelectedGameObject == null)
                 return false;
@@ -283,7 +255,7 @@ namespace UnityEngine.EventSystems
             return data;
         }
 
-        protected void ProcessMouseEvent()
+        private protected void ProcessMouseEvent()
         {
             PointerEventData left = PreparePointer(kMouseLeftId, PointerEventData.InputButton.Left);
             eventSystem.RaycastAll(left, m_RaycastResultCache);

@@ -5,31 +5,23 @@ namespace UnityEngine.EventSystems
     {
         protected virtual void Awake() { }
 
-        protected virtual void OnEnable() { }
+        private protected virtual void OnEnable() { }
 
-        protected virtual void Start() { }
+        private protected virtual void Start() { }
 
         protected virtual void OnDisable() { }
 
-        protected virtual void OnDestroy() { }
+        private protected virtual void OnDestroy() { }
 
         public virtual bool IsActive() => isActiveAndEnabled;
 
-        protected virtual void OnValidate() { }
+        private protected virtual void OnValidate() { }
 
-        protected virtual void Reset() { }
+        private protected virtual void Reset() { }
 
-        protected virtual void OnRectTransformDimensionsChange() { }
+        private protected virtual void OnRectTransformDimensionsChange() { }
 
-        protected virtual void OnBeforeTransformParentChanged() { }
-
-        protected virtual void OnTransformParentChanged() { }
-
-        protected virtual void OnDidApplyAnimationProperties() { }
-
-        protected virtual void OnCanvasGroupChanged() { }
-
-        protected virtual void OnCanvasHierarchyChanged() { }
+        private protected virtual void OnTransformParentChanged() { }
 
         public bool IsDestroyed() => this == null;
     }

@@ -6,8 +6,6 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     /// <summary>Listener list shared by all UnityEvent shapes; Invoke runs a snapshot, so listeners
     /// added while invoking wait for the next Invoke.</summary>
@@ -16,13 +14,13 @@ namespace UnityEngine.Events
     {
         [NonSerialized] private readonly List<Delegate> listeners = new List<Delegate>();
 
-        protected void AddDelegate(Delegate call)
+        private protected void AddDelegate(Delegate call)
         {
             if (call != null)
                 listeners.Add(call);
         }
 
-        protected void RemoveDelegate(Delegate call)
+        private protected void RemoveDelegate(Delegate call)
         {
             if (call == null)
                 return;
@@ -31,7 +29,7 @@ namespace UnityEngine.Events
                 listeners.RemoveAt(index);
         }
 
-        protected Delegate[] Snapshot() => listeners.ToArray();
+        private protected Delegate[] Snapshot() => listeners.ToArray();
 
         public void RemoveAllListeners() => listeners.Clear();
     }
@@ -65,38 +63,6 @@ namespace UnityEngine.Events
         {
             foreach (Delegate d in Snapshot())
                 ((UnityAction<T0>)d)(arg0);
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public UnityEvent() { }
-
-        public void AddListener(UnityAction<T0, T1> call) => AddDelegate(call);
-
-        public void RemoveListener(UnityAction<T0, T1> call) => RemoveDelegate(call);
-
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (Delegate d in Snapshot())
-                ((UnityAction<T0, T1>)d)(arg0, arg1);
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        public UnityEvent() { }
-
-        public void AddListener(UnityAction<T0, T1, T2> call) => AddDelegate(call);
-
-        public void RemoveListener(UnityAction<T0, T1, T2> call) => RemoveDelegate(call);
-
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2)
-        {
-            foreach (Delegate d in Snapshot())
-                ((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2);
         }
     }
 }

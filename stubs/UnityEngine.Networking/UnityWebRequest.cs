@@ -7,30 +7,21 @@ namespace UnityEngine.Networking
     public class DownloadHandler : IDisposable
     {
         internal byte[] bytes = new byte[0];
-        public byte[] data => bytes;
         public string text => System.Text.Encoding.UTF8.GetString(bytes);
         public bool isDone { get; internal set; }
         public string error { get; internal set; }
         public void Dispose() { }
     }
 
-    public class DownloadHandlerBuffer : DownloadHandler { }
+    internal class DownloadHandlerBuffer : DownloadHandler { }
 
-    public class UploadHandler : IDisposable
-    {
-        public void Dispose() { }
-    }
-
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
 
-        public const string kHttpVerbGET = "GET";
+        internal const string kHttpVerbGET = "GET";
 
         public UnityWebRequest() { }
 
@@ -40,17 +31,13 @@ namespace UnityEngine.Networking
             this.method = method;
         }
 
-        public string url { get; set; }
-        public string method { get; set; } = kHttpVerbGET;
-        public int timeout { get; set; }
+        internal string url { get; set; }
+        internal string method { get; set; } = kHttpVerbGET;
         public DownloadHandler downloadHandler { get; set; } = new DownloadHandlerBuffer();
-        public UploadHandler uploadHandler { get; set; }
         public Result result { get; private set; } = Result.InProgress;
-        public string error { get; private set; }
-        public long responseCode { get; private set; }
-        public bool isDone { get; private set; }
-        public float downloadProgress => isDone ? 1f : 0f;
-        public ulong downloadedBytes => (ulong)(downloadHandler?.data?.Length ?? 0);
+        internal string error { get; private set; }
+        internal long responseCode { get; private set; }
+        internal bool isDone { get; private set; }
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET);
 
@@ -76,15 +63,11 @@ namespace UnityEngine.Networking
             }
 
             isDone = true;
-            var operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            var operation = new UnityWebRequestAsyncOperation();
             operation.m_IsDone = true;
             operation.m_Progress = 1f;
             return operation;
         }
-
-        public void Abort() { }
-        public void SetRequestHeader(string name, string value) { }
-        public string GetResponseHeader(string name) => null;
         public void Dispose() { }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum CameraRenderType { Base = 0, Overlay = 1 }
     public enum AntialiasingMode { None = 0, FastApproximateAntialiasing = 1, SubpixelMorphologicalAntiAliasing = 2, TemporalAntiAliasing = 3 }
     public enum AntialiasingQuality { Low = 0, Medium = 1, High = 2 }
 
@@ -17,7 +16,6 @@ namespace UnityEngine.Rendering.Universal
     /// <summary>URP's per-camera settings, kept as set.</summary>
     public sealed class UniversalAdditionalCameraData : MonoBehaviour
     {
-        public CameraRenderType renderType { get; set; } = CameraRenderType.Base;
         public List<Camera> cameraStack { get; } = new List<Camera>();
         public bool renderShadows { get; set; } = true;
         public bool renderPostProcessing { get; set; }
@@ -27,16 +25,5 @@ namespace UnityEngine.Rendering.Universal
         public bool stopNaN { get; set; }
         public LayerMask volumeLayerMask { get; set; } = 1;
         public Transform volumeTrigger { get; set; }
-        public bool requiresDepthTexture { get; set; }
-        public bool requiresColorTexture { get; set; }
-    }
-
-    public static class CameraExtensions
-    {
-        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera)
-        {
-            var data = camera.GetComponent<UniversalAdditionalCameraData>();
-            return data != null ? data : camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
-        }
     }
 }

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single = 0, Additive = 1 }
-    public enum UnloadSceneOptions { None = 0, UnloadAllEmbeddedSceneObjects = 1 }
 
     public struct Scene : IEquatable<Scene>
     {
@@ -13,15 +12,9 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { m_Handle = handle; }
 
         SceneManager.SceneData Data => SceneManager.Lookup(m_Handle);
-
-        public int handle => m_Handle;
         public string name { get => Data?.Name; set { if (Data != null) Data.Name = value; } }
-        public string path => Data == null ? null : "Assets/Scenes/" + Data.Name + ".unity";
         public int buildIndex => Data?.BuildIndex ?? -1;
         public bool isLoaded => Data?.IsLoaded ?? false;
-        public bool isDirty => false;
-        public bool isSubScene { get => false; set { } }
-        public int rootCount => GetRootGameObjects().Length;
         public bool IsValid() => Data != null;
 
         public GameObject[] GetRootGameObjects()
@@ -31,16 +24,13 @@ namespace UnityEngine.SceneManagement
             return list.ToArray();
         }
 
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
+        internal void GetRootGameObjects(List<GameObject> rootGameObjects)
         {
             rootGameObjects.Clear();
             if (Data == null) return;
             foreach (GameObject go in GameObject.s_All)
                 if (!go.m_Destroyed && go.m_SceneHandle == m_Handle && go.m_Transform.m_Parent == null) rootGameObjects.Add(go);
         }
-
-        public static bool operator ==(Scene lhs, Scene rhs) => lhs.m_Handle == rhs.m_Handle;
-        public static bool operator !=(Scene lhs, Scene rhs) => lhs.m_Handle != rhs.m_Handle;
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
         public override bool Equals(object other) => other is Scene s && s.m_Handle == m_Handle;
         public override int GetHashCode() => m_Handle;
@@ -51,19 +41,19 @@ namespace UnityEngine.SceneManagement
     {
         internal sealed class SceneData
         {
-            public int Handle;
-            public string Name;
-            public int BuildIndex;
-            public bool IsLoaded;
-            public bool Placeholder; // the untitled scene that exists before the first load
+            internal int Handle;
+            internal string Name;
+            internal int BuildIndex;
+            internal bool IsLoaded;
+            internal bool Placeholder; // the untitled scene that exists before the first load
         }
 
         sealed class PendingLoad
         {
-            public AsyncOperation Op;
-            public int Index;
-            public LoadSceneMode Mode;
-            public int Ticks;
+            internal AsyncOperation Op;
+            internal int Index;
+            internal LoadSceneMode Mode;
+            internal int Ticks;
         }
 
         static readonly List<(string name, Action<Scene> build)> s_Registered = new List<(string, Action<Scene>)>();
@@ -77,7 +67,7 @@ namespace UnityEngine.SceneManagement
         static SceneData s_DontDestroy;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
+        internal static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
         static SceneManager() { ResetScenes(); }
@@ -142,21 +132,9 @@ namespace UnityEngine.SceneManagement
 
         // ---------------------------------------------------------------- queries
         public static int sceneCount => s_Loaded.Count;
-        public static int loadedSceneCount => s_Loaded.FindAll(s => s.IsLoaded).Count;
         public static int sceneCountInBuildSettings => s_Registered.Count;
 
         public static Scene GetActiveScene() => new Scene(s_Active?.Handle ?? 0);
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            SceneData d = Lookup(scene.handle);
-            if (d == null || !d.IsLoaded || d == s_DontDestroy) return false;
-            if (d == s_Active) return true;
-            Scene old = GetActiveScene();
-            s_Active = d;
-            RaiseActiveChanged(old, scene);
-            return true;
-        }
 
         public static Scene GetSceneAt(int index)
         {
@@ -164,32 +142,16 @@ namespace UnityEngine.SceneManagement
             return new Scene(s_Loaded[index].Handle);
         }
 
-        public static Scene GetSceneByName(string name)
-        {
-            foreach (SceneData d in s_Loaded) if (string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase)) return new Scene(d.Handle);
-            return new Scene(0);
-        }
-
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (SceneData d in s_Loaded) if (d.BuildIndex == buildIndex) return new Scene(d.Handle);
-            return new Scene(0);
-        }
-
-        public static Scene GetSceneByPath(string scenePath) => GetSceneByName(System.IO.Path.GetFileNameWithoutExtension(scenePath ?? ""));
-
         // ---------------------------------------------------------------- loading
         /// <summary>From game code (inside a frame) the load happens at the start of the next frame, as in Unity;
         /// from the host (between frames) it happens at once.</summary>
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(IndexOfRegistered(sceneName), sceneName, mode, false);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Queue(sceneBuildIndex, "#" + sceneBuildIndex, mode, false);
+        internal static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(IndexOfRegistered(sceneName), sceneName, mode, false);
 
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Queue(IndexOfRegistered(sceneName), sceneName, mode, true);
+        internal static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Queue(IndexOfRegistered(sceneName), sceneName, mode, true);
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Queue(sceneBuildIndex, "#" + sceneBuildIndex, mode, true);
+        internal static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Queue(sceneBuildIndex, "#" + sceneBuildIndex, mode, true);
 
         static AsyncOperation Queue(int index, string label, LoadSceneMode mode, bool async)
         {
@@ -271,10 +233,6 @@ namespace UnityEngine.SceneManagement
             RaiseLoaded(new Scene(scene.Handle), mode);
         }
 
-        public static AsyncOperation UnloadSceneAsync(Scene scene) => Unload(Lookup(scene.handle));
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => Unload(s_Loaded.Find(d => string.Equals(d.Name, sceneName, StringComparison.OrdinalIgnoreCase)));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => Unload(s_Loaded.Find(d => d.BuildIndex == sceneBuildIndex));
-
         static AsyncOperation Unload(SceneData d)
         {
             if (d == null || !s_Loaded.Contains(d) || s_Loaded.Count <= 1) return null;
@@ -318,6 +276,5 @@ namespace UnityEngine.SceneManagement
     public static class SceneUtility
     {
         public static string GetScenePathByBuildIndex(int buildIndex) => SceneManager.RegisteredPath(buildIndex);
-        public static int GetBuildIndexByScenePath(string scenePath) => SceneManager.IndexOfRegistered(scenePath);
     }
 }

@@ -8,9 +8,9 @@ namespace UnityEngine.UI
     {
         private Graphic m_Graphic;
 
-        protected Graphic graphic => m_Graphic != null ? m_Graphic : (m_Graphic = GetComponent<Graphic>());
+        private protected Graphic graphic => m_Graphic != null ? m_Graphic : (m_Graphic = GetComponent<Graphic>());
 
-        protected override void OnEnable()
+        private protected override void OnEnable()
         {
             base.OnEnable();
             if (graphic != null)
@@ -55,10 +55,8 @@ namespace UnityEngine.UI
             }
         }
 
-        public bool useGraphicAlpha { get => m_UseGraphicAlpha; set => m_UseGraphicAlpha = value; }
-
         /// <summary>Adds a copy of the original vertices, offset and tinted, drawn beneath them.</summary>
-        protected void ApplyShadow(VertexHelper vh, Color32 color, float x, float y)
+        private protected void ApplyShadow(VertexHelper vh, Color32 color, float x, float y)
         {
             int count = vh.currentVertCount;
             int indexCount = vh.currentIndexCount;
@@ -103,17 +101,11 @@ namespace UnityEngine.UI
 
     [DisallowMultipleComponent]
     [RequireComponent(typeof(RectTransform))]
-    public class Mask : UIBehaviour, ICanvasRaycastFilter
+    internal class Mask : UIBehaviour, ICanvasRaycastFilter
     {
         [SerializeField] private bool m_ShowMaskGraphic = true;
 
-        public RectTransform rectTransform => transform as RectTransform;
-
-        public bool showMaskGraphic { get => m_ShowMaskGraphic; set => m_ShowMaskGraphic = value; }
-
-        public Graphic graphic => GetComponent<Graphic>();
-
-        public virtual bool MaskEnabled() => IsActive() && graphic != null;
+        internal RectTransform rectTransform => transform as RectTransform;
 
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) =>
             !isActiveAndEnabled || GraphicRaycaster.ScreenPointInRect(rectTransform, sp, eventCamera);
@@ -125,9 +117,7 @@ namespace UnityEngine.UI
     {
         [SerializeField] private Vector4 m_Padding;
 
-        public RectTransform rectTransform => transform as RectTransform;
-
-        public Vector4 padding { get => m_Padding; set => m_Padding = value; }
+        internal RectTransform rectTransform => transform as RectTransform;
 
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) =>
             !isActiveAndEnabled || GraphicRaycaster.ScreenPointInRect(rectTransform, sp, eventCamera);
@@ -140,40 +130,34 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
         public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
-        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
 
         [SerializeField] private ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
-        [SerializeField] protected float m_ReferencePixelsPerUnit = 100f;
-        [SerializeField] protected float m_ScaleFactor = 1f;
-        [SerializeField] protected Vector2 m_ReferenceResolution = new Vector2(800, 600);
-        [SerializeField] protected ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
-        [SerializeField] protected float m_MatchWidthOrHeight;
-        [SerializeField] protected Unit m_PhysicalUnit = Unit.Points;
-        [SerializeField] protected float m_FallbackScreenDPI = 96;
-        [SerializeField] protected float m_DefaultSpriteDPI = 96;
-        [SerializeField] protected float m_DynamicPixelsPerUnit = 1;
+        [SerializeField] private protected float m_ReferencePixelsPerUnit = 100f;
+        [SerializeField] private protected float m_ScaleFactor = 1f;
+        [SerializeField] private protected Vector2 m_ReferenceResolution = new Vector2(800, 600);
+        [SerializeField] private protected ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
+        [SerializeField] private protected float m_MatchWidthOrHeight;
+        [SerializeField] private protected float m_FallbackScreenDPI = 96;
+        [SerializeField] private protected float m_DefaultSpriteDPI = 96;
+        [SerializeField] private protected float m_DynamicPixelsPerUnit = 1;
 
         public ScaleMode uiScaleMode { get => m_UiScaleMode; set { m_UiScaleMode = value; Handle(); } }
         public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
-        public float scaleFactor { get => m_ScaleFactor; set { m_ScaleFactor = Mathf.Max(0.01f, value); Handle(); } }
         public Vector2 referenceResolution { get => m_ReferenceResolution; set { m_ReferenceResolution = value; Handle(); } }
         public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set { m_ScreenMatchMode = value; Handle(); } }
         public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set { m_MatchWidthOrHeight = value; Handle(); } }
-        public Unit physicalUnit { get => m_PhysicalUnit; set => m_PhysicalUnit = value; }
-        public float fallbackScreenDPI { get => m_FallbackScreenDPI; set => m_FallbackScreenDPI = value; }
-        public float defaultSpriteDPI { get => m_DefaultSpriteDPI; set => m_DefaultSpriteDPI = Mathf.Max(1, value); }
         public float dynamicPixelsPerUnit { get => m_DynamicPixelsPerUnit; set => m_DynamicPixelsPerUnit = value; }
 
-        protected override void OnEnable()
+        private protected override void OnEnable()
         {
             base.OnEnable();
             Handle();
         }
 
-        protected virtual void Update() => Handle();
+        private protected virtual void Update() => Handle();
 
         /// <summary>Sets the canvas scale factor from the screen size as the chosen mode asks.</summary>
-        protected virtual void Handle()
+        private protected virtual void Handle()
         {
             Canvas canvas = GetComponent<Canvas>();
             if (canvas == null || !canvas.isRootCanvas || canvas.renderMode == RenderMode.WorldSpace)

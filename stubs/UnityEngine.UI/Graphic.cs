@@ -15,7 +15,7 @@ namespace UnityEngine.UI
 
     public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
 
-    public interface IMeshModifier
+    internal interface IMeshModifier
     {
         void ModifyMesh(VertexHelper verts);
     }
@@ -79,10 +79,9 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour, ICanvasElement
     {
-        protected static Material s_DefaultUI;
-        protected static Texture2D s_WhiteTexture;
+        private protected static Material s_DefaultUI;
 
-        [SerializeField] protected Material m_Material;
+        [SerializeField] private protected Material m_Material;
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private bool m_RaycastTarget = true;
         [SerializeField] private Vector4 m_RaycastPadding;
@@ -113,7 +112,7 @@ namespace UnityEngine.UI
             set => m_RaycastTarget = value;
         }
 
-        public Vector4 raycastPadding
+        internal Vector4 raycastPadding
         {
             get => m_RaycastPadding;
             set => m_RaycastPadding = value;
@@ -129,7 +128,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public Canvas canvas => GetComponentInParent<Canvas>();
+        internal Canvas canvas => GetComponentInParent<Canvas>();
 
         public CanvasRenderer canvasRenderer
         {
@@ -145,7 +144,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual Material defaultMaterial => defaultGraphicMaterial;
+        internal virtual Material defaultMaterial => defaultGraphicMaterial;
 
         public virtual Material material
         {
@@ -159,10 +158,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual Texture mainTexture => s_WhiteTexture;
-
-        internal bool VerticesDirty => m_VertsDirty;
-
         public virtual void SetAllDirty()
         {
             SetLayoutDirty();
@@ -170,7 +165,7 @@ namespace UnityEngine.UI
             SetMaterialDirty();
         }
 
-        public virtual void SetLayoutDirty() { }
+        internal virtual void SetLayoutDirty() { }
 
         public virtual void SetVerticesDirty()
         {
@@ -179,7 +174,7 @@ namespace UnityEngine.UI
                 GraphicRegistry.MarkDirty(this);
         }
 
-        public virtual void SetMaterialDirty()
+        internal virtual void SetMaterialDirty()
         {
             m_MaterialDirty = true;
             if (IsActive())
@@ -206,10 +201,10 @@ namespace UnityEngine.UI
 
         public virtual void GraphicUpdateComplete() { }
 
-        protected virtual void UpdateMaterial() { }
+        private protected virtual void UpdateMaterial() { }
 
         /// <summary>Fills the vertex helper through OnPopulateMesh and the mesh modifiers on the object.</summary>
-        protected virtual void UpdateGeometry()
+        private protected virtual void UpdateGeometry()
         {
             m_VertexHelper.Clear();
             if (rectTransform != null && rectTransform.rect.width >= 0 && rectTransform.rect.height >= 0)
@@ -238,7 +233,7 @@ namespace UnityEngine.UI
 
         public virtual void SetNativeSize() { }
 
-        public virtual bool Raycast(Vector2 sp, Camera eventCamera)
+        internal virtual bool Raycast(Vector2 sp, Camera eventCamera)
         {
             if (!isActiveAndEnabled)
                 return false;
@@ -260,10 +255,10 @@ namespace UnityEngine.UI
             return true;
         }
 
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) =>
+        internal virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) =>
             CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
 
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
+        internal virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
         {
             if (!useRGB && !useAlpha)
                 return;
@@ -273,9 +268,9 @@ namespace UnityEngine.UI
             canvasRenderer.SetColor(next);
         }
 
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
+        internal virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
 
-        protected override void OnEnable()
+        private protected override void OnEnable()
         {
             base.OnEnable();
             GraphicRegistry.Register(this);
@@ -288,19 +283,17 @@ namespace UnityEngine.UI
             base.OnDisable();
         }
 
-        protected override void OnDestroy()
+        private protected override void OnDestroy()
         {
             GraphicRegistry.Unregister(this);
             base.OnDestroy();
         }
 
-        protected override void OnRectTransformDimensionsChange()
+        private protected override void OnRectTransformDimensionsChange()
         {
             if (gameObject.activeInHierarchy)
                 SetVerticesDirty();
         }
-
-        protected override void OnDidApplyAnimationProperties() => SetAllDirty();
 
         Transform ICanvasElement.transform => transform;
 

@@ -7,37 +7,14 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
+        internal enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
 
         [SerializeField] private bool m_IgnoreReversedGraphics = true;
         [SerializeField] private BlockingObjects m_BlockingObjects = BlockingObjects.None;
-        [SerializeField] protected LayerMask m_BlockingMask = -1;
-
-        public bool ignoreReversedGraphics { get => m_IgnoreReversedGraphics; set => m_IgnoreReversedGraphics = value; }
-        public BlockingObjects blockingObjects { get => m_BlockingObjects; set => m_BlockingObjects = value; }
-        public LayerMask blockingMask { get => m_BlockingMask; set => m_BlockingMask = value; }
 
         private Canvas ownCanvas => GetComponent<Canvas>();
 
-        public override int sortOrderPriority
-        {
-            get
-            {
-                Canvas c = ownCanvas;
-                return c != null && c.renderMode == RenderMode.ScreenSpaceOverlay ? c.sortingOrder : base.sortOrderPriority;
-            }
-        }
-
-        public override int renderOrderPriority
-        {
-            get
-            {
-                Canvas c = ownCanvas;
-                return c != null && c.renderMode == RenderMode.ScreenSpaceOverlay ? c.sortingOrder : base.renderOrderPriority;
-            }
-        }
-
-        public override Camera eventCamera => CameraFor(ownCanvas);
+        internal override Camera eventCamera => CameraFor(ownCanvas);
 
         private static Camera CameraFor(Canvas canvas)
         {
@@ -51,7 +28,7 @@ namespace UnityEngine.UI
             return root.worldCamera != null ? root.worldCamera : Camera.main;
         }
 
-        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
+        internal override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
         {
             Canvas canvas = ownCanvas;
             if (canvas == null)

@@ -5,17 +5,15 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public interface ILayoutController
+    internal interface ILayoutController
     {
-        void SetLayoutHorizontal();
-        void SetLayoutVertical();
     }
 
-    public interface ILayoutGroup : ILayoutController { }
+    internal interface ILayoutGroup : ILayoutController { }
 
-    public interface ILayoutSelfController : ILayoutController { }
+    internal interface ILayoutSelfController : ILayoutController { }
 
-    public interface ILayoutIgnorer
+    internal interface ILayoutIgnorer
     {
         bool ignoreLayout { get; }
     }
@@ -40,26 +38,20 @@ namespace UnityEngine.UI
         public virtual float flexibleWidth { get => m_FlexibleWidth; set => m_FlexibleWidth = value; }
         public virtual float flexibleHeight { get => m_FlexibleHeight; set => m_FlexibleHeight = value; }
         public virtual int layoutPriority { get => m_LayoutPriority; set => m_LayoutPriority = value; }
-
-        public virtual void CalculateLayoutInputHorizontal() { }
-
-        public virtual void CalculateLayoutInputVertical() { }
     }
 
     [DisallowMultipleComponent]
     [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : UIBehaviour, ILayoutElement, ILayoutGroup
     {
-        [SerializeField] protected RectOffset m_Padding = new RectOffset();
-        [SerializeField] protected TextAnchor m_ChildAlignment = TextAnchor.UpperLeft;
+        [SerializeField] private protected RectOffset m_Padding = new RectOffset();
+        [SerializeField] private protected TextAnchor m_ChildAlignment = TextAnchor.UpperLeft;
 
         public RectOffset padding { get => m_Padding; set => m_Padding = value; }
         public TextAnchor childAlignment { get => m_ChildAlignment; set => m_ChildAlignment = value; }
 
-        protected RectTransform rectTransform => transform as RectTransform;
-
         /// <summary>The active children that take part in layout.</summary>
-        protected List<RectTransform> rectChildren
+        private protected List<RectTransform> rectChildren
         {
             get
             {
@@ -80,32 +72,23 @@ namespace UnityEngine.UI
                 return list;
             }
         }
-
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public abstract void CalculateLayoutInputVertical();
         public virtual float minWidth => 0f;
         public virtual float preferredWidth => 0f;
-        public virtual float flexibleWidth => -1f;
         public virtual float minHeight => 0f;
         public virtual float preferredHeight => 0f;
-        public virtual float flexibleHeight => -1f;
         public virtual int layoutPriority => 0;
-        public virtual void SetLayoutHorizontal() { }
-        public virtual void SetLayoutVertical() { }
-
-        protected void SetDirty() { }
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
-        [SerializeField] protected float m_Spacing;
-        [SerializeField] protected bool m_ChildForceExpandWidth = true;
-        [SerializeField] protected bool m_ChildForceExpandHeight = true;
-        [SerializeField] protected bool m_ChildControlWidth = true;
-        [SerializeField] protected bool m_ChildControlHeight = true;
-        [SerializeField] protected bool m_ChildScaleWidth;
-        [SerializeField] protected bool m_ChildScaleHeight;
-        [SerializeField] protected bool m_ReverseArrangement;
+        [SerializeField] private protected float m_Spacing;
+        [SerializeField] private protected bool m_ChildForceExpandWidth = true;
+        [SerializeField] private protected bool m_ChildForceExpandHeight = true;
+        [SerializeField] private protected bool m_ChildControlWidth = true;
+        [SerializeField] private protected bool m_ChildControlHeight = true;
+        [SerializeField] private protected bool m_ChildScaleWidth;
+        [SerializeField] private protected bool m_ChildScaleHeight;
+        [SerializeField] private protected bool m_ReverseArrangement;
 
         public float spacing { get => m_Spacing; set => m_Spacing = value; }
         public bool childForceExpandWidth { get => m_ChildForceExpandWidth; set => m_ChildForceExpandWidth = value; }
@@ -116,7 +99,7 @@ namespace UnityEngine.UI
         public bool childScaleHeight { get => m_ChildScaleHeight; set => m_ChildScaleHeight = value; }
         public bool reverseArrangement { get => m_ReverseArrangement; set => m_ReverseArrangement = value; }
 
-        protected abstract bool isVertical { get; }
+        private protected abstract bool isVertical { get; }
 
         private float ChildSize(RectTransform child, int axis)
         {
@@ -149,16 +132,12 @@ namespace UnityEngine.UI
 
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
-        protected override bool isVertical => false;
-
-        public override void CalculateLayoutInputVertical() { }
+        private protected override bool isVertical => false;
     }
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
-        protected override bool isVertical => true;
-
-        public override void CalculateLayoutInputVertical() { }
+        private protected override bool isVertical => true;
     }
 
     public class GridLayoutGroup : LayoutGroup
@@ -167,12 +146,12 @@ namespace UnityEngine.UI
         public enum Axis { Horizontal = 0, Vertical = 1 }
         public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
 
-        [SerializeField] protected Corner m_StartCorner = Corner.UpperLeft;
-        [SerializeField] protected Axis m_StartAxis = Axis.Horizontal;
-        [SerializeField] protected Vector2 m_CellSize = new Vector2(100, 100);
-        [SerializeField] protected Vector2 m_Spacing = Vector2.zero;
-        [SerializeField] protected Constraint m_Constraint = Constraint.Flexible;
-        [SerializeField] protected int m_ConstraintCount = 2;
+        [SerializeField] private protected Corner m_StartCorner = Corner.UpperLeft;
+        [SerializeField] private protected Axis m_StartAxis = Axis.Horizontal;
+        [SerializeField] private protected Vector2 m_CellSize = new Vector2(100, 100);
+        [SerializeField] private protected Vector2 m_Spacing = Vector2.zero;
+        [SerializeField] private protected Constraint m_Constraint = Constraint.Flexible;
+        [SerializeField] private protected int m_ConstraintCount = 2;
 
         public Corner startCorner { get => m_StartCorner; set => m_StartCorner = value; }
         public Axis startAxis { get => m_StartAxis; set => m_StartAxis = value; }
@@ -218,8 +197,6 @@ namespace UnityEngine.UI
                 return (m_Padding == null ? 0f : m_Padding.vertical) + rows * m_CellSize.y + Mathf.Max(0, rows - 1) * m_Spacing.y;
             }
         }
-
-        public override void CalculateLayoutInputVertical() { }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -227,15 +204,9 @@ namespace UnityEngine.UI
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
 
-        [SerializeField] protected FitMode m_HorizontalFit = FitMode.Unconstrained;
-        [SerializeField] protected FitMode m_VerticalFit = FitMode.Unconstrained;
+        [SerializeField] private protected FitMode m_HorizontalFit = FitMode.Unconstrained;
 
         public FitMode horizontalFit { get => m_HorizontalFit; set => m_HorizontalFit = value; }
-        public FitMode verticalFit { get => m_VerticalFit; set => m_VerticalFit = value; }
-
-        public virtual void SetLayoutHorizontal() { }
-
-        public virtual void SetLayoutVertical() { }
     }
 
     public class LayoutRebuilder
@@ -246,32 +217,19 @@ namespace UnityEngine.UI
     }
 
     /// <summary>Reads the layout sizes of an object from its ILayoutElement components (highest priority wins, then the largest).</summary>
-    public static class LayoutUtility
+    internal static class LayoutUtility
     {
-        public static float GetMinSize(RectTransform rect, int axis) => axis == 0 ? GetMinWidth(rect) : GetMinHeight(rect);
 
-        public static float GetPreferredSize(RectTransform rect, int axis) => axis == 0 ? GetPreferredWidth(rect) : GetPreferredHeight(rect);
-
-        public static float GetFlexibleSize(RectTransform rect, int axis) => axis == 0 ? GetFlexibleWidth(rect) : GetFlexibleHeight(rect);
-
-        public static float GetMinWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.minWidth, 0f);
-
-        public static float GetPreferredWidth(RectTransform rect) =>
+        internal static float GetPreferredWidth(RectTransform rect) =>
             Mathf.Max(GetLayoutProperty(rect, e => e.minWidth, 0f), GetLayoutProperty(rect, e => e.preferredWidth, 0f));
 
-        public static float GetFlexibleWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleWidth, 0f);
-
-        public static float GetMinHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.minHeight, 0f);
-
-        public static float GetPreferredHeight(RectTransform rect) =>
+        internal static float GetPreferredHeight(RectTransform rect) =>
             Mathf.Max(GetLayoutProperty(rect, e => e.minHeight, 0f), GetLayoutProperty(rect, e => e.preferredHeight, 0f));
 
-        public static float GetFlexibleHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleHeight, 0f);
-
-        public static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue) =>
+        internal static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue) =>
             GetLayoutProperty(rect, property, defaultValue, out _);
 
-        public static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue, out ILayoutElement source)
+        internal static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue, out ILayoutElement source)
         {
             source = null;
             if (rect == null)

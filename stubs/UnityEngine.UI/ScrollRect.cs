@@ -7,10 +7,10 @@ namespace UnityEngine.UI
 {
     public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IEndDragHandler, IDragHandler, IScrollHandler, ICanvasElement
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        internal enum MovementType { Unrestricted, Elastic, Clamped }
 
         [Serializable]
-        public class ScrollRectEvent : UnityEvent<Vector2> { }
+        internal class ScrollRectEvent : UnityEvent<Vector2> { }
 
         [SerializeField] private RectTransform m_Content;
         [SerializeField] private bool m_Horizontal = true;
@@ -27,22 +27,9 @@ namespace UnityEngine.UI
         [NonSerialized] private bool m_Dragging;
         private Vector2 m_PointerStartLocalCursor;
         private Vector2 m_ContentStartPosition;
-
-        public RectTransform content { get => m_Content; set => m_Content = value; }
-        public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
-        public bool vertical { get => m_Vertical; set => m_Vertical = value; }
-        public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
-        public float elasticity { get => m_Elasticity; set => m_Elasticity = value; }
-        public bool inertia { get => m_Inertia; set => m_Inertia = value; }
-        public float decelerationRate { get => m_DecelerationRate; set => m_DecelerationRate = value; }
-        public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
-        public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
 
-        protected RectTransform viewRect => m_Viewport != null ? m_Viewport : transform as RectTransform;
-
-        public void StopMovement() => m_Velocity = Vector2.zero;
+        private protected RectTransform viewRect => m_Viewport != null ? m_Viewport : transform as RectTransform;
 
         /// <summary>Content and view extents along one axis, in the view's local space.</summary>
         private bool GetExtents(int axis, out float contentMin, out float contentSize, out float viewMin, out float viewSize)
@@ -97,7 +84,7 @@ namespace UnityEngine.UI
             m_OnValueChanged.Invoke(normalizedPosition);
         }
 
-        public Vector2 normalizedPosition
+        internal Vector2 normalizedPosition
         {
             get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
             set
@@ -107,7 +94,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public float horizontalNormalizedPosition
+        internal float horizontalNormalizedPosition
         {
             get => GetNormalized(0);
             set => SetNormalized(value, 0);
@@ -119,9 +106,7 @@ namespace UnityEngine.UI
             set => SetNormalized(value, 1);
         }
 
-        protected virtual void SetNormalizedPosition(float value, int axis) => SetNormalized(value, axis);
-
-        protected virtual void SetContentAnchoredPosition(Vector2 position)
+        private protected virtual void SetContentAnchoredPosition(Vector2 position)
         {
             if (m_Content == null)
                 return;

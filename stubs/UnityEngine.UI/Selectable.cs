@@ -25,7 +25,7 @@ namespace UnityEngine.UI
         public float colorMultiplier { get => m_ColorMultiplier; set => m_ColorMultiplier = value; }
         public float fadeDuration { get => m_FadeDuration; set => m_FadeDuration = value; }
 
-        public static ColorBlock defaultColorBlock => new ColorBlock
+        internal static ColorBlock defaultColorBlock => new ColorBlock
         {
             m_NormalColor = new Color32(255, 255, 255, 255),
             m_HighlightedColor = new Color32(245, 245, 245, 255),
@@ -44,24 +44,20 @@ namespace UnityEngine.UI
         public override bool Equals(object obj) => obj is ColorBlock other && Equals(other);
 
         public override int GetHashCode() => normalColor.GetHashCode() ^ pressedColor.GetHashCode();
-
-        public static bool operator ==(ColorBlock a, ColorBlock b) => a.Equals(b);
-
-        public static bool operator !=(ColorBlock a, ColorBlock b) => !a.Equals(b);
     }
 
     [Serializable]
-    public struct SpriteState : IEquatable<SpriteState>
+    internal struct SpriteState : IEquatable<SpriteState>
     {
         [SerializeField] private Sprite m_HighlightedSprite;
         [SerializeField] private Sprite m_PressedSprite;
         [SerializeField] private Sprite m_SelectedSprite;
         [SerializeField] private Sprite m_DisabledSprite;
 
-        public Sprite highlightedSprite { get => m_HighlightedSprite; set => m_HighlightedSprite = value; }
-        public Sprite pressedSprite { get => m_PressedSprite; set => m_PressedSprite = value; }
-        public Sprite selectedSprite { get => m_SelectedSprite; set => m_SelectedSprite = value; }
-        public Sprite disabledSprite { get => m_DisabledSprite; set => m_DisabledSprite = value; }
+        internal Sprite highlightedSprite { get => m_HighlightedSprite; set => m_HighlightedSprite = value; }
+        internal Sprite pressedSprite { get => m_PressedSprite; set => m_PressedSprite = value; }
+        internal Sprite selectedSprite { get => m_SelectedSprite; set => m_SelectedSprite = value; }
+        internal Sprite disabledSprite { get => m_DisabledSprite; set => m_DisabledSprite = value; }
 
         public bool Equals(SpriteState other) =>
             highlightedSprite == other.highlightedSprite && pressedSprite == other.pressedSprite &&
@@ -82,13 +78,12 @@ namespace UnityEngine.UI
         [SerializeField] private Selectable m_SelectOnRight;
 
         public Mode mode { get => m_Mode; set => m_Mode = value; }
-        public bool wrapAround { get => m_WrapAround; set => m_WrapAround = value; }
-        public Selectable selectOnUp { get => m_SelectOnUp; set => m_SelectOnUp = value; }
-        public Selectable selectOnDown { get => m_SelectOnDown; set => m_SelectOnDown = value; }
-        public Selectable selectOnLeft { get => m_SelectOnLeft; set => m_SelectOnLeft = value; }
-        public Selectable selectOnRight { get => m_SelectOnRight; set => m_SelectOnRight = value; }
+        internal Selectable selectOnUp { get => m_SelectOnUp; set => m_SelectOnUp = value; }
+        internal Selectable selectOnDown { get => m_SelectOnDown; set => m_SelectOnDown = value; }
+        internal Selectable selectOnLeft { get => m_SelectOnLeft; set => m_SelectOnLeft = value; }
+        internal Selectable selectOnRight { get => m_SelectOnRight; set => m_SelectOnRight = value; }
 
-        public static Navigation defaultNavigation => new Navigation { m_Mode = Mode.Automatic, m_WrapAround = false };
+        internal static Navigation defaultNavigation => new Navigation { m_Mode = Mode.Automatic, m_WrapAround = false };
 
         public bool Equals(Navigation other) =>
             mode == other.mode && selectOnUp == other.selectOnUp && selectOnDown == other.selectOnDown &&
@@ -99,9 +94,9 @@ namespace UnityEngine.UI
     public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler,
         IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        internal enum Transition { None, ColorTint, SpriteSwap, Animation }
 
-        protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
+        private protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
 
         [SerializeField] private Navigation m_Navigation = Navigation.defaultNavigation;
         [SerializeField] private Transition m_Transition = Transition.ColorTint;
@@ -114,32 +109,12 @@ namespace UnityEngine.UI
 
         public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
 
-        public Transition transition
-        {
-            get => m_Transition;
-            set
-            {
-                m_Transition = value;
-                OnSetProperty();
-            }
-        }
-
         public ColorBlock colors
         {
             get => m_Colors;
             set
             {
                 m_Colors = value;
-                OnSetProperty();
-            }
-        }
-
-        public SpriteState spriteState
-        {
-            get => m_SpriteState;
-            set
-            {
-                m_SpriteState = value;
                 OnSetProperty();
             }
         }
@@ -168,17 +143,17 @@ namespace UnityEngine.UI
             }
         }
 
-        public Image image
+        internal Image image
         {
             get => m_TargetGraphic as Image;
             set => m_TargetGraphic = value;
         }
 
-        [field: NonSerialized] protected bool isPointerInside { get; set; }
+        [field: NonSerialized] private protected bool isPointerInside { get; set; }
 
-        [field: NonSerialized] protected bool isPointerDown { get; set; }
+        [field: NonSerialized] private protected bool isPointerDown { get; set; }
 
-        [field: NonSerialized] protected bool hasSelection { get; set; }
+        [field: NonSerialized] private protected bool hasSelection { get; set; }
 
         /// <summary>Interactable when its own flag and every CanvasGroup above it (up to one that ignores parents) allow it.</summary>
         public virtual bool IsInteractable()
@@ -203,7 +178,7 @@ namespace UnityEngine.UI
             return m_GroupsAllowInteraction;
         }
 
-        protected SelectionState currentSelectionState
+        private protected SelectionState currentSelectionState
         {
             get
             {
@@ -226,7 +201,7 @@ namespace UnityEngine.UI
                 m_TargetGraphic = GetComponent<Graphic>();
         }
 
-        protected override void OnEnable()
+        private protected override void OnEnable()
         {
             base.OnEnable();
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject)
@@ -241,22 +216,20 @@ namespace UnityEngine.UI
             base.OnDisable();
         }
 
-        protected override void OnCanvasGroupChanged() => OnSetProperty();
-
         private void OnSetProperty()
         {
             if (isActiveAndEnabled)
                 DoStateTransition(currentSelectionState, true);
         }
 
-        protected virtual void InstantClearState()
+        private protected virtual void InstantClearState()
         {
             isPointerInside = false;
             isPointerDown = false;
             hasSelection = false;
         }
 
-        protected virtual void DoStateTransition(SelectionState state, bool instant)
+        private protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
             if (!gameObject.activeInHierarchy)
                 return;
@@ -292,32 +265,7 @@ namespace UnityEngine.UI
             }
         }
 
-        protected void EvaluateAndTransitionToSelectionState() => DoStateTransition(currentSelectionState, false);
-
-        public virtual Selectable FindSelectableOnLeft() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnLeft : null;
-
-        public virtual Selectable FindSelectableOnRight() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnRight : null;
-
-        public virtual Selectable FindSelectableOnUp() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnUp : null;
-
-        public virtual Selectable FindSelectableOnDown() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnDown : null;
-
-        public virtual void OnMove(AxisEventData eventData)
-        {
-            Selectable next = eventData.moveDir switch
-            {
-                MoveDirection.Left => FindSelectableOnLeft(),
-                MoveDirection.Right => FindSelectableOnRight(),
-                MoveDirection.Up => FindSelectableOnUp(),
-                MoveDirection.Down => FindSelectableOnDown(),
-                _ => null,
-            };
-            if (next != null && next.IsActive())
-            {
-                eventData.selectedObject = next.gameObject;
-                eventData.Use();
-            }
-        }
+        private protected void EvaluateAndTransitionToSelectionState() => DoStateTransition(currentSelectionState, false);
 
         private static bool IsLeft(PointerEventData eventData) => eventData == null || eventData.button == PointerEventData.InputButton.Left;
 
@@ -362,13 +310,6 @@ namespace UnityEngine.UI
             hasSelection = false;
             EvaluateAndTransitionToSelectionState();
         }
-
-        public virtual void Select()
-        {
-            if (EventSystem.current == null || EventSystem.current.alreadySelecting)
-                return;
-            EventSystem.current.SetSelectedGameObject(gameObject);
-        }
     }
 
     public class Button : Selectable, IPointerClickHandler, ISubmitHandler
@@ -410,12 +351,12 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler, ICanvasElement
     {
-        public enum ToggleTransition { None, Fade }
+        internal enum ToggleTransition { None, Fade }
 
         [Serializable]
         public class ToggleEvent : UnityEvent<bool> { }
 
-        public ToggleTransition toggleTransition = ToggleTransition.Fade;
+        [SerializeField] internal ToggleTransition toggleTransition = ToggleTransition.Fade;
         public Graphic graphic;
 
         [SerializeField] private ToggleGroup m_Group;
@@ -478,7 +419,7 @@ namespace UnityEngine.UI
             graphic.CrossFadeAlpha(m_IsOn ? 1f : 0f, instant ? 0f : 0.1f, true);
         }
 
-        protected override void OnEnable()
+        private protected override void OnEnable()
         {
             base.OnEnable();
             SetToggleGroup(m_Group, false);
@@ -491,7 +432,7 @@ namespace UnityEngine.UI
             base.OnDisable();
         }
 
-        protected override void Start()
+        private protected override void Start()
         {
             base.Start();
             PlayEffect(true);
@@ -527,21 +468,21 @@ namespace UnityEngine.UI
     {
         [SerializeField] private bool m_AllowSwitchOff;
 
-        [NonSerialized] protected List<Toggle> m_Toggles = new List<Toggle>();
+        [NonSerialized] private protected List<Toggle> m_Toggles = new List<Toggle>();
 
-        public bool allowSwitchOff
+        internal bool allowSwitchOff
         {
             get => m_AllowSwitchOff;
             set => m_AllowSwitchOff = value;
         }
 
-        protected override void Start()
+        private protected override void Start()
         {
             EnsureValidState();
             base.Start();
         }
 
-        protected override void OnEnable()
+        private protected override void OnEnable()
         {
             EnsureValidState();
             base.OnEnable();
@@ -553,7 +494,7 @@ namespace UnityEngine.UI
                 throw new ArgumentException($"Toggle {toggle} is not part of ToggleGroup {this}");
         }
 
-        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
+        internal void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
         {
             ValidateToggleIsInGroup(toggle);
             foreach (Toggle other in m_Toggles.ToArray())
@@ -567,15 +508,15 @@ namespace UnityEngine.UI
             }
         }
 
-        public void UnregisterToggle(Toggle toggle) => m_Toggles.Remove(toggle);
+        internal void UnregisterToggle(Toggle toggle) => m_Toggles.Remove(toggle);
 
-        public void RegisterToggle(Toggle toggle)
+        internal void RegisterToggle(Toggle toggle)
         {
             if (!m_Toggles.Contains(toggle))
                 m_Toggles.Add(toggle);
         }
 
-        public void EnsureValidState()
+        internal void EnsureValidState()
         {
             if (!allowSwitchOff && !AnyTogglesOn() && m_Toggles.Count != 0)
             {
@@ -594,24 +535,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public bool AnyTogglesOn() => m_Toggles.Find(x => x.isOn) != null;
-
-        public IEnumerable<Toggle> ActiveToggles() => m_Toggles.FindAll(x => x.isOn);
-
-        public Toggle GetFirstActiveToggle() => m_Toggles.Find(x => x.isOn);
-
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool oldAllowSwitchOff = m_AllowSwitchOff;
-            m_AllowSwitchOff = true;
-            foreach (Toggle toggle in m_Toggles.ToArray())
-            {
-                if (sendCallback)
-                    toggle.isOn = false;
-                else
-                    toggle.SetIsOnWithoutNotify(false);
-            }
-            m_AllowSwitchOff = oldAllowSwitchOff;
-        }
+        internal bool AnyTogglesOn() => m_Toggles.Find(x => x.isOn) != null;
     }
 }

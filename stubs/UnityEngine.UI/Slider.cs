@@ -7,7 +7,7 @@ namespace UnityEngine.UI
 {
     public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler, ICanvasElement
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        internal enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
 
         [Serializable]
         public class SliderEvent : UnityEvent<float> { }
@@ -18,12 +18,8 @@ namespace UnityEngine.UI
         [SerializeField] private float m_MinValue;
         [SerializeField] private float m_MaxValue = 1f;
         [SerializeField] private bool m_WholeNumbers;
-        [SerializeField] protected float m_Value;
+        [SerializeField] private protected float m_Value;
         [SerializeField] private SliderEvent m_OnValueChanged = new SliderEvent();
-
-        public RectTransform fillRect { get => m_FillRect; set { m_FillRect = value; UpdateVisuals(); } }
-        public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
-        public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
 
         public float minValue
         {
@@ -61,7 +57,7 @@ namespace UnityEngine.UI
             set => Set(value);
         }
 
-        public float normalizedValue
+        internal float normalizedValue
         {
             get => Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, value);
             set => this.value = Mathf.Lerp(minValue, maxValue, value);
@@ -81,7 +77,7 @@ namespace UnityEngine.UI
             return clamped;
         }
 
-        protected virtual void Set(float input, bool sendCallback = true)
+        private protected virtual void Set(float input, bool sendCallback = true)
         {
             float newValue = ClampValue(input);
             if (m_Value == newValue)
@@ -92,7 +88,7 @@ namespace UnityEngine.UI
                 m_OnValueChanged.Invoke(newValue);
         }
 
-        protected override void OnEnable()
+        private protected override void OnEnable()
         {
             base.OnEnable();
             Set(m_Value, false);
@@ -165,37 +161,6 @@ namespace UnityEngine.UI
         }
 
         public virtual void OnInitializePotentialDrag(PointerEventData eventData) => eventData.useDragThreshold = false;
-
-        public override void OnMove(AxisEventData eventData)
-        {
-            if (!IsActive() || !IsInteractable())
-            {
-                base.OnMove(eventData);
-                return;
-            }
-            float step = wholeNumbers ? 1f : (maxValue - minValue) * 0.1f;
-            bool horizontal = axis == 0;
-            switch (eventData.moveDir)
-            {
-                case MoveDirection.Left when horizontal:
-                    Set(reverseValue ? value + step : value - step);
-                    break;
-                case MoveDirection.Right when horizontal:
-                    Set(reverseValue ? value - step : value + step);
-                    break;
-                case MoveDirection.Down when !horizontal:
-                    Set(reverseValue ? value + step : value - step);
-                    break;
-                case MoveDirection.Up when !horizontal:
-                    Set(reverseValue ? value - step : value + step);
-                    break;
-                default:
-                    base.OnMove(eventData);
-                    break;
-            }
-        }
-
-        public void SetDirection(Direction direction, bool includeRectLayouts) => this.direction = direction;
 
         public virtual void Rebuild(CanvasUpdate executing) { }
 

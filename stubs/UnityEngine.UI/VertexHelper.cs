@@ -8,13 +8,13 @@ namespace UnityEngine
     public struct UIVertex
     {
         public Vector3 position;
-        public Vector3 normal;
-        public Vector4 tangent;
+        [SerializeField] internal Vector3 normal;
+        [SerializeField] internal Vector4 tangent;
         public Color32 color;
         public Vector4 uv0;
-        public Vector4 uv1;
-        public Vector4 uv2;
-        public Vector4 uv3;
+        [SerializeField] internal Vector4 uv1;
+        [SerializeField] internal Vector4 uv2;
+        [SerializeField] internal Vector4 uv3;
 
         public static UIVertex simpleVert = new UIVertex
         {
@@ -39,14 +39,9 @@ namespace UnityEngine.UI
 
         public VertexHelper() { }
 
-        public VertexHelper(Mesh m) { }
-
         public int currentVertCount => m_Vertices.Count;
 
-        public int currentIndexCount => m_Indices.Count;
-
-        /// <summary>The vertices added so far (read only).</summary>
-        internal IReadOnlyList<UIVertex> vertices => m_Vertices;
+        internal int currentIndexCount => m_Indices.Count;
 
         /// <summary>The triangle indices added so far (read only).</summary>
         internal IReadOnlyList<int> indices => m_Indices;
@@ -59,13 +54,9 @@ namespace UnityEngine.UI
 
         public void Dispose() => Clear();
 
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = m_Vertices[i];
+        internal void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = m_Vertices[i];
 
-        public void SetUIVertex(UIVertex vertex, int i) => m_Vertices[i] = vertex;
-
-        public void FillMesh(Mesh mesh) { }
-
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector4 uv2, Vector4 uv3, Vector3 normal, Vector4 tangent)
+        internal void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector4 uv2, Vector4 uv3, Vector3 normal, Vector4 tangent)
         {
             m_Vertices.Add(new UIVertex
             {
@@ -73,7 +64,7 @@ namespace UnityEngine.UI
             });
         }
 
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector3 normal, Vector4 tangent) =>
+        internal void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector3 normal, Vector4 tangent) =>
             AddVert(position, color, uv0, uv1, Vector4.zero, Vector4.zero, normal, tangent);
 
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) =>
@@ -88,38 +79,12 @@ namespace UnityEngine.UI
             m_Indices.Add(idx2);
         }
 
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int start = currentVertCount;
-            for (int i = 0; i < 4; i++)
-                AddVert(verts[i]);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
-
-        public void AddUIVertexStream(List<UIVertex> verts, List<int> indices)
+        internal void AddUIVertexStream(List<UIVertex> verts, List<int> indices)
         {
             if (verts != null)
                 m_Vertices.AddRange(verts);
             if (indices != null)
                 m_Indices.AddRange(indices);
-        }
-
-        public void AddUIVertexTriangleStream(List<UIVertex> verts)
-        {
-            if (verts == null)
-                return;
-            int start = currentVertCount;
-            m_Vertices.AddRange(verts);
-            for (int i = 0; i < verts.Count; i++)
-                m_Indices.Add(start + i);
-        }
-
-        public void GetUIVertexStream(List<UIVertex> stream)
-        {
-            stream.Clear();
-            foreach (int index in m_Indices)
-                stream.Add(m_Vertices[index]);
         }
     }
 }

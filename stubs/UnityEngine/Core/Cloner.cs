@@ -16,7 +16,7 @@ namespace UnityEngine
         static readonly Dictionary<Type, bool> s_Serializable = new Dictionary<Type, bool>();
         static readonly Dictionary<Type, bool> s_Plain = new Dictionary<Type, bool>();
 
-        public static Object Instantiate(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
+        internal static Object Instantiate(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
         {
             if (original is null || !original.IsAlive) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;

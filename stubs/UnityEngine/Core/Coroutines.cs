@@ -16,23 +16,15 @@ namespace UnityEngine
         internal string m_MethodName;
         internal bool m_Done;
         internal object m_Wait;          // what the coroutine waits on (null = next frame)
-        internal float m_ResumeTime;      // WaitForSeconds deadline on the scaled clock
         internal int m_LastStepFrame = -1;
         internal Coroutine() { }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
-
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
-        public abstract bool keepWaiting { get; }
+        internal abstract bool keepWaiting { get; }
         public object Current => null;
         public bool MoveNext() => keepWaiting;
         public virtual void Reset() { }
@@ -41,9 +33,9 @@ namespace UnityEngine
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
         float m_WaitUntil = -1f;
-        public float waitTime { get; set; }
+        internal float waitTime { get; set; }
         public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
+        internal override bool keepWaiting
         {
             get
             {
@@ -56,20 +48,6 @@ namespace UnityEngine
         public override void Reset() { m_WaitUntil = -1f; }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         internal bool m_IsDone;
@@ -78,14 +56,7 @@ namespace UnityEngine
 
         public bool isDone => m_IsDone;
         public float progress => m_Progress;
-        public int priority { get; set; }
         public bool allowSceneActivation { get; set; } = true;
-
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_IsDone) value?.Invoke(this); else m_Completed += value; }
-            remove { m_Completed -= value; }
-        }
 
         internal void Complete()
         {
@@ -107,7 +78,7 @@ namespace UnityEngine
     {
         static readonly List<Coroutine> s_Running = new List<Coroutine>();
 
-        public static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string methodName)
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string methodName)
         {
             var c = new Coroutine { m_Owner = owner, m_Routine = routine, m_MethodName = methodName };
             c.m_Stack.Push(routine);
@@ -143,10 +114,6 @@ namespace UnityEngine
                     case IEnumerator nested:
                         c.m_Stack.Push(nested);
                         continue;
-                    case WaitForSeconds w:
-                        c.m_Wait = w;
-                        c.m_ResumeTime = Time.time + w.m_Seconds;
-                        return;
                     case Coroutine other:
                         if (other.m_Done) continue;
                         c.m_Wait = other;
@@ -156,7 +123,7 @@ namespace UnityEngine
                         c.m_Wait = op;
                         return;
                     default:
-                        c.m_Wait = y; // WaitForEndOfFrame, WaitForFixedUpdate, anything else: next frame
+                        c.m_Wait = y; // WaitForEndOfFrame and anything else: next frame
                         return;
                 }
             }
@@ -174,7 +141,6 @@ namespace UnityEngine
             {
                 case WaitForEndOfFrame _: return endOfFrame;
                 case null: return !endOfFrame && c.m_LastStepFrame != Time.frameCount;
-                case WaitForSeconds _: return !endOfFrame && Time.time >= c.m_ResumeTime - 1e-5f && c.m_LastStepFrame != Time.frameCount;
                 case Coroutine other: return !endOfFrame && other.m_Done;
                 case AsyncOperation op: return !endOfFrame && op.isDone;
                 default: return !endOfFrame && c.m_LastStepFrame != Time.frameCount;
@@ -182,7 +148,7 @@ namespace UnityEngine
         }
 
         /// <summary>Resumes every coroutine whose wait is over (after Update, or at the end of the frame).</summary>
-        public static void Tick(bool endOfFrame)
+        internal static void Tick(bool endOfFrame)
         {
             var snapshot = s_Running.ToArray();
             foreach (Coroutine c in snapshot)
@@ -194,30 +160,18 @@ namespace UnityEngine
             s_Running.RemoveAll(c => c.m_Done);
         }
 
-        public static void Stop(MonoBehaviour owner, Coroutine c)
+        internal static void Stop(MonoBehaviour owner, Coroutine c)
         {
             if (c.m_Owner == owner) Finish(c);
         }
 
-        public static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in s_Running)
-                if (c.m_Owner == owner && !c.m_Done && ReferenceEquals(c.m_Routine, routine)) Finish(c);
-        }
-
-        public static void Stop(MonoBehaviour owner, string methodName)
-        {
-            foreach (Coroutine c in s_Running)
-                if (c.m_Owner == owner && !c.m_Done && c.m_MethodName == methodName) Finish(c);
-        }
-
-        public static void StopAll(MonoBehaviour owner)
+        internal static void StopAll(MonoBehaviour owner)
         {
             foreach (Coroutine c in s_Running)
                 if (ReferenceEquals(c.m_Owner, owner)) Finish(c);
         }
 
-        public static void Reset()
+        internal static void Reset()
         {
             foreach (Coroutine c in s_Running) Finish(c);
             s_Running.Clear();
@@ -228,16 +182,16 @@ namespace UnityEngine
     {
         sealed class Entry
         {
-            public MonoBehaviour Owner;
-            public string Method;
-            public float Time;
-            public float Repeat;
-            public bool Cancelled;
+            internal MonoBehaviour Owner;
+            internal string Method;
+            internal float Time;
+            internal float Repeat;
+            internal bool Cancelled;
         }
 
         static readonly List<Entry> s_Entries = new List<Entry>();
 
-        public static void Add(MonoBehaviour owner, string method, float delay, float repeat)
+        internal static void Add(MonoBehaviour owner, string method, float delay, float repeat)
         {
             if (Lifecycle.FindMethod(owner.GetType(), method, 0) == null)
             {
@@ -247,24 +201,17 @@ namespace UnityEngine
             s_Entries.Add(new Entry { Owner = owner, Method = method, Time = UnityEngine.Time.time + Math.Max(0f, delay), Repeat = repeat });
         }
 
-        public static void Cancel(MonoBehaviour owner, string method)
+        internal static void Cancel(MonoBehaviour owner, string method)
         {
             foreach (Entry e in s_Entries) if (e.Owner == owner && e.Method == method) e.Cancelled = true;
         }
 
-        public static void CancelAll(MonoBehaviour owner)
+        internal static void CancelAll(MonoBehaviour owner)
         {
             foreach (Entry e in s_Entries) if (ReferenceEquals(e.Owner, owner)) e.Cancelled = true;
         }
 
-        public static bool IsInvoking(MonoBehaviour owner, string method)
-        {
-            foreach (Entry e in s_Entries)
-                if (!e.Cancelled && e.Owner == owner && (method == null || e.Method == method)) return true;
-            return false;
-        }
-
-        public static void Tick()
+        internal static void Tick()
         {
             if (s_Entries.Count == 0) return;
             float now = UnityEngine.Time.time;
@@ -279,6 +226,6 @@ namespace UnityEngine
             s_Entries.RemoveAll(e => e.Cancelled);
         }
 
-        public static void Reset() => s_Entries.Clear();
+        internal static void Reset() => s_Entries.Clear();
     }
 }

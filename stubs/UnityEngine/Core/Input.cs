@@ -30,22 +30,13 @@ namespace UnityEngine
     }
 
     public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
-    public enum TouchType { Direct = 0, Indirect = 1, Stylus = 2 }
 
     public struct Touch
     {
         public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 rawPosition { get; set; }
         public Vector2 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
-        public int tapCount { get; set; }
         public TouchPhase phase { get; set; }
-        public float pressure { get; set; }
-        public float maximumPossiblePressure { get; set; }
-        public TouchType type { get; set; }
-        public float radius { get; set; }
-        public float radiusVariance { get; set; }
     }
 
     public static class Input
@@ -73,8 +64,6 @@ namespace UnityEngine
         public static void SetMouseScroll(Vector2 delta) { s_PendingScroll = delta; }
         /// <summary>Characters typed, reported by inputString during the next frame only.</summary>
         public static void SetInputString(string text) { s_PendingInputString = (s_PendingInputString ?? "") + (text ?? ""); }
-        /// <summary>Touches reported from the next frame on (null or empty = no touches).</summary>
-        public static void SetTouches(params Touch[] touches) { s_PendingTouches = touches ?? Array.Empty<Touch>(); }
 
         /// <summary>Called by the player loop at the start of a frame: applies one queued change per key and computes edges.</summary>
         internal static void BeginFrame()
@@ -144,9 +133,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-        public static bool GetKey(string name) => GetKey(KeyFromName(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(KeyFromName(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(KeyFromName(name));
 
         static KeyCode KeyFromName(string name)
         {
@@ -181,10 +167,6 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
-        public static bool GetButton(string buttonName) => ButtonKeys(buttonName).Exists(GetKey);
-        public static bool GetButtonDown(string buttonName) => ButtonKeys(buttonName).Exists(GetKeyDown);
-        public static bool GetButtonUp(string buttonName) => ButtonKeys(buttonName).Exists(GetKeyUp);
-
         static List<KeyCode> ButtonKeys(string name)
         {
             switch (name)
@@ -198,10 +180,7 @@ namespace UnityEngine
             }
             throw new ArgumentException("Input Button " + name + " is not setup.");
         }
-
-        public static bool anyKey => s_Held.Count > 0;
-        public static bool anyKeyDown => s_Down.Count > 0;
-        public static string inputString => s_InputString;
+        internal static string inputString => s_InputString;
 
         // ---------------------------------------------------------------- axes
         public static float GetAxis(string axisName)
@@ -230,25 +209,12 @@ namespace UnityEngine
         // ---------------------------------------------------------------- mouse and touch
         public static Vector3 mousePosition => s_MousePosition;
         public static Vector2 mouseScrollDelta => s_Scroll;
-        public static bool mousePresent => true;
         public static int touchCount => s_Touches.Length;
         public static Touch[] touches => (Touch[])s_Touches.Clone();
         public static Touch GetTouch(int index)
         {
             if (index < 0 || index >= s_Touches.Length) throw new ArgumentException("Index out of bounds.");
             return s_Touches[index];
-        }
-        public static bool touchSupported { get; set; }
-        public static bool multiTouchEnabled { get; set; } = true;
-        public static bool simulateMouseWithTouches { get; set; } = true;
-        public static string compositionString => "";
-        public static Vector2 compositionCursorPos { get; set; }
-        public static bool imeIsSelected => false;
-
-        public static void ResetInputAxes()
-        {
-            s_AxisH = s_AxisV = 0f;
-            foreach (KeyCode k in s_Held) s_Queue.Add((k, false));
         }
     }
 }

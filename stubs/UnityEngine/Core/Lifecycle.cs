@@ -9,8 +9,8 @@ namespace UnityEngine
     {
         internal sealed class TypeInfo
         {
-            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy, OnGUI, OnApplicationQuit, OnApplicationPause, OnApplicationFocus;
-            public int Order;
+            internal MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy, OnGUI, OnApplicationQuit, OnApplicationPause, OnApplicationFocus;
+            internal int Order;
         }
 
         static readonly Dictionary<Type, TypeInfo> s_Infos = new Dictionary<Type, TypeInfo>();
@@ -23,7 +23,7 @@ namespace UnityEngine
 
         const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-        public static TypeInfo Info(Type t)
+        internal static TypeInfo Info(Type t)
         {
             if (s_Infos.TryGetValue(t, out TypeInfo info)) return info;
             info = new TypeInfo
@@ -48,7 +48,7 @@ namespace UnityEngine
         }
 
         /// <summary>A method by name with the given parameter count, declared on the type or any base (private ones too), most derived first.</summary>
-        public static MethodInfo FindMethod(Type t, string name, int parameterCount)
+        internal static MethodInfo FindMethod(Type t, string name, int parameterCount)
         {
             var key = (t, name, parameterCount);
             if (s_Methods.TryGetValue(key, out MethodInfo found)) return found;
@@ -66,7 +66,7 @@ namespace UnityEngine
             return found;
         }
 
-        public static object Call(Object target, MethodInfo m, object[] args = null)
+        internal static object Call(Object target, MethodInfo m, object[] args = null)
         {
             if (m == null) return null;
             try { return m.Invoke(target, args); }
@@ -75,25 +75,25 @@ namespace UnityEngine
             return null;
         }
 
-        public static void Register(MonoBehaviour mb)
+        internal static void Register(MonoBehaviour mb)
         {
             s_Behaviours.Add(mb);
             s_Dirty = true;
         }
 
-        public static void Unregister(MonoBehaviour mb)
+        internal static void Unregister(MonoBehaviour mb)
         {
             s_Dirty = true; // removed lazily when the list is next sorted
             s_PendingStart.Remove(mb);
         }
 
-        public static void AwakeBehaviour(MonoBehaviour mb)
+        internal static void AwakeBehaviour(MonoBehaviour mb)
         {
             mb.m_Awoken = true;
             Call(mb, Info(mb.GetType()).Awake);
         }
 
-        public static void EnableBehaviour(MonoBehaviour mb)
+        internal static void EnableBehaviour(MonoBehaviour mb)
         {
             if (mb.m_EnableCalled || mb.m_Destroyed) return;
             mb.m_EnableCalled = true;
@@ -105,7 +105,7 @@ namespace UnityEngine
             Call(mb, Info(mb.GetType()).OnEnable);
         }
 
-        public static void DisableBehaviour(MonoBehaviour mb)
+        internal static void DisableBehaviour(MonoBehaviour mb)
         {
             if (!mb.m_EnableCalled) return;
             mb.m_EnableCalled = false;
@@ -113,7 +113,7 @@ namespace UnityEngine
         }
 
         /// <summary>Runs Start on every behaviour enabled since the last call (ordered), before its first Update.</summary>
-        public static void FlushStarts()
+        internal static void FlushStarts()
         {
             while (s_PendingStart.Count > 0)
             {
@@ -144,7 +144,7 @@ namespace UnityEngine
         }
 
         /// <summary>A snapshot of the live behaviours in execution order.</summary>
-        public static MonoBehaviour[] Snapshot()
+        internal static MonoBehaviour[] Snapshot()
         {
             if (s_Dirty)
             {
@@ -156,7 +156,7 @@ namespace UnityEngine
         }
 
         /// <summary>Calls one per-frame message on every active and enabled behaviour that has it.</summary>
-        public static void Broadcast(Func<TypeInfo, MethodInfo> pick, bool requireStarted)
+        internal static void Broadcast(Func<TypeInfo, MethodInfo> pick, bool requireStarted)
         {
             foreach (MonoBehaviour mb in Snapshot())
             {
@@ -169,7 +169,7 @@ namespace UnityEngine
             }
         }
 
-        public static void BroadcastAll(Func<TypeInfo, MethodInfo> pick, object[] args)
+        internal static void BroadcastAll(Func<TypeInfo, MethodInfo> pick, object[] args)
         {
             foreach (MonoBehaviour mb in Snapshot())
             {
@@ -179,7 +179,7 @@ namespace UnityEngine
             }
         }
 
-        public static void Reset()
+        internal static void Reset()
         {
             s_Behaviours.Clear();
             s_PendingStart.Clear();

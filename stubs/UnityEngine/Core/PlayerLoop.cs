@@ -13,14 +13,14 @@ namespace UnityEngine
         static bool s_QuitSent;
 
         /// <summary>Seconds of unscaled time one Frame() advances (Time.deltaTime = FrameStep * timeScale).</summary>
-        public static float FrameStep { get; set; } = 1f / 30f;
+        internal static float FrameStep { get; set; } = 1f / 30f;
 
         /// <summary>Raised each frame after FixedUpdate, before the Update pass.</summary>
-        public static event Action BeforeUpdate;
+        internal static event Action BeforeUpdate;
         /// <summary>Raised each frame right after the LateUpdate pass.</summary>
-        public static event Action AfterLateUpdate;
+        internal static event Action AfterLateUpdate;
         /// <summary>Raised each frame before the OnGUI pass (the IMGUI layer prepares its event here).</summary>
-        public static event Action OnGuiPass;
+        internal static event Action OnGuiPass;
 
         /// <summary>Destroys every object (with their OnDisable/OnDestroy), clears scenes (keeps the registered builders),
         /// time, input, coroutines, invokes, and the subscribers of SceneManager's and Application's events.</summary>
@@ -92,7 +92,7 @@ namespace UnityEngine
         }
 
         /// <summary>True while Frame() runs (game code); false between frames (the host's turn).</summary>
-        public static bool InFrame { get; private set; }
+        internal static bool InFrame { get; private set; }
 
         static void RunFrame()
         {
@@ -135,7 +135,6 @@ namespace UnityEngine
             {
                 s_QuitSent = true;
                 Lifecycle.BroadcastAll(i => i.OnApplicationQuit, null);
-                Application.RaiseQuitting();
             }
         }
 
@@ -191,8 +190,5 @@ namespace UnityEngine
                 root.SetSceneRecursive(0);
             });
         }
-
-        /// <summary>Host/tests: the objects pending end-of-frame destruction right now (for diagnostics).</summary>
-        public static int PendingDestroyCount => s_EndOfFrame.Count + s_Delayed.Count;
     }
 }

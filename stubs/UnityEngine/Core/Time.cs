@@ -11,17 +11,11 @@ namespace UnityEngine
         static float s_FixedDeltaTime = 0.02f;
 
         public static float time => (float)(s_InFixedStep ? s_FixedTime : s_Time);
-        public static double timeAsDouble => s_InFixedStep ? s_FixedTime : s_Time;
         public static float unscaledTime => (float)s_UnscaledTime;
-        public static double unscaledTimeAsDouble => s_UnscaledTime;
         public static float deltaTime => s_InFixedStep ? s_FixedDeltaTime : s_DeltaTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float smoothDeltaTime => s_DeltaTime;
-        public static float fixedTime => (float)s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedTime;
-        public static float fixedUnscaledDeltaTime => s_FixedDeltaTime;
         public static float fixedDeltaTime { get => s_FixedDeltaTime; set => s_FixedDeltaTime = value > 0.0001f ? value : 0.0001f; }
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        internal static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale
         {
             get => s_TimeScale;
@@ -33,10 +27,6 @@ namespace UnityEngine
         }
         public static int frameCount => s_FrameCount;
         public static float realtimeSinceStartup => (float)s_Realtime;
-        public static double realtimeSinceStartupAsDouble => s_Realtime;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
-        public static bool inFixedTimeStep => s_InFixedStep;
-        public static int captureFramerate { get; set; }
 
         internal static void Reset()
         {

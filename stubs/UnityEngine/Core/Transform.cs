@@ -15,8 +15,7 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public bool hasChanged { get; set; } = true;
-        public int hierarchyCapacity { get; set; } = 0;
+        internal bool hasChanged { get; set; } = true;
 
         // ---------------------------------------------------------------- local values
         internal virtual Vector3 LocalPos { get => m_LocalPosition; set => m_LocalPosition = value; }
@@ -46,8 +45,6 @@ namespace UnityEngine
             set { localRotation = m_Parent == null ? value : TM.Mul(TM.Inverse(m_Parent.rotation), TM.Sane(value)); }
         }
 
-        public Vector3 eulerAngles { get => TM.ToEuler(rotation); set => rotation = TM.Euler(value); }
-
         public Vector3 lossyScale
         {
             get
@@ -63,9 +60,6 @@ namespace UnityEngine
         public Vector3 forward { get => TM.Rotate(rotation, new Vector3(0f, 0f, 1f)); set => rotation = TM.LookRotation(value, new Vector3(0f, 1f, 0f)); }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
-        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = this.localPosition; localRotation = this.localRotation; }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -75,7 +69,6 @@ namespace UnityEngine
                 return m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         // ---------------------------------------------------------------- space conversion
         public Vector3 TransformPoint(Vector3 position)
@@ -83,77 +76,20 @@ namespace UnityEngine
             Vector3 q = TM.Add(LocalPos, TM.Rotate(m_LocalRotation, TM.Mul(m_LocalScale, position)));
             return m_Parent == null ? q : m_Parent.TransformPoint(q);
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
 
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             Vector3 q = m_Parent == null ? position : m_Parent.InverseTransformPoint(position);
             return TM.Div(TM.Rotate(TM.Inverse(m_LocalRotation), TM.Sub(q, LocalPos)), m_LocalScale);
         }
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
 
         public Vector3 TransformDirection(Vector3 direction) => TM.Rotate(rotation, direction);
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 direction) => TM.Rotate(TM.Inverse(rotation), direction);
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
 
         public Vector3 TransformVector(Vector3 vector)
         {
             Vector3 q = TM.Rotate(m_LocalRotation, TM.Mul(m_LocalScale, vector));
             return m_Parent == null ? q : m_Parent.TransformVector(q);
-        }
-        public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
-        public Vector3 InverseTransformVector(Vector3 vector)
-        {
-            Vector3 q = m_Parent == null ? vector : m_Parent.InverseTransformVector(vector);
-            return TM.Div(TM.Rotate(TM.Inverse(m_LocalRotation), q), m_LocalScale);
-        }
-        public Vector3 InverseTransformVector(float x, float y, float z) => InverseTransformVector(new Vector3(x, y, z));
-
-        // ---------------------------------------------------------------- movement
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo)
-        {
-            position = relativeTo == Space.World ? TM.Add(position, translation) : TM.Add(position, TransformDirection(translation));
-        }
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
-        public void Translate(float x, float y, float z, Space relativeTo) => Translate(new Vector3(x, y, z), relativeTo);
-        public void Translate(Vector3 translation, Transform relativeTo)
-        {
-            position = relativeTo != null ? TM.Add(position, relativeTo.TransformDirection(translation)) : TM.Add(position, translation);
-        }
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion e = TM.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = TM.Mul(m_LocalRotation, e);
-            else rotation = TM.Mul(e, rotation);
-        }
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            Quaternion q = TM.AngleAxis(angle, axis);
-            if (relativeTo == Space.Self) localRotation = TM.Mul(m_LocalRotation, q);
-            else rotation = TM.Mul(q, rotation);
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = TM.AngleAxis(angle, axis);
-            position = TM.Add(point, TM.Rotate(q, TM.Sub(position, point)));
-            rotation = TM.Mul(q, rotation);
-        }
-
-        public void LookAt(Transform target) { if (target != null) LookAt(target.position, new Vector3(0f, 1f, 0f)); }
-        public void LookAt(Transform target, Vector3 worldUp) { if (target != null) LookAt(target.position, worldUp); }
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, new Vector3(0f, 1f, 0f));
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 dir = TM.Sub(worldPosition, position);
-            if (TM.Dot(dir, dir) < 1e-12f) return;
-            rotation = TM.LookRotation(dir, worldUp);
         }
 
         // ---------------------------------------------------------------- hierarchy
@@ -166,8 +102,6 @@ namespace UnityEngine
             if (index < 0 || index >= m_Children.Count) throw new UnityException("Transform child out of bounds");
             return m_Children[index];
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (m_Destroyed || p == m_Parent && (p is null || !p.m_Destroyed)) return;
@@ -216,7 +150,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
 
         public bool IsChildOf(Transform parent)
         {
@@ -250,18 +183,12 @@ namespace UnityEngine
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true);
-        }
-
         public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
     }
 
     public sealed partial class RectTransform : Transform
     {
         public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
 
         Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
@@ -274,11 +201,6 @@ namespace UnityEngine
         public Vector2 anchorMin { get => m_AnchorMin; set => m_AnchorMin = value; }
         public Vector2 anchorMax { get => m_AnchorMax; set => m_AnchorMax = value; }
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_LocalPosition.z);
-            set { m_AnchoredPosition = new Vector2(value.x, value.y); m_LocalPosition = new Vector3(m_LocalPosition.x, m_LocalPosition.y, value.z); }
-        }
         public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
         public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
 
@@ -366,26 +288,7 @@ namespace UnityEngine
             else m_SizeDelta = new Vector2(m_SizeDelta.x, size - ph * (m_AnchorMax.y - m_AnchorMin.y));
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Left || edge == Edge.Right ? 0 : 1;
-            bool end = edge == Edge.Right || edge == Edge.Top;
-            float a = end ? 1f : 0f;
-            if (axis == 0)
-            {
-                m_AnchorMin = new Vector2(a, m_AnchorMin.y); m_AnchorMax = new Vector2(a, m_AnchorMax.y);
-                m_SizeDelta = new Vector2(size, m_SizeDelta.y);
-                m_AnchoredPosition = new Vector2(end ? -inset - size * (1f - m_Pivot.x) : inset + size * m_Pivot.x, m_AnchoredPosition.y);
-            }
-            else
-            {
-                m_AnchorMin = new Vector2(m_AnchorMin.x, a); m_AnchorMax = new Vector2(m_AnchorMax.x, a);
-                m_SizeDelta = new Vector2(m_SizeDelta.x, size);
-                m_AnchoredPosition = new Vector2(m_AnchoredPosition.x, end ? -inset - size * (1f - m_Pivot.y) : inset + size * m_Pivot.y);
-            }
-        }
-
-        public void GetLocalCorners(Vector3[] fourCornersArray)
+        internal void GetLocalCorners(Vector3[] fourCornersArray)
         {
             if (fourCornersArray == null || fourCornersArray.Length < 4) { Debug.LogError("Calling GetLocalCorners with an array that is null or has less than 4 elements."); return; }
             LocalRect(out float x, out float y, out float w, out float h);
@@ -395,7 +298,7 @@ namespace UnityEngine
             fourCornersArray[3] = new Vector3(x + w, y, 0f);
         }
 
-        public void GetWorldCorners(Vector3[] fourCornersArray)
+        internal void GetWorldCorners(Vector3[] fourCornersArray)
         {
             if (fourCornersArray == null || fourCornersArray.Length < 4) { Debug.LogError("Calling GetWorldCorners with an array that is null or has less than 4 elements."); return; }
             GetLocalCorners(fourCornersArray);
@@ -410,8 +313,6 @@ namespace UnityEngine
                 return new Rect(x, y, w, h);
             }
         }
-
-        public void ForceUpdateRectTransforms() { }
     }
 
     /// <summary>The Transform's own float maths (kept here so the hierarchy does not depend on the maths types' operators).</summary>
@@ -419,19 +320,19 @@ namespace UnityEngine
     {
         const float Deg2Rad = (float)(Math.PI / 180.0), Rad2Deg = (float)(180.0 / Math.PI);
 
-        public static Vector3 Add(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static Vector3 Sub(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 Mul(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-        public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-        public static Vector3 Normalize(Vector3 a)
+        internal static Vector3 Add(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+        internal static Vector3 Sub(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+        internal static Vector3 Mul(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+        internal static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
+        internal static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+        internal static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+        internal static Vector3 Normalize(Vector3 a)
         {
             float m = (float)Math.Sqrt(Dot(a, a));
             return m > 1e-5f ? new Vector3(a.x / m, a.y / m, a.z / m) : new Vector3(0f, 0f, 0f);
         }
 
-        public static Quaternion Sane(Quaternion q)
+        internal static Quaternion Sane(Quaternion q)
         {
             float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
             if (n < 1e-12f || float.IsNaN(n)) return new Quaternion(0f, 0f, 0f, 1f);
@@ -440,20 +341,20 @@ namespace UnityEngine
             return new Quaternion(q.x * inv, q.y * inv, q.z * inv, q.w * inv);
         }
 
-        public static Quaternion Mul(Quaternion a, Quaternion b) => new Quaternion(
+        internal static Quaternion Mul(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
             a.w * b.y - a.x * b.z + a.y * b.w + a.z * b.x,
             a.w * b.z + a.x * b.y - a.y * b.x + a.z * b.w,
             a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
 
-        public static Quaternion Inverse(Quaternion q)
+        internal static Quaternion Inverse(Quaternion q)
         {
             float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
             if (n < 1e-12f) return new Quaternion(0f, 0f, 0f, 1f);
             return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
 
-        public static Vector3 Rotate(Quaternion q, Vector3 v)
+        internal static Vector3 Rotate(Quaternion q, Vector3 v)
         {
             var u = new Vector3(q.x, q.y, q.z);
             Vector3 t = Cross(u, v);
@@ -462,7 +363,7 @@ namespace UnityEngine
             return new Vector3(v.x + q.w * t.x + c.x, v.y + q.w * t.y + c.y, v.z + q.w * t.z + c.z);
         }
 
-        public static Quaternion AngleAxis(float degrees, Vector3 axis)
+        internal static Quaternion AngleAxis(float degrees, Vector3 axis)
         {
             Vector3 n = Normalize(axis);
             if (Dot(n, n) < 0.5f) return new Quaternion(0f, 0f, 0f, 1f);
@@ -471,7 +372,7 @@ namespace UnityEngine
         }
 
         /// <summary>Unity's convention: rotate about Z, then X, then Y (q = qY * qX * qZ).</summary>
-        public static Quaternion Euler(Vector3 e)
+        internal static Quaternion Euler(Vector3 e)
         {
             float hx = e.x * Deg2Rad * 0.5f, hy = e.y * Deg2Rad * 0.5f, hz = e.z * Deg2Rad * 0.5f;
             var qx = new Quaternion((float)Math.Sin(hx), 0f, 0f, (float)Math.Cos(hx));
@@ -480,7 +381,7 @@ namespace UnityEngine
             return Mul(Mul(qy, qx), qz);
         }
 
-        public static Vector3 ToEuler(Quaternion q)
+        internal static Vector3 ToEuler(Quaternion q)
         {
             q = Sane(q);
             float m12 = 2f * (q.y * q.z - q.w * q.x);
@@ -511,7 +412,7 @@ namespace UnityEngine
             return deg;
         }
 
-        public static Quaternion LookRotation(Vector3 forward, Vector3 up)
+        internal static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
             Vector3 z = Normalize(forward);
             if (Dot(z, z) < 0.5f) return new Quaternion(0f, 0f, 0f, 1f);
@@ -549,7 +450,7 @@ namespace UnityEngine
             return Sane(new Quaternion(qx, qy, qz, qw));
         }
 
-        public static Quaternion FromTo(Vector3 from, Vector3 to)
+        internal static Quaternion FromTo(Vector3 from, Vector3 to)
         {
             Vector3 a = Normalize(from), b = Normalize(to);
             float d = Dot(a, b);

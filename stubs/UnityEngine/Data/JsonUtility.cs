@@ -43,8 +43,6 @@ namespace UnityEngine
             MaxDepth = 256,
         };
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-
         public static string ToJson(object obj, bool prettyPrint)
         {
             if (obj == null) return string.Empty;
@@ -70,7 +68,7 @@ namespace UnityEngine
 
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
 
-        public static object FromJson(string json, Type type)
+        internal static object FromJson(string json, Type type)
         {
             if (type == null) throw new ArgumentNullException(nameof(type));
             if (string.IsNullOrWhiteSpace(json)) return type.IsValueType ? Activator.CreateInstance(type) : null;
@@ -188,10 +186,10 @@ namespace UnityEngine
         /// <summary>Members of a Unity value/class type: (json name, getter, setter, type).</summary>
         private sealed class UnityMember
         {
-            public string JsonName;
-            public Type Type;
-            public Func<object, object> Get;
-            public Action<object, object> Set;
+            internal string JsonName;
+            internal Type Type;
+            internal Func<object, object> Get;
+            internal Action<object, object> Set;
         }
 
         private static readonly Dictionary<Type, UnityMember[]> unityMemberCache = new Dictionary<Type, UnityMember[]>();

@@ -14,16 +14,16 @@ namespace UnityEngine
     /// With no persistentDataPath the store lives in memory only.</summary>
     public static class PlayerPrefs
     {
-        public const string FileName = "playerprefs.json";
+        internal const string FileName = "playerprefs.json";
 
         private enum Kind { Int, Float, String }
 
         private struct Value
         {
-            public Kind kind;
-            public int i;
-            public float f;
-            public string s;
+            [SerializeField] internal Kind kind;
+            [SerializeField] internal int i;
+            [SerializeField] internal float f;
+            [SerializeField] internal string s;
         }
 
         private static readonly Dictionary<string, Value> values = new Dictionary<string, Value>(StringComparer.Ordinal);
@@ -31,7 +31,7 @@ namespace UnityEngine
         private static bool loaded;
 
         /// <summary>The file the store is kept in (null without a persistentDataPath).</summary>
-        public static string FilePath
+        internal static string FilePath
         {
             get
             {
@@ -65,13 +65,6 @@ namespace UnityEngine
         {
             EnsureLoaded();
             if (key != null && values.Remove(key)) Write();
-        }
-
-        public static void DeleteAll()
-        {
-            EnsureLoaded();
-            values.Clear();
-            Write();
         }
 
         public static void Save()

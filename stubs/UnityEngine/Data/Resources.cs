@@ -36,7 +36,7 @@ namespace UnityEngine
         private static readonly HashSet<string> loading = new HashSet<string>(StringComparer.Ordinal);
 
         /// <summary>The folder JSON assets are read from.</summary>
-        public static string DataRoot
+        internal static string DataRoot
         {
             get => dataRoot ??= FindDefaultRoot();
             set
@@ -71,7 +71,7 @@ namespace UnityEngine
         }
 
         /// <summary>The Resources path an object was registered or loaded under, or null.</summary>
-        public static string GetPath(Object asset)
+        internal static string GetPath(Object asset)
         {
             if (ReferenceEquals(asset, null)) return null;
             return paths.TryGetValue(asset, out string path) ? path : null;
@@ -79,9 +79,7 @@ namespace UnityEngine
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
 
-        public static Object Load(string path) => Load(path, typeof(Object));
-
-        public static Object Load(string path, Type systemTypeInstance)
+        internal static Object Load(string path, Type systemTypeInstance)
         {
             Type type = systemTypeInstance ?? typeof(Object);
             path = Normalize(path);
@@ -90,56 +88,6 @@ namespace UnityEngine
             if (registered.TryGetValue(path, out Object asset) && asset != null) return Fit(asset, type);
             if (loaded.TryGetValue(path, out asset) && asset != null) return Fit(asset, type);
             return LoadJsonAsset(path, type);
-        }
-
-        /// <summary>Every asset directly or deeper under folder that fits T: registered ones, then JSON files.</summary>
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            Object[] all = LoadAll(path, typeof(T));
-            var result = new T[all.Length];
-            for (int i = 0; i < all.Length; i++) result[i] = (T)all[i];
-            return result;
-        }
-
-        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
-
-        public static Object[] LoadAll(string path, Type systemTypeInstance)
-        {
-            Type type = systemTypeInstance ?? typeof(Object);
-            string folder = Normalize(path);
-            var found = new List<Object>();
-            var seen = new HashSet<string>(StringComparer.Ordinal);
-            var keys = new List<string>(registered.Keys);
-            keys.Sort(StringComparer.Ordinal);
-            foreach (string key in keys)
-            {
-                if (!InFolder(key, folder) || !seen.Add(key)) continue;
-                Object asset = Load(key, type);
-                if (asset != null) found.Add(asset);
-            }
-
-            string root = DataRoot;
-            string directory = root == null ? null : (folder.Length == 0 ? root : Path.Combine(root, folder));
-            if (directory != null && Directory.Exists(directory))
-            {
-                var files = new List<string>(Directory.GetFiles(directory, "*.json", SearchOption.AllDirectories));
-                files.Sort(StringComparer.Ordinal);
-                foreach (string file in files)
-                {
-                    string relative = Path.GetRelativePath(root, file).Replace('\\', '/');
-                    relative = relative.Substring(0, relative.Length - ".json".Length);
-                    if (!seen.Add(relative)) continue;
-                    Object asset = Load(relative, type);
-                    if (asset != null) found.Add(asset);
-                }
-            }
-            else if (directory != null && folder.Length > 0 && !seen.Contains(folder))
-            {
-                Object single = Load(folder, type);
-                if (single != null) found.Add(single);
-            }
-
-            return found.ToArray();
         }
 
         /// <summary>Every live object of type T (inactive ones too), every loaded or registered asset of it, and
@@ -172,33 +120,6 @@ namespace UnityEngine
             }
 
             return result.ToArray();
-        }
-
-        /// <summary>Loads at once and returns a request that is already done.</summary>
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
-
-        public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
-
-        public static ResourceRequest LoadAsync(string path, Type type)
-        {
-            var request = new ResourceRequest(Load(path, type));
-            request.Complete();
-            return request;
-        }
-
-        /// <summary>Nothing to free here: returns an operation that is already done.</summary>
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            var operation = new AsyncOperation();
-            operation.Complete();
-            return operation;
-        }
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
-            if (ReferenceEquals(assetToUnload, null)) return;
-            string path = GetPath(assetToUnload);
-            if (path != null && loaded.TryGetValue(path, out Object asset) && ReferenceEquals(asset, assetToUnload)) loaded.Remove(path);
         }
 
         private static Object Fit(Object asset, Type type)
@@ -328,13 +249,4 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    /// <summary>The result of Resources.LoadAsync (complete as soon as it is returned).</summary>
-    public class ResourceRequest : AsyncOperation
-    {
-        private readonly Object loadedAsset;
-
-        internal ResourceRequest(Object asset) { loadedAsset = asset; }
-
-        public Object asset => loadedAsset;
-    }
 }

@@ -7,12 +7,10 @@ namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
     public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-    public enum TextClipping { Overflow = 0, Clip = 1 }
-    public enum ImagePosition { ImageLeft = 0, ImageAbove = 1, ImageOnly = 2, TextOnly = 3 }
-    public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }
-    public enum FocusType { Passive = 2, Keyboard = 1 }
+    internal enum TextClipping { Overflow = 0, Clip = 1 }
+    internal enum ImagePosition { ImageLeft = 0, ImageAbove = 1, ImageOnly = 2, TextOnly = 3 }
 
-    public enum EventType
+    internal enum EventType
     {
         MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6,
         Repaint = 7, Layout = 8, DragUpdated = 9, DragPerform = 10, DragExited = 15, Ignore = 11, Used = 12,
@@ -20,32 +18,20 @@ namespace UnityEngine
     }
 
     [Flags]
-    public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
+    internal enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
 
     /// <summary>The event of the current OnGUI pass, made from the frame's input.</summary>
-    public sealed class Event
+    internal sealed class Event
     {
-        public EventType type { get; set; } = EventType.Repaint;
-        public EventType rawType => type;
-        public KeyCode keyCode { get; set; }
-        public char character { get; set; }
-        public Vector2 mousePosition { get; set; }
-        public Vector2 delta { get; set; }
-        public int button { get; set; }
-        public int clickCount { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
-        public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
-        public bool command => (modifiers & EventModifiers.Command) != 0;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
-        public bool isScrollWheel => type == EventType.ScrollWheel;
-        public string commandName { get; set; } = string.Empty;
+        internal EventType type { get; set; } = EventType.Repaint;
+        internal KeyCode keyCode { get; set; }
+        internal char character { get; set; }
+        internal Vector2 mousePosition { get; set; }
+        internal int button { get; set; }
+        internal int clickCount { get; set; }
+        internal EventModifiers modifiers { get; set; }
 
-        public static Event current { get; set; } = new Event();
-
-        public void Use() => type = EventType.Used;
+        internal static Event current { get; set; } = new Event();
 
         /// <summary>The event for a pass: the first key pressed this frame, else a mouse press, else Repaint.</summary>
         internal static Event FromInput()
@@ -82,17 +68,10 @@ namespace UnityEngine
     {
         public static readonly GUIContent none = new GUIContent(string.Empty);
 
-        public string text { get; set; } = string.Empty;
-        public Texture image { get; set; }
-        public string tooltip { get; set; } = string.Empty;
+        internal string text { get; set; } = string.Empty;
 
         public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? string.Empty; }
-        public GUIContent(string text, string tooltip) { this.text = text ?? string.Empty; this.tooltip = tooltip ?? string.Empty; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(string text, Texture image) { this.text = text ?? string.Empty; this.image = image; }
-        public GUIContent(string text, Texture image, string tooltip) { this.text = text ?? string.Empty; this.image = image; this.tooltip = tooltip ?? string.Empty; }
-        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
     }
 
     /// <summary>A layout hint; GUILayout keeps no layout, so options are only carried.</summary>
@@ -108,8 +87,8 @@ namespace UnityEngine
     public class GUIStyleState
     {
         public Color textColor { get; set; } = new Color(0f, 0f, 0f, 1f);
-        public Texture2D background { get; set; }
-        public Texture2D[] scaledBackgrounds { get; set; } = new Texture2D[0];
+        internal Texture2D background { get; set; }
+        internal Texture2D[] scaledBackgrounds { get; set; } = new Texture2D[0];
 
         internal GUIStyleState Copy() => new GUIStyleState { textColor = textColor, background = background, scaledBackgrounds = scaledBackgrounds };
     }
@@ -118,7 +97,6 @@ namespace UnityEngine
     [Serializable]
     public class GUIStyle
     {
-        public static GUIStyle none => new GUIStyle { name = "none" };
 
         public GUIStyle() { }
 
@@ -147,114 +125,44 @@ namespace UnityEngine
             overflow = new RectOffset(other.overflow.left, other.overflow.right, other.overflow.top, other.overflow.bottom);
         }
 
-        public string name { get; set; } = string.Empty;
+        internal string name { get; set; } = string.Empty;
         public Font font { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
-        public TextClipping clipping { get; set; }
-        public ImagePosition imagePosition { get; set; }
-        public float fixedWidth { get; set; }
-        public float fixedHeight { get; set; }
-        public bool stretchWidth { get; set; } = true;
-        public bool stretchHeight { get; set; }
-        public Vector2 contentOffset { get; set; }
+        internal TextClipping clipping { get; set; }
+        internal ImagePosition imagePosition { get; set; }
+        internal float fixedWidth { get; set; }
+        internal float fixedHeight { get; set; }
+        internal bool stretchWidth { get; set; } = true;
+        internal bool stretchHeight { get; set; }
+        internal Vector2 contentOffset { get; set; }
         public GUIStyleState normal { get; set; } = new GUIStyleState();
-        public GUIStyleState hover { get; set; } = new GUIStyleState();
-        public GUIStyleState active { get; set; } = new GUIStyleState();
-        public GUIStyleState focused { get; set; } = new GUIStyleState();
-        public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-        public GUIStyleState onHover { get; set; } = new GUIStyleState();
-        public GUIStyleState onActive { get; set; } = new GUIStyleState();
-        public GUIStyleState onFocused { get; set; } = new GUIStyleState();
-        public RectOffset padding { get; set; } = new RectOffset();
-        public RectOffset margin { get; set; } = new RectOffset();
-        public RectOffset border { get; set; } = new RectOffset();
-        public RectOffset overflow { get; set; } = new RectOffset();
-        public float lineHeight => (fontSize > 0 ? fontSize : 13) * 1.2f;
-
-        public Vector2 CalcSize(GUIContent content)
-        {
-            int size = fontSize > 0 ? fontSize : 13;
-            string text = content?.text ?? string.Empty;
-            int longest = 0, lines = 1, run = 0;
-            foreach (char c in text)
-            {
-                if (c == '\n') { lines++; run = 0; continue; }
-                run++;
-                if (run > longest) longest = run;
-            }
-            float w = fixedWidth > 0f ? fixedWidth : longest * size * 0.6f + padding.left + padding.right;
-            float h = fixedHeight > 0f ? fixedHeight : lines * lineHeight + padding.top + padding.bottom;
-            return new Vector2(w, h);
-        }
-
-        public float CalcHeight(GUIContent content, float width) => CalcSize(content).y;
-
-        public static implicit operator GUIStyle(string str) => new GUIStyle { name = str };
+        internal GUIStyleState hover { get; set; } = new GUIStyleState();
+        internal GUIStyleState active { get; set; } = new GUIStyleState();
+        internal GUIStyleState focused { get; set; } = new GUIStyleState();
+        internal GUIStyleState onNormal { get; set; } = new GUIStyleState();
+        internal GUIStyleState onHover { get; set; } = new GUIStyleState();
+        internal GUIStyleState onActive { get; set; } = new GUIStyleState();
+        internal GUIStyleState onFocused { get; set; } = new GUIStyleState();
+        internal RectOffset padding { get; set; } = new RectOffset();
+        internal RectOffset margin { get; set; } = new RectOffset();
+        internal RectOffset border { get; set; } = new RectOffset();
+        internal RectOffset overflow { get; set; } = new RectOffset();
     }
 
     public sealed class GUISkin : ScriptableObject
     {
-        public Font font { get; set; }
         public GUIStyle box { get; set; } = new GUIStyle { name = "box" };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
-        public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea", wordWrap = true };
-        public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
-        public GUIStyle window { get; set; } = new GUIStyle { name = "window" };
-        public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
-        public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle { name = "horizontalsliderthumb" };
-        public GUIStyle verticalSlider { get; set; } = new GUIStyle { name = "verticalslider" };
-        public GUIStyle verticalSliderThumb { get; set; } = new GUIStyle { name = "verticalsliderthumb" };
-        public GUIStyle scrollView { get; set; } = new GUIStyle { name = "scrollview" };
-        public GUIStyle horizontalScrollbar { get; set; } = new GUIStyle { name = "horizontalscrollbar" };
-        public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { name = "verticalscrollbar" };
-        public GUIStyle[] customStyles { get; set; } = new GUIStyle[0];
-
-        public GUIStyle FindStyle(string styleName)
-        {
-            foreach (var s in new[] { box, button, label, textField, textArea, toggle, window, horizontalSlider, verticalSlider, scrollView })
-                if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            foreach (var s in customStyles)
-                if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            return null;
-        }
-
-        public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? new GUIStyle { name = styleName };
     }
 
     public sealed class Font : Object
     {
         public Font() { }
-        public Font(string name) { this.name = name; }
-        public int fontSize { get; set; } = 16;
-        public bool dynamic => true;
-        public int lineHeight => (int)(fontSize * 1.2f);
-        public Material material { get; set; }
-        public string[] fontNames { get; set; } = new string[0];
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "Arial") { fontSize = size, fontNames = fontnames ?? new string[0] };
-        public static string[] GetOSInstalledFontNames() => new string[0];
-        public bool HasCharacter(char c) => true;
-        public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) { }
-    }
-
-    public static class GUIUtility
-    {
-        public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
-        public static string systemCopyBuffer { get; set; } = string.Empty;
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint;
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint;
-        public static void ExitGUI() { }
-        public static void RotateAroundPivot(float angle, Vector2 pivotPoint) { }
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint) { }
-        public static int GetControlID(FocusType focus) => 0;
     }
 
     /// <summary>
@@ -275,7 +183,7 @@ namespace UnityEngine
         public static List<string> DrawnTexts { get; } = new List<string>();
 
         /// <summary>The button and toggle labels shown in the current OnGUI pass, in order.</summary>
-        public static List<string> DrawnButtons { get; } = new List<string>();
+        internal static List<string> DrawnButtons { get; } = new List<string>();
 
         /// <summary>True once the click asked for by ClickLabel has been taken by a button or toggle.</summary>
         public static bool LastClickTaken { get; private set; }
@@ -295,7 +203,7 @@ namespace UnityEngine
         }
 
         /// <summary>Starts an OnGUI pass: clears the drawn lists, arms the pending click and makes the pass's event.</summary>
-        public static void BeginPass()
+        internal static void BeginPass()
         {
             DrawnTexts.Clear();
             DrawnButtons.Clear();
@@ -346,36 +254,17 @@ namespace UnityEngine
 
         public static Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public static Color backgroundColor { get; set; } = new Color(1f, 1f, 1f, 1f);
-        public static Color contentColor { get; set; } = new Color(1f, 1f, 1f, 1f);
         public static bool enabled { get; set; } = true;
-        public static bool changed { get; set; }
-        public static int depth { get; set; }
-        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-        public static string tooltip { get; set; } = string.Empty;
+        internal static bool changed { get; set; }
 
         public static void SetNextControlName(string name) => nextControlName = name;
-        public static string GetNameOfFocusedControl() => focusedControl ?? string.Empty;
         public static void FocusControl(string name) => focusedControl = string.IsNullOrEmpty(name) ? null : name;
-        public static void FocusWindow(int windowID) { }
-        public static void UnfocusWindow() { }
-        public static void BringWindowToFront(int windowID) { }
 
         internal static string TextOf(GUIContent content) => content?.text ?? string.Empty;
-
-        public static void Label(Rect position, string text) => DrawnTexts.Add(text ?? string.Empty);
         public static void Label(Rect position, string text, GUIStyle style) => DrawnTexts.Add(text ?? string.Empty);
-        public static void Label(Rect position, GUIContent content) => DrawnTexts.Add(TextOf(content));
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => DrawnTexts.Add(TextOf(content));
-        public static void Box(Rect position, string text) { if (!string.IsNullOrEmpty(text)) DrawnTexts.Add(text); }
+        internal static void Box(Rect position, string text) { if (!string.IsNullOrEmpty(text)) DrawnTexts.Add(text); }
         public static void Box(Rect position, string text, GUIStyle style) => Box(position, text);
         public static void Box(Rect position, GUIContent content) => Box(position, TextOf(content));
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Box(position, TextOf(content));
-
-        public static bool Button(Rect position, string text) => ButtonCore(text);
-        public static bool Button(Rect position, string text, GUIStyle style) => ButtonCore(text);
-        public static bool Button(Rect position, GUIContent content) => ButtonCore(TextOf(content));
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => ButtonCore(TextOf(content));
-        public static bool RepeatButton(Rect position, string text) => ButtonCore(text);
 
         internal static bool ButtonCore(string text)
         {
@@ -391,61 +280,7 @@ namespace UnityEngine
             return enabled && TakeClick(text) ? !value : value;
         }
 
-        public static bool Toggle(Rect position, bool value, string text) => ToggleCore(value, text);
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => ToggleCore(value, text);
-        public static bool Toggle(Rect position, bool value, GUIContent content) => ToggleCore(value, TextOf(content));
-
-        public static string TextField(Rect position, string text) => enabled ? ApplyTyping(text, TakeControlName()) : text;
-        public static string TextField(Rect position, string text, int maxLength) => Clip(TextField(position, text), maxLength);
-        public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text);
-        public static string TextArea(Rect position, string text) => TextField(position, text);
-        public static string PasswordField(Rect position, string password, char maskChar) => TextField(position, password);
-
-        internal static string Clip(string s, int maxLength) => maxLength > 0 && s.Length > maxLength ? s.Substring(0, maxLength) : s;
-
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
-        public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) => value;
-        public static int Toolbar(Rect position, int selected, string[] texts) => SelectionCore(selected, texts);
-        public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount) => SelectionCore(selected, texts);
-
-        internal static int SelectionCore(int selected, string[] texts)
-        {
-            TakeControlName();
-            if (texts == null) return selected;
-            for (int i = 0; i < texts.Length; i++)
-            {
-                DrawnButtons.Add(texts[i] ?? string.Empty);
-                if (enabled && TakeClick(texts[i])) selected = i;
-            }
-            return selected;
-        }
-
         public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
-
-        public static void BeginGroup(Rect position) { }
-        public static void BeginGroup(Rect position, string text) { if (!string.IsNullOrEmpty(text)) DrawnTexts.Add(text); }
-        public static void EndGroup() { }
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
-        public static void EndScrollView() { }
-
-        public delegate void WindowFunction(int id);
-
-        /// <summary>Draws the window's contents at once (its title counts as drawn text).</summary>
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
-        {
-            if (!string.IsNullOrEmpty(text)) DrawnTexts.Add(text);
-            func?.Invoke(id);
-            return clientRect;
-        }
-
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => Window(id, clientRect, func, text);
-        public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, text);
-        public static void DragWindow() { }
-        public static void DragWindow(Rect position) { }
     }
 
     public static class GUILayout
@@ -454,77 +289,28 @@ namespace UnityEngine
 
         public static void Label(string text, params GUILayoutOption[] options) => GUI.DrawnTexts.Add(text ?? string.Empty);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DrawnTexts.Add(text ?? string.Empty);
-        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.DrawnTexts.Add(TextOf(content));
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DrawnTexts.Add(TextOf(content));
-        public static void Label(Texture image, params GUILayoutOption[] options) { }
-        public static void Box(string text, params GUILayoutOption[] options) { if (!string.IsNullOrEmpty(text)) GUI.DrawnTexts.Add(text); }
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => Box(text, options);
-        public static void Box(GUIContent content, params GUILayoutOption[] options) => Box(TextOf(content), options);
-        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Box(TextOf(content), options);
-        public static void Box(Texture image, params GUILayoutOption[] options) { }
 
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.ButtonCore(text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.ButtonCore(text);
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => GUI.ButtonCore(TextOf(content));
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.ButtonCore(TextOf(content));
-        public static bool Button(Texture image, params GUILayoutOption[] options) => GUI.ButtonCore(string.Empty);
-        public static bool RepeatButton(string text, params GUILayoutOption[] options) => GUI.ButtonCore(text);
 
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.ToggleCore(value, text);
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.ToggleCore(value, text);
-        public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) => GUI.ToggleCore(value, TextOf(content));
 
         public static string TextField(string text, params GUILayoutOption[] options) => GUI.enabled ? GUI.ApplyTyping(text, GUI.TakeControlName()) : text;
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.Clip(TextField(text, options), maxLength);
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => TextField(text, options);
-        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => TextField(text, maxLength, options);
-        public static string TextArea(string text, params GUILayoutOption[] options) => TextField(text, options);
-        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => TextField(text, options);
-        public static string PasswordField(string password, char maskChar, params GUILayoutOption[] options) => TextField(password, options);
 
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
-        public static float VerticalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => GUI.SelectionCore(selected, texts);
-        public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => GUI.SelectionCore(selected, texts);
 
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(string text, GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
         public static void BeginArea(Rect screenRect) { }
-        public static void BeginArea(Rect screenRect, string text) { if (!string.IsNullOrEmpty(text)) GUI.DrawnTexts.Add(text); }
         public static void BeginArea(Rect screenRect, GUIStyle style) { }
-        public static void BeginArea(Rect screenRect, string text, GUIStyle style) => BeginArea(screenRect, text);
         public static void EndArea() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
-
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) => GUI.Window(id, screenRect, func, text);
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Window(id, screenRect, func, text);
 
         public static GUILayoutOption Width(float width) => new GUILayoutOption(GUILayoutOption.Kind.FixedWidth, width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption(GUILayoutOption.Kind.FixedHeight, height);
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption(GUILayoutOption.Kind.MinWidth, minWidth);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption(GUILayoutOption.Kind.MaxWidth, maxWidth);
-        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption(GUILayoutOption.Kind.MinHeight, minHeight);
-        public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption(GUILayoutOption.Kind.MaxHeight, maxHeight);
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.StretchWidth, expand);
         public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.StretchHeight, expand);
-    }
-
-    public static class GUILayoutUtility
-    {
-        public static Rect GetLastRect() => new Rect(0f, 0f, 1f, 1f);
-        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new Rect(0f, 0f, width, height);
-        public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { var s = style?.CalcSize(content) ?? Vector2.zero; return new Rect(0f, 0f, s.x, s.y); }
     }
 }

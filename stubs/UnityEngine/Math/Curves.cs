@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum WrapMode
+    internal enum WrapMode
     {
         Once = 1,
         Loop = 2,
@@ -14,7 +14,7 @@ namespace UnityEngine
         Clamp = 1,
     }
 
-    public enum WeightedMode
+    internal enum WeightedMode
     {
         None = 0,
         In = 1,
@@ -54,11 +54,11 @@ namespace UnityEngine
 
         public float time { get => m_Time; set => m_Time = value; }
         public float value { get => m_Value; set => m_Value = value; }
-        public float inTangent { get => m_InTangent; set => m_InTangent = value; }
-        public float outTangent { get => m_OutTangent; set => m_OutTangent = value; }
-        public float inWeight { get => m_InWeight; set => m_InWeight = value; }
-        public float outWeight { get => m_OutWeight; set => m_OutWeight = value; }
-        public WeightedMode weightedMode { get => (WeightedMode)m_WeightedMode; set => m_WeightedMode = (int)value; }
+        internal float inTangent { get => m_InTangent; set => m_InTangent = value; }
+        internal float outTangent { get => m_OutTangent; set => m_OutTangent = value; }
+        internal float inWeight { get => m_InWeight; set => m_InWeight = value; }
+        internal float outWeight { get => m_OutWeight; set => m_OutWeight = value; }
+        internal WeightedMode weightedMode { get => (WeightedMode)m_WeightedMode; set => m_WeightedMode = (int)value; }
     }
 
     [Serializable]
@@ -84,45 +84,7 @@ namespace UnityEngine
                 m_Curve.Sort((a, b) => a.time.CompareTo(b.time));
             }
         }
-
-        public Keyframe this[int index] => m_Curve[index];
         public int length => m_Curve.Count;
-
-        public WrapMode preWrapMode { get => m_PreInfinity; set => m_PreInfinity = value; }
-        public WrapMode postWrapMode { get => m_PostInfinity; set => m_PostInfinity = value; }
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-
-        public int AddKey(Keyframe key)
-        {
-            int i = 0;
-            while (i < m_Curve.Count && m_Curve[i].time < key.time) i++;
-            if (i < m_Curve.Count && m_Curve[i].time == key.time) return -1;
-            m_Curve.Insert(i, key);
-            return i;
-        }
-
-        public int MoveKey(int index, Keyframe key)
-        {
-            if (index < 0 || index >= m_Curve.Count) throw new ArgumentOutOfRangeException(nameof(index));
-            m_Curve.RemoveAt(index);
-            int i = 0;
-            while (i < m_Curve.Count && m_Curve[i].time < key.time) i++;
-            if (i < m_Curve.Count && m_Curve[i].time == key.time) m_Curve[i] = key;
-            else m_Curve.Insert(i, key);
-            return i;
-        }
-
-        public void RemoveKey(int index) => m_Curve.RemoveAt(index);
-
-        public void ClearKeys() => m_Curve.Clear();
-
-        public void CopyFrom(AnimationCurve other)
-        {
-            m_Curve = new List<Keyframe>(other.m_Curve);
-            m_PreInfinity = other.m_PreInfinity;
-            m_PostInfinity = other.m_PostInfinity;
-        }
 
         // Evens out the key's tangents to the mean slope of its neighbouring segments (the weight does not change that mean).
         public void SmoothTangents(int index, float weight)
@@ -137,15 +99,6 @@ namespace UnityEngine
             k.inTangent = tangent;
             k.outTangent = tangent;
             m_Curve[index] = k;
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
         }
 
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
@@ -230,7 +183,7 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(m_Curve.Count, m_PreInfinity, m_PostInfinity);
     }
 
-    public enum GradientMode
+    internal enum GradientMode
     {
         Blend = 0,
         Fixed = 1,
@@ -240,8 +193,8 @@ namespace UnityEngine
     [Serializable]
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
+        [SerializeField] internal Color color;
+        [SerializeField] internal float time;
 
         public GradientColorKey(Color col, float time) { color = col; this.time = time; }
     }
@@ -249,8 +202,8 @@ namespace UnityEngine
     [Serializable]
     public struct GradientAlphaKey
     {
-        public float alpha;
-        public float time;
+        [SerializeField] internal float alpha;
+        [SerializeField] internal float time;
 
         public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
@@ -262,7 +215,7 @@ namespace UnityEngine
         [SerializeField] private GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
         [SerializeField] private GradientMode m_Mode = GradientMode.Blend;
 
-        public GradientColorKey[] colorKeys
+        internal GradientColorKey[] colorKeys
         {
             get => (GradientColorKey[])m_ColorKeys.Clone();
             set
@@ -273,7 +226,7 @@ namespace UnityEngine
             }
         }
 
-        public GradientAlphaKey[] alphaKeys
+        internal GradientAlphaKey[] alphaKeys
         {
             get => (GradientAlphaKey[])m_AlphaKeys.Clone();
             set
@@ -283,8 +236,6 @@ namespace UnityEngine
                 m_AlphaKeys = keys;
             }
         }
-
-        public GradientMode mode { get => m_Mode; set => m_Mode = value; }
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {

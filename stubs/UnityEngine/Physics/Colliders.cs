@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's 3D and 2D colliders, rigidbodies and CharacterController: they keep their shapes and values, answer the physics queries from them, and a CharacterController stops at what is in its way; no simulation runs.
+// Stand-in for UnityEngine's 3D and 2D colliders, rigidbodies and CharacterController: they keep their shapes and values, answer the physics queries from them, and a CharacterController slides along what is in its way; no simulation runs.
 using System;
 using System.Collections.Generic;
 
@@ -6,19 +6,10 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 
-    public class PhysicsMaterial : Object { public float dynamicFriction { get; set; } = 0.6f; public float staticFriction { get; set; } = 0.6f; public float bounciness { get; set; } }
-    public class PhysicsMaterial2D : Object { public float friction { get; set; } = 0.4f; public float bounciness { get; set; } }
-
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public PhysicsMaterial sharedMaterial { get; set; }
-        public PhysicsMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
-        public bool providesContacts { get; set; }
-
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         /// <summary>The collider's box in its own space; shapes override it.</summary>
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
@@ -38,8 +29,6 @@ namespace UnityEngine
                 Mathf.Clamp(local.z, b.min.z, b.max.z));
             return transform.TransformPoint(clamped);
         }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         /// <summary>The colliders Physics.IgnoreCollision paired with this one.</summary>
         internal readonly HashSet<Collider> ignored = new HashSet<Collider>();
@@ -134,11 +123,11 @@ namespace UnityEngine
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
+        internal Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
+        internal float height { get; set; } = 2f;
         /// <summary>The axis the capsule runs along: 0 = X, 1 = Y, 2 = Z.</summary>
-        public int direction { get; set; } = 1;
+        internal int direction { get; set; } = 1;
 
         internal override Bounds LocalBounds
         {
@@ -153,7 +142,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
     }
 
@@ -173,15 +161,10 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float slopeLimit { get; set; } = 45f;
-        public float stepOffset { get; set; } = 0.3f;
         public float skinWidth { get; set; } = 0.08f;
-        public float minMoveDistance { get; set; } = 0.001f;
-        public bool detectCollisions { get; set; } = true;
-        public bool enableOverlapRecovery { get; set; } = true;
-        public Vector3 velocity => lastVelocity;
-        public bool isGrounded { get; private set; }
-        public CollisionFlags collisionFlags { get; private set; }
+        internal float minMoveDistance { get; set; } = 0.001f;
+        internal bool isGrounded { get; private set; }
+        internal CollisionFlags collisionFlags { get; private set; }
 
         internal override Bounds LocalBounds
         {
@@ -219,58 +202,16 @@ namespace UnityEngine
             lastVelocity = dt > 0f ? (transform.position - start) / dt : Vector3.zero;
             return collisionFlags;
         }
-
-        public bool SimpleMove(Vector3 speed)
-        {
-            Move(new Vector3(speed.x, 0f, speed.z) * Time.deltaTime);
-            return isGrounded;
-        }
-    }
-
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
     }
 
     /// <summary>Keeps its values; MovePosition / MoveRotation set the transform at once.</summary>
     public class Rigidbody : Component
     {
-        public Vector3 linearVelocity { get; set; }
+        internal Vector3 linearVelocity { get; set; }
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public float linearDamping { get; set; }
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDamping { get; set; } = 0.05f;
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
-        public RigidbodyConstraints constraints { get; set; }
-        public bool freezeRotation
-        {
-            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
-            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
-        }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public bool detectCollisions { get; set; } = true;
-
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
-        public void Sleep() { }
-        public void WakeUp() { }
-        public bool IsSleeping() => false;
     }
 
     // ---- 2D ----
@@ -278,9 +219,7 @@ namespace UnityEngine
     public class Collider2D : Behaviour
     {
         public bool isTrigger { get; set; }
-        public Vector2 offset { get; set; }
-        public bool usedByEffector { get; set; }
-        public PhysicsMaterial2D sharedMaterial { get; set; }
+        internal Vector2 offset { get; set; }
 
         public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
 
@@ -310,77 +249,25 @@ namespace UnityEngine
 
     public class BoxCollider2D : Collider2D
     {
-        public Vector2 size { get; set; } = Vector2.one;
-        public float edgeRadius { get; set; }
-        public bool autoTiling { get; set; }
+        internal Vector2 size { get; set; } = Vector2.one;
+        internal float edgeRadius { get; set; }
         internal override Bounds LocalBounds => new Bounds(new Vector3(offset.x, offset.y, 0f), new Vector3(size.x + edgeRadius * 2f, size.y + edgeRadius * 2f, 0f));
     }
-
-    public class CircleCollider2D : Collider2D
-    {
-        public float radius { get; set; } = 0.5f;
-        internal override Bounds LocalBounds => new Bounds(new Vector3(offset.x, offset.y, 0f), new Vector3(radius * 2f, radius * 2f, 0f));
-    }
-
-    public enum CapsuleDirection2D { Vertical = 0, Horizontal = 1 }
-
-    public class CapsuleCollider2D : Collider2D
-    {
-        public Vector2 size { get; set; } = new Vector2(0.5f, 1f);
-        public CapsuleDirection2D direction { get; set; }
-        internal override Bounds LocalBounds => new Bounds(new Vector3(offset.x, offset.y, 0f), new Vector3(size.x, size.y, 0f));
-    }
-
-    public class PolygonCollider2D : Collider2D
-    {
-        private Vector2[][] paths = { new Vector2[0] };
-        public int pathCount { get => paths.Length; set { Array.Resize(ref paths, Math.Max(0, value)); for (int i = 0; i < paths.Length; i++) paths[i] ??= new Vector2[0]; } }
-        public Vector2[] points { get => pathCount > 0 ? (Vector2[])paths[0].Clone() : new Vector2[0]; set { if (pathCount == 0) pathCount = 1; paths[0] = (Vector2[])(value ?? new Vector2[0]).Clone(); } }
-        public Vector2[] GetPath(int index) => (Vector2[])paths[index].Clone();
-        public void SetPath(int index, Vector2[] points) => paths[index] = (Vector2[])(points ?? new Vector2[0]).Clone();
-
-        internal override Bounds LocalBounds
-        {
-            get
-            {
-                var all = new System.Collections.Generic.List<Vector3>();
-                foreach (var path in paths) foreach (var p in path) all.Add(new Vector3(p.x + offset.x, p.y + offset.y, 0f));
-                return BoundsUtility.FromPoints(all, all.Count);
-            }
-        }
-    }
-
-    public class EdgeCollider2D : Collider2D
-    {
-        public Vector2[] points { get; set; } = { new Vector2(-0.5f, 0f), new Vector2(0.5f, 0f) };
-        public float edgeRadius { get; set; }
-    }
-
-    public enum RigidbodyType2D { Dynamic = 0, Kinematic = 1, Static = 2 }
     public enum CollisionDetectionMode2D { None = 0, Discrete = 0, Continuous = 1 }
     public enum RigidbodyInterpolation2D { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum RigidbodySleepMode2D { NeverSleep = 0, StartAwake = 1, StartAsleep = 2 }
-    public enum ForceMode2D { Force = 0, Impulse = 1 }
 
     [Flags]
-    public enum RigidbodyConstraints2D { None = 0, FreezePositionX = 1, FreezePositionY = 2, FreezeRotation = 4, FreezePosition = 3, FreezeAll = 7 }
+    internal enum RigidbodyConstraints2D { None = 0, FreezePositionX = 1, FreezePositionY = 2, FreezeRotation = 4, FreezePosition = 3, FreezeAll = 7 }
 
     /// <summary>Keeps its values; MovePosition / MoveRotation set the transform at once.</summary>
     public class Rigidbody2D : Component
     {
-        public Vector2 linearVelocity { get; set; }
+        internal Vector2 linearVelocity { get; set; }
         public Vector2 velocity { get => linearVelocity; set => linearVelocity = value; }
         public float angularVelocity { get; set; }
-        public RigidbodyType2D bodyType { get; set; }
-        public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
         public float gravityScale { get; set; } = 1f;
-        public float mass { get; set; } = 1f;
-        public float linearDamping { get; set; }
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDamping { get; set; } = 0.05f;
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool simulated { get; set; } = true;
-        public RigidbodyConstraints2D constraints { get; set; }
+        internal RigidbodyConstraints2D constraints { get; set; }
         public bool freezeRotation
         {
             get => (constraints & RigidbodyConstraints2D.FreezeRotation) != 0;
@@ -388,8 +275,6 @@ namespace UnityEngine
         }
         public CollisionDetectionMode2D collisionDetectionMode { get; set; }
         public RigidbodyInterpolation2D interpolation { get; set; }
-        public RigidbodySleepMode2D sleepMode { get; set; } = RigidbodySleepMode2D.StartAwake;
-        public bool useFullKinematicContacts { get; set; }
 
         public Vector2 position
         {
@@ -397,18 +282,6 @@ namespace UnityEngine
             set => transform.position = new Vector3(value.x, value.y, transform.position.z);
         }
 
-        public float rotation
-        {
-            get => transform.eulerAngles.z;
-            set => transform.rotation = Quaternion.Euler(0f, 0f, value);
-        }
-
         public void MovePosition(Vector2 position) => this.position = position;
-        public void MoveRotation(float angle) => rotation = angle;
-        public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) { }
-        public void AddTorque(float torque, ForceMode2D mode = ForceMode2D.Force) { }
-        public void Sleep() { }
-        public void WakeUp() { }
-        public bool IsSleeping() => false;
     }
 }

@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum TransparencySortMode { Default = 0, Perspective = 1, Orthographic = 2, CustomAxis = 3 }
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 
     public sealed class Camera : Behaviour
     {
@@ -20,21 +19,18 @@ namespace UnityEngine
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public float depth { get; set; }
-        public RenderTexture targetTexture { get; set; }
-        public int targetDisplay { get; set; }
+        internal RenderTexture targetTexture { get; set; }
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
         public bool useOcclusionCulling { get; set; } = true;
         public TransparencySortMode transparencySortMode { get; set; }
         public Vector3 transparencySortAxis { get; set; } = new Vector3(0f, 0f, 1f);
-        public DepthTextureMode depthTextureMode { get; set; }
 
         /// <summary>The normalized viewport rect this camera draws into.</summary>
-        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+        internal Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 
-        public Rect pixelRect
+        internal Rect pixelRect
         {
             get
             {
@@ -45,10 +41,8 @@ namespace UnityEngine
             }
         }
 
-        public int pixelWidth => Math.Max(1, (int)pixelRect.width);
+        internal int pixelWidth => Math.Max(1, (int)pixelRect.width);
         public int pixelHeight => Math.Max(1, (int)pixelRect.height);
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
 
         /// <summary>Width over height: the pixel size's unless set.</summary>
         public float aspect
@@ -56,8 +50,6 @@ namespace UnityEngine
             get => aspectOverride ?? (float)pixelWidth / pixelHeight;
             set => aspectOverride = value;
         }
-
-        public void ResetAspect() => aspectOverride = null;
 
         /// <summary>The first enabled camera on an active object tagged "MainCamera".</summary>
         public static Camera main
@@ -69,25 +61,6 @@ namespace UnityEngine
                 return null;
             }
         }
-
-        /// <summary>The enabled cameras on active objects, by depth.</summary>
-        public static Camera[] allCameras
-        {
-            get
-            {
-                var list = new List<Camera>();
-                foreach (var camera in FindObjectsOfType<Camera>())
-                    if (camera != null && camera.isActiveAndEnabled) list.Add(camera);
-                list.Sort((a, b) => a.depth.CompareTo(b.depth));
-                return list.ToArray();
-            }
-        }
-
-        public static int allCamerasCount => allCameras.Length;
-        public static Camera current => null;
-
-        public void Render() { }
-        public void ResetProjectionMatrix() { }
 
         // ---- projection (camera space: x right, y up, z forward) ----
 
@@ -114,7 +87,7 @@ namespace UnityEngine
             return new Vector3(px.x + v.x * px.width, px.y + v.y * px.height, v.z);
         }
 
-        public Vector3 ViewportToWorldPoint(Vector3 position)
+        internal Vector3 ViewportToWorldPoint(Vector3 position)
         {
             float depth = position.z;
             float halfH = HalfHeightAt(depth);
@@ -123,19 +96,11 @@ namespace UnityEngine
             return CameraToWorld(local);
         }
 
-        public Vector3 ScreenToViewportPoint(Vector3 position)
+        internal Vector3 ScreenToViewportPoint(Vector3 position)
         {
             var px = pixelRect;
             return new Vector3((position.x - px.x) / px.width, (position.y - px.y) / px.height, position.z);
         }
-
-        public Vector3 ViewportToScreenPoint(Vector3 position)
-        {
-            var px = pixelRect;
-            return new Vector3(px.x + position.x * px.width, px.y + position.y * px.height, position.z);
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
 
         /// <summary>A ray from the near plane through the viewport point (along the view for orthographic cameras).</summary>
         public Ray ViewportPointToRay(Vector3 position)

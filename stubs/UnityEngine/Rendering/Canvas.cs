@@ -5,9 +5,6 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
-    [System.Flags]
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
-
     public sealed class Canvas : Behaviour
     {
         private int layerId;
@@ -18,11 +15,7 @@ namespace UnityEngine
         public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
-        public bool pixelPerfect { get; set; }
-        public bool overridePixelPerfect { get; set; }
-        public float referencePixelsPerUnit { get; set; } = 100f;
-        public int targetDisplay { get; set; }
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
+        internal float referencePixelsPerUnit { get; set; } = 100f;
         public int sortingLayerID { get => layerId; set => layerId = value; }
         public string sortingLayerName { get => SortingLayer.IDToName(layerId); set => layerId = SortingLayer.NameToID(value); }
 
@@ -60,12 +53,9 @@ namespace UnityEngine
             }
         }
 
-        public int renderOrder => sortingOrder;
-        public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
-
-        public static event WillRenderCanvases preWillRenderCanvases;
-        public static event WillRenderCanvases willRenderCanvases;
-        public delegate void WillRenderCanvases();
+        internal static event WillRenderCanvases preWillRenderCanvases;
+        internal static event WillRenderCanvases willRenderCanvases;
+        internal delegate void WillRenderCanvases();
 
         public static void ForceUpdateCanvases()
         {
@@ -86,7 +76,7 @@ namespace UnityEngine
 
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
+        internal bool ignoreParentGroups { get; set; }
     }
 
     public sealed class CanvasRenderer : Component
@@ -94,43 +84,14 @@ namespace UnityEngine
         private readonly List<Material> materialList = new List<Material>();
         private Color rendererColor = new Color(1f, 1f, 1f, 1f);
 
-        public bool cull { get; set; }
-        public bool cullTransparentMesh { get; set; }
-        public bool hasMoved => false;
-        public int absoluteDepth => -1;
-        public int materialCount { get => materialList.Count; set { while (materialList.Count < value) materialList.Add(null); while (materialList.Count > value) materialList.RemoveAt(materialList.Count - 1); } }
-
         public void SetAlpha(float alpha) => rendererColor = new Color(rendererColor.r, rendererColor.g, rendererColor.b, alpha);
-        public float GetAlpha() => rendererColor.a;
-        public void SetColor(Color color) => rendererColor = color;
-        public Color GetColor() => rendererColor;
-        public void SetMaterial(Material material, int index) { if (materialCount <= index) materialCount = index + 1; materialList[index] = material; }
-        public void SetMaterial(Material material, Texture texture) => SetMaterial(material, 0);
-        public Material GetMaterial(int index = 0) => index < materialList.Count ? materialList[index] : null;
-        public void SetTexture(Texture texture) { }
-        public void SetMesh(Mesh mesh) { }
-        public void Clear() { materialList.Clear(); }
+        internal void SetColor(Color color) => rendererColor = color;
+        internal Color GetColor() => rendererColor;
     }
-
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
 
     public sealed class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
-        public LightShadows shadows { get; set; } = LightShadows.None;
-        public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = 0.05f;
-        public int cullingMask { get; set; } = -1;
-        public LightRenderMode renderMode { get; set; }
-        public float bounceIntensity { get; set; } = 1f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
     }
 }

@@ -14,10 +14,6 @@ namespace UnityEngine
 
         private Shader(string name) { this.name = name; }
 
-        public bool isSupported => true;
-        public int maximumLOD { get; set; } = -1;
-        public int renderQueue => 2000;
-
         /// <summary>Returns the one plain Shader of that name (every name is known).</summary>
         public static Shader Find(string name)
         {
@@ -48,47 +44,39 @@ namespace UnityEngine
                 return id;
             }
         }
-
-        internal static string IDToName(int id)
-        {
-            lock (PropertyIds) return id >= 1 && id <= PropertyNames.Count ? PropertyNames[id - 1] : null;
-        }
-
-        public static void SetGlobalFloat(string name, float value) => Globals.SetFloat(PropertyToID(name), value);
         public static void SetGlobalFloat(int nameID, float value) => Globals.SetFloat(nameID, value);
-        public static void SetGlobalVector(string name, Vector4 value) => Globals.SetVector(PropertyToID(name), value);
         public static void SetGlobalVector(int nameID, Vector4 value) => Globals.SetVector(nameID, value);
     }
 
     /// <summary>The values kept by a Material, a MaterialPropertyBlock or the shader globals.</summary>
     internal sealed class ShaderProperties
     {
-        public readonly Dictionary<int, float> Floats = new Dictionary<int, float>();
-        public readonly Dictionary<int, Color> Colors = new Dictionary<int, Color>();
-        public readonly Dictionary<int, Vector4> Vectors = new Dictionary<int, Vector4>();
-        public readonly Dictionary<int, Texture> Textures = new Dictionary<int, Texture>();
-        public readonly Dictionary<int, Vector2> TextureOffsets = new Dictionary<int, Vector2>();
-        public readonly HashSet<string> Keywords = new HashSet<string>();
+        internal readonly Dictionary<int, float> Floats = new Dictionary<int, float>();
+        internal readonly Dictionary<int, Color> Colors = new Dictionary<int, Color>();
+        internal readonly Dictionary<int, Vector4> Vectors = new Dictionary<int, Vector4>();
+        internal readonly Dictionary<int, Texture> Textures = new Dictionary<int, Texture>();
+        internal readonly Dictionary<int, Vector2> TextureOffsets = new Dictionary<int, Vector2>();
+        internal readonly HashSet<string> Keywords = new HashSet<string>();
 
-        public void SetFloat(int id, float v) => Floats[id] = v;
-        public float GetFloat(int id) => Floats.TryGetValue(id, out var v) ? v : 0f;
-        public void SetColor(int id, Color v) { Colors[id] = v; Vectors.Remove(id); }
-        public Color GetColor(int id) => Colors.TryGetValue(id, out var v) ? v : Vectors.TryGetValue(id, out var w) ? new Color(w.x, w.y, w.z, w.w) : new Color(0f, 0f, 0f, 0f);
-        public void SetVector(int id, Vector4 v) { Vectors[id] = v; Colors.Remove(id); }
-        public Vector4 GetVector(int id) => Vectors.TryGetValue(id, out var v) ? v : Colors.TryGetValue(id, out var c) ? new Vector4(c.r, c.g, c.b, c.a) : new Vector4(0f, 0f, 0f, 0f);
-        public void SetTexture(int id, Texture v) => Textures[id] = v;
-        public Texture GetTexture(int id) => Textures.TryGetValue(id, out var v) ? v : null;
+        internal void SetFloat(int id, float v) => Floats[id] = v;
+        internal float GetFloat(int id) => Floats.TryGetValue(id, out var v) ? v : 0f;
+        internal void SetColor(int id, Color v) { Colors[id] = v; Vectors.Remove(id); }
+        internal Color GetColor(int id) => Colors.TryGetValue(id, out var v) ? v : Vectors.TryGetValue(id, out var w) ? new Color(w.x, w.y, w.z, w.w) : new Color(0f, 0f, 0f, 0f);
+        internal void SetVector(int id, Vector4 v) { Vectors[id] = v; Colors.Remove(id); }
+        internal Vector4 GetVector(int id) => Vectors.TryGetValue(id, out var v) ? v : Colors.TryGetValue(id, out var c) ? new Vector4(c.r, c.g, c.b, c.a) : new Vector4(0f, 0f, 0f, 0f);
+        internal void SetTexture(int id, Texture v) => Textures[id] = v;
+        internal Texture GetTexture(int id) => Textures.TryGetValue(id, out var v) ? v : null;
 
-        public bool Has(int id) => Floats.ContainsKey(id) || Colors.ContainsKey(id) || Vectors.ContainsKey(id) || Textures.ContainsKey(id);
+        internal bool Has(int id) => Floats.ContainsKey(id) || Colors.ContainsKey(id) || Vectors.ContainsKey(id) || Textures.ContainsKey(id);
 
 
-        public void Clear()
+        internal void Clear()
         {
             Floats.Clear(); Colors.Clear(); Vectors.Clear(); Textures.Clear();
             TextureOffsets.Clear();
         }
 
-        public void CopyFrom(ShaderProperties other)
+        internal void CopyFrom(ShaderProperties other)
         {
             Clear();
             foreach (var p in other.Floats) Floats[p.Key] = p.Value;
@@ -138,39 +126,13 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
 
-        /// <summary>The material's colour (_Color, or _BaseColor when only that one is set).</summary>
-        public Color color
-        {
-            get => Properties.Colors.ContainsKey(ColorId) || !Properties.Colors.ContainsKey(BaseColorId) ? GetColorOrWhite(ColorId) : Properties.GetColor(BaseColorId);
-            set { Properties.SetColor(ColorId, value); if (Properties.Colors.ContainsKey(BaseColorId)) Properties.SetColor(BaseColorId, value); }
-        }
-
-        public Texture mainTexture
-        {
-            get => Properties.GetTexture(MainTexId) ?? Properties.GetTexture(BaseMapId);
-            set => Properties.SetTexture(MainTexId, value);
-        }
-
         public Vector2 mainTextureOffset
         {
             get => GetTextureOffset(MainTexId);
             set => SetTextureOffset(MainTexId, value);
         }
 
-        public int renderQueue
-        {
-            get => renderQueueOverride >= 0 ? renderQueueOverride : (shader != null ? shader.renderQueue : 2000);
-            set => renderQueueOverride = value;
-        }
-
-        public bool enableInstancing { get; set; }
-        public int passCount => 1;
-
-        public string[] shaderKeywords
-        {
-            get { var list = new string[Properties.Keywords.Count]; Properties.Keywords.CopyTo(list); return list; }
-            set { Properties.Keywords.Clear(); if (value != null) foreach (var k in value) Properties.Keywords.Add(k); }
-        }
+        internal bool enableInstancing { get; set; }
 
         private Color GetColorOrWhite(int id) => Properties.Colors.ContainsKey(id) || Properties.Vectors.ContainsKey(id) ? Properties.GetColor(id) : new Color(1f, 1f, 1f, 1f);
 
@@ -178,46 +140,26 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => Properties.SetFloat(nameID, value);
         public float GetFloat(string name) => Properties.GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => Properties.GetFloat(nameID);
-        public void SetInt(string name, int value) => Properties.SetFloat(Shader.PropertyToID(name), value);
-        public void SetInt(int nameID, int value) => Properties.SetFloat(nameID, value);
-        public int GetInt(string name) => (int)Properties.GetFloat(Shader.PropertyToID(name));
-        public int GetInt(int nameID) => (int)Properties.GetFloat(nameID);
-        public void SetInteger(string name, int value) => SetInt(name, value);
-        public void SetInteger(int nameID, int value) => SetInt(nameID, value);
-        public int GetInteger(string name) => GetInt(name);
-        public int GetInteger(int nameID) => GetInt(nameID);
         public void SetColor(string name, Color value) => Properties.SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => Properties.SetColor(nameID, value);
         public Color GetColor(string name) => Properties.GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => Properties.GetColor(nameID);
-        public void SetVector(string name, Vector4 value) => Properties.SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => Properties.SetVector(nameID, value);
         public Vector4 GetVector(string name) => Properties.GetVector(Shader.PropertyToID(name));
         public Vector4 GetVector(int nameID) => Properties.GetVector(nameID);
-        public void SetTexture(string name, Texture value) => Properties.SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => Properties.SetTexture(nameID, value);
         public Texture GetTexture(string name) => Properties.GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => Properties.GetTexture(nameID);
-
-        public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
-        public void SetTextureOffset(int nameID, Vector2 value) => Properties.TextureOffsets[nameID] = value;
-        public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
-        public Vector2 GetTextureOffset(int nameID) => Properties.TextureOffsets.TryGetValue(nameID, out var v) ? v : new Vector2(0f, 0f);
+        internal void SetTextureOffset(int nameID, Vector2 value) => Properties.TextureOffsets[nameID] = value;
+        internal Vector2 GetTextureOffset(int nameID) => Properties.TextureOffsets.TryGetValue(nameID, out var v) ? v : new Vector2(0f, 0f);
 
         /// <summary>True for a property this material has been given (the stand-in's shaders declare none).</summary>
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => Properties.Has(nameID);
-        public bool HasFloat(string name) => Properties.Floats.ContainsKey(Shader.PropertyToID(name));
-        public bool HasFloat(int nameID) => Properties.Floats.ContainsKey(nameID);
 
         public void EnableKeyword(string keyword) => Properties.Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => Properties.Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => Properties.Keywords.Contains(keyword);
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            if (mat != null) Properties.CopyFrom(mat.Properties);
-        }
 
     }
 
@@ -229,27 +171,13 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => Properties.SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => Properties.SetFloat(nameID, value);
-        public float GetFloat(string name) => Properties.GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => Properties.GetFloat(nameID);
-        public void SetInt(string name, int value) => Properties.SetFloat(Shader.PropertyToID(name), value);
-        public void SetInt(int nameID, int value) => Properties.SetFloat(nameID, value);
-        public int GetInt(string name) => (int)Properties.GetFloat(Shader.PropertyToID(name));
-        public int GetInt(int nameID) => (int)Properties.GetFloat(nameID);
         public void SetColor(string name, Color value) => Properties.SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => Properties.SetColor(nameID, value);
-        public Color GetColor(string name) => Properties.GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => Properties.GetColor(nameID);
         public void SetVector(string name, Vector4 value) => Properties.SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => Properties.SetVector(nameID, value);
-        public Vector4 GetVector(string name) => Properties.GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => Properties.GetVector(nameID);
         public void SetTexture(string name, Texture value) => Properties.SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => Properties.SetTexture(nameID, value);
-        public Texture GetTexture(string name) => Properties.GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => Properties.GetTexture(nameID);
-        public bool HasProperty(string name) => Properties.Has(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => Properties.Has(nameID);
-        public bool HasFloat(string name) => Properties.Floats.ContainsKey(Shader.PropertyToID(name));
         public bool HasFloat(int nameID) => Properties.Floats.ContainsKey(nameID);
 
         internal void CopyFrom(MaterialPropertyBlock other) => Properties.CopyFrom(other.Properties);

@@ -19,8 +19,8 @@ namespace UnityEngine
 
         private sealed class SubMesh
         {
-            public int[] Indices = new int[0];
-            public MeshTopology Topology = MeshTopology.Triangles;
+            internal int[] Indices = new int[0];
+            internal MeshTopology Topology = MeshTopology.Triangles;
         }
 
         public Mesh() { }
@@ -36,7 +36,6 @@ namespace UnityEngine
         }
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
-        public bool isReadable => true;
         public int vertexCount => verts.Length;
 
         public Bounds bounds
@@ -74,22 +73,8 @@ namespace UnityEngine
             set => tans = value != null ? (Vector4[])value.Clone() : new Vector4[0];
         }
 
-        public Color[] colors
-        {
-            get => (Color[])cols.Clone();
-            set => cols = value != null ? (Color[])value.Clone() : new Color[0];
-        }
-
-        public Color32[] colors32
-        {
-            get { var r = new Color32[cols.Length]; for (int i = 0; i < r.Length; i++) r[i] = cols[i]; return r; }
-            set { cols = new Color[value?.Length ?? 0]; for (int i = 0; i < cols.Length; i++) cols[i] = value[i]; }
-        }
-
         public Vector2[] uv { get => GetUVChannel(0); set => uvChannels[0] = Copy(value); }
         public Vector2[] uv2 { get => GetUVChannel(1); set => uvChannels[1] = Copy(value); }
-        public Vector2[] uv3 { get => GetUVChannel(2); set => uvChannels[2] = Copy(value); }
-        public Vector2[] uv4 { get => GetUVChannel(3); set => uvChannels[3] = Copy(value); }
 
         private Vector2[] GetUVChannel(int channel) => uvChannels[channel] != null ? (Vector2[])uvChannels[channel].Clone() : new Vector2[0];
         private static Vector2[] Copy(Vector2[] v) => v != null ? (Vector2[])v.Clone() : null;
@@ -112,7 +97,7 @@ namespace UnityEngine
 
         public void Clear() => Clear(true);
 
-        public void Clear(bool keepVertexLayout)
+        internal void Clear(bool keepVertexLayout)
         {
             verts = new Vector3[0]; norms = new Vector3[0]; tans = new Vector4[0]; cols = new Color[0];
             Array.Clear(uvChannels, 0, uvChannels.Length);
@@ -122,46 +107,12 @@ namespace UnityEngine
         }
 
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
-        public void RecalculateTangents() { }
 
         public void RecalculateBounds() => meshBounds = BoundsUtility.FromPoints(verts, verts.Length);
-
-        /// <summary>Area-weighted face normals summed per vertex.</summary>
-        public void RecalculateNormals()
-        {
-            var result = new Vector3[verts.Length];
-            foreach (var s in subMeshes)
-            {
-                if (s.Topology != MeshTopology.Triangles) continue;
-                for (int i = 0; i + 2 < s.Indices.Length; i += 3)
-                {
-                    int a = s.Indices[i], b = s.Indices[i + 1], c = s.Indices[i + 2];
-                    if (a >= verts.Length || b >= verts.Length || c >= verts.Length) continue;
-                    var n = Vector3.Cross(verts[b] - verts[a], verts[c] - verts[a]);
-                    result[a] += n; result[b] += n; result[c] += n;
-                }
-            }
-            for (int i = 0; i < result.Length; i++) result[i] = result[i].normalized;
-            norms = result;
-        }
-
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetVertices(List<Vector3> inVertices) => verts = inVertices != null ? inVertices.ToArray() : new Vector3[0];
-        public void SetVertices(List<Vector3> inVertices, int start, int length) => verts = inVertices.GetRange(start, length).ToArray();
-        public void GetVertices(List<Vector3> output) { output.Clear(); output.AddRange(verts); }
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetNormals(List<Vector3> inNormals) => norms = inNormals != null ? inNormals.ToArray() : new Vector3[0];
-        public void GetNormals(List<Vector3> output) { output.Clear(); output.AddRange(norms); }
-        public void SetTangents(List<Vector4> inTangents) => tans = inTangents != null ? inTangents.ToArray() : new Vector4[0];
-        public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color> inColors) => cols = inColors != null ? inColors.ToArray() : new Color[0];
-        public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
-        public void GetColors(List<Color> output) { output.Clear(); output.AddRange(cols); }
-        public void SetUVs(int channel, Vector2[] uvs) => uvChannels[channel] = Copy(uvs);
         public void SetUVs(int channel, List<Vector2> uvs) => uvChannels[channel] = uvs?.ToArray();
-        public void GetUVs(int channel, List<Vector2> output) { output.Clear(); if (uvChannels[channel] != null) output.AddRange(uvChannels[channel]); }
 
         private SubMesh At(int submesh)
         {
@@ -169,15 +120,12 @@ namespace UnityEngine
             return subMeshes[submesh];
         }
 
-        public void SetTriangles(int[] indices, int submesh) => SetIndices(indices, MeshTopology.Triangles, submesh);
-        public void SetTriangles(int[] indices, int submesh, bool calculateBounds) => SetIndices(indices, MeshTopology.Triangles, submesh, calculateBounds);
+        internal void SetTriangles(int[] indices, int submesh) => SetIndices(indices, MeshTopology.Triangles, submesh);
         public void SetTriangles(List<int> indices, int submesh) => SetIndices(indices?.ToArray(), MeshTopology.Triangles, submesh);
-        public void SetTriangles(List<int> indices, int submesh, bool calculateBounds) => SetIndices(indices?.ToArray(), MeshTopology.Triangles, submesh, calculateBounds);
-        public int[] GetTriangles(int submesh) => (int[])At(submesh).Indices.Clone();
 
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
+        internal void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
 
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex = 0)
+        internal void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex = 0)
         {
             var s = At(submesh);
             s.Indices = indices != null ? (int[])indices.Clone() : new int[0];
@@ -189,12 +137,7 @@ namespace UnityEngine
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
             => SetIndices(indices?.ToArray(), topology, submesh, calculateBounds, baseVertex);
 
-        public int[] GetIndices(int submesh) => (int[])At(submesh).Indices.Clone();
-        public void GetIndices(List<int> output, int submesh) { output.Clear(); output.AddRange(At(submesh).Indices); }
-        public uint GetIndexCount(int submesh) => (uint)At(submesh).Indices.Length;
-        public MeshTopology GetTopology(int submesh) => At(submesh).Topology;
-
-        public SubMeshDescriptor GetSubMesh(int index) => new SubMeshDescriptor(0, At(index).Indices.Length, At(index).Topology);
+        internal SubMeshDescriptor GetSubMesh(int index) => new SubMeshDescriptor(0, At(index).Indices.Length, At(index).Topology);
 
         internal void CopyFrom(Mesh source)
         {
@@ -210,7 +153,6 @@ namespace UnityEngine
         }
 
         public static MeshDataArray AcquireReadOnlyMeshData(Mesh mesh) => new MeshDataArray(new[] { mesh });
-        public static MeshDataArray AcquireReadOnlyMeshData(Mesh[] meshes) => new MeshDataArray(meshes);
 
         /// <summary>Read access to the meshes' data, as Unity's job-friendly mesh API gives it.</summary>
         public struct MeshDataArray : IDisposable
@@ -230,7 +172,6 @@ namespace UnityEngine
             public int subMeshCount => mesh.subMeshes.Count;
             public SubMeshDescriptor GetSubMesh(int index) => mesh.GetSubMesh(index);
             public void GetVertices(Unity.Collections.NativeArray<Vector3> outVertices) { for (int i = 0; i < outVertices.Length && i < mesh.verts.Length; i++) outVertices[i] = mesh.verts[i]; }
-            public void GetNormals(Unity.Collections.NativeArray<Vector3> outNormals) { for (int i = 0; i < outNormals.Length && i < mesh.norms.Length; i++) outNormals[i] = mesh.norms[i]; }
             public void GetIndices(Unity.Collections.NativeArray<int> outIndices, int submesh, bool applyBaseVertex = true)
             {
                 var src = mesh.At(submesh).Indices;

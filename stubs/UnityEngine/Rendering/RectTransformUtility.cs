@@ -13,7 +13,7 @@ namespace UnityEngine
         }
 
         /// <summary>Where the screen point's ray meets the plane of the rectangle.</summary>
-        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
+        internal static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
         {
             worldPoint = Vector3.zero;
             if (rect == null) return false;
@@ -38,16 +38,12 @@ namespace UnityEngine
             return true;
         }
 
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
-
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
         {
             if (rect == null || !ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local)) return false;
             var r = rect.rect;
             return local.x >= r.xMin && local.x <= r.xMax && local.y >= r.yMin && local.y <= r.yMax;
         }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam, Vector4 offset) => RectangleContainsScreenPoint(rect, screenPoint, cam);
 
         /// <summary>The world point on the screen: through the camera, or its XY when there is none.</summary>
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
@@ -56,11 +52,6 @@ namespace UnityEngine
             var p = cam.WorldToScreenPoint(worldPoint);
             return new Vector2(p.x, p.y);
         }
-
-        public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) => point;
-        public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas) => rectTransform != null ? rectTransform.rect : new Rect();
-
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
 
         /// <summary>The box, in root's local space, around the corners of every RectTransform under child (child included).</summary>
         public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
@@ -85,8 +76,5 @@ namespace UnityEngine
             b.Encapsulate(max);
             return b;
         }
-
-        public static void FlipLayoutOnAxis(RectTransform rect, int axis, bool keepPositioning, bool recursive) { }
-        public static void FlipLayoutAxes(RectTransform rect, bool keepPositioning, bool recursive) { }
     }
 }

@@ -14,9 +14,6 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
 
-        /// <summary>True while the renderer is enabled on an active object (nothing culls here).</summary>
-        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy && !forceRenderingOff;
-
         public Material sharedMaterial
         {
             get => sharedMaterialList.Length > 0 ? sharedMaterialList[0] : null;
@@ -77,11 +74,6 @@ namespace UnityEngine
             return copy;
         }
 
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(sharedMaterialList); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
-        public void SetSharedMaterials(List<Material> m) => sharedMaterials = m?.ToArray();
-        public void SetMaterials(List<Material> m) => materials = m?.ToArray();
-
         public int sortingOrder { get; set; }
 
         public int sortingLayerID
@@ -90,24 +82,10 @@ namespace UnityEngine
             set => sortingLayer = value;
         }
 
-        public string sortingLayerName
-        {
-            get => SortingLayer.IDToName(sortingLayer);
-            set => sortingLayer = SortingLayer.NameToID(value);
-        }
-
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool staticShadowCaster { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public uint renderingLayerMask { get; set; } = 1;
-        public int rendererPriority { get; set; }
-        public bool forceRenderingOff { get; set; }
-        public Transform probeAnchor { get; set; }
-        public int lightmapIndex { get; set; } = -1;
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
@@ -125,16 +103,8 @@ namespace UnityEngine
             else dest.Clear();
         }
 
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
-
         /// <summary>The local-space box this renderer covers; kinds of renderer override it.</summary>
         internal virtual Bounds LocalBoundsCore() => new Bounds(Vector3.zero, Vector3.zero);
-
-        public Bounds localBounds
-        {
-            get => LocalBoundsCore();
-            set { }
-        }
 
         /// <summary>The world-space box around the local bounds, through the transform.</summary>
         public Bounds bounds
@@ -146,7 +116,7 @@ namespace UnityEngine
 
     internal static class BoundsUtility
     {
-        public static Bounds ToWorld(Transform t, Bounds local)
+        internal static Bounds ToWorld(Transform t, Bounds local)
         {
             Vector3 c = local.center, e = local.extents;
             Vector3 min = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
@@ -166,7 +136,7 @@ namespace UnityEngine
             return b;
         }
 
-        public static Bounds FromPoints(IList<Vector3> points, int count)
+        internal static Bounds FromPoints(IList<Vector3> points, int count)
         {
             if (count <= 0) return new Bounds(Vector3.zero, Vector3.zero);
             Vector3 min = points[0], max = points[0];
@@ -182,10 +152,7 @@ namespace UnityEngine
     }
 
     public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
-    public enum SpriteMaskInteraction { None = 0, VisibleInsideMask = 1, VisibleOutsideMask = 2 }
     public enum SpriteSortPoint { Center = 0, Pivot = 1 }
-    public enum SpriteTileMode { Continuous = 0, Adaptive = 1 }
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
 
     public sealed class SpriteRenderer : Renderer
     {
@@ -197,22 +164,7 @@ namespace UnityEngine
         public bool flipX { get; set; }
         public bool flipY { get; set; }
         public SpriteDrawMode drawMode { get; set; } = SpriteDrawMode.Simple;
-        public SpriteMaskInteraction maskInteraction { get; set; }
         public SpriteSortPoint spriteSortPoint { get; set; }
-        public SpriteTileMode tileMode { get; set; }
-        public float adaptiveModeThreshold { get; set; } = 0.5f;
-
-        /// <summary>The drawn size: the sprite's size until one is set.</summary>
-        public Vector2 size
-        {
-            get
-            {
-                if (sizeSet || sprite == null) return drawSize;
-                var b = sprite.bounds;
-                return new Vector2(b.size.x, b.size.y);
-            }
-            set { drawSize = value; sizeSet = true; }
-        }
 
         internal override Bounds LocalBoundsCore()
         {
@@ -226,7 +178,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
 
         internal override Bounds LocalBoundsCore()
         {
@@ -238,13 +189,7 @@ namespace UnityEngine
 
     public sealed class SkinnedMeshRenderer : Renderer
     {
-        public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
-        public float GetBlendShapeWeight(int index) => blendShapeWeights.TryGetValue(index, out var w) ? w : 0f;
-        public void SetBlendShapeWeight(int index, float value) => blendShapeWeights[index] = value;
-        public void BakeMesh(Mesh mesh) { if (mesh != null && sharedMesh != null) mesh.CopyFrom(sharedMesh); }
+        internal Mesh sharedMesh { get; set; }
         private readonly Dictionary<int, float> blendShapeWeights = new Dictionary<int, float>();
 
         internal override Bounds LocalBoundsCore() => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
@@ -261,24 +206,6 @@ namespace UnityEngine
             get => shared;
             set { shared = value; instanced = false; }
         }
-
-        /// <summary>This filter's own copy of its mesh, made on first access.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (shared == null) { shared = new Mesh(); instanced = true; }
-                if (!instanced)
-                {
-                    var copy = new Mesh { name = shared.name + " Instance" };
-                    copy.CopyFrom(shared);
-                    shared = copy;
-                    instanced = true;
-                }
-                return shared;
-            }
-            set { shared = value; instanced = true; }
-        }
     }
 
     public enum LineAlignment { View = 0, TransformZ = 1 }
@@ -289,7 +216,6 @@ namespace UnityEngine
     {
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0f, 1f));
         public float widthMultiplier { get; set; } = 1f;
-        public Gradient colorGradient { get; set; } = new Gradient();
         public Color startColor { get; set; } = new Color(1f, 1f, 1f, 1f);
         public Color endColor { get; set; } = new Color(1f, 1f, 1f, 1f);
         public float startWidth { get; set; } = 1f;
@@ -298,10 +224,6 @@ namespace UnityEngine
         public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; } = LineAlignment.View;
         public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
-        public Vector2 textureScale { get; set; } = new Vector2(1f, 1f);
-        public float shadowBias { get; set; }
-        public bool generateLightingData { get; set; }
-        public SpriteMaskInteraction maskInteraction { get; set; }
     }
 
     public sealed class LineRenderer : LineLikeRenderer
@@ -327,35 +249,16 @@ namespace UnityEngine
             if (index >= 0 && index < points.Count) points[index] = position;
         }
 
-        public Vector3 GetPosition(int index) => index >= 0 && index < points.Count ? points[index] : Vector3.zero;
-
         public void SetPositions(Vector3[] positions)
         {
             if (positions == null) return;
             for (int i = 0; i < positions.Length && i < points.Count; i++) points[i] = positions[i];
         }
 
-        public int GetPositions(Vector3[] positions)
-        {
-            if (positions == null) return 0;
-            int n = System.Math.Min(positions.Length, points.Count);
-            for (int i = 0; i < n; i++) positions[i] = points[i];
-            return n;
-        }
-
-        public void Simplify(float tolerance) { }
-
         internal override Bounds LocalBoundsCore() => BoundsUtility.FromPoints(points, points.Count);
     }
 
     public sealed class TrailRenderer : LineLikeRenderer
     {
-        public float time { get; set; } = 5f;
-        public float minVertexDistance { get; set; } = 0.1f;
-        public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
-        public int positionCount => 0;
-        public void Clear() { }
-        public void AddPosition(Vector3 position) { }
     }
 }

@@ -6,34 +6,12 @@ namespace UnityEngine
 {
     public sealed class TerrainLayer : Object
     {
-        public Texture2D diffuseTexture { get; set; }
-        public Texture2D normalMapTexture { get; set; }
-        public Texture2D maskMapTexture { get; set; }
-        public Vector2 tileSize { get; set; } = new Vector2(15f, 15f);
-        public Vector2 tileOffset { get; set; }
-        public Color specular { get; set; }
         public float metallic { get; set; }
-        public float smoothness { get; set; }
-        public float normalScale { get; set; } = 1f;
-        public Vector4 diffuseRemapMin { get; set; }
-        public Vector4 diffuseRemapMax { get; set; } = new Vector4(1f, 1f, 1f, 1f);
     }
-
-    public enum DetailRenderMode { GrassBillboard = 0, VertexLit = 1, Grass = 2 }
 
     [Serializable]
     public sealed class DetailPrototype
     {
-        public GameObject prototype { get; set; }
-        public Texture2D prototypeTexture { get; set; }
-        public bool usePrototypeMesh { get; set; }
-        public float minWidth { get; set; } = 1f;
-        public float maxWidth { get; set; } = 2f;
-        public float minHeight { get; set; } = 1f;
-        public float maxHeight { get; set; } = 2f;
-        public Color healthyColor { get; set; } = new Color(1f, 1f, 1f, 1f);
-        public Color dryColor { get; set; } = new Color(1f, 1f, 1f, 1f);
-        public DetailRenderMode renderMode { get; set; } = DetailRenderMode.Grass;
     }
 
     /// <summary>A heightmap (normalized 0..1 heights, scaled by size.y) and per-layer alphamaps.</summary>
@@ -76,18 +54,13 @@ namespace UnityEngine
             }
         }
 
-        public int heightmapWidth => heightRes;
-        public int heightmapHeight => heightRes;
-
         public Vector3 size
         {
             get => terrainSize;
             set => terrainSize = value;
         }
 
-        public Vector3 heightmapScale => new Vector3(terrainSize.x / (heightRes - 1), terrainSize.y, terrainSize.z / (heightRes - 1));
-
-        public Bounds bounds
+        internal Bounds bounds
         {
             get
             {
@@ -121,17 +94,6 @@ namespace UnityEngine
                     heights[(yBase + y) * heightRes + xBase + x] = Math.Max(0f, Math.Min(1f, block[y, x]));
         }
 
-        public void SetHeightsDelayLOD(int xBase, int yBase, float[,] block) => SetHeights(xBase, yBase, block);
-        public void SyncHeightmap() { }
-
-        /// <summary>The height of one sample, in world units above the terrain's base.</summary>
-        public float GetHeight(int x, int y)
-        {
-            x = Math.Max(0, Math.Min(heightRes - 1, x));
-            y = Math.Max(0, Math.Min(heightRes - 1, y));
-            return heights[y * heightRes + x] * terrainSize.y;
-        }
-
         /// <summary>The bilinearly interpolated height at normalized coordinates (0..1 across the terrain), in world units.</summary>
         public float GetInterpolatedHeight(float x, float y)
         {
@@ -146,36 +108,8 @@ namespace UnityEngine
             return (a + (b - a) * ty) * terrainSize.y;
         }
 
-        public Vector3 GetInterpolatedNormal(float x, float y)
-        {
-            float d = 1f / Math.Max(1, heightRes - 1);
-            float hl = GetInterpolatedHeight(x - d, y), hr = GetInterpolatedHeight(x + d, y);
-            float hd = GetInterpolatedHeight(x, y - d), hu = GetInterpolatedHeight(x, y + d);
-            var n = new Vector3((hl - hr) / (2f * d * terrainSize.x), 1f, (hd - hu) / (2f * d * terrainSize.z));
-            return n.normalized;
-        }
-
-        public float GetSteepness(float x, float y)
-        {
-            var n = GetInterpolatedNormal(x, y);
-            return (float)(Math.Acos(Math.Max(-1f, Math.Min(1f, n.y))) * 180.0 / Math.PI);
-        }
-
-        // ---- alphamaps ----
-
-        public int alphamapResolution
-        {
-            get => alphaRes;
-            set
-            {
-                alphaRes = Math.Max(16, Math.Min(2048, value));
-                ResetAlphamaps();
-            }
-        }
-
         public int alphamapWidth => alphaRes;
         public int alphamapHeight => alphaRes;
-        public int alphamapLayers => layers.Length;
 
         /// <summary>The layers painted on the terrain; adding a layer keeps the existing weights (the first layer starts fully painted).</summary>
         public TerrainLayer[] terrainLayers
@@ -230,16 +164,6 @@ namespace UnityEngine
 
         public int detailWidth => detailRes;
         public int detailHeight => detailRes;
-        public int detailResolution => detailRes;
-        public int detailResolutionPerPatch => detailResPerPatch;
-
-        /// <summary>Sets the detail map's size; the density of every layer is cleared.</summary>
-        public void SetDetailResolution(int detailResolution, int resolutionPerPatch)
-        {
-            detailRes = Math.Max(0, Math.Min(4048, detailResolution));
-            detailResPerPatch = Math.Max(8, resolutionPerPatch);
-            detailLayers.Clear();
-        }
 
         public DetailPrototype[] detailPrototypes
         {
@@ -256,18 +180,6 @@ namespace UnityEngine
             if (layer < 0 || layer >= details.Length) throw new ArgumentOutOfRangeException(nameof(layer), $"Detail layer {layer} of {details.Length}.");
             while (detailLayers.Count <= layer) detailLayers.Add(null);
             return detailLayers[layer] ??= new int[detailRes * detailRes];
-        }
-
-        /// <summary>Densities [y, x] of a block of one detail layer.</summary>
-        public int[,] GetDetailLayer(int xBase, int yBase, int width, int height, int layer)
-        {
-            CheckBlock(xBase, yBase, width, height, detailRes);
-            var map = DetailLayer(layer);
-            var result = new int[height, width];
-            for (int y = 0; y < height; y++)
-                for (int x = 0; x < width; x++)
-                    result[y, x] = map[(yBase + y) * detailRes + xBase + x];
-            return result;
         }
 
         public void SetDetailLayer(int xBase, int yBase, int layer, int[,] block)
@@ -291,17 +203,6 @@ namespace UnityEngine
     public sealed class Terrain : Behaviour
     {
         public TerrainData terrainData { get; set; }
-        public Material materialTemplate { get; set; }
-        public bool drawHeightmap { get; set; } = true;
-        public bool drawTreesAndFoliage { get; set; } = true;
-        public bool drawInstanced { get; set; }
-        public float basemapDistance { get; set; } = 1000f;
-        public float treeDistance { get; set; } = 5000f;
-        public float detailObjectDistance { get; set; } = 80f;
-        public float heightmapPixelError { get; set; } = 5f;
-        public bool allowAutoConnect { get; set; }
-        public int groupingID { get; set; }
-        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
 
         /// <summary>The enabled terrains on active objects.</summary>
         public static Terrain[] activeTerrains
@@ -315,29 +216,6 @@ namespace UnityEngine
             }
         }
 
-        public static Terrain activeTerrain
-        {
-            get
-            {
-                var all = activeTerrains;
-                return all.Length > 0 ? all[0] : null;
-            }
-        }
-
-        public Vector3 GetPosition() => transform.position;
-
-        /// <summary>The terrain's height under the world position, relative to the terrain's own height.</summary>
-        public float SampleHeight(Vector3 worldPosition)
-        {
-            if (terrainData == null) return 0f;
-            var origin = GetPosition();
-            var size = terrainData.size;
-            float u = size.x > 0f ? (worldPosition.x - origin.x) / size.x : 0f;
-            float v = size.z > 0f ? (worldPosition.z - origin.z) / size.z : 0f;
-            return terrainData.GetInterpolatedHeight(u, v);
-        }
-
         public void Flush() { }
-        public void SetNeighbors(Terrain left, Terrain top, Terrain right, Terrain bottom) { }
     }
 }

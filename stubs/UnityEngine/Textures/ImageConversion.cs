@@ -53,25 +53,6 @@ namespace UnityEngine
             return png.ToArray();
         }
 
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
-        {
-            if (tex == null) throw new ArgumentNullException(nameof(tex));
-            if (data == null || data.Length < Signature.Length) return false;
-            try
-            {
-                if (!DecodePng(data, out int w, out int h, out Color[] pixels)) return false;
-                tex.ReplaceWith(w, h, pixels, TextureFormat.RGBA32);
-                tex.Apply(true, markNonReadable);
-                return true;
-            }
-            catch (Exception e) when (e is InvalidDataException || e is IndexOutOfRangeException || e is ArgumentException)
-            {
-                return false;
-            }
-        }
-
         private static void WriteBE(byte[] b, int at, uint v)
         {
             b[at] = (byte)(v >> 24); b[at + 1] = (byte)(v >> 16); b[at + 2] = (byte)(v >> 8); b[at + 3] = (byte)v;

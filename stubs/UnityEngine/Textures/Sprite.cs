@@ -9,21 +9,6 @@ namespace UnityEngine
         Tight = 1,
     }
 
-    public enum SpritePackingMode
-    {
-        Tight = 0,
-        Rectangle = 1,
-    }
-
-    public enum SpritePackingRotation
-    {
-        None = 0,
-        FlipHorizontal = 1,
-        FlipVertical = 2,
-        Rotate180 = 3,
-        Any = 15,
-    }
-
     public sealed class Sprite : Object
     {
         private Texture2D m_Texture;
@@ -37,15 +22,12 @@ namespace UnityEngine
         private ushort[] m_Triangles;
 
         private Sprite() { }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0u, SpriteMeshType.Tight, Vector4.zero, false);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0u, SpriteMeshType.Tight, Vector4.zero, false);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero, false);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero, false);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, border, false);
 
         /// <summary>Null (as in Unity) when the texture is missing or the rect lies outside it.</summary>
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border, bool generateFallbackPhysicsShape)
+        internal static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border, bool generateFallbackPhysicsShape)
         {
             if (texture == null) return null;
             if (rect.xMin < 0f || rect.yMin < 0f || rect.xMax > texture.width || rect.yMax > texture.height)
@@ -80,17 +62,12 @@ namespace UnityEngine
         }
 
         public Texture2D texture => m_Texture;
-        public Texture2D associatedAlphaSplitTexture => null;
         public Rect rect => m_Rect;
         public Rect textureRect => m_Rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot => m_PivotPixels;
         public float pixelsPerUnit => m_PixelsPerUnit;
         public Vector4 border => m_Border;
         public bool packed => false;
-        public SpritePackingMode packingMode => SpritePackingMode.Rectangle;
-        public SpritePackingRotation packingRotation => SpritePackingRotation.None;
-        public float spriteAtlasTextureScale => 1f;
 
         /// <summary>Local-space bounds in world units: centred on the rect's middle relative to the pivot; 0.2 deep as Unity reports.</summary>
         public Bounds bounds
@@ -104,33 +81,10 @@ namespace UnityEngine
         }
 
         public Vector2[] vertices => (Vector2[])m_Vertices.Clone();
-        public Vector2[] uv => (Vector2[])m_UV.Clone();
-        public ushort[] triangles => (ushort[])m_Triangles.Clone();
-
-        /// <summary>Replaces the quad; the vertices are in pixels inside the sprite's rect, as in Unity.</summary>
-        public void OverrideGeometry(Vector2[] vertices, ushort[] triangles)
-        {
-            if (vertices == null || triangles == null) throw new ArgumentNullException(vertices == null ? nameof(vertices) : nameof(triangles));
-            float tw = Math.Max(1, m_Texture.width), th = Math.Max(1, m_Texture.height);
-            m_Vertices = new Vector2[vertices.Length];
-            m_UV = new Vector2[vertices.Length];
-            for (int i = 0; i < vertices.Length; i++)
-            {
-                m_Vertices[i] = (vertices[i] - m_PivotPixels) / m_PixelsPerUnit;
-                m_UV[i] = new Vector2((m_Rect.xMin + vertices[i].x) / tw, (m_Rect.yMin + vertices[i].y) / th);
-            }
-            m_Triangles = (ushort[])triangles.Clone();
-        }
 
         /// <summary>With generateFallbackPhysicsShape, one shape: the outline of the rect's non-transparent pixels, as a box
         /// in local units; none otherwise (or when every pixel is transparent).</summary>
         public int GetPhysicsShapeCount() => m_FallbackPhysicsShape && FallbackShape() != null ? 1 : 0;
-
-        public int GetPhysicsShapePointCount(int shapeIdx)
-        {
-            CheckShapeIndex(shapeIdx);
-            return FallbackShape().Length;
-        }
 
         public int GetPhysicsShape(int shapeIdx, System.Collections.Generic.List<Vector2> physicsShape)
         {

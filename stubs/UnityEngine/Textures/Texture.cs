@@ -63,8 +63,8 @@ namespace UnityEngine
         private TextureWrapMode m_WrapModeU = TextureWrapMode.Repeat;
         private TextureWrapMode m_WrapModeV = TextureWrapMode.Repeat;
 
-        protected int m_Width;
-        protected int m_Height;
+        private protected int m_Width;
+        private protected int m_Height;
 
         public virtual int width { get => m_Width; set => m_Width = value; }
         public virtual int height { get => m_Height; set => m_Height = value; }
@@ -77,18 +77,10 @@ namespace UnityEngine
             set { m_WrapModeU = value; m_WrapModeV = value; wrapModeW = value; }
         }
 
-        public TextureWrapMode wrapModeU { get => m_WrapModeU; set => m_WrapModeU = value; }
-        public TextureWrapMode wrapModeV { get => m_WrapModeV; set => m_WrapModeV = value; }
-        public TextureWrapMode wrapModeW { get; set; } = TextureWrapMode.Repeat;
-
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public virtual int mipmapCount => 1;
+        internal TextureWrapMode wrapModeU { get => m_WrapModeU; set => m_WrapModeU = value; }
+        internal TextureWrapMode wrapModeV { get => m_WrapModeV; set => m_WrapModeV = value; }
+        internal TextureWrapMode wrapModeW { get; set; } = TextureWrapMode.Repeat;
         public virtual bool isReadable => false;
-        public Vector2 texelSize => new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f);
-
-        public uint updateCount { get; protected set; }
-        public void IncrementUpdateCount() => updateCount++;
     }
 
     public sealed class Texture2D : Texture
@@ -113,9 +105,6 @@ namespace UnityEngine
             Allocate(width, height);
         }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
-            : this(width, height, textureFormat, mipCount != 1, linear) { }
-
         private void Allocate(int w, int h)
         {
             m_Width = w;
@@ -126,14 +115,9 @@ namespace UnityEngine
         public override int width { get => m_Width; set => throw new NotSupportedException("Texture2D.width is read-only; use Reinitialize."); }
         public override int height { get => m_Height; set => throw new NotSupportedException("Texture2D.height is read-only; use Reinitialize."); }
 
-        public TextureFormat format => m_Format;
-        public bool linear { get; }
+        internal TextureFormat format => m_Format;
+        internal bool linear { get; }
         public override bool isReadable => m_Readable;
-        public override int mipmapCount => m_MipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(m_Width, m_Height)), 2)) : 1;
-        public bool alphaIsTransparency { get; set; }
-
-        public static Texture2D whiteTexture => Shared(ref s_White, Color.white, "UnityWhite");
-        public static Texture2D blackTexture => Shared(ref s_Black, Color.black, "UnityBlack");
 
         private static Texture2D Shared(ref Texture2D slot, Color fill, string name)
         {
@@ -145,19 +129,6 @@ namespace UnityEngine
             }
             return slot;
         }
-
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, m_Format, m_MipChain);
-
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            m_Format = format;
-            m_MipChain = hasMipMap;
-            Allocate(width, height);
-            return true;
-        }
-
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
         private void CheckReadable()
         {
@@ -231,22 +202,6 @@ namespace UnityEngine
             return m_Pixels[y * m_Width + x];
         }
 
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            CheckReadable();
-            if (m_Width == 0 || m_Height == 0) return Color.clear;
-            float fx = u * m_Width - 0.5f, fy = v * m_Height - 0.5f;
-            int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
-            float tx = fx - x0, ty = fy - y0;
-            Color c00 = GetPixel(x0, y0), c10 = GetPixel(x0 + 1, y0);
-            Color c01 = GetPixel(x0, y0 + 1), c11 = GetPixel(x0 + 1, y0 + 1);
-            return Color.LerpUnclamped(Color.LerpUnclamped(c00, c10, tx), Color.LerpUnclamped(c01, c11, tx), ty);
-        }
-
-        public Color GetPixelBilinear(float u, float v, int mipLevel) => GetPixelBilinear(u, v);
-
         public void SetPixel(int x, int y, Color color)
         {
             CheckReadable();
@@ -255,12 +210,6 @@ namespace UnityEngine
             y = WrapIndex(y, m_Height, wrapModeV);
             m_Pixels[y * m_Width + x] = Store(color);
         }
-
-        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
-
-        public Color[] GetPixels() => GetPixels(0, 0, m_Width, m_Height);
-        public Color[] GetPixels(int miplevel) => GetPixels();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel) => GetPixels(x, y, blockWidth, blockHeight);
 
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
@@ -273,10 +222,8 @@ namespace UnityEngine
         }
 
         public void SetPixels(Color[] colors) => SetPixels(0, 0, m_Width, m_Height, colors);
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) => SetPixels(x, y, blockWidth, blockHeight, colors);
 
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
+        internal void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
             CheckReadable();
             if (colors == null) throw new ArgumentNullException(nameof(colors));
@@ -291,7 +238,7 @@ namespace UnityEngine
 
         public Color32[] GetPixels32() => GetPixels32(0);
 
-        public Color32[] GetPixels32(int miplevel)
+        internal Color32[] GetPixels32(int miplevel)
         {
             CheckReadable();
             var result = new Color32[m_Pixels.Length];
@@ -300,10 +247,8 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => SetPixels32(0, 0, m_Width, m_Height, colors);
-        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors, int miplevel) => SetPixels32(x, y, blockWidth, blockHeight, colors);
 
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
+        internal void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
         {
             if (colors == null) throw new ArgumentNullException(nameof(colors));
             SetPixels(x, y, blockWidth, blockHeight, Array.ConvertAll(colors, c => (Color)c));
@@ -317,26 +262,13 @@ namespace UnityEngine
 
         /// <summary>Uploads to the GPU in Unity; here the CPU buffer is the texture, so only readability changes.</summary>
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
-            IncrementUpdateCount();
             if (makeNoLongerReadable) m_Readable = false;
         }
-
-        /// <summary>Reads from the active render target in Unity (a GPU path): nothing is rendered here, so the pixels stay as they are.</summary>
-        public void ReadPixels(Rect source, int destX, int destY) { }
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) { }
 
         // Direct buffer access for ImageConversion (rows from the bottom, as Unity stores them).
         internal Color[] Buffer => m_Pixels;
-
-        internal void ReplaceWith(int w, int h, Color[] pixels, TextureFormat format)
-        {
-            m_Width = w;
-            m_Height = h;
-            m_Format = format;
-            m_Pixels = pixels;
-        }
     }
 }
