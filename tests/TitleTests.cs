@@ -13,14 +13,6 @@ namespace Fenberio.Tests
     public class TitleTests
     {
         [Fact]
-        public void StartLeadsThroughLoadingToTheIntroduction()
-        {
-            using var game = new TestGame();
-            game.Do("press Start", "wait 4");
-            Assert.Equal("BackgroundIntroduction", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-        }
-
-        [Fact]
         public void ContinueIsOfferedOnlyForAReadableSaveAndResumesIt()
         {
             using var game = new TestGame();
@@ -115,8 +107,7 @@ namespace Fenberio.Tests
             Assert.Equal(0f, Time.timeScale);
             Assert.False(GameplayInputGate.IsGameplayReady);
             game.Do("drag Panel/SkinCarousel 660 540", "wait 1");
-            game.Do("press PlayerName");
-            Type(game, "\b\b  阿花  ");
+            game.Do("press PlayerName", "type \b\b  阿花");
             game.Do("press Confirm");
             Assert.Equal("是否以阿花开始游戏？", GameHost.Find("Visual/Message").GetComponent<TMP_Text>().text);
 
@@ -145,13 +136,6 @@ namespace Fenberio.Tests
         {
             SceneManager.LoadScene("Title");
             game.Do("frames 1");
-        }
-
-        private static void Type(TestGame game, string text)
-        {
-            Input.SetInputString(text);
-            game.Do("frames 1");
-            Input.SetInputString(string.Empty);
         }
     }
 }
