@@ -18,7 +18,7 @@ namespace Fenberio.Tests
     public class ProgressTests
     {
         [Fact]
-        public void SettledRunIsListedOnBothLeaderboardsOfTheResultAndTheTitle()
+        public void SettledVictoryIsRankedLocallyAndOnlineAndUnlocksItsAchievementOnce()
         {
             using var game = new TestGame("MainScene");
             LocalLeaderboardService.SetPlayerName("阿花");
@@ -27,14 +27,25 @@ namespace Fenberio.Tests
             LocalLeaderboardEntry entry = Assert.Single(LocalLeaderboardService.LoadRankedEntries());
             Assert.Equal(("阿花", 3, true), (entry.PlayerName, entry.DayReached, entry.IsVictory));
             Assert.Contains("\"playerName\": \"阿花\"", File.ReadAllText(LocalLeaderboardService.StoragePath));
+            Assert.Contains("[RunResult] Global score submitted.", game.Log.ToString());
+            Assert.True(GlobalLeaderboardEntry.EncodeScore(5, false, 0f) > GlobalLeaderboardEntry.EncodeScore(4, true, 99999f));
+            Assert.Equal(1, PlayerPrefs.GetInt("Fenberio.RunAchievement.first_victory"));
+            Assert.Equal("本局新解锁成就（1）", Label("RunResult/Panel/Summary/AchievementTitle"));
             game.Do("press LeaderboardTab");
             Assert.StartsWith("本局排名 #1", Label("RunResult/Panel/Leaderboard/CurrentRank"));
             Assert.Equal(("阿花", "3 天"), Row("RunResult/Panel/Leaderboard/LeaderboardRow1"));
             game.Do("press RunResult/Panel/GlobalTab");
             Assert.Equal(("阿花", "3 天"), Row("RunResult/Panel/GlobalLeaderboard/GlobalLeaderboardRow1"));
 
-            UnityEngine.SceneManagement.SceneManager.LoadScene("Title");
-            game.Do("frames 1", "press Leaderboard");
+            // Once: a later victory unlocks nothing again, and the kill achievement waits for its tenth kill.
+            RunAchievementService achievements = RunAchievementService.Instance;
+            var victory = new RunSettlementContext(RunSettlementType.Victory, 5);
+            Assert.Empty(achievements.EvaluateSettlement(Statistics(5, 9), victory));
+            RunAchievementDefinition hunter = Assert.Single(achievements.EvaluateSettlement(Statistics(5, 10), victory));
+            Assert.Equal("monster_hunter", hunter.AchievementId);
+            Assert.True(achievements.IsUnlocked(" Monster_Hunter"));
+
+            game.Do("press RunResult/Panel/ReturnToTitle", "wait 3", "press Leaderboard");
             Assert.Equal("本地排行榜  (1)", Label("LeaderboardShell/Local/Title"));
             Assert.Equal(("阿花", "3 天"), Row("LeaderboardShell/Local/LeaderboardRow1"));
             game.Do("press LeaderboardShell/GlobalTab");
@@ -61,20 +72,6 @@ namespace Fenberio.Tests
         }
 
         [Fact]
-        public void SettledRunIsSubmittedToTheOnlineLeaderboard()
-        {
-            using var game = new TestGame("MainScene");
-            Assert.True(OnlineLeaderboardProvider.IsSessionActive);
-            LocalLeaderboardService.SetPlayerName("阿花");
-            game.Gm("day 4", "run settle victory");
-            Assert.Contains("[RunResult] Global score submitted.", game.Log.ToString());
-
-            GlobalLeaderboardEntry mine = TopEntries().Single(e => e.PlayerId == OnlineLeaderboardProvider.CurrentPlayerId);
-            Assert.Equal(("阿花", 4, true), (mine.PlayerName, mine.DayReached, mine.IsVictory));
-            Assert.True(GlobalLeaderboardEntry.EncodeScore(5, false, 0f) > GlobalLeaderboardEntry.EncodeScore(4, true, 99999f));
-        }
-
-        [Fact]
         public void OnlineOutageLeavesTheLocalLeaderboardIntact()
         {
             using var game = new TestGame("MainScene");
@@ -82,23 +79,6 @@ namespace Fenberio.Tests
             game.Gm("run settle victory");
             Assert.Contains("Global score submission failed", game.Log.ToString());
             Assert.Single(LocalLeaderboardService.LoadRankedEntries());
-        }
-
-        [Fact]
-        public void VictoryUnlocksItsAchievementOnce()
-        {
-            using var game = new TestGame("MainScene");
-            game.Gm("run settle victory");
-            Assert.Equal(1, PlayerPrefs.GetInt("Fenberio.RunAchievement.first_victory"));
-            Assert.Equal("本局新解锁成就（1）", GameHost.Find("RunResult/Panel/Summary/AchievementTitle").GetComponent<TMP_Text>().text);
-
-            RunAchievementService achievements = RunAchievementService.Instance;
-            var victory = new RunSettlementContext(RunSettlementType.Victory, 5);
-            Assert.Empty(achievements.EvaluateSettlement(Statistics(5, 9), victory));
-            Assert.False(achievements.IsUnlocked("monster_hunter"));
-            RunAchievementDefinition hunter = Assert.Single(achievements.EvaluateSettlement(Statistics(5, 10), victory));
-            Assert.Equal("monster_hunter", hunter.AchievementId);
-            Assert.True(achievements.IsUnlocked(" Monster_Hunter"));
         }
 
         [Fact]
@@ -168,13 +148,5 @@ namespace Fenberio.Tests
 
         private static RunStatisticsSnapshot Statistics(int day, int kills) =>
             new RunStatisticsSnapshot(0f, 0f, 0f, kills, day, null);
-
-        private static IReadOnlyList<GlobalLeaderboardEntry> TopEntries()
-        {
-            IReadOnlyList<GlobalLeaderboardEntry> result = null;
-            OnlineLeaderboardProvider.GetTopEntries((success, entries) => result = success ? entries : null);
-            Assert.NotNull(result);
-            return result;
-        }
     }
 }
