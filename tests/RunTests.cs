@@ -6,11 +6,13 @@ using Fenberio.Combat;
 using Fenberio.Core;
 using Fenberio.Economy;
 using Fenberio.Events;
+using Fenberio.Farming;
 using Fenberio.Gameplay;
 using Fenberio.Inventory;
 using Fenberio.World;
 using UnityEngine;
 using Xunit;
+using static Fenberio.Tests.FarmingTests;
 
 namespace Fenberio.Tests
 {
@@ -45,10 +47,13 @@ namespace Fenberio.Tests
             Assert.All(planned, e => Assert.Contains(e, WorldEventSystem.Instance.ActiveEvents));
 
             game.Gm("event Treasure on");
-            Assert.Contains(WorldEventSystem.Instance.ActiveEvents, e => e.EventId == "treasure");
-            Assert.Contains(Object.FindObjectsOfType<TreasureChest>(), c => c.name.Contains("Clone"));
+            WorldEventDefinition treasure = Assert.Single(WorldEventSystem.Instance.ActiveEvents, e => e.EventId == "treasure");
+            TreasureChest chest = Assert.Single(Object.FindObjectsOfType<TreasureChest>(), c => c.ActiveEvent == treasure);
+            Assert.Same(treasure.TreasureChestContent, chest.RuntimeContent);
+            Assert.True(chest.IsArriving);
             game.Gm("event Treasure off");
             Assert.DoesNotContain(WorldEventSystem.Instance.ActiveEvents, e => e.EventId == "treasure");
+            Assert.True(chest == null);
         }
 
         [Fact]
@@ -93,18 +98,70 @@ namespace Fenberio.Tests
         }
 
         [Fact]
-        public void PlayerAttacksKillAnEnemyThatDropsLoot()
+        public void InClickToAttackModeClicksSwingTheWeaponAndTheKillDropsItsCoins()
         {
             using var game = TestGame.InFarm();
+            game.Do("key Escape", "press Main/Settings", "press SettingsPage/AutomaticAttack", "key Escape", "key Escape");
+            game.Gm("GetItem tennis_racket");
+            Select(game, "tennis_racket");
             CharacterInventory player = NewRun.Player;
-            game.Gm("SpawnEnemy slime 1");
-            CharacterNightEnemyAI enemy = CharacterNightEnemyAI.AllAlive.Single();
-            enemy.transform.position = player.transform.position + Vector3.back;
             int coins = player.Coins;
-            for (int i = 0; i < 12 && enemy != null && enemy.IsAlive; i++) game.Do("key Space", "wait 0.6");
-            Assert.True(enemy == null || !enemy.IsAlive);
-            game.Do("wait 2");
-            Assert.True(Object.FindObjectsOfType<WorldPickup>().Length > 0 || player.Coins > coins);
+            CharacterNightEnemyAI slime = EnemiesAtNight(game, "slime 1", player.transform.position + Vector3.back).Single();
+            game.Do("wait 0.5");
+            Assert.Equal(slime.CharacterHealth.MaxHealth, slime.CharacterHealth.Health);
+
+            Vector3 at = Camera.main.WorldToScreenPoint(slime.transform.position);
+            for (int i = 0; i < 12 && slime != null; i++) game.Do($"click {(int)at.x} {(int)at.y}", "wait 0.5");
+            Assert.True(slime == null);
+            game.Do("wait 0.5");
+            EnemyDefinition definition = Resources.Load<EnemyDefinition>("Enemies/Slime");
+            Assert.InRange(player.Coins - coins, definition.MinimumDropCoins, definition.MaximumDropCoins);
+        }
+
+        [Fact]
+        public void TheAutoAttackTakesUpTheWeaponAndStrikesAnEnemyInItsReach()
+        {
+            using var game = TestGame.InFarm();
+            game.Gm("GetItem tennis_racket");
+            CharacterInventory player = NewRun.Player;
+            Assert.Equal("hoe", player.SelectedStack.Item.ItemId);
+            CharacterNightEnemyAI slime = EnemiesAtNight(game, "slime 1", player.transform.position + Vector3.back).Single();
+            game.Do("wait 3.5");
+            Assert.Equal("tennis_racket", player.SelectedStack.Item.ItemId);
+            Assert.True(slime == null);
+        }
+
+        [Fact]
+        public void AThornPeasAbilityKillsAnEnemyAtNight()
+        {
+            using var game = TestGame.InFarm();
+            StepIn(game);
+            Select(game, "hoe");
+            game.Do("hold F 1");
+            game.Gm("PlantAll thorn_pea");
+            PlantInstance pea = Object.FindObjectOfType<PlantInstance>();
+            CharacterNightEnemyAI slime = EnemiesAtNight(game, "slime 1", pea.transform.position + new Vector3(0.6f, 0f, -0.3f)).Single();
+            game.Do("wait 4.5");
+            Assert.True(slime == null);
+            RunStatisticsSnapshot statistics = RunStatistics.Instance.Capture(1);
+            Assert.Equal(6f, statistics.GetPlantDamage("thorn_pea"));
+            Assert.Equal(1, statistics.EnemiesDefeated);
+        }
+
+        [Fact]
+        public void AKilledPlayerIsASpiritThroughTheCountdownAndRespawnsWithFullHealth()
+        {
+            using var game = TestGame.InFarm();
+            var respawn = NewRun.Player.GetComponent<CharacterRespawn>();
+            EnemiesAtNight(game, "brute 5", respawn.transform.position + Vector3.back);
+            game.Do("wait 3");
+            Assert.True(respawn.IsSpirit);
+            Assert.Equal("2", GameHostFind("Respawn/Countdown").GetComponent<TMPro.TMP_Text>().text);
+
+            game.Do("wait 2.5");
+            Assert.True(respawn.IsAlive);
+            Assert.Equal(respawn.MaxHealth, respawn.Health);
+            Assert.Null(GameHostFind("Respawn/Countdown"));
         }
 
         [Fact]
@@ -124,7 +181,8 @@ namespace Fenberio.Tests
         public void DawnPaysTheNightRewardAndCollectsTheLoan()
         {
             using var game = TestGame.InFarm();
-            PassNight(game, day: 3, coins: 10);
+            game.Gm("day 3", "coins 10");
+            NewRun.PassNight(game);
             Assert.Equal(4, TimeController.Instance.DayIndex);
             Assert.Equal(3, EconomyController.Instance.LastNightReward);
             Assert.True(EconomyController.Instance.LastLoanPaid);
@@ -153,7 +211,8 @@ namespace Fenberio.Tests
         public void LoanDefaultEndsTheRunInFailure()
         {
             using var game = TestGame.InFarm();
-            PassNight(game, day: 3, coins: 0);
+            game.Gm("day 3", "coins 0");
+            NewRun.PassNight(game);
             Assert.False(EconomyController.Instance.LastLoanPaid);
             Assert.Equal(RunSettlementType.LoanDefault, RunDirector.Instance.LastSettlement.Type);
             game.Do("wait 1");
@@ -164,7 +223,8 @@ namespace Fenberio.Tests
         public void SurvivingTheLastNightSettlesAVictory()
         {
             using var game = TestGame.InFarm();
-            PassNight(game, day: 5, coins: 20);
+            game.Gm("day 5", "coins 20");
+            NewRun.PassNight(game);
             Assert.Equal(RunSettlementType.Victory, RunDirector.Instance.LastSettlement.Type);
             game.Do("wait 2");
             Assert.Contains("你完成了第 5 天", game.Screen());
@@ -173,6 +233,19 @@ namespace Fenberio.Tests
             game.Do("press RunResult/Panel/ContinueEndless", "wait 1");
             Assert.True(RunDirector.Instance.IsEndless);
             Assert.Null(GameHostFind("RunResult/Panel"));
+        }
+
+        [Fact]
+        public void RestartOnTheRunResultStartsAFreshRun()
+        {
+            using var game = TestGame.InFarm();
+            game.Gm("day 3", "run settle victory");
+            Assert.Equal(0f, Time.timeScale);
+            game.Do("press RunResult/Panel/Restart", "wait 3");
+            Assert.Equal("MainScene", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            Assert.Equal(1, TimeController.Instance.DayIndex);
+            Assert.Null(GameHostFind("RunResult/Panel"));
+            Assert.Equal(1f, Time.timeScale);
         }
 
         [Fact]
@@ -189,15 +262,13 @@ namespace Fenberio.Tests
 
         private static GameObject GameHostFind(string path) => Fenberio.Host.GameHost.Find(path);
 
-        /// <summary>Sets the calendar day and runs its night from dusk to dawn through the clock.</summary>
-        private static void PassNight(TestGame game, int day, int coins)
+        /// <summary>Night falls and the enemies the GM console spawns stand at the point.</summary>
+        private static CharacterNightEnemyAI[] EnemiesAtNight(TestGame game, string enemies, Vector3 at)
         {
-            game.Gm("day " + day);
-            game.Gm("time 17.95");
-            game.Do("wait 0.5");
-            game.Gm("coins " + coins);
-            game.Gm("time 5.95");
-            game.Do("wait 0.5");
+            game.Gm("time 19", "SpawnEnemy " + enemies);
+            CharacterNightEnemyAI[] spawned = CharacterNightEnemyAI.AllAlive.ToArray();
+            foreach (CharacterNightEnemyAI enemy in spawned) enemy.transform.position = at;
+            return spawned;
         }
     }
 
