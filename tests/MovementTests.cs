@@ -24,6 +24,16 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void AClickOnTheGroundWalksThePlayerThere()
+        {
+            using var game = TestGame.InFarm();
+            var target = new Vector3(3f, 0f, -4f);
+            Vector3 at = Camera.main.WorldToScreenPoint(target);
+            game.Do("key Alpha0", $"click {(int)at.x} {(int)at.y}", "wait 1.5");
+            Assert.InRange(Vector3.Distance(target, Player.position), 0f, 0.15f);
+        }
+
+        [Fact]
         public void AutomaticWateringWalksAroundAFenceToTheDryField()
         {
             using var game = TestGame.InFarm();
