@@ -22,11 +22,9 @@ namespace Fenberio.Tests
             game.Do("scroll 1", "wait 0.5");
             Assert.True(follow.GetZoomNormalized() > zoom);
 
-            Input.SetKey(KeyCode.H, true);
-            game.Do("wait 0.5");
+            game.Do("down H", "wait 0.5");
             Assert.Equal("Home", follow.ActiveFollowTarget.name);
-            Input.SetKey(KeyCode.H, false);
-            game.Do("wait 0.5");
+            game.Do("up H", "wait 0.5");
             Assert.NotEqual("Home", follow.ActiveFollowTarget.name);
 
             bool grid = WorldDashedGridOverlay.IsVisible;
