@@ -2,13 +2,12 @@ using Fenberio.Host;
 using Fenberio.UI;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 using static Fenberio.Tests.FarmingTests;
 
 namespace Fenberio.Tests
 {
-    /// <summary>Job 45: what the HUD tells the player.</summary>
+    /// <summary>Job 45: what the HUD tells the player; job 44: a mobile button.</summary>
     public class HudTests
     {
         private static string Label(string path) => GameHost.Find(path).GetComponent<TMP_Text>().text;
@@ -39,14 +38,14 @@ namespace Fenberio.Tests
         public void RightClickOnAHotbarSlotTogglesTheItemDetails()
         {
             using var game = TestGame.InFarm();
-            GameObject slot = GameHost.Find("Hotbar/Slot1");
+            var slot = (RectTransform)GameHost.Find("Hotbar/Slot1").transform;
             var details = Object.FindObjectOfType<WorldHoverDetailsView>();
 
-            RightClick(game, slot);
+            RightClick(game, slot.TransformPoint(slot.rect.center));
             Assert.True(details.PanelRoot.gameObject.activeInHierarchy);
             Assert.Equal("锄头", Label("DetailsPanel/Title"));
 
-            RightClick(game, slot);
+            RightClick(game, slot.TransformPoint(slot.rect.center));
             Assert.False(details.PanelRoot.gameObject.activeInHierarchy);
         }
 
@@ -56,27 +55,26 @@ namespace Fenberio.Tests
             using var game = TestGame.InFarm();
             Fenberio.Farming.PlantInstance plant = TillAndPlant(game);
 
-            RightClickInWorld(game, GameObject.Find("QuestBoard").transform.position);
+            RightClick(game, Camera.main.WorldToScreenPoint(GameObject.Find("QuestBoard").transform.position));
             Assert.Equal("告示板任务", Label("DetailsPanel/Title"));
 
-            RightClickInWorld(game, plant.transform.position);
+            RightClick(game, Camera.main.WorldToScreenPoint(plant.transform.position));
             Assert.Equal("萝卜", Label("DetailsPanel/Title"));
         }
 
-        /// <summary>The mouse moved over the world point and the right button (KeyCode Mouse1) pressed there.</summary>
-        private static void RightClickInWorld(TestGame game, Vector3 point)
+        [Fact]
+        public void TheMobileRotateButtonTurnsTheCamera()
         {
-            Vector3 screen = Camera.main.WorldToScreenPoint(point);
-            game.Do(System.FormattableString.Invariant($"mouse {screen.x:0} {screen.y:0}"), "key Mouse1");
+            using var game = TestGame.InFarm();
+            var follow = Object.FindObjectOfType<Fenberio.Exploration.CameraFollow3D>();
+            float yaw = follow.transform.rotation.eulerAngles.y;
+            game.Gm("joystick on");
+            game.Do("press MobileWidget/Controls/RotateLeft", "wait 1");
+            Assert.Equal(45f, Mathf.DeltaAngle(yaw, follow.transform.rotation.eulerAngles.y), 1);
         }
 
-        private static void RightClick(TestGame game, GameObject target)
-        {
-            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right };
-            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerDownHandler);
-            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerUpHandler);
-            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
-            game.Do("frames 3");
-        }
+        /// <summary>The mouse moved to the screen point and the right button (KeyCode Mouse1) pressed there.</summary>
+        private static void RightClick(TestGame game, Vector3 screen) =>
+            game.Do(System.FormattableString.Invariant($"mouse {screen.x:0} {screen.y:0}"), "key Mouse1");
     }
 }
