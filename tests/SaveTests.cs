@@ -4,7 +4,6 @@ using Fenberio.Core;
 using Fenberio.Gameplay;
 using Fenberio.Inventory;
 using Fenberio.Tutorials;
-using Fenberio.UI;
 using Fenberio.World;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -26,8 +25,7 @@ namespace Fenberio.Tests
             int coins = Object.FindObjectOfType<CharacterInventory>().Coins;
             Assert.Equal(coins, save.coins);
 
-            SceneTransitionLoader.LoadTitleScene();
-            game.Do("wait 4", "press Continue", "wait 4");
+            game.Do("key Escape", "press ReturnToTitle", "wait 4", "press Continue", "wait 4");
             Assert.Equal("MainScene", SceneManager.GetActiveScene().name);
             Assert.True(RunSaveService.RestoredThisSession);
             Assert.Equal(3, TimeController.Instance.DayIndex);
@@ -48,8 +46,7 @@ namespace Fenberio.Tests
             game.Do("wait 1");
             int water = Assert.Single(RunSaveService.LoadFromFile().ponds).water;
 
-            SceneTransitionLoader.LoadTitleScene();
-            game.Do("wait 4", "press Continue", "wait 4");
+            game.Do("key Escape", "press ReturnToTitle", "wait 4", "press Continue", "wait 4");
             WaterPond restored = Assert.Single(Object.FindObjectsOfType<WaterPond>());
             Assert.Equal(water, restored.CurrentWater);
         }
