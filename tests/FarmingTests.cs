@@ -26,17 +26,32 @@ namespace Fenberio.Tests
             game.Do("key Alpha" + (slot + 1) % 10);
         }
 
-        /// <summary>Walks with the WASD keys, a short press at a time, until within reach of target.</summary>
-        internal static void WalkTo(TestGame game, Vector3 target, float within)
+        /// <summary>Walks with the WASD keys, a short press at a time, until within reach of target (or
+        /// arrived says so). Where a step gets no nearer, it steps aside: the same side until a step does,
+        /// the other side where that one is blocked too.</summary>
+        internal static void WalkTo(TestGame game, Vector3 target, float within, System.Func<bool> arrived = null)
         {
+            string aside = null;
             for (int i = 0; i < 80; i++)
             {
                 Vector3 d = target - PlayerInventory.transform.position;
-                if (new Vector2(d.x, d.z).magnitude <= within) return;
+                float left = new Vector2(d.x, d.z).magnitude;
+                if (left <= within || arrived?.Invoke() == true) return;
                 bool sideways = Mathf.Abs(d.x) > Mathf.Abs(d.z);
                 string key = sideways ? (d.x > 0f ? "D" : "A") : (d.z > 0f ? "W" : "S");
                 float seconds = Mathf.Clamp(Mathf.Abs(sideways ? d.x : d.z) / 3.25f, 0.05f, 0.3f);
                 game.Do(System.FormattableString.Invariant($"hold {key} {seconds:0.00}"));
+                Vector3 from = PlayerInventory.transform.position, e = target - from;
+                // Close by, a short step may overshoot: that is no block.
+                if (left - new Vector2(e.x, e.z).magnitude > 0.02f || left < 0.3f)
+                {
+                    aside = null;
+                    continue;
+                }
+                aside ??= sideways ? (d.z > 0f ? "W" : "S") : (d.x > 0f ? "D" : "A");
+                game.Do("hold " + aside + " 0.3");
+                Vector3 moved = PlayerInventory.transform.position - from;
+                if (Mathf.Abs(aside is "W" or "S" ? moved.z : moved.x) < 0.05f) aside = aside switch { "W" => "S", "S" => "W", "A" => "D", _ => "A" };
             }
         }
 

@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
 using Fenberio.Economy;
 using Fenberio.Events;
+using Fenberio.Exploration;
 using Fenberio.Inventory;
 using Fenberio.World;
 using UnityEngine;
@@ -19,7 +21,8 @@ namespace Fenberio.Tests
             game.Do("wait 1.5");
             CharacterInventory player = NewRun.Player;
             var shop = Object.FindObjectOfType<MerchantShop>();
-            Assert.True(shop.Interact(player.gameObject));
+            // Opened with the fertilizer in hand: the shop sells what the hand holds (below).
+            Interact(game, shop, "Alpha4");
             MerchantOffer first = shop.GetOffer(0);
             int price = shop.GetBuyPrice(0, player), owned = Owned(first.Item);
 
@@ -32,12 +35,11 @@ namespace Fenberio.Tests
             Assert.Equal(20 - price - refresh, player.Coins);
             Assert.Equal(1, shop.RefreshCount);
 
-            game.Do("key Alpha4");
             ItemDefinition sold = player.SelectedStack.Item;
             int held = player.Count(sold), coins = player.Coins;
             game.Do("press SellSelected");
             Assert.Equal(held - 1, player.Count(sold));
-            Assert.True(player.Coins > coins);
+            Assert.Equal(coins + (int)shop.Catalog.GetSellValue(sold), player.Coins);
 
             game.Gm("coins 0");
             MerchantOffer second = shop.GetOffer(1);
@@ -54,7 +56,7 @@ namespace Fenberio.Tests
             game.Gm("event Quest on");
             var board = Object.FindObjectOfType<QuestBoard>();
             QuestDefinition quest = board.OfferedQuest;
-            Assert.True(board.Interact(NewRun.Player.gameObject));
+            Interact(game, board);
             QuestProgress progress = QuestSystem.Instance.GetProgress(quest);
             Assert.Equal(QuestState.Active, progress.State);
             Assert.False(board.HasPendingOffer);
@@ -69,15 +71,22 @@ namespace Fenberio.Tests
         public void AQuestKeptToItsGoalPaysItsReward()
         {
             using var game = TestGame.InFarm();
-            QuestSystem quests = QuestSystem.Instance;
-            QuestDefinition quest = quests.Catalog.Quests.First(q => q.ObjectiveType == QuestObjectiveType.SurviveNight);
-            Assert.True(quests.Accept(quest));
-            int coins = NewRun.Player.Coins, pickups = Object.FindObjectsOfType<WorldPickup>().Length;
+            game.Gm("event Quest on");
+            var board = Object.FindObjectOfType<QuestBoard>();
+            QuestDefinition quest = board.OfferedQuest;
+            Interact(game, board);
+            int coins = NewRun.Player.Coins;
+            // The quest the board offers on this seed: a day and its night without the player hurt.
+            Assert.Equal(QuestObjectiveType.PlayerUndamagedDays, quest.ObjectiveType);
             NewRun.PassNight(game);
             game.Do("wait 1");
-            Assert.Equal(QuestState.Completed, quests.GetProgress(quest).State);
-            int withNightReward = coins + EconomyController.Instance.LastNightReward;
-            Assert.True(Object.FindObjectsOfType<WorldPickup>().Length > pickups || NewRun.Player.Coins > withNightReward);
+            QuestProgress progress = QuestSystem.Instance.GetProgress(quest);
+            Assert.Equal(QuestState.Completed, progress.State);
+            // Its coins burst out of the board; the player walks up to any that land out of reach.
+            foreach (WorldPickup coin in Object.FindObjectsOfType<WorldPickup>()) FarmingTests.WalkTo(game, coin.transform.position, 1f);
+            game.Do("wait 0.5");
+            Assert.InRange(progress.RewardCoins, quest.RewardMinimumCoins, quest.RewardMaximumCoins);
+            Assert.Equal(coins + EconomyController.Instance.LastNightReward + progress.RewardCoins, NewRun.Player.Coins);
         }
 
         [Fact]
@@ -88,11 +97,16 @@ namespace Fenberio.Tests
             game.Gm("event Treasure on");
             game.Do("wait 4");
             var chest = Object.FindObjectsOfType<TreasureChest>().First(c => c.CanInteract(player.gameObject));
-            int coins = player.Coins, items = Total(player), pickups = Object.FindObjectsOfType<WorldPickup>().Length;
-            Assert.True(chest.Interact(player.gameObject));
-            Assert.False(chest.Interact(player.gameObject));
-            game.Do("wait 3");
-            Assert.True(player.Coins + Total(player) + Object.FindObjectsOfType<WorldPickup>().Length > coins + items + pickups);
+            // What it will drop, rolled once and kept: coins are drawn in, items land beside it.
+            var rolls = new List<TreasureChestRewardRoll>();
+            chest.RollRewards(rolls);
+            int coins = player.Coins + rolls.Where(r => r.Type == TreasureChestRewardType.Coins).Sum(r => r.Amount);
+            Interact(game, chest);
+            // A second press once it opens finds nothing more to open.
+            game.Do("wait 0.5", "key F", "wait 3");
+            Assert.Equal(coins, player.Coins);
+            foreach (TreasureChestRewardRoll roll in rolls.Where(r => r.Type == TreasureChestRewardType.Item))
+                Assert.Equal(roll.Amount, Lying(roll.Item));
         }
 
         [Fact]
@@ -101,14 +115,13 @@ namespace Fenberio.Tests
             using var game = TestGame.InFarm();
             CharacterInventory player = NewRun.Player;
             var well = Object.FindObjectOfType<WishingWellOffering>();
-            game.Do("key Alpha0");
-            Assert.False(well.Interact(player.gameObject));
-
-            game.Do("key Alpha4");
-            ItemDefinition offered = player.SelectedStack.Item;
+            ItemDefinition offered = player.Hotbar.GetSlot(3).Item;
             int before = player.Count(offered);
-            Assert.True(well.Interact(player.gameObject));
+            Interact(game, well, "Alpha4");
             Assert.Equal(before - 1, player.Count(offered));
+            Assert.Equal(1, well.OfferingCount);
+
+            game.Do("key Alpha0", "key F", "wait 0.5");
             Assert.Equal(1, well.OfferingCount);
         }
 
@@ -118,18 +131,34 @@ namespace Fenberio.Tests
             using var game = TestGame.InFarm();
             CharacterInventory player = NewRun.Player;
             game.Gm("event river_god on");
-            game.Do("wait 3", "key Alpha4");
+            game.Do("wait 3");
             var god = Object.FindObjectOfType<RiverGodExchange>();
-            ItemDefinition offered = player.SelectedStack.Item;
-            int before = player.Count(offered), pickups = Object.FindObjectsOfType<WorldPickup>().Length, items = Total(player);
-            Assert.True(god.Interact(player.gameObject));
+            RandomItemRewardRoll reward = default;
+            god.Exchanged += (_, roll) => reward = roll;
+            ItemDefinition offered = player.Hotbar.GetSlot(3).Item;
+            int before = player.Count(offered);
+            Interact(game, god, "Alpha4");
+            game.Do("wait 0.5");
             Assert.Equal(before - 1, player.Count(offered));
-            game.Do("wait 2");
-            Assert.True(Object.FindObjectsOfType<WorldPickup>().Length > pickups || Total(player) >= items);
-            Assert.False(god.Interact(player.gameObject));
+            // The roll lands at its feet, and the god leaves with what it took.
+            Assert.NotNull(reward.Item);
+            Assert.Equal(reward.Amount, Lying(reward.Item));
+            Assert.True(god == null);
         }
 
-        private static int Total(CharacterInventory p) => Enumerable.Range(0, p.Hotbar.SlotCount).Sum(i => p.Hotbar.GetSlot(i)?.Amount ?? 0);
+        /// <summary>With the hotbar slot of that key in hand (empty: 0), walks up to the object until F's prompt
+        /// is its own (round anything that stands nearer), and presses F.</summary>
+        private static void Interact(TestGame game, Component target, string slotKey = "Alpha0")
+        {
+            var interaction = NewRun.Player.GetComponent<CharacterInteraction>();
+            game.Do("key " + slotKey);
+            FarmingTests.WalkTo(game, target.transform.position, 0f, () => ReferenceEquals(interaction.NearestInteractable, target));
+            game.Do("key F", "wait 0.5");
+        }
+
+        /// <summary>How many of the item lie on the ground as drops.</summary>
+        private static int Lying(ItemDefinition item) =>
+            Object.FindObjectsOfType<WorldPickup>().Where(p => p.Item == item).Sum(p => p.Amount);
 
         internal static int Owned(ItemDefinition item) =>
             NewRun.Player.Count(item) + Object.FindObjectOfType<HomeStorage>().Seeds.Count(item);
