@@ -5,6 +5,7 @@ using Fenberio.Inventory;
 using Fenberio.UI;
 using UnityEngine;
 using Xunit;
+using static Fenberio.Tests.FarmingTests;
 
 namespace Fenberio.Tests
 {
@@ -29,8 +30,9 @@ namespace Fenberio.Tests
 
             ItemDefinition hybrid = result.Item;
             int expected = NewRun.Player.Hotbar.Count(hybrid) + result.Amount;
-            panel.QuickTransferResult(0);
+            game.Do("down LeftShift", "press Hybridization/Result/Seed", "up LeftShift");
             Assert.Equal(expected, NewRun.Player.Hotbar.Count(hybrid));
+            Assert.True(panel.ResultOutput.GetSlot(0).IsEmpty);
         }
 
         [Fact]
@@ -44,7 +46,7 @@ namespace Fenberio.Tests
             game.Do("press Hybridization/Hybridize", "wait 1");
 
             Assert.False(panel.HasPendingResult);
-            Assert.True(panel.ResultOutput.GetSlot(0) == null || panel.ResultOutput.GetSlot(0).IsEmpty);
+            Assert.True(panel.ResultOutput.GetSlot(0).IsEmpty);
             Assert.Equal(3, panel.LeftInput.AllocationLimit);
             Assert.Equal(3, panel.RightInput.AllocationLimit);
             Assert.Contains("还差 1 粒", game.Screen());
@@ -68,13 +70,6 @@ namespace Fenberio.Tests
             Assert.Single(PlantInstance.All, p => p.GetComponent<PlantGraftRuntime>()?.Grafts.Count > 0);
             Assert.Equal(0, NewRun.Player.CountByKind(ItemKind.GraftingTool));
             Assert.Single(PlantInstance.All);
-        }
-
-        private static void Select(TestGame game, string itemId)
-        {
-            InventoryContainer hotbar = NewRun.Player.Hotbar;
-            int slot = Enumerable.Range(0, 10).First(i => !hotbar.GetSlot(i).IsEmpty && hotbar.GetSlot(i).Item.ItemId == itemId);
-            game.Do("key Alpha" + (slot + 1) % 10);
         }
 
         /// <summary>A new run with the home panel opened from the HUD.</summary>
