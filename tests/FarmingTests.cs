@@ -125,35 +125,27 @@ namespace Fenberio.Tests
         }
 
         [Fact]
-        public void FertilizerGrowsThePlant()
+        public void AFertilizedPlantMaturesAndItsHarvestPaysCoinsAndSeedsThroughItsDrops()
         {
             using var game = TestGame.InFarm();
             PlantInstance plant = TillAndPlant(game);
             int fertilizer = Count("fertilizer");
             Select(game, "fertilizer");
             game.Do("key F", "wait 1.2");
-            Assert.NotEqual(PlantStage.Seed, plant.Stage);
-            Assert.Equal(fertilizer - 1, Count("fertilizer"));
-        }
-
-        [Fact]
-        public void HarvestingAMaturePlantPaysCoinsAndSeedsThroughItsDrops()
-        {
-            using var game = TestGame.InFarm();
-            TillAndPlant(game);
-            Select(game, "fertilizer");
-            game.Do("key F", "wait 1.2");
-            PlantInstance plant = Object.FindObjectOfType<PlantInstance>();
             Assert.True(plant.IsMature);
+            Assert.Equal(fertilizer - 1, Count("fertilizer"));
             int reward = plant.CurrentHarvestCoinReward;
             int coins = PlayerInventory.Coins;
-            int seeds = Count("seed.turnip");
+            int seeds = Count("seed.turnip"), dropped = 0;
+            plant.Harvested += (_, _, seedDrops, _) => dropped = seedDrops;
 
             game.Do("key Alpha0", "hold F 1", "wait 2");
             Assert.True(plant == null);
             Assert.Equal(0, Plots[0].PlantCount);
             Assert.Equal(coins + reward, PlayerInventory.Coins);
-            Assert.True(Count("seed.turnip") > seeds);
+            // The drop table: 1, 2 or 3 seeds.
+            Assert.InRange(dropped, 1, 3);
+            Assert.Equal(seeds + dropped, Count("seed.turnip"));
             Assert.Empty(Object.FindObjectsOfType<WorldPickup>());
         }
 
@@ -186,7 +178,7 @@ namespace Fenberio.Tests
             WalkTo(game, wild.transform.position, 0.6f);
             game.Do("key Alpha0", "hold F 1.5", "wait 1.5");
             Assert.True(Count(seed) > seeds);
-            Assert.False(wild != null && wild.GetComponent<GatherableObject>().IsGatherAvailable);
+            Assert.True(wild == null);
         }
 
         [Fact]
@@ -200,10 +192,13 @@ namespace Fenberio.Tests
             int seeds = TradeTests.Owned(seed);
             Vector3 at = Camera.main.WorldToScreenPoint(wild.transform.position);
             string click = $"click {(int)at.x} {(int)at.y}";
+            var auto = PlayerInventory.GetComponent<CharacterAutoGatherController>();
             // The run goes on to the pond and the trees; with the bag full it stores what it gathered at home.
-            game.Do("key Alpha0", click, click, "wait 40");
+            game.Do("key Alpha0", click, click);
+            for (int second = 0; second < 40 && auto.IsActive; second++) game.Do("wait 1");
+            Assert.False(auto.IsActive);
+            Assert.True(wild == null);
             Assert.True(TradeTests.Owned(seed) > seeds);
-            Assert.False(PlayerInventory.GetComponent<CharacterAutoGatherController>().IsActive);
         }
 
         [Fact]
@@ -216,6 +211,19 @@ namespace Fenberio.Tests
             game.Do("key Alpha0", "hold F 1", "wait 2");
             Assert.Equal(1, Count("wood"));
             Assert.Equal(2, tree.RemainingHarvests);
+        }
+
+        [Fact]
+        public void ADropLyingAheadIsPickedUpByF()
+        {
+            using var game = TestGame.InFarm();
+            game.Do("drag Hotbar/Slot6 1200 400");
+            WorldPickup drop = Assert.Single(Object.FindObjectsOfType<WorldPickup>());
+            Assert.Equal(0, Count("grafting_knife"));
+            WalkTo(game, drop.transform.position, 0.5f);
+            game.Do("key Alpha0", "key F", "wait 1");
+            Assert.True(drop == null);
+            Assert.Equal(1, Count("grafting_knife"));
         }
 
         [Fact]
