@@ -1,4 +1,5 @@
 using System.Linq;
+using Fenberio.Farming;
 using Fenberio.Inventory;
 using UnityEngine;
 using Xunit;
@@ -60,7 +61,19 @@ namespace Fenberio.Tests
             game.Gm("GetItem lucky_coin");
             Assert.Equal(0, Count("lucky_coin"));
             Assert.Contains(PlayerInventory.PersistentPassiveItems.Entries, i => i.Item.ItemId == "lucky_coin");
-            Assert.True(AuxiliaryEquipmentEffects.Resolve(PlayerInventory).HasHarvestBonusCoins);
+
+            StepIn(game);
+            Select(game, "hoe");
+            game.Do("hold F 1", "key Alpha0");
+            int coins = PlayerInventory.Coins, paid = 0;
+            for (int harvest = 0; harvest < 3; harvest++)
+            {
+                game.Gm("PlantAll Turnip");
+                paid += Object.FindObjectOfType<PlantInstance>().CurrentHarvestCoinReward;
+                game.Do("hold F 1", "wait 1");
+            }
+            // The coin's 25 % roll comes up once in these three harvests on this seed: one coin more.
+            Assert.Equal(coins + paid + 1, PlayerInventory.Coins);
         }
     }
 }
