@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin, GUIContent, Event, Font): calls return their inputs; the host clicks buttons by label and reads the drawn texts.
+// Stand-in for UnityEngine's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin, GUIContent, Font): calls return their inputs; the host clicks buttons by label and reads the drawn texts.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -7,61 +7,6 @@ namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
     public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-    internal enum TextClipping { Overflow = 0, Clip = 1 }
-    internal enum ImagePosition { ImageLeft = 0, ImageAbove = 1, ImageOnly = 2, TextOnly = 3 }
-
-    internal enum EventType
-    {
-        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6,
-        Repaint = 7, Layout = 8, DragUpdated = 9, DragPerform = 10, DragExited = 15, Ignore = 11, Used = 12,
-        ValidateCommand = 13, ExecuteCommand = 14, ContextClick = 16, MouseEnterWindow = 20, MouseLeaveWindow = 21
-    }
-
-    [Flags]
-    internal enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
-
-    /// <summary>The event of the current OnGUI pass, made from the frame's input.</summary>
-    internal sealed class Event
-    {
-        internal EventType type { get; set; } = EventType.Repaint;
-        internal KeyCode keyCode { get; set; }
-        internal char character { get; set; }
-        internal Vector2 mousePosition { get; set; }
-        internal int button { get; set; }
-        internal int clickCount { get; set; }
-        internal EventModifiers modifiers { get; set; }
-
-        internal static Event current { get; set; } = new Event();
-
-        /// <summary>The event for a pass: the first key pressed this frame, else a mouse press, else Repaint.</summary>
-        internal static Event FromInput()
-        {
-            var e = new Event();
-            var mouse = Input.mousePosition;
-            e.mousePosition = new Vector2(mouse.x, Screen.height - mouse.y);
-            if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) e.modifiers |= EventModifiers.Shift;
-            if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) e.modifiers |= EventModifiers.Control;
-            if (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)) e.modifiers |= EventModifiers.Alt;
-            for (int b = 0; b < 3; b++)
-            {
-                if (Input.GetMouseButtonDown(b)) { e.type = EventType.MouseDown; e.button = b; e.clickCount = 1; return e; }
-            }
-            foreach (KeyCode key in Enum.GetValues(typeof(KeyCode)))
-            {
-                if (key == KeyCode.None || key >= KeyCode.Mouse0) continue;
-                if (Input.GetKeyDown(key))
-                {
-                    e.type = EventType.KeyDown;
-                    e.keyCode = key;
-                    string typed = Input.inputString;
-                    if (!string.IsNullOrEmpty(typed)) e.character = typed[0];
-                    return e;
-                }
-            }
-            e.type = EventType.Repaint;
-            return e;
-        }
-    }
 
     [Serializable]
     public class GUIContent
@@ -110,8 +55,6 @@ namespace UnityEngine
             alignment = other.alignment;
             wordWrap = other.wordWrap;
             richText = other.richText;
-            clipping = other.clipping;
-            imagePosition = other.imagePosition;
             fixedWidth = other.fixedWidth;
             fixedHeight = other.fixedHeight;
             stretchWidth = other.stretchWidth;
@@ -132,8 +75,6 @@ namespace UnityEngine
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
-        internal TextClipping clipping { get; set; }
-        internal ImagePosition imagePosition { get; set; }
         internal float fixedWidth { get; set; }
         internal float fixedHeight { get; set; }
         internal bool stretchWidth { get; set; } = true;
@@ -212,7 +153,6 @@ namespace UnityEngine
             pendingClick = null;
             nextControlName = null;
             changed = false;
-            Event.current = Event.FromInput();
         }
 
         internal static bool TakeClick(string label)
