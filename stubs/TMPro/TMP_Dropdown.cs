@@ -15,7 +15,6 @@ namespace TMPro
         {
             [SerializeField] private string m_Text;
             [SerializeField] private Sprite m_Image;
-            [SerializeField] private Color m_Color = Color.white;
 
             internal string text { get => m_Text; set => m_Text = value; }
             internal Sprite image { get => m_Image; set => m_Image = value; }
@@ -38,17 +37,12 @@ namespace TMPro
 
         [Serializable]
         public class DropdownEvent : UnityEvent<int> { }
-
-        [SerializeField] private RectTransform m_Template;
         [SerializeField] private TMP_Text m_CaptionText;
         [SerializeField] private Image m_CaptionImage;
         [SerializeField] private Graphic m_Placeholder;
-        [SerializeField] private TMP_Text m_ItemText;
-        [SerializeField] private Image m_ItemImage;
         [SerializeField] private int m_Value;
         [SerializeField] private OptionDataList m_Options = new OptionDataList();
         [SerializeField] private DropdownEvent m_OnValueChanged = new DropdownEvent();
-        [SerializeField] private float m_AlphaFadeSpeed = 0.15f;
         [SerializeField] private bool m_MultiSelect;
 
         private bool m_Expanded;

@@ -28,7 +28,6 @@ namespace TMPro
 
         [NonSerialized] private protected TMP_TextInfo m_textInfo;
         private bool m_layoutDirty = true;
-        private Material m_fontMaterial;
 
         internal bool havePropertiesChanged { get; set; }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.EventSystems event data: BaseEventData, PointerEventData, AxisEventData, RaycastResult.
+// Stand-in for UnityEngine.EventSystems event data: BaseEventData, PointerEventData, RaycastResult.
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
@@ -22,11 +22,6 @@ namespace UnityEngine.EventSystems
         {
             m_EventSystem = eventSystem;
         }
-    }
-
-    internal class AxisEventData : BaseEventData
-    {
-        public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
     }
 
     public class PointerEventData : BaseEventData

@@ -7,7 +7,6 @@ namespace UnityEngine.EventSystems
     public abstract class BaseInputModule : UIBehaviour
     {
         [System.NonSerialized] private protected List<RaycastResult> m_RaycastResultCache = new List<RaycastResult>();
-        [System.NonSerialized] private AxisEventData m_AxisEventData;
         [System.NonSerialized] private BaseEventData m_BaseEventData;
         [System.NonSerialized] private EventSystem m_EventSystem;
 
@@ -189,14 +188,6 @@ namespace UnityEngine.EventSystems
         [System.NonSerialized] private Vector2 m_LastMousePosition;
         [System.NonSerialized] private Vector2 m_MousePosition;
         [System.NonSerialized] private bool m_HasMousePosition;
-
-        [SerializeField] private string m_HorizontalAxis = "Horizontal";
-        [SerializeField] private string m_VerticalAxis = "Vertical";
-        [SerializeField] private string m_SubmitButton = "Submit";
-        [SerializeField] private string m_CancelButton = "Cancel";
-        [SerializeField] private float m_InputActionsPerSecond = 10;
-        [SerializeField] private float m_RepeatDelay = 0.5f;
-        [SerializeField] private bool m_ForceModuleActive;
 
         internal override void UpdateModule()
         {

@@ -34,7 +34,6 @@ namespace UnityEngine.Rendering
     /// <summary>Groups the renderers under it for sorting; keeps its sorting values.</summary>
     public sealed class SortingGroup : Behaviour
     {
-        private int layerId;
     }
 
     /// <summary>A render context handed to the pipeline callbacks; it submits nothing.</summary>
@@ -120,13 +119,8 @@ namespace UnityEngine.Rendering
         public bool active = true;
     }
 
-    internal sealed class VolumeProfile : ScriptableObject
-    {
-    }
-
     public sealed class Volume : Behaviour
     {
-        private VolumeProfile instanceProfile;
 
         public bool isGlobal { get; set; } = true;
         public float weight { get; set; } = 1f;

@@ -103,7 +103,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     internal class Mask : UIBehaviour, ICanvasRaycastFilter
     {
-        [SerializeField] private bool m_ShowMaskGraphic = true;
 
         internal RectTransform rectTransform => transform as RectTransform;
 
@@ -115,7 +114,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour, ICanvasRaycastFilter
     {
-        [SerializeField] private Vector4 m_Padding;
 
         internal RectTransform rectTransform => transform as RectTransform;
 

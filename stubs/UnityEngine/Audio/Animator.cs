@@ -30,9 +30,7 @@ namespace UnityEngine
         private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         private readonly Dictionary<int, int> ints = new Dictionary<int, int>();
         private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
-        private readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
         private RuntimeAnimatorController controller;
-        private int currentState;
 
         public RuntimeAnimatorController runtimeAnimatorController
         {

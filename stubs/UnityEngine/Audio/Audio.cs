@@ -10,12 +10,10 @@ namespace UnityEngine
     /// <summary>A sound's length and format; it holds sample data only when SetData gives it some.</summary>
     public sealed class AudioClip : Object
     {
-        private float[] data;
 
         public AudioClip() { }
 
         internal int samples { get; private set; }
-        internal int channels { get; private set; } = 1;
         internal int frequency { get; private set; } = 44100;
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public AudioDataLoadState loadState { get; private set; } = AudioDataLoadState.Loaded;

@@ -24,8 +24,6 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static int targetFrameRate { get; set; } = -1;
         public static string productName { get; private set; } = Assembly.GetEntryAssembly()?.GetName().Name ?? "";
-        internal static string companyName { get; private set; } = "";
-        internal static string version { get; private set; } = Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "";
 
         /// <summary>Set by Quit(); the host reads it to end its run.</summary>
         public static bool QuitRequested { get; private set; }

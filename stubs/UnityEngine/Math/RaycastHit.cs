@@ -19,11 +19,8 @@ namespace UnityEngine
 
     public partial struct RaycastHit2D
     {
-        private Vector2 m_Centroid;
         private Vector2 m_Point;
-        private Vector2 m_Normal;
         private float m_Distance;
-        private float m_Fraction;
         private Collider2D m_Collider;
 
         public Collider2D collider { get => m_Collider; set => m_Collider = value; }

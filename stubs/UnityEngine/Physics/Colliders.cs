@@ -163,7 +163,6 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
         public float skinWidth { get; set; } = 0.08f;
         internal float minMoveDistance { get; set; } = 0.001f;
-        internal bool isGrounded { get; private set; }
         internal CollisionFlags collisionFlags { get; private set; }
 
         internal override Bounds LocalBounds

@@ -81,7 +81,6 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component
     {
-        private readonly List<Material> materialList = new List<Material>();
         private Color rendererColor = new Color(1f, 1f, 1f, 1f);
 
         public void SetAlpha(float alpha) => rendererColor = new Color(rendererColor.r, rendererColor.g, rendererColor.b, alpha);

@@ -91,10 +91,7 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private static readonly int ColorId = Shader.PropertyToID("_Color");
-        private static readonly int BaseColorId = Shader.PropertyToID("_BaseColor");
         private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
-        private static readonly int BaseMapId = Shader.PropertyToID("_BaseMap");
 
         internal ShaderProperties Properties = new ShaderProperties();
         private int renderQueueOverride = -1;

@@ -18,7 +18,6 @@ namespace UnityEngine
         private bool paused;
         private bool emitting;
         private float startedAt;
-        private int emittedCount;
 
         /// <summary>Every module's values, shared by the module structs handed out.</summary>
         private sealed class Settings

@@ -190,7 +190,6 @@ namespace UnityEngine
     public sealed class SkinnedMeshRenderer : Renderer
     {
         internal Mesh sharedMesh { get; set; }
-        private readonly Dictionary<int, float> blendShapeWeights = new Dictionary<int, float>();
 
         internal override Bounds LocalBoundsCore() => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
     }

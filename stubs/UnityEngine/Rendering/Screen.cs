@@ -26,7 +26,6 @@ namespace UnityEngine
     {
         private static int screenWidth = 1920, screenHeight = 1080;
         private static FullScreenMode mode = FullScreenMode.FullScreenWindow;
-        private static Rect? safeAreaOverride;
 
         public static int width => screenWidth;
         public static int height => screenHeight;
@@ -71,7 +70,6 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
-        private static int level = 0;
         public static int antiAliasing { get; set; }
         public static int particleRaycastBudget { get; set; } = 256;
         public static int pixelLightCount { get; set; } = 4;
@@ -88,7 +86,6 @@ namespace UnityEngine
     {
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; } = CursorLockMode.None;
-        internal static Texture2D CurrentTexture { get; private set; }
     }
 
     /// <summary>Editor gizmos: nothing is drawn.</summary>

@@ -24,7 +24,6 @@ namespace UnityEngine
         [SerializeField] private float[] alphas = new float[0];
         [SerializeField] private TerrainLayer[] layers = new TerrainLayer[0];
         [SerializeField] private int detailRes = 0;
-        [SerializeField] private int detailResPerPatch = 8;
         [SerializeField] private DetailPrototype[] details = new DetailPrototype[0];
         private List<int[]> detailLayers = new List<int[]>();
 

@@ -90,9 +90,6 @@ namespace UnityEngine
         private bool m_MipChain;
         private bool m_Readable = true;
 
-        private static Texture2D s_White;
-        private static Texture2D s_Black;
-
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 
