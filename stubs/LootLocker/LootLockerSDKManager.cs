@@ -26,7 +26,6 @@ namespace LootLocker.Requests
 
         private static readonly Dictionary<string, List<Entry>> boards = new Dictionary<string, List<Entry>>(StringComparer.Ordinal);
         private static long submissionCounter;
-        private static int nextPlayerId = 1;
         private static LootLockerGuestSessionResponse session;
 
         public static void StartGuestSession(Action<LootLockerGuestSessionResponse> onComplete, string forPlayerWithUlid = null)
@@ -51,18 +50,12 @@ namespace LootLocker.Requests
                 seenBefore = session != null && session.player_identifier == identifier;
             }
 
-            int id = session != null && session.player_identifier == identifier ? session.player_id : nextPlayerId++;
             session = new LootLockerGuestSessionResponse
             {
                 success = true,
-                statusCode = 200,
-                session_token = Guid.NewGuid().ToString("N"),
                 player_identifier = identifier,
-                player_id = id,
                 player_ulid = "guest-" + identifier,
                 public_uid = identifier.Length > 8 ? identifier.Substring(0, 8).ToUpperInvariant() : identifier.ToUpperInvariant(),
-                player_name = session?.player_name ?? string.Empty,
-                player_created_at = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
                 seen_before = seenBefore,
             };
             onComplete?.Invoke(session);
@@ -99,15 +92,7 @@ namespace LootLocker.Requests
 
             entry.player = member == session.player_ulid ? CurrentPlayer() : entry.player;
             Sort(board);
-            onComplete?.Invoke(new LootLockerSubmitScoreResponse
-            {
-                success = true,
-                statusCode = 200,
-                member_id = entry.memberId,
-                rank = board.IndexOf(entry) + 1,
-                score = entry.score,
-                metadata = entry.metadata,
-            });
+            onComplete?.Invoke(new LootLockerSubmitScoreResponse { success = true });
         }
 
         /// <summary>Up to count entries ranked after rank `after` (0 = from the top).</summary>
@@ -124,18 +109,10 @@ namespace LootLocker.Requests
             int take = Math.Max(0, Math.Min(count, board.Count - start));
             var items = new LootLockerLeaderboardMember[take];
             for (int i = 0; i < take; i++) items[i] = ToMember(board[start + i], start + i + 1);
-            int end = start + take;
             onComplete?.Invoke(new LootLockerGetScoreListResponse
             {
                 success = true,
-                statusCode = 200,
                 items = items,
-                pagination = new LootLockerPaginationResponse<int>
-                {
-                    total = board.Count,
-                    next_cursor = end < board.Count ? end : 0,
-                    previous_cursor = start > 0 ? Math.Max(0, start - count) : 0,
-                },
             });
         }
 
@@ -151,15 +128,8 @@ namespace LootLocker.Requests
             string member = ResolveMember(memberId);
             List<Entry> board = Board(leaderboardKey);
             int index = board.FindIndex(e => e.memberId == member);
-            var response = new LootLockerGetMemberRankResponse { success = true, statusCode = 200, member_id = member };
-            if (index >= 0)
-            {
-                Entry entry = board[index];
-                response.rank = index + 1;
-                response.score = entry.score;
-                response.metadata = entry.metadata;
-                response.player = entry.player;
-            }
+            var response = new LootLockerGetMemberRankResponse { success = true };
+            if (index >= 0) response.rank = index + 1;
 
             onComplete?.Invoke(response);
         }
@@ -177,10 +147,8 @@ namespace LootLocker.Requests
 
         private static LootLockerPlayer CurrentPlayer() => new LootLockerPlayer
         {
-            id = session.player_id,
             public_uid = session.public_uid,
             ulid = session.player_ulid,
-            name = session.player_name,
         };
 
         private static List<Entry> Board(string key)
@@ -210,7 +178,6 @@ namespace LootLocker.Requests
         private static T Fail<T>(int status, string message) where T : LootLockerResponse, new() => new T
         {
             success = false,
-            statusCode = status,
             errorData = new LootLockerErrorData { code = status.ToString(CultureInfo.InvariantCulture), message = message },
         };
     }
