@@ -166,13 +166,14 @@ namespace Fenberio.Tests
             Assert.Equal(0, Assert.Single(Plots).PlantCount);
         }
 
+        private static WildPlantGatherable NearestMatureWildPlant() => Object.FindObjectsOfType<WildPlantGatherable>().Where(w => w.IsMature)
+            .OrderBy(w => Vector3.Distance(w.transform.position, PlayerInventory.transform.position)).First();
+
         [Fact]
         public void AMatureWildPlantIsGatheredForItsSeeds()
         {
             using var game = TestGame.InFarm();
-            Vector3 start = PlayerInventory.transform.position;
-            WildPlantGatherable wild = Object.FindObjectsOfType<WildPlantGatherable>().Where(w => w.IsMature)
-                .OrderBy(w => Vector3.Distance(w.transform.position, start)).First();
+            WildPlantGatherable wild = NearestMatureWildPlant();
             string seed = wild.Definition.SeedItem.ItemId;
             int seeds = Count(seed);
             WalkTo(game, wild.transform.position, 0.6f);
@@ -185,9 +186,7 @@ namespace Fenberio.Tests
         public void DoubleClickedWildPlantStartsAnAutoGatherThatPassesYoungPlantsAndFinishes()
         {
             using var game = TestGame.InFarm();
-            Vector3 start = PlayerInventory.transform.position;
-            WildPlantGatherable wild = Object.FindObjectsOfType<WildPlantGatherable>().Where(w => w.IsMature)
-                .OrderBy(w => Vector3.Distance(w.transform.position, start)).First();
+            WildPlantGatherable wild = NearestMatureWildPlant();
             ItemDefinition seed = wild.Definition.SeedItem;
             int seeds = TradeTests.Owned(seed);
             Vector3 at = Camera.main.WorldToScreenPoint(wild.transform.position);
