@@ -23,12 +23,18 @@ namespace Fenberio.Host
 
         private GameHost(TextWriter output) { this.output = output; }
 
-        public static GameHost Start(string dataDir, string scene = "Title", TextWriter output = null, int? seed = null)
+        /// <summary>Starts the player; platform (null: the machine's own) and mobileBrowser as Application answers
+        /// them, on a screen of that size (default 1920x1080), windowed in a browser's page.</summary>
+        public static GameHost Start(string dataDir, string scene = "Title", TextWriter output = null, int? seed = null,
+            RuntimePlatform? platform = null, bool mobileBrowser = false, Vector2Int? screen = null)
         {
             var host = new GameHost(output ?? TextWriter.Null);
             Directory.CreateDirectory(dataDir);
             PlayerLoop.Reset();
             Application.SetPersistentDataPath(Path.GetFullPath(dataDir));
+            Application.SetPlatform(platform, mobileBrowser);
+            Vector2Int size = screen ?? new Vector2Int(1920, 1080);
+            Screen.SetResolution(size.x, size.y, platform != RuntimePlatform.WebGLPlayer);
             Debug.SetConsole(null);
             Application.logMessageReceived -= host.PrintLog;
             Application.logMessageReceived += host.PrintLog;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Application and Debug: log routing (logMessageReceived + console), paths the host sets, quit flag.
+// Stand-in for UnityEngine.Application and Debug: log routing (logMessageReceived + console), paths and the platform the host sets, quit flag.
 using System;
 using System.IO;
 using System.Reflection;
@@ -20,6 +20,7 @@ namespace UnityEngine
 
         static string s_PersistentDataPath;
         static RuntimePlatform? s_Platform;
+        static bool s_MobileBrowser;
 
         public static bool isPlaying => true;
         public static int targetFrameRate { get; set; } = -1;
@@ -56,7 +57,16 @@ namespace UnityEngine
                 return RuntimePlatform.LinuxPlayer;
             }
         }
-        public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
+        /// <summary>True on Android and iPhone, and on WebGLPlayer when the browser is a phone's.</summary>
+        public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer
+            || platform == RuntimePlatform.WebGLPlayer && s_MobileBrowser;
+
+        /// <summary>Host: the player platform (null: the machine's own), and whether a WebGLPlayer runs in a phone's browser.</summary>
+        public static void SetPlatform(RuntimePlatform? player, bool mobileBrowser)
+        {
+            s_Platform = player;
+            s_MobileBrowser = mobileBrowser;
+        }
 
         public static event LogCallback logMessageReceived;
 
