@@ -164,12 +164,43 @@ namespace Fenberio.Host
             Canvas hud = Hud(spawnPoint);
             Canvas panels = Panels();
             Canvas flows = Flows(spawnPoint);
+            Canvas overlay = PortraitOverlay();
 
             systems.SetActive(true);
             world.SetActive(true);
             hud.gameObject.SetActive(true);
             panels.gameObject.SetActive(true);
             flows.gameObject.SetActive(true);
+            overlay.gameObject.SetActive(true);
+        }
+
+        /// <summary>
+        /// A phone browser's ask for landscape and fullscreen, above every other canvas: the rotate
+        /// warning with its phone image and the fullscreen prompt, both hidden until the overlay shows them.
+        /// </summary>
+        private static Canvas PortraitOverlay()
+        {
+            Canvas canvas = Canvas("MobileWebGLPortraitOverlay", 100);
+            canvas.gameObject.SetActive(false);
+            var overlay = canvas.gameObject.AddComponent<MobileWebGLPortraitOverlay>();
+            RectTransform warning = Panel(canvas.transform, "PortraitWarning", true);
+            Place((RectTransform)Text(warning, "Message", "请将手机横屏").transform, 0.2f, 0.6f, 0.8f, 0.8f);
+            RectTransform phone = (RectTransform)Image(warning, "Phone").transform;
+            Place(phone, 0.4f, 0.3f, 0.6f, 0.55f);
+            RectTransform prompt = Panel(canvas.transform, "FullscreenPrompt", true);
+            Place((RectTransform)Text(prompt, "Message", "进入全屏开始游戏").transform, 0.2f, 0.6f, 0.8f, 0.8f);
+            Button confirm = Button(prompt, "Confirm", "全屏");
+            Place((RectTransform)confirm.transform, 0.3f, 0.3f, 0.48f, 0.4f);
+            Button cancel = Button(prompt, "Cancel", "取消");
+            Place((RectTransform)cancel.transform, 0.52f, 0.3f, 0.7f, 0.4f);
+            Set(overlay, "panelPortraitWarning", warning.gameObject);
+            Set(overlay, "panelFullscreenPrompt", prompt.gameObject);
+            Set(overlay, "phoneImageRect", phone);
+            Set(overlay, "confirmFullscreenButton", confirm);
+            Set(overlay, "cancelFullscreenButton", cancel);
+            warning.gameObject.SetActive(false);
+            prompt.gameObject.SetActive(false);
+            return canvas;
         }
 
         /// <summary>A square resource placement polygon around the origin.</summary>
@@ -379,23 +410,37 @@ namespace Fenberio.Host
             EntryButton(entries, "HybridizationButton", "杂交", HudPanelEntryButton.PanelTarget.Hybridization);
             EntryButton(entries, "PauseButton", "菜单", HudPanelEntryButton.PanelTarget.PauseMenu);
 
-            // The on-screen controls of touch platforms (tagged for PlatformBootstrap, hidden on
-            // desktop until the joystick is switched on).
-            RectTransform mobile = Region(root, "MobileWidget", 0.0f, 0.0f, 0.25f, 0.3f);
+            // The on-screen controls of touch platforms, tagged for PlatformBootstrap (shown at the first
+            // gameplay-ready on a mobile platform, or by the GM's joystick switch), each a child of the
+            // tag's root as photo mode looks them up: the stick bottom left with the camera buttons
+            // beside it, the actions bottom right; the photo buttons show in photo mode only.
+            RectTransform mobile = Panel(root, "MobileWidget");
             mobile.gameObject.tag = "MobileWidget";
-            RectTransform controls = Panel(mobile, "Controls");
-            controls.gameObject.AddComponent<MobileControlsController>();
-            RectTransform stick = Panel(controls, "Joystick", true);
+            mobile.gameObject.AddComponent<MobileControlsController>();
+            RectTransform stick = Panel(mobile, "Joystick", true);
             var joystick = stick.gameObject.AddComponent<Joystick>();
             Set(joystick, "background", stick);
             Set(joystick, "handle", (RectTransform)Image(stick, "Handle").transform);
-            // The stick on the left half, the buttons one above another on the right.
-            Place(stick, 0f, 0f, 0.5f, 1f);
-            MobileButton(controls, "Attack", "攻击", MobileButtonInput.ButtonType.Attack, 0);
-            MobileButton(controls, "Interact", "交互", MobileButtonInput.ButtonType.Interact, 1);
-            MobileButton(controls, "RotateLeft", "左转", MobileButtonInput.ButtonType.RotateLeft, 2);
-            MobileButton(controls, "RotateRight", "右转", MobileButtonInput.ButtonType.RotateRight, 3);
-            MobileButton(controls, "FocusHome", "回家", MobileButtonInput.ButtonType.FocusHome, 4);
+            Place(stick, 0f, 0f, 0.13f, 0.3f);
+            MobileButton(mobile, "RotateLeft", "左转", MobileButtonInput.ButtonType.RotateLeft, 0.13f, 0.2f);
+            MobileButton(mobile, "RotateRight", "右转", MobileButtonInput.ButtonType.RotateRight, 0.19f, 0.2f);
+            MobileButtonInput followMode = MobileButton(mobile, "ToggleCameraFollowMode", "镜头", MobileButtonInput.ButtonType.ToggleCameraFollowMode, 0.13f, 0.1f);
+            Set(followMode, "lockedModeSprite", Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero, 1f));
+            Set(followMode, "freeLookModeSprite", Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero, 1f));
+            // The zoom slider above the camera buttons, hidden until its button slides it in.
+            Slider zoom = Slider(mobile, "CameraZoomSlider");
+            zoom.gameObject.AddComponent<CameraZoomSliderBinding>();
+            zoom.gameObject.AddComponent<CanvasGroup>();
+            Place((RectTransform)zoom.transform, 0.13f, 0.3f, 0.25f, 0.35f);
+            zoom.gameObject.SetActive(false);
+            Set(MobileButton(mobile, "ToggleCameraZoomSlider", "缩放", MobileButtonInput.ButtonType.ToggleCameraZoomSlider, 0.19f, 0.1f), "cameraZoomSlider", zoom.gameObject);
+            MobileButton(mobile, "FocusHome", "回家", MobileButtonInput.ButtonType.FocusHome, 0.13f, 0f);
+            MobileButton(mobile, "TogglePhotoMode", "拍照", MobileButtonInput.ButtonType.TogglePhotoMode, 0.19f, 0f);
+            MobileButton(mobile, "Interact", "交互", MobileButtonInput.ButtonType.Interact, 0.82f, 0.1f);
+            MobileButton(mobile, "Attack", "攻击", MobileButtonInput.ButtonType.Attack, 0.88f, 0.1f);
+            MobileButton(mobile, "PhotoScreenshot", "截图", MobileButtonInput.ButtonType.PhotoScreenshot, 0.76f, 0.1f).gameObject.SetActive(false);
+            MobileButton(mobile, "PhotoAscend", "上升", MobileButtonInput.ButtonType.PhotoAscend, 0.76f, 0.2f).gameObject.SetActive(false);
+            MobileButton(mobile, "PhotoDescend", "下降", MobileButtonInput.ButtonType.PhotoDescend, 0.82f, 0.2f).gameObject.SetActive(false);
             mobile.gameObject.SetActive(false);
 
             RectTransform feedback = Region(root, "Feedback", 0.3f, 0.74f, 0.7f, 0.8f);
@@ -452,12 +497,12 @@ namespace Fenberio.Host
             }
         }
 
-        /// <summary>A touch button in its own row (0 the top one of five) of the right half.</summary>
-        private static void MobileButton(Transform parent, string name, string label, MobileButtonInput.ButtonType type, int row)
+        /// <summary>A touch button in a cell of the screen (0.06 of its width, 0.1 of its height) from x, y.</summary>
+        private static MobileButtonInput MobileButton(Transform parent, string name, string label, MobileButtonInput.ButtonType type, float x, float y)
         {
             Button button = Button(parent, name, label);
-            Place((RectTransform)button.transform, 0.5f, 1f - (row + 1) / 5f, 1f, 1f - row / 5f);
-            Set(button.gameObject.AddComponent<MobileButtonInput>(), "buttonType", type);
+            Place((RectTransform)button.transform, x, y, x + 0.06f, y + 0.1f);
+            return Set(button.gameObject.AddComponent<MobileButtonInput>(), "buttonType", type);
         }
 
         private static Toggle SpeedToggle(Transform parent, string name, string label, ToggleGroup group)
