@@ -63,13 +63,13 @@ namespace Fenberio.Tests
         }
 
         [Fact]
-        public void TheMobileRotateButtonTurnsTheCamera()
+        public void OnAndroidTheControlsShowAtTheFarmAndRotateTurnsTheCamera()
         {
-            using var game = TestGame.InFarm();
+            using var game = TestGame.InFarm(platform: RuntimePlatform.Android);
+            Assert.True(Fenberio.Platform.PlatformBootstrap.MobileControlsRoot.activeSelf);
             var follow = Object.FindObjectOfType<Fenberio.Exploration.CameraFollow3D>();
             float yaw = follow.transform.rotation.eulerAngles.y;
-            game.Gm("joystick on");
-            game.Do("press MobileWidget/Controls/RotateLeft", "wait 1");
+            game.Do("press MobileWidget/RotateLeft", "wait 1");
             Assert.Equal(45f, Mathf.DeltaAngle(yaw, follow.transform.rotation.eulerAngles.y), 1);
         }
 

@@ -96,5 +96,20 @@ namespace Fenberio.Tests
             Assert.False(group.blocksRaycasts);
         }
 
+        [Fact]
+        public void OnAPhonesBrowserPortraitPausesTheGameAndFullscreenLandscapeResumesIt()
+        {
+            using var game = new TestGame("MainScene", RuntimePlatform.WebGLPlayer, true, new Vector2Int(1080, 1920));
+            game.Do("wait 0.5");
+            Assert.True(TimeController.Instance.IsPaused);
+            Assert.NotNull(GameHost.Find("MobileWebGLPortraitOverlay/PortraitWarning"));
+
+            // The phone turned to landscape, its page still windowed: the fullscreen prompt asks.
+            Screen.SetResolution(1920, 1080, false);
+            game.Do("frames 1", "press FullscreenPrompt/Confirm", "wait 0.5");
+            Assert.True(Screen.fullScreen);
+            Assert.False(TimeController.Instance.IsPaused);
+        }
+
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using Fenberio.Appearance;
 using Fenberio.Gameplay;
 using Fenberio.Host;
+using UnityEngine;
 using Xunit;
 
 // The stand-in engine is one process-wide world, as Unity's is: tests run one at a time.
@@ -17,11 +18,12 @@ namespace Fenberio.Tests
         public GameHost Host { get; }
         public StringWriter Log { get; } = new StringWriter();
 
-        public TestGame(string scene = "Title")
+        /// <summary>Started on that platform (null: the machine's own) and screen, as the host's options start it.</summary>
+        public TestGame(string scene = "Title", RuntimePlatform? platform = null, bool mobileBrowser = false, Vector2Int? screen = null)
         {
             DataDir = Path.Combine(Path.GetTempPath(), "fenberio-test-" + Guid.NewGuid().ToString("N"));
             // The same rolls each run, so a test's outcome doesn't hang on chance.
-            Host = GameHost.Start(DataDir, scene, Log, seed: 1);
+            Host = GameHost.Start(DataDir, scene, Log, 1, platform, mobileBrowser, screen);
         }
 
         /// <summary>Applies typed commands, as a player at the host's prompt.</summary>
@@ -37,9 +39,9 @@ namespace Fenberio.Tests
         /// MainScene as character selection leaves it (the appearance confirmed, gameplay input on),
         /// with the tutorial skipped at its prompt unless asked for.
         /// </summary>
-        public static TestGame InFarm(string skinId = null, bool skipTutorial = true)
+        public static TestGame InFarm(string skinId = null, bool skipTutorial = true, RuntimePlatform? platform = null)
         {
-            var game = new TestGame("MainScene");
+            var game = new TestGame("MainScene", platform);
             if (skinId == null) CharacterAppearanceSelection.ConfirmDefaultAppearance();
             else CharacterAppearanceSelection.Confirm(skinId, string.Empty, string.Empty);
             GameplayInputGate.EnterGameplay();
