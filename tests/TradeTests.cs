@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using Fenberio.Economy;
 using Fenberio.Events;
@@ -97,16 +96,15 @@ namespace Fenberio.Tests
             game.Gm("event Treasure on");
             game.Do("wait 4");
             var chest = Object.FindObjectsOfType<TreasureChest>().First(c => c.CanInteract(player.gameObject));
-            // What it will drop, rolled once and kept: coins are drawn in, items land beside it.
-            var rolls = new List<TreasureChestRewardRoll>();
-            chest.RollRewards(rolls);
-            int coins = player.Coins + rolls.Where(r => r.Type == TreasureChestRewardType.Coins).Sum(r => r.Amount);
+            TreasureChestContentDefinition content = chest.RuntimeContent;
+            int coins = player.Coins;
             Interact(game, chest);
             // A second press once it opens finds nothing more to open.
             game.Do("wait 0.5", "key F", "wait 3");
-            Assert.Equal(coins, player.Coins);
-            foreach (TreasureChestRewardRoll roll in rolls.Where(r => r.Type == TreasureChestRewardType.Item))
-                Assert.Equal(roll.Amount, Lying(roll.Item));
+            // One of its content's groups, dropped whole: coins are drawn in, items land beside it.
+            Assert.Single(content.RewardGroups, g =>
+                player.Coins == coins + g.Rewards.Where(r => r.Type == TreasureChestRewardType.Coins).Sum(r => r.Amount)
+                && g.Rewards.Where(r => r.Type != TreasureChestRewardType.Coins).All(r => Lying(r.Item) == r.Amount));
         }
 
         [Fact]
