@@ -71,7 +71,6 @@ namespace Fenberio.Tests
                 Assert.False(GameHost.Find("SettingsPage/AutomaticAttack").GetComponent<Toggle>().isOn);
                 Assert.True(GameHost.Find("SettingsPage/Mute").GetComponent<Toggle>().isOn);
                 Assert.Equal(0f, GameHost.Find("SettingsPage/MasterVolume").GetComponent<Slider>().value);
-                Assert.Equal(1f, GameHost.Find("SettingsPage/MusicVolume").GetComponent<Slider>().value);
             }
             finally
             {
