@@ -57,7 +57,7 @@ namespace Fenberio.Tests
             game.Do("press SkipTutorial", "wait 1");
             Assert.False(Object.FindObjectOfType<TutorialDirector>().IsRunning);
             Assert.True(TutorialProgressService.IsCompleted("first_home_introduction"));
-            Assert.True(Object.FindObjectOfType<CharacterInventory>().Coins > 0);
+            Assert.Equal(5, Object.FindObjectOfType<CharacterInventory>().Coins);
             Assert.True(GameplayActionGate.Allows(GameplayAction.All));
         }
 
