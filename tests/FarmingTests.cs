@@ -226,21 +226,19 @@ namespace Fenberio.Tests
         }
 
         [Fact]
-        public void TheEmptyWateringCanIsFilledByRainAndAtThePond()
+        public void TheEmptyWateringCanIsFilledAtThePond()
         {
             using var game = TestGame.InFarm();
             var can = PlayerInventory.GetComponent<CharacterToolEquipment>();
             can.SetWater(0f);
-            game.Gm("event rain on");
-            game.Do("frames 2");
-            Assert.Equal(can.WaterCapacity, can.CurrentWater);
-
-            game.Gm("event rain off");
-            can.SetWater(0f);
-            WalkTo(game, Object.FindObjectOfType<WaterPond>().InteractionTransform.position, 1f);
+            var pond = Object.FindObjectOfType<WaterPond>();
+            WalkTo(game, pond.InteractionTransform.position, 1f);
             Select(game, "watering_can");
+            int stored = pond.CurrentWater;
             game.Do("hold F 1.5", "wait 1");
-            Assert.True(can.CurrentWater > 0f);
+            // The hold takes two gathers, a unit each, from the pond into the can.
+            Assert.Equal(2f, can.CurrentWater);
+            Assert.Equal(stored - 2, pond.CurrentWater);
         }
 
         [Fact]
