@@ -65,15 +65,19 @@ namespace Fenberio.Tests
             StepIn(game);
             Select(game, "hoe");
             game.Do("hold F 1", "key Alpha0");
-            int coins = PlayerInventory.Coins, paid = 0;
-            for (int harvest = 0; harvest < 3; harvest++)
+            int coins = PlayerInventory.Coins, paid = 0, bonus = 0;
+            // Harvests until the coin's 25 % roll comes up, which pays one or two coins more.
+            for (int harvest = 0; harvest < 20 && bonus == 0; harvest++)
             {
                 game.Gm("PlantAll Turnip");
-                paid += Object.FindObjectOfType<PlantInstance>().CurrentHarvestCoinReward;
+                PlantInstance plant = Object.FindObjectOfType<PlantInstance>();
+                int reward = plant.CurrentHarvestCoinReward;
+                plant.Harvested += (_, _, _, total) => bonus = total - reward;
+                paid += reward;
                 game.Do("hold F 1", "wait 1");
             }
-            // The coin's 25 % roll comes up once in these three harvests on this seed: one coin more.
-            Assert.Equal(coins + paid + 1, PlayerInventory.Coins);
+            Assert.InRange(bonus, 1, 2);
+            Assert.Equal(coins + paid + bonus, PlayerInventory.Coins);
         }
     }
 }
