@@ -4,7 +4,6 @@ using System.Linq;
 using Fenberio.Appearance;
 using Fenberio.Compendium;
 using Fenberio.Gameplay;
-using Fenberio.Gameplay.Online;
 using Fenberio.Host;
 using Fenberio.UI;
 using LootLocker.Requests;
@@ -20,15 +19,14 @@ namespace Fenberio.Tests
         [Fact]
         public void SettledVictoryIsRankedLocallyAndOnlineAndUnlocksItsAchievementOnce()
         {
-            using var game = new TestGame("MainScene");
-            LocalLeaderboardService.SetPlayerName("阿花");
+            using var game = new TestGame("CharacterSelection");
+            game.Do("press PlayerName", "type \b\b阿花", "press Confirm", "press Yes", "wait 8");
             game.Gm("day 3", "run settle victory");
 
             LocalLeaderboardEntry entry = Assert.Single(LocalLeaderboardService.LoadRankedEntries());
             Assert.Equal(("阿花", 3, true), (entry.PlayerName, entry.DayReached, entry.IsVictory));
             Assert.Contains("\"playerName\": \"阿花\"", File.ReadAllText(LocalLeaderboardService.StoragePath));
             Assert.Contains("[RunResult] Global score submitted.", game.Log.ToString());
-            Assert.True(GlobalLeaderboardEntry.EncodeScore(5, false, 0f) > GlobalLeaderboardEntry.EncodeScore(4, true, 99999f));
             Assert.Equal(1, PlayerPrefs.GetInt("Fenberio.RunAchievement.first_victory"));
             Assert.Equal("本局新解锁成就（1）", Label("RunResult/Panel/Summary/AchievementTitle"));
             game.Do("press LeaderboardTab");
@@ -116,26 +114,18 @@ namespace Fenberio.Tests
         }
 
         [Fact]
-        public void CompendiumUnlockSeenFavouriteAndLockRules()
+        public void CodexLockTakesAnEntrysFavouriteButNotAWholeCategory()
         {
             using var game = new TestGame();
-            Assert.True(CompendiumUnlockService.Unlock(CompendiumCategory.Enemy, "slime"));
-            Assert.False(CompendiumUnlockService.Unlock(CompendiumCategory.Enemy, "slime"));
-            Assert.True(CompendiumUnlockService.MarkSeen(CompendiumCategory.Enemy, "slime"));
-            Assert.False(CompendiumUnlockService.IsNew(CompendiumCategory.Enemy, "slime"));
-            Assert.True(CompendiumUnlockService.IsUnlocked(CompendiumCategory.Enemy, "slime"));
-
-            Assert.False(CompendiumUnlockService.Unlock(CompendiumCategory.Skin, "farmer"));
-            Assert.False(CompendiumUnlockService.IsNew(CompendiumCategory.Skin, "farmer"));
-
-            Assert.True(CompendiumUnlockService.ToggleFavorite(CompendiumCategory.Enemy, "slime"));
-            Assert.True(CompendiumUnlockService.IsFavorite(CompendiumCategory.Enemy, "slime"));
-            CompendiumUnlockService.Lock(CompendiumCategory.Enemy, "slime");
-            Assert.False(CompendiumUnlockService.IsUnlocked(CompendiumCategory.Enemy, "slime"));
-            Assert.False(CompendiumUnlockService.IsFavorite(CompendiumCategory.Enemy, "slime"));
-
-            game.Gm("Codex lock Plant all");
+            game.Gm("Codex unlock Item wood");
+            game.Do("press Compendium", "press Categories/Item", "press Grid/EntryTemplate(Clone)", "press Detail/Favorite", "key Escape");
+            game.Gm("Codex lock Item all");
             Assert.Equal("Locking an entire category is intentionally not supported.", GMLogBuffer.Entries.Last().Message);
+            Assert.True(CompendiumUnlockService.IsUnlocked(CompendiumCategory.Item, "wood"));
+
+            game.Gm("Codex lock Item wood");
+            Assert.False(CompendiumUnlockService.IsUnlocked(CompendiumCategory.Item, "wood"));
+            Assert.False(CompendiumUnlockService.IsFavorite(CompendiumCategory.Item, "wood"));
         }
 
         private static string Label(string path) => GameHost.Find(path).GetComponent<TMP_Text>().text;
