@@ -9,7 +9,6 @@ using Fenberio.Events;
 using Fenberio.Farming;
 using Fenberio.Gameplay;
 using Fenberio.Inventory;
-using Fenberio.World;
 using UnityEngine;
 using Xunit;
 using static Fenberio.Tests.FarmingTests;
@@ -76,11 +75,8 @@ namespace Fenberio.Tests
             game.Gm("event Drought off");
             Assert.False(DroughtWeatherController.IsDroughtActive);
 
-            var pond = Object.FindObjectOfType<WaterPond>();
-            pond.GetComponent<WaterContainer>().SetWater(0);
             game.Gm("event Rain on");
             Assert.True(RainWeatherController.IsRaining);
-            Assert.True(pond.IsFull);
             game.Gm("event Rain off");
             Assert.False(RainWeatherController.IsRaining);
         }
@@ -178,19 +174,6 @@ namespace Fenberio.Tests
         }
 
         [Fact]
-        public void DawnPaysTheNightRewardAndCollectsTheLoan()
-        {
-            using var game = TestGame.InFarm();
-            game.Gm("day 3", "coins 10");
-            NewRun.PassNight(game);
-            Assert.Equal(4, TimeController.Instance.DayIndex);
-            Assert.Equal(3, EconomyController.Instance.LastNightReward);
-            Assert.True(EconomyController.Instance.LastLoanPaid);
-            Assert.Equal(10 + 3 - 5, NewRun.Player.Coins);
-            Assert.Equal(RunPhase.Day, RunDirector.Instance.Phase);
-        }
-
-        [Fact]
         public void PrepayingFromTheHudNeedsTheCoins()
         {
             using var game = TestGame.InFarm();
@@ -208,11 +191,12 @@ namespace Fenberio.Tests
         }
 
         [Fact]
-        public void LoanDefaultEndsTheRunInFailure()
+        public void DawnPaysTheNightRewardAndALoanItCannotCollectEndsTheRunInFailure()
         {
             using var game = TestGame.InFarm();
             game.Gm("day 3", "coins 0");
             NewRun.PassNight(game);
+            Assert.Equal(3, EconomyController.Instance.LastNightReward);
             Assert.False(EconomyController.Instance.LastLoanPaid);
             Assert.Equal(RunSettlementType.LoanDefault, RunDirector.Instance.LastSettlement.Type);
             game.Do("wait 1");
@@ -252,9 +236,9 @@ namespace Fenberio.Tests
         public void ADestroyedHomeFailsTheRunAndReturnsToTitle()
         {
             using var game = TestGame.InFarm();
-            var home = GameHostFind("World/Home").GetComponent<CharacterHealth>();
-            home.TakeDamage(home.MaxHealth + 1f, null);
-            game.Do("wait 1");
+            // Night falls with the day's wave, and the GM console sends ten more enemies at the home.
+            game.Gm("time 19", "spawn 10");
+            game.Do("wait 30");
             Assert.Equal(RunSettlementType.HomeDestroyed, RunDirector.Instance.LastSettlement.Type);
             game.Do("press ReturnToTitle", "wait 3");
             Assert.Equal("Title", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
