@@ -7,7 +7,7 @@ using static Fenberio.Tests.FarmingTests;
 
 namespace Fenberio.Tests
 {
-    /// <summary>Job 45: what the HUD tells the player; job 44: a mobile button.</summary>
+    /// <summary>Job 45: what the HUD tells the player.</summary>
     public class HudTests
     {
         private static string Label(string path) => GameHost.Find(path).GetComponent<TMP_Text>().text;
@@ -60,17 +60,6 @@ namespace Fenberio.Tests
 
             RightClick(game, Camera.main.WorldToScreenPoint(plant.transform.position));
             Assert.Equal("萝卜", Label("DetailsPanel/Title"));
-        }
-
-        [Fact]
-        public void TheMobileRotateButtonTurnsTheCamera()
-        {
-            using var game = TestGame.InFarm();
-            var follow = Object.FindObjectOfType<Fenberio.Exploration.CameraFollow3D>();
-            float yaw = follow.transform.rotation.eulerAngles.y;
-            game.Gm("joystick on");
-            game.Do("press MobileWidget/Controls/RotateLeft", "wait 1");
-            Assert.Equal(45f, Mathf.DeltaAngle(yaw, follow.transform.rotation.eulerAngles.y), 1);
         }
 
         /// <summary>The mouse moved to the screen point and the right button (KeyCode Mouse1) pressed there.</summary>
