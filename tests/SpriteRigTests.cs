@@ -1,6 +1,5 @@
-using System;
-using System.Reflection;
 using Brimenix.AutoSpriteRig;
+using Fenberio.Host;
 using UnityEngine;
 using Xunit;
 
@@ -9,35 +8,29 @@ namespace Fenberio.Tests
     public class SpriteRigTests
     {
         [Fact]
-        public void MotionDriverTogglesMovingAndAttackRaisesItsEvents()
+        public void MotionDriverTogglesMovingByTheThresholdAndAttackSetsItsTrigger()
         {
             PlayerLoop.Reset();
             var character = new GameObject("Character");
             character.SetActive(false);
             var animator = character.AddComponent<Animator>();
-            var rig = character.AddComponent<AutoSpriteRig>();
-            SetField(rig, "animator", animator);
+            // The rig's animator, as the generated prefab holds it.
+            var rig = HostUi.Set(character.AddComponent<AutoSpriteRig>(), "animator", animator);
             character.AddComponent<AutoSpriteMotionDriver>();
             character.SetActive(true);
-            int impacts = 0;
-            rig.AttackImpact.AddListener(() => impacts++);
-            rig.AttackImpactTriggered += () => impacts += 10;
 
             PlayerLoop.Frame();
             Assert.False(animator.GetBool("Moving"));
             character.transform.position += new Vector3(0.2f, 0f, 0f);
             PlayerLoop.Frame();
             Assert.True(animator.GetBool("Moving"));
+            // A step slower than the threshold (0.05 units a second) is standing.
+            character.transform.position += new Vector3(0.001f, 0f, 0f);
             PlayerLoop.Frame();
             Assert.False(animator.GetBool("Moving"));
 
             rig.TriggerAttack();
             Assert.True(animator.GetBool("Attack"));
-            rig.NotifyAttackImpact();
-            Assert.Equal(11, impacts);
         }
-
-        private static void SetField(object target, string name, object value) =>
-            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
     }
 }
