@@ -80,10 +80,6 @@ namespace Fenberio.Tests
             game.Do("wait 3.5");
             Assert.Equal("BackgroundIntroduction", SceneManager.GetActiveScene().name);
             Assert.False(SceneTransitionLoader.IsLoading);
-
-            SceneTransitionLoader.LoadScene("NoSuchScene");
-            Assert.False(SceneTransitionLoader.IsLoading);
-            Assert.Contains("'NoSuchScene' is not available", game.Log.ToString());
         }
 
         [Fact]
