@@ -145,11 +145,16 @@ namespace Fenberio.Host
                 return;
             }
 
-            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
-            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerDownHandler);
-            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerUpHandler);
-            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
+            // Through the input module, as a player's click: the mouse on the object (the pointer is over it, wherever
+            // its rect lies), the left button down in one frame and up in the next.
+            TryPoint(new[] { path }, out Vector2 point, out _);
+            EventSystem.pointerTarget = target;
+            Input.SetMousePosition(point);
+            Input.SetMouseButton(0, true);
             PlayerLoop.Frame();
+            Input.SetMouseButton(0, false);
+            PlayerLoop.Frame();
+            EventSystem.pointerTarget = null;
         }
 
         /// <summary>
@@ -237,13 +242,17 @@ namespace Fenberio.Host
 
         private static void Describe(Transform t, int depth, StringBuilder sb)
         {
-            // A disabled Canvas hides what is under it (the speech bubble and hold-F progress hide so).
-            if (!t.gameObject.activeInHierarchy || t.GetComponent<Canvas>() is Canvas canvas && !canvas.enabled) return;
+            // A disabled Canvas hides what is under it (the speech bubble and hold-F progress hide so), as does a
+            // CanvasGroup at alpha 0 (the quest HUD once it has faded out).
+            if (!t.gameObject.activeInHierarchy || t.GetComponent<Canvas>() is Canvas canvas && !canvas.enabled
+                || t.GetComponent<CanvasGroup>() is CanvasGroup group && group.enabled && group.alpha == 0f) return;
             var notes = new List<string>();
             var label = t.GetComponent<TMP_Text>();
-            bool buttonLabel = t.parent != null && t.parent.GetComponent<Button>() != null;
+            // A text under a button is left to the button's note where it is the text the note shows (a compendium
+            // cell's New badge is not).
+            bool buttonLabel = t.parent != null && t.parent.GetComponent<Button>() != null && ButtonLabel(t.parent) == label;
             if (label != null && label.enabled && !buttonLabel && !string.IsNullOrWhiteSpace(label.text)) notes.Add($"\"{label.text.Trim()}\"");
-            if (t.GetComponent<Button>() != null) notes.Add($"[button \"{t.GetComponentsInChildren<TMP_Text>().Select(x => x.text).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x))}\"]");
+            if (t.GetComponent<Button>() != null) notes.Add($"[button \"{ButtonLabel(t)?.text}\"]");
             var toggle = t.GetComponent<Toggle>();
             if (toggle != null) notes.Add(toggle.isOn ? "[on]" : "[off]");
             var slider = t.GetComponent<Slider>();
@@ -255,6 +264,10 @@ namespace Fenberio.Host
             if (notes.Count > 0 || depth == 0) sb.AppendLine($"{(depth == 0 ? string.Empty : "  ")}{PathOf(t)} {string.Join(" ", notes)}".TrimEnd());
             for (int i = 0; i < t.childCount; i++) Describe(t.GetChild(i), depth + 1, sb);
         }
+
+        /// <summary>The text a button's note shows: the first of its texts that is not blank.</summary>
+        private static TMP_Text ButtonLabel(Transform button) =>
+            button.GetComponentsInChildren<TMP_Text>().FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.text));
 
         private static KeyCode ParseKey(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name.Trim(), true);
 

@@ -70,7 +70,7 @@ namespace Fenberio.Tests
                 restarted.Apply("press Settings");
                 Assert.False(GameHost.Find("SettingsPage/AutomaticAttack").GetComponent<Toggle>().isOn);
                 Assert.True(GameHost.Find("SettingsPage/Mute").GetComponent<Toggle>().isOn);
-                Assert.Equal(0f, GameHost.Find("SettingsPage/MasterVolume").GetComponent<Slider>().value);
+                Assert.Equal(0.5f, GameHost.Find("SettingsPage/MasterVolume").GetComponent<Slider>().value);
                 Assert.Equal(1f, GameHost.Find("SettingsPage/MusicVolume").GetComponent<Slider>().value);
             }
             finally

@@ -20,13 +20,19 @@ namespace Fenberio.Tests
         private static string StorageSlot(string itemId) => "SharedStorage/Slots/SlotTemplate(Clone)#" + (1 + Enumerable.Range(0, Storage.Seeds.SlotCount)
             .First(i => !Storage.Seeds.GetSlot(i).IsEmpty && Storage.Seeds.GetSlot(i).Item.ItemId == itemId));
 
+        private static string[] Hotbar() =>
+            Enumerable.Range(0, 10).Select(i => PlayerInventory.Hotbar.GetSlot(i)).Select(s => s.IsEmpty ? null : s.Item.ItemId).ToArray();
+
         [Fact]
         public void StacksGoHomeAndBackByDragAndByShiftClick()
         {
             using var game = TestGame.InFarm();
             int all = Count("seed.sunflower") + Stored("seed.sunflower");
+            string[] hotbar = Hotbar();
             game.Do("down LeftShift", "press Hotbar/Slot9", "up LeftShift");
-            Assert.Equal(0, Count("seed.sunflower"));
+            // The click cancels Shift's tap, so its release sorts nothing: only the stack moved leaves the hotbar.
+            hotbar[8] = null;
+            Assert.Equal(hotbar, Hotbar());
             Assert.Equal(all, Stored("seed.sunflower"));
 
             game.Do("press HybridizationButton", "wait 0.5", $"drag {StorageSlot("seed.sunflower")} Hotbar/Slot10");
