@@ -63,14 +63,13 @@ namespace Fenberio.Tests
         }
 
         [Fact]
-        public void OnAndroidTheControlsShowAtTheFarmAndRotateTurnsTheCamera()
+        public void OnAndroidTheControlsShowAtTheFarmAndTheirInteractButtonOpensTheHome()
         {
             using var game = TestGame.InFarm(platform: RuntimePlatform.Android);
             Assert.True(Fenberio.Platform.PlatformBootstrap.MobileControlsRoot.activeSelf);
-            var follow = Object.FindObjectOfType<Fenberio.Exploration.CameraFollow3D>();
-            float yaw = follow.transform.rotation.eulerAngles.y;
-            game.Do("press MobileWidget/RotateLeft", "wait 1");
-            Assert.Equal(45f, Mathf.DeltaAngle(yaw, follow.transform.rotation.eulerAngles.y), 1);
+            // An empty hand at the home's door, then the on-screen Interact button instead of F.
+            game.Do("key Alpha0", "press MobileWidget/Interact", "wait 1");
+            Assert.True(HomeManagementPanel.IsOpen);
         }
 
         /// <summary>The mouse moved to the screen point and the right button (KeyCode Mouse1) pressed there.</summary>
