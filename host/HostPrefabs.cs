@@ -146,7 +146,8 @@ namespace Fenberio.Host
             container.transform.SetParent(go.transform, false);
             Set(plot, "plantContainer", container.transform);
             Set(plot, "plantingArea", area);
-            Set(plot, "plotVisual", Visual(go.transform));
+            // Its cell, lying flat as the pond's: a pointer finds the field by it, and a plant dropped on it.
+            Set(plot, "plotVisual", Visual(go.transform, 1, 1, true));
             go.AddComponent<LandGridCell>();
             return plot;
         }
@@ -341,6 +342,8 @@ namespace Fenberio.Host
             {
                 go.layer = 11;
                 box.size = new Vector3(1f, 1f, 0.2f);
+                // A barricade: enemies whose way it blocks break it, and a save keeps its health.
+                Set(go.AddComponent<CharacterHealth>(), "faction", CombatFaction.Barricade);
             }
             else box.isTrigger = true;
             Visual(go.transform);

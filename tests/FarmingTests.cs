@@ -291,5 +291,21 @@ namespace Fenberio.Tests
             game.Do("hold F 1.5");
             Assert.Single(Placed);
         }
+
+        [Fact]
+        public void ASeedDraggedFromTheHotbarOntoAnEmptyFieldIsPlantedThere()
+        {
+            using var game = TestGame.InFarm();
+            StepIn(game);
+            Select(game, "hoe");
+            game.Do("hold F 1");
+            FarmPlot plot = Assert.Single(Plots);
+            int seeds = Count("seed.turnip");
+            Vector3 at = Camera.main.WorldToScreenPoint(plot.transform.position + new Vector3(0.3f, 0f, 0.3f));
+            game.Do($"drag Hotbar/Slot7 {(int)at.x} {(int)at.y}", "wait 3");
+            Assert.Equal("turnip", plot.GetComponentInChildren<PlantInstance>().Definition.PlantId);
+            Assert.Equal(seeds - 1, Count("seed.turnip"));
+            Assert.Empty(Object.FindObjectsOfType<WorldPickup>());
+        }
     }
 }

@@ -270,6 +270,24 @@ namespace Fenberio.Tests
             foreach (CharacterNightEnemyAI enemy in spawned) enemy.transform.position = at;
             return spawned;
         }
+
+        [Fact]
+        public void AFencedInEnemyBreaksAFenceOfItsPen()
+        {
+            using var game = TestGame.InFarm();
+            game.Gm("GetItem fence 1");
+            Select(game, "fence");
+            // A fence on each side of the player's cell, those east and west turned across; then over
+            // the south one and out of an enemy's sight.
+            game.Do("hold S 0.05", "hold F 1.5", "hold W 0.05", "hold F 1.5", "key R");
+            game.Do("hold A 0.05", "hold F 1.5", "hold D 0.05", "hold F 1.5", "key Alpha0", "hold S 2.5");
+            Assert.Equal(4, Placed.Length);
+
+            EnemiesAtNight(game, "slime 1", new Vector3(0f, 0f, -2f));
+            // Ten blows at a second apart; the next fence would take as long again.
+            game.Do("wait 15");
+            Assert.Equal(3, Placed.Length);
+        }
     }
 
     internal static class NewRun
