@@ -34,10 +34,10 @@ namespace Fenberio.Tests
         }
 
         [Fact]
-        public void AutomaticWateringWalksAroundAFenceToTheDryField()
+        public void AutomaticWateringVaultsOverAFenceToTheDryField()
         {
             using var game = TestGame.InFarm();
-            // The field at [2,-2], the fence at [-1,-2] and the player west of it, inside the blank area around the home.
+            // The field at [2,-2], the fence across the way at [-1,-2] and the player west of it, inside the blank area around the home.
             WalkTo(game, new Vector3(1.1f, 0f, -2f), 0.2f);
             game.Do("hold D 0.05");
             Select(game, "hoe");
@@ -48,23 +48,24 @@ namespace Fenberio.Tests
             WalkTo(game, new Vector3(-1.9f, 0f, -2f), 0.2f);
             game.Do("hold D 0.05");
             Select(game, "fence");
-            game.Do("hold F 1.5");
+            game.Do("key R", "hold F 1.5");
             FarmPlot plot = Object.FindObjectOfType<FarmPlot>();
             Vector3 fence = Object.FindObjectOfType<Fenberio.World.PlaceableWorldObject>().transform.position;
             Assert.Equal(new Vector3(-1f, 0f, -2f), new Vector3(fence.x, 0f, fence.z));
 
             game.Do("key Tab");
             Assert.True(AutomaticWateringMode.IsAutomatic);
-            float closest = float.MaxValue;
+            var vault = Player.GetComponent<CharacterFenceVault>();
+            bool vaulted = false;
             for (int i = 0; i < 90; i++)
             {
                 game.Do("frames 1");
-                if (Mathf.Abs(Player.position.x - fence.x) < 0.5f) closest = Mathf.Min(closest, Mathf.Abs(Player.position.z - fence.z));
+                vaulted |= vault.IsVaulting;
             }
 
             Assert.Equal(plot.MaxStoredWater, plot.CurrentWater);
             Assert.Equal(0, Count("water"));
-            Assert.True(closest > 0.4f, "walked through the fence");
+            Assert.True(vaulted);
         }
 
         [Fact]
