@@ -63,5 +63,24 @@ namespace Fenberio.Tests
             Assert.True(RunSaveService.RestoredThisSession);
             Assert.Equal(new Vector3(0f, 0f, -2f), Assert.Single(FarmingTests.Placed).transform.position);
         }
+
+        [Fact]
+        public void ContinueGivesBackTheWaterInTheBagBesideTheFullCan()
+        {
+            using var game = TestGame.InFarm();
+            var pond = Object.FindObjectOfType<WaterPond>();
+            FarmingTests.WalkTo(game, pond.InteractionTransform.position, 1f);
+            // The can is full: what the pond gives goes to the emptied slot 10.
+            game.Do("down LeftShift", "press Hotbar/Slot10", "up LeftShift", "key Alpha0", "hold F 1.5", "wait 1");
+            game.Gm("time 23.9");
+            game.Do("wait 1");
+            float full = NewRun.Player.GetComponent<CharacterToolEquipment>().WaterCapacity;
+            Assert.Equal(2, FarmingTests.Count("water"));
+            Assert.Equal(full, RunSaveService.LoadFromFile().toolWaterAmount);
+
+            game.Do("key Escape", "press ReturnToTitle", "wait 4", "press Continue", "wait 4");
+            Assert.Equal(2, FarmingTests.Count("water"));
+            Assert.Equal(full, NewRun.Player.GetComponent<CharacterToolEquipment>().CurrentWater);
+        }
     }
 }

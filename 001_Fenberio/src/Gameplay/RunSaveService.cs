@@ -699,6 +699,14 @@ namespace Fenberio.Gameplay
 
             // 库存先清空再逐格放入。
             Inventory.CharacterInventory inventory = UnityEngine.Object.FindObjectOfType<Inventory.CharacterInventory>();
+            // The can's water goes back before the slots, so their change events find the can as
+            // saved and pour no water items into it.
+            if (save.toolWaterAmount >= 0f && inventory != null)
+            {
+                Inventory.CharacterToolEquipment chTool = inventory.GetComponent<Inventory.CharacterToolEquipment>();
+                chTool?.SetWater(save.toolWaterAmount);
+            }
+
             if (inventory != null)
             {
                 RestoreContainer(inventory.Hotbar, save.hotbar);
@@ -748,12 +756,6 @@ namespace Fenberio.Gameplay
             {
                 Combat.CharacterHealth homeHealth = ResolveHomeHealth();
                 homeHealth?.Restore(save.homeHealth);
-            }
-
-            if (save.toolWaterAmount >= 0f && inventory != null)
-            {
-                Inventory.CharacterToolEquipment chTool = inventory.GetComponent<Inventory.CharacterToolEquipment>();
-                chTool?.SetWater(save.toolWaterAmount);
             }
 
             Events.WishingWellOffering wishingWell = UnityEngine.Object.FindObjectOfType<Events.WishingWellOffering>();
