@@ -207,7 +207,8 @@ namespace Fenberio.Tests
             HarvestableResource tree = Object.FindObjectsOfType<HarvestableResource>()
                 .OrderBy(t => Vector3.Distance(t.transform.position, PlayerInventory.transform.position)).First();
             WalkTo(game, tree.transform.position, 1f);
-            game.Do("key Alpha0", "hold F 1", "wait 2");
+            // The starting bag is full: slot 10's seeds go home, and the empty slot is the free hand.
+            game.Do("down LeftShift", "press Hotbar/Slot10", "up LeftShift", "key Alpha0", "hold F 1", "wait 2");
             Assert.Equal(1, Count("wood"));
             Assert.Equal(2, tree.RemainingHarvests);
         }

@@ -30,7 +30,8 @@ namespace Fenberio.Tests
 
             ItemDefinition hybrid = result.Item;
             int expected = NewRun.Player.Hotbar.Count(hybrid) + result.Amount;
-            game.Do("down LeftShift", "press Hybridization/Result/Seed", "up LeftShift");
+            // The starting bag is full: the racket goes home to make room for the result.
+            game.Do("down LeftShift", "press Hotbar/Slot7", "press Hybridization/Result/Seed", "up LeftShift");
             Assert.Equal(expected, NewRun.Player.Hotbar.Count(hybrid));
             Assert.True(panel.ResultOutput.GetSlot(0).IsEmpty);
         }
@@ -56,9 +57,10 @@ namespace Fenberio.Tests
         public void GraftingKnifeOnAMaturePlantGraftsADonorPart()
         {
             using var game = TestGame.InFarm();
-            game.Gm("GetItem hoe 1");
             Select(game, "hoe");
-            game.Do("hold F 1", "hold D 0.4", "hold S 0.1");
+            game.Do("hold F 1");
+            game.Gm("GetItem hoe 1");
+            game.Do("hold D 0.4", "hold S 0.1");
             Select(game, "hoe");
             game.Do("hold F 1");
             game.Gm("PlantAll Turnip");

@@ -113,7 +113,6 @@ namespace Fenberio.Tests
         public void NumberKeysSelectHotbarSlotsAndThePlacementModeFollows()
         {
             using var game = TestGame.InFarm();
-            game.Gm("GetItem tennis_racket");
             var preview = Player.GetComponent<CharacterPlacementPreview>();
 
             game.Do("key Alpha3");
@@ -125,7 +124,7 @@ namespace Fenberio.Tests
             game.Do("key Alpha1");
             Assert.Equal(CharacterPlacementPreview.PlacementMode.Tilling, preview.Mode);
 
-            game.Do("key Alpha0");
+            game.Do("key Alpha7");
             Assert.Equal("tennis_racket", PlayerInventory.SelectedStack.Item.ItemId);
             Assert.Equal(CharacterPlacementPreview.PlacementMode.None, preview.Mode);
         }

@@ -139,6 +139,8 @@ namespace Fenberio.Tests
             Select(game, "hoe");
             game.Do("hold F 1");
             game.Gm("PlantAll thorn_pea");
+            // Out of the racket's reach, so the kill is the pea's alone.
+            game.Do("hold A 0.6");
             PlantInstance pea = Object.FindObjectOfType<PlantInstance>();
             CharacterNightEnemyAI slime = EnemiesAtNight(game, "slime 1", pea.transform.position + new Vector3(0.6f, 0f, -0.3f)).Single();
             game.Do("wait 4.5");
@@ -173,7 +175,8 @@ namespace Fenberio.Tests
             CharacterNightEnemyAI brute = CharacterNightEnemyAI.AllAlive.Single();
             brute.transform.position = NewRun.Player.transform.position + Vector3.back;
             var pattern = brute.GetComponent<CharacterEnemyAttackPattern>();
-            game.Do("wait 4");
+            // The player's racket turns the brute on the player at once: one strike in 2 s.
+            game.Do("wait 2");
             Assert.Equal(health.MaxHealth - pattern.Attack.Damage * pattern.DamageMultiplier, health.Health);
         }
 

@@ -25,7 +25,7 @@ namespace Fenberio.Tests
         {
             using var game = TestGame.InFarm();
             int all = Count("seed.sunflower") + Stored("seed.sunflower");
-            game.Do("down LeftShift", "press Hotbar/Slot9", "up LeftShift");
+            game.Do("down LeftShift", "press Hotbar/Slot10", "up LeftShift");
             Assert.Equal(0, Count("seed.sunflower"));
             Assert.Equal(all, Stored("seed.sunflower"));
 

@@ -121,7 +121,8 @@ namespace Fenberio.Tests
             Assert.Equal(before - 1, player.Count(offered));
             Assert.Equal(1, well.OfferingCount);
 
-            game.Do("key Alpha0", "key F", "wait 0.5");
+            // The starting bag is full: slot 10's seeds go home, and the empty slot is the free hand.
+            game.Do("down LeftShift", "press Hotbar/Slot10", "up LeftShift", "key Alpha0", "key F", "wait 0.5");
             Assert.Equal(1, well.OfferingCount);
         }
 

@@ -1,4 +1,6 @@
+using System.Linq;
 using Fenberio.Appearance;
+using Fenberio.Combat;
 using Fenberio.Gameplay;
 using Fenberio.Host;
 using Fenberio.Inventory;
@@ -61,5 +63,27 @@ namespace Fenberio.Tests
             Assert.True(GameplayActionGate.Allows(GameplayAction.All));
         }
 
+        [Fact]
+        public void OnTheFirstNightThePageAsksForTheRacketAndItsAutoAttackKillsASlime()
+        {
+            using var game = TestGame.InFarm("gardener", skipTutorial: false);
+            var director = Object.FindObjectOfType<TutorialDirector>();
+            game.Do("press StartTutorial", "wait 1");
+            for (int i = 0; i < 5; i++) game.Gm("tutorial skipstep");
+            Assert.Equal("FirstNightDefense", director.ActiveStepName);
+            game.Gm("time 17.95");
+            game.Do("wait 6", "click 200 300", "wait 2");
+            TMP_Text objective = GameHost.Find("TutorialHud/Visual/Objective").GetComponent<TMP_Text>();
+            Assert.Equal("点击背包快捷栏中高亮的武器格子完成装备", objective.text);
+
+            game.Do("press Hotbar/Slot7", "wait 2");
+            Assert.Equal("tennis_racket", NewRun.Player.SelectedStack.Item.ItemId);
+            Assert.Equal("第一晚由猫猫保护植物", GameHost.Find("TutorialHud/Visual/Title").GetComponent<TMP_Text>().text);
+            game.Do("click 200 300", "wait 1");
+            CharacterNightEnemyAI slime = CharacterNightEnemyAI.AllAlive.First();
+            slime.transform.position = NewRun.Player.transform.position + Vector3.back;
+            game.Do("wait 3.5");
+            Assert.True(slime == null);
+        }
     }
 }
