@@ -74,8 +74,8 @@ namespace Fenberio.Combat
             attack != null && (!UsesProjectile || projectile != null && projectile.IsConfigured);
         public bool IsReady => IsConfigured && attack.IsReady;
         /// <summary>
-        /// Pending if either this component's delayed impact or CharacterAttack's own heavy-strike
-        /// impact is waiting.
+        /// Pending if either this component's delayed impact or CharacterAttack's own impact of a
+        /// Melee attack, the mode handed to it, is waiting.
         /// </summary>
         public bool IsImpactPending => specialImpactPending || (attack != null && attack.IsImpactPending);
         public float ImpactDelayRemaining => specialImpactPending
