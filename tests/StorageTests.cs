@@ -29,9 +29,9 @@ namespace Fenberio.Tests
             using var game = TestGame.InFarm();
             int all = Count("seed.sunflower") + Stored("seed.sunflower");
             string[] hotbar = Hotbar();
-            game.Do("down LeftShift", "press Hotbar/Slot9", "up LeftShift");
+            game.Do("down LeftShift", "press Hotbar/Slot10", "up LeftShift");
             // The click cancels Shift's tap, so its release sorts nothing: only the stack moved leaves the hotbar.
-            hotbar[8] = null;
+            hotbar[9] = null;
             Assert.Equal(hotbar, Hotbar());
             Assert.Equal(all, Stored("seed.sunflower"));
 
