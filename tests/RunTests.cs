@@ -98,7 +98,6 @@ namespace Fenberio.Tests
         {
             using var game = TestGame.InFarm();
             game.Do("key Escape", "press Main/Settings", "press SettingsPage/AutomaticAttack", "key Escape", "key Escape");
-            game.Gm("GetItem tennis_racket");
             Select(game, "tennis_racket");
             CharacterInventory player = NewRun.Player;
             int coins = player.Coins;
@@ -118,7 +117,6 @@ namespace Fenberio.Tests
         public void TheAutoAttackTakesUpTheWeaponAndStrikesAnEnemyInItsReach()
         {
             using var game = TestGame.InFarm();
-            game.Gm("GetItem tennis_racket");
             CharacterInventory player = NewRun.Player;
             Assert.Equal("hoe", player.SelectedStack.Item.ItemId);
             CharacterNightEnemyAI slime = EnemiesAtNight(game, "slime 1", player.transform.position + Vector3.back).Single();
