@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine.ParticleSystem: its modules keep their settings and it tracks whether it plays; no particles are simulated.
+// Stand-in for UnityEngine.ParticleSystem: its modules keep their settings and it tracks whether it plays, acting on its stop action when it ends; no particles are simulated.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -13,6 +14,8 @@ namespace UnityEngine
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
+        private static readonly List<ParticleSystem> s_Played = new List<ParticleSystem>();
+        private static bool s_Hooked;
         private readonly Settings settings = new Settings();
         private bool playing;
         private bool paused;
@@ -61,7 +64,23 @@ namespace UnityEngine
             playing = true;
             paused = false;
             emitting = true;
+            if (!s_Played.Contains(this)) s_Played.Add(this);
+            if (!s_Hooked) PlayerLoop.AfterLateUpdate += EndStopped;
+            s_Hooked = true;
             if (withChildren) ForChildren(p => p.Play(false));
+        }
+
+        /// <summary>Each frame: a played system that has stopped acts on its stop action (the game has no OnParticleSystemStopped, so Callback sends nothing).</summary>
+        private static void EndStopped()
+        {
+            for (int i = s_Played.Count - 1; i >= 0; i--)
+            {
+                ParticleSystem p = s_Played[i];
+                if (p != null && (p.isPlaying || p.paused)) continue;
+                s_Played.RemoveAt(i);
+                if (p != null && p.settings.stopAction == ParticleSystemStopAction.Destroy) Destroy(p.gameObject);
+                else if (p != null && p.settings.stopAction == ParticleSystemStopAction.Disable) p.gameObject.SetActive(false);
+            }
         }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
