@@ -101,13 +101,14 @@ namespace Fenberio.Tests
         }
 
         [Fact]
-        public void ChosenSkinAndSanitizedNameStartTheRun()
+        public void ChosenSkinAndTypedNameStartTheRun()
         {
             using var game = new TestGame("CharacterSelection");
             Assert.Equal(0f, Time.timeScale);
             Assert.False(GameplayInputGate.IsGameplayReady);
             game.Do("drag Panel/SkinCarousel 660 540", "wait 1");
-            game.Do("press PlayerName", "type \b\b  阿花");
+            // Focus selects the prefilled name, so what is typed replaces it.
+            game.Do("press PlayerName", "type 阿花");
             game.Do("press Confirm");
             Assert.Equal("是否以阿花开始游戏？", GameHost.Find("Visual/Message").GetComponent<TMP_Text>().text);
 

@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro's TMP_InputField: stored text with change / end-edit / submit events, typed into from Input.inputString while focused.
+// Stand-in for TextMeshPro's TMP_InputField: stored text with change / end-edit / submit events, typed into from Input.inputString while focused (the whole text selected on focus, so typing replaces it).
 using System;
 using UnityEngine;
 using UnityEngine.Events;
@@ -34,6 +34,7 @@ namespace TMPro
         [NonSerialized] private bool m_ShouldActivateNextUpdate;
         [NonSerialized] private string m_OriginalText = string.Empty;
         [NonSerialized] private int m_CaretPosition;
+        [NonSerialized] private bool m_AllSelected;
 
         internal OnValidateInput onValidateInput { get; set; }
 
@@ -116,6 +117,8 @@ namespace TMPro
             wasCanceled = false;
             m_OriginalText = m_Text;
             m_CaretPosition = m_Text.Length;
+            // Focus selects the whole text (TMP's onFocusSelectAll, on by default).
+            m_AllSelected = true;
         }
 
         internal void DeactivateInputField(bool clearSelection = false)
@@ -167,7 +170,7 @@ namespace TMPro
             DeactivateInputField();
         }
 
-        /// <summary>While focused, takes the frame's typed characters: backspace deletes, Enter submits a single line.</summary>
+        /// <summary>While focused, takes the frame's typed characters: the first one replaces the text selected on focus, backspace deletes, Enter submits a single line.</summary>
         public virtual void OnUpdateSelected(BaseEventData eventData)
         {
             if (!m_AllowInput)
@@ -184,6 +187,9 @@ namespace TMPro
             string value = m_Text;
             foreach (char c in typed)
             {
+                if (m_AllSelected && !m_ReadOnly && c != '\n' && c != '\r')
+                    value = string.Empty;
+                m_AllSelected = false;
                 if (c == '\b')
                 {
                     if (value.Length > 0 && !m_ReadOnly)
