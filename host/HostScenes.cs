@@ -85,6 +85,14 @@ namespace Fenberio.Host
             Set(view, "fullscreenToggle", Toggle(parent, "Fullscreen", "全屏"));
             var resolution = Object("Resolution", parent, typeof(RectTransform)).AddComponent<TMP_Dropdown>();
             resolution.captionText = Text(resolution.transform, "Label");
+            // The list's template, inactive below the dropdown: one toggle item at its top, whose label shows an option.
+            RectTransform template = Panel(resolution.transform, "Template", true);
+            Place(template, 0f, -6f, 1f, 0f);
+            Toggle item = Toggle(Panel(Panel(template, "Viewport"), "Content"), "Item", string.Empty);
+            Place((RectTransform)item.transform, 0f, 5f / 6f, 1f, 1f);
+            Set(resolution, "m_Template", template);
+            Set(resolution, "m_ItemText", item.transform.Find("Label").GetComponent<TMP_Text>());
+            template.gameObject.SetActive(false);
             Set(view, "resolutionDropdown", resolution);
             Set(view, "freeLookSensitivitySlider", Slider(parent, "FreeLookSensitivity", 0f, 100f));
             Set(view, "freeLookInvertXToggle", Toggle(parent, "FreeLookInvertX", "水平反转"));

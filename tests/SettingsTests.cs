@@ -58,7 +58,8 @@ namespace Fenberio.Tests
         public void SettingsSurviveARestart()
         {
             using var game = new TestGame();
-            game.Do("press Settings", "press SettingsPage/AutomaticAttack", "press SettingsPage/Mute", "press SettingsPage/MasterVolume");
+            game.Do("press Settings", "press SettingsPage/AutomaticAttack", "press SettingsPage/Mute", "press SettingsPage/MasterVolume",
+                "press SettingsPage/Resolution", "press Item 0: 1280 x 720");
             Assert.Contains("\"Fenberio.Audio.Muted\": 1", File.ReadAllText(Path.Combine(game.DataDir, "playerprefs.json")));
 
             string copy = Path.Combine(Path.GetTempPath(), "fenberio-test-" + Guid.NewGuid().ToString("N"));
@@ -72,6 +73,7 @@ namespace Fenberio.Tests
                 Assert.True(GameHost.Find("SettingsPage/Mute").GetComponent<Toggle>().isOn);
                 Assert.Equal(0f, GameHost.Find("SettingsPage/MasterVolume").GetComponent<Slider>().value);
                 Assert.Equal(1f, GameHost.Find("SettingsPage/MusicVolume").GetComponent<Slider>().value);
+                Assert.Equal((1280, 720), (Screen.width, Screen.height));
             }
             finally
             {

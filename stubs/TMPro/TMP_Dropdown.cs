@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro's TMP_Dropdown: the option list and the selected value with its change event (the popup list is not built).
+// Stand-in for TextMeshPro's TMP_Dropdown: the option list and the selected value with its change event; Show builds the list from the template, a toggle an option.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -40,12 +40,14 @@ namespace TMPro
         [SerializeField] private TMP_Text m_CaptionText;
         [SerializeField] private Image m_CaptionImage;
         [SerializeField] private Graphic m_Placeholder;
+        [SerializeField] private RectTransform m_Template;
+        [SerializeField] private TMP_Text m_ItemText;
         [SerializeField] private int m_Value;
         [SerializeField] private OptionDataList m_Options = new OptionDataList();
         [SerializeField] private DropdownEvent m_OnValueChanged = new DropdownEvent();
         [SerializeField] private bool m_MultiSelect;
 
-        private bool m_Expanded;
+        private GameObject m_Dropdown;
         public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
 
         internal List<OptionData> options
@@ -101,9 +103,47 @@ namespace TMPro
             RefreshShownValue();
         }
 
-        internal void Show() => m_Expanded = true;
+        /// <summary>
+        /// Opens the list: a copy of the inactive template beside it, named "Dropdown List", holding a copy of the
+        /// template's item (the toggle holding the item text) an option, one under another; picking one selects
+        /// that option and closes the list.
+        /// </summary>
+        internal void Show()
+        {
+            if (m_Dropdown != null || m_Template == null || m_ItemText == null || !IsActive() || !IsInteractable())
+                return;
+            m_Dropdown = Instantiate(m_Template.gameObject, m_Template.parent);
+            m_Dropdown.name = "Dropdown List";
+            TMP_Text itemText = m_Dropdown.GetComponentsInChildren<TMP_Text>(true)[Array.IndexOf(m_Template.GetComponentsInChildren<TMP_Text>(true), m_ItemText)];
+            Toggle template = itemText.GetComponentInParent<Toggle>(true);
+            var templateRect = (RectTransform)template.transform;
+            int textIndex = Array.IndexOf(template.GetComponentsInChildren<TMP_Text>(true), itemText);
+            for (int i = 0; i < options.Count; i++)
+            {
+                int index = i;
+                Toggle item = Instantiate(template, templateRect.parent, false);
+                item.name = $"Item {i}: {options[i].text}";
+                ((RectTransform)item.transform).anchoredPosition = templateRect.anchoredPosition - new Vector2(0f, i * templateRect.rect.height);
+                item.GetComponentsInChildren<TMP_Text>(true)[textIndex].text = options[i].text;
+                item.SetIsOnWithoutNotify(i == m_Value);
+                item.onValueChanged.AddListener(_ => { SetValue(index); Hide(); });
+            }
+            template.gameObject.SetActive(false);
+            m_Dropdown.SetActive(true);
+        }
 
-        internal void Hide() => m_Expanded = false;
+        internal void Hide()
+        {
+            if (m_Dropdown != null)
+                Destroy(m_Dropdown);
+            m_Dropdown = null;
+        }
+
+        protected override void OnDisable()
+        {
+            Hide();
+            base.OnDisable();
+        }
 
         private protected override void Start()
         {
