@@ -58,7 +58,8 @@ namespace Fenberio.Tests
         public void SettingsSurviveARestart()
         {
             using var game = new TestGame();
-            game.Do("press Settings", "press SettingsPage/AutomaticAttack", "press SettingsPage/Mute", "press SettingsPage/MasterVolume");
+            game.Do("press Settings", "press SettingsPage/AutomaticAttack", "press SettingsPage/Mute", "press SettingsPage/MasterVolume",
+                "press SettingsPage/Resolution", "press Item 0: 1280 x 720");
             Assert.Contains("\"Fenberio.Audio.Muted\": 1", File.ReadAllText(Path.Combine(game.DataDir, "playerprefs.json")));
 
             string copy = Path.Combine(Path.GetTempPath(), "fenberio-test-" + Guid.NewGuid().ToString("N"));
@@ -71,6 +72,7 @@ namespace Fenberio.Tests
                 Assert.False(GameHost.Find("SettingsPage/AutomaticAttack").GetComponent<Toggle>().isOn);
                 Assert.True(GameHost.Find("SettingsPage/Mute").GetComponent<Toggle>().isOn);
                 Assert.Equal(0.5f, GameHost.Find("SettingsPage/MasterVolume").GetComponent<Slider>().value);
+                Assert.Equal((1280, 720), (Screen.width, Screen.height));
             }
             finally
             {
