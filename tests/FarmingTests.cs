@@ -301,7 +301,7 @@ namespace Fenberio.Tests
             FarmPlot plot = Assert.Single(Plots);
             int seeds = Count("seed.turnip");
             Vector3 at = Camera.main.WorldToScreenPoint(plot.transform.position + new Vector3(0.3f, 0f, 0.3f));
-            game.Do($"drag Hotbar/Slot7 {(int)at.x} {(int)at.y}", "wait 3");
+            game.Do($"drag Hotbar/Slot8 {(int)at.x} {(int)at.y}", "wait 3");
             Assert.Equal("turnip", plot.GetComponentInChildren<PlantInstance>().Definition.PlantId);
             Assert.Equal(seeds - 1, Count("seed.turnip"));
             Assert.Empty(Object.FindObjectsOfType<WorldPickup>());
