@@ -9,6 +9,8 @@ namespace UnityEngine.UI
         float preferredWidth { get; }
         float minHeight { get; }
         float preferredHeight { get; }
+        float flexibleWidth => -1f;
+        float flexibleHeight => -1f;
         int layoutPriority { get; }
     }
 
