@@ -305,16 +305,25 @@ namespace Fenberio.Host
             Set(bar, "battleMarker", Panel(track, "BattleMarker"));
             Set(bar, "loanMarker", Panel(track, "LoanMarker"));
 
+            // The calendar: the cycle over the days' column, whose layout the view runs once to find the rows'
+            // slots; a day's badges one under another beside its date.
             RectTransform calendar = Region(root, "Calendar", 0.88f, 0.4f, 1.0f, 0.78f);
+            TMP_Text cycle = Placed(Text(calendar, "Cycle"), 0f, 0.92f, 1f, 1f);
+            RectTransform daysRoot = Region(calendar, "Days", 0f, 0f, 1f, 0.92f);
+            daysRoot.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 4f;
             FiveDayCalendarEventBadgeView badge = CalendarBadge();
             var days = new FiveDayCalendarDayView[5];
             for (int i = 0; i < days.Length; i++)
             {
-                RectTransform day = Panel(calendar, "Day" + (i + 1));
+                RectTransform day = Panel(daysRoot, "Day" + (i + 1));
                 days[i] = day.gameObject.AddComponent<FiveDayCalendarDayView>();
-                days[i].Configure(Text(day, "Day"), Image(day, "Background"), Panel(day, "Events"), badge, null);
+                TMP_Text date = Placed(Text(day, "Day"), 0f, 0f, 0.35f, 1f);
+                Image background = Placed(Image(day, "Background"), 0f, 0f, 1f, 1f);
+                RectTransform events = Region(day, "Events", 0.35f, 0f, 1f, 1f);
+                events.gameObject.AddComponent<VerticalLayoutGroup>().childForceExpandHeight = false;
+                days[i].Configure(date, background, events, badge, null);
             }
-            calendar.gameObject.AddComponent<FiveDayCalendarView>().Configure(Text(calendar, "Cycle"), days);
+            calendar.gameObject.AddComponent<FiveDayCalendarView>().Configure(cycle, days);
 
             QuestProgress(Region(root, "QuestProgress", 0.0f, 0.6f, 0.2f, 0.8f));
 
@@ -418,7 +427,7 @@ namespace Fenberio.Host
             // where the world is clicked.
             foreach (string row in new[] { "Resources", "Hotbar", "Health", "Timeline", "Speed" })
                 Spread((RectTransform)root.Find(row), true);
-            foreach (string column in new[] { "Calendar", "Debt", "Toggles", "Entries" })
+            foreach (string column in new[] { "Debt", "Toggles", "Entries" })
                 Spread((RectTransform)root.Find(column), false);
             return canvas;
         }
@@ -437,6 +446,13 @@ namespace Fenberio.Host
             rect.anchorMax = new Vector2(xMax, yMax);
             rect.offsetMin = Vector2.zero;
             rect.offsetMax = Vector2.zero;
+        }
+
+        /// <summary>The UI object, placed over that part of its parent.</summary>
+        private static T Placed<T>(T ui, float xMin, float yMin, float xMax, float yMax) where T : Component
+        {
+            Place((RectTransform)ui.transform, xMin, yMin, xMax, yMax);
+            return ui;
         }
 
         /// <summary>Gives each child of the area an equal slice of it, left to right or top to bottom.</summary>
@@ -487,7 +503,9 @@ namespace Fenberio.Host
             go.SetActive(false);
             var badge = go.AddComponent<FiveDayCalendarEventBadgeView>();
             Button prepay = Button(go.transform, "Prepay", "提前还款");
-            badge.Configure(Image(go.transform, "Icon"), Text(go.transform, "Symbol"), Text(go.transform, "Amount"),
+            // The icon (its symbol over it where it has no art) at the badge's left, the amount beside it.
+            badge.Configure(Placed(Image(go.transform, "Icon"), 0f, 0f, 0.25f, 1f), Placed(Text(go.transform, "Symbol"), 0f, 0f, 0.25f, 1f),
+                Placed(Text(go.transform, "Amount"), 0.25f, 0f, 1f, 1f),
                 go.AddComponent<LayoutElement>(), prepay, prepay.transform.Find("Label").GetComponent<TMP_Text>());
             badge.ConfigureQuestProgress(QuestProgress(Panel(go.transform, "QuestProgress")));
             PlayerLoop.MarkAsPrefab(go);
@@ -576,8 +594,6 @@ namespace Fenberio.Host
             var offers = new MerchantOfferRowView[3];
             for (int i = 0; i < offers.Length; i++) offers[i] = OfferRow(shopPanel, "Offer" + (i + 1));
             Set(shop, "offerRows", offers);
-            RectTransform sellZone = Panel(shopPanel, "SellZone", true);
-            Set(shop, "sellDropZone", sellZone.gameObject.AddComponent<MerchantSellDropZone>());
             Set(shop, "sellSelectedButton", Button(shopPanel, "SellSelected", "出售"));
             Set(shop, "refreshButton", Button(shopPanel, "Refresh", "刷新"));
             Set(shop, "refreshPriceLabel", Text(shopPanel, "RefreshPrice"));
@@ -750,21 +766,25 @@ namespace Fenberio.Host
             RectTransform tutorialRoot = Panel(root, "Tutorial");
             RectTransform promptRoot = Panel(tutorialRoot, "EntryPrompt");
             var prompt = promptRoot.gameObject.AddComponent<TutorialEntryPromptView>();
-            RectTransform promptVisual = Panel(promptRoot, "Visual");
+            // The entry prompt's box in the middle (it holds the game until answered), its message over its two
+            // buttons.
+            RectTransform promptVisual = Region(promptRoot, "Visual", 0.35f, 0.4f, 0.65f, 0.6f);
             Set(prompt, "visualRoot", promptVisual.gameObject);
             Set(prompt, "canvasGroup", promptRoot.gameObject.AddComponent<CanvasGroup>());
-            Set(prompt, "messageLabel", Text(promptVisual, "Message"));
-            Set(prompt, "startButton", Button(promptVisual, "StartTutorial", "开始教学"));
-            Set(prompt, "skipButton", Button(promptVisual, "SkipTutorial", "跳过"));
+            Set(prompt, "messageLabel", Placed(Text(promptVisual, "Message"), 0f, 0.4f, 1f, 1f));
+            Set(prompt, "startButton", Placed(Button(promptVisual, "StartTutorial", "开始教学"), 0.05f, 0.05f, 0.45f, 0.35f));
+            Set(prompt, "skipButton", Placed(Button(promptVisual, "SkipTutorial", "跳过"), 0.55f, 0.05f, 0.95f, 0.35f));
             RectTransform tutorialHudRoot = Panel(tutorialRoot, "TutorialHud");
             var tutorialHud = tutorialHudRoot.gameObject.AddComponent<TutorialHudView>();
-            RectTransform tutorialVisual = Panel(tutorialHudRoot, "Visual");
+            // The tutorial's dialogue box low on the screen, over the interaction prompt: its title, body and
+            // objective one under another, the skip button at its right.
+            RectTransform tutorialVisual = Region(tutorialHudRoot, "Visual", 0.3f, 0.17f, 0.7f, 0.32f);
             Set(tutorialHud, "visualRoot", tutorialVisual.gameObject);
             Set(tutorialHud, "canvasGroup", tutorialHudRoot.gameObject.AddComponent<CanvasGroup>());
-            Set(tutorialHud, "titleLabel", Text(tutorialVisual, "Title"));
-            Set(tutorialHud, "bodyLabel", Text(tutorialVisual, "Body"));
-            Set(tutorialHud, "objectiveLabel", Text(tutorialVisual, "Objective"));
-            Set(tutorialHud, "skipButton", Button(tutorialVisual, "Skip", "跳过"));
+            Set(tutorialHud, "titleLabel", Placed(Text(tutorialVisual, "Title"), 0f, 0.7f, 0.85f, 1f));
+            Set(tutorialHud, "bodyLabel", Placed(Text(tutorialVisual, "Body"), 0f, 0.3f, 0.85f, 0.7f));
+            Set(tutorialHud, "objectiveLabel", Placed(Text(tutorialVisual, "Objective"), 0f, 0f, 0.85f, 0.3f));
+            Set(tutorialHud, "skipButton", Placed(Button(tutorialVisual, "Skip", "跳过"), 0.87f, 0f, 1f, 0.3f));
             var director = tutorialRoot.gameObject.AddComponent<TutorialDirector>();
             Set(director, "spawnPoint", spawnPoint);
             Set(director, "tutorialInitialTreasureChestContent", Resources.Load<TreasureChestContentDefinition>("Treasure/StarterChest"));

@@ -166,8 +166,24 @@ namespace Fenberio.Host
             var page = root.gameObject.AddComponent<RunLeaderboardPageView>();
             RectTransform rowRoot = Panel(root, "LeaderboardRow1", true);
             var row = rowRoot.gameObject.AddComponent<RunLeaderboardRowView>();
-            row.ConfigureReferences(rowRoot.GetComponent<Image>(), Text(rowRoot, "Rank"), Text(rowRoot, "Name"), Text(rowRoot, "Day"), null);
-            page.ConfigureReferences(Text(root, "Title"), Text(root, "CurrentRank"), Text(root, "Empty"), new[] { row }, null);
+            // The run's damage sources, an icon each ("?" where it has no art) in a line over the row's right half;
+            // the page's tooltip tells an icon's source and damage.
+            RectTransform sources = Region(rowRoot, "DamageSources", 0.5f, 0f, 1f, 1f);
+            var line = sources.gameObject.AddComponent<HorizontalLayoutGroup>();
+            line.childControlWidth = line.childControlHeight = line.childForceExpandWidth = false;
+            var icons = new RunLeaderboardDamageIconView[Fenberio.Gameplay.LocalLeaderboardEntry.MaximumDamageSources];
+            for (int i = 0; i < icons.Length; i++)
+            {
+                Image icon = Image(sources, "DamageSource" + (i + 1));
+                ((RectTransform)icon.transform).sizeDelta = new Vector2(40f, 40f);
+                icons[i] = icon.gameObject.AddComponent<RunLeaderboardDamageIconView>();
+                icons[i].ConfigureReferences(icon, Text(icon.transform, "Fallback", "?"));
+            }
+            row.ConfigureReferences(rowRoot.GetComponent<Image>(), Text(rowRoot, "Rank"), Text(rowRoot, "Name"), Text(rowRoot, "Day"), icons);
+            Image card = Image(root, "DamageTooltip");
+            var tooltip = card.gameObject.AddComponent<RunDamageTooltipView>();
+            tooltip.ConfigureReferences((RectTransform)card.transform, Text(card.transform, "Label"));
+            page.ConfigureReferences(Text(root, "Title"), Text(root, "CurrentRank"), Text(root, "Empty"), new[] { row }, tooltip);
             return page;
         }
 
