@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+using Fenberio.Events;
 using Fenberio.Host;
 using Fenberio.UI;
 using TMPro;
@@ -60,6 +63,34 @@ namespace Fenberio.Tests
 
             RightClick(game, Camera.main.WorldToScreenPoint(plant.transform.position));
             Assert.Equal("萝卜", Label("DetailsPanel/Title"));
+        }
+
+        [Fact]
+        public void AfterADayRollTheCalendarRowsRunInDayOrderAndEachBadgeShowsItsOwnDetails()
+        {
+            using var game = TestGame.InFarm();
+            game.Gm("day 2");
+            game.Do("wait 1");
+            RectTransform[] rows = Object.FindObjectsOfType<FiveDayCalendarDayView>().Select(row => (RectTransform)row.transform)
+                .OrderByDescending(row => row.position.y).ToArray();
+            Assert.Equal(new[] { 2, 3, 4, 5, 6 }, rows.Select(row => row.GetComponent<FiveDayCalendarDayView>().DisplayedDay));
+            // Each row's bottom edge is above (or at) the next one's top edge.
+            float Edge(RectTransform row, float y) => row.TransformPoint(new Vector3(0f, y, 0f)).y;
+            for (int i = 1; i < rows.Length; i++)
+                Assert.True(Edge(rows[i - 1], rows[i - 1].rect.yMin) >= Edge(rows[i], rows[i].rect.yMax));
+
+            // Day 3's badges, one for each of its events, right-clicked one after another.
+            var events = new List<WorldEventDefinition>();
+            WorldEventSystem.Instance.GetEventsForDay(3, events);
+            Assert.True(events.Count > 1);
+            var titles = new List<string>();
+            foreach (FiveDayCalendarEventBadgeView badge in rows[1].GetComponentsInChildren<FiveDayCalendarEventBadgeView>())
+            {
+                var icon = (RectTransform)badge.transform.Find("Icon");
+                RightClick(game, icon.TransformPoint(icon.rect.center));
+                titles.Add(Label("DetailsPanel/Title"));
+            }
+            Assert.Equal(events.Select(e => e.DisplayName), titles);
         }
 
         [Fact]

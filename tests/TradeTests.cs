@@ -50,6 +50,22 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void AStackDroppedOnTheWorldWhileTheShopIsOpenIsNotSold()
+        {
+            using var game = TestGame.InFarm();
+            game.Gm("event Merchant on");
+            game.Do("wait 1.5");
+            Interact(game, Object.FindObjectOfType<MerchantShop>());
+            CharacterInventory player = NewRun.Player;
+            int coins = player.Coins, seeds = FarmingTests.Count("seed.turnip");
+
+            // Right of the offers and under the refresh button the world shows.
+            game.Do("drag Hotbar/Slot7 1700 250", "wait 1");
+            Assert.Equal(coins, player.Coins);
+            Assert.Equal(seeds, FarmingTests.Count("seed.turnip") + Object.FindObjectsOfType<WorldPickup>().Sum(p => p.Amount));
+        }
+
+        [Fact]
         public void QuestAcceptedAtTheBoardExpiresAfterItsDeadline()
         {
             using var game = TestGame.InFarm();

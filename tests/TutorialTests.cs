@@ -50,6 +50,18 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void AClickOnTheGroundAtTheScreensCentreWalksThePlayerThereDuringTheTutorial()
+        {
+            using var game = TestGame.InFarm("gardener", skipTutorial: false);
+            game.Do("press StartTutorial", "wait 2", "click 200 300", "wait 5", "key Alpha0");
+            Ray ray = Camera.main.ScreenPointToRay(new Vector3(960f, 540f, 0f));
+            new Plane(Vector3.up, Vector3.zero).Raycast(ray, out float distance);
+            game.Do("click 960 540", "wait 1.5");
+            Assert.Equal("TreasureChest", Object.FindObjectOfType<TutorialDirector>().ActiveStepName);
+            Assert.InRange(Vector3.Distance(ray.GetPoint(distance), NewRun.Player.transform.position), 0f, 0.15f);
+        }
+
+        [Fact]
         public void TutorialSkippedAtThePromptIsCompletedWithItsChestRewards()
         {
             using var game = TestGame.InFarm("gardener", skipTutorial: false);
