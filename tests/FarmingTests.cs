@@ -64,11 +64,18 @@ namespace Fenberio.Tests
         /// the blank area around the home, where no wild plant grows.</summary>
         internal static void StepIn(TestGame game) => game.Do("hold W 0.3", "hold S 0.05");
 
-        internal static PlantInstance TillAndPlant(TestGame game)
+        /// <summary>Steps in and tills the cell ahead with the hoe: the one field there.</summary>
+        internal static FarmPlot Till(TestGame game)
         {
             StepIn(game);
             Select(game, "hoe");
             game.Do("hold F 1");
+            return Assert.Single(Plots);
+        }
+
+        internal static PlantInstance TillAndPlant(TestGame game)
+        {
+            Till(game);
             Select(game, "seed.turnip");
             game.Do("hold F 1.5");
             return Object.FindObjectOfType<PlantInstance>();
@@ -78,10 +85,7 @@ namespace Fenberio.Tests
         public void HoeTillsTheCellAheadOnceAndAnOccupiedCellIsRefused()
         {
             using var game = TestGame.InFarm();
-            StepIn(game);
-            Select(game, "hoe");
-            game.Do("hold F 1");
-            FarmPlot plot = Assert.Single(Plots);
+            FarmPlot plot = Till(game);
             Assert.Equal(new Vector3(0f, 0.001f, -2f), plot.transform.position);
             Assert.Equal(0, Count("hoe"));
 
@@ -295,10 +299,7 @@ namespace Fenberio.Tests
         public void ASeedDraggedFromTheHotbarOntoAnEmptyFieldIsPlantedThere()
         {
             using var game = TestGame.InFarm();
-            StepIn(game);
-            Select(game, "hoe");
-            game.Do("hold F 1");
-            FarmPlot plot = Assert.Single(Plots);
+            FarmPlot plot = Till(game);
             int seeds = Count("seed.turnip");
             Vector3 at = Camera.main.WorldToScreenPoint(plot.transform.position + new Vector3(0.3f, 0f, 0.3f));
             game.Do($"drag Hotbar/Slot8 {(int)at.x} {(int)at.y}", "wait 3");

@@ -92,11 +92,8 @@ namespace Fenberio.Tests
         public void FStartsTheTimedInteractionAheadAndWalkingAwayCancelsIt()
         {
             using var game = TestGame.InFarm();
-            StepIn(game);
-            Select(game, "hoe");
-            game.Do("hold F 1");
+            FarmPlot plot = Till(game);
             Select(game, "seed.turnip");
-            FarmPlot plot = Object.FindObjectOfType<FarmPlot>();
             var interaction = Player.GetComponent<CharacterInteraction>();
 
             game.Do("key F");

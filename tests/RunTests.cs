@@ -129,9 +129,7 @@ namespace Fenberio.Tests
         public void AThornPeasAbilityKillsAnEnemyAtNight()
         {
             using var game = TestGame.InFarm();
-            StepIn(game);
-            Select(game, "hoe");
-            game.Do("hold F 1");
+            Till(game);
             game.Gm("PlantAll thorn_pea");
             // Out of the racket's reach, so the kill is the pea's alone.
             game.Do("hold A 0.6");

@@ -68,9 +68,8 @@ namespace Fenberio.Tests
             Assert.Equal(0, Count("lucky_coin"));
             Assert.Contains(PlayerInventory.PersistentPassiveItems.Entries, i => i.Item.ItemId == "lucky_coin");
 
-            StepIn(game);
-            Select(game, "hoe");
-            game.Do("hold F 1", "key Alpha0");
+            Till(game);
+            game.Do("key Alpha0");
             int coins = PlayerInventory.Coins, paid = 0, bonus = 0;
             // Harvests until the coin's 25 % roll comes up, which pays one or two coins more.
             for (int harvest = 0; harvest < 20 && bonus == 0; harvest++)
