@@ -57,7 +57,7 @@ namespace Fenberio.UI
         private const int PartRowCount = 3;
         private const int PlantRowCount = 7;
 
-        private static WorldHoverDetailsView Instance { get; set; }
+        private static WorldHoverDetailsView instance;
 
         /// <summary>
         /// Raised with the resolved root when a world target's details are opened by the details
@@ -132,7 +132,7 @@ namespace Fenberio.UI
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void ResetStaticState()
         {
-            Instance = null;
+            instance = null;
             WorldTargetClicked = null;
             WorldDetailsDismissedByBlankClick = null;
         }
@@ -145,9 +145,9 @@ namespace Fenberio.UI
 
         private static WorldHoverDetailsView EnsureInstance()
         {
-            // Skips creation when a view from the loaded scene has already set Instance in its
+            // Skips creation when a view from the loaded scene has already set instance in its
             // Awake.
-            if (Instance != null) return Instance;
+            if (instance != null) return instance;
             GameObject host = new GameObject("[WorldHoverDetailsView]");
             DontDestroyOnLoad(host);
             return host.AddComponent<WorldHoverDetailsView>();
@@ -170,9 +170,9 @@ namespace Fenberio.UI
 
         public static void ToggleInventoryItem(ItemDefinition item, RectTransform anchor)
         {
-            if (Instance != null && Instance.IsShowing(DetailsSource.InventoryItem, item, anchor))
+            if (instance != null && instance.IsShowing(DetailsSource.InventoryItem, item, anchor))
             {
-                Instance.HideContent();
+                instance.HideContent();
                 return;
             }
 
@@ -181,7 +181,7 @@ namespace Fenberio.UI
 
         public static void HideInventoryItem(RectTransform anchor)
         {
-            if (Instance != null) Instance.HideIfShowing(DetailsSource.InventoryItem, anchor);
+            if (instance != null) instance.HideIfShowing(DetailsSource.InventoryItem, anchor);
         }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace Fenberio.UI
         /// </summary>
         public static void HideInventoryItem()
         {
-            if (Instance != null) Instance.HideIfShowing(DetailsSource.InventoryItem, null);
+            if (instance != null) instance.HideIfShowing(DetailsSource.InventoryItem, null);
         }
 
         public static void ShowUiDetails(string title, string description, RectTransform anchor)
@@ -207,9 +207,9 @@ namespace Fenberio.UI
 
         public static void ToggleUiDetails(string title, string description, RectTransform anchor)
         {
-            if (Instance != null && Instance.IsShowing(DetailsSource.UiElement, title ?? string.Empty, anchor))
+            if (instance != null && instance.IsShowing(DetailsSource.UiElement, title ?? string.Empty, anchor))
             {
-                Instance.HideContent();
+                instance.HideContent();
                 return;
             }
 
@@ -218,7 +218,7 @@ namespace Fenberio.UI
 
         public static void HideUiDetails(RectTransform anchor)
         {
-            if (Instance != null) Instance.HideIfShowing(DetailsSource.UiElement, anchor);
+            if (instance != null) instance.HideIfShowing(DetailsSource.UiElement, anchor);
         }
 
         public static void ShowWorldEvent(WorldEventDefinition worldEvent, RectTransform anchor)
@@ -235,9 +235,9 @@ namespace Fenberio.UI
 
         public static void ToggleWorldEvent(WorldEventDefinition worldEvent, RectTransform anchor)
         {
-            if (Instance != null && Instance.IsShowing(DetailsSource.WorldEvent, worldEvent, anchor))
+            if (instance != null && instance.IsShowing(DetailsSource.WorldEvent, worldEvent, anchor))
             {
-                Instance.HideContent();
+                instance.HideContent();
                 return;
             }
 
@@ -246,7 +246,7 @@ namespace Fenberio.UI
 
         public static void HideWorldEvent(RectTransform anchor)
         {
-            if (Instance != null) Instance.HideIfShowing(DetailsSource.WorldEvent, anchor);
+            if (instance != null) instance.HideIfShowing(DetailsSource.WorldEvent, anchor);
         }
 
         public static void ShowPlantDefinitionDetails(PlantDefinition definition, RectTransform anchor)
@@ -265,9 +265,9 @@ namespace Fenberio.UI
 
         public static void TogglePlantDefinition(PlantDefinition definition, RectTransform anchor)
         {
-            if (Instance != null && Instance.IsShowing(DetailsSource.PlantDefinition, definition, anchor))
+            if (instance != null && instance.IsShowing(DetailsSource.PlantDefinition, definition, anchor))
             {
-                Instance.HideContent();
+                instance.HideContent();
                 return;
             }
 
@@ -276,7 +276,7 @@ namespace Fenberio.UI
 
         public static void HidePlantDefinitionDetails(RectTransform anchor)
         {
-            if (Instance != null) Instance.HideIfShowing(DetailsSource.PlantDefinition, anchor);
+            if (instance != null) instance.HideIfShowing(DetailsSource.PlantDefinition, anchor);
         }
 
         public static void ShowHybridAppearanceDetails(
@@ -307,7 +307,7 @@ namespace Fenberio.UI
 
         public static void HideHybridAppearanceDetails(RectTransform anchor)
         {
-            if (Instance != null) Instance.HideIfShowing(DetailsSource.HybridAppearance, anchor);
+            if (instance != null) instance.HideIfShowing(DetailsSource.HybridAppearance, anchor);
         }
 
         /// <summary>
@@ -337,9 +337,9 @@ namespace Fenberio.UI
             if (owner == null) return false;
             if (!visible)
             {
-                if (Instance == null) return false;
-                bool removed = Instance.externalSlowTimeOwners.Remove(owner);
-                Instance.RefreshSlowTimeVisual();
+                if (instance == null) return false;
+                bool removed = instance.externalSlowTimeOwners.Remove(owner);
+                instance.RefreshSlowTimeVisual();
                 return removed;
             }
 
@@ -389,7 +389,7 @@ namespace Fenberio.UI
         private void Awake()
         {
             // The last view to wake becomes the one the static calls act on.
-            Instance = this;
+            instance = this;
             BuildPanel();
             HideContent();
         }
@@ -407,7 +407,7 @@ namespace Fenberio.UI
 
         private void OnDestroy()
         {
-            if (Instance == this) Instance = null;
+            if (instance == this) instance = null;
         }
 
         private void HandleModeChanged(DetailsDisplayMode mode)
