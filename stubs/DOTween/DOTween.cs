@@ -12,7 +12,6 @@ namespace DG.Tweening
         internal static float defaultEaseOvershootOrAmplitude = 1.70158f;
         internal static float defaultEasePeriod;
         internal static bool defaultAutoKill = true;
-        internal static bool defaultTimeScaleIndependent;
         internal static bool useSafeMode = true;
         internal static float timeScale = 1f;
         internal static float unscaledTimeScale = 1f;
@@ -77,7 +76,6 @@ namespace DG.Tweening
         private static void Register(Tween tween)
         {
             DOTweenClock.EnsureHooked();
-            tween.isIndependentUpdate = defaultTimeScaleIndependent;
             tweens.Add(tween);
         }
 
@@ -114,8 +112,7 @@ namespace DG.Tweening
             {
                 Tween tween = tweens[i];
                 if (!tween.active || tween.parent != null) continue;
-                if (targetOrId == null || Equals(tween.target, targetOrId) || Equals(tween.id, targetOrId)
-                    || (targetOrId is string text && tween.stringId == text)
+                if (targetOrId == null || Equals(tween.target, targetOrId)
                     || (targetOrId is int number && tween.intId == number))
                 {
                     found.Add(tween);
@@ -163,12 +160,6 @@ namespace DG.Tweening
             }
 
             tween.EnsureStarted();
-            if (tween.pendingOnPlay && tween.active)
-            {
-                tween.pendingOnPlay = false;
-                Invoke(tween.onPlay, tween);
-            }
-
             if (!tween.active || !tween.isPlaying) return;
             tween.Render(tween.position + delta, true);
             if (tween.active && tween.isComplete)

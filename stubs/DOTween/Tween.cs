@@ -10,12 +10,9 @@ namespace DG.Tweening
     public abstract class Tween
     {
         internal float timeScale = 1f;
-        internal object id;
-        internal string stringId;
         internal int intId = -999;
         internal object target;
-        internal TweenCallback onPlay, onPause, onRewind, onUpdate, onStepComplete, onComplete, onKill;
-        internal TweenCallback onStart;
+        internal TweenCallback onStepComplete, onComplete, onKill;
 
         public bool active { get; internal set; } = true;
 
@@ -26,7 +23,6 @@ namespace DG.Tweening
         internal Ease easeType;
         internal float easeOvershootOrAmplitude = 1.70158f;
         internal float easePeriod;
-        internal AnimationCurve easeCurve;
         internal bool isIndependentUpdate;
         internal UpdateType updateType = UpdateType.Normal;
         internal bool autoKill = true;
@@ -34,8 +30,6 @@ namespace DG.Tweening
         internal bool isPlaying = true;
         internal bool isComplete;
         internal bool startupDone;
-        internal bool playedOnce;
-        internal bool pendingOnPlay = true;
         internal float elapsedDelay;
         internal float position;
         internal int completedLoops;
@@ -55,10 +49,9 @@ namespace DG.Tweening
         /// <summary>Brings the tween back to the start of a loop (a sequence rewinds its children).</summary>
         internal virtual void RewindContent() { ApplyLoopTime(0f, 0, false, false); }
 
-        /// <summary>Eased progress: the ease equation, or the AnimationCurve given to SetEase.</summary>
+        /// <summary>Eased progress: the ease equation.</summary>
         internal float EaseAt(float progress)
         {
-            if (easeType == Ease.INTERNAL_Custom && easeCurve != null) return easeCurve.Evaluate(progress);
             return EaseMath.Evaluate(easeType, progress, easeOvershootOrAmplitude, easePeriod);
         }
 
@@ -70,12 +63,6 @@ namespace DG.Tweening
             {
                 startupDone = true;
                 Startup();
-            }
-
-            if (!playedOnce && active)
-            {
-                playedOnce = true;
-                DOTween.Invoke(onStart, this);
             }
         }
 
@@ -119,7 +106,6 @@ namespace DG.Tweening
                 ApplyLoopTime(target - completedLoops * duration, completedLoops, IsBackwardLoop(completedLoops), internalCallbacks);
             position = target;
             if (!active) return;
-            DOTween.Invoke(onUpdate, this);
             if (reachedEnd && !isComplete && active)
             {
                 isComplete = true;
@@ -289,13 +275,6 @@ namespace DG.Tweening
             if (!CanEdit("AppendInterval")) return;
             lastTweenInsertTime = duration;
             duration += Math.Max(0f, interval);
-        }
-
-        private void Shift(float by)
-        {
-            for (int i = 0; i < items.Count; i++) items[i].start += by;
-            duration += by;
-            lastTweenInsertTime += by;
         }
 
         internal void InsertCallbackAt(float atPosition, TweenCallback callback)

@@ -122,7 +122,6 @@ namespace DG.Tweening
         {
             if (t == null || !t.active || t.parent != null || t.isPlaying || t.isComplete) return t;
             t.isPlaying = true;
-            t.pendingOnPlay = true;
             return t;
         }
 
@@ -130,7 +129,6 @@ namespace DG.Tweening
         {
             if (t == null || !t.active || t.parent != null || !t.isPlaying) return t;
             t.isPlaying = false;
-            DOTween.Invoke(t.onPause, t);
             return t;
         }
 
@@ -140,17 +138,14 @@ namespace DG.Tweening
             Rewind(t, includeDelay);
             if (changeDelayTo >= 0f) t.delay = changeDelayTo;
             t.isPlaying = true;
-            t.pendingOnPlay = true;
         }
 
         internal static void Rewind(this Tween t, bool includeDelay = true)
         {
             if (t == null || !t.active || t.parent != null) return;
             if (includeDelay) t.elapsedDelay = 0f;
-            bool wasMoved = t.position > 0f || t.completedLoops > 0;
             if (t.startupDone) t.RewindNested();
             t.isPlaying = false;
-            if (wasMoved) DOTween.Invoke(t.onRewind, t);
         }
 
         public static bool IsActive(this Tween t) => t != null && t.active;

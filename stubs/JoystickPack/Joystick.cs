@@ -6,20 +6,12 @@ public class Joystick : MonoBehaviour, IPointerDownHandler, IDragHandler, IPoint
 {
     [SerializeField] private float handleRange = 1f;
     [SerializeField] private float deadZone;
-    // Holds an AxisOptions value of the game (0 Both, 1 Horizontal, 2 Vertical); the enum lives in the game's code.
-    [SerializeField] private int axisOptions;
-    [SerializeField] private bool snapX;
-    [SerializeField] private bool snapY;
     [SerializeField] private protected RectTransform background;
     [SerializeField] private RectTransform handle;
 
     private Vector2 input = Vector2.zero;
 
-    internal float Horizontal => snapX ? SnapFloat(input.x, 1) : input.x;
-
-    internal float Vertical => snapY ? SnapFloat(input.y, 2) : input.y;
-
-    public Vector2 Direction => new Vector2(Horizontal, Vertical);
+    public Vector2 Direction => input;
 
     internal float HandleRange
     {
@@ -67,7 +59,6 @@ public class Joystick : MonoBehaviour, IPointerDownHandler, IDragHandler, IPoint
             return;
         Vector2 offset = eventData.position - position;
         input = new Vector2(offset.x / radius.x, offset.y / radius.y);
-        FormatInput();
         HandleInput(input.magnitude, input.normalized);
         if (handle != null)
             handle.anchoredPosition = new Vector2(input.x * radius.x * handleRange, input.y * radius.y * handleRange) / (canvas != null && canvas.scaleFactor > 0f ? canvas.scaleFactor : 1f);
@@ -84,36 +75,6 @@ public class Joystick : MonoBehaviour, IPointerDownHandler, IDragHandler, IPoint
         {
             input = Vector2.zero;
         }
-    }
-
-    private void FormatInput()
-    {
-        if (axisOptions == 1)
-            input = new Vector2(input.x, 0f);
-        else if (axisOptions == 2)
-            input = new Vector2(0f, input.y);
-    }
-
-    private float SnapFloat(float value, int snapAxis)
-    {
-        if (value == 0)
-            return value;
-        if (axisOptions == 0)
-        {
-            float angle = Vector2.Angle(input, Vector2.up);
-            if (snapAxis == 1)
-            {
-                if (angle < 22.5f || angle > 157.5f)
-                    return 0;
-                return value > 0 ? 1 : -1;
-            }
-            if (angle > 67.5f && angle < 112.5f)
-                return 0;
-            return value > 0 ? 1 : -1;
-        }
-        if (value > 0)
-            return 1;
-        return value < 0 ? -1 : 0;
     }
 
     public virtual void OnPointerUp(PointerEventData eventData)

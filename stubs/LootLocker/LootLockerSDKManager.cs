@@ -29,25 +29,14 @@ namespace LootLocker.Requests
         private static LootLockerGuestSessionResponse session;
 
         public static void StartGuestSession(Action<LootLockerGuestSessionResponse> onComplete, string forPlayerWithUlid = null)
-            => StartGuestSessionFor(null, onComplete);
-
-        private static void StartGuestSessionFor(string identifier, Action<LootLockerGuestSessionResponse> onComplete)
         {
-            bool seenBefore;
-            if (string.IsNullOrEmpty(identifier))
+            string identifier = PlayerPrefs.GetString(GuestIdKey, string.Empty);
+            bool seenBefore = !string.IsNullOrEmpty(identifier);
+            if (!seenBefore)
             {
-                identifier = PlayerPrefs.GetString(GuestIdKey, string.Empty);
-                seenBefore = !string.IsNullOrEmpty(identifier);
-                if (!seenBefore)
-                {
-                    identifier = Guid.NewGuid().ToString("N");
-                    PlayerPrefs.SetString(GuestIdKey, identifier);
-                    PlayerPrefs.Save();
-                }
-            }
-            else
-            {
-                seenBefore = session != null && session.player_identifier == identifier;
+                identifier = Guid.NewGuid().ToString("N");
+                PlayerPrefs.SetString(GuestIdKey, identifier);
+                PlayerPrefs.Save();
             }
 
             session = new LootLockerGuestSessionResponse

@@ -14,10 +14,8 @@ namespace TMPro
         internal class OptionData
         {
             [SerializeField] private string m_Text;
-            [SerializeField] private Sprite m_Image;
 
             internal string text { get => m_Text; set => m_Text = value; }
-            internal Sprite image { get => m_Image; set => m_Image = value; }
 
             public OptionData() { }
 
@@ -38,14 +36,11 @@ namespace TMPro
         [Serializable]
         public class DropdownEvent : UnityEvent<int> { }
         [SerializeField] private TMP_Text m_CaptionText;
-        [SerializeField] private Image m_CaptionImage;
-        [SerializeField] private Graphic m_Placeholder;
         [SerializeField] private RectTransform m_Template;
         [SerializeField] private TMP_Text m_ItemText;
         [SerializeField] private int m_Value;
         [SerializeField] private OptionDataList m_Options = new OptionDataList();
         [SerializeField] private DropdownEvent m_OnValueChanged = new DropdownEvent();
-        [SerializeField] private bool m_MultiSelect;
 
         private GameObject m_Dropdown;
         public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
@@ -68,25 +63,18 @@ namespace TMPro
         {
             if (Application.isPlaying && (input == m_Value || options.Count == 0))
                 return;
-            m_Value = m_MultiSelect ? input : Mathf.Clamp(input, m_Placeholder != null ? -1 : 0, options.Count - 1);
+            m_Value = Mathf.Clamp(input, 0, options.Count - 1);
             RefreshShownValue();
             if (sendCallback)
                 m_OnValueChanged.Invoke(m_Value);
         }
 
-        /// <summary>Shows the selected option's text and image on the caption.</summary>
+        /// <summary>Shows the selected option's text on the caption.</summary>
         public void RefreshShownValue()
         {
             OptionData data = m_Value >= 0 && m_Value < options.Count ? options[m_Value] : null;
             if (m_CaptionText != null)
                 m_CaptionText.text = data != null && data.text != null ? data.text : string.Empty;
-            if (m_CaptionImage != null)
-            {
-                m_CaptionImage.sprite = data?.image;
-                m_CaptionImage.enabled = m_CaptionImage.sprite != null;
-            }
-            if (m_Placeholder != null)
-                m_Placeholder.enabled = options.Count == 0 || m_Value == -1;
         }
 
         public void AddOptions(List<string> options)
@@ -99,7 +87,7 @@ namespace TMPro
         public void ClearOptions()
         {
             options.Clear();
-            m_Value = m_Placeholder == null ? 0 : -1;
+            m_Value = 0;
             RefreshShownValue();
         }
 

@@ -27,7 +27,6 @@ namespace TMPro
         [SerializeField] private SubmitEvent m_OnSubmit = new SubmitEvent();
         [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [SerializeField] private protected string m_Text = string.Empty;
-        [SerializeField] private bool m_ReadOnly;
         [SerializeField] private bool m_RestoreOriginalTextOnEscape = true;
 
         [NonSerialized] private bool m_AllowInput;
@@ -187,12 +186,12 @@ namespace TMPro
             string value = m_Text;
             foreach (char c in typed)
             {
-                if (m_AllSelected && !m_ReadOnly && c != '\n' && c != '\r')
+                if (m_AllSelected && c != '\n' && c != '\r')
                     value = string.Empty;
                 m_AllSelected = false;
                 if (c == '\b')
                 {
-                    if (value.Length > 0 && !m_ReadOnly)
+                    if (value.Length > 0)
                         value = value.Substring(0, value.Length - 1);
                     continue;
                 }
@@ -204,7 +203,7 @@ namespace TMPro
                         break;
                     }
                 }
-                if (m_ReadOnly || (m_CharacterLimit > 0 && value.Length >= m_CharacterLimit))
+                if (m_CharacterLimit > 0 && value.Length >= m_CharacterLimit)
                     continue;
                 char accepted = Validate(value, value.Length, c);
                 if (accepted == '\0')

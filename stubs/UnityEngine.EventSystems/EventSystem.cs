@@ -32,7 +32,6 @@ namespace UnityEngine.EventSystems
         private static readonly List<EventSystem> s_Systems = new List<EventSystem>();
 
         [System.NonSerialized] private GameObject m_CurrentSelected;
-        [SerializeField] private GameObject m_FirstSelected;
         [System.NonSerialized] private bool m_SelectionGuard;
         [System.NonSerialized] private BaseInputModule m_CurrentInputModule;
         [System.NonSerialized] private BaseEventData m_DummyData;
@@ -179,13 +178,6 @@ namespace UnityEngine.EventSystems
             }
             s_Systems.Remove(this);
             base.OnDisable();
-        }
-
-        private protected override void Start()
-        {
-            base.Start();
-            if (m_FirstSelected != null && m_CurrentSelected == null)
-                SetSelectedGameObject(m_FirstSelected);
         }
 
         private protected virtual void Update()

@@ -185,23 +185,11 @@ namespace UnityEngine.EventSystems
 
     public class StandaloneInputModule : PointerInputModule
     {
-        [System.NonSerialized] private Vector2 m_LastMousePosition;
         [System.NonSerialized] private Vector2 m_MousePosition;
-        [System.NonSerialized] private bool m_HasMousePosition;
 
-        internal override void UpdateModule()
-        {
-            m_LastMousePosition = m_HasMousePosition ? m_MousePosition : (Vector2)Input.mousePosition;
-            m_MousePosition = Input.mousePosition;
-            m_HasMousePosition = true;
-        }
+        internal override void UpdateModule() => m_MousePosition = Input.mousePosition;
 
-        internal override void ActivateModule()
-        {
-            m_MousePosition = Input.mousePosition;
-            m_LastMousePosition = m_MousePosition;
-            m_HasMousePosition = true;
-        }
+        internal override void ActivateModule() => m_MousePosition = Input.mousePosition;
 
         internal override void DeactivateModule() => ClearSelection();
 

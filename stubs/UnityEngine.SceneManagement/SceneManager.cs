@@ -233,24 +233,6 @@ namespace UnityEngine.SceneManagement
             RaiseLoaded(new Scene(scene.Handle), mode);
         }
 
-        static AsyncOperation Unload(SceneData d)
-        {
-            if (d == null || !s_Loaded.Contains(d) || s_Loaded.Count <= 1) return null;
-            foreach (GameObject go in new Scene(d.Handle).GetRootGameObjects()) go.DestroyNow();
-            d.IsLoaded = false;
-            s_Loaded.Remove(d);
-            if (d == s_Active)
-            {
-                s_Active = s_Loaded[0];
-                RaiseActiveChanged(new Scene(d.Handle), new Scene(s_Active.Handle));
-            }
-            RaiseUnloaded(new Scene(d.Handle));
-            s_Scenes.Remove(d.Handle);
-            var op = new AsyncOperation();
-            op.Complete();
-            return op;
-        }
-
         static void RaiseLoaded(Scene s, LoadSceneMode mode)
         {
             if (sceneLoaded == null) return;

@@ -71,7 +71,6 @@ namespace UnityEngine.UI
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
 
         [SerializeField] private Mode m_Mode;
-        [SerializeField] private bool m_WrapAround;
         [SerializeField] private Selectable m_SelectOnUp;
         [SerializeField] private Selectable m_SelectOnDown;
         [SerializeField] private Selectable m_SelectOnLeft;
@@ -83,7 +82,7 @@ namespace UnityEngine.UI
         internal Selectable selectOnLeft { get => m_SelectOnLeft; set => m_SelectOnLeft = value; }
         internal Selectable selectOnRight { get => m_SelectOnRight; set => m_SelectOnRight = value; }
 
-        internal static Navigation defaultNavigation => new Navigation { m_Mode = Mode.Automatic, m_WrapAround = false };
+        internal static Navigation defaultNavigation => new Navigation { m_Mode = Mode.Automatic };
 
         public bool Equals(Navigation other) =>
             mode == other.mode && selectOnUp == other.selectOnUp && selectOnDown == other.selectOnDown &&

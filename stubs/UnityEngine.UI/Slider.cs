@@ -12,8 +12,6 @@ namespace UnityEngine.UI
         [Serializable]
         public class SliderEvent : UnityEvent<float> { }
 
-        [SerializeField] private RectTransform m_FillRect;
-        [SerializeField] private RectTransform m_HandleRect;
         [SerializeField] private Direction m_Direction = Direction.LeftToRight;
         [SerializeField] private float m_MinValue;
         [SerializeField] private float m_MaxValue = 1f;
@@ -83,7 +81,6 @@ namespace UnityEngine.UI
             if (m_Value == newValue)
                 return;
             m_Value = newValue;
-            UpdateVisuals();
             if (sendCallback)
                 m_OnValueChanged.Invoke(newValue);
         }
@@ -92,43 +89,15 @@ namespace UnityEngine.UI
         {
             base.OnEnable();
             Set(m_Value, false);
-            UpdateVisuals();
         }
 
         private bool reverseValue => m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom;
 
         private int axis => m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft ? 0 : 1;
 
-        private Vector2 WithAxis(Vector2 v, float value) => axis == 0 ? new Vector2(value, v.y) : new Vector2(v.x, value);
-
-        private void UpdateVisuals()
-        {
-            if (m_FillRect != null)
-            {
-                Vector2 anchorMin = Vector2.zero;
-                Vector2 anchorMax = Vector2.one;
-                if (reverseValue)
-                    anchorMin = WithAxis(anchorMin, 1f - normalizedValue);
-                else
-                    anchorMax = WithAxis(anchorMax, normalizedValue);
-                m_FillRect.anchorMin = anchorMin;
-                m_FillRect.anchorMax = anchorMax;
-            }
-            if (m_HandleRect != null)
-            {
-                Vector2 anchorMin = Vector2.zero;
-                Vector2 anchorMax = Vector2.one;
-                float position = reverseValue ? 1f - normalizedValue : normalizedValue;
-                anchorMin = WithAxis(anchorMin, position);
-                anchorMax = WithAxis(anchorMax, position);
-                m_HandleRect.anchorMin = anchorMin;
-                m_HandleRect.anchorMax = anchorMax;
-            }
-        }
-
         private void UpdateDrag(PointerEventData eventData)
         {
-            RectTransform clickRect = m_HandleRect != null && m_HandleRect.parent is RectTransform handleParent ? handleParent : (m_FillRect != null && m_FillRect.parent is RectTransform fillParent ? fillParent : transform as RectTransform);
+            RectTransform clickRect = transform as RectTransform;
             if (clickRect == null)
                 return;
             Vector2[] corners = GraphicRaycaster.ScreenCorners(clickRect, eventData.pressEventCamera);

@@ -134,52 +134,10 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
 
-        static KeyCode KeyFromName(string name)
-        {
-            if (string.IsNullOrEmpty(name)) throw new ArgumentException("Input Key named: " + name + " is unknown");
-            string n = name.Trim().ToLowerInvariant();
-            switch (n)
-            {
-                case "space": return KeyCode.Space;
-                case "escape": return KeyCode.Escape;
-                case "return": case "enter": return KeyCode.Return;
-                case "tab": return KeyCode.Tab;
-                case "backspace": return KeyCode.Backspace;
-                case "up": return KeyCode.UpArrow;
-                case "down": return KeyCode.DownArrow;
-                case "left": return KeyCode.LeftArrow;
-                case "right": return KeyCode.RightArrow;
-                case "left shift": return KeyCode.LeftShift;
-                case "right shift": return KeyCode.RightShift;
-                case "left ctrl": return KeyCode.LeftControl;
-                case "right ctrl": return KeyCode.RightControl;
-                case "left alt": return KeyCode.LeftAlt;
-                case "right alt": return KeyCode.RightAlt;
-            }
-            if (n.Length == 1 && n[0] >= 'a' && n[0] <= 'z') return (KeyCode)n[0];
-            if (n.Length == 1 && n[0] >= '0' && n[0] <= '9') return KeyCode.Alpha0 + (n[0] - '0');
-            if (n.StartsWith("mouse ") && int.TryParse(n.Substring(6), out int b)) return KeyCode.Mouse0 + b;
-            if (Enum.TryParse(name, true, out KeyCode k)) return k;
-            throw new ArgumentException("Input Key named: " + name + " is unknown");
-        }
-
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
-        static List<KeyCode> ButtonKeys(string name)
-        {
-            switch (name)
-            {
-                case "Fire1": return new List<KeyCode> { KeyCode.LeftControl, KeyCode.Mouse0 };
-                case "Fire2": return new List<KeyCode> { KeyCode.LeftAlt, KeyCode.Mouse1 };
-                case "Fire3": return new List<KeyCode> { KeyCode.LeftShift, KeyCode.Mouse2 };
-                case "Jump": return new List<KeyCode> { KeyCode.Space };
-                case "Submit": return new List<KeyCode> { KeyCode.Return, KeyCode.KeypadEnter, KeyCode.Space };
-                case "Cancel": return new List<KeyCode> { KeyCode.Escape };
-            }
-            throw new ArgumentException("Input Button " + name + " is not setup.");
-        }
         internal static string inputString => s_InputString;
 
         // ---------------------------------------------------------------- axes

@@ -294,7 +294,6 @@ namespace UnityEngine
             so.RunLoadCallbacks();
             return so;
         }
-        static Type[] SafeTypes(Assembly a) { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return Array.FindAll(e.Types, t => t != null); } }
 
         /// <summary>Creates the asset object without Awake/OnEnable (for loaders that fill fields first, then call RunLoadCallbacks).</summary>
         internal static ScriptableObject CreateInstanceWithoutCallbacks(Type type)

@@ -222,9 +222,6 @@ namespace UnityEngine
             return found;
         }
 
-        private static bool InFolder(string key, string folder)
-            => folder.Length == 0 || key == folder || key.StartsWith(folder + "/", StringComparison.Ordinal);
-
         private static string Normalize(string path)
         {
             if (string.IsNullOrWhiteSpace(path)) return string.Empty;

@@ -225,8 +225,6 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        private static string TextOf(GUIContent content) => content?.text ?? string.Empty;
-
         public static void Label(string text, params GUILayoutOption[] options) => GUI.DrawnTexts.Add(text ?? string.Empty);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DrawnTexts.Add(text ?? string.Empty);
 

@@ -156,8 +156,6 @@ namespace UnityEngine
     /// <summary>Moves its transform by what it is told to, sliding along the non-trigger colliders in the way.</summary>
     public class CharacterController : Collider
     {
-        private Vector3 lastVelocity;
-
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
@@ -178,7 +176,6 @@ namespace UnityEngine
         {
             if (!enabled || transform == null) return CollisionFlags.None;
             collisionFlags = CollisionFlags.None;
-            Vector3 start = transform.position;
             // What a collider in the way leaves of the motion slides along it, twice at most.
             for (int pass = 0; pass < 3 && motion.sqrMagnitude >= minMoveDistance * minMoveDistance; pass++)
             {
@@ -197,8 +194,6 @@ namespace UnityEngine
                 collisionFlags = CollisionFlags.Sides;
                 motion = Vector3.ProjectOnPlane(motion - direction * distance, normal);
             }
-            float dt = Time.deltaTime;
-            lastVelocity = dt > 0f ? (transform.position - start) / dt : Vector3.zero;
             return collisionFlags;
         }
     }

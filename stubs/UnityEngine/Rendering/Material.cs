@@ -131,8 +131,6 @@ namespace UnityEngine
 
         internal bool enableInstancing { get; set; }
 
-        private Color GetColorOrWhite(int id) => Properties.Colors.ContainsKey(id) || Properties.Vectors.ContainsKey(id) ? Properties.GetColor(id) : new Color(1f, 1f, 1f, 1f);
-
         public void SetFloat(string name, float value) => Properties.SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => Properties.SetFloat(nameID, value);
         public float GetFloat(string name) => Properties.GetFloat(Shader.PropertyToID(name));

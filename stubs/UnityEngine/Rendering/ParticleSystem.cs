@@ -19,7 +19,6 @@ namespace UnityEngine
         private readonly Settings settings = new Settings();
         private bool playing;
         private bool paused;
-        private bool emitting;
         private float startedAt;
 
         /// <summary>Every module's values, shared by the module structs handed out.</summary>
@@ -50,10 +49,7 @@ namespace UnityEngine
             get
             {
                 if (playing && !settings.loop && Now - startedAt >= settings.startDelay.constantMax + settings.duration + settings.startLifetime.constantMax)
-                {
                     playing = false;
-                    emitting = false;
-                }
                 return playing && !paused;
             }
         }
@@ -63,7 +59,6 @@ namespace UnityEngine
             if (!playing || !paused) startedAt = Now;
             playing = true;
             paused = false;
-            emitting = true;
             if (!s_Played.Contains(this)) s_Played.Add(this);
             if (!s_Hooked) PlayerLoop.AfterLateUpdate += EndStopped;
             s_Hooked = true;
@@ -87,7 +82,6 @@ namespace UnityEngine
         {
             playing = false;
             paused = false;
-            emitting = false;
             if (withChildren) ForChildren(p => p.Stop(false, stopBehavior));
         }
 

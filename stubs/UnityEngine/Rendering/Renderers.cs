@@ -156,9 +156,6 @@ namespace UnityEngine
 
     public sealed class SpriteRenderer : Renderer
     {
-        private Vector2 drawSize;
-        private bool sizeSet;
-
         public Sprite sprite { get; set; }
         public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public bool flipX { get; set; }
@@ -169,10 +166,7 @@ namespace UnityEngine
         internal override Bounds LocalBoundsCore()
         {
             if (sprite == null) return new Bounds(Vector3.zero, Vector3.zero);
-            var b = sprite.bounds;
-            if (drawMode != SpriteDrawMode.Simple && sizeSet)
-                return new Bounds(b.center, new Vector3(drawSize.x, drawSize.y, b.size.z));
-            return b;
+            return sprite.bounds;
         }
     }
 
@@ -197,13 +191,11 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         private Mesh shared;
-        // Not carried by Instantiate (as in Unity): a clone makes its own mesh copy on first access.
-        [System.NonSerialized] private bool instanced;
 
         public Mesh sharedMesh
         {
             get => shared;
-            set { shared = value; instanced = false; }
+            set => shared = value;
         }
     }
 

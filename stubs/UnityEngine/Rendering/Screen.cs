@@ -134,9 +134,6 @@ namespace UnityEngine
     {
         private static readonly List<string> Names = new List<string> { "Default" };
 
-        private readonly int layerIndex;
-        private SortingLayer(int index) { layerIndex = index; }
-
         internal static int NameToID(string name)
         {
             if (string.IsNullOrEmpty(name)) return 0;

@@ -127,13 +127,6 @@ namespace UnityEngine
             }
         }
 
-        private void ResetAlphamaps()
-        {
-            int n = layers.Length;
-            alphas = new float[alphaRes * alphaRes * n];
-            if (n > 0) for (int i = 0; i < alphaRes * alphaRes; i++) alphas[i * n] = 1f;
-        }
-
         /// <summary>Layer weights [y, x, layer] of a block of the alphamap.</summary>
         public float[,,] GetAlphamaps(int x, int y, int width, int height)
         {

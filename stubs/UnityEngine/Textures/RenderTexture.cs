@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.RenderTexture and its enums: a data holder (size, format, the active target); the GPU paths do nothing.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -43,9 +42,6 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        private static readonly List<RenderTexture> s_Temporary = new List<RenderTexture>();
-        private bool m_Created;
-
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
@@ -65,23 +61,11 @@ namespace UnityEngine
         internal RenderTextureReadWrite readWrite { get; }
         internal int antiAliasing { get; set; } = 1;
 
-        internal bool Create() { m_Created = true; return true; }
-        internal void Release() { m_Created = false; }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => GetTemporary(width, height, depthBuffer, format, readWrite, 1);
 
         internal static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing)
-        {
-            var rt = new RenderTexture(width, height, depthBuffer, format, readWrite) { antiAliasing = antiAliasing, name = "TempBuffer" };
-            rt.Create();
-            s_Temporary.Add(rt);
-            return rt;
-        }
+            => new RenderTexture(width, height, depthBuffer, format, readWrite) { antiAliasing = antiAliasing, name = "TempBuffer" };
 
-        public static void ReleaseTemporary(RenderTexture temp)
-        {
-            if (temp is null) return;
-            temp.Release();
-            s_Temporary.Remove(temp);
-        }
+        public static void ReleaseTemporary(RenderTexture temp) { }
     }
 }

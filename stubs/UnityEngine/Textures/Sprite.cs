@@ -18,8 +18,6 @@ namespace UnityEngine
         private Vector4 m_Border;
         private bool m_FallbackPhysicsShape;
         private Vector2[] m_Vertices;
-        private Vector2[] m_UV;
-        private ushort[] m_Triangles;
 
         private Sprite() { }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0u, SpriteMeshType.Tight, Vector4.zero, false);
@@ -55,10 +53,6 @@ namespace UnityEngine
             float left = -m_PivotPixels.x / ppu, bottom = -m_PivotPixels.y / ppu;
             float right = (m_Rect.width - m_PivotPixels.x) / ppu, top = (m_Rect.height - m_PivotPixels.y) / ppu;
             m_Vertices = new[] { new Vector2(left, top), new Vector2(right, top), new Vector2(left, bottom), new Vector2(right, bottom) };
-            float tw = Math.Max(1, m_Texture.width), th = Math.Max(1, m_Texture.height);
-            float u0 = m_Rect.xMin / tw, u1 = m_Rect.xMax / tw, v0 = m_Rect.yMin / th, v1 = m_Rect.yMax / th;
-            m_UV = new[] { new Vector2(u0, v1), new Vector2(u1, v1), new Vector2(u0, v0), new Vector2(u1, v0) };
-            m_Triangles = new ushort[] { 0, 1, 3, 3, 2, 0 };
         }
 
         public Texture2D texture => m_Texture;

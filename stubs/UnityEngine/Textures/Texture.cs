@@ -87,7 +87,6 @@ namespace UnityEngine
     {
         private Color[] m_Pixels;
         private TextureFormat m_Format;
-        private bool m_MipChain;
         private bool m_Readable = true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
@@ -97,7 +96,6 @@ namespace UnityEngine
         {
             if (width < 0 || height < 0) throw new ArgumentException("Texture dimensions must not be negative.");
             m_Format = textureFormat;
-            m_MipChain = mipChain;
             this.linear = linear;
             Allocate(width, height);
         }
@@ -115,17 +113,6 @@ namespace UnityEngine
         internal TextureFormat format => m_Format;
         internal bool linear { get; }
         public override bool isReadable => m_Readable;
-
-        private static Texture2D Shared(ref Texture2D slot, Color fill, string name)
-        {
-            if (slot == null)
-            {
-                var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
-                Array.Fill(t.m_Pixels, fill);
-                slot = t;
-            }
-            return slot;
-        }
 
         private void CheckReadable()
         {
