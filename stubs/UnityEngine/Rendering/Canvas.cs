@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Canvas, CanvasGroup, CanvasRenderer and Light: components that keep their settings.
+// Stand-in for UnityEngine's Canvas, CanvasGroup, CanvasRenderer and Light: components that keep their settings (a root overlay canvas is sized to the screen each frame).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -7,6 +7,8 @@ namespace UnityEngine
 
     public sealed class Canvas : Behaviour
     {
+        private static readonly List<Canvas> s_Live = new List<Canvas>();
+        private static bool s_Hooked;
         private int layerId;
         private float scale = 1f;
 
@@ -50,6 +52,25 @@ namespace UnityEngine
                     t = t.parent;
                 }
                 return root;
+            }
+        }
+
+        internal override void OnHierarchyActivated()
+        {
+            if (!s_Live.Contains(this)) s_Live.Add(this);
+            if (!s_Hooked) PlayerLoop.BeforeUpdate += FitScreen;
+            s_Hooked = true;
+        }
+
+        /// <summary>Each frame, as Unity drives them: a root overlay canvas's rect is the screen, centred on it.</summary>
+        private static void FitScreen()
+        {
+            s_Live.RemoveAll(c => c == null);
+            foreach (Canvas canvas in s_Live)
+            {
+                if (canvas.renderMode != RenderMode.ScreenSpaceOverlay || !canvas.isRootCanvas || !(canvas.transform is RectTransform rect)) continue;
+                rect.sizeDelta = new Vector2(Screen.width, Screen.height);
+                rect.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
             }
         }
 
