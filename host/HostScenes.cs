@@ -39,7 +39,10 @@ namespace Fenberio.Host
             Canvas canvas = SceneCanvas("TitleCanvas");
             Transform root = canvas.transform;
             Sound();
+            // The main page's buttons one under another in the middle of the screen.
             RectTransform main = Panel(root, "MainPage");
+            Place(main, 0.4f, 0.1f, 0.6f, 0.8f);
+            main.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 16f;
             Button continueButton = Button(main, "Continue", "继续");
             TMP_Text continueLabel = Text(main, "ContinueStatus");
             Button start = Button(main, "Start", "开始");
@@ -51,10 +54,10 @@ namespace Fenberio.Host
 
             RectTransform settingsPage = Panel(root, "SettingsPage");
             GameSettingsView settingsView = SettingsView(settingsPage);
-            Button settingsBack = Button(settingsPage, "Back", "返回");
+            Button settingsBack = Placed(Button(settingsPage, "Back", "返回"), 0.44f, 0.04f, 0.56f, 0.11f);
             RectTransform creditsPage = Panel(root, "CreditsPage");
-            Text(creditsPage, "Text", "Fenberio");
-            Button creditsBack = Button(creditsPage, "Back", "返回");
+            Placed(Text(creditsPage, "Text", "Fenberio"), 0.3f, 0.3f, 0.7f, 0.8f);
+            Button creditsBack = Placed(Button(creditsPage, "Back", "返回"), 0.44f, 0.04f, 0.56f, 0.11f);
 
             CompendiumView compendiumView = Compendium(root);
             TitleLeaderboardView leaderboardView = Leaderboard(root);
@@ -84,12 +87,13 @@ namespace Fenberio.Host
             Set(view, "muteToggle", Toggle(parent, "Mute", "静音"));
             Set(view, "fullscreenToggle", Toggle(parent, "Fullscreen", "全屏"));
             var resolution = Object("Resolution", parent, typeof(RectTransform)).AddComponent<TMP_Dropdown>();
-            resolution.captionText = Text(resolution.transform, "Label");
+            resolution.captionText = Placed(Text(resolution.transform, "Label"), 0f, 0f, 1f, 1f);
             // The list's template, inactive below the dropdown: one toggle item at its top, whose label shows an option.
             RectTransform template = Panel(resolution.transform, "Template", true);
             Place(template, 0f, -6f, 1f, 0f);
             Toggle item = Toggle(Panel(Panel(template, "Viewport"), "Content"), "Item", string.Empty);
             Place((RectTransform)item.transform, 0f, 5f / 6f, 1f, 1f);
+            Place((RectTransform)item.transform.Find("Label"), 0f, 0f, 1f, 1f);
             Set(resolution, "m_Template", template);
             Set(resolution, "m_ItemText", item.transform.Find("Label").GetComponent<TMP_Text>());
             template.gameObject.SetActive(false);
@@ -107,6 +111,13 @@ namespace Fenberio.Host
             Toggle performance = Toggle(parent, "PerformanceMode", "性能模式");
             Set(view, "performanceModeToggle", performance);
             Set(view, "performanceModeLabel", performance.transform.Find("Label").GetComponent<TMP_Text>());
+            // The controls in two columns of seven, one under another; the page's back button goes below them.
+            for (int i = 0; i < parent.childCount; i++)
+            {
+                float x = i < 7 ? 0.15f : 0.57f, y = 0.9f - i % 7 * 0.1f;
+                Place((RectTransform)parent.GetChild(i), x, y - 0.07f, x + 0.28f, y);
+            }
+
             return view;
         }
 
@@ -116,44 +127,68 @@ namespace Fenberio.Host
             var view = panel.gameObject.AddComponent<CompendiumView>();
             RectTransform content = Panel(panel, "Content");
             Set(view, "panel", content.gameObject);
-            Set(view, "closeButton", Button(content, "Close", "关闭"));
-            // The tabs in CompendiumCategory's order; the view adds the event tab after them itself.
-            RectTransform categories = Panel(content, "Categories");
-            Set(view, "categoryButtons", new[]
+            // The title and filters over the grid, the tabs left of it, the detail pane right of it, the close button
+            // at the top right (clear of the title screen's own close button in the corner).
+            Set(view, "closeButton", Placed(Button(content, "Close", "关闭"), 0.84f, 0.88f, 0.92f, 0.95f));
+            // The tabs in CompendiumCategory's order, one under another 100 apart; the view adds the event tab after
+            // them itself, a step further, and pushes the selected tab out to the left.
+            RectTransform categories = Region(content, "Categories", 0.02f, 0.08f, 0.12f, 0.86f);
+            Button[] tabs =
             {
                 Button(categories, "Plant", "植物"), Button(categories, "Enemy", "怪物"), Button(categories, "Item", "道具"),
                 Button(categories, "Skin", "皮肤"), Button(categories, "Outfit", "装扮"), Button(categories, "PlantPart", "词条"),
-            });
-            Set(view, "categoryTitle", Text(content, "CategoryTitle"));
-            // The filters in CompendiumEntryFilter's order.
-            RectTransform filters = Panel(content, "Filters");
+            };
+            for (int i = 0; i < tabs.Length; i++)
+            {
+                var tab = (RectTransform)tabs[i].transform;
+                tab.anchorMin = new Vector2(0f, 1f);
+                tab.anchorMax = Vector2.one;
+                tab.sizeDelta = new Vector2(0f, 80f);
+                tab.anchoredPosition = new Vector2(0f, -40f - 100f * i);
+            }
+
+            Set(view, "categoryButtons", tabs);
+            Set(view, "categoryTitle", Placed(Text(content, "CategoryTitle"), 0.15f, 0.88f, 0.6f, 0.96f));
+            // The filters in CompendiumEntryFilter's order, in a row.
+            RectTransform filters = Region(content, "Filters", 0.15f, 0.8f, 0.6f, 0.86f);
             Set(view, "filterToggles", new[]
             {
                 Toggle(filters, "All", "全部"), Toggle(filters, "Unlocked", "已解锁"), Toggle(filters, "Locked", "未解锁"),
                 Toggle(filters, "Favorite", "收藏"), Toggle(filters, "NewlyUnlocked", "新解锁"),
             });
-            RectTransform grid = Panel(content, "Grid");
+            Spread(filters, true);
+            // A page's 15 cells in five columns; a cell's favourite toggle in its top right corner.
+            RectTransform grid = Region(content, "Grid", 0.14f, 0.14f, 0.64f, 0.78f);
+            var cells = grid.gameObject.AddComponent<GridLayoutGroup>();
+            cells.cellSize = new Vector2(180f, 180f);
+            cells.spacing = new Vector2(12f, 12f);
+            cells.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
+            cells.constraintCount = 5;
             Set(view, "gridRoot", grid);
             Button entry = Button(grid, "EntryTemplate", string.Empty);
             var entryView = entry.gameObject.AddComponent<CompendiumEntryView>();
             entryView.ConfigureReferences(entry, Image(entry.transform, "Icon"), Text(entry.transform, "Name"),
-                Text(entry.transform, "Locked"), Text(entry.transform, "New", "新"), Toggle(entry.transform, "Favorite", "收藏"));
+                Text(entry.transform, "Locked"), Text(entry.transform, "New", "新"), Placed(Toggle(entry.transform, "Favorite", "收藏"), 0.8f, 0.8f, 1f, 1f));
+            Place((RectTransform)entry.transform.Find("Favorite/Label"), 0f, 0f, 1f, 1f);
             Set(view, "entryTemplate", entryView);
 
-            RectTransform detail = Panel(content, "Detail");
-            Set(view, "detailIcon", Image(detail, "Icon"));
-            Set(view, "detailName", Text(detail, "Name"));
-            Set(view, "detailDescription", Text(detail, "Description"));
-            var plantDetails = Panel(detail, "PlantDetails").gameObject.AddComponent<PlantCompendiumDetailView>();
+            // The detail pane: the icon at its top, then the name, the description and the plant's or category's
+            // details, the favourite toggle at its foot.
+            RectTransform detail = Region(content, "Detail", 0.66f, 0.1f, 0.97f, 0.84f);
+            Set(view, "detailIcon", Placed(Image(detail, "Icon"), 0.3f, 0.72f, 0.7f, 1f));
+            Set(view, "detailName", Placed(Text(detail, "Name"), 0f, 0.62f, 1f, 0.72f));
+            Set(view, "detailDescription", Placed(Text(detail, "Description"), 0f, 0.38f, 1f, 0.62f));
+            var plantDetails = Region(detail, "PlantDetails", 0f, 0.12f, 1f, 0.38f).gameObject.AddComponent<PlantCompendiumDetailView>();
             Set(view, "plantDetails", Set(plantDetails, "plantIdLabel", Text(plantDetails.transform, "PlantId")));
-            var categoryDetails = Panel(detail, "CategoryDetails").gameObject.AddComponent<CategoryCompendiumDetailView>();
+            var categoryDetails = Region(detail, "CategoryDetails", 0f, 0.12f, 1f, 0.38f).gameObject.AddComponent<CategoryCompendiumDetailView>();
             Set(view, "categoryDetails", Set(categoryDetails, "description", Text(categoryDetails.transform, "Description")));
-            Set(view, "detailFavoriteToggle", Toggle(detail, "Favorite", "收藏"));
+            Set(view, "detailFavoriteToggle", Placed(Toggle(detail, "Favorite", "收藏"), 0.35f, 0.01f, 0.65f, 0.09f));
 
-            RectTransform pagination = Panel(content, "Pagination");
+            RectTransform pagination = Region(content, "Pagination", 0.15f, 0.04f, 0.6f, 0.11f);
             Set(view, "previousPageButton", Button(pagination, "Previous", "上一页"));
             Set(view, "pageLabel", Text(pagination, "Page"));
             Set(view, "nextPageButton", Button(pagination, "Next", "下一页"));
+            Spread(pagination, true);
             return view;
         }
 
@@ -161,8 +196,11 @@ namespace Fenberio.Host
         {
             RectTransform shell = Panel(parent, "LeaderboardShell");
             var view = shell.gameObject.AddComponent<TitleLeaderboardView>();
-            view.ConfigureReferences(Button(shell, "LocalTab", "本地"), Button(shell, "GlobalTab", "全球"),
-                Button(shell, "Close", "关闭"), LocalLeaderboard(shell, "Local"), GlobalLeaderboard(shell, "Global"));
+            // The tabs in a row at the top, the close button at the right (clear of the title screen's own in the
+            // corner), the pages below them.
+            view.ConfigureReferences(Placed(Button(shell, "LocalTab", "本地"), 0.3f, 0.88f, 0.42f, 0.94f),
+                Placed(Button(shell, "GlobalTab", "全球"), 0.44f, 0.88f, 0.56f, 0.94f), Placed(Button(shell, "Close", "关闭"), 0.84f, 0.88f, 0.92f, 0.94f),
+                Placed(LocalLeaderboard(shell, "Local"), 0.15f, 0.05f, 0.85f, 0.86f), Placed(GlobalLeaderboard(shell, "Global"), 0.15f, 0.05f, 0.85f, 0.86f));
             shell.gameObject.SetActive(false);
             return view;
         }
@@ -172,7 +210,7 @@ namespace Fenberio.Host
         {
             RectTransform root = Panel(parent, name);
             var page = root.gameObject.AddComponent<RunLeaderboardPageView>();
-            RectTransform rowRoot = Panel(root, "LeaderboardRow1", true);
+            RectTransform rowRoot = FirstRow(root, "LeaderboardRow1", out ScrollRect scroll);
             var row = rowRoot.gameObject.AddComponent<RunLeaderboardRowView>();
             // The run's damage sources, an icon each ("?" where it has no art) in a line over the row's right half;
             // the page's tooltip tells an icon's source and damage.
@@ -185,13 +223,18 @@ namespace Fenberio.Host
                 Image icon = Image(sources, "DamageSource" + (i + 1));
                 ((RectTransform)icon.transform).sizeDelta = new Vector2(40f, 40f);
                 icons[i] = icon.gameObject.AddComponent<RunLeaderboardDamageIconView>();
-                icons[i].ConfigureReferences(icon, Text(icon.transform, "Fallback", "?"));
+                icons[i].ConfigureReferences(icon, Placed(Text(icon.transform, "Fallback", "?"), 0f, 0f, 1f, 1f));
             }
-            row.ConfigureReferences(rowRoot.GetComponent<Image>(), Text(rowRoot, "Rank"), Text(rowRoot, "Name"), Text(rowRoot, "Day"), icons);
+            row.ConfigureReferences(rowRoot.GetComponent<Image>(), Placed(Text(rowRoot, "Rank"), 0f, 0f, 0.1f, 1f),
+                Placed(Text(rowRoot, "Name"), 0.1f, 0f, 0.35f, 1f), Placed(Text(rowRoot, "Day"), 0.35f, 0f, 0.5f, 1f), icons);
+            // The tooltip card lets the pointer through to the icon it shows over, so a second right-click closes it.
             Image card = Image(root, "DamageTooltip");
+            card.gameObject.AddComponent<CanvasGroup>().blocksRaycasts = false;
             var tooltip = card.gameObject.AddComponent<RunDamageTooltipView>();
             tooltip.ConfigureReferences((RectTransform)card.transform, Text(card.transform, "Label"));
-            page.ConfigureReferences(Text(root, "Title"), Text(root, "CurrentRank"), Text(root, "Empty"), new[] { row }, tooltip);
+            page.ConfigureReferences(Placed(Text(root, "Title"), 0f, 0.92f, 1f, 1f), Placed(Text(root, "CurrentRank"), 0f, 0.84f, 1f, 0.92f),
+                Placed(Text(root, "Empty"), 0f, 0.4f, 1f, 0.6f), new[] { row }, tooltip);
+            page.ConfigureScrolling(scroll, (RectTransform)rowRoot.parent, row);
             return page;
         }
 
@@ -200,15 +243,42 @@ namespace Fenberio.Host
         {
             RectTransform root = Panel(parent, name);
             var page = root.gameObject.AddComponent<RunGlobalLeaderboardPageView>();
-            Set(page, "titleLabel", Text(root, "Title"));
-            Set(page, "currentRankLabel", Text(root, "CurrentRank"));
-            Set(page, "emptyLabel", Text(root, "Empty"));
-            RectTransform rowRoot = Panel(root, "GlobalLeaderboardRow1", true);
+            Set(page, "titleLabel", Placed(Text(root, "Title"), 0f, 0.92f, 1f, 1f));
+            Set(page, "currentRankLabel", Placed(Text(root, "CurrentRank"), 0f, 0.84f, 1f, 0.92f));
+            Set(page, "emptyLabel", Placed(Text(root, "Empty"), 0f, 0.4f, 1f, 0.6f));
+            RectTransform rowRoot = FirstRow(root, "GlobalLeaderboardRow1", out ScrollRect scroll);
             var row = rowRoot.gameObject.AddComponent<RunGlobalLeaderboardRowView>();
             row.ConfigureReferences(rowRoot.GetComponent<Image>(), Text(rowRoot, "Rank"), Text(rowRoot, "Name"), Text(rowRoot, "Day"),
                 Text(rowRoot, "Result"), Text(rowRoot, "Damage"));
+            Spread(rowRoot, true);
             Set(page, "rows", new[] { row });
+            Set(page, "scrollRect", scroll);
+            Set(page, "rowsContent", rowRoot.parent);
+            Set(page, "rowTemplate", row);
             return page;
+        }
+
+        /// <summary>
+        /// A ranking page's first row, 60 high, in its list below the page's labels: a ScrollRect whose masked
+        /// viewport holds the content, which stacks the rows from its top and which the page sizes and scrolls.
+        /// </summary>
+        private static RectTransform FirstRow(RectTransform page, string name, out ScrollRect scroll)
+        {
+            RectTransform list = Region(page, "Rows", 0f, 0f, 1f, 0.82f);
+            scroll = list.gameObject.AddComponent<ScrollRect>();
+            scroll.viewport = Panel(list, "Viewport");
+            scroll.viewport.gameObject.AddComponent<RectMask2D>();
+            RectTransform content = Region(scroll.viewport, "Content", 0f, 1f, 1f, 1f);
+            content.pivot = new Vector2(0.5f, 1f);
+            Set(scroll, "m_Content", content);
+            Set(scroll, "m_Horizontal", false);
+            // Rows keep their height; the spacing leaves room for the current run's enlarged row.
+            var stack = content.gameObject.AddComponent<VerticalLayoutGroup>();
+            stack.spacing = 8f;
+            stack.childControlHeight = stack.childForceExpandHeight = false;
+            RectTransform row = Panel(content, name, true);
+            row.sizeDelta = new Vector2(0f, 60f);
+            return row;
         }
 
         private static void BuildBackgroundIntroduction()

@@ -31,9 +31,9 @@ namespace Fenberio.Tests
             Assert.Equal("本局新解锁成就（1）", Label("RunResult/Panel/Summary/AchievementTitle"));
             game.Do("press LeaderboardTab");
             Assert.StartsWith("本局排名 #1", Label("RunResult/Panel/Leaderboard/CurrentRank"));
-            Assert.Equal(("阿花", "3 天"), Row("RunResult/Panel/Leaderboard/LeaderboardRow1"));
+            Assert.Equal(("阿花", "3 天"), Row("RunResult/Panel/Leaderboard/Rows/Viewport/Content/LeaderboardRow1"));
             game.Do("press RunResult/Panel/GlobalTab");
-            Assert.Equal(("阿花", "3 天"), Row("RunResult/Panel/GlobalLeaderboard/GlobalLeaderboardRow1"));
+            Assert.Equal(("阿花", "3 天"), Row("RunResult/Panel/GlobalLeaderboard/Rows/Viewport/Content/GlobalLeaderboardRow1"));
 
             // Once: a later victory unlocks nothing again, and the kill achievement waits for its tenth kill.
             RunAchievementService achievements = RunAchievementService.Instance;
@@ -45,9 +45,28 @@ namespace Fenberio.Tests
 
             game.Do("press RunResult/Panel/ReturnToTitle", "wait 3", "press Leaderboard");
             Assert.Equal("本地排行榜  (1)", Label("LeaderboardShell/Local/Title"));
-            Assert.Equal(("阿花", "3 天"), Row("LeaderboardShell/Local/LeaderboardRow1"));
+            Assert.Equal(("阿花", "3 天"), Row("LeaderboardShell/Local/Rows/Viewport/Content/LeaderboardRow1"));
             game.Do("press LeaderboardShell/GlobalTab");
-            Assert.Equal(("阿花", "3 天"), Row("LeaderboardShell/Global/GlobalLeaderboardRow1"));
+            Assert.Equal(("阿花", "3 天"), Row("LeaderboardShell/Global/Rows/Viewport/Content/GlobalLeaderboardRow1"));
+        }
+
+        [Fact]
+        public void ARightClickOnARankedRunsDamageIconTellsItsSourceAndASecondOneClosesIt()
+        {
+            using var game = new TestGame();
+            LocalLeaderboardService.RecordOrUpdate("run", "阿花", new RunSettlementContext(RunSettlementType.Victory, 3),
+                new RunStatisticsSnapshot(18f, 12f, 0f, 2, 3, new[]
+                {
+                    new RunDamageBreakdown(RunDamageSourceKind.Plant, "thorn_pea", "刺豌豆", 6f),
+                    new RunDamageBreakdown(RunDamageSourceKind.Player, "player", "玩家", 12f),
+                }));
+            game.Do("press Leaderboard");
+            var icon = (RectTransform)GameHost.Find("LeaderboardRow1/DamageSources/DamageSource1").transform;
+            Vector3 at = icon.TransformPoint(icon.rect.center);
+            game.Do($"mouse {(int)at.x} {(int)at.y}", "key Mouse1");
+            Assert.Equal("阿花\n伤害 12", Label("Local/DamageTooltip/Label"));
+            game.Do("key Mouse1");
+            Assert.Null(GameHost.Find("Local/DamageTooltip"));
         }
 
         [Fact]
