@@ -215,11 +215,13 @@ namespace Fenberio.Host
         {
             Canvas canvas = SceneCanvas("IntroductionCanvas");
             RectTransform host = Panel(canvas.transform, "Slides");
-            TMP_Text caption = Text(canvas.transform, "CaptionTemplate");
+            // Each page's caption is a clone of the template, where the template sits on the page.
+            TMP_Text caption = Placed(Text(canvas.transform, "CaptionTemplate"), 0.1f, 0.05f, 0.8f, 0.2f);
             caption.gameObject.SetActive(false);
             var view = canvas.gameObject.AddComponent<BackgroundIntroductionView>();
             view.Configure(Resources.Load<BackgroundIntroductionDefinition>("Intro/BackgroundIntroduction"), host, caption,
-                Text(canvas.transform, "Page"), Button(canvas.transform, "Advance", "继续"));
+                Placed(Text(canvas.transform, "Page"), 0.88f, 0.9f, 0.98f, 0.97f),
+                Placed(Button(canvas.transform, "Advance", "继续"), 0.85f, 0.05f, 0.97f, 0.13f));
             canvas.gameObject.SetActive(true);
         }
 
@@ -230,31 +232,37 @@ namespace Fenberio.Host
             RectTransform panel = Panel(root, "Panel");
             var view = canvas.gameObject.AddComponent<CharacterAppearanceSelectionView>();
             Set(view, "panel", panel.gameObject);
-            Set(view, "previewImage", Image(panel, "Preview"));
-            // The skin cards sit in the carousel's content, which a swipe slides.
-            RectTransform carouselRoot = Panel(panel, "SkinCarousel");
-            RectTransform skins = Panel(carouselRoot, "Content");
+            Set(view, "previewImage", Placed(Image(panel, "Preview"), 0.05f, 0.25f, 0.3f, 0.85f));
+            // The skin cards sit in the carousel's content, which a swipe slides; the carousel's image
+            // takes a drag anywhere on it.
+            RectTransform carouselRoot = Placed(Panel(panel, "SkinCarousel", true), 0.35f, 0.62f, 0.95f, 0.85f);
+            RectTransform skins = Cards(Panel(carouselRoot, "Content"));
             Set(view, "skinGridRoot", skins);
-            Set(view, "hatGridRoot", Panel(panel, "Hats"));
-            Set(view, "clothingGridRoot", Panel(panel, "Clothing"));
+            Set(view, "hatGridRoot", Cards(Region(panel, "Hats", 0.35f, 0.44f, 0.95f, 0.58f)));
+            Set(view, "clothingGridRoot", Cards(Region(panel, "Clothing", 0.35f, 0.26f, 0.95f, 0.4f)));
             Set(view, "optionTemplate", OptionTemplate(panel));
-            Set(view, "playerNameInput", InputField(panel, "PlayerName"));
-            Set(view, "randomNameButton", Button(panel, "RandomName", "随机名字"));
-            Set(view, "confirmButton", Button(panel, "Confirm", "确认"));
+            Set(view, "playerNameInput", Placed(InputField(panel, "PlayerName"), 0.35f, 0.08f, 0.6f, 0.16f));
+            Set(view, "randomNameButton", Placed(Button(panel, "RandomName", "随机名字"), 0.62f, 0.08f, 0.72f, 0.16f));
+            Set(view, "confirmButton", Placed(Button(panel, "Confirm", "确认"), 0.8f, 0.08f, 0.95f, 0.16f));
 
+            // The dialog's backdrop covers the panel while it is open.
             RectTransform dialogRoot = Panel(root, "ConfirmDialog");
             var dialog = dialogRoot.gameObject.AddComponent<CharacterStartConfirmationDialogView>();
-            RectTransform visual = Panel(dialogRoot, "Visual");
+            RectTransform visual = Panel(dialogRoot, "Visual", true);
             Set(dialog, "visualRoot", visual.gameObject);
-            Set(dialog, "messageLabel", Text(visual, "Message"));
-            Set(dialog, "confirmButton", Button(visual, "Yes", "确认"));
-            Set(dialog, "cancelButton", Button(visual, "No", "取消"));
+            Set(dialog, "messageLabel", Placed(Text(visual, "Message"), 0.3f, 0.52f, 0.7f, 0.62f));
+            Set(dialog, "confirmButton", Placed(Button(visual, "Yes", "确认"), 0.41f, 0.4f, 0.49f, 0.48f));
+            Set(dialog, "cancelButton", Placed(Button(visual, "No", "取消"), 0.51f, 0.4f, 0.59f, 0.48f));
             Set(view, "confirmationDialog", dialog);
 
+            // The indicator rests card-sized at the carousel's centre and lets clicks through to the cards.
+            Image indicator = Image(carouselRoot, "SelectionIndicator");
+            indicator.raycastTarget = false;
             var carousel = carouselRoot.gameObject.AddComponent<CharacterSkinCarousel>();
-            carousel.Configure(view, skins, Panel(carouselRoot, "SelectionIndicator", true));
-            view.ConfigureSelectionPresentation(carousel, OptionTemplate(panel), Image(panel, "LeftHand"), Image(panel, "RightHand"));
-            view.ConfigureSceneFlow(Button(panel, "ReturnToTitle", "返回标题"));
+            carousel.Configure(view, skins, indicator.rectTransform);
+            view.ConfigureSelectionPresentation(carousel, OptionTemplate(panel), Placed(Image(panel, "LeftHand"), 0.05f, 0.45f, 0.09f, 0.52f),
+                Placed(Image(panel, "RightHand"), 0.26f, 0.45f, 0.3f, 0.52f));
+            view.ConfigureSceneFlow(Placed(Button(panel, "ReturnToTitle", "返回标题"), 0.02f, 0.9f, 0.12f, 0.97f));
             canvas.gameObject.SetActive(true);
         }
 
@@ -262,10 +270,19 @@ namespace Fenberio.Host
         {
             Button button = Button(parent, "OptionTemplate", string.Empty);
             var option = button.gameObject.AddComponent<CharacterAppearanceOptionView>();
-            option.ConfigureReferences(button, button.GetComponent<Image>(), Image(button.transform, "Icon"),
-                Text(button.transform, "Name"), Text(button.transform, "State"));
+            option.ConfigureReferences(button, button.GetComponent<Image>(), Placed(Image(button.transform, "Icon"), 0.1f, 0.3f, 0.9f, 0.95f),
+                Placed(Text(button.transform, "Name"), 0f, 0f, 1f, 0.3f), Placed(Text(button.transform, "State"), 0.7f, 0.7f, 1f, 1f));
             button.gameObject.SetActive(false);
             return option;
+        }
+
+        /// <summary>The area lays its option cards out in centred rows, a card's width and a gap apart, as the carousel's stride steps them.</summary>
+        private static RectTransform Cards(RectTransform area)
+        {
+            var grid = area.gameObject.AddComponent<GridLayoutGroup>();
+            grid.spacing = new Vector2(4f, 4f);
+            grid.childAlignment = TextAnchor.MiddleCenter;
+            return area;
         }
 
         private static void BuildLoading()
@@ -279,13 +296,16 @@ namespace Fenberio.Host
         {
             // On the root: the view keeps itself (DontDestroyOnLoad) through the load it starts.
             RectTransform viewport = Panel(parent, "Viewport");
+            // The view sizes the grid and scrolls it from the viewport's top left corner.
             RectTransform grid = Panel(viewport, "Grid");
+            grid.anchorMin = grid.anchorMax = grid.pivot = new Vector2(0f, 1f);
             var view = parent.gameObject.AddComponent<SceneTransitionLoadingView>();
             Image cell = Image(grid, "Cell");
             cell.gameObject.SetActive(false);
+            // The tip and the progress in a band along the bottom.
             view.Configure(viewport, grid, grid.gameObject.AddComponent<GridLayoutGroup>(), cell, new Sprite[0],
-                parent.gameObject.AddComponent<CanvasGroup>(), Text(viewport, "Progress"));
-            view.ConfigureTips(Resources.Load<LoadingTipsDefinition>("UI/LoadingTips"), Text(viewport, "Tip"));
+                parent.gameObject.AddComponent<CanvasGroup>(), Placed(Text(viewport, "Progress"), 0f, 0f, 1f, 0.06f));
+            view.ConfigureTips(Resources.Load<LoadingTipsDefinition>("UI/LoadingTips"), Placed(Text(viewport, "Tip"), 0f, 0.06f, 1f, 0.13f));
             return view;
         }
     }
