@@ -117,6 +117,18 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void AClickOnAHatCardWearsThatHatIntoTheRun()
+        {
+            using var game = new TestGame("CharacterSelection");
+            // A real click at the card's centre, where the panel lays the hats out.
+            var card = (RectTransform)GameHost.Find("Hats/OptionTemplate(Clone)#2").transform;
+            Vector3 centre = card.TransformPoint(card.rect.center);
+            game.Do($"click {centre.x} {centre.y}", "press Confirm", "press Yes");
+            Assert.Equal("straw_hat", CharacterAppearanceSelection.HatId);
+            Assert.True(CharacterAppearanceSelection.IsConfirmed);
+        }
+
+        [Fact]
         public void CharacterSelectionReturnsToTitleUnpaused()
         {
             using var game = new TestGame("CharacterSelection");
