@@ -568,11 +568,13 @@ namespace Fenberio.Host
             Toggle toggle = Toggle(parent, name, string.Empty);
             var slot = toggle.gameObject.AddComponent<HotbarSlotView>();
             Set(slot, "toggle", toggle);
-            Set(slot, "icon", Image(toggle.transform, "Icon"));
-            Set(slot, "itemNameLabel", Text(toggle.transform, "Name"));
-            Set(slot, "amountLabel", Text(toggle.transform, "Amount"));
-            Set(slot, "keyHintLabel", Text(toggle.transform, "Key", key.ToString()));
-            Set(slot, "selectedHighlight", Image(toggle.transform, "Selected"));
+            // Inside the slot: the icon and highlight over it, the key hint top left, the amount over the name at
+            // the bottom.
+            Set(slot, "icon", Placed(Image(toggle.transform, "Icon"), 0f, 0f, 1f, 1f));
+            Set(slot, "itemNameLabel", Placed(Text(toggle.transform, "Name"), 0f, 0f, 1f, 0.3f));
+            Set(slot, "amountLabel", Placed(Text(toggle.transform, "Amount"), 0.55f, 0.3f, 1f, 0.55f));
+            Set(slot, "keyHintLabel", Placed(Text(toggle.transform, "Key", key.ToString()), 0f, 0.7f, 0.3f, 1f));
+            Set(slot, "selectedHighlight", Placed(Image(toggle.transform, "Selected"), 0f, 0f, 1f, 1f));
             return slot;
         }
 
@@ -586,7 +588,10 @@ namespace Fenberio.Host
             // Home: storage and hybridization.
             RectTransform homeRoot = Panel(root, "HomeManagement");
             var home = homeRoot.gameObject.AddComponent<HomeManagementPanel>();
-            RectTransform homePanel = Panel(homeRoot, "Panel");
+            // The home panel right of the shared storage, clear of the HUD's columns, hotbar and debt: the
+            // parents' columns at its sides, the result over the slot machine between them, the close button
+            // top right.
+            RectTransform homePanel = Region(homeRoot, "Panel", 0.34f, 0.12f, 0.87f, 0.78f);
             RectTransform storageRoot = Panel(homePanel, "Storage");
             var storage = storageRoot.gameObject.AddComponent<HomeStoragePanel>();
             HotbarSlotView storageTemplate = HotbarSlot(storageRoot, "SlotTemplate", 0);
@@ -596,15 +601,18 @@ namespace Fenberio.Host
             PlantHybridizationPanel hybridization = Hybridization(homePanel, "ClassicHybridization", settings);
             PlantHybridizationPanel slotMachine = Hybridization(homePanel, "Hybridization", settings);
             slotMachine.ConfigureSlotMachineView(SlotMachine(slotMachine.transform));
-            home.ConfigureReferences(homePanel.gameObject, Button(homePanel, "Close", "关闭"), storage, hybridization);
+            home.ConfigureReferences(homePanel.gameObject, Placed(Button(homePanel, "Close", "关闭"), 0.88f, 0.92f, 1f, 1f), storage, hybridization);
             home.ConfigureHybridizationModes(settings, hybridization, slotMachine);
             homePanel.gameObject.SetActive(false);
 
             // Grafting.
             RectTransform graftRoot = Panel(root, "Grafting");
             var graft = graftRoot.gameObject.AddComponent<PlantGraftingPanel>();
-            RectTransform graftPanel = Panel(graftRoot, "Panel");
-            RectTransform workspace = Panel(graftPanel, "Workspace");
+            // The grafting box: the names over the subject (its workspace on it), the donor part (the cutter
+            // on it) and the donors' list; the status and confirm above the part buttons the panel puts along
+            // its bottom.
+            RectTransform graftPanel = Region(graftRoot, "Panel", 0.15f, 0.12f, 0.85f, 0.78f);
+            RectTransform workspace = Region(graftPanel, "Workspace", 0.02f, 0.2f, 0.45f, 0.9f);
             Image fragment = Image(workspace, "Fragment");
             var manipulator = fragment.gameObject.AddComponent<PlantGraftFragmentManipulator>();
             manipulator.ConfigureReferences((RectTransform)fragment.transform, workspace);
@@ -613,7 +621,7 @@ namespace Fenberio.Host
             donorTemplate.ConfigureReferences(donorButton, donorButton.GetComponent<Image>(), Image(donorButton.transform, "Icon"),
                 donorButton.transform.Find("Label").GetComponent<TMP_Text>());
             donorButton.gameObject.SetActive(false);
-            Image cutImage = Image(graftPanel, "Cutter");
+            Image cutImage = Placed(Image(graftPanel, "Cutter"), 0.5f, 0.2f, 0.75f, 0.9f);
             var cutter = cutImage.gameObject.AddComponent<PlantGraftCutCanvas>();
             var line = Object("Line", cutImage.transform, typeof(RectTransform)).AddComponent<PlantGraftPolylineGraphic>();
             cutter.ConfigureReferences(cutImage, line);
@@ -622,35 +630,46 @@ namespace Fenberio.Host
             probabilityTemplate.ConfigureReferences(Image(probabilityTemplateRoot, "Marker"), Text(probabilityTemplateRoot, "Name"),
                 Text(probabilityTemplateRoot, "Probability"), Text(probabilityTemplateRoot, "Effect"));
             probabilityTemplateRoot.gameObject.SetActive(false);
-            graft.ConfigureReferences(graftPanel.gameObject, Button(graftPanel, "Close", "关闭"), Button(graftPanel, "Confirm", "嫁接"),
-                Button(graftPanel, "Reset", "重置"), Text(graftPanel, "Status"), Text(graftPanel, "SubjectName"),
-                Image(graftPanel, "Subject"), workspace, fragment, manipulator, Slider(graftPanel, "Rotation", -180f, 180f),
-                Panel(graftPanel, "Donors"), donorTemplate, Text(graftPanel, "DonorName"), Image(graftPanel, "Donor"), cutter,
+            RectTransform donors = Region(graftPanel, "Donors", 0.77f, 0.2f, 0.98f, 0.9f);
+            donors.gameObject.AddComponent<GridLayoutGroup>().cellSize = new Vector2(260f, 60f);
+            graft.ConfigureReferences(graftPanel.gameObject, Placed(Button(graftPanel, "Close", "关闭"), 0.87f, 0.92f, 0.99f, 0.99f),
+                Placed(Button(graftPanel, "Confirm", "嫁接"), 0.8f, 0.08f, 0.98f, 0.18f), Button(graftPanel, "Reset", "重置"),
+                Placed(Text(graftPanel, "Status"), 0.02f, 0.08f, 0.78f, 0.18f), Placed(Text(graftPanel, "SubjectName"), 0.02f, 0.92f, 0.45f, 1f),
+                Placed(Image(graftPanel, "Subject"), 0.02f, 0.2f, 0.45f, 0.9f), workspace, fragment, manipulator, Slider(graftPanel, "Rotation", -180f, 180f),
+                donors, donorTemplate, Placed(Text(graftPanel, "DonorName"), 0.5f, 0.92f, 0.85f, 1f), Placed(Image(graftPanel, "Donor"), 0.5f, 0.2f, 0.75f, 0.9f), cutter,
                 Panel(graftPanel, "Probabilities"), probabilityTemplate);
             graftPanel.gameObject.SetActive(false);
 
             // Merchant.
             RectTransform shopRoot = Panel(root, "MerchantShop");
             var shop = shopRoot.gameObject.AddComponent<MerchantShopView>();
-            RectTransform shopPanel = Panel(shopRoot, "Panel");
+            // The shop where the home panel sits, beside the shared storage: the title and coins in the top
+            // strip over the offers' grid the view builds, the sell button over and the refresh under the
+            // sell zone it puts at the panel's right.
+            RectTransform shopPanel = Region(shopRoot, "Panel", 0.34f, 0.12f, 0.87f, 0.78f);
             Set(shop, "panel", shopPanel.gameObject);
-            Set(shop, "titleLabel", Text(shopPanel, "Title"));
-            Set(shop, "coinsLabel", Text(shopPanel, "Coins"));
+            Set(shop, "titleLabel", Placed(Text(shopPanel, "Title"), 0.02f, 0.91f, 0.5f, 1f));
+            Set(shop, "coinsLabel", Placed(Text(shopPanel, "Coins"), 0.5f, 0.91f, 0.84f, 1f));
             var offers = new MerchantOfferRowView[3];
             for (int i = 0; i < offers.Length; i++) offers[i] = OfferRow(shopPanel, "Offer" + (i + 1));
             Set(shop, "offerRows", offers);
-            Set(shop, "sellSelectedButton", Button(shopPanel, "SellSelected", "出售"));
-            Set(shop, "refreshButton", Button(shopPanel, "Refresh", "刷新"));
-            Set(shop, "refreshPriceLabel", Text(shopPanel, "RefreshPrice"));
-            Set(shop, "closeButton", Button(shopPanel, "Close", "关闭"));
+            Set(shop, "sellSelectedButton", Placed(Button(shopPanel, "SellSelected", "出售"), 0.735f, 0.75f, 0.98f, 0.82f));
+            Set(shop, "refreshButton", Placed(Button(shopPanel, "Refresh", "刷新"), 0.735f, 0.18f, 0.98f, 0.25f));
+            Set(shop, "refreshPriceLabel", Placed(Text(shopPanel, "RefreshPrice"), 0.735f, 0.11f, 0.98f, 0.18f));
+            Set(shop, "closeButton", Placed(Button(shopPanel, "Close", "关闭"), 0.86f, 0.92f, 0.98f, 0.99f));
             shopPanel.gameObject.SetActive(false);
             // The home storage shown beside the shop (its items dragged to the sell zone) and beside
-            // the hybridization, which takes it before its own.
-            RectTransform sharedRoot = Region(root, "SharedStorage", 0.0f, 0.2f, 0.3f, 0.8f);
+            // the hybridization, which takes it before its own: right of the HUD's toggles, its slots in
+            // a grid over its status.
+            RectTransform sharedRoot = Region(root, "SharedStorage", 0.09f, 0.12f, 0.33f, 0.78f);
             var shared = sharedRoot.gameObject.AddComponent<HomeStoragePanel>();
             HotbarSlotView sharedTemplate = HotbarSlot(sharedRoot, "SlotTemplate", 0);
             sharedTemplate.gameObject.SetActive(false);
-            shared.ConfigureReferences(Panel(sharedRoot, "Slots"), sharedTemplate, Text(sharedRoot, "Status"));
+            RectTransform sharedSlots = Region(sharedRoot, "Slots", 0f, 0.1f, 1f, 1f);
+            GridLayoutGroup sharedGrid = sharedSlots.gameObject.AddComponent<GridLayoutGroup>();
+            sharedGrid.cellSize = new Vector2(70f, 70f);
+            sharedGrid.spacing = new Vector2(6f, 6f);
+            shared.ConfigureReferences(sharedSlots, sharedTemplate, Placed(Text(sharedRoot, "Status"), 0f, 0f, 1f, 0.1f));
             shared.ConfigureStandaloneSharedPanel(true);
             Set(shop, "standaloneStoragePanel", shared);
             sharedRoot.gameObject.SetActive(false);
@@ -658,17 +677,19 @@ namespace Fenberio.Host
             // Quest board.
             RectTransform questRoot = Panel(root, "QuestBoardView");
             var questView = questRoot.gameObject.AddComponent<QuestBoardView>();
-            RectTransform questPanel = Panel(questRoot, "Panel");
+            // Its rows one under another with the close button last, each row's texts beside its action.
+            RectTransform questPanel = Region(questRoot, "Panel", 0.34f, 0.12f, 0.87f, 0.78f);
+            questPanel.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 6f;
             Set(questView, "panel", questPanel.gameObject);
             var rows = new QuestRowView[3];
             for (int i = 0; i < rows.Length; i++)
             {
                 RectTransform rowRoot = Panel(questPanel, "Quest" + (i + 1));
                 rows[i] = rowRoot.gameObject.AddComponent<QuestRowView>();
-                Button action = Button(rowRoot, "Action", "接取");
-                Set(rows[i], "titleLabel", Text(rowRoot, "Title"));
-                Set(rows[i], "descriptionLabel", Text(rowRoot, "Description"));
-                Set(rows[i], "progressLabel", Text(rowRoot, "Progress"));
+                Button action = Placed(Button(rowRoot, "Action", "接取"), 0.78f, 0.2f, 1f, 0.8f);
+                Set(rows[i], "titleLabel", Placed(Text(rowRoot, "Title"), 0f, 0.66f, 0.75f, 1f));
+                Set(rows[i], "descriptionLabel", Placed(Text(rowRoot, "Description"), 0f, 0.33f, 0.75f, 0.66f));
+                Set(rows[i], "progressLabel", Placed(Text(rowRoot, "Progress"), 0f, 0f, 0.75f, 0.33f));
                 Set(rows[i], "actionButton", action);
                 Set(rows[i], "actionLabel", action.transform.Find("Label").GetComponent<TMP_Text>());
             }
@@ -683,32 +704,36 @@ namespace Fenberio.Host
 
         private static PlantHybridizationPanel Hybridization(Transform parent, string name, PlantHybridizationSettings settings)
         {
+            // The parents' columns at the sides; between them the result at the top, the status and the buttons
+            // at the bottom (the slot machine goes between).
             RectTransform root = Panel(parent, name);
             var panel = root.gameObject.AddComponent<PlantHybridizationPanel>();
-            RectTransform resultRoot = Panel(root, "Result");
+            RectTransform resultRoot = Region(root, "Result", 0.27f, 0.62f, 0.73f, 0.92f);
             var result = resultRoot.gameObject.AddComponent<PlantHybridResultView>();
-            Set(result, "previewImage", Image(resultRoot, "Preview"));
-            Set(result, "seedSlot", HotbarSlot(resultRoot, "Seed", 0));
-            Set(result, "questionLabel", Text(resultRoot, "Question", "?"));
-            Set(result, "nameLabel", Text(resultRoot, "Name"));
-            Set(result, "probabilityLabel", Text(resultRoot, "Probability"));
-            panel.ConfigureReferences(settings, SeedInput(root, "Left"), SeedInput(root, "Right"), result,
-                Button(root, "Hybridize", "杂交"), Button(root, "Clear", "清空"), Text(root, "Status"));
-            panel.ConfigureReturnResultsButton(Button(root, "ReturnResults", "收回结果"));
+            Set(result, "previewImage", Placed(Image(resultRoot, "Preview"), 0.02f, 0.3f, 0.4f, 1f));
+            Set(result, "seedSlot", Placed(HotbarSlot(resultRoot, "Seed", 0), 0.55f, 0.3f, 0.8f, 1f));
+            Set(result, "questionLabel", Placed(Text(resultRoot, "Question", "?"), 0.02f, 0.3f, 0.4f, 1f));
+            Set(result, "nameLabel", Placed(Text(resultRoot, "Name"), 0f, 0.15f, 1f, 0.3f));
+            Set(result, "probabilityLabel", Placed(Text(resultRoot, "Probability"), 0f, 0f, 1f, 0.15f));
+            panel.ConfigureReferences(settings, Placed(SeedInput(root, "Left"), 0f, 0f, 0.26f, 0.9f), Placed(SeedInput(root, "Right"), 0.74f, 0f, 1f, 0.9f),
+                result, Placed(Button(root, "Hybridize", "杂交"), 0.27f, 0.01f, 0.42f, 0.09f), Placed(Button(root, "Clear", "清空"), 0.425f, 0.01f, 0.575f, 0.09f),
+                Placed(Text(root, "Status"), 0.27f, 0.1f, 0.73f, 0.16f));
+            panel.ConfigureReturnResultsButton(Placed(Button(root, "ReturnResults", "收回结果"), 0.58f, 0.01f, 0.73f, 0.09f));
             return panel;
         }
 
-        /// <summary>The slot-machine layout: a reel per part (root, body, head) and the lever.</summary>
+        /// <summary>The slot-machine layout: a reel per part (root, body, head) side by side, the lever at their
+        /// right, the instruction under them.</summary>
         private static PlantHybridSlotMachineView SlotMachine(Transform parent)
         {
-            RectTransform root = Panel(parent, "SlotMachine");
+            RectTransform root = Region(parent, "SlotMachine", 0.27f, 0.17f, 0.73f, 0.6f);
             var view = root.gameObject.AddComponent<PlantHybridSlotMachineView>();
-            RectTransform leverRoot = Panel(root, "Lever");
+            RectTransform leverRoot = Region(root, "Lever", 0.78f, 0.15f, 1f, 1f);
             var lever = leverRoot.gameObject.AddComponent<PlantHybridLeverView>();
             Image handle = Image(leverRoot, "Handle");
             lever.ConfigureReferences((RectTransform)handle.transform, handle);
-            view.ConfigureReferences(lever, Reel(root, "RootReel"), Reel(root, "BodyReel"), Reel(root, "HeadReel"),
-                null, null, null, Text(root, "Instruction"));
+            view.ConfigureReferences(lever, Placed(Reel(root, "RootReel"), 0f, 0.15f, 0.24f, 1f), Placed(Reel(root, "BodyReel"), 0.26f, 0.15f, 0.5f, 1f),
+                Placed(Reel(root, "HeadReel"), 0.52f, 0.15f, 0.76f, 1f), null, null, null, Placed(Text(root, "Instruction"), 0f, 0f, 1f, 0.15f));
             return view;
         }
 
@@ -717,23 +742,26 @@ namespace Fenberio.Host
             RectTransform root = Panel(parent, name);
             var reel = root.gameObject.AddComponent<PlantHybridSlotReelView>();
             RectTransform content = Panel(root, "Content");
-            reel.ConfigureReferences(Text(root, "Title"), Text(root, "LeftProbability"), Text(root, "RightProbability"),
-                Text(content, "Text"), content.gameObject.AddComponent<CanvasGroup>(), HotbarSlot(root, "Result", 0));
+            // Its title over the window where it rolls the result slots, the parents' odds under it.
+            reel.ConfigureReferences(Placed(Text(root, "Title"), 0f, 0.88f, 1f, 1f), Placed(Text(root, "LeftProbability"), 0f, 0f, 0.5f, 0.12f),
+                Placed(Text(root, "RightProbability"), 0.5f, 0f, 1f, 0.12f), Text(content, "Text"), content.gameObject.AddComponent<CanvasGroup>(), HotbarSlot(root, "Result", 0));
             return reel;
         }
 
         private static PlantHybridSeedInputView SeedInput(Transform parent, string name)
         {
+            // The title, name and seed slot over the part bar the view centres on the column's inner edge, the plant
+            // beside the bar, the allocation and clear under it.
             RectTransform root = Panel(parent, name);
             var input = root.gameObject.AddComponent<PlantHybridSeedInputView>();
-            Set(input, "titleLabel", Text(root, "Title"));
-            Set(input, "maturePreview", Image(root, "Preview"));
-            Set(input, "matureNameLabel", Text(root, "Name"));
-            Set(input, "seedSlot", HotbarSlot(root, "Seed", 0));
-            Set(input, "headAllocationLabel", Text(root, "Allocation"));
-            Set(input, "decreaseButton", Button(root, "Decrease", "-"));
-            Set(input, "increaseButton", Button(root, "Increase", "+"));
-            Set(input, "clearButton", Button(root, "Clear", "清空"));
+            Set(input, "titleLabel", Placed(Text(root, "Title"), 0f, 0.94f, 1f, 1f));
+            Set(input, "maturePreview", Placed(Image(root, "Preview"), 0.33f, 0.35f, 0.67f, 0.65f));
+            Set(input, "matureNameLabel", Placed(Text(root, "Name"), 0f, 0.89f, 1f, 0.94f));
+            Set(input, "seedSlot", Placed(HotbarSlot(root, "Seed", 0), 0.33f, 0.76f, 0.67f, 0.89f));
+            Set(input, "headAllocationLabel", Placed(Text(root, "Allocation"), 0.3f, 0.14f, 0.7f, 0.24f));
+            Set(input, "decreaseButton", Placed(Button(root, "Decrease", "-"), 0.05f, 0.14f, 0.3f, 0.24f));
+            Set(input, "increaseButton", Placed(Button(root, "Increase", "+"), 0.7f, 0.14f, 0.95f, 0.24f));
+            Set(input, "clearButton", Placed(Button(root, "Clear", "清空"), 0.25f, 0.02f, 0.75f, 0.12f));
             return input;
         }
 

@@ -18,8 +18,8 @@ namespace Fenberio.Tests
             ItemDefinition left = DragSeed(game, storage, 0, "Left"), right = DragSeed(game, storage, 1, "Right");
             Allocate(game, "Left", 3);
             Allocate(game, "Right", 3);
-            // The lever lies at the screen's centre; it pulls after 123 px down.
-            game.Do("drag SlotMachine/Lever 960 300", "wait 3");
+            // The lever stands right of the reels, its centre at 1344 427; it pulls after 123 px down.
+            game.Do("drag SlotMachine/Lever 1344 200", "wait 3");
 
             Assert.True(panel.HasPendingResult);
             ItemStack result = panel.ResultOutput.GetSlot(0);
@@ -92,9 +92,11 @@ namespace Fenberio.Tests
             return seed;
         }
 
+        /// <summary>Real clicks at the centre of the side's + button, where nothing else of the panel lies.</summary>
         private static void Allocate(TestGame game, string side, int seeds)
         {
-            for (int i = 0; i < seeds; i++) game.Do($"press Hybridization/{side}/Increase");
+            Vector3 at = Host.GameHost.Find($"Hybridization/{side}/Increase").transform.position;
+            for (int i = 0; i < seeds; i++) game.Do($"click {at.x} {at.y}");
         }
     }
 }

@@ -58,7 +58,7 @@ namespace Fenberio.Tests
             CharacterInventory player = NewRun.Player;
             int coins = player.Coins, seeds = FarmingTests.Count("seed.turnip");
 
-            // Right of the offers and under the refresh button the world shows.
+            // Right of the shop's panel (left of the calendar, under the HUD's entry buttons) the world shows.
             game.Do("drag Hotbar/Slot8 1700 250", "wait 1");
             Assert.Equal(coins, player.Coins);
             Assert.Equal(seeds, FarmingTests.Count("seed.turnip") + Object.FindObjectsOfType<WorldPickup>().Sum(p => p.Amount));
