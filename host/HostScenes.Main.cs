@@ -351,7 +351,10 @@ namespace Fenberio.Host
                 TMP_Text date = Placed(Text(day, "Day"), 0f, 0f, 0.35f, 1f);
                 Image background = Placed(Image(day, "Background"), 0f, 0f, 1f, 1f);
                 RectTransform events = Region(day, "Events", 0.35f, 0f, 1f, 1f);
-                events.gameObject.AddComponent<VerticalLayoutGroup>().childForceExpandHeight = false;
+                var column = events.gameObject.AddComponent<VerticalLayoutGroup>();
+                column.childForceExpandHeight = false;
+                // Room at the right for a loan's prepay button, which slides out past its badge's right edge.
+                column.padding = new RectOffset(0, 60, 0, 0);
                 days[i].Configure(date, background, events, badge, null);
             }
             calendar.gameObject.AddComponent<FiveDayCalendarView>().Configure(cycle, days);
@@ -532,9 +535,12 @@ namespace Fenberio.Host
         private static QuestProgressHudView QuestProgress(RectTransform root)
         {
             var view = root.gameObject.AddComponent<QuestProgressHudView>();
-            GameObject check = Object("Check", root, typeof(RectTransform));
-            view.Configure(Panel(root, "Panel"), root.gameObject.AddComponent<CanvasGroup>(), Image(root, "Icon"),
-                Text(root, "Description"), Text(root, "Reward"), Text(root, "Progress"), check, Image(root, "Strike"));
+            // The icon (and the check over it) at the left; the description, reward and progress one under another
+            // beside it, the strike through the description.
+            GameObject check = Placed(Object("Check", root, typeof(RectTransform)).transform, 0f, 0.4f, 0.2f, 1f).gameObject;
+            view.Configure(Panel(root, "Panel"), root.gameObject.AddComponent<CanvasGroup>(), Placed(Image(root, "Icon"), 0f, 0.4f, 0.2f, 1f),
+                Placed(Text(root, "Description"), 0.2f, 0.6f, 1f, 1f), Placed(Text(root, "Reward"), 0.2f, 0.3f, 1f, 0.6f),
+                Placed(Text(root, "Progress"), 0.2f, 0f, 1f, 0.3f), check, Placed(Image(root, "Strike"), 0.2f, 0.75f, 1f, 0.85f));
             return view;
         }
 
@@ -547,12 +553,15 @@ namespace Fenberio.Host
             var go = new GameObject("EventPrompt", typeof(RectTransform));
             go.SetActive(false);
             var badge = go.AddComponent<FiveDayCalendarEventBadgeView>();
+            // The loan's prepay button, a small tab the view slides out past the badge's right edge.
             Button prepay = Button(go.transform, "Prepay", "提前还款");
-            // The icon (its symbol over it where it has no art) at the badge's left, the amount beside it.
+            ((RectTransform)prepay.transform).sizeDelta = new Vector2(60f, 24f);
+            // The icon (its symbol over it where it has no art) at the badge's left, the amount or a quest's progress
+            // beside it.
             badge.Configure(Placed(Image(go.transform, "Icon"), 0f, 0f, 0.25f, 1f), Placed(Text(go.transform, "Symbol"), 0f, 0f, 0.25f, 1f),
                 Placed(Text(go.transform, "Amount"), 0.25f, 0f, 1f, 1f),
-                go.AddComponent<LayoutElement>(), prepay, prepay.transform.Find("Label").GetComponent<TMP_Text>());
-            badge.ConfigureQuestProgress(QuestProgress(Panel(go.transform, "QuestProgress")));
+                go.AddComponent<LayoutElement>(), prepay, Placed(prepay.transform.Find("Label").GetComponent<TMP_Text>(), 0f, 0f, 1f, 1f));
+            badge.ConfigureQuestProgress(QuestProgress(Region(go.transform, "QuestProgress", 0.25f, 0f, 1f, 1f)));
             PlayerLoop.MarkAsPrefab(go);
             go.SetActive(true);
             return badge;
@@ -756,16 +765,19 @@ namespace Fenberio.Host
             canvas.gameObject.SetActive(false);
             Transform root = canvas.transform;
 
-            // Pause menu (Esc) with the settings page.
+            // Pause menu (Esc) with the settings page: a window in the middle whose pages fill it, the main page's
+            // buttons one under another, each page's back button at its bottom; the restart prompt covers the page
+            // under it, its two buttons side by side.
             RectTransform pauseRoot = Panel(root, "PauseMenu");
             var pause = pauseRoot.gameObject.AddComponent<PauseMenuView>();
-            RectTransform modal = Panel(pauseRoot, "Modal");
+            RectTransform modal = Region(pauseRoot, "Modal", 0.35f, 0.2f, 0.65f, 0.8f);
             RectTransform main = Panel(modal, "Main");
+            main.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 12f;
             RectTransform settingsPage = Panel(modal, "SettingsPage");
             SettingsView(settingsPage);
             RectTransform helpPage = Panel(modal, "HelpPage");
-            Text(helpPage, "Text", "WASD 移动，F 交互，1-0 选择物品，Esc 暂停");
-            RectTransform restartPanel = Panel(modal, "RestartConfirmation");
+            Placed(Text(helpPage, "Text", "WASD 移动，F 交互，1-0 选择物品，Esc 暂停"), 0f, 0.15f, 1f, 1f);
+            RectTransform restartPanel = Panel(modal, "RestartConfirmation", true);
             Set(pause, "modalRoot", modal.gameObject);
             Set(pause, "mainPage", main.gameObject);
             Set(pause, "settingsPage", settingsPage.gameObject);
@@ -777,34 +789,42 @@ namespace Fenberio.Host
             Set(pause, "helpButton", Button(main, "Help", "帮助"));
             Set(pause, "returnToTitleButton", Button(main, "ReturnToTitle", "返回标题"));
             Set(pause, "exitButton", Button(main, "Exit", "退出"));
-            Set(pause, "settingsBackButton", Button(settingsPage, "Back", "返回"));
-            Set(pause, "helpBackButton", Button(helpPage, "Back", "返回"));
-            Set(pause, "restartConfirmButton", Button(restartPanel, "Confirm", "确认"));
-            Set(pause, "restartCancelButton", Button(restartPanel, "Cancel", "取消"));
+            Set(pause, "settingsBackButton", Placed(Button(settingsPage, "Back", "返回"), 0.7f, 0f, 1f, 0.07f));
+            Set(pause, "helpBackButton", Placed(Button(helpPage, "Back", "返回"), 0.3f, 0f, 0.7f, 0.1f));
+            Set(pause, "restartConfirmButton", Placed(Button(restartPanel, "Confirm", "确认"), 0.05f, 0.45f, 0.45f, 0.55f));
+            Set(pause, "restartCancelButton", Placed(Button(restartPanel, "Cancel", "取消"), 0.55f, 0.45f, 0.95f, 0.55f));
             modal.gameObject.SetActive(false);
 
-            // Run result (victory, endless, leaderboards).
+            // Run result (victory, endless, leaderboards): a window with the title and message at its top, the page
+            // tabs in a row under them over the page shown, the run's three choices in a row at its bottom.
             RectTransform resultRoot = Panel(root, "RunResult");
             var result = resultRoot.gameObject.AddComponent<RunResultFlow>();
-            RectTransform resultPanel = Panel(resultRoot, "Panel");
-            RectTransform summaryRoot = Panel(resultPanel, "Summary");
+            RectTransform resultPanel = Region(resultRoot, "Panel", 0.2f, 0.1f, 0.8f, 0.9f);
+            RectTransform summaryRoot = Region(resultPanel, "Summary", 0f, 0.13f, 1f, 0.72f);
             var summary = summaryRoot.gameObject.AddComponent<RunDamageSummaryView>();
-            summary.ConfigureReferences(Text(summaryRoot, "TotalDamage"), Text(summaryRoot, "Breakdown"), new RunDamageRowView[0],
-                Text(summaryRoot, "AchievementTitle"), Text(summaryRoot, "Achievements"));
-            RunLeaderboardPageView local = LocalLeaderboard(resultPanel, "Leaderboard");
-            RunGlobalLeaderboardPageView global = GlobalLeaderboard(resultPanel, "GlobalLeaderboard");
-            result.ConfigureReferences(resultPanel.gameObject, Text(resultPanel, "Title"), Text(resultPanel, "Message"), summary, local,
-                Button(resultPanel, "SummaryTab", "总结"), Button(resultPanel, "LeaderboardTab", "排行榜"),
-                Button(resultPanel, "ContinueEndless", "继续无尽"), Button(resultPanel, "Restart", "重新开始"),
-                Button(resultPanel, "ReturnToTitle", "返回标题"), global, Button(resultPanel, "GlobalTab", "全球"));
+            summary.ConfigureReferences(Placed(Text(summaryRoot, "TotalDamage"), 0f, 0.88f, 1f, 1f),
+                Placed(Text(summaryRoot, "Breakdown"), 0f, 0.4f, 1f, 0.88f), new RunDamageRowView[0],
+                Placed(Text(summaryRoot, "AchievementTitle"), 0f, 0.3f, 1f, 0.4f), Placed(Text(summaryRoot, "Achievements"), 0f, 0f, 1f, 0.3f));
+            RunLeaderboardPageView local = Placed(LocalLeaderboard(resultPanel, "Leaderboard"), 0f, 0.13f, 1f, 0.72f);
+            RunGlobalLeaderboardPageView global = Placed(GlobalLeaderboard(resultPanel, "GlobalLeaderboard"), 0f, 0.13f, 1f, 0.72f);
+            result.ConfigureReferences(resultPanel.gameObject, Placed(Text(resultPanel, "Title"), 0f, 0.9f, 1f, 1f),
+                Placed(Text(resultPanel, "Message"), 0f, 0.82f, 1f, 0.9f), summary, local,
+                Placed(Button(resultPanel, "SummaryTab", "总结"), 0f, 0.74f, 0.2f, 0.81f),
+                Placed(Button(resultPanel, "LeaderboardTab", "排行榜"), 0.2f, 0.74f, 0.4f, 0.81f),
+                Placed(Button(resultPanel, "ContinueEndless", "继续无尽"), 0f, 0f, 0.32f, 0.1f),
+                Placed(Button(resultPanel, "Restart", "重新开始"), 0.34f, 0f, 0.66f, 0.1f),
+                Placed(Button(resultPanel, "ReturnToTitle", "返回标题"), 0.68f, 0f, 1f, 0.1f), global,
+                Placed(Button(resultPanel, "GlobalTab", "全球"), 0.4f, 0.74f, 0.6f, 0.81f));
             resultPanel.gameObject.SetActive(false);
 
-            // Failure (home destroyed, loan default).
+            // Failure (home destroyed, loan default): a box in the middle, its title and message over its two buttons.
             RectTransform failureRoot = Panel(root, "GameFailure");
             var failure = failureRoot.gameObject.AddComponent<GameFailureFlow>();
-            RectTransform failurePanel = Panel(failureRoot, "Panel");
-            failure.Configure(failurePanel.gameObject, Text(failurePanel, "Title"), Text(failurePanel, "Message"),
-                Button(failurePanel, "Restart", "重新开始"), Button(failurePanel, "ReturnToTitle", "返回标题"));
+            RectTransform failurePanel = Region(failureRoot, "Panel", 0.35f, 0.3f, 0.65f, 0.7f);
+            failure.Configure(failurePanel.gameObject, Placed(Text(failurePanel, "Title"), 0f, 0.75f, 1f, 1f),
+                Placed(Text(failurePanel, "Message"), 0f, 0.3f, 1f, 0.75f),
+                Placed(Button(failurePanel, "Restart", "重新开始"), 0.05f, 0.05f, 0.45f, 0.25f),
+                Placed(Button(failurePanel, "ReturnToTitle", "返回标题"), 0.55f, 0.05f, 0.95f, 0.25f));
             failurePanel.gameObject.SetActive(false);
 
             // Tutorial: the director with its entry prompt and HUD.
