@@ -560,7 +560,7 @@ namespace Fenberio.Host
             // beside it.
             badge.Configure(Placed(Image(go.transform, "Icon"), 0f, 0f, 0.25f, 1f), Placed(Text(go.transform, "Symbol"), 0f, 0f, 0.25f, 1f),
                 Placed(Text(go.transform, "Amount"), 0.25f, 0f, 1f, 1f),
-                go.AddComponent<LayoutElement>(), prepay, Placed(prepay.transform.Find("Label").GetComponent<TMP_Text>(), 0f, 0f, 1f, 1f));
+                go.AddComponent<LayoutElement>(), prepay, prepay.transform.Find("Label").GetComponent<TMP_Text>());
             badge.ConfigureQuestProgress(QuestProgress(Region(go.transform, "QuestProgress", 0.25f, 0f, 1f, 1f)));
             PlayerLoop.MarkAsPrefab(go);
             go.SetActive(true);

@@ -93,7 +93,6 @@ namespace Fenberio.Host
             Place(template, 0f, -6f, 1f, 0f);
             Toggle item = Toggle(Panel(Panel(template, "Viewport"), "Content"), "Item", string.Empty);
             Place((RectTransform)item.transform, 0f, 5f / 6f, 1f, 1f);
-            Place((RectTransform)item.transform.Find("Label"), 0f, 0f, 1f, 1f);
             Set(resolution, "m_Template", template);
             Set(resolution, "m_ItemText", item.transform.Find("Label").GetComponent<TMP_Text>());
             template.gameObject.SetActive(false);
