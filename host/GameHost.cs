@@ -153,9 +153,8 @@ namespace Fenberio.Host
 
             // Through the input module, as a player's click: the mouse on the object (the pointer is over it, wherever
             // its rect lies), the left button down in one frame and up in the next.
-            TryPoint(new[] { path }, out Vector2 point, out _);
             EventSystem.pointerTarget = target;
-            Input.SetMousePosition(point);
+            Input.SetMousePosition(ScreenPoint(target));
             Input.SetMouseButton(0, true);
             PlayerLoop.Frame();
             Input.SetMouseButton(0, false);
@@ -208,11 +207,15 @@ namespace Fenberio.Host
                 return false;
             }
 
-            var rect = target.transform as RectTransform;
-            ui = rect != null ? target : null;
-            point = rect != null ? rect.TransformPoint(rect.rect.center) : Camera.main.WorldToScreenPoint(target.transform.position);
+            ui = target.transform is RectTransform ? target : null;
+            point = ScreenPoint(target);
             return true;
         }
+
+        /// <summary>The centre of a UI object's rect on its overlay canvas (where world XY is screen XY), or a world object's screen point.</summary>
+        private static Vector2 ScreenPoint(GameObject target) => target.transform is RectTransform rect
+            ? rect.TransformPoint(rect.rect.center)
+            : Camera.main.WorldToScreenPoint(target.transform.position);
 
         /// <summary>The active objects at "Root/Child/…", else those whose path ends with it: the first, or the N-th of "PATH#N".</summary>
         public static GameObject Find(string path)
