@@ -101,7 +101,13 @@ namespace Fenberio.Host
                     PlayerLoop.Frame();
                     break;
                 case "click":
-                    if (args.Length >= 2) Input.SetMousePosition(new Vector3(ParseFloat(args[0]), ParseFloat(args[1]), 0f));
+                    if (args.Length >= 2)
+                    {
+                        // The pointer is on the point a frame before the button goes down, as a player's is.
+                        Input.SetMousePosition(new Vector3(ParseFloat(args[0]), ParseFloat(args[1]), 0f));
+                        PlayerLoop.Frame();
+                    }
+
                     Input.SetMouseButton(0, true);
                     PlayerLoop.Frame();
                     Input.SetMouseButton(0, false);
@@ -152,9 +158,10 @@ namespace Fenberio.Host
             }
 
             // Through the input module, as a player's click: the mouse on the object (the pointer is over it, wherever
-            // its rect lies), the left button down in one frame and up in the next.
+            // its rect lies) for a frame, then the left button down in one frame and up in the next.
             EventSystem.pointerTarget = target;
             Input.SetMousePosition(ScreenPoint(target));
+            PlayerLoop.Frame();
             Input.SetMouseButton(0, true);
             PlayerLoop.Frame();
             Input.SetMouseButton(0, false);
@@ -163,7 +170,7 @@ namespace Fenberio.Host
         }
 
         /// <summary>
-        /// A left-button drag through the input module: pressed over FROM, carried to TO over ten frames, released
+        /// A left-button drag through the input module: on FROM for a frame, then pressed there, carried to TO over ten frames, released
         /// there. FROM and TO are each a path (the pointer is over that object, wherever its rect lies) or "X Y".
         /// </summary>
         private void Drag(string[] args)
@@ -173,6 +180,7 @@ namespace Fenberio.Host
                 || !TryPoint(args.Skip(split).ToArray(), out Vector2 to, out GameObject toTarget)) return;
             EventSystem.pointerTarget = fromTarget;
             Input.SetMousePosition(from);
+            PlayerLoop.Frame();
             Input.SetMouseButton(0, true);
             PlayerLoop.Frame();
             EventSystem.pointerTarget = toTarget;
