@@ -2,29 +2,42 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using UnityEngine;
 
 namespace LootLocker.Requests
 {
     /// <summary>In-process stand-in for LootLocker's guest sessions and leaderboards: no network and no
     /// address. A guest session answers with a local player id (kept in PlayerPrefs, so the same guest
-    /// returns after a restart); submitted scores are kept in memory per leaderboard key, the best score
-    /// per member, ranked by score descending (ties: the earlier submission first). Every call completes
-    /// through its callback before it returns.</summary>
+    /// returns after a restart); submitted scores are kept per leaderboard key, the best score per member,
+    /// ranked by score descending (ties: the earlier submission first), in
+    /// `&lt;Application.persistentDataPath&gt;/lootlocker_boards.json`, as the server keeps them: read on first
+    /// use, written after each submit. Every call completes through its callback before it returns.</summary>
     public static class LootLockerSDKManager
     {
         private const string GuestIdKey = "LootLockerGuestPlayerID";
+        private const string BoardsFileName = "lootlocker_boards.json";
+
+        private static readonly JsonSerializerOptions FileOptions = new JsonSerializerOptions
+        {
+            IncludeFields = true,
+            WriteIndented = true,
+            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+        };
 
         private sealed class Entry
         {
-            internal string memberId;
-            internal int score;
-            internal string metadata;
-            internal long order;
-            internal LootLockerPlayer player;
+            public string memberId;
+            public int score;
+            public string metadata;
+            public long order;
+            public LootLockerPlayer player;
         }
 
         private static readonly Dictionary<string, List<Entry>> boards = new Dictionary<string, List<Entry>>(StringComparer.Ordinal);
+        private static bool boardsLoaded;
         private static long submissionCounter;
         private static LootLockerGuestSessionResponse session;
 
@@ -81,6 +94,7 @@ namespace LootLocker.Requests
 
             entry.player = member == session.player_ulid ? CurrentPlayer() : entry.player;
             Sort(board);
+            SaveBoards();
             onComplete?.Invoke(new LootLockerSubmitScoreResponse { success = true });
         }
 
@@ -123,10 +137,12 @@ namespace LootLocker.Requests
             onComplete?.Invoke(response);
         }
 
-        /// <summary>Forgets the session and every submitted score (a fresh start for tools and tests).</summary>
+        /// <summary>Forgets the session and the scores read so far (a fresh start for tools and tests); the
+        /// boards are read again from the data folder on their next use.</summary>
         public static void ResetStandIn()
         {
             boards.Clear();
+            boardsLoaded = false;
             session = null;
             submissionCounter = 0;
         }
@@ -140,8 +156,41 @@ namespace LootLocker.Requests
             ulid = session.player_ulid,
         };
 
+        private static string BoardsPath => string.IsNullOrEmpty(Application.persistentDataPath)
+            ? null
+            : Path.Combine(Application.persistentDataPath, BoardsFileName);
+
+        private static void LoadBoards()
+        {
+            boardsLoaded = true;
+            string path = BoardsPath;
+            if (path == null || !File.Exists(path)) return;
+            try
+            {
+                var stored = JsonSerializer.Deserialize<Dictionary<string, List<Entry>>>(File.ReadAllText(path), FileOptions);
+                foreach (KeyValuePair<string, List<Entry>> pair in stored ?? new Dictionary<string, List<Entry>>())
+                {
+                    boards[pair.Key] = pair.Value ?? new List<Entry>();
+                    foreach (Entry entry in boards[pair.Key]) submissionCounter = Math.Max(submissionCounter, entry.order);
+                }
+            }
+            catch (Exception exception) when (exception is JsonException || exception is IOException || exception is UnauthorizedAccessException)
+            {
+                Debug.LogWarning("LootLocker: could not read " + path + ": " + exception.Message);
+            }
+        }
+
+        private static void SaveBoards()
+        {
+            string path = BoardsPath;
+            if (path == null) return;
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, JsonSerializer.Serialize(boards, FileOptions));
+        }
+
         private static List<Entry> Board(string key)
         {
+            if (!boardsLoaded) LoadBoards();
             key ??= string.Empty;
             if (!boards.TryGetValue(key, out List<Entry> board))
             {
