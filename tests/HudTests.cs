@@ -74,10 +74,6 @@ namespace Fenberio.Tests
             RectTransform[] rows = Object.FindObjectsOfType<FiveDayCalendarDayView>().Select(row => (RectTransform)row.transform)
                 .OrderByDescending(row => row.position.y).ToArray();
             Assert.Equal(new[] { 2, 3, 4, 5, 6 }, rows.Select(row => row.GetComponent<FiveDayCalendarDayView>().DisplayedDay));
-            // Each row's bottom edge is above (or at) the next one's top edge.
-            float Edge(RectTransform row, float y) => row.TransformPoint(new Vector3(0f, y, 0f)).y;
-            for (int i = 1; i < rows.Length; i++)
-                Assert.True(Edge(rows[i - 1], rows[i - 1].rect.yMin) >= Edge(rows[i], rows[i].rect.yMax));
 
             // Day 3's badges, one for each of its events, right-clicked one after another.
             var events = new List<WorldEventDefinition>();

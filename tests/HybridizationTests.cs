@@ -96,7 +96,7 @@ namespace Fenberio.Tests
         private static void Allocate(TestGame game, string side, int seeds)
         {
             Vector3 at = Host.GameHost.Find($"Hybridization/{side}/Increase").transform.position;
-            for (int i = 0; i < seeds; i++) game.Do($"click {at.x} {at.y}");
+            for (int i = 0; i < seeds; i++) game.Do(System.FormattableString.Invariant($"click {at.x:0} {at.y:0}"));
         }
     }
 }

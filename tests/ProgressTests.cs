@@ -20,7 +20,7 @@ namespace Fenberio.Tests
         public void SettledVictoryIsRankedLocallyAndOnlineAndUnlocksItsAchievementOnce()
         {
             using var game = new TestGame("CharacterSelection");
-            game.Do("press PlayerName", "type \b\b阿花", "press Confirm", "press Yes", "wait 8");
+            game.Do("press PlayerName", "type 阿花", "press Confirm", "press Yes", "wait 8");
             game.Gm("day 3", "run settle victory");
 
             LocalLeaderboardEntry entry = Assert.Single(LocalLeaderboardService.LoadRankedEntries());

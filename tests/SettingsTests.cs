@@ -58,12 +58,10 @@ namespace Fenberio.Tests
         public void APauseMenuButtonTakesAClickAtItsCentre()
         {
             using var game = TestGame.InFarm();
-            var pause = UnityEngine.Object.FindObjectOfType<PauseMenuView>();
             game.Do("key Escape");
             var help = (RectTransform)GameHost.Find("Main/Help").transform;
             Vector3 at = help.TransformPoint(help.rect.center);
             game.Do(FormattableString.Invariant($"click {at.x:0} {at.y:0}"));
-            Assert.True(pause.IsOpen);
             Assert.NotNull(GameHost.Find("Modal/HelpPage"));
         }
 

@@ -123,7 +123,7 @@ namespace Fenberio.Tests
             // A real click at the card's centre, where the panel lays the hats out.
             var card = (RectTransform)GameHost.Find("Hats/OptionTemplate(Clone)#2").transform;
             Vector3 centre = card.TransformPoint(card.rect.center);
-            game.Do($"click {centre.x} {centre.y}", "press Confirm", "press Yes");
+            game.Do(System.FormattableString.Invariant($"click {centre.x:0} {centre.y:0}"), "press Confirm", "press Yes");
             Assert.Equal("straw_hat", CharacterAppearanceSelection.HatId);
             Assert.True(CharacterAppearanceSelection.IsConfirmed);
         }

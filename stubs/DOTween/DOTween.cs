@@ -112,8 +112,7 @@ namespace DG.Tweening
             {
                 Tween tween = tweens[i];
                 if (!tween.active || tween.parent != null) continue;
-                if (targetOrId == null || Equals(tween.target, targetOrId)
-                    || (targetOrId is int number && tween.intId == number))
+                if (targetOrId == null || Equals(tween.target, targetOrId))
                 {
                     found.Add(tween);
                 }
@@ -169,7 +168,7 @@ namespace DG.Tweening
             }
         }
 
-        /// <summary>Applies SetLink: false when the tween was killed or paused by its GameObject's state.</summary>
+        /// <summary>Applies SetLink: false when the tween was killed by its GameObject's state.</summary>
         private static bool CheckLink(Tween tween)
         {
             if (ReferenceEquals(tween.linkTarget, null)) return true;
@@ -179,52 +178,11 @@ namespace DG.Tweening
                 return false;
             }
 
-            bool activeNow = tween.linkTarget.activeInHierarchy;
-            bool wasActive = tween.linkWasActive;
-            tween.linkWasActive = activeNow;
-            if (!activeNow)
+            // KillOnDestroy is the check above; KillOnDisable also ends the tween once its object is inactive.
+            if (tween.linkBehaviour == LinkBehaviour.KillOnDisable && !tween.linkTarget.activeInHierarchy)
             {
-                switch (tween.linkBehaviour)
-                {
-                    case LinkBehaviour.KillOnDisable:
-                        tween.Kill();
-                        return false;
-                    case LinkBehaviour.CompleteAndKillOnDisable:
-                        tween.Kill(true);
-                        return false;
-                    case LinkBehaviour.RewindAndKillOnDisable:
-                        tween.Rewind();
-                        tween.Kill();
-                        return false;
-                    case LinkBehaviour.CompleteOnDisable:
-                        if (wasActive) tween.Complete();
-                        return false;
-                    case LinkBehaviour.RewindOnDisable:
-                        if (wasActive) tween.Rewind();
-                        return false;
-                    case LinkBehaviour.PauseOnDisable:
-                    case LinkBehaviour.PauseOnDisablePlayOnEnable:
-                    case LinkBehaviour.PauseOnDisableRestartOnEnable:
-                        if (wasActive) tween.Pause();
-                        return false;
-                }
-
-                return true;
-            }
-
-            if (!wasActive)
-            {
-                switch (tween.linkBehaviour)
-                {
-                    case LinkBehaviour.PlayOnEnable:
-                    case LinkBehaviour.PauseOnDisablePlayOnEnable:
-                        tween.Play();
-                        break;
-                    case LinkBehaviour.RestartOnEnable:
-                    case LinkBehaviour.PauseOnDisableRestartOnEnable:
-                        tween.Restart();
-                        break;
-                }
+                tween.Kill();
+                return false;
             }
 
             return tween.active;

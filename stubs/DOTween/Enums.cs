@@ -14,11 +14,7 @@ namespace DG.Tweening
 
     public enum UpdateType { Normal, Late, Fixed, Manual }
 
-    public enum LinkBehaviour
-    {
-        PauseOnDisable, PauseOnDisablePlayOnEnable, PauseOnDisableRestartOnEnable, PlayOnEnable, RestartOnEnable,
-        KillOnDisable, KillOnDestroy, CompleteOnDisable, CompleteAndKillOnDisable, RewindOnDisable, RewindAndKillOnDisable
-    }
+    public enum LinkBehaviour { KillOnDisable, KillOnDestroy }
 
     public delegate void TweenCallback();
     public delegate void TweenCallback<in T>(T value);

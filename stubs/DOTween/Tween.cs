@@ -10,7 +10,6 @@ namespace DG.Tweening
     public abstract class Tween
     {
         internal float timeScale = 1f;
-        internal int intId = -999;
         internal object target;
         internal TweenCallback onStepComplete, onComplete, onKill;
 
@@ -24,7 +23,6 @@ namespace DG.Tweening
         internal float easeOvershootOrAmplitude = 1.70158f;
         internal float easePeriod;
         internal bool isIndependentUpdate;
-        internal UpdateType updateType = UpdateType.Normal;
         internal bool autoKill = true;
 
         internal bool isPlaying = true;
@@ -37,7 +35,6 @@ namespace DG.Tweening
 
         internal GameObject linkTarget;
         internal LinkBehaviour linkBehaviour;
-        internal bool linkWasActive = true;
 
         internal float FullDuration => loops < 0 ? float.PositiveInfinity : duration * Math.Max(1, loops);
 

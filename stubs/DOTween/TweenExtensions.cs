@@ -21,7 +21,6 @@ namespace DG.Tweening
             if (!Editable(t) || t.parent != null || ReferenceEquals(gameObject, null)) return t;
             t.linkTarget = gameObject;
             t.linkBehaviour = behaviour;
-            t.linkWasActive = gameObject == null || gameObject.activeInHierarchy;
             return t;
         }
 
@@ -70,7 +69,6 @@ namespace DG.Tweening
         public static T SetUpdate<T>(this T t, UpdateType updateType, bool isIndependentUpdate = false) where T : Tween
         {
             if (!Editable(t)) return t;
-            t.updateType = updateType;
             t.isIndependentUpdate = isIndependentUpdate;
             return t;
         }
@@ -116,36 +114,6 @@ namespace DG.Tweening
             if (!t.active) return;
             t.isPlaying = false;
             if (t.isComplete && t.autoKill) t.DoKill();
-        }
-
-        public static T Play<T>(this T t) where T : Tween
-        {
-            if (t == null || !t.active || t.parent != null || t.isPlaying || t.isComplete) return t;
-            t.isPlaying = true;
-            return t;
-        }
-
-        public static T Pause<T>(this T t) where T : Tween
-        {
-            if (t == null || !t.active || t.parent != null || !t.isPlaying) return t;
-            t.isPlaying = false;
-            return t;
-        }
-
-        public static void Restart(this Tween t, bool includeDelay = true, float changeDelayTo = -1f)
-        {
-            if (t == null || !t.active || t.parent != null) return;
-            Rewind(t, includeDelay);
-            if (changeDelayTo >= 0f) t.delay = changeDelayTo;
-            t.isPlaying = true;
-        }
-
-        internal static void Rewind(this Tween t, bool includeDelay = true)
-        {
-            if (t == null || !t.active || t.parent != null) return;
-            if (includeDelay) t.elapsedDelay = 0f;
-            if (t.startupDone) t.RewindNested();
-            t.isPlaying = false;
         }
 
         public static bool IsActive(this Tween t) => t != null && t.active;

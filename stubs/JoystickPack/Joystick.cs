@@ -13,22 +13,8 @@ public class Joystick : MonoBehaviour, IPointerDownHandler, IDragHandler, IPoint
 
     public Vector2 Direction => input;
 
-    internal float HandleRange
-    {
-        get => handleRange;
-        set => handleRange = Mathf.Abs(value);
-    }
-
-    internal float DeadZone
-    {
-        get => deadZone;
-        set => deadZone = Mathf.Abs(value);
-    }
-
     private protected virtual void Start()
     {
-        HandleRange = handleRange;
-        DeadZone = deadZone;
         if (background == null)
             background = transform as RectTransform;
         if (handle != null)

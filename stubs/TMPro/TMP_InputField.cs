@@ -32,7 +32,6 @@ namespace TMPro
         [NonSerialized] private bool m_AllowInput;
         [NonSerialized] private bool m_ShouldActivateNextUpdate;
         [NonSerialized] private string m_OriginalText = string.Empty;
-        [NonSerialized] private int m_CaretPosition;
         [NonSerialized] private bool m_AllSelected;
 
         internal OnValidateInput onValidateInput { get; set; }
@@ -77,7 +76,6 @@ namespace TMPro
             if (m_Text == next)
                 return;
             m_Text = next;
-            m_CaretPosition = Mathf.Min(m_CaretPosition, m_Text.Length);
             UpdateLabel();
             if (sendCallback)
                 m_OnValueChanged.Invoke(m_Text);
@@ -115,7 +113,6 @@ namespace TMPro
             m_AllowInput = true;
             wasCanceled = false;
             m_OriginalText = m_Text;
-            m_CaretPosition = m_Text.Length;
             // Focus selects the whole text (TMP's onFocusSelectAll, on by default).
             m_AllSelected = true;
         }
@@ -213,10 +210,7 @@ namespace TMPro
             if (!submitted && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) && m_LineType != LineType.MultiLineNewline && typed.IndexOf('\n') < 0 && typed.IndexOf('\r') < 0)
                 submitted = true;
             if (value != m_Text)
-            {
                 text = value;
-                m_CaretPosition = m_Text.Length;
-            }
             if (submitted)
             {
                 m_OnSubmit.Invoke(m_Text);

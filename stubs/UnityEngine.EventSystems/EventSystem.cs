@@ -109,8 +109,7 @@ namespace UnityEngine.EventSystems
             return m_CurrentInputModule != null && m_CurrentInputModule.IsPointerOverGameObject(pointerId);
         }
 
-        /// <summary>Host side: the object the pointer is over, whatever the rects say (the stand-in's layout groups
-        /// place no children, so siblings share one rect); null raycasts the graphics under the pointer.</summary>
+        /// <summary>Host side: the object `press` and `drag` name, taken as under the pointer over whatever covers it; null raycasts the graphics under the pointer.</summary>
         public static GameObject pointerTarget { get; set; }
 
         /// <summary>Every raycast target under the pointer, the top-most first.</summary>

@@ -39,7 +39,6 @@ namespace UnityEngine
             Input.Reset();
             SceneManager.ResetScenes();
             Application.ResetState();
-            Screen.SetResolution(Screen.DisplayWidth, Screen.DisplayHeight, true);
             s_QuitSent = false;
             FrameStep = 1f / 30f;
         }
