@@ -101,17 +101,7 @@ namespace Fenberio.Host
                     PlayerLoop.Frame();
                     break;
                 case "click":
-                    if (args.Length >= 2)
-                    {
-                        // The pointer is on the point a frame before the button goes down, as a player's is.
-                        Input.SetMousePosition(new Vector3(ParseFloat(args[0]), ParseFloat(args[1]), 0f));
-                        PlayerLoop.Frame();
-                    }
-
-                    Input.SetMouseButton(0, true);
-                    PlayerLoop.Frame();
-                    Input.SetMouseButton(0, false);
-                    PlayerLoop.Frame();
+                    Click(args.Length >= 2 ? new Vector2(ParseFloat(args[0]), ParseFloat(args[1])) : null);
                     break;
                 case "press":
                     Press(arg);
@@ -157,16 +147,26 @@ namespace Fenberio.Host
                 return;
             }
 
-            // Through the input module, as a player's click: the mouse on the object (the pointer is over it, wherever
-            // its rect lies) for a frame, then the left button down in one frame and up in the next.
+            // Through the input module, as a player's click on the object (the pointer is over it, wherever its rect lies).
             EventSystem.pointerTarget = target;
-            Input.SetMousePosition(ScreenPoint(target));
-            PlayerLoop.Frame();
+            Click(ScreenPoint(target));
+            EventSystem.pointerTarget = null;
+        }
+
+        /// <summary>A left click: the mouse moved to the point (if given) a frame before, as a player's pointer is on
+        /// the point before the press is read; the button down in one frame and up in the next.</summary>
+        private static void Click(Vector2? at)
+        {
+            if (at.HasValue)
+            {
+                Input.SetMousePosition(at.Value);
+                PlayerLoop.Frame();
+            }
+
             Input.SetMouseButton(0, true);
             PlayerLoop.Frame();
             Input.SetMouseButton(0, false);
             PlayerLoop.Frame();
-            EventSystem.pointerTarget = null;
         }
 
         /// <summary>

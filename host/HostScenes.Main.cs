@@ -184,18 +184,15 @@ namespace Fenberio.Host
             canvas.gameObject.SetActive(false);
             var overlay = canvas.gameObject.AddComponent<MobileWebGLPortraitOverlay>();
             RectTransform warning = Panel(canvas.transform, "PortraitWarning", true);
-            Place((RectTransform)Text(warning, "Message", "请将手机横屏").transform, 0.2f, 0.6f, 0.8f, 0.8f);
-            RectTransform phone = (RectTransform)Image(warning, "Phone").transform;
-            Place(phone, 0.4f, 0.3f, 0.6f, 0.55f);
+            Placed(Text(warning, "Message", "请将手机横屏"), 0.2f, 0.6f, 0.8f, 0.8f);
+            Image phone = Placed(Image(warning, "Phone"), 0.4f, 0.3f, 0.6f, 0.55f);
             RectTransform prompt = Panel(canvas.transform, "FullscreenPrompt", true);
-            Place((RectTransform)Text(prompt, "Message", "进入全屏开始游戏").transform, 0.2f, 0.6f, 0.8f, 0.8f);
-            Button confirm = Button(prompt, "Confirm", "全屏");
-            Place((RectTransform)confirm.transform, 0.3f, 0.3f, 0.48f, 0.4f);
-            Button cancel = Button(prompt, "Cancel", "取消");
-            Place((RectTransform)cancel.transform, 0.52f, 0.3f, 0.7f, 0.4f);
+            Placed(Text(prompt, "Message", "进入全屏开始游戏"), 0.2f, 0.6f, 0.8f, 0.8f);
+            Button confirm = Placed(Button(prompt, "Confirm", "全屏"), 0.3f, 0.3f, 0.48f, 0.4f);
+            Button cancel = Placed(Button(prompt, "Cancel", "取消"), 0.52f, 0.3f, 0.7f, 0.4f);
             Set(overlay, "panelPortraitWarning", warning.gameObject);
             Set(overlay, "panelFullscreenPrompt", prompt.gameObject);
-            Set(overlay, "phoneImageRect", phone);
+            Set(overlay, "phoneImageRect", phone.rectTransform);
             Set(overlay, "confirmFullscreenButton", confirm);
             Set(overlay, "cancelFullscreenButton", cancel);
             warning.gameObject.SetActive(false);
@@ -314,9 +311,7 @@ namespace Fenberio.Host
             Set(hudView, "rootCanvas", canvas);
             Set(hudView, "resourcesPanel", resources);
             Set(hudView, "hotbarPanel", hotbar);
-            TMP_Text interactionLabel = Text(root, "Interaction");
-            Place((RectTransform)interactionLabel.transform, 0.35f, 0.12f, 0.65f, 0.16f);
-            Set(hudView, "interactionLabel", interactionLabel);
+            Set(hudView, "interactionLabel", Placed(Text(root, "Interaction"), 0.35f, 0.12f, 0.65f, 0.16f));
             Set(hudView, "healthPanel", health);
             Set(hudView, "playerHealthSlider", Slider(health, "PlayerHealth"));
             Set(hudView, "playerHealthLabel", Text(health, "PlayerHealthLabel"));
@@ -440,10 +435,9 @@ namespace Fenberio.Host
             Set(followMode, "lockedModeSprite", Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero, 1f));
             Set(followMode, "freeLookModeSprite", Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero, 1f));
             // The zoom slider above the camera buttons, hidden until its button slides it in.
-            Slider zoom = Slider(mobile, "CameraZoomSlider");
+            Slider zoom = Placed(Slider(mobile, "CameraZoomSlider"), 0.13f, 0.3f, 0.25f, 0.35f);
             zoom.gameObject.AddComponent<CameraZoomSliderBinding>();
             zoom.gameObject.AddComponent<CanvasGroup>();
-            Place((RectTransform)zoom.transform, 0.13f, 0.3f, 0.25f, 0.35f);
             zoom.gameObject.SetActive(false);
             Set(MobileButton(mobile, "ToggleCameraZoomSlider", "缩放", MobileButtonInput.ButtonType.ToggleCameraZoomSlider, 0.19f, 0.1f), "cameraZoomSlider", zoom.gameObject);
             MobileButton(mobile, "FocusHome", "回家", MobileButtonInput.ButtonType.FocusHome, 0.13f, 0f);
@@ -488,21 +482,6 @@ namespace Fenberio.Host
             return rect;
         }
 
-        private static void Place(RectTransform rect, float xMin, float yMin, float xMax, float yMax)
-        {
-            rect.anchorMin = new Vector2(xMin, yMin);
-            rect.anchorMax = new Vector2(xMax, yMax);
-            rect.offsetMin = Vector2.zero;
-            rect.offsetMax = Vector2.zero;
-        }
-
-        /// <summary>The UI object, placed over that part of its parent.</summary>
-        private static T Placed<T>(T ui, float xMin, float yMin, float xMax, float yMax) where T : Component
-        {
-            Place((RectTransform)ui.transform, xMin, yMin, xMax, yMax);
-            return ui;
-        }
-
         /// <summary>Gives each child of the area an equal slice of it, left to right or top to bottom.</summary>
         private static void Spread(RectTransform area, bool horizontal)
         {
@@ -519,8 +498,7 @@ namespace Fenberio.Host
         /// <summary>A touch button in a cell of the screen (0.06 of its width, 0.1 of its height) from x, y.</summary>
         private static MobileButtonInput MobileButton(Transform parent, string name, string label, MobileButtonInput.ButtonType type, float x, float y)
         {
-            Button button = Button(parent, name, label);
-            Place((RectTransform)button.transform, x, y, x + 0.06f, y + 0.1f);
+            Button button = Placed(Button(parent, name, label), x, y, x + 0.06f, y + 0.1f);
             return Set(button.gameObject.AddComponent<MobileButtonInput>(), "buttonType", type);
         }
 

@@ -91,8 +91,7 @@ namespace Fenberio.Host
             // The list's template, inactive below the dropdown: one toggle item at its top, whose label shows an option.
             RectTransform template = Panel(resolution.transform, "Template", true);
             Place(template, 0f, -6f, 1f, 0f);
-            Toggle item = Toggle(Panel(Panel(template, "Viewport"), "Content"), "Item", string.Empty);
-            Place((RectTransform)item.transform, 0f, 5f / 6f, 1f, 1f);
+            Toggle item = Placed(Toggle(Panel(Panel(template, "Viewport"), "Content"), "Item", string.Empty), 0f, 5f / 6f, 1f, 1f);
             Set(resolution, "m_Template", template);
             Set(resolution, "m_ItemText", item.transform.Find("Label").GetComponent<TMP_Text>());
             template.gameObject.SetActive(false);
@@ -168,7 +167,6 @@ namespace Fenberio.Host
             var entryView = entry.gameObject.AddComponent<CompendiumEntryView>();
             entryView.ConfigureReferences(entry, Image(entry.transform, "Icon"), Text(entry.transform, "Name"),
                 Text(entry.transform, "Locked"), Text(entry.transform, "New", "新"), Placed(Toggle(entry.transform, "Favorite", "收藏"), 0.8f, 0.8f, 1f, 1f));
-            Place((RectTransform)entry.transform.Find("Favorite/Label"), 0f, 0f, 1f, 1f);
             Set(view, "entryTemplate", entryView);
 
             // The detail pane: the icon at its top, then the name, the description and the plant's or category's

@@ -23,7 +23,7 @@ namespace UnityEngine
         internal static event Action OnGuiPass;
 
         /// <summary>Destroys every object (with their OnDisable/OnDestroy), clears scenes (keeps the registered builders),
-        /// time, input, coroutines, invokes, and the subscribers of SceneManager's and Application's events; the window is the display's size again.</summary>
+        /// time, input, coroutines, invokes, and the subscribers of SceneManager's and Application's events.</summary>
         public static void Reset()
         {
             foreach (GameObject go in GameObject.s_All.ToArray())
