@@ -260,6 +260,12 @@ namespace Fenberio.Combat
 
             rangeLine.startColor = color;
             rangeLine.endColor = color;
+            if (pulseLine == rangeLine)
+            {
+                pulseStartColor = color;
+                pulseEndColor = color;
+                colorsCaptured = true;
+            }
             // The width floor keeps the line from collapsing to zero.
             rangeLine.widthMultiplier = Mathf.Max(0.001f, width);
             if (annulusInnerLine != null)
