@@ -376,7 +376,7 @@ namespace Fenberio.Combat
             // guard would otherwise skip this wave's events.
             waveSpawnCompleted = false;
             activeWave = wave;
-            waveStatMultiplier = 1f;
+            waveStatMultiplier = statMultiplier;
             waveHealthMultiplier = Mathf.Max(0.01f, healthMultiplier);
             waveLootMultiplier = Mathf.Max(0.01f, lootMultiplier);
             waveElapsedSeconds = 0f;
