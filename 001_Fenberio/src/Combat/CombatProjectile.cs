@@ -713,7 +713,7 @@ namespace Fenberio.Combat
 
         private void ApplyPayload(Vector3 worldPoint, CharacterHealth directHit)
         {
-            if (definition == null || sourceAttack == null) return;
+            if (definition == null || (sourceAttack == null && customHitResolver == null)) return;
 
             if (definition.DamageMode == ProjectileDamageMode.SingleTarget)
             {
