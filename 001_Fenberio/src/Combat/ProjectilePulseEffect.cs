@@ -74,6 +74,11 @@ namespace Fenberio.Combat
             startScale = Mathf.Max(0f, fromScale);
             endScale = Mathf.Max(0f, toScale);
             ResolveReferences();
+
+            if (targetRenderer != null)
+            {
+                startColor = targetRenderer.color;
+            }
         }
 
         private void Apply(float normalized)
