@@ -388,7 +388,7 @@ namespace Fenberio.Core
         public void ConfigurePhaseDurations(float daySeconds, float nightSeconds)
         {
             // Values below 1 second become 1. The early return keeps repeated calls with equal
-            // values silent, and the GM panel calls this on every GUI pass.
+            // values silent.
             float day = Mathf.Max(1f, daySeconds);
             float night = Mathf.Max(1f, nightSeconds);
             if (usesCampaignPhaseDurations
@@ -758,11 +758,14 @@ namespace Fenberio.Core
 
             UnityEngine.GUILayout.BeginHorizontal();
             UnityEngine.GUILayout.Label("Day / Night seconds", UnityEngine.GUILayout.Width(118));
-            string dayInput = UnityEngine.GUILayout.TextField(DayDurationSeconds.ToString("F0"), UnityEngine.GUILayout.Width(48));
-            string nightInput = UnityEngine.GUILayout.TextField(NightDurationSeconds.ToString("F0"), UnityEngine.GUILayout.Width(48));
-            // The fields show the current durations every pass, so an edit applies as soon as it
+            string dayShown = DayDurationSeconds.ToString("F0");
+            string nightShown = NightDurationSeconds.ToString("F0");
+            string dayInput = UnityEngine.GUILayout.TextField(dayShown, UnityEngine.GUILayout.Width(48));
+            string nightInput = UnityEngine.GUILayout.TextField(nightShown, UnityEngine.GUILayout.Width(48));
+            // The fields show the current durations every pass; only an edit applies, as soon as it
             // parses, and unparsable text changes nothing.
-            if (float.TryParse(dayInput, out float dayValue) && float.TryParse(nightInput, out float nightValue))
+            if ((dayInput != dayShown || nightInput != nightShown)
+                && float.TryParse(dayInput, out float dayValue) && float.TryParse(nightInput, out float nightValue))
             {
                 // The shown day duration already includes the passive bonus.
                 ConfigurePhaseDurations(dayValue - passiveDayDurationBonusSeconds, nightValue);
