@@ -187,7 +187,7 @@ public class DiscreteGradientImage : MonoBehaviour
 
     private void Apply()
     {
-        if (image == null)
+        if (image == null || !isActiveAndEnabled)
         {
             return;
         }
