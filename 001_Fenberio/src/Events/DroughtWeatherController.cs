@@ -36,6 +36,7 @@ namespace Fenberio.Events
             WorldEventSystem.EventStarted += HandleEventStarted;
             WorldEventSystem.EventEnded += HandleEventEnded;
             TimeController.OnDayEnded += HandleDayEnded;
+            Start();
         }
 
         /// <summary>
