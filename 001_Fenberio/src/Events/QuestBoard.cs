@@ -315,7 +315,7 @@ namespace Fenberio.Events
         private void ResolveQuestSystem()
         {
             if (questSystem == null)
-                questSystem = QuestSystem.Instance;
+                BindQuestSystem(QuestSystem.Instance);
         }
 
         private void BindQuestSystem(QuestSystem value)
