@@ -35,7 +35,11 @@ namespace Fenberio.Events
                 // GameObject.Find sees only active objects. The configured name is trimmed first.
                 GameObject boardObject = GameObject.Find(sceneBoardObjectName.Trim());
                 if (boardObject != null)
-                    boundBoard = boardObject.GetComponent<QuestBoard>() ?? boardObject.AddComponent<QuestBoard>();
+                {
+                    boundBoard = boardObject.GetComponent<QuestBoard>();
+                    if (boundBoard == null)
+                        boundBoard = boardObject.AddComponent<QuestBoard>();
+                }
             }
             if (boundBoard == null)
             {
