@@ -40,10 +40,11 @@ namespace Fenberio.Events
             if (string.IsNullOrWhiteSpace(displayName))
                 displayName = name;
 
+            var items = definitions != null ? new List<QuestDefinition>(definitions) : null;
             quests.Clear();
             // A null input leaves the list empty.
-            if (definitions != null)
-                quests.AddRange(definitions);
+            if (items != null)
+                quests.AddRange(items);
         }
 
         private void OnValidate()
