@@ -49,6 +49,8 @@ namespace Fenberio.Events
         private bool disappearing;
         private bool interactionRegistered;
         private Coroutine emergenceRoutine;
+        private Vector3 emergenceSurfacePosition;
+        private Quaternion emergenceSurfaceRotation;
 
         [SerializeField, HideInInspector] private WorldEventDefinition worldEvent;
 
@@ -95,13 +97,15 @@ namespace Fenberio.Events
 
         private void OnDisable()
         {
-            // Stopping the rise leaves the transform where it was. Emerging is cleared so a later
+            // Stopping the rise puts the transform back at the surface pose. Emerging is cleared so a later
             // enable can start over.
             UnregisterInteraction();
             if (emergenceRoutine != null)
             {
                 StopCoroutine(emergenceRoutine);
                 emergenceRoutine = null;
+                Transform moving = animatedRoot != null ? animatedRoot : transform;
+                moving.SetPositionAndRotation(emergenceSurfacePosition, emergenceSurfaceRotation);
             }
             emerging = false;
         }
@@ -263,8 +267,8 @@ namespace Fenberio.Events
         {
             Transform moving = animatedRoot != null ? animatedRoot : transform;
             // The transform's pose at enable time is taken as the final surface pose, so it must
-            // already sit at the water position. Re-enabling after an interrupted rise starts from
-            // wherever the rise stopped.
+            // already sit at the water position. An interrupted rise is snapped back to the surface
+            // on disable, so re-enabling starts from the same surface pose.
             Vector3 surfacePosition = moving.position;
             Quaternion surfaceRotation = moving.rotation;
             // In edit mode the spirit keeps its placed pose and becomes interactable immediately.
@@ -287,6 +291,8 @@ namespace Fenberio.Events
             {
                 StopCoroutine(emergenceRoutine);
             }
+            emergenceSurfacePosition = surfacePosition;
+            emergenceSurfaceRotation = surfaceRotation;
             emergenceRoutine = StartCoroutine(EmergeRoutine(moving, surfacePosition, surfaceRotation));
         }
 
