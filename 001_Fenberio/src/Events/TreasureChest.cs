@@ -528,15 +528,14 @@ namespace Fenberio.Events
 
         private Bounds CaptureNavigationBounds()
         {
-            // Colliders on inactive children are included in the search, but disabled Collider
-            // components are skipped.
+            // Colliders on inactive children and disabled Collider components are skipped.
             Collider[] colliders = GetComponentsInChildren<Collider>(true);
             Bounds bounds = default;
             bool hasBounds = false;
             for (int i = 0; i < colliders.Length; i++)
             {
                 Collider item = colliders[i];
-                if (item == null || !item.enabled)
+                if (item == null || !item.enabled || !item.gameObject.activeInHierarchy)
                 {
                     continue;
                 }
