@@ -494,6 +494,14 @@ namespace Fenberio.Events
         private static float GetFrameDeltaTime() =>
             Mathf.Clamp(Time.unscaledDeltaTime, 0.001f, 0.05f);
 
+        private void OnEnable()
+        {
+            // A flight cut short by deactivation lands on the nearest clear ground.
+            if (flightRoutine == null) return;
+            StopCoroutine(flightRoutine);
+            CompleteLanding(FindClearGroundPosition(transform.position, Vector3.right), transform.rotation);
+        }
+
         private void OnDisable()
         {
             IsFlying = false;
