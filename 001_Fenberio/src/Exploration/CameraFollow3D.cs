@@ -877,6 +877,22 @@ namespace Fenberio.Exploration
                 minimumForwardDistance,
                 maximumForwardDistance);
             offset += localForward * (distance - nextDistance);
+
+            // In free look the position comes from the anchor, not the offset, so the anchor is
+            // moved too, subject to collision.
+            if (isFreeLook && focusTarget == null)
+            {
+                Vector3 anchorDelta = localForward * (distance - nextDistance);
+                if (enableFreeLookCollision && anchorDelta.sqrMagnitude > 0.000001f)
+                {
+                    float capped = ResolveFreeLookCollisionDistance(
+                        transform.position,
+                        anchorDelta.normalized,
+                        anchorDelta.magnitude);
+                    anchorDelta = anchorDelta.normalized * capped;
+                }
+                freeLookAnchor += anchorDelta;
+            }
             debug.Log(this, nameof(CameraFollow3D), $"Forward distance {nextDistance:F2}.");
         }
 
@@ -954,7 +970,9 @@ namespace Fenberio.Exploration
 
             if (target == null)
             {
-                transform.position += localForward * desiredDistance;
+                float currentDistance = Mathf.Max(0.01f, -Vector3.Dot(offset, localForward));
+                offset += localForward * (currentDistance - desiredDistance);
+                transform.position += localForward * (currentDistance - desiredDistance);
                 return;
             }
 
