@@ -57,6 +57,8 @@ namespace Fenberio.Exploration
         private bool hasDestination;
         private float footstepTimer;
         private Vector2 facingDirection;
+        private Vector2 pendingBodyPosition;
+        private float pendingBodyFixedTime = -1f;
 
         public bool HasDestination => hasDestination;
         /// <summary>
@@ -167,7 +169,10 @@ namespace Fenberio.Exploration
             planarVelocity = Vector2.MoveTowards(planarVelocity, targetVelocity, rate * Time.deltaTime);
 
             var worldPosition = transform.position;
-            var currentPlanePosition = WorldToMovementPlane(worldPosition);
+            var currentPlanePosition = movementPlane == ExplorationMovementPlane.WorldXY &&
+                body != null && body.simulated
+                    ? (pendingBodyFixedTime == Time.fixedTime ? pendingBodyPosition : body.position)
+                    : WorldToMovementPlane(worldPosition);
             var nextPlanePosition = currentPlanePosition + planarVelocity * Time.deltaTime;
 
             // Caps the step at the remaining distance minus the tolerance, so the character stops
@@ -189,6 +194,8 @@ namespace Fenberio.Exploration
             {
                 if (body != null && body.simulated)
                 {
+                    pendingBodyPosition = nextPlanePosition;
+                    pendingBodyFixedTime = Time.fixedTime;
                     body.MovePosition(nextPlanePosition);
                 }
                 else
@@ -450,6 +457,7 @@ namespace Fenberio.Exploration
                 body != null && body.simulated)
             {
                 body.position += displacement;
+                pendingBodyPosition += displacement;
                 return;
             }
 

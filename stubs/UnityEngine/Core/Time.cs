@@ -14,6 +14,7 @@ namespace UnityEngine
         public static float unscaledTime => (float)s_UnscaledTime;
         public static float deltaTime => s_InFixedStep ? s_FixedDeltaTime : s_DeltaTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
+        public static float fixedTime => (float)s_FixedTime;
         public static float fixedDeltaTime { get => s_FixedDeltaTime; set => s_FixedDeltaTime = value > 0.0001f ? value : 0.0001f; }
         internal static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale
