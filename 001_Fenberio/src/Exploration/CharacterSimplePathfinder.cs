@@ -601,7 +601,6 @@ namespace Fenberio.Exploration
                     gridCellSize,
                     out globalRevision);
                 navigationPlane = plane;
-                observedNavigationRevision = globalRevision;
             }
 
             // With no snapshot available, the segment is treated as clear.
