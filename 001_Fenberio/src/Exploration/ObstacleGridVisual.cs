@@ -297,7 +297,7 @@ namespace Fenberio.Exploration
             // obstacle rotation cancels the obstacle's own turn, so the visual faces the grid
             // direction whatever the obstacle faces.
             Quaternion desiredWorldRotation =
-                RotationForPlane(layout.RotationDegrees, plane) *
+                RotationForPlane(plane == ExplorationMovementPlane.WorldXY ? -layout.RotationDegrees : layout.RotationDegrees, plane) *
                 authoredLocalRotation;
 
             return Quaternion.Inverse(obstacleWorldRotation) *
