@@ -381,6 +381,9 @@ namespace Fenberio.Exploration
 
         private void PushHeap(int cost, int cellIndex)
         {
+            if (heapSize == heap.Length)
+                System.Array.Resize(ref heap, heap.Length * 2 + 1);
+
             int i = heapSize++;
             while (i > 0)
             {
@@ -406,10 +409,14 @@ namespace Fenberio.Exploration
                 int left = (i << 1) + 1;
                 int right = left + 1;
                 int smallest = i;
+                int smallestCost = last.cost;
 
-                if (left < heapSize && heap[left].cost < heap[smallest].cost)
+                if (left < heapSize && heap[left].cost < smallestCost)
+                {
                     smallest = left;
-                if (right < heapSize && heap[right].cost < heap[smallest].cost)
+                    smallestCost = heap[left].cost;
+                }
+                if (right < heapSize && heap[right].cost < smallestCost)
                     smallest = right;
 
                 if (smallest == i)
