@@ -217,8 +217,12 @@ namespace Fenberio.Exploration
             // Runs as many passes as the highest count among the bodies. CanResolve drops a body
             // from the passes beyond its own count.
             int maxIterations = 1;
+            float maxBoundingRadius = 0f;
             for (int i = 0; i < ActiveBodies.Count; i++)
+            {
                 maxIterations = Mathf.Max(maxIterations, ActiveBodies[i].SolverIterations);
+                maxBoundingRadius = Mathf.Max(maxBoundingRadius, ActiveBodies[i].GetBoundingRadius());
+            }
 
             int resolved = 0;
             for (int iteration = 0; iteration < maxIterations; iteration++)
@@ -232,11 +236,12 @@ namespace Fenberio.Exploration
                     int cellX = Mathf.FloorToInt(pos.x);
                     int cellY = Mathf.FloorToInt(pos.y);
                     int firstId = first.GetInstanceID();
+                    int cellReach = Mathf.Max(1, Mathf.CeilToInt(first.GetBoundingRadius() + maxBoundingRadius));
 
-                    // Query 3×3 neighborhood instead of scanning ALL active bodies
-                    for (int dx = -1; dx <= 1; dx++)
+                    // Query the neighborhood that the largest bodies can reach instead of scanning ALL active bodies
+                    for (int dx = -cellReach; dx <= cellReach; dx++)
                     {
-                        for (int dy = -1; dy <= 1; dy++)
+                        for (int dy = -cellReach; dy <= cellReach; dy++)
                         {
                             if (!SpatialGridManager.TryGetCellByKey(SpatialGridManager.ToCellKey(cellX + dx, cellY + dy), out SpatialCell cell))
                                 continue;
@@ -249,9 +254,9 @@ namespace Fenberio.Exploration
                                 // Avoid double-resolving pairs (only process when firstId < secondId)
                                 if (second.GetInstanceID() <= firstId) continue;
                                 if (first.MovementPlane != second.MovementPlane) continue;
-                                // Uses the origins cached before the first pass, without the
-                                // center offset. Pairs whose origins are more than 1 unit apart
-                                // are never tested, whatever their radius or box size.
+                                // Uses the origins cached before the first pass. Pairs whose
+                                // origins are farther apart than their combined bounding radii,
+                                // center offsets included, are never tested.
                                 if (IsCheapFar(first, second)) continue;
 
                                 if (ResolvePair(first, second, deltaTime, maxIterations, resolveFully))
@@ -530,7 +535,13 @@ namespace Fenberio.Exploration
 
         static bool IsCheapFar(PlanarCollisionBody first, PlanarCollisionBody second)
         {
-            return (first._cachedPlanarPosition - second._cachedPlanarPosition).sqrMagnitude > 1f;
+            float reach = first.GetBoundingRadius() + second.GetBoundingRadius();
+            return (first._cachedPlanarPosition - second._cachedPlanarPosition).sqrMagnitude > reach * reach;
+        }
+
+        float GetBoundingRadius()
+        {
+            return centerOffset.magnitude + (shape == PlanarCollisionShape.Circle ? Radius : BoxSize.magnitude * 0.5f);
         }
 
         /// <summary>
