@@ -87,7 +87,7 @@ namespace Fenberio.Exploration
                                 {
                                     // Each unordered pair is handled once per iteration, and a
                                     // body never meets itself.
-                                    if (otherIdx <= i)
+                                    if (otherIdx == i || (otherIdx < i && bodyData[otherIdx].mobility != 1))
                                     {
                                         continue;
                                     }
@@ -255,13 +255,15 @@ namespace Fenberio.Exploration
                 // part only in its own count.
                 maxIterations = Mathf.Max(maxIterations, body.SolverIterations);
 
-                if (body.Shape == PlanarCollisionShape.Box)
+                // Pairs more than 1 unit apart are never tested here, so bodies that can reach
+                // farther go to the managed path too.
+                if (body.Shape == PlanarCollisionShape.Box || body.CenterOffset != Vector2.zero || body.Radius > 0.5f)
                 {
                     hasBox = true;
                 }
             }
 
-            // Box shapes are not handled by the burst path.
+            // Boxes, center offsets and radii above 0.5 are left to the managed path.
             if (hasBox)
             {
                 bodyData.Dispose();
