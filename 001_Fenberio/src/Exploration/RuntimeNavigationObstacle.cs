@@ -707,21 +707,25 @@ namespace Fenberio.Exploration
                 }
             }
 
-            // Two corner hits are enough for a box, for example when the upper corners of a tilted
-            // perspective view look above the horizon.
-            if (hits >= 2)
+            // All four corner hits are needed for a box; when the upper corners of a tilted
+            // perspective view look above the horizon, the lower hits alone form only a thin strip.
+            if (hits == 4)
             {
                 return true;
             }
 
-            // Without enough hits, a square around the camera's planar position is used: the
-            // orthographic half width (at least 2), or 12 units in perspective.
-            Vector2 centre = MovementPlaneUtility.WorldToPlanar(camera.transform.position, plane);
+            // Without all four hits, a square is used around where the view's centre meets the
+            // plane (the camera's planar position when it misses), joined with any corner hits:
+            // the orthographic half width (at least 2), or 12 units in perspective.
+            Ray centreRay = camera.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f));
+            Vector2 centre = displayPlane.Raycast(centreRay, out float centreDistance) && centreDistance >= 0f
+                ? MovementPlaneUtility.WorldToPlanar(centreRay.GetPoint(centreDistance), plane)
+                : MovementPlaneUtility.WorldToPlanar(camera.transform.position, plane);
             float fallbackHalfSize = camera.orthographic
                 ? Mathf.Max(2f, camera.orthographicSize * camera.aspect)
                 : 12f;
-            minimum = centre - Vector2.one * fallbackHalfSize;
-            maximum = centre + Vector2.one * fallbackHalfSize;
+            minimum = Vector2.Min(minimum, centre - Vector2.one * fallbackHalfSize);
+            maximum = Vector2.Max(maximum, centre + Vector2.one * fallbackHalfSize);
             return true;
         }
 
