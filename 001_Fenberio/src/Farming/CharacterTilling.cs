@@ -105,7 +105,8 @@ namespace Fenberio.Farming
 
             field.name = $"Field [{coordinate.x},{coordinate.y}]";
             Vector3 fieldPosition = field.transform.position;
-            fieldPosition.y = 0.001f;
+            if (GridPlane != Exploration.ExplorationMovementPlane.WorldXY)
+                fieldPosition.y = 0.001f;
             field.transform.position = fieldPosition;
             Exploration.MovementPlaneSurface movementPlaneSurface = field.GetComponent<Exploration.MovementPlaneSurface>();
             if (movementPlaneSurface != null)
@@ -251,7 +252,8 @@ namespace Fenberio.Farming
             FarmPlot field = Instantiate(fieldPrefab, worldPosition, Quaternion.identity, placedFieldParent);
             field.name = $"Field [{coordinate.x},{coordinate.y}]";
             Vector3 fieldPosition = field.transform.position;
-            fieldPosition.y = 0.001f;
+            if (GridPlane != Exploration.ExplorationMovementPlane.WorldXY)
+                fieldPosition.y = 0.001f;
             field.transform.position = fieldPosition;
             Exploration.MovementPlaneSurface movementPlaneSurface = field.GetComponent<Exploration.MovementPlaneSurface>();
             if (movementPlaneSurface != null)
