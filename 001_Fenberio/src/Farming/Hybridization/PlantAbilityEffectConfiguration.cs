@@ -614,7 +614,8 @@ namespace Fenberio.Farming.Hybridization
                         // Growth looks for the plant on the target itself, then on a parent.
                         // Allies with no plant component get nothing, and the call reports no
                         // change.
-                        PlantInstance plant = target.GetComponent<PlantInstance>() ?? target.GetComponentInParent<PlantInstance>();
+                        PlantInstance plant = target.GetComponent<PlantInstance>();
+                        if (plant == null) plant = target.GetComponentInParent<PlantInstance>();
                         changed = plant != null && plant.TryAddGrowth(Mathf.Max(0.01f, amount));
                         // Growth plays a one-off effect at the target's position instead of going
                         // through the timed status visual.
@@ -860,7 +861,8 @@ namespace Fenberio.Farming.Hybridization
                         break;
                     case PlantAbilityTargetRelation.Friendly:
                         {
-                            PlantInstance plant = target.GetComponent<PlantInstance>() ?? target.GetComponentInParent<PlantInstance>();
+                            PlantInstance plant = target.GetComponent<PlantInstance>();
+                            if (plant == null) plant = target.GetComponentInParent<PlantInstance>();
                             changed = plant != null && plant.TryAddGrowth(amount);
                             if (changed) friendlyVisual = true;
                         }
