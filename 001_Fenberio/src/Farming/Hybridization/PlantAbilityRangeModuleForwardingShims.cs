@@ -59,6 +59,7 @@ namespace Fenberio.Farming.Hybridization
             var radius = Range * Range;
             // Distance is measured in full 3D world space, with no movement-plane projection.
             var origin = source.transform.position;
+            var start = targets.Count;
             foreach (var candidate in CharacterHealth.AllActive)
             {
                 if (candidate == null
@@ -69,19 +70,19 @@ namespace Fenberio.Farming.Hybridization
                 var distance = (candidate.TargetTransform.position - origin).sqrMagnitude;
                 if (distance > radius)
                     continue;
-                var insertAt = 0;
+                var insertAt = start;
                 while (insertAt < targets.Count
                     && (targets[insertAt].TargetTransform.position - origin).sqrMagnitude
                         <= distance)
                     ++insertAt;
                 // Only the single nearest enemy is kept. A candidate no closer than the current
                 // first entry is skipped. Equal distance counts as not closer, so the first one
-                // seen wins. Example: with one kept at squared 4, a candidate at 9 gets index 1
-                // and is skipped; one at 1 is inserted at 0 and the old entry is trimmed.
-                if (insertAt >= 1)
+                // seen wins. Example: with one kept at squared 4, a candidate at 9 lands after it
+                // and is skipped; one at 1 is inserted before it and the old entry is trimmed.
+                if (insertAt >= start + 1)
                     continue;
                 targets.Insert(insertAt, candidate);
-                if (targets.Count > 1)
+                if (targets.Count > start + 1)
                     targets.RemoveAt(targets.Count - 1);
             }
 
