@@ -374,8 +374,8 @@ namespace Fenberio.Farming
         private void ResolveReferences()
         {
             if (spriteRenderer == null) spriteRenderer = GetComponent<SpriteRenderer>();
-            if (meshFilter == null) meshFilter = GetComponentInChildren<MeshFilter>(true);
-            if (meshRenderer == null) meshRenderer = GetComponentInChildren<MeshRenderer>(true);
+            if (meshFilter == null) meshFilter = FindLegacyComponent<MeshFilter>();
+            if (meshRenderer == null) meshRenderer = FindLegacyComponent<MeshRenderer>();
             if (compositePreviewRoot == null)
             {
                 // Picks up a child created earlier by EnsureCompositeRoot, which uses this same
@@ -383,6 +383,17 @@ namespace Fenberio.Farming
                 Transform legacyRoot = transform.Find("Composite");
                 if (legacyRoot != null) compositePreviewRoot = legacyRoot;
             }
+        }
+
+        private T FindLegacyComponent<T>() where T : Component
+        {
+            // Components inside the composite preview root belong to the cloned obstacle.
+            T[] found = GetComponentsInChildren<T>(true);
+            for (int index = 0; index < found.Length; index++)
+            {
+                if (compositePreviewRoot == null || !found[index].transform.IsChildOf(compositePreviewRoot)) return found[index];
+            }
+            return null;
         }
 
         private void SuppressCameraFacing()
