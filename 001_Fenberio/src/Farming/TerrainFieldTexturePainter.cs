@@ -258,9 +258,8 @@ namespace Fenberio.Farming
         }
 
         /// <summary>
-        /// Returns 1 anywhere inside the circle through the plot's corners, so the plot itself is
-        /// always fully covered. The noisy falloff lies outside that circle and is cut off by the
-        /// paint window.
+        /// Returns 1 anywhere inside the plot's rectangle, so the plot itself is always fully
+        /// covered. The noisy falloff lies outside that rectangle, within the transition width.
         /// </summary>
         private static float CalculateInfluence(
             float worldX,
@@ -274,11 +273,11 @@ namespace Fenberio.Farming
         {
             float deltaX = worldX - worldCenter.x;
             float deltaZ = worldZ - worldCenter.z;
-            float baseDistance = Mathf.Sqrt(deltaX * deltaX + deltaZ * deltaZ);
-            float cornerDistance = Mathf.Sqrt(halfSizeX * halfSizeX + halfSizeZ * halfSizeZ);
-            // Example: half sizes 2 and 1.5 give a corner distance of 2.5, so a texel 2.6 from the
-            // center is 0.1 into the transition.
-            float signedDistance = Mathf.Max(0f, baseDistance - cornerDistance);
+            float outsideX = Mathf.Max(0f, Mathf.Abs(deltaX) - halfSizeX);
+            float outsideZ = Mathf.Max(0f, Mathf.Abs(deltaZ) - halfSizeZ);
+            // Example: half sizes 2 and 1.5, so a texel 2.1 from the center along x (0 along z)
+            // is 0.1 into the transition.
+            float signedDistance = Mathf.Sqrt(outsideX * outsideX + outsideZ * outsideZ);
             if (signedDistance <= 0f)
             {
                 return 1f;
