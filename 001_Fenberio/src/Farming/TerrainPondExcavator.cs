@@ -671,7 +671,8 @@ namespace Fenberio.Farming
 
         /// <summary>
         /// Checks in this order: the bounds rejection, the nearby cell rectangles, then either
-        /// junctions and links or main-center connections, depending on the mode.
+        /// junctions and links, or every center's rectangle and the main-center connections,
+        /// depending on the mode.
         /// </summary>
         private static bool IsInsideRoundedSquareConnectedShape(Vector2 worldPoint,
             ConnectedShapeContext context, float halfX, float halfZ, float connectionCellSize,
@@ -684,8 +685,7 @@ namespace Fenberio.Farming
             }
 
             float cellSize = Mathf.Max(0.01f, connectionCellSize);
-            // Only the 3-by-3 block of grid keys around the point is looked up, so the per-sample
-            // cost does not grow with the number of cells.
+            // Only the 3-by-3 block of grid keys around the point is looked up here.
             int cellX = Mathf.RoundToInt((worldPoint.x - context.MainCenter.x) / cellSize);
             int cellZ = Mathf.RoundToInt((worldPoint.y - context.MainCenter.y) / cellSize);
 
@@ -741,6 +741,17 @@ namespace Fenberio.Farming
                     }
                 }
                 return false;
+            }
+
+            // Without connectAllNeighborCells the cell size is 0 (raised to 0.01), so the key
+            // lookup above finds only cells within about 1.5 cm; every center's rectangle is tested.
+            for (int centerIndex = 0; centerIndex < context.AllCenters.Length; centerIndex++)
+            {
+                if (IsInsideRoundedRectangle(worldPoint, context.AllCenters[centerIndex],
+                    halfX, halfZ))
+                {
+                    return true;
+                }
             }
 
             // Without connectAllNeighborCells, only the main center is connected to each other
