@@ -947,11 +947,14 @@ namespace Fenberio.Gym
             }
             CharacterAttack source = selectedEnemySubject != null ? selectedEnemySubject.Attack : null;
             // Route the manual damage through the real health component, ensuring trigger/death events fire naturally.
-            RunPlantActionWithTriggers(plant, _ =>
+            if (!RunPlantActionWithTriggers(plant, _ =>
             {
                 plant.Health?.TakeDamage(manualDamage, source);
                 return true;
-            });
+            }))
+            {
+                plant.Health?.TakeDamage(manualDamage, source);
+            }
             // The 0.# format shows at most one decimal, for example 1 as "1" and 2.5 as "2.5". The
             // text is set whether or not damage was applied.
             status = $"{selected.Value.Definition.DisplayName} 受到 {manualDamage:0.#} 点伤害，受击触发器同时参与测试。";
