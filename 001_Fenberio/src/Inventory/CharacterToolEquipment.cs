@@ -1024,6 +1024,10 @@ namespace Fenberio.Inventory
                     DestroyImmediate(activeWeaponVisual);
                 }
             }
+            else if (activeWeaponVisual != null)
+            {
+                activeWeaponVisual.SetActive(false);
+            }
 
             activeWeaponVisual = null;
             activeWeaponPrefab = null;
