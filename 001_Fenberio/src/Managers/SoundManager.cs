@@ -35,7 +35,9 @@ namespace Fenberio.Managers
         [SerializeField] private FeatureDebugSettings debug = new FeatureDebugSettings();
 
         private Coroutine musicRoutine;
+        private AudioClip musicRoutineTarget;
         private Coroutine overlayMusicRoutine;
+        private AudioClip overlayMusicRoutineTarget;
         private float musicVolumeScale = 1f;
         private float overlayMusicVolumeScale = 1f;
 
@@ -185,14 +187,16 @@ namespace Fenberio.Managers
             // AudioSource pitch is limited to -3..3.
             float targetPitch = Mathf.Clamp(pitch, -3f, 3f);
 
-            // Same clip already playing at the same pitch is left alone; the loop flag is not
-            // compared.
+            // Same clip already playing at the same pitch is left alone, unless a pending change (such
+            // as a StopMusic fade-out) is taking the channel elsewhere; the loop flag is not compared.
             if (musicSource.clip == clip && musicSource.isPlaying
+                && (musicRoutine == null || musicRoutineTarget == clip)
                 && Mathf.Approximately(musicSource.pitch, targetPitch)) return;
 
             // Stopping the previous routine leaves the volume wherever its fade was, and the new
             // fade starts from that level.
             if (musicRoutine != null) StopCoroutine(musicRoutine);
+            musicRoutineTarget = clip;
             musicRoutine = StartCoroutine(ChangeMusic(
                 clip, loop, Mathf.Max(0f, fadeDuration), targetPitch));
         }
@@ -202,6 +206,7 @@ namespace Fenberio.Managers
             if (musicSource == null) return;
             if (musicRoutine != null) StopCoroutine(musicRoutine);
             // A null clip fades out and leaves the channel stopped with pitch reset to 1.
+            musicRoutineTarget = null;
             musicRoutine = StartCoroutine(ChangeMusic(null, false, Mathf.Max(0f, fadeDuration), 1f));
         }
 
@@ -214,9 +219,11 @@ namespace Fenberio.Managers
             float targetPitch = Mathf.Clamp(pitch, -3f, 3f);
 
             if (overlayMusicSource.clip == clip && overlayMusicSource.isPlaying
+                && (overlayMusicRoutine == null || overlayMusicRoutineTarget == clip)
                 && Mathf.Approximately(overlayMusicSource.pitch, targetPitch)) return;
 
             if (overlayMusicRoutine != null) StopCoroutine(overlayMusicRoutine);
+            overlayMusicRoutineTarget = clip;
             overlayMusicRoutine = StartCoroutine(ChangeOverlayMusic(
                 clip, loop, Mathf.Max(0f, fadeDuration), targetPitch));
         }
@@ -225,6 +232,7 @@ namespace Fenberio.Managers
         {
             if (overlayMusicSource == null) return;
             if (overlayMusicRoutine != null) StopCoroutine(overlayMusicRoutine);
+            overlayMusicRoutineTarget = null;
             overlayMusicRoutine = StartCoroutine(ChangeOverlayMusic(
                 null, false, Mathf.Max(0f, fadeDuration), 1f));
         }
