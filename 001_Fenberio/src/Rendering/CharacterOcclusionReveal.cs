@@ -79,6 +79,10 @@ namespace Fenberio.Rendering
         /// Screen centre is used until the first LateUpdate supplies a real viewport point.
         /// </summary>
         private Vector3 cachedViewportPoint = new Vector3(0.5f, 0.5f, 1f);
+        /// <summary>
+        /// The camera assigned in the inspector, kept apart from the resolved world camera.
+        /// </summary>
+        private Camera configuredCamera;
 
         private static readonly int RevealCompatibilityId = Shader.PropertyToID("_FenberioOcclusionReveal");
         private static readonly int RevealCenterId = Shader.PropertyToID("_FenberioOcclusionRevealCenter");
@@ -111,6 +115,11 @@ namespace Fenberio.Rendering
 
         public bool IsOccluded => isOccluded;
         public float CurrentStrength => currentStrength;
+
+        private void Awake()
+        {
+            configuredCamera = worldCamera;
+        }
 
         private void OnEnable()
         {
@@ -224,6 +233,11 @@ namespace Fenberio.Rendering
             if (activeCamera != null && activeCamera.isActiveAndEnabled)
             {
                 worldCamera = activeCamera;
+                return;
+            }
+            if (configuredCamera != null && configuredCamera.isActiveAndEnabled)
+            {
+                worldCamera = configuredCamera;
                 return;
             }
             if (worldCamera == null || !worldCamera.isActiveAndEnabled) worldCamera = Camera.main;
