@@ -45,7 +45,7 @@ namespace Fenberio.Rendering
         private void Awake()
         {
             ResolveReferences();
-            // Captured on Awake so a disable before any Play still has a scale to restore.
+            // Captured on Awake so a base scale exists before any Play.
             CaptureBaseScale();
         }
 
@@ -159,9 +159,10 @@ namespace Fenberio.Rendering
 
         private void StopAndRestore()
         {
+            var wasPlaying = tween != null && tween.IsActive();
             tween?.Kill(complete: false);
             tween = null;
-            if (hasBaseScale && visualRoot != null)
+            if (wasPlaying && hasBaseScale && visualRoot != null)
             {
                 visualRoot.localScale = baseScale;
             }
