@@ -137,9 +137,18 @@ namespace Fenberio.Tutorials
 
             if (target != null)
             {
-                return target.GetComponent<TutorialArrivalMarker>() ??
-                    target.GetComponentInParent<TutorialArrivalMarker>() ??
-                    target.GetComponentInChildren<TutorialArrivalMarker>(true);
+                TutorialArrivalMarker marker = target.GetComponent<TutorialArrivalMarker>();
+                if (marker == null)
+                {
+                    marker = target.GetComponentInParent<TutorialArrivalMarker>();
+                }
+
+                if (marker == null)
+                {
+                    marker = target.GetComponentInChildren<TutorialArrivalMarker>(true);
+                }
+
+                return marker;
             }
 
             return hasTargetOverride ? null : arrivalMarker;
