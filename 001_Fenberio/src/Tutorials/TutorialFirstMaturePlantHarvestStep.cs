@@ -278,9 +278,7 @@ namespace Fenberio.Tutorials
             // The lookup checks the object itself, then its parents, then its children, including
             // inactive ones.
             PlantInstance resolved = configuredTarget != null
-                ? configuredTarget.GetComponent<PlantInstance>() ??
-                  configuredTarget.GetComponentInParent<PlantInstance>() ??
-                  configuredTarget.GetComponentInChildren<PlantInstance>(includeInactive: true)
+                ? FindPlantOnConfiguredTarget(configuredTarget)
                 : !hasExplicitTarget
                     ? ResolveFirstMaturePlant(
                         context?.Player,
@@ -289,6 +287,22 @@ namespace Fenberio.Tutorials
                     : null;
 
             BindTargetPlant(resolved);
+        }
+
+        private static PlantInstance FindPlantOnConfiguredTarget(Transform target)
+        {
+            PlantInstance plant = target.GetComponent<PlantInstance>();
+            if (plant == null)
+            {
+                plant = target.GetComponentInParent<PlantInstance>();
+            }
+
+            if (plant == null)
+            {
+                plant = target.GetComponentInChildren<PlantInstance>(includeInactive: true);
+            }
+
+            return plant;
         }
 
         /// <summary>
