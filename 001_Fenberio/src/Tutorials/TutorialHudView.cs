@@ -875,12 +875,16 @@ namespace Fenberio.Tutorials
                 return;
             }
 
+            bool wasHiding = !guideVisible && guideSequence != null && guideSequence.IsActive();
             guideSequence?.Kill(false);
             // Inside the mask the guide is clipped while it travels. The reparent keeps world
             // position, so anchoredPosition changes, and the shown position is read again after
-            // it.
+            // it, unless a hide slide was cut, which already stored it.
             SetGuideInsideMask(true);
-            guideShownPosition = guideRect.anchoredPosition;
+            if (!wasHiding)
+            {
+                guideShownPosition = guideRect.anchoredPosition;
+            }
             guideRect.gameObject.SetActive(true);
 
             // The guide starts one full height plus padding above its rest spot, so it begins
@@ -943,6 +947,8 @@ namespace Fenberio.Tutorials
                 // The rest position is put back after the guide is deactivated, so the next
                 // PlayGuideShow reads the same shown position.
                 guideRect.anchoredPosition = guideShownPosition;
+                hasPresentedTimeMode = false;
+                hasPendingTimeMode = false;
                 RestoreActualSpeedToggleVisual();
             });
         }
