@@ -103,6 +103,12 @@ namespace Fenberio.Tutorials
             EnsureLabel();
         }
 
+        private void OnEnable()
+        {
+            layoutDirty = true;
+            earliestRebuildFrame = Mathf.Max(earliestRebuildFrame, Time.frameCount + 1);
+        }
+
         private void OnDisable()
         {
             SetUnusedVisualsInactive(0);
