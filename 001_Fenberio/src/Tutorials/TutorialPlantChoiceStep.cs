@@ -359,8 +359,13 @@ namespace Fenberio.Tutorials
                 // The lookup tries the object itself, then its parents, then its children
                 // including inactive ones. This means a page can point at the plant root or at any
                 // sprite or collider under it.
-                return configuredTarget.GetComponent<WildPlantGatherable>() ??
-                    configuredTarget.GetComponentInParent<WildPlantGatherable>() ??
+                WildPlantGatherable plant = configuredTarget.GetComponent<WildPlantGatherable>();
+                if (plant == null)
+                {
+                    plant = configuredTarget.GetComponentInParent<WildPlantGatherable>();
+                }
+
+                return plant != null ? plant :
                     configuredTarget.GetComponentInChildren<WildPlantGatherable>(true);
             }
 
@@ -902,7 +907,7 @@ namespace Fenberio.Tutorials
                 return targets.Contains(source);
             }
 
-            Transform target = page.TargetObject ??
+            Transform target = page.TargetObject != null ? page.TargetObject :
                 TutorialDialogueFocusConfiguration.FindLoadedSceneTarget(
                     page.TargetObjectName);
             return target != null &&
