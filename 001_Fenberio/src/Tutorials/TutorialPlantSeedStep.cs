@@ -249,9 +249,16 @@ namespace Fenberio.Tutorials
             {
                 // Accept a FarmPlot on the target itself, then a parent, then any child, including
                 // inactive ones.
-                return resolvedTarget.GetComponent<FarmPlot>()
-                    ?? resolvedTarget.GetComponentInParent<FarmPlot>()
-                    ?? resolvedTarget.GetComponentInChildren<FarmPlot>(true);
+                FarmPlot resolvedPlot = resolvedTarget.GetComponent<FarmPlot>();
+                if (resolvedPlot == null)
+                {
+                    resolvedPlot = resolvedTarget.GetComponentInParent<FarmPlot>();
+                }
+                if (resolvedPlot == null)
+                {
+                    resolvedPlot = resolvedTarget.GetComponentInChildren<FarmPlot>(true);
+                }
+                return resolvedPlot;
             }
 
             return hasConfiguredTarget ? null : ResolvePlotForPlayer(player, seed);
