@@ -1047,9 +1047,16 @@ namespace Fenberio.Tutorials
             }
             if (configuredTarget != null)
             {
-                return configuredTarget.GetComponent<HomeStorage>()
-                       ?? configuredTarget.GetComponentInParent<HomeStorage>()
-                       ?? configuredTarget.GetComponentInChildren<HomeStorage>(true);
+                HomeStorage targetStorage = configuredTarget.GetComponent<HomeStorage>();
+                if (targetStorage == null)
+                {
+                    targetStorage = configuredTarget.GetComponentInParent<HomeStorage>();
+                }
+                if (targetStorage == null)
+                {
+                    targetStorage = configuredTarget.GetComponentInChildren<HomeStorage>(true);
+                }
+                return targetStorage;
             }
             // An explicit name that has not resolved is a deliberate configuration and must not be
             // replaced by an unrelated scene-wide search.
