@@ -262,6 +262,7 @@ public sealed class TutorialTreasureChestInteractionStep : TutorialStepBehaviour
         // Kills the glow at once instead of fading it, since the step is being torn down.
         glowTween?.Kill();
         glowTween = null;
+        if (glowMaterial != null) glowMaterial.SetFloat("_Glow", 0f);
         UnsubscribeFromChest();
         interactionTargetIndicators.Clear();
         spawnedRewards.Clear();
@@ -289,9 +290,12 @@ public sealed class TutorialTreasureChestInteractionStep : TutorialStepBehaviour
                 page.TargetObjectName);
         // Checks the target itself, then its parents, then its children including inactive ones.
         if (target != null)
-            return target.GetComponent<TreasureChest>() ??
-                   target.GetComponentInParent<TreasureChest>() ??
-                   target.GetComponentInChildren<TreasureChest>(true);
+        {
+            TreasureChest chest = target.GetComponent<TreasureChest>();
+            if (chest == null) chest = target.GetComponentInParent<TreasureChest>();
+            if (chest == null) chest = target.GetComponentInChildren<TreasureChest>(true);
+            return chest;
+        }
 
         // A page that names a target which cannot be found returns null instead of the nearest
         // chest, so the page reports a missing target rather than pointing at the wrong chest.
