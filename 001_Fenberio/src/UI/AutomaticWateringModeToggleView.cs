@@ -27,7 +27,9 @@ namespace Fenberio.UI
 
         public void Configure(Button button, Image buttonBackground, TMP_Text buttonLabel)
         {
+            if (isActiveAndEnabled) toggleButton?.onClick.RemoveListener(RequestToggle);
             toggleButton = button;
+            if (isActiveAndEnabled) toggleButton?.onClick.AddListener(RequestToggle);
             background = buttonBackground;
             label = buttonLabel;
             Refresh(AutomaticWateringMode.IsAutomatic);
@@ -35,8 +37,8 @@ namespace Fenberio.UI
 
         private void OnEnable()
         {
-            // The listener is wired only here. Configure must run before the component is enabled
-            // for the button to respond.
+            // The listener is wired here, and by Configure when it runs while the component is
+            // enabled.
             toggleButton?.onClick.AddListener(RequestToggle);
             AutomaticWateringMode.Changed += Refresh;
             Refresh(AutomaticWateringMode.IsAutomatic);
