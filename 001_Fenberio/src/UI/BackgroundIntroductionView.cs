@@ -57,9 +57,10 @@ namespace Fenberio.UI
             // Time scale is reset on entry. The slide-out itself uses unscaled time, so it would
             // still run at scale 0.
             Time.timeScale = 1f;
+            advanceButton?.onClick.RemoveListener(Advance);
             advanceButton?.onClick.AddListener(Advance);
-            // Runs in Awake. Values set later by Configure take effect only after
-            // BeginPresentation is called again.
+            // Runs in Awake. Values set later by Configure, apart from the advance button, take
+            // effect only after BeginPresentation is called again.
             BeginPresentation();
         }
 
@@ -80,7 +81,10 @@ namespace Fenberio.UI
             slideHost = valueSlideHost;
             captionTemplate = valueCaptionTemplate;
             pageLabel = valuePageLabel;
+            advanceButton?.onClick.RemoveListener(Advance);
             advanceButton = valueAdvanceButton;
+            advanceButton?.onClick.RemoveListener(Advance);
+            advanceButton?.onClick.AddListener(Advance);
             characterSelectionSceneName = string.IsNullOrWhiteSpace(valueCharacterSelectionSceneName)
                 ? "CharacterSelection"
                 : valueCharacterSelectionSceneName;
