@@ -218,6 +218,10 @@ namespace Fenberio.UI
         {
             dragging = false;
             transitioning = false;
+            if (transitionRoutine != null)
+            {
+                StopCoroutine(transitionRoutine);
+            }
             transitionRoutine = null;
             RestoreContentPosition();
             RestoreIndicatorPosition();
