@@ -352,7 +352,7 @@ namespace Fenberio.UI
                     indicator.transform.SetAsLastSibling();
                     enemyIndicators[enemy] = indicator;
                 }
-                else if (enemy.Definition != null && indicator.MonsterIcon != null && indicator.MonsterIcon.sprite != enemy.Definition.Icon)
+                else if (enemy.Definition != null && enemy.Definition.Icon != null && indicator.MonsterIcon != null && indicator.MonsterIcon.sprite != enemy.Definition.Icon)
                     indicator.SetIcon(enemy.Definition.Icon);
                 // A true result counts toward the visible total reported in the debug section.
                 if (indicator.RefreshIndicator(worldCamera, parent, enemyFrustumPlanes, enemyOffscreenEdgePadding))
