@@ -41,6 +41,8 @@ namespace Fenberio.UI
 
         private void Awake()
         {
+            restartButton?.onClick.RemoveListener(Restart);
+            returnToTitleButton?.onClick.RemoveListener(ReturnToTitle);
             restartButton?.onClick.AddListener(Restart);
             returnToTitleButton?.onClick.AddListener(ReturnToTitle);
             // Cached here and looked up again in SetVisible, since Configure may supply the panel
@@ -79,8 +81,12 @@ namespace Fenberio.UI
             failurePanel = panel;
             titleLabel = title;
             messageLabel = message;
+            restartButton?.onClick.RemoveListener(Restart);
+            returnToTitleButton?.onClick.RemoveListener(ReturnToTitle);
             restartButton = restart;
             returnToTitleButton = returnToTitle;
+            restartButton?.onClick.AddListener(Restart);
+            returnToTitleButton?.onClick.AddListener(ReturnToTitle);
             panelTransition = UIPanelSlideTransition.GetMounted(failurePanel);
         }
 
