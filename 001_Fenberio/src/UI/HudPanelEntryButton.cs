@@ -129,6 +129,7 @@ namespace Fenberio.UI
         {
             target = panelTarget;
             requiresGameplayReady = waitForGameplayReady;
+            BindControl();
             RefreshAvailability();
         }
 
