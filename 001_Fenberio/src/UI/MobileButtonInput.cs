@@ -207,6 +207,10 @@ namespace Fenberio.UI
             {
                 CameraFollow3D.FreeLookChanged += RefreshFreeLookIcon;
             }
+            if (buttonType == ButtonType.ToggleCameraZoomSlider && zoomSlider != null)
+            {
+                zoomSlider.onValueChanged.AddListener(OnZoomSliderValueChanged);
+            }
         }
 
         private void OnDisable()
