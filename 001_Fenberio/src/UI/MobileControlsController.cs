@@ -20,6 +20,7 @@ namespace Fenberio.UI
         private void OnEnable()
         {
             GameplayInputGate.ModalBlockChanged += HandleModalBlockChanged;
+            Apply(GameplayInputGate.HasModalBlock);
         }
 
         private void OnDisable()
