@@ -93,6 +93,11 @@ namespace Fenberio.UI
                 return;
             }
 
+            if (eventData.scrollDelta.y == 0f)
+            {
+                return;
+            }
+
             SetState(
                 NormalizedPosition,
                 Rotation + Mathf.Sign(eventData.scrollDelta.y) * scrollRotationStep,
