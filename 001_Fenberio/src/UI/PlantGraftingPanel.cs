@@ -130,6 +130,8 @@ namespace Fenberio.UI
             // The most recently awakened panel becomes the shared instance.
             instance = this;
             ResolveRuntimeReferences();
+            closeButton?.onClick.RemoveListener(Close);
+            confirmButton?.onClick.RemoveListener(Confirm);
             closeButton?.onClick.AddListener(Close);
             confirmButton?.onClick.AddListener(Confirm);
             DisableLegacyFreeCutControls();
@@ -181,6 +183,8 @@ namespace Fenberio.UI
             RectTransform probabilityRoot,
             PlantGraftProbabilityRowView probabilityTemplate)
         {
+            closeButton?.onClick.RemoveListener(Close);
+            confirmButton?.onClick.RemoveListener(Confirm);
             panelRoot = root;
             closeButton = close;
             confirmButton = confirm;
@@ -199,6 +203,8 @@ namespace Fenberio.UI
             cutCanvas = cutter;
             probabilityListRoot = probabilityRoot;
             probabilityRowTemplate = probabilityTemplate;
+            closeButton?.onClick.AddListener(Close);
+            confirmButton?.onClick.AddListener(Confirm);
             // Recompute the transition for the new root. Awake's lookup was against the old one.
             panelTransition = UIPanelSlideTransition.GetMounted(panelRoot);
         }
