@@ -498,6 +498,8 @@ namespace Fenberio.UI
             }
 
             CreateFrame(root);
+            // The generated frame is centred, so the strip is placed to bring label 0 to its centre.
+            zeroStripPositionX = -numberLabels[0].rectTransform.anchoredPosition.x;
             // Both calls are needed: label 0 is positioned first and then cached as the zero
             // reference.
             LayoutNumbers();
