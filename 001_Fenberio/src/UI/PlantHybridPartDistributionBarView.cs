@@ -693,8 +693,11 @@ namespace Fenberio.UI
                         background.raycastTarget = false;
                     }
 
-                    LayoutElement cellLayout = cell.GetComponent<LayoutElement>()
-                        ?? cell.gameObject.AddComponent<LayoutElement>();
+                    LayoutElement cellLayout = cell.GetComponent<LayoutElement>();
+                    if (cellLayout == null)
+                    {
+                        cellLayout = cell.gameObject.AddComponent<LayoutElement>();
+                    }
                     cellLayout.minHeight = 0f;
                     cellLayout.preferredHeight = 0f;
                     cellLayout.flexibleHeight = 1f;
@@ -732,8 +735,11 @@ namespace Fenberio.UI
                 return;
             }
 
-            LayoutElement element = spacer.GetComponent<LayoutElement>()
-                ?? spacer.gameObject.AddComponent<LayoutElement>();
+            LayoutElement element = spacer.GetComponent<LayoutElement>();
+            if (element == null)
+            {
+                element = spacer.gameObject.AddComponent<LayoutElement>();
+            }
             // Ignoring layout and deactivating keeps the spacers from taking height between the
             // cells.
             element.ignoreLayout = true;
@@ -855,7 +861,11 @@ namespace Fenberio.UI
                 return;
             }
 
-            Image background = GetComponent<Image>() ?? gameObject.AddComponent<Image>();
+            Image background = GetComponent<Image>();
+            if (background == null)
+            {
+                background = gameObject.AddComponent<Image>();
+            }
             // This background is almost fully transparent but still a raycast target, so presses
             // anywhere on the bar reach these handlers.
             background.color = new Color(0f, 0f, 0f, 0.001f);
