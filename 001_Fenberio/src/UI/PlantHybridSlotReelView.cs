@@ -301,8 +301,12 @@ namespace Fenberio.UI
                 return;
             }
 
-            ResolveContentReferences();
             tickTween?.Kill();
+            if (contentRect != null)
+            {
+                contentRect.anchoredPosition = contentRestPosition;
+            }
+            ResolveContentReferences();
             if (contentRect != null)
             {
                 // The label starts 16 units low at 35% alpha, then eases back to rest and full
