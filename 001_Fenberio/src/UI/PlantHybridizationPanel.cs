@@ -2327,7 +2327,9 @@ namespace Fenberio.UI
             {
                 return;
             }
-            statusLabel.text = error ? "失败" : string.Empty;
+            statusLabel.text = error
+                ? (string.IsNullOrEmpty(message) ? "失败" : message)
+                : string.Empty;
             statusLabel.color = new Color(1f, 0.42f, 0.35f, 1f);
             statusLabel.gameObject.SetActive(error);
         }
