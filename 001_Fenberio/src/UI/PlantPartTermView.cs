@@ -670,7 +670,7 @@ namespace Fenberio.UI
 
             // Regenerates the mesh so textInfo describes the text just assigned in this frame
             // rather than the previous layout.
-            label.ForceMeshUpdate();
+            label.ForceMeshUpdate(true);
             TMP_TextInfo textInfo = label.textInfo;
             float horizontalPadding = label.fontSize * 0.15f;
             float verticalPadding = label.fontSize * 0.1f;
