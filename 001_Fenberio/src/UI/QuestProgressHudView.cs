@@ -417,7 +417,28 @@ namespace Fenberio.UI
             sequence.AppendInterval(ResultHoldDuration)
                 .Append(panel.DOAnchorPos(authoredVisiblePosition + hiddenOffset,
                     Mathf.Max(0.01f, exitDuration)).SetEase(Ease.InCubic))
-                .Join(canvasGroup.DOFade(0f, Mathf.Max(0.01f, exitDuration)));
+                .Join(canvasGroup.DOFade(0f, Mathf.Max(0.01f, exitDuration)))
+                .OnComplete(() =>
+                {
+                    sequence = null;
+                    current = null;
+                    QuestProgress next = FindActiveQuest(questSystem);
+                    if (next == null) return;
+                    current = next;
+                    Refresh();
+                    PlayEnter();
+                });
+        }
+
+        private static QuestProgress FindActiveQuest(QuestSystem system)
+        {
+            if (system == null) return null;
+            for (int index = 0; index < system.Progresses.Count; index++)
+            {
+                QuestProgress progress = system.Progresses[index];
+                if (progress != null && progress.State == QuestState.Active) return progress;
+            }
+            return null;
         }
 
         /// <summary>
