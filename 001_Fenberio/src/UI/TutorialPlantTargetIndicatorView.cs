@@ -171,7 +171,7 @@ namespace Fenberio.UI
             }
 
             // A left press starts a new drag only while no view owns one.
-            if (activeDragOwner != null || !Input.GetMouseButtonDown(0))
+            if (activeDragOwner != null || !Input.GetMouseButtonDown(0) || !TutorialSecondaryInteractionGate.AllowsSecondaryInteraction)
                 return;
 
             Vector2 point = Input.mousePosition;
