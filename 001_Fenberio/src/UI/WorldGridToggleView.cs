@@ -29,10 +29,14 @@ namespace Fenberio.UI
         public void Configure(Button button, Image buttonBackground, TMP_Text buttonLabel)
         {
             // Listeners are attached in OnEnable. A button passed here while enabled gets its
-            // click listener only after the next enable.
+            // click listener here, moved from the previous button.
+            if (isActiveAndEnabled)
+                toggleButton?.onClick.RemoveListener(ToggleGrid);
             toggleButton = button;
             background = buttonBackground;
             label = buttonLabel;
+            if (isActiveAndEnabled)
+                toggleButton?.onClick.AddListener(ToggleGrid);
             Refresh(WorldDashedGridOverlay.IsVisible);
         }
 
