@@ -29,6 +29,9 @@ namespace Fenberio.World
         private float presentationYaw;
         private float equipmentPresentationRoll;
         private bool _animatorResolved;
+        private bool hasAppliedLocalRotation;
+        private Quaternion appliedLocalRotation = Quaternion.identity;
+        private float lastAnimatorRoll;
 
         public BillboardSurfaceMode SurfaceMode => surfaceMode;
         /// <summary>
@@ -152,6 +155,8 @@ namespace Fenberio.World
             transform.rotation = presentationYaw != 0f || rollAngle != 0f
                 ? baseFacing * Quaternion.Euler(0f, presentationYaw, rollAngle)
                 : baseFacing;
+            appliedLocalRotation = transform.localRotation;
+            hasAppliedLocalRotation = true;
         }
 
         private static bool TryEnsureSharedFacing()
@@ -219,7 +224,9 @@ namespace Fenberio.World
             if (localAnimator == null || !localAnimator.enabled || localAnimator.runtimeAnimatorController == null) return 0f;
             // Reads the Z angle the Animator wrote this frame, before this method overwrites the
             // rotation. DeltaAngle maps it into -180..180, so 350 becomes -10.
-            return Mathf.DeltaAngle(0f, transform.localEulerAngles.z);
+            if (hasAppliedLocalRotation && transform.localRotation == appliedLocalRotation) return lastAnimatorRoll;
+            lastAnimatorRoll = Mathf.DeltaAngle(0f, transform.localEulerAngles.z);
+            return lastAnimatorRoll;
         }
 
         private void ResolveAnimator()
