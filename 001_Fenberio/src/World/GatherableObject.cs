@@ -330,6 +330,7 @@ namespace Fenberio.World
             // object available.
             runtimeStateInitialized = false;
             InitializeRuntimeState();
+            SetPresentationAvailable(available);
         }
 
         /// <summary>Restores the remaining gather count; a negative value restores the maximum.</summary>
