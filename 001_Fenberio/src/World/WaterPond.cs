@@ -844,6 +844,24 @@ namespace Fenberio.World
             transform.position = LandGridCell.GridToWorld(
                 newRootCoordinate, origin, cellSize, fixedCoordinate, plane);
 
+            // Markers from the previous mask are removed so only the restored cells keep
+            // colliders and planar shapes. The container is detached first because Destroy is
+            // deferred and the navigation refresh below reads the children.
+            Transform staleCellRoot = transform.Find(ExpandedCellRootName);
+            if (staleCellRoot != null)
+            {
+                staleCellRoot.gameObject.SetActive(false);
+                staleCellRoot.SetParent(null, false);
+                if (Application.isPlaying)
+                {
+                    Destroy(staleCellRoot.gameObject);
+                }
+                else
+                {
+                    DestroyImmediate(staleCellRoot.gameObject);
+                }
+            }
+
             occupiedCellOffsets.Clear();
             for (int index = 0; index < uniqueCoordinates.Count; index++)
             {
