@@ -432,13 +432,14 @@ namespace Fenberio.Farming.Hybridization
 
             if (motor == null)
             {
-                motor = GetComponent<CharacterMotor2D>() ?? GetComponentInParent<CharacterMotor2D>();
+                motor = GetComponent<CharacterMotor2D>();
+                if (motor == null) motor = GetComponentInParent<CharacterMotor2D>();
             }
 
             if (plantRuntime == null)
             {
-                plantRuntime = GetComponent<PlantHybridRuntime>() ??
-                               GetComponentInParent<PlantHybridRuntime>();
+                plantRuntime = GetComponent<PlantHybridRuntime>();
+                if (plantRuntime == null) plantRuntime = GetComponentInParent<PlantHybridRuntime>();
             }
 
             // Attacks are re-queried on every call, inactive children included, while the other
