@@ -436,9 +436,10 @@ namespace Fenberio.Farming
             {
                 FarmPlot plot = visibleFriendlyPlots[i];
                 FarmPlotFriendlyRangePreview preview = plot != null
-                    ? plot.GetComponent<FarmPlotFriendlyRangePreview>() ??
-                      plot.GetComponentInChildren<FarmPlotFriendlyRangePreview>(true)
+                    ? plot.GetComponent<FarmPlotFriendlyRangePreview>()
                     : null;
+                if (plot != null && preview == null)
+                    preview = plot.GetComponentInChildren<FarmPlotFriendlyRangePreview>(true);
                 // Null plots, plots without a preview, and previews already lit by another
                 // collected plot are skipped, so each preview is shown and tracked once.
                 if (preview == null || activeFriendlyPreviews.Contains(preview))
