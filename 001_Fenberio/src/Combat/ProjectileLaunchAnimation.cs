@@ -313,8 +313,8 @@ namespace Fenberio.Combat
             // visual is never replaced here.
             if (bend == null)
             {
-                bend = GetComponent<CharacterDirectionalBend>()
-                       ?? GetComponentInChildren<CharacterDirectionalBend>(true);
+                bend = GetComponent<CharacterDirectionalBend>();
+                if (bend == null) bend = GetComponentInChildren<CharacterDirectionalBend>(true);
             }
 
             if (visual != null)
