@@ -24,7 +24,9 @@ namespace Fenberio.UI
 
         public void Configure(Button button, Image buttonBackground, TMP_Text buttonLabel)
         {
+            if (isActiveAndEnabled) toggleButton?.onClick.RemoveListener(ToggleCameraMode);
             toggleButton = button;
+            if (isActiveAndEnabled) toggleButton?.onClick.AddListener(ToggleCameraMode);
             background = buttonBackground;
             label = buttonLabel;
             Refresh();
@@ -32,8 +34,8 @@ namespace Fenberio.UI
 
         private void OnEnable()
         {
-            // The listener is wired only here, so Configure must run before enabling for the
-            // button to respond.
+            // The listener is wired here, and by Configure when it runs while the component is
+            // enabled.
             toggleButton?.onClick.AddListener(ToggleCameraMode);
             CameraFollow3D.FreeLookChanged += Refresh;
             Refresh();
