@@ -59,6 +59,12 @@ namespace Fenberio.UI
             // One id for the lifetime of this component. Every settlement shown by this instance
             // records under the same local leaderboard id.
             currentLeaderboardEntryId = Guid.NewGuid().ToString("N");
+            summaryPageButton?.onClick.RemoveListener(ShowSummaryPage);
+            leaderboardPageButton?.onClick.RemoveListener(ShowLeaderboardPage);
+            globalPageButton?.onClick.RemoveListener(ShowGlobalPage);
+            continueEndlessButton?.onClick.RemoveListener(ContinueEndless);
+            restartButton?.onClick.RemoveListener(Restart);
+            returnToTitleButton?.onClick.RemoveListener(ReturnToTitle);
             summaryPageButton?.onClick.AddListener(ShowSummaryPage);
             leaderboardPageButton?.onClick.AddListener(ShowLeaderboardPage);
             globalPageButton?.onClick.AddListener(ShowGlobalPage);
@@ -95,6 +101,12 @@ namespace Fenberio.UI
             RunGlobalLeaderboardPageView valueGlobalLeaderboardView = null,
             Button valueGlobalPageButton = null)
         {
+            summaryPageButton?.onClick.RemoveListener(ShowSummaryPage);
+            leaderboardPageButton?.onClick.RemoveListener(ShowLeaderboardPage);
+            globalPageButton?.onClick.RemoveListener(ShowGlobalPage);
+            continueEndlessButton?.onClick.RemoveListener(ContinueEndless);
+            restartButton?.onClick.RemoveListener(Restart);
+            returnToTitleButton?.onClick.RemoveListener(ReturnToTitle);
             resultPanel = valueResultPanel;
             titleLabel = valueTitleLabel;
             messageLabel = valueMessageLabel;
@@ -107,6 +119,12 @@ namespace Fenberio.UI
             continueEndlessButton = valueContinueEndlessButton;
             restartButton = valueRestartButton;
             returnToTitleButton = valueReturnToTitleButton;
+            summaryPageButton?.onClick.AddListener(ShowSummaryPage);
+            leaderboardPageButton?.onClick.AddListener(ShowLeaderboardPage);
+            globalPageButton?.onClick.AddListener(ShowGlobalPage);
+            continueEndlessButton?.onClick.AddListener(ContinueEndless);
+            restartButton?.onClick.AddListener(Restart);
+            returnToTitleButton?.onClick.AddListener(ReturnToTitle);
             panelTransition = UIPanelSlideTransition.GetMounted(resultPanel);
         }
 
