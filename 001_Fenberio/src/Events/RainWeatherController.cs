@@ -46,6 +46,7 @@ namespace Fenberio.Events
         private float terrainMetallicElapsed;
         private float terrainLayerRefreshCountdown;
         private bool terrainMetallicTransitioning;
+        private bool started;
 
         /// <summary>当前游戏是否正在下雨；供农田等系统读取世界级雨效状态。</summary>
         public static bool IsRaining { get; private set; }
@@ -76,10 +77,23 @@ namespace Fenberio.Events
         {
             WorldEventSystem.EventStarted += HandleEventStarted;
             WorldEventSystem.EventEnded += HandleEventEnded;
+            // Rain that OnDisable stopped comes back on re-enable while its event is still active.
+            // Storage is not refilled on this path.
+            WorldEventSystem system = WorldEventSystem.Instance;
+            if (!started || system == null) return;
+            for (int i = 0; i < system.ActiveEvents.Count; i++)
+            {
+                if (!IsRainEvent(system.ActiveEvents[i])) continue;
+                SetRaining(true);
+                SetScreenEffectActive(true, true);
+                BeginTerrainMetallicTransition(true, false);
+                return;
+            }
         }
 
         private void Start()
         {
+            started = true;
             // Every layer starts dry, even if IsRaining is already set. Active rain events found
             // below restore the wet state.
             SynchronizeTerrainLayers();
