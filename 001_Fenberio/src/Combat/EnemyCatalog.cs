@@ -103,6 +103,7 @@ namespace Fenberio.Combat
         /// </summary>
         public void ReplaceEnemies(IEnumerable<EnemyDefinition> definitions)
         {
+            if (definitions != null) definitions = new List<EnemyDefinition>(definitions);
             enemies.Clear();
             if (definitions != null) enemies.AddRange(definitions);
         }
