@@ -89,6 +89,7 @@ namespace Fenberio.Combat
         /// </summary>
         public void ReplaceGroups(IEnumerable<EnemySpawnGroup> spawnGroups)
         {
+            if (spawnGroups != null) spawnGroups = new List<EnemySpawnGroup>(spawnGroups);
             groups.Clear();
             if (spawnGroups != null)
             {
