@@ -81,6 +81,7 @@ namespace Fenberio.Economy
 
         public void ReplaceItems(IEnumerable<LootItemEntry> entries)
         {
+            if (entries != null) entries = new List<LootItemEntry>(entries);
             items.Clear();
             if (entries != null)
             {
