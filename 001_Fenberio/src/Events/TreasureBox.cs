@@ -73,6 +73,7 @@ namespace Fenberio.Events
 
         public void ReplaceRewards(IEnumerable<RandomItemRewardOption> options)
         {
+            if (options != null) options = new List<RandomItemRewardOption>(options);
             rewards.Clear();
             // A null argument leaves the table empty. Null entries in the sequence are kept but
             // skipped when rolling.
