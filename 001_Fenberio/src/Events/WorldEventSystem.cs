@@ -626,6 +626,7 @@ namespace Fenberio.Events
 
         public void ReplaceSchedule(IEnumerable<WorldEventScheduleEntry> entries)
         {
+            if (entries != null) entries = new List<WorldEventScheduleEntry>(entries);
             schedule.Clear();
             if (entries != null)
             {
