@@ -269,6 +269,7 @@ namespace Fenberio.Farming.Hybridization
             // The cells are cloned, so later edits to the source cells do not reach this asset.
             // Null input or null entries leave those cells out. An empty result makes GridCells
             // report the default cell.
+            if (values != null) values = new List<PlantGridCellDefinition>(values);
             gridCells.Clear();
             if (values == null)
             {
