@@ -367,6 +367,7 @@ namespace Fenberio.Farming.Hybridization
         public void SetDefaultExpressionSets(IEnumerable<PlantExpressionSetDefinition> values)
         {
             if (defaultExpressionSets == null) defaultExpressionSets = new List<PlantExpressionSetDefinition>();
+            if (values != null) values = new List<PlantExpressionSetDefinition>(values);
             defaultExpressionSets.Clear();
             if (values == null) return;
             foreach (PlantExpressionSetDefinition set in values)
@@ -469,6 +470,7 @@ namespace Fenberio.Farming.Hybridization
         public void SetCircularFamilyOrder(IEnumerable<PlantFamilyDefinition> values)
         {
             if (circularFamilyOrder == null) circularFamilyOrder = new List<PlantFamilyDefinition>();
+            if (values != null) values = new List<PlantFamilyDefinition>(values);
             circularFamilyOrder.Clear();
             if (values == null) return;
             foreach (PlantFamilyDefinition family in values)
@@ -532,6 +534,7 @@ namespace Fenberio.Farming.Hybridization
         public void SetAppearanceMappings(IEnumerable<PlantHybridAppearanceMapping> values)
         {
             if (appearanceMappings == null) appearanceMappings = new List<PlantHybridAppearanceMapping>();
+            if (values != null) values = new List<PlantHybridAppearanceMapping>(values);
             appearanceMappings.Clear();
             if (values == null) return;
             // Null entries are kept here; the compatibility pass skips them with a null check.
