@@ -87,6 +87,7 @@ namespace Fenberio.Farming
         {
             // The list is cleared before the null check, so passing null empties the catalog.
             // Nulls and repeats are dropped and first positions are kept.
+            if (definitions != null) definitions = new List<PlantDefinition>(definitions);
             plants.Clear();
             if (definitions == null)
             {
