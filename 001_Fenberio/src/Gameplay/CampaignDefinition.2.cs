@@ -730,6 +730,7 @@ namespace Fenberio.Gameplay
         public void ReplaceDays(IEnumerable<CampaignDayDefinition> definitions)
         {
             ClearEndlessEncounterCache();
+            if (definitions != null) definitions = new List<CampaignDayDefinition>(definitions);
             days.Clear();
             if (definitions != null)
                 days.AddRange(definitions);
