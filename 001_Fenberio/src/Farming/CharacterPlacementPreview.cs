@@ -179,7 +179,7 @@ namespace Fenberio.Farming
 
             targetCoordinate = SnapToGrid(rawTarget);
             targetWorldPosition = GridToWorld(targetCoordinate);
-            targetWorldPosition.y = 0.001f;
+            if (GridPlane != ExplorationMovementPlane.WorldXY) targetWorldPosition.y = 0.001f;
             targetPlot = ResolveTargetPlot(targetCoordinate);
             hasResolvedPlacementTarget = true;
 
@@ -294,7 +294,7 @@ namespace Fenberio.Farming
 
             targetCoordinate = SnapToGrid(sample);
             targetWorldPosition = GridToWorld(targetCoordinate);
-            targetWorldPosition.y = 0.001f;
+            if (GridPlane != ExplorationMovementPlane.WorldXY) targetWorldPosition.y = 0.001f;
             hasResolvedPlacementTarget = true;
             if (item.Kind == ItemKind.TillingTool)
             {
