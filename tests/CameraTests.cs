@@ -27,6 +27,12 @@ namespace Fenberio.Tests
             game.Do("up H", "wait 0.5");
             Assert.NotEqual("Home", follow.ActiveFollowTarget.name);
 
+            game.Do("key Y", "wait 0.5");
+            Vector3 freeLook = follow.transform.position;
+            game.Do("scroll 1", "wait 0.5");
+            Assert.True(Vector3.Distance(freeLook, follow.transform.position) > 0.1f);
+            game.Do("key Y", "wait 0.5");
+
             bool grid = WorldDashedGridOverlay.IsVisible;
             game.Do("press Toggles/WorldGrid");
             Assert.NotEqual(grid, WorldDashedGridOverlay.IsVisible);

@@ -35,6 +35,18 @@ namespace Fenberio.Tests
             Assert.Contains("  Codex <unlock|lock>", LastGmLine());
         }
 
+        [Fact]
+        public void TheWorldTabShowsThePhaseDurationsWithoutSettingThem()
+        {
+            using var game = TestGame.InFarm();
+            TimeController time = TimeController.Instance;
+            time.ClearPhaseDurationOverride();
+            float day = time.DayDurationSeconds;
+            game.Do("key BackQuote", "press gui World", "wait 0.5");
+            Assert.False(time.UsesCampaignPhaseDurations);
+            Assert.Equal(day, time.DayDurationSeconds);
+        }
+
         private static string LastGmLine() => GMLogBuffer.Entries.Last().Message;
     }
 }

@@ -126,5 +126,36 @@ namespace Fenberio.Tests
             Assert.Equal("tennis_racket", PlayerInventory.SelectedStack.Item.ItemId);
             Assert.Equal(CharacterPlacementPreview.PlacementMode.None, preview.Mode);
         }
+
+        [Fact]
+        public void OverlappingBodiesArePushedApartWhateverTheirOrderAndSize()
+        {
+            using var game = new TestGame("MainScene");
+            var wall = new GameObject("Wall").AddComponent<PlanarCollisionBody>();
+            wall.ConfigureCircle(PlanarCollisionMobility.Static, null, Vector2.zero, 0.5f, 10f);
+            var slime = new GameObject("Slime").AddComponent<PlanarCollisionBody>();
+            slime.transform.position = new Vector3(0.4f, 0f, 0f);
+            slime.ConfigureCircle(PlanarCollisionMobility.Movable, null, Vector2.zero, 0.5f, 10f);
+            PlanarCollisionBody.ResolveAllImmediately();
+            Assert.InRange(slime.transform.position.x, 0.99f, 1.01f);
+
+            // A box wider than a cell still reaches a body whose origin is over a unit away.
+            wall.ConfigureBox(PlanarCollisionMobility.Static, null, Vector2.zero, new Vector2(3f, 3f), 10f);
+            slime.transform.position = new Vector3(1.3f, 0f, 0f);
+            slime.ConfigureCircle(PlanarCollisionMobility.Movable, null, Vector2.zero, 0.3f, 10f);
+            PlanarCollisionBody.ResolveAllImmediately();
+            Assert.InRange(slime.transform.position.x, 1.79f, 1.81f);
+        }
+
+        [Fact]
+        public void TheCostMapReachesEveryCellAtItsCheapestCost()
+        {
+            var map = new PhaseTwoCostMap(-40, -40, 40, 40, 1f);
+            map.BeginCompute(Vector2.zero, null, 0f, 1f);
+            while (!map.ComputeStep()) { }
+            // Orthogonal steps cost 1 and diagonal steps 2, so a cell costs its Manhattan distance.
+            Assert.Equal(80, map.GetCost(40, 40));
+            Assert.Equal(57, map.GetCost(-17, 40));
+        }
     }
 }
