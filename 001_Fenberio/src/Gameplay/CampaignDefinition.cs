@@ -1,720 +1,886 @@
 using System;
 using System.Collections.Generic;
 using Fenberio.Combat;
-using Fenberio.Inventory;
+using Fenberio.Events;
+using Fenberio.UI;
 using UnityEngine;
 
 namespace Fenberio.Gameplay
 {
-    [Serializable]
-    public sealed class CampaignInitialItem
+    [CreateAssetMenu(fileName = "Campaign", menuName = "Fenberio/游戏流程/战役配置")]
+    public sealed class CampaignDefinition : ScriptableObject
     {
-        [SerializeField, Tooltip("玩家进入该模式时放入快捷栏的物品。")]
-        private ItemDefinition item;
+        [SerializeField, Tooltip("战役配置的稳定唯一标识；为空时使用资产文件名。同步资产名时会使用这个值。")]
+        private string campaignId;
 
-        [SerializeField, Min(1)]
-        private int quantity = 1;
+        [SerializeField, Tooltip("在局内流程配置工具中显示的战役名称；为空时使用资产文件名。")]
+        private string displayName;
 
-        public ItemDefinition Item => item;
-        /// <summary>
-        /// A serialized zero or negative quantity still reads as 1.
-        /// </summary>
-        public int Quantity => Mathf.Max(1, quantity);
+        [SerializeField, Tooltip("所有夜袭共用的显示名称格式；{day} 会替换为对应天数。")]
+        private string nightWaveDisplayNameFormat = "第{day}天夜袭";
 
-        public CampaignInitialItem()
-        {
-        }
+        [SerializeField, Tooltip("该战役所有夜袭开始时共用的 HUD 提示。")]
+        private EventAnnouncementSettings nightWaveStartAnnouncement =
+            new EventAnnouncementSettings("怪物要来了");
 
-        public CampaignInitialItem(ItemDefinition definition, int amount)
-        {
-            item = definition;
-            quantity = Mathf.Max(1, amount);
-        }
+        [SerializeField, Min(1), Tooltip("标准模式的目标天数；完成最后一天后判定通关。")]
+        private int totalDays = 30;
 
-        internal void Normalize()
-        {
-            quantity = Mathf.Max(1, quantity);
-        }
-    }
-
-    [Serializable]
-    public sealed class CampaignDifficultyEnemyEntry
-    {
-        [SerializeField, Tooltip("曲线生成波次时可以使用的怪物类型。")]
-        private EnemyDefinition enemy;
-
-        [SerializeField, Range(0f, 1f), Tooltip("该怪物类型对“怪物类型”难度因子的贡献。0 为最低威胁，1 为最高威胁。")]
-        private float typeDifficulty;
-
-        [SerializeField, Range(0f, 1f), Tooltip("从基准日到生成结束日的进度达到该值后，这种怪物才会加入自动生成。")]
-        private float unlockProgress;
-
-        [SerializeField, Min(0.001f), Tooltip("同一难度下该怪物相对其他已解锁怪物的出现权重。精英与首领建议使用较小权重。")]
-        private float generationWeight = 1f;
-
-        public EnemyDefinition Enemy => enemy;
-        /// <summary>
-        /// These read-side clamps protect callers even when Normalize has not run on hand-edited
-        /// data.
-        /// </summary>
-        public float TypeDifficulty => Mathf.Clamp01(typeDifficulty);
-        public float UnlockProgress => Mathf.Clamp01(unlockProgress);
-        /// <summary>
-        /// The floor keeps each weight above zero, so a weighted pick over unlocked enemies never
-        /// sums to zero.
-        /// </summary>
-        public float GenerationWeight => Mathf.Max(0.001f, generationWeight);
-
-        public CampaignDifficultyEnemyEntry()
-        {
-        }
-
-        public CampaignDifficultyEnemyEntry(
-            EnemyDefinition definition,
-            float difficulty,
-            float unlock,
-            float weight)
-        {
-            enemy = definition;
-            typeDifficulty = Mathf.Clamp01(difficulty);
-            unlockProgress = Mathf.Clamp01(unlock);
-            generationWeight = Mathf.Max(0.001f, weight);
-        }
-
-        internal void Normalize()
-        {
-            typeDifficulty = Mathf.Clamp01(typeDifficulty);
-            unlockProgress = Mathf.Clamp01(unlockProgress);
-            generationWeight = Mathf.Max(0.001f, generationWeight);
-        }
-    }
-
-    [Serializable]
-    public sealed class CampaignDifficultyGenerationSettings
-    {
-        [SerializeField, Min(1), Tooltip("拟合基准参数时读取的第一天。")]
-        private int referenceStartDay;
-
-        [SerializeField, Min(1), Tooltip("拟合基准参数时读取的最后一天；自动生成会从该日的真实难度继续增长。")]
-        private int baselineDay;
-
-        [SerializeField, Min(1), Tooltip("点击生成按钮后被改写的第一天。参考日期不会被修改。")]
-        private int generationStartDay;
-
-        [SerializeField, Min(1), Tooltip("点击生成按钮后被改写的最后一天。")]
-        private int generationEndDay;
-
-        [SerializeField, Tooltip("横轴为绝对天数，纵轴为 0-1 的目标难度。编辑曲线后点击生成，才会改写波次资产。")]
-        private AnimationCurve difficultyCurve;
-
-        [SerializeField, Min(0f)]
-        private float countWeight;
-
-        [SerializeField, Min(0f)]
-        private float densityWeight;
-
-        [SerializeField, Min(0f)]
-        private float typeWeight;
+        [SerializeField, Tooltip("通关标准天数后，是否允许玩家继续进入无限模式。")]
+        private bool allowEndlessMode = true;
 
         [SerializeField, HideInInspector]
-        private float statMultiplierWeight;
+        private float endlessStatGrowthPerDay = 0.08f;
 
-        [SerializeField, Min(1)]
-        private int minimumEnemyCount;
+        [SerializeField, Min(0), Tooltip("超过总天数后，守夜金币奖励每天额外增加的数量。")]
+        private int endlessRewardGrowthPerDay = 1;
 
-        [SerializeField, Min(1)]
-        private int baselineEnemyCount;
+        [SerializeField, Tooltip("保持每 5 天精英、每 15 天首领的遭遇节奏，同时让怪物总数和刷新密度在无尽模式中逐日增长。")]
+        private CampaignEndlessDifficultySettings endlessDifficulty =
+            new CampaignEndlessDifficultySettings();
 
-        [SerializeField, Min(1)]
-        private int maximumEnemyCount;
+        [SerializeField, Tooltip("进入无尽模式后，按小周期持续生成还款事件；还款目标由小周期序号在曲线上取值。")]
+        private CampaignEndlessRepaymentSettings endlessRepayment =
+            new CampaignEndlessRepaymentSettings();
 
-        [SerializeField, Min(0.01f), Tooltip("低难度边界下整张地图每秒生成的怪物数量。")]
-        private float minimumSpawnDensity;
+        [SerializeField, Tooltip("进入该模式时清空玩家当前物品，并按顺序从快捷栏第一格开始放入这些物品。")]
+        private List<CampaignInitialItem> initialItems = new List<CampaignInitialItem>();
 
-        [SerializeField, Min(0.01f)]
-        private float baselineSpawnDensity;
+        [SerializeField, Tooltip("场景中名为 TreasureChest 的预放宝箱会使用这份奖励配置。每次开局从有效奖励组中随机一组。")]
+        private TreasureChestContentDefinition initialTreasureChestContent;
 
-        [SerializeField, Min(0.01f)]
-        private float maximumSpawnDensity;
+        [SerializeField, Range(0f, 24f), Tooltip("每天进入白天的游戏时刻。白天会从该时刻持续到“夜晚开始（入夜）”。")]
+        private float dayStartHour = 6f;
 
-        [SerializeField, HideInInspector]
-        private float minimumStatMultiplier;
+        [SerializeField, Range(0f, 24f), Tooltip("每天进入夜晚并开始夜袭阶段的游戏时刻。夜晚会持续到下一次天亮。")]
+        private float nightStartHour = 18f;
 
-        [SerializeField, HideInInspector]
-        private float baselineStatMultiplier;
+        [SerializeField, Tooltip("1 倍速下，从天亮到入夜所需的现实时间。只改变时间推进速度，不改变天亮和入夜的游戏时刻。")]
+        private float dayDurationSeconds = 60f;
 
-        [SerializeField, HideInInspector]
-        private float maximumStatMultiplier;
+        [SerializeField, Tooltip("1 倍速下，从入夜到下一次天亮所需的现实时间。夜袭会使用这段时长。")]
+        private float nightDurationSeconds = 60f;
 
-        [SerializeField, Tooltip("自动生成时按这里的顺序把怪物均匀分配到出生点。")]
-        private List<string> spawnPointIds;
+        [SerializeField, Tooltip("逐日配置遭遇等级、夜间波次，以及守夜完成后的奖励和贷款收款。")]
+        private List<CampaignDayDefinition> days = new List<CampaignDayDefinition>();
 
-        [SerializeField, Tooltip("控制怪物类型威胁度、解锁阶段和生成占比。")]
-        private List<CampaignDifficultyEnemyEntry> enemies;
+        [SerializeField, Tooltip("读取已有波次、显示归一化难度，并按目标曲线批量生成后续日期。只有点击编辑器中的生成按钮才会改写波次。")]
+        private CampaignDifficultyGenerationSettings difficultyGeneration =
+            new CampaignDifficultyGenerationSettings();
 
-        public int ReferenceStartDay => Mathf.Max(1, referenceStartDay);
+        [SerializeField, Tooltip("按每个还款周期的怪物掉落、理论植物收获、事件及其他收入分析并生成还款金额。与战役战斗难度曲线相互独立。")]
+        private CampaignRepaymentPressureSettings repaymentPressure =
+            new CampaignRepaymentPressureSettings();
+
+        [SerializeField]
+        [Tooltip("分别配置通关、家园被摧毁、贷款违约和其他失败时显示的标题与正文。")]
+        private List<RunSettlementCopy> settlementCopies = CreateDefaultSettlementCopies();
+
         /// <summary>
-        /// Each day getter builds on the previous one, giving reference start ≤ baseline &lt;
-        /// generation start ≤ generation end. With the defaults this is 1, 5, 11, 15.
+        /// Runtime cache that is not stored in the asset. It is cleared by Configure,
+        /// ConfigureEndlessDifficulty, ReplaceDays and OnDisable.
         /// </summary>
-        public int BaselineDay => Mathf.Max(ReferenceStartDay, baselineDay);
-        public int GenerationStartDay => Mathf.Max(BaselineDay + 1, generationStartDay);
-        public int GenerationEndDay => Mathf.Max(GenerationStartDay, generationEndDay);
-        public AnimationCurve DifficultyCurve => difficultyCurve ??= CreateDefaultCurve();
-        public float CountWeight => Mathf.Max(0f, countWeight);
-        public float DensityWeight => Mathf.Max(0f, densityWeight);
-        public float TypeWeight => Mathf.Max(0f, typeWeight);
-        /// <summary>
-        /// Stat multipliers and their weight always read as 1 and 0, whatever the serialized fields
-        /// hold.
-        /// </summary>
-        public float StatMultiplierWeight => 0f;
-        /// <summary>
-        /// The floor keeps a divisor above zero even if every weight is zero before Normalize runs.
-        /// </summary>
-        public float WeightSum => Mathf.Max(0.0001f, CountWeight + DensityWeight + TypeWeight);
-        public int MinimumEnemyCount => Mathf.Max(1, minimumEnemyCount);
-        /// <summary>
-        /// The upper bound comes from MaximumEnemyCount, which is already at least the minimum, so
-        /// the clamp bounds are ordered.
-        /// </summary>
-        public int BaselineEnemyCount => Mathf.Clamp(baselineEnemyCount, MinimumEnemyCount, MaximumEnemyCount);
-        public int MaximumEnemyCount => Mathf.Max(MinimumEnemyCount, maximumEnemyCount);
-        public float MinimumSpawnDensity => Mathf.Max(0.01f, minimumSpawnDensity);
-        public float BaselineSpawnDensity => Mathf.Clamp(
-            baselineSpawnDensity,
-            MinimumSpawnDensity,
-            MaximumSpawnDensity);
-        public float MaximumSpawnDensity => Mathf.Max(MinimumSpawnDensity, maximumSpawnDensity);
-        public float MinimumStatMultiplier => 1f;
-        public float BaselineStatMultiplier => 1f;
-        public float MaximumStatMultiplier => 1f;
-        public IReadOnlyList<string> SpawnPointIds => spawnPointIds;
-        public IReadOnlyList<CampaignDifficultyEnemyEntry> Enemies => enemies;
+        [NonSerialized]
+        private Dictionary<int, CampaignDayDefinition> endlessEncounterCache;
 
-        public float EvaluateTargetDifficulty(int day)
+        private string DayNightSchedulePreview => GetDayNightScheduleSummary();
+
+        /// <summary>
+        /// Falls back to the asset name when blank.
+        /// </summary>
+        public string CampaignId =>
+            string.IsNullOrWhiteSpace(campaignId) ? name : campaignId.Trim();
+
+        public string DisplayName =>
+            string.IsNullOrWhiteSpace(displayName) ? name : displayName.Trim();
+
+        public string NightWaveDisplayNameFormat =>
+            string.IsNullOrWhiteSpace(nightWaveDisplayNameFormat)
+                ? "第{day}天夜袭"
+                : nightWaveDisplayNameFormat.Trim();
+
+        public EventAnnouncementSettings NightWaveStartAnnouncement =>
+            nightWaveStartAnnouncement ??= new EventAnnouncementSettings("怪物要来了");
+
+        /// <summary>
+        /// Never below 1, even if the serialized value is.
+        /// </summary>
+        public int TotalDays => Mathf.Max(1, totalDays);
+        public bool AllowEndlessMode => allowEndlessMode;
+        public float EndlessStatGrowthPerDay => 0f;
+        public int EndlessRewardGrowthPerDay => Mathf.Max(0, endlessRewardGrowthPerDay);
+        public CampaignEndlessDifficultySettings EndlessDifficulty => endlessDifficulty ??= new CampaignEndlessDifficultySettings();
+        public CampaignEndlessRepaymentSettings EndlessRepayment => endlessRepayment ??= new CampaignEndlessRepaymentSettings();
+        public IReadOnlyList<CampaignInitialItem> InitialItems => initialItems ??= new List<CampaignInitialItem>();
+        public TreasureChestContentDefinition InitialTreasureChestContent => initialTreasureChestContent;
+        /// <summary>
+        /// Wraps into [0, 24). For example, 25 becomes 1 and -2 becomes 22.
+        /// </summary>
+        public float DayStartHour => Mathf.Repeat(dayStartHour, 24f);
+        public float NightStartHour => Mathf.Repeat(nightStartHour, 24f);
+        public float DayDurationSeconds => Mathf.Max(1f, dayDurationSeconds);
+        public float NightDurationSeconds => Mathf.Max(1f, nightDurationSeconds);
+        public IReadOnlyList<CampaignDayDefinition> Days => days;
+
+        public CampaignDifficultyGenerationSettings DifficultyGeneration =>
+            difficultyGeneration ??= new CampaignDifficultyGenerationSettings();
+
+        public CampaignRepaymentPressureSettings RepaymentPressure =>
+            repaymentPressure ??= new CampaignRepaymentPressureSettings();
+
+        public IReadOnlyList<RunSettlementCopy> SettlementCopies => settlementCopies;
+
+        public string GetNightWaveDisplayName(int absoluteDay)
         {
-            // The curve is sampled at day 1 or later, and keys outside 0–1 are clamped on the way
-            // out.
-            return Mathf.Clamp01(DifficultyCurve.Evaluate(Mathf.Max(1, day)));
+            int safeDay = Mathf.Max(1, absoluteDay);
+            // Days at or below 0 are shown as day 1. For example, the default format with day 7
+            // gives 第7天夜袭.
+            return NightWaveDisplayNameFormat.Replace("{day}", safeDay.ToString());
         }
 
-        public void ConfigureRange(
-            int referenceStart,
-            int baseline,
-            int generationStart,
-            int generationEnd)
+        public void ConfigureNightWavePresentation(
+            string displayNameFormat,
+            EventAnnouncementSettings startAnnouncement = null
+        )
         {
-            referenceStartDay = Mathf.Max(1, referenceStart);
-            baselineDay = Mathf.Max(referenceStartDay, baseline);
-            // Generation starts at least one day after the baseline, so the reference days used
-            // for fitting are never rewritten.
-            generationStartDay = Mathf.Max(baselineDay + 1, generationStart);
-            generationEndDay = Mathf.Max(generationStartDay, generationEnd);
+            nightWaveDisplayNameFormat = string.IsNullOrWhiteSpace(displayNameFormat)
+                ? "第{day}天夜袭"
+                : displayNameFormat.Trim();
+            // A null announcement restores the default text.
+            nightWaveStartAnnouncement = startAnnouncement ?? new EventAnnouncementSettings("怪物要来了");
         }
 
-        public void ConfigureBounds(
-            int minimumCount,
-            int baselineCount,
-            int maximumCount,
-            float minimumDensity,
-            float baselineDensity,
-            float maximumDensity,
-            float minimumMultiplier,
-            float baselineMultiplier,
-            float maximumMultiplier)
+        public CampaignDayDefinition GetDay(int absoluteDay)
         {
-            // Order matters here. The maximum is raised to the minimum before the baseline is
-            // clamped between them, so Clamp always gets ordered bounds.
-            minimumEnemyCount = Mathf.Max(1, minimumCount);
-            maximumEnemyCount = Mathf.Max(minimumEnemyCount, maximumCount);
-            baselineEnemyCount = Mathf.Clamp(
-                baselineCount,
-                minimumEnemyCount,
-                maximumEnemyCount);
-
-            // The same order applies to densities. The 0.01 floor keeps the spawn rate above zero.
-            minimumSpawnDensity = Mathf.Max(0.01f, minimumDensity);
-            maximumSpawnDensity = Mathf.Max(minimumSpawnDensity, maximumDensity);
-            baselineSpawnDensity = Mathf.Clamp(
-                baselineDensity,
-                minimumSpawnDensity,
-                maximumSpawnDensity);
-
-            minimumStatMultiplier = 1f;
-            baselineStatMultiplier = 1f;
-            maximumStatMultiplier = 1f;
-        }
-
-        public void SetDifficultyCurve(AnimationCurve curve)
-        {
-            difficultyCurve = curve ?? CreateDefaultCurve();
-        }
-
-        public void ReplaceSpawnPointIds(IEnumerable<string> ids)
-        {
-            spawnPointIds = new List<string>();
-            if (ids == null)
+            int safeDay = Mathf.Max(1, absoluteDay);
+            for (int i = 0; i < days.Count; i++)
             {
-                return;
+                CampaignDayDefinition day = days[i];
+                if (day != null && day.Day == safeDay)
+                    return day;
             }
 
-            // Duplicates are compared case-insensitively after trimming. The first spelling is
-            // kept, order is preserved, and null or blank ids are dropped.
-            var unique = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var raw in ids)
+            if (days.Count == 0)
+                return null;
+
+            CampaignDayDefinition lastBeforeTarget = null;
+            for (int i = 0; i < days.Count; i++)
             {
-                string trimmed = raw?.Trim() ?? string.Empty;
-                if (trimmed.Length > 0 && unique.Add(trimmed))
+                CampaignDayDefinition day = days[i];
+                if (day == null || day.Day > safeDay)
+                    continue;
+                if (lastBeforeTarget == null || day.Day > lastBeforeTarget.Day)
+                    lastBeforeTarget = day;
+            }
+
+            // When every configured day is after the target, the first entry is used. That entry
+            // is the earliest day once ReplaceDays or OnValidate has sorted the list.
+            return lastBeforeTarget ?? days[0];
+        }
+
+        public CampaignDayDefinition GetEncounterDay(int absoluteDay)
+        {
+            int safeDay = Mathf.Max(1, absoluteDay);
+            EncounterRank scheduledRank = GetScheduledEncounterRank(safeDay);
+            CampaignDayDefinition exactDay = null;
+            CampaignDayDefinition latestRankDay = null;
+
+            for (int i = 0; i < days.Count; i++)
+            {
+                CampaignDayDefinition day = days[i];
+                if (day == null)
+                    continue;
+                // The exact match is recorded before the rank filter, so it is available as a
+                // fallback even when its rank differs.
+                if (day.Day == safeDay)
+                    exactDay = day;
+                if (day.Day > safeDay || day.EncounterRank != scheduledRank)
+                    continue;
+                if (latestRankDay == null || day.Day > latestRankDay.Day)
+                    latestRankDay = day;
+            }
+
+            // An exact entry is used only when its rank matches the 5/15-day schedule.
+            if (exactDay != null && exactDay.EncounterRank == scheduledRank)
+                return exactDay;
+
+            // Fallback order is the latest day at or before this one with the scheduled rank, then
+            // the exact day, then GetDay. For example, endless day 45 is a Boss day, so its
+            // template is the latest Boss day up to 45.
+            CampaignDayDefinition scheduledDay = latestRankDay ?? exactDay ?? GetDay(safeDay);
+            // Generated encounters are used only past TotalDays, with endless mode and endless
+            // difficulty both on, and with a template wave present.
+            if (safeDay <= TotalDays || !AllowEndlessMode || !EndlessDifficulty.Enabled || scheduledDay?.Wave == null)
+                return scheduledDay;
+
+            return GetOrCreateEndlessEncounter(safeDay, scheduledRank, scheduledDay);
+        }
+
+        private CampaignDayDefinition GetOrCreateEndlessEncounter(
+            int absoluteDay,
+            EncounterRank rank,
+            CampaignDayDefinition template
+        )
+        {
+            // One generated encounter per absolute day, so repeated lookups return the same wave
+            // instance. Reward and loan payment are captured when the entry is first built.
+            endlessEncounterCache ??= new Dictionary<int, CampaignDayDefinition>();
+            if (endlessEncounterCache.TryGetValue(absoluteDay, out CampaignDayDefinition cached) && cached != null)
+                return cached;
+
+            NightWaveDefinition endlessWave = CreateEndlessWave(absoluteDay, rank, template.Wave);
+            var definition = new CampaignDayDefinition(
+                absoluteDay,
+                rank,
+                endlessWave,
+                GetNightReward(absoluteDay),
+                GetLoanPayment(absoluteDay, true)
+            );
+            endlessEncounterCache[absoluteDay] = definition;
+            return definition;
+        }
+
+        private NightWaveDefinition CreateEndlessWave(
+            int absoluteDay,
+            EncounterRank encounterRank,
+            NightWaveDefinition template
+        )
+        {
+            // Day counter relative to the end of the standard run. With TotalDays 30, day 31 maps
+            // to 1. The value is clamped to at least 1.
+            int endlessDay = Mathf.Max(1, absoluteDay - TotalDays);
+            // Baseline is the largest spawn total among standard-run days. When none exists, it
+            // falls back to the generation settings' maximum, but at least 1.
+            int baselineEnemyCount = ResolveEndlessBaselineEnemyCount();
+            int targetEnemyCount = EndlessDifficulty.GetTargetEnemyCount(baselineEnemyCount, endlessDay);
+            float spawnDensityMultiplier = EndlessDifficulty.GetSpawnDensityMultiplier(endlessDay);
+            // Higher density shortens spawn intervals and start delays. For example, density 1.25
+            // scales timings by 0.8. The 0.0001 floor avoids dividing by zero.
+            float timingMultiplier = 1f / Mathf.Max(0.0001f, spawnDensityMultiplier);
+            int targetEliteCount = EndlessDifficulty.GetTargetEliteEnemyCount(endlessDay, encounterRank);
+            int targetBossCount = encounterRank == EncounterRank.Boss
+                ? EndlessDifficulty.GetTargetBossEnemyCount(endlessDay)
+                : 0;
+            NightWaveDefinition elitePoolWave = ResolveLatestFiniteWave(EncounterRank.Elite);
+            NightWaveDefinition normalFallbackWave = ResolveLatestFiniteWave(EncounterRank.Normal);
+            List<EnemySpawnGroup> groups = BuildScaledEndlessGroups(
+                template.Groups,
+                elitePoolWave != null ? elitePoolWave.Groups : null,
+                normalFallbackWave != null ? normalFallbackWave.Groups : null,
+                targetEnemyCount,
+                targetEliteCount,
+                targetBossCount,
+                timingMultiplier
+            );
+
+            var wave = ScriptableObject.CreateInstance<NightWaveDefinition>();
+            // Runtime-only instance that is never saved. ClearEndlessEncounterCache must destroy
+            // it explicitly, because Unity does not unload HideAndDontSave objects on its own.
+            wave.hideFlags = HideFlags.HideAndDontSave;
+            wave.name = $"Runtime Endless Wave Day {absoluteDay}";
+            // Id is zero-padded to three digits, e.g. day 45 becomes endless_day_045.
+            wave.InitializeNew($"endless_day_{absoluteDay:000}");
+            wave.Configure(
+                template.UseGlobalMaximumAlive,
+                Mathf.CeilToInt(template.MaximumAlive * spawnDensityMultiplier),
+                1f
+            );
+            wave.ReplaceGroups(groups);
+            return wave;
+        }
+
+        private NightWaveDefinition ResolveLatestFiniteWave(EncounterRank rank)
+        {
+            CampaignDayDefinition latest = null;
+            for (int i = 0; i < days.Count; i++)
+            {
+                CampaignDayDefinition day = days[i];
+                // Days beyond TotalDays are excluded, so only standard-run waves feed the endless
+                // pools.
+                if (day?.Wave == null || day.Day > TotalDays || day.EncounterRank != rank)
+                    continue;
+                if (latest == null || day.Day > latest.Day)
+                    latest = day;
+            }
+
+            return latest?.Wave;
+        }
+
+        private int ResolveEndlessBaselineEnemyCount()
+        {
+            int highest = 0;
+            for (int i = 0; i < days.Count; i++)
+            {
+                CampaignDayDefinition day = days[i];
+                if (day?.Wave == null || day.Day > TotalDays)
+                    continue;
+                highest = Mathf.Max(highest, day.Wave.TotalSpawnCount);
+            }
+
+            return highest > 0
+                ? highest
+                : Mathf.Max(1, DifficultyGeneration.MaximumEnemyCount);
+        }
+
+        private static List<EnemySpawnGroup> BuildScaledEndlessGroups(
+            IReadOnlyList<EnemySpawnGroup> sourceGroups,
+            IReadOnlyList<EnemySpawnGroup> eliteSourceGroups,
+            IReadOnlyList<EnemySpawnGroup> normalFallbackGroups,
+            int targetCount,
+            int targetEliteCount,
+            int targetBossCount,
+            float timingMultiplier
+        )
+        {
+            var rankedNormalGroups = new List<EnemySpawnGroup>();
+            var eliteGroups = new List<EnemySpawnGroup>();
+            var rankedBossGroups = new List<EnemySpawnGroup>();
+
+            if (sourceGroups != null)
+            {
+                for (int i = 0; i < sourceGroups.Count; i++)
                 {
-                    spawnPointIds.Add(trimmed);
+                    EnemySpawnGroup group = sourceGroups[i];
+                    if (group?.Enemy == null)
+                        continue;
+
+                    switch (group.Enemy.Rank)
+                    {
+                        case EnemyRank.Elite:
+                            eliteGroups.Add(group);
+                            break;
+                        case EnemyRank.Boss:
+                            rankedBossGroups.Add(group);
+                            break;
+                        default:
+                            rankedNormalGroups.Add(group);
+                            break;
+                    }
                 }
             }
-        }
 
-        public void ReplaceEnemies(IEnumerable<CampaignDifficultyEnemyEntry> entries)
-        {
-            // The list is a new container, but the entries are the caller's objects, so the
-            // Normalize calls below change them in place. Null entries stay in the list.
-            enemies = entries == null
-                ? new List<CampaignDifficultyEnemyEntry>()
-                : new List<CampaignDifficultyEnemyEntry>(entries);
-
-            for (int index = 0; index < enemies.Count; index++)
+            // A template with no normal-rank groups borrows them from the latest finite Normal
+            // wave. Only Normal-rank enemies are taken from it.
+            if (rankedNormalGroups.Count == 0 && normalFallbackGroups != null)
             {
-                // Null entries are skipped here but stay in the list.
-                enemies[index]?.Normalize();
-            }
-        }
-
-        internal void Normalize(int totalDays)
-        {
-            referenceStartDay = Mathf.Max(1, referenceStartDay);
-            baselineDay = Mathf.Max(referenceStartDay, baselineDay);
-            generationStartDay = Mathf.Max(baselineDay + 1, generationStartDay);
-            // The end day is capped at the campaign length but never drops below the start day.
-            // With start 11, end 20 and 15 total days, the end becomes 15. With only 8 total days,
-            // start and end both become 11.
-            generationEndDay = Mathf.Clamp(
-                Mathf.Max(generationStartDay, generationEndDay),
-                generationStartDay,
-                Mathf.Max(generationStartDay, totalDays));
-
-            if (difficultyCurve == null || difficultyCurve.length == 0)
-            {
-                difficultyCurve = CreateDefaultCurve();
-            }
-
-            countWeight = Mathf.Max(0f, countWeight);
-            densityWeight = Mathf.Max(0f, densityWeight);
-            typeWeight = Mathf.Max(0f, typeWeight);
-            // The stat weight is always zeroed, so only count, density and type take part in the
-            // weighted mix.
-            statMultiplierWeight = 0f;
-            // If all three weights are zero, count alone drives difficulty. This keeps WeightSum
-            // meaningful.
-            if (countWeight + densityWeight + typeWeight <= 0f)
-            {
-                countWeight = 1f;
-            }
-
-            // This reruns the bound clamps on the stored values, so a hand-edited asset gets min ≤
-            // baseline ≤ max again. It also resets the stat multipliers to 1.
-            ConfigureBounds(
-                minimumEnemyCount,
-                baselineEnemyCount,
-                maximumEnemyCount,
-                minimumSpawnDensity,
-                baselineSpawnDensity,
-                maximumSpawnDensity,
-                minimumStatMultiplier,
-                baselineStatMultiplier,
-                maximumStatMultiplier);
-
-            if (spawnPointIds == null)
-            {
-                spawnPointIds = new List<string>();
-            }
-            // This passes the current list to a method that first assigns a fresh list and then
-            // reads the argument. That works only because the old list object is still the one
-            // being enumerated. Clearing the list in place there would drop every id.
-            ReplaceSpawnPointIds(spawnPointIds);
-
-            if (enemies == null)
-            {
-                enemies = new List<CampaignDifficultyEnemyEntry>();
-            }
-            for (int index = 0; index < enemies.Count; index++)
-            {
-                enemies[index]?.Normalize();
-            }
-        }
-
-        private static AnimationCurve CreateDefaultCurve()
-        {
-            return new AnimationCurve(
-                new Keyframe(1f, 0.08f),
-                new Keyframe(5f, 0.42f),
-                new Keyframe(10f, 0.72f),
-                new Keyframe(15f, 1f));
-        }
-
-        /// <summary>
-        /// The stat multiplier and weight defaults set here read back as 1 and 0 through the
-        /// properties.
-        /// </summary>
-        public CampaignDifficultyGenerationSettings()
-        {
-            referenceStartDay = 1;
-            baselineDay = 5;
-            generationStartDay = 11;
-            generationEndDay = 15;
-            difficultyCurve = CreateDefaultCurve();
-            countWeight = 0.30f;
-            densityWeight = 0.25f;
-            typeWeight = 0.20f;
-            statMultiplierWeight = 0.25f;
-            minimumEnemyCount = 15;
-            baselineEnemyCount = 35;
-            maximumEnemyCount = 75;
-            minimumSpawnDensity = 1f;
-            baselineSpawnDensity = 5f;
-            maximumSpawnDensity = 8.7f;
-            minimumStatMultiplier = 1f;
-            baselineStatMultiplier = 1.22f;
-            maximumStatMultiplier = 1.77f;
-            spawnPointIds = new List<string> { "east", "north", "south" };
-            enemies = new List<CampaignDifficultyEnemyEntry>();
-        }
-    }
-
-    [Serializable]
-    public sealed class CampaignRepaymentPeriodIncome
-    {
-        [SerializeField, Min(1)]
-        private int dueDay = 3;
-
-        [SerializeField, Min(0f), Tooltip("从上一个还款日之后到本还款日（含）之间，任务、宝箱、商人等事件预计带来的金币。事件不是确定收益，因此由策划按周期填写。")]
-        private float expectedEventCoins;
-
-        [SerializeField, Min(0f), Tooltip("不属于怪物、植物和事件的周期收入，例如教程、固定补偿或特殊玩法奖励。")]
-        private float expectedOtherCoins;
-
-        public int DueDay => Mathf.Max(1, dueDay);
-        public float ExpectedEventCoins => Mathf.Max(0f, expectedEventCoins);
-        public float ExpectedOtherCoins => Mathf.Max(0f, expectedOtherCoins);
-
-        public CampaignRepaymentPeriodIncome()
-        {
-        }
-
-        public CampaignRepaymentPeriodIncome(int day, float eventCoins = 0f, float otherCoins = 0f)
-        {
-            dueDay = Mathf.Max(1, day);
-            expectedEventCoins = Mathf.Max(0f, eventCoins);
-            expectedOtherCoins = Mathf.Max(0f, otherCoins);
-        }
-
-        internal void Normalize(int totalDays)
-        {
-            // Due days are pulled into 1..totalDays, so several entries can end up on the same
-            // day.
-            dueDay = Mathf.Clamp(dueDay, 1, Mathf.Max(1, totalDays));
-            expectedEventCoins = Mathf.Max(0f, expectedEventCoins);
-            expectedOtherCoins = Mathf.Max(0f, expectedOtherCoins);
-        }
-    }
-
-    /// <summary>
-    /// 记录战役试用版还款压力资产。绝对天数曲线描述整体可消耗收入应该逐步提高多少，
-    /// 每个还款日的预期事件/其他收入决定分摊强度，植物收益按理论空窗估算。
-    /// </summary>
-    [Serializable]
-    public sealed class CampaignRepaymentPressureSettings
-    {
-        [SerializeField, Tooltip("横轴为绝对天数，纵轴 0-1 表示除怪物掉落硬下限外，还要吸收多少比例的植物、事件和其他收入。只有点击编辑器中的生成按钮才会改写每日还款金额。")]
-        private AnimationCurve pressureCurve = CreateDefaultCurve();
-
-        [SerializeField, Min(0), Tooltip("用于理论收获估算的田地格数量；当前默认家园为 3×3，共 9 格。")]
-        private int plantPlotCount = 9;
-
-        [SerializeField, Range(0f, 1f), Tooltip("考虑浇水、换种、操作空窗和种子供应后的有效利用率。1 表示所有田地始终连续种植。")]
-        private float plantPlotUtilization = 0.7f;
-
-        [SerializeField, Range(0f, 1f), Tooltip("理论收获时植物剩余生命比例；会直接影响实际收获价值。")]
-        private float harvestVitalityRatio = 1f;
-
-        [SerializeField, Min(0f), Tooltip("为 0 时自动读取全部原生植物，按生长速度与满生命收获价值计算平均值；大于 0 时使用这里的手动值。")]
-        private float plantIncomePerPlotPerDayOverride;
-
-        [SerializeField, Min(1), Tooltip("生成的还款金额至少比本还款周期内所有怪物的最大可能金币掉落多这些金币。")]
-        private int minimumMonsterSurplusCoins = 1;
-
-        [SerializeField, Min(1), Tooltip("建议还款额向上取整到该步长，便于得到整洁的 5、10 等金额。")]
-        private int roundingStep = 5;
-
-        [SerializeField, Tooltip("按还款周期填写事件和其他预期金币。怪物掉落、守夜固定奖励和理论植物收获由工具自动读取。")]
-        private List<CampaignRepaymentPeriodIncome> periodIncomes = CreateDefaultPeriodIncomes();
-
-        /// <summary>
-        /// Only a null curve is replaced here; Normalize also replaces a curve with no keys.
-        /// </summary>
-        public AnimationCurve PressureCurve => pressureCurve ??= CreateDefaultCurve();
-        public int PlantPlotCount => Mathf.Max(0, plantPlotCount);
-        public float PlantPlotUtilization => Mathf.Clamp01(plantPlotUtilization);
-        public float HarvestVitalityRatio => Mathf.Clamp01(harvestVitalityRatio);
-        public float PlantIncomePerPlotPerDayOverride => Mathf.Max(0f, plantIncomePerPlotPerDayOverride);
-        public int MinimumMonsterSurplusCoins => Mathf.Max(1, minimumMonsterSurplusCoins);
-        public int RoundingStep => Mathf.Max(1, roundingStep);
-        /// <summary>
-        /// A null list is lazily replaced with the defaults on read; an empty one is returned as
-        /// is.
-        /// </summary>
-        public IReadOnlyList<CampaignRepaymentPeriodIncome> PeriodIncomes => periodIncomes ??= CreateDefaultPeriodIncomes();
-
-        public float EvaluatePressure(int day)
-        {
-            // Days below 1 are sampled as day 1, and the result is kept within 0–1.
-            return Mathf.Clamp01(PressureCurve.Evaluate(Mathf.Max(1, day)));
-        }
-
-        /// <summary>
-        /// Returns the first entry in list order whose due day matches, or null when none matches.
-        /// </summary>
-        public CampaignRepaymentPeriodIncome GetPeriodIncome(int dueDay)
-        {
-            IReadOnlyList<CampaignRepaymentPeriodIncome> incomes = PeriodIncomes;
-            for (int index = 0; index < incomes.Count; index++)
-            {
-                CampaignRepaymentPeriodIncome income = incomes[index];
-                if (income != null && income.DueDay == dueDay)
+                for (int i = 0; i < normalFallbackGroups.Count; i++)
                 {
-                    return income;
+                    EnemySpawnGroup group = normalFallbackGroups[i];
+                    if (group?.Enemy != null && group.Enemy.Rank == EnemyRank.Normal)
+                        rankedNormalGroups.Add(group);
                 }
             }
-            return null;
-        }
 
-        public void SetPressureCurve(AnimationCurve curve)
-        {
-            pressureCurve = curve ?? CreateDefaultCurve();
-        }
-
-        public void ConfigurePlantIncome(
-            int plotCount,
-            float utilization,
-            float vitalityRatio,
-            float perPlotPerDayOverride = 0f)
-        {
-            plantPlotCount = Mathf.Max(0, plotCount);
-            plantPlotUtilization = Mathf.Clamp01(utilization);
-            harvestVitalityRatio = Mathf.Clamp01(vitalityRatio);
-            plantIncomePerPlotPerDayOverride = Mathf.Max(0f, perPlotPerDayOverride);
-        }
-
-        public void ConfigureGeneration(int surplusCoins, int step)
-        {
-            minimumMonsterSurplusCoins = Mathf.Max(1, surplusCoins);
-            roundingStep = Mathf.Max(1, step);
-        }
-
-        public void ReplacePeriodIncomes(IEnumerable<CampaignRepaymentPeriodIncome> entries)
-        {
-            periodIncomes = entries == null
-                ? new List<CampaignRepaymentPeriodIncome>()
-                : new List<CampaignRepaymentPeriodIncome>(entries);
-        }
-
-        public void Normalize(int totalDays)
-        {
-            if (pressureCurve == null || pressureCurve.length == 0)
+            // Elite groups are borrowed from the latest finite Elite wave only when the template
+            // has none.
+            if (eliteGroups.Count == 0 && eliteSourceGroups != null)
             {
-                pressureCurve = CreateDefaultCurve();
-            }
-
-            plantPlotCount = Mathf.Max(0, plantPlotCount);
-            plantPlotUtilization = Mathf.Clamp01(plantPlotUtilization);
-            harvestVitalityRatio = Mathf.Clamp01(harvestVitalityRatio);
-            plantIncomePerPlotPerDayOverride = Mathf.Max(0f, plantIncomePerPlotPerDayOverride);
-            minimumMonsterSurplusCoins = Mathf.Max(1, minimumMonsterSurplusCoins);
-            roundingStep = Mathf.Max(1, roundingStep);
-
-            // An empty list does not survive Normalize; the five default due days come back.
-            // ReplacePeriodIncomes alone can leave it empty.
-            if (periodIncomes == null || periodIncomes.Count == 0)
-            {
-                periodIncomes = CreateDefaultPeriodIncomes();
-            }
-            for (int index = 0; index < periodIncomes.Count; index++)
-            {
-                periodIncomes[index]?.Normalize(totalDays);
-            }
-            // This sorts ascending by due day, with null entries moved to the end.
-            periodIncomes.Sort((left, right) =>
-            {
-                if (left == null)
+                for (int i = 0; i < eliteSourceGroups.Count; i++)
                 {
-                    return 1;
+                    EnemySpawnGroup group = eliteSourceGroups[i];
+                    if (group?.Enemy != null && group.Enemy.Rank == EnemyRank.Elite)
+                        eliteGroups.Add(group);
                 }
-                if (right == null)
+            }
+
+            // With no elite kinds anywhere, the template is scaled as one pool, so the elite and
+            // boss targets are ignored.
+            if (eliteGroups.Count == 0)
+                return ScaleEndlessGroupCollection(sourceGroups, targetCount, timingMultiplier);
+
+            // Stratified budget. Bosses and elites each get at least 1 when their pools exist, and
+            // one slot is kept for a normal enemy when normal groups exist. For example, a target
+            // of 10 with boss target 2 and elite target 3 gives 2 bosses, 3 elites and 5 normals.
+            // A template holding boss groups still gets 1 boss even when targetBossCount is 0.
+            int safeTargetCount = Mathf.Max(1, targetCount);
+            int bossCount = rankedBossGroups.Count > 0
+                ? Mathf.Clamp(targetBossCount, 1, Mathf.Max(1, safeTargetCount - 1))
+                : 0;
+            int minimumNormalCount = rankedNormalGroups.Count > 0 ? 1 : 0;
+            int maximumEliteCount = Mathf.Max(1, safeTargetCount - bossCount - minimumNormalCount);
+            int eliteCount = Mathf.Clamp(targetEliteCount, 1, maximumEliteCount);
+            int normalCount = Mathf.Max(0, safeTargetCount - eliteCount - bossCount);
+
+            var stratifiedGroups = new List<EnemySpawnGroup>(
+                rankedNormalGroups.Count + eliteGroups.Count + rankedBossGroups.Count
+            );
+            stratifiedGroups.AddRange(ScaleEndlessGroupCollection(rankedNormalGroups, normalCount, timingMultiplier));
+            stratifiedGroups.AddRange(ScaleEndlessGroupCollection(rankedBossGroups, bossCount, timingMultiplier));
+            stratifiedGroups.AddRange(ScaleEndlessGroupCollection(eliteGroups, eliteCount, timingMultiplier));
+            return stratifiedGroups;
+        }
+
+        private static List<EnemySpawnGroup> ScaleEndlessGroupCollection(
+            IReadOnlyList<EnemySpawnGroup> sourceGroups,
+            int targetCount,
+            float timingMultiplier
+        )
+        {
+            var usableGroups = new List<EnemySpawnGroup>();
+            int originalTotal = 0;
+            if (sourceGroups != null)
+            {
+                for (int i = 0; i < sourceGroups.Count; i++)
                 {
-                    return -1;
+                    EnemySpawnGroup group = sourceGroups[i];
+                    if (group?.Enemy == null)
+                        continue;
+                    usableGroups.Add(group);
+                    originalTotal += group.Count;
                 }
-                return left.DueDay.CompareTo(right.DueDay);
+            }
+
+            var scaled = new List<EnemySpawnGroup>(usableGroups.Count);
+            if (usableGroups.Count == 0 || originalTotal <= 0 || targetCount <= 0)
+                return scaled;
+
+            if (targetCount < usableGroups.Count)
+            {
+                // Preserve compositional variety when the requested count is below the number of kinds.
+                for (int i = 0; i < targetCount; i++)
+                {
+                    // Picks kinds evenly spaced across the list, one enemy each. For example, 5
+                    // kinds with a target of 2 use indices 0 and 2. The Min keeps the index inside
+                    // the list.
+                    int groupIndex = Mathf.Min(
+                        usableGroups.Count - 1,
+                        Mathf.FloorToInt((float)(i * usableGroups.Count) / targetCount)
+                    );
+                    EnemySpawnGroup source = usableGroups[groupIndex];
+                    scaled.Add(new EnemySpawnGroup(
+                        source.Enemy,
+                        1,
+                        source.SpawnInterval * timingMultiplier,
+                        source.StartDelay * timingMultiplier,
+                        source.SpawnPointId
+                    ));
+                }
+
+                return scaled;
+            }
+
+            targetCount = Mathf.Max(usableGroups.Count, targetCount);
+            int[] counts = new int[usableGroups.Count];
+            float[] remainders = new float[usableGroups.Count];
+            int allocated = 0;
+            // Largest-remainder split. Each kind gets the floor of its proportional share, but
+            // never less than 1. For example, source counts 5 and 1 with a target of 10 give
+            // shares 8.33 and 1.67, so counts start at 8 and 1.
+            for (int i = 0; i < usableGroups.Count; i++)
+            {
+                float weightedCount = targetCount * (usableGroups[i].Count / (float)originalTotal);
+                counts[i] = Mathf.Max(1, Mathf.FloorToInt(weightedCount));
+                remainders[i] = weightedCount - Mathf.Floor(weightedCount);
+                allocated += counts[i];
+            }
+
+            // Hand out leftover units by largest fractional part. Setting the remainder to -1
+            // means each kind gets at most one extra. In the example the second kind's 0.67 wins,
+            // giving 8 and 2.
+            while (allocated < targetCount)
+            {
+                int remainderIndex = 0;
+                for (int i = 1; i < remainders.Length; i++)
+                    if (remainders[i] > remainders[remainderIndex])
+                        remainderIndex = i;
+
+                counts[remainderIndex]++;
+                remainders[remainderIndex] = -1f;
+                allocated++;
+            }
+
+            // The minimum of 1 can overshoot the target. For example, counts 98, 1 and 1 with a
+            // target of 3 start at 2, 1 and 1. The trim takes from kinds above 1 with the smallest
+            // remainder, which ends at 1, 1 and 1.
+            while (allocated > targetCount)
+            {
+                int removableIndex = -1;
+                for (int i = 0; i < counts.Length; i++)
+                {
+                    if (counts[i] <= 1)
+                        continue;
+                    if (removableIndex < 0 || remainders[i] < remainders[removableIndex])
+                        removableIndex = i;
+                }
+
+                if (removableIndex < 0)
+                    break;
+                counts[removableIndex]--;
+                allocated--;
+            }
+
+            for (int i = 0; i < usableGroups.Count; i++)
+            {
+                EnemySpawnGroup source = usableGroups[i];
+                scaled.Add(new EnemySpawnGroup(
+                    source.Enemy,
+                    counts[i],
+                    source.SpawnInterval * timingMultiplier,
+                    source.StartDelay * timingMultiplier,
+                    source.SpawnPointId
+                ));
+            }
+
+            return scaled;
+        }
+
+        public static EncounterRank GetScheduledEncounterRank(int absoluteDay)
+        {
+            int safeDay = Mathf.Max(1, absoluteDay);
+            // The check for 15 must come first, because every multiple of 15 is also a multiple of
+            // 5. For example, day 30 is Boss and day 25 is Elite. Days at or below 0 count as day
+            // 1, which is Normal.
+            if (safeDay % 15 == 0)
+                return EncounterRank.Boss;
+            if (safeDay % 5 == 0)
+                return EncounterRank.Elite;
+            return EncounterRank.Normal;
+        }
+
+        /// <summary>
+        /// Elites are allowed on every fifth day, which includes Boss days. Bosses are allowed only
+        /// on multiples of 15.
+        /// </summary>
+        public static bool IsEnemyRankAllowedOnDay(EnemyRank enemyRank, int absoluteDay)
+        {
+            int safeDay = Mathf.Max(1, absoluteDay);
+            return enemyRank switch
+            {
+                EnemyRank.Elite => safeDay % 5 == 0,
+                EnemyRank.Boss => safeDay % 15 == 0,
+                _ => true,
+            };
+        }
+
+        public float GetStatMultiplier(int absoluteDay) => 1f;
+
+        public float GetEnemyHealthMultiplier(int absoluteDay)
+        {
+            // Multiplier is 1 during the standard run or when endless difficulty is off. Past
+            // that, it is looked up by days beyond TotalDays.
+            if (absoluteDay <= TotalDays || !AllowEndlessMode || !EndlessDifficulty.Enabled)
+                return 1f;
+            return EndlessDifficulty.GetEnemyHealthMultiplier(absoluteDay - TotalDays);
+        }
+
+        public float GetEnemyLootMultiplier(int absoluteDay)
+        {
+            if (absoluteDay <= TotalDays || !AllowEndlessMode || !EndlessDifficulty.Enabled)
+                return 1f;
+            return EndlessDifficulty.GetEnemyLootMultiplier(absoluteDay - TotalDays);
+        }
+
+        public int GetNightReward(int absoluteDay)
+        {
+            CampaignDayDefinition day = GetDay(absoluteDay);
+            int value = day != null ? day.NightRewardCoins : 0;
+            if (absoluteDay <= TotalDays)
+                return value;
+            // The base reward comes from the latest configured day at or before this one. For
+            // example, base 20 on day 35 with TotalDays 30 and growth 1 gives 25.
+            return value + (absoluteDay - TotalDays) * EndlessRewardGrowthPerDay;
+        }
+
+        /// <summary>
+        /// Only an exact day entry counts, with no fallback to earlier days. An exact entry beyond
+        /// TotalDays also overrides the endless cycle.
+        /// </summary>
+        public int GetLoanPayment(int completedNightDay, bool includeEndless)
+        {
+            int safeDay = Mathf.Max(1, completedNightDay);
+            for (int i = 0; i < days.Count; i++)
+            {
+                CampaignDayDefinition day = days[i];
+                if (day != null && day.Day == safeDay)
+                    return day.LoanPayment;
+            }
+
+            // Without includeEndless, days with no entry owe nothing.
+            if (!includeEndless)
+                return 0;
+
+            return EndlessRepayment.TryGetPayment(TotalDays, safeDay, out _, out int amount)
+                ? amount
+                : 0;
+        }
+
+        public bool TryGetEndlessLoanPayment(int completedNightDay, out int cycleIndex, out int amount)
+        {
+            return EndlessRepayment.TryGetPayment(
+                TotalDays,
+                Mathf.Max(1, completedNightDay),
+                out cycleIndex,
+                out amount
+            );
+        }
+
+        public RunSettlementCopy GetSettlementCopy(RunSettlementType type)
+        {
+            if (settlementCopies != null)
+            {
+                for (int i = 0; i < settlementCopies.Count; i++)
+                {
+                    RunSettlementCopy copy = settlementCopies[i];
+                    if (copy != null && copy.Type == type)
+                        return copy;
+                }
+            }
+
+            return CreateDefaultSettlementCopy(type);
+        }
+
+        /// <summary>
+        /// Reports only the first problem found. On success, error is an empty string.
+        /// </summary>
+        public bool Validate(out string error)
+        {
+            if (initialItems != null)
+            {
+                for (int i = 0; i < initialItems.Count; i++)
+                {
+                    CampaignInitialItem entry = initialItems[i];
+                    if (entry == null || entry.Item == null)
+                    {
+                        error = $"Campaign initial item entry {i} has no item.";
+                        return false;
+                    }
+                }
+            }
+
+            var seenDays = new HashSet<int>();
+            for (int i = 0; i < days.Count; i++)
+            {
+                CampaignDayDefinition day = days[i];
+                if (day == null)
+                {
+                    error = $"Campaign day entry {i} is empty.";
+                    return false;
+                }
+                // Duplicate days are rejected, because GetDay and GetLoanPayment would silently
+                // use the first match.
+                if (!seenDays.Add(day.Day))
+                {
+                    error = $"Duplicate campaign day: {day.Day}.";
+                    return false;
+                }
+                if (day.Wave == null)
+                {
+                    error = $"Day {day.Day} has no night wave.";
+                    return false;
+                }
+            }
+
+            error = string.Empty;
+            return true;
+        }
+
+        /// <summary>
+        /// Clears the cache because TotalDays and reward growth are baked into generated
+        /// encounters.
+        /// </summary>
+        public void Configure(int runDays, bool endlessAllowed, float endlessGrowth, int endlessRewardGrowth)
+        {
+            if (string.IsNullOrWhiteSpace(displayName))
+                displayName = name;
+            totalDays = Mathf.Max(1, runDays);
+            allowEndlessMode = endlessAllowed;
+            endlessStatGrowthPerDay = 0f;
+            endlessRewardGrowthPerDay = Mathf.Max(0, endlessRewardGrowth);
+            ClearEndlessEncounterCache();
+        }
+
+        public void ConfigureEndlessDifficulty(
+            bool enabled,
+            float enemyCountGrowthPerDay,
+            float spawnDensityGrowthPerDay,
+            int maximumEnemyCount = 0
+        )
+        {
+            EndlessDifficulty.Configure(
+                enabled,
+                enemyCountGrowthPerDay,
+                spawnDensityGrowthPerDay,
+                maximumEnemyCount
+            );
+            ClearEndlessEncounterCache();
+        }
+
+        public void ConfigureDayNightDurations(float daySeconds, float nightSeconds)
+        {
+            dayDurationSeconds = Mathf.Max(1f, daySeconds);
+            nightDurationSeconds = Mathf.Max(1f, nightSeconds);
+        }
+
+        public void ConfigureEndlessRepayment(
+            bool enabled,
+            int cycleDays,
+            AnimationCurve targetByCycle,
+            int postCurveGrowthPerCycle = 160
+        )
+        {
+            EndlessRepayment.Configure(enabled, cycleDays, targetByCycle, postCurveGrowthPerCycle);
+        }
+
+        public void ConfigureDayNightSchedule(float dawnHour, float duskHour)
+        {
+            dayStartHour = Mathf.Repeat(dawnHour, 24f);
+            nightStartHour = Mathf.Repeat(duskHour, 24f);
+        }
+
+        public void ReplaceDays(IEnumerable<CampaignDayDefinition> definitions)
+        {
+            ClearEndlessEncounterCache();
+            if (definitions != null) definitions = new List<CampaignDayDefinition>(definitions);
+            days.Clear();
+            if (definitions != null)
+                days.AddRange(definitions);
+            // Null entries sort to the end, and the rest sort in ascending Day order. GetDay's
+            // days[0] fallback relies on this order.
+            days.Sort((left, right) =>
+            {
+                if (left == null) return 1;
+                if (right == null) return -1;
+                return left.Day.CompareTo(right.Day);
             });
         }
 
-        private static AnimationCurve CreateDefaultCurve()
+        public void ReplaceInitialItems(IEnumerable<CampaignInitialItem> items)
         {
-            return new AnimationCurve(
-                new Keyframe(3f, 0.20f),
-                new Keyframe(6f, 0.32f),
-                new Keyframe(9f, 0.48f),
-                new Keyframe(12f, 0.62f),
-                new Keyframe(15f, 0.78f));
+            // Copies the sequence so later changes to the caller's collection do not reach the
+            // asset.
+            initialItems = items != null
+                ? new List<CampaignInitialItem>(items)
+                : new List<CampaignInitialItem>();
+            for (int i = 0; i < initialItems.Count; i++)
+                initialItems[i]?.Normalize();
         }
 
-        private static List<CampaignRepaymentPeriodIncome> CreateDefaultPeriodIncomes()
+        public void ConfigureInitialTreasureChestContent(TreasureChestContentDefinition content)
         {
-            return new List<CampaignRepaymentPeriodIncome>
+            initialTreasureChestContent = content;
+        }
+
+        public void ReplaceSettlementCopies(IEnumerable<RunSettlementCopy> copies)
+        {
+            settlementCopies = copies != null
+                ? new List<RunSettlementCopy>(copies)
+                : new List<RunSettlementCopy>();
+        }
+
+        private void OnValidate()
+        {
+            // Editor validation that normalizes every field in place, re-sorts the days and
+            // recreates missing nested settings.
+            campaignId = campaignId?.Trim() ?? string.Empty;
+            displayName = displayName?.Trim() ?? string.Empty;
+            nightWaveDisplayNameFormat = string.IsNullOrWhiteSpace(nightWaveDisplayNameFormat)
+                ? "第{day}天夜袭"
+                : nightWaveDisplayNameFormat.Trim();
+            nightWaveStartAnnouncement ??= new EventAnnouncementSettings("怪物要来了");
+            totalDays = Mathf.Max(1, totalDays);
+            endlessStatGrowthPerDay = 0f;
+            endlessRewardGrowthPerDay = Mathf.Max(0, endlessRewardGrowthPerDay);
+            endlessDifficulty ??= new CampaignEndlessDifficultySettings();
+            endlessDifficulty.Normalize();
+            endlessRepayment ??= new CampaignEndlessRepaymentSettings();
+            endlessRepayment.Normalize();
+            initialItems ??= new List<CampaignInitialItem>();
+            for (int i = 0; i < initialItems.Count; i++)
+                initialItems[i]?.Normalize();
+            dayStartHour = Mathf.Repeat(dayStartHour, 24f);
+            nightStartHour = Mathf.Repeat(nightStartHour, 24f);
+            dayDurationSeconds = Mathf.Max(1f, dayDurationSeconds);
+            nightDurationSeconds = Mathf.Max(1f, nightDurationSeconds);
+            settlementCopies ??= CreateDefaultSettlementCopies();
+            difficultyGeneration ??= new CampaignDifficultyGenerationSettings();
+            difficultyGeneration.Normalize(totalDays);
+            repaymentPressure ??= new CampaignRepaymentPressureSettings();
+            repaymentPressure.Normalize(totalDays);
+            days.Sort((left, right) =>
             {
-                new CampaignRepaymentPeriodIncome(3),
-                new CampaignRepaymentPeriodIncome(6),
-                new CampaignRepaymentPeriodIncome(9),
-                new CampaignRepaymentPeriodIncome(12),
-                new CampaignRepaymentPeriodIncome(15)
+                if (left == null) return 1;
+                if (right == null) return -1;
+                return left.Day.CompareTo(right.Day);
+            });
+        }
+
+        private void OnDisable()
+        {
+            ClearEndlessEncounterCache();
+        }
+
+        private void ClearEndlessEncounterCache()
+        {
+            if (endlessEncounterCache == null)
+                return;
+
+            foreach (CampaignDayDefinition definition in endlessEncounterCache.Values)
+            {
+                NightWaveDefinition wave = definition?.Wave;
+                if (wave == null)
+                    continue;
+                // Destroy is not allowed in edit mode, so DestroyImmediate is used outside play
+                // mode.
+                if (Application.isPlaying)
+                    Destroy(wave);
+                else
+                    DestroyImmediate(wave);
+            }
+            endlessEncounterCache.Clear();
+        }
+
+        private string GetDayNightScheduleSummary()
+        {
+            return "白天 " + FormatHour(DayStartHour) +
+                   " - " + FormatHour(NightStartHour) +
+                   "    夜晚 " + FormatHour(NightStartHour) +
+                   " - 次日 " + FormatHour(DayStartHour);
+        }
+
+        private static string FormatHour(float hour)
+        {
+            float wrapped = Mathf.Repeat(hour, 24f);
+            int hours = Mathf.FloorToInt(wrapped);
+            // Rounding can produce 60 minutes, which rolls into the next hour. For example, 5.9999
+            // shows as 06:00 and 23.9999 shows as 00:00.
+            int minutes = Mathf.RoundToInt((wrapped - hours) * 60f);
+            if (minutes >= 60)
+            {
+                minutes = 0;
+                hours = (hours + 1) % 24;
+            }
+
+            return $"{hours:00}:{minutes:00}";
+        }
+
+        private static List<RunSettlementCopy> CreateDefaultSettlementCopies()
+        {
+            return new List<RunSettlementCopy>
+            {
+                CreateDefaultSettlementCopy(RunSettlementType.Victory),
+                CreateDefaultSettlementCopy(RunSettlementType.HomeDestroyed),
+                CreateDefaultSettlementCopy(RunSettlementType.LoanDefault),
+                CreateDefaultSettlementCopy(RunSettlementType.GenericFailure)
             };
         }
-    }
 
-    /// <summary>
-    /// 战役试用版所有关卡共享的无尽续局目标资产。目标用完成夜晚的绝对天数求值，
-    /// 进入无尽后才按小周期生成还款计划。
-    /// </summary>
-    [Serializable]
-    public sealed class CampaignEndlessRepaymentSettings
-    {
-        /// <summary>
-        /// This is shared by the field default and Configure's optional argument, so both start
-        /// from the same growth.
-        /// </summary>
-        private const int DefaultPostCurveGrowthPerCycle = 160;
-
-        [SerializeField, Tooltip("进入无尽模式后，是否继续按小周期生成还款事件。")]
-        private bool enabled = true;
-
-        [SerializeField, Min(1), Tooltip("无尽模式中每隔多少个完成夜晚生成一次还款目标。第一个小周期从战役总天数结束后开始计算。")]
-        private int cycleDays = 3;
-
-        [SerializeField, Tooltip("横轴为进入无尽后的第几个小周期（从 1 开始），纵轴为该轮需要偿还的金币。超过最后一个节点后，改用下方配置的固定递增金额。")]
-        private AnimationCurve targetByCycle = CreateDefaultCurve();
-
-        [SerializeField, Min(0), Tooltip("超过还款目标曲线的最后一个节点后，每经过一个小周期额外增加的金币。0 表示后续保持最后一个节点的金额。")]
-        private int postCurveGrowthPerCycle = DefaultPostCurveGrowthPerCycle;
-
-        public bool Enabled => enabled;
-        public int CycleDays => Mathf.Max(1, cycleDays);
-        public AnimationCurve TargetByCycle => targetByCycle ??= CreateDefaultCurve();
-        /// <summary>
-        /// Zero keeps every cycle past the last key at that key's amount.
-        /// </summary>
-        public int PostCurveGrowthPerCycle => Mathf.Max(0, postCurveGrowthPerCycle);
-
-        public int EvaluateTarget(int cycleIndex)
+        private static RunSettlementCopy CreateDefaultSettlementCopy(RunSettlementType type)
         {
-            if (!Enabled)
+            switch (type)
             {
-                return 0;
+                case RunSettlementType.Victory:
+                    return new RunSettlementCopy(type, "守住了家园", "你完成了第 {day} 天，成功守住了家园。");
+                case RunSettlementType.HomeDestroyed:
+                    return new RunSettlementCopy(type, "家园被摧毁", "家园在第 {day} 天被摧毁，本次守夜失败。");
+                case RunSettlementType.LoanDefault:
+                    return new RunSettlementCopy(
+                        type,
+                        "未能按期还款",
+                        "第 {day} 天需偿还 {required} 金币，结算时仅有 {available} 金币。"
+                    );
+                default:
+                    return new RunSettlementCopy(type, "本局结束", "本局在第 {day} 天结束。");
             }
-
-            // Cycle indices below 1 are evaluated as cycle 1.
-            float requestedCycle = Mathf.Max(1, cycleIndex);
-            AnimationCurve curve = TargetByCycle;
-            // Reading the last key needs at least one key. Normalize replaces an empty curve and
-            // the property replaces a null one, but Configure stores any non-null curve, empty or
-            // not.
-            Keyframe lastKey = curve.keys[curve.length - 1];
-            // Up to the last key the curve is sampled. Past it, growth is linear: with the default
-            // last key (cycle 10, 2200) and 160 per cycle, cycle 12 gives 2200 + 160 × 2 = 2520.
-            float target = requestedCycle <= lastKey.time
-                ? curve.Evaluate(requestedCycle)
-                : EvaluateAfterLastKey(
-                    lastKey,
-                    requestedCycle,
-                    PostCurveGrowthPerCycle);
-            // The floor of 1 means an enabled setting never yields a zero target. Mathf.RoundToInt
-            // sends a .5 result to the even integer.
-            return Mathf.Max(1, Mathf.RoundToInt(target));
-        }
-
-        private static float EvaluateAfterLastKey(
-            Keyframe lastKey,
-            float requestedCycle,
-            int growthPerCycle)
-        {
-            return lastKey.value + growthPerCycle * (requestedCycle - lastKey.time);
-        }
-
-        public bool TryGetPayment(int campaignTotalDays, int completedNightDay, out int cycleIndex, out int amount)
-        {
-            cycleIndex = 0;
-            amount = 0;
-            if (!Enabled)
-            {
-                return false;
-            }
-
-            // Days are counted from the end of the campaign. With 15 campaign days and 3-day
-            // cycles, night 18 gives endless day 3, which is cycle 1. Night 19 matches no cycle,
-            // and nights up to 15 never match.
-            int endlessDay = completedNightDay - Mathf.Max(1, campaignTotalDays);
-            if (endlessDay <= 0 || endlessDay % CycleDays != 0)
-            {
-                return false;
-            }
-
-            cycleIndex = endlessDay / CycleDays;
-            amount = EvaluateTarget(cycleIndex);
-            // Once this point is reached, this is always true, because EvaluateTarget returns at
-            // least 1 when enabled.
-            return amount > 0;
-        }
-
-        public int GetDueDay(int campaignTotalDays, int cycleIndex)
-        {
-            // This is the inverse of TryGetPayment. With 15 campaign days, cycle 1 and 3-day
-            // cycles, it gives day 18.
-            return Mathf.Max(1, campaignTotalDays) + Mathf.Max(1, cycleIndex) * CycleDays;
-        }
-
-        public void Configure(
-            bool valueEnabled,
-            int valueCycleDays,
-            AnimationCurve curve,
-            int valuePostCurveGrowthPerCycle = DefaultPostCurveGrowthPerCycle)
-        {
-            enabled = valueEnabled;
-            cycleDays = Mathf.Max(1, valueCycleDays);
-            targetByCycle = curve ?? CreateDefaultCurve();
-            postCurveGrowthPerCycle = Mathf.Max(0, valuePostCurveGrowthPerCycle);
-        }
-
-        public void Normalize()
-        {
-            cycleDays = Mathf.Max(1, cycleDays);
-            if (targetByCycle == null || targetByCycle.length == 0)
-            {
-                targetByCycle = CreateDefaultCurve();
-            }
-            postCurveGrowthPerCycle = Mathf.Max(0, postCurveGrowthPerCycle);
-        }
-
-        private static AnimationCurve CreateDefaultCurve()
-        {
-            return new AnimationCurve(
-                new Keyframe(1f, 900f),
-                new Keyframe(5f, 1400f),
-                new Keyframe(10f, 2200f));
         }
     }
 }
