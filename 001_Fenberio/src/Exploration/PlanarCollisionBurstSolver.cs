@@ -221,7 +221,7 @@ namespace Fenberio.Exploration
             var cells = new NativeArray<int2>(count, Allocator.TempJob, NativeArrayOptions.UninitializedMemory);
 
             int maxIterations = 1;
-            bool hasBox = false;
+            bool needsManagedPath = false;
 
             for (int i = 0; i < count; i++)
             {
@@ -259,12 +259,12 @@ namespace Fenberio.Exploration
                 // farther go to the managed path too.
                 if (body.Shape == PlanarCollisionShape.Box || body.CenterOffset != Vector2.zero || body.Radius > 0.5f)
                 {
-                    hasBox = true;
+                    needsManagedPath = true;
                 }
             }
 
             // Boxes, center offsets and radii above 0.5 are left to the managed path.
-            if (hasBox)
+            if (needsManagedPath)
             {
                 bodyData.Dispose();
                 cells.Dispose();

@@ -705,7 +705,7 @@ namespace Fenberio.UI
                     // Skips spans too narrow to draw a visible bar.
                     if (right - left < 0.01f) continue;
 
-                    Image line2 = AcquireOrCreateLine(set.Holder, lineIndex, label);
+                    Image strikethroughLine = AcquireOrCreateLine(set.Holder, lineIndex, label);
                     // Two units are added on top of the padded span. The centre is taken from the
                     // unpadded-by-two edges, so one unit extends past each side.
                     float width = right - left + 2f;
@@ -724,7 +724,7 @@ namespace Fenberio.UI
                             + fontAsset.faceInfo.strikethroughOffset * start.scale
                             + verticalPadding;
                     }
-                    RectTransform lineRect = line2.rectTransform;
+                    RectTransform lineRect = strikethroughLine.rectTransform;
                     Vector2 pivot = label.rectTransform.pivot;
                     // Anchoring at the label pivot makes anchoredPosition use the same
                     // pivot-relative space as TMP character positions. That is why centerX and y

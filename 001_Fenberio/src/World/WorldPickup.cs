@@ -320,18 +320,18 @@ namespace Fenberio.World
         private bool TryCollectInternal(GameObject actor, bool allowHomeStorageOverflow)
         {
             var inventory = actor.GetComponent<CharacterInventory>();
-            int remainingAmount;
+            int collectedAmount;
             switch (type)
             {
                 case PickupType.Item:
                     int stackableAmount = amount;
-                    remainingAmount = 0;
+                    collectedAmount = 0;
 
                     if (item != null && item.EntersPersistentPassiveBar)
                     {
-                        int acquired = inventory.Acquire(item, stackableAmount);
-                        remainingAmount = stackableAmount - acquired;
-                        stackableAmount = acquired;
+                        int leftover = inventory.Acquire(item, stackableAmount);
+                        collectedAmount = stackableAmount - leftover;
+                        stackableAmount = leftover;
                     }
 
                     CharacterToolEquipment waterCarrier = null;
@@ -357,7 +357,7 @@ namespace Fenberio.World
                     {
                         int converted = tools.StoreWholeWaterUnits(stackableAmount);
                         stackableAmount -= converted;
-                        remainingAmount += converted;
+                        collectedAmount += converted;
                     }
 
                     if (stackableAmount > 0)
@@ -367,14 +367,14 @@ namespace Fenberio.World
                         InventoryContainer homeSeedContainer = allowHomeStorageOverflow
                             ? FindNearestHomeStorage(actor.transform, item)?.Seeds
                             : null;
-                        int acquired = allowHomeStorageOverflow
+                        int leftover = allowHomeStorageOverflow
                             ? inventory.Acquire(item, stackableAmount, homeSeedContainer)
                             : inventory.Acquire(item, stackableAmount);
-                        remainingAmount += stackableAmount - acquired;
-                        stackableAmount = acquired;
+                        collectedAmount += stackableAmount - leftover;
+                        stackableAmount = leftover;
                     }
 
-                    if (remainingAmount <= 0)
+                    if (collectedAmount <= 0)
                     {
                         // Nothing was collected: restore the carrier's previous water.
                         waterCarrier?.SetWater(previousWater);
@@ -386,7 +386,7 @@ namespace Fenberio.World
                         ApplyItemVisual();
                     break;
                 case PickupType.Coins:
-                    remainingAmount = amount;
+                    collectedAmount = amount;
                     inventory.AddCoins(amount);
                     break;
                 default:
@@ -399,9 +399,9 @@ namespace Fenberio.World
                     GameplayAudioRouter.TryPlayCollect();
             }
 
-            debug.Log(this, "WorldPickup", $"Collected {type} x{remainingAmount}.");
+            debug.Log(this, "WorldPickup", $"Collected {type} x{collectedAmount}.");
             if (type == PickupType.Item && item != null && item.EntersPersistentPassiveBar &&
-                remainingAmount > 0)
+                collectedAmount > 0)
             {
                 PersistentPassiveItemBarView.TryPlayAcquisitionFromWorld(
                     inventory,

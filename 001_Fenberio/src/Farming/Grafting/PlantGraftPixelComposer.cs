@@ -338,7 +338,7 @@ namespace Fenberio.Farming.Grafting
             string safeName = string.IsNullOrWhiteSpace(resultName) ? "PlantPartGraft" : resultName.Trim();
             // The pivot is adjusted with the same width, height and pad values so it stays on the
             // same pixel of the padded canvas.
-            Color32[] audited = CompositeSpriteCanvasPadding.ExpandPixels(
+            Color32[] paddedPixels = CompositeSpriteCanvasPadding.ExpandPixels(
                 pixels, OutputWidth, OutputHeight,
                 out int width, out int height, out int padLeft, out int padBottom);
             Vector2 stablePivot = CompositeSpriteCanvasPadding.AdjustNormalizedPivot(
@@ -352,7 +352,7 @@ namespace Fenberio.Farming.Grafting
             // DontSave keeps these objects out of saved scenes and away from unused-asset
             // unloading, so the caller must destroy them.
             resultTexture.hideFlags = HideFlags.DontSave;
-            resultTexture.SetPixels32(audited);
+            resultTexture.SetPixels32(paddedPixels);
             // Builds no mipmaps and keeps the pixel data readable.
             resultTexture.Apply(false, false);
             // Pixels per unit comes from the body sprite, floored at 1 so Sprite.Create never gets

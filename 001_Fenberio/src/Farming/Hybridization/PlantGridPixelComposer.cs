@@ -202,13 +202,13 @@ namespace Fenberio.Farming.Hybridization
                 : resultName.Trim();
             // The pivot was normalised to the 521×512 canvas, so it must be recomputed for the
             // returned size and offsets.
-            Color32[] trimmed = CompositeSpriteCanvasPadding.ExpandPixels(
-                output, 521, 512, out int trimmedWidth, out int trimmedHeight,
+            Color32[] expanded = CompositeSpriteCanvasPadding.ExpandPixels(
+                output, 521, 512, out int expandedWidth, out int expandedHeight,
                 out int left, out int bottom);
             Vector2 resultPivot = CompositeSpriteCanvasPadding.AdjustNormalizedPivot(
-                pivot, 521, 512, trimmedWidth, trimmedHeight, left, bottom);
+                pivot, 521, 512, expandedWidth, expandedHeight, left, bottom);
             resultTexture = new Texture2D(
-                trimmedWidth, trimmedHeight, TextureFormat.RGBA32, false)
+                expandedWidth, expandedHeight, TextureFormat.RGBA32, false)
             {
                 name = resolvedResultName + "_Texture_Runtime"
             };
@@ -216,13 +216,13 @@ namespace Fenberio.Farming.Hybridization
             resultTexture.wrapMode = TextureWrapMode.Clamp;
             // Runtime-only objects: DontSave keeps them out of saved scenes and assets.
             resultTexture.hideFlags = HideFlags.DontSave;
-            resultTexture.SetPixels32(trimmed);
+            resultTexture.SetPixels32(expanded);
             // No mipmaps are built, and the texture stays readable after upload.
             resultTexture.Apply(false, false);
 
             Sprite sprite = Sprite.Create(
                 resultTexture,
-                new Rect(0, 0, trimmedWidth, trimmedHeight),
+                new Rect(0, 0, expandedWidth, expandedHeight),
                 resultPivot,
                 Mathf.Max(1f, pixelsPerUnit),
                 0u,

@@ -424,8 +424,8 @@ namespace Fenberio.Farming.Hybridization
                 return dedicated.Trim();
             }
 
-            PlantPartDescriptionFormatter.SplitLegacyDescription(detailDescription, out string enemy2, out string friendly);
-            return enemy ? enemy2 : friendly;
+            PlantPartDescriptionFormatter.SplitLegacyDescription(detailDescription, out string enemyDescription, out string friendly);
+            return enemy ? enemyDescription : friendly;
         }
 
         private static string NormalizeDescription(string value)
