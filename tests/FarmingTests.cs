@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Fenberio.Tests
 {
-    /// <summary>Jobs 8-17 on the farm, worked on the cell ahead of the player.</summary>
+    /// <summary>Work on the farm, done on the cell ahead of the player.</summary>
     public class FarmingTests
     {
         internal static CharacterInventory PlayerInventory => Object.FindObjectOfType<CharacterInventory>();

@@ -10,7 +10,7 @@ using static Fenberio.Tests.FarmingTests;
 
 namespace Fenberio.Tests
 {
-    /// <summary>Job 45: what the HUD tells the player; job 44: the on-screen controls of a touch device.</summary>
+    /// <summary>What the HUD tells the player, and the on-screen controls of a touch device.</summary>
     public class HudTests
     {
         private static string Label(string path) => GameHost.Find(path).GetComponent<TMP_Text>().text;

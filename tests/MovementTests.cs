@@ -6,7 +6,7 @@ using static Fenberio.Tests.FarmingTests;
 
 namespace Fenberio.Tests
 {
-    /// <summary>Jobs 5-7 and 41: walking, pathfinding, interacting and the hotbar, by the keys the player uses.</summary>
+    /// <summary>Walking, pathfinding, interacting and the hotbar, by the keys the player uses.</summary>
     public class MovementTests
     {
         private static Transform Player => PlayerInventory.transform;

@@ -7,7 +7,7 @@ using static Fenberio.Tests.FarmingTests;
 
 namespace Fenberio.Tests
 {
-    /// <summary>Jobs 40 and 42: the home storage and the items that act from the passive bar.</summary>
+    /// <summary>The home storage and the items that act from the passive bar.</summary>
     public class StorageTests
     {
         private static HomeStorage Storage => Object.FindObjectOfType<HomeStorage>();
