@@ -26,8 +26,8 @@ namespace Fenberio.Appearance
             sourceHeight = Mathf.Max(1, sourceHeight);
             // Unity's RoundToInt rounds .5 to the even integer. A width of 512 gives offset 256
             // and a 1024 canvas; 5 gives 2 and 9; 1 gives 0, lifted to 1, and 3.
-            offsetX = Mathf.Max(1, Mathf.RoundToInt(sourceWidth * 0.5f));
-            offsetY = Mathf.Max(1, Mathf.RoundToInt(sourceHeight * 0.5f));
+            offsetX = Mathf.Max(1, Mathf.RoundToInt(sourceWidth * PaddingRatioPerSide));
+            offsetY = Mathf.Max(1, Mathf.RoundToInt(sourceHeight * PaddingRatioPerSide));
             // The same rounded offset is used on both sides, so the source stays exactly centred.
             width = sourceWidth + offsetX * 2;
             height = sourceHeight + offsetY * 2;

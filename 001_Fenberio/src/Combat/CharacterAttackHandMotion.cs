@@ -34,15 +34,15 @@ namespace Fenberio.Combat
         [Tooltip("蓄力点和挥击终点距离旋转中心的最大距离。")]
         private float radius = 0.45f;
         [SerializeField]
-        [Min(0.1f)]
+        [Min(MinimumProjectedAngle)]
         [Tooltip("横扫武器在攻击方向左右两侧的展开量。1 表示左右各约 45 度。")]
         private float horizontalSweepSideOffset = 1f;
         [SerializeField]
-        [Range(0.1f, MaximumWeaponAngle)]
+        [Range(MinimumProjectedAngle, MaximumWeaponAngle)]
         [Tooltip("横扫武器从初始竖直握持姿态逐渐压向移动平面的角度。90 表示完全放平。")]
         private float horizontalSweepFlatAngle = 90f;
         [SerializeField]
-        [Range(0.1f, MaximumWeaponAngle)]
+        [Range(MinimumProjectedAngle, MaximumWeaponAngle)]
         [Tooltip("突刺武器蓄力时压向移动平面的角度。90 表示长矛沿目标方向完全放平。")]
         private float forwardThrustFlatAngle = 90f;
         [SerializeField]
@@ -67,7 +67,7 @@ namespace Fenberio.Combat
         [Tooltip("有符号角度：绝对值是武器本地 +Y 与世界 +Y 的夹角；负值使其 XZ 投影朝攻击反方向，用于反向蓄力。")]
         private float windupAngle = -18f;
         [SerializeField]
-        [Range(0.1f, MaximumWeaponAngle)]
+        [Range(MinimumProjectedAngle, MaximumWeaponAngle)]
         [Tooltip("挥击落到终点时，武器本地 +Y 与世界 +Y 的夹角。武器 +Y 在 XZ 平面的投影始终指向攻击方向。")]
         private float strikeAngle = 55f;
         [SerializeField]
@@ -83,7 +83,7 @@ namespace Fenberio.Combat
         private bool ignoreTimeScale;
         [SerializeField] private bool showTrajectoryGizmos = true;
         [SerializeField]
-        [Min(0.1f)]
+        [Min(MinimumProjectedAngle)]
         [Tooltip("虚拟攻击目标距离角色中心的平面距离。只影响测试方向，不参与实际攻击。")]
         private float testAimDistance = 1f;
 

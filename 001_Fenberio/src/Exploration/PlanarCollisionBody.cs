@@ -23,7 +23,7 @@ namespace Fenberio.Exploration
         PlanarCollisionMobility mobility;
         [SerializeField, Tooltip("Collision shape used on the active movement plane.")]
         PlanarCollisionShape shape;
-        [SerializeField, Min(0.01f), Tooltip("Circle radius used by the planar collision solver.")]
+        [SerializeField, Min(MinimumRadius), Tooltip("Circle radius used by the planar collision solver.")]
         float radius = 0.22f;
         [SerializeField, Tooltip("Box width and height on the active movement plane.")]
         Vector2 boxSize = new Vector2(0.44f, 0.44f);
@@ -31,7 +31,7 @@ namespace Fenberio.Exploration
         CharacterMotor2D motor;
         [SerializeField, Tooltip("Local center offset on the active movement plane.")]
         Vector2 centerOffset;
-        [SerializeField, Min(0.01f), Tooltip("Maximum separation displacement per second.")]
+        [SerializeField, Min(MinimumRadius), Tooltip("Maximum separation displacement per second.")]
         float separationSpeed = 3f;
         [SerializeField, Range(1, 8), Tooltip("Solver passes per frame.")]
         int solverIterations = 1;

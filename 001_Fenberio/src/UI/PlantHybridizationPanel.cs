@@ -90,7 +90,7 @@ namespace Fenberio.UI
         /// slot, the container its seeds came from.
         /// </summary>
         private readonly InventoryContainer inputs = new(2);
-        private readonly InventoryContainer resultOutput = new(3);
+        private readonly InventoryContainer resultOutput = new(HybridResultCount);
         private readonly InventoryContainer[] origins = new InventoryContainer[2];
         private PlantHybridPartSeedCounts leftAllocations;
         private PlantHybridPartSeedCounts rightAllocations;

@@ -93,7 +93,7 @@ namespace Fenberio.World
         /// OverlapSphereNonAlloc fills at most 64 colliders per scan; colliders past that in the
         /// sphere are not seen on that scan.
         /// </summary>
-        private readonly Collider[] overlapBuffer = new Collider[64];
+        private readonly Collider[] overlapBuffer = new Collider[OverlapBufferCapacity];
         /// <summary>
         /// An entry lives from a renderer's first qualifying hit until it has settled back to rest
         /// out of range, or until this component is disabled.
