@@ -454,14 +454,13 @@ namespace Fenberio.Events
                 IWorldEventDepartureHandler departureHandler = FindDepartureHandler(instance);
                 if (departureHandler != null)
                 {
-                    // The callback may run frames later. It works on its own copy, and the Unity
-                    // null check skips Destroy if something else has already destroyed the object.
-                    GameObject captured = instance;
+                    // The callback may run frames later. The Unity null check skips Destroy if
+                    // something else has already destroyed the object.
                     departureHandler.BeginDeparture(() =>
                     {
-                        departing.Remove(captured);
-                        if (captured != null)
-                            Destroy(captured);
+                        departing.Remove(instance);
+                        if (instance != null)
+                            Destroy(instance);
                     });
                 }
                 else

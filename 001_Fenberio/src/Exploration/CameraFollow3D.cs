@@ -688,7 +688,7 @@ namespace Fenberio.Exploration
                 {
                     // A zero height falls back to 1080 to avoid dividing by zero. Deltas are
                     // measured in screen heights so panning speed does not depend on resolution.
-                    float screenHeight = Screen.height > 0 ? (float)Screen.height : 1080f;
+                    float screenHeight = Screen.height > 0 ? Screen.height : 1080f;
                     // Caps each mouse step at a quarter of the screen height, which is 270 on a
                     // 1080 pixel screen.
                     float maxMouseDelta = screenHeight * 0.25f;
@@ -794,7 +794,7 @@ namespace Fenberio.Exploration
                                     delta.y = -delta.y;
                                 }
 
-                                float screenHeight = Screen.height > 0 ? (float)Screen.height : 1080f;
+                                float screenHeight = Screen.height > 0 ? Screen.height : 1080f;
                                 if (delta.sqrMagnitude > 0.01f)
                                 {
                                     Vector3 right = transform.right;

@@ -1175,8 +1175,7 @@ namespace Fenberio.Gameplay
             // lookup by itemId.
             if (HasGenomeData(genome))
             {
-                Inventory.ItemDefinition recreatedCurrent = Farming.Hybridization.PlantHybridizationService.TryRecreateRuntimeSeed(genome);
-                return recreatedCurrent;
+                return Farming.Hybridization.PlantHybridizationService.TryRecreateRuntimeSeed(genome);
             }
 
             Inventory.ItemDefinition item;

@@ -307,12 +307,11 @@ namespace Fenberio.UI
                 // The closure reads skinOption at click time, after SpawnOption has assigned it.
                 // That lets each card pass itself to the carousel animation. Guard duplicates each
                 // pass their own card for the same skin.
-                var capturedSkin = skin;
                 CharacterAppearanceOptionView skinOption = null;
                 skinOption = SpawnOption(skinGridRoot,
                     skinOptionTemplate != null ? skinOptionTemplate : optionTemplate,
                     GetSkinSlotDisplaySprite(skin.Sprite), skin.DisplayName, IsUnlocked(skin),
-                    skin == selectedSkin, false, () => RequestSkinSelection(capturedSkin, skinOption));
+                    skin == selectedSkin, false, () => RequestSkinSelection(skin, skinOption));
             }
 
             // The none card is always unlocked and is selected when no hat is chosen. Locked hats
@@ -321,20 +320,18 @@ namespace Fenberio.UI
                 () => SelectOutfit(CharacterOutfitSlot.Hat, null));
             foreach (var outfit in catalog.EnumerateOutfits(CharacterOutfitSlot.Hat))
             {
-                var captured = outfit;
                 SpawnOption(hatGridRoot, outfit.Sprite, outfit.DisplayName, IsUnlocked(outfit),
                     outfit == selectedHat, false, () => SelectOutfit(CharacterOutfitSlot.Hat,
-                        captured));
+                        outfit));
             }
 
             SpawnOption(clothingGridRoot, (Sprite)null, "无", true, selectedClothing == null,
                 true, () => SelectOutfit(CharacterOutfitSlot.Clothing, null));
             foreach (var outfit in catalog.EnumerateOutfits(CharacterOutfitSlot.Clothing))
             {
-                var captured = outfit;
                 SpawnOption(clothingGridRoot, outfit.Sprite, outfit.DisplayName,
                     IsUnlocked(outfit), outfit == selectedClothing, false,
-                    () => SelectOutfit(CharacterOutfitSlot.Clothing, captured));
+                    () => SelectOutfit(CharacterOutfitSlot.Clothing, outfit));
             }
 
             // Canvas groups can otherwise preserve the previous panel's geometry; the
