@@ -877,22 +877,7 @@ namespace Fenberio.Exploration
                 minimumForwardDistance,
                 maximumForwardDistance);
             offset += localForward * (distance - nextDistance);
-
-            // In free look the position comes from the anchor, not the offset, so the anchor is
-            // moved too, subject to collision.
-            if (isFreeLook && focusTarget == null)
-            {
-                Vector3 anchorDelta = localForward * (distance - nextDistance);
-                if (enableFreeLookCollision && anchorDelta.sqrMagnitude > 0.000001f)
-                {
-                    float capped = ResolveFreeLookCollisionDistance(
-                        transform.position,
-                        anchorDelta.normalized,
-                        anchorDelta.magnitude);
-                    anchorDelta = anchorDelta.normalized * capped;
-                }
-                freeLookAnchor += anchorDelta;
-            }
+            MoveFreeLookAnchor(localForward * (distance - nextDistance));
             debug.Log(this, nameof(CameraFollow3D), $"Forward distance {nextDistance:F2}.");
         }
 
@@ -968,35 +953,38 @@ namespace Fenberio.Exploration
             Vector3 localForward = transform.forward.normalized;
             float desiredDistance = Mathf.Lerp(maximumForwardDistance, minimumForwardDistance, t);
 
-            if (target == null)
-            {
-                float currentDistance = Mathf.Max(0.01f, -Vector3.Dot(offset, localForward));
-                offset += localForward * (currentDistance - desiredDistance);
-                transform.position += localForward * (currentDistance - desiredDistance);
-                return;
-            }
-
             float distance = Mathf.Max(0.01f, -Vector3.Dot(offset, localForward));
             float delta = distance - desiredDistance;
             offset += localForward * delta;
-
-            // In free look the position comes from the anchor, not the offset, so the anchor is
-            // moved too, subject to collision.
-            if (isFreeLook && focusTarget == null)
+            if (target == null)
             {
-                Vector3 anchorDelta = localForward * delta;
-                if (enableFreeLookCollision && anchorDelta.sqrMagnitude > 0.000001f)
-                {
-                    float capped = ResolveFreeLookCollisionDistance(
-                        transform.position,
-                        anchorDelta.normalized,
-                        anchorDelta.magnitude);
-                    anchorDelta = anchorDelta.normalized * capped;
-                }
-                freeLookAnchor += anchorDelta;
+                transform.position += localForward * delta;
+                return;
             }
 
+            MoveFreeLookAnchor(localForward * delta);
+
             debug.Log(this, nameof(CameraFollow3D), $"Zoom set to {t:F2} (distance {desiredDistance:F2}).");
+        }
+
+        private void MoveFreeLookAnchor(Vector3 anchorDelta)
+        {
+            // In free look the position comes from the anchor, not the offset, so the anchor is
+            // moved too, subject to collision.
+            if (!isFreeLook || focusTarget != null)
+            {
+                return;
+            }
+
+            if (enableFreeLookCollision && anchorDelta.sqrMagnitude > 0.000001f)
+            {
+                float capped = ResolveFreeLookCollisionDistance(
+                    transform.position,
+                    anchorDelta.normalized,
+                    anchorDelta.magnitude);
+                anchorDelta = anchorDelta.normalized * capped;
+            }
+            freeLookAnchor += anchorDelta;
         }
 
         /// <summary>
