@@ -59,18 +59,7 @@ namespace Fenberio.UI
             // One id for the lifetime of this component. Every settlement shown by this instance
             // records under the same local leaderboard id.
             currentLeaderboardEntryId = Guid.NewGuid().ToString("N");
-            summaryPageButton?.onClick.RemoveListener(ShowSummaryPage);
-            leaderboardPageButton?.onClick.RemoveListener(ShowLeaderboardPage);
-            globalPageButton?.onClick.RemoveListener(ShowGlobalPage);
-            continueEndlessButton?.onClick.RemoveListener(ContinueEndless);
-            restartButton?.onClick.RemoveListener(Restart);
-            returnToTitleButton?.onClick.RemoveListener(ReturnToTitle);
-            summaryPageButton?.onClick.AddListener(ShowSummaryPage);
-            leaderboardPageButton?.onClick.AddListener(ShowLeaderboardPage);
-            globalPageButton?.onClick.AddListener(ShowGlobalPage);
-            continueEndlessButton?.onClick.AddListener(ContinueEndless);
-            restartButton?.onClick.AddListener(Restart);
-            returnToTitleButton?.onClick.AddListener(ReturnToTitle);
+            SetButtonListeners(true);
 
             // ShowSettlement sets this flag around SetVisible(true). If Awake runs inside that
             // call because the panel's activation wakes this object, it must not hide the panel or
@@ -87,6 +76,27 @@ namespace Fenberio.UI
             }
         }
 
+        /// <summary>
+        /// Takes each button's handler off first, so a button never holds it twice; with listen
+        /// it is added back.
+        /// </summary>
+        private void SetButtonListeners(bool listen)
+        {
+            SetListener(summaryPageButton, ShowSummaryPage, listen);
+            SetListener(leaderboardPageButton, ShowLeaderboardPage, listen);
+            SetListener(globalPageButton, ShowGlobalPage, listen);
+            SetListener(continueEndlessButton, ContinueEndless, listen);
+            SetListener(restartButton, Restart, listen);
+            SetListener(returnToTitleButton, ReturnToTitle, listen);
+        }
+
+        private static void SetListener(Button button, UnityEngine.Events.UnityAction action, bool listen)
+        {
+            if (button == null) return;
+            button.onClick.RemoveListener(action);
+            if (listen) button.onClick.AddListener(action);
+        }
+
         public void ConfigureReferences(
             GameObject valueResultPanel,
             TMP_Text valueTitleLabel,
@@ -101,12 +111,7 @@ namespace Fenberio.UI
             RunGlobalLeaderboardPageView valueGlobalLeaderboardView = null,
             Button valueGlobalPageButton = null)
         {
-            summaryPageButton?.onClick.RemoveListener(ShowSummaryPage);
-            leaderboardPageButton?.onClick.RemoveListener(ShowLeaderboardPage);
-            globalPageButton?.onClick.RemoveListener(ShowGlobalPage);
-            continueEndlessButton?.onClick.RemoveListener(ContinueEndless);
-            restartButton?.onClick.RemoveListener(Restart);
-            returnToTitleButton?.onClick.RemoveListener(ReturnToTitle);
+            SetButtonListeners(false);
             resultPanel = valueResultPanel;
             titleLabel = valueTitleLabel;
             messageLabel = valueMessageLabel;
@@ -119,12 +124,7 @@ namespace Fenberio.UI
             continueEndlessButton = valueContinueEndlessButton;
             restartButton = valueRestartButton;
             returnToTitleButton = valueReturnToTitleButton;
-            summaryPageButton?.onClick.AddListener(ShowSummaryPage);
-            leaderboardPageButton?.onClick.AddListener(ShowLeaderboardPage);
-            globalPageButton?.onClick.AddListener(ShowGlobalPage);
-            continueEndlessButton?.onClick.AddListener(ContinueEndless);
-            restartButton?.onClick.AddListener(Restart);
-            returnToTitleButton?.onClick.AddListener(ReturnToTitle);
+            SetButtonListeners(true);
             panelTransition = UIPanelSlideTransition.GetMounted(resultPanel);
         }
 
