@@ -422,23 +422,12 @@ namespace Fenberio.UI
                 {
                     sequence = null;
                     current = null;
-                    QuestProgress next = FindActiveQuest(questSystem);
+                    QuestProgress next = FindDisplayQuest(questSystem);
                     if (next == null) return;
                     current = next;
                     Refresh();
                     PlayEnter();
                 });
-        }
-
-        private static QuestProgress FindActiveQuest(QuestSystem system)
-        {
-            if (system == null) return null;
-            for (int index = 0; index < system.Progresses.Count; index++)
-            {
-                QuestProgress progress = system.Progresses[index];
-                if (progress != null && progress.State == QuestState.Active) return progress;
-            }
-            return null;
         }
 
         /// <summary>
