@@ -40,11 +40,11 @@ namespace Fenberio.Events
             if (string.IsNullOrWhiteSpace(displayName))
                 displayName = name;
 
-            var items = definitions != null ? new List<QuestDefinition>(definitions) : null;
+            if (definitions != null) definitions = new List<QuestDefinition>(definitions);
             quests.Clear();
             // A null input leaves the list empty.
-            if (items != null)
-                quests.AddRange(items);
+            if (definitions != null)
+                quests.AddRange(definitions);
         }
 
         private void OnValidate()

@@ -48,10 +48,10 @@ namespace Fenberio.Events
         /// </summary>
         public void ReplaceEvents(IEnumerable<WorldEventDefinition> definitions)
         {
-            List<WorldEventDefinition> source = definitions == null ? null : new List<WorldEventDefinition>(definitions);
+            if (definitions != null) definitions = new List<WorldEventDefinition>(definitions);
             events.Clear();
-            if (source == null) return;
-            foreach (WorldEventDefinition definition in source)
+            if (definitions == null) return;
+            foreach (WorldEventDefinition definition in definitions)
                 if (definition != null && !events.Contains(definition)) events.Add(definition);
         }
     }

@@ -83,7 +83,6 @@ namespace Fenberio.UI
             pageLabel = valuePageLabel;
             advanceButton?.onClick.RemoveListener(Advance);
             advanceButton = valueAdvanceButton;
-            advanceButton?.onClick.RemoveListener(Advance);
             advanceButton?.onClick.AddListener(Advance);
             characterSelectionSceneName = string.IsNullOrWhiteSpace(valueCharacterSelectionSceneName)
                 ? "CharacterSelection"
