@@ -712,15 +712,7 @@ namespace Fenberio.Exploration
                     // Negated right makes the view follow the drag, like pulling the world.
                     Vector3 offsetDelta = (-right * (dx / screenHeight) + forward * (dy / screenHeight))
                         * freeLookSensitivity * FreeLookMouseScale;
-                    if (enableFreeLookCollision && offsetDelta.sqrMagnitude > 0.000001f)
-                    {
-                        float capped = ResolveFreeLookCollisionDistance(
-                            transform.position,
-                            offsetDelta.normalized,
-                            offsetDelta.magnitude);
-                        offsetDelta = offsetDelta.normalized * capped;
-                    }
-                    freeLookOffset += offsetDelta;
+                    freeLookOffset += CapFreeLookDelta(offsetDelta);
                 }
             }
 
@@ -810,15 +802,7 @@ namespace Fenberio.Exploration
                                     // Touch panning skips the mouse scale factor and the
                                     // quarter-screen cap.
                                     Vector3 offsetDelta = (-right * (delta.x / screenHeight) + forward * (delta.y / screenHeight)) * freeLookSensitivity;
-                                    if (enableFreeLookCollision && offsetDelta.sqrMagnitude > 0.000001f)
-                                    {
-                                        float capped = ResolveFreeLookCollisionDistance(
-                                            transform.position,
-                                            offsetDelta.normalized,
-                                            offsetDelta.magnitude);
-                                        offsetDelta = offsetDelta.normalized * capped;
-                                    }
-                                    freeLookOffset += offsetDelta;
+                                    freeLookOffset += CapFreeLookDelta(offsetDelta);
                                 }
                                 freeLookTouchLastPosition = touch.position;
                             }
@@ -976,15 +960,20 @@ namespace Fenberio.Exploration
                 return;
             }
 
-            if (enableFreeLookCollision && anchorDelta.sqrMagnitude > 0.000001f)
+            freeLookAnchor += CapFreeLookDelta(anchorDelta);
+        }
+
+        private Vector3 CapFreeLookDelta(Vector3 delta)
+        {
+            if (enableFreeLookCollision && delta.sqrMagnitude > 0.000001f)
             {
                 float capped = ResolveFreeLookCollisionDistance(
                     transform.position,
-                    anchorDelta.normalized,
-                    anchorDelta.magnitude);
-                anchorDelta = anchorDelta.normalized * capped;
+                    delta.normalized,
+                    delta.magnitude);
+                delta = delta.normalized * capped;
             }
-            freeLookAnchor += anchorDelta;
+            return delta;
         }
 
         /// <summary>
