@@ -129,6 +129,25 @@ namespace Fenberio.Tests
         }
 
         [Fact]
+        public void TheWornOutfitIsComposedOnceOverThePlayersFrame()
+        {
+            using var game = TestGame.InFarm();
+            var body = GameObject.Find("Player").transform.Find("Visual_Body").GetComponent<SpriteRenderer>();
+            // The skin's art is not here: the body shows a frame, as the Animator would set it.
+            Sprite frame = Sprite.Create(new Texture2D(4, 8), new Rect(0f, 0f, 4f, 8f), new Vector2(0.5f, 0f), 1f);
+            frame.name = "Frame";
+            body.sprite = frame;
+            CharacterAppearanceSelection.Confirm("farmer", "straw_hat", "overalls");
+            Sprite composed = body.sprite;
+            Assert.Equal("Frame_Appearance_Runtime", composed.name);
+
+            // The Animator writes the same frame again; the outfit stays on.
+            body.sprite = frame;
+            game.Do("wait 0.1");
+            Assert.Same(composed, body.sprite);
+        }
+
+        [Fact]
         public void CharacterSelectionReturnsToTitleUnpaused()
         {
             using var game = new TestGame("CharacterSelection");

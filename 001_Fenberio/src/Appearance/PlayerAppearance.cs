@@ -93,6 +93,13 @@ namespace Fenberio.Appearance
             }
 
             Sprite renderedSprite = targetRenderer.sprite;
+            // The Animator writes its frame again every frame. A source already composed gets
+            // its composed sprite back without a rebuild.
+            if (renderedSprite == lastSourceSprite && presentedSprite != null)
+            {
+                targetRenderer.sprite = presentedSprite;
+            }
+
             // Skips the composed sprite itself and a source already composed, so an unchanged
             // frame is not rebuilt every frame.
             if (renderedSprite == null ||
@@ -135,10 +142,13 @@ namespace Fenberio.Appearance
             }
 
             // Source priority: the directional override, then the skin's sprite, then whatever the
-            // renderer already shows.
+            // renderer already shows. Where that is the composed sprite, its source is used.
             Sprite source = directionalSourceOverride != null
                 ? directionalSourceOverride
-                : skin.Sprite != null ? skin.Sprite : targetRenderer.sprite;
+                : skin.Sprite != null ? skin.Sprite
+                : targetRenderer.sprite == presentedSprite && lastSourceSprite != null
+                    ? lastSourceSprite
+                    : targetRenderer.sprite;
             // Recorded before composing so LateUpdate does not compose the same frame again.
             lastSourceSprite = source;
             Recompose(source);
