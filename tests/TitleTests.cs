@@ -132,7 +132,7 @@ namespace Fenberio.Tests
         public void TheWornOutfitIsComposedOnceOverThePlayersFrame()
         {
             using var game = TestGame.InFarm();
-            var body = GameObject.Find("Player").transform.Find("Visual_Body").GetComponent<SpriteRenderer>();
+            var body = NewRun.Player.transform.Find("Visual_Body").GetComponent<SpriteRenderer>();
             // The skin's art is not here: the body shows a frame, as the Animator would set it.
             Sprite frame = Sprite.Create(new Texture2D(4, 8), new Rect(0f, 0f, 4f, 8f), new Vector2(0.5f, 0f), 1f);
             frame.name = "Frame";
